@@ -1,0 +1,15 @@
+using Valvarel.RemoteAdministrator.Models;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20230703132036_AddArgumentsForWhenFailedAndWhenSuccess")]
+    public partial class AddArgumentsForWhenFailedAndWhenSuccess : Migration
+    {
+    }
+}

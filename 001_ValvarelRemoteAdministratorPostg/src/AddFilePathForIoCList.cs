@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddFilePathForIoCList : Migration
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using Valvarel.RemoteAdministrator.Models;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20231017150016_AddLicenseIdForInstallers")]
+    public partial class AddLicenseIdForInstallers : Migration
+    {
+    }
+}

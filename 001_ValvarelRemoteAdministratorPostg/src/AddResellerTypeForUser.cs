@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
+{
+    public partial class AddResellerTypeForUser : Migration
+    {
+    }
+}

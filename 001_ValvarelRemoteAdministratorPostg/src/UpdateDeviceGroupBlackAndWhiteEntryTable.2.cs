@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations.Builders;
+using Valvarel.RemoteAdministrator.Models;
+
+namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20240711102537_UpdateDeviceGroupBlackAndWhiteEntryTable")]
+    public partial class UpdateDeviceGroupBlackAndWhiteEntryTable : Migration
+    {
+    }
+}

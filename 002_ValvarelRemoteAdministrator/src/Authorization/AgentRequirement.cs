@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Authorization;
+
+namespace Valvarel.RemoteAdministrator.Authorization
+{
+	public class AgentRequirement : IAuthorizationRequirement
+	{
+	}
+}

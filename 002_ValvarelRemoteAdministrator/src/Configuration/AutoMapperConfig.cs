@@ -1,0 +1,18 @@
+using AutoMapper;
+using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.ViewModels;
+
+namespace Valvarel.RemoteAdministrator.Configuration
+{
+	public static class AutoMapperConfig
+	{
+		public static MapperConfiguration GetConfig()
+		{
+			return new MapperConfiguration(cfg =>
+			{
+			});
+		}
+
+		public static IMapper GetMapper() => GetConfig().CreateMapper();
+	}
+}

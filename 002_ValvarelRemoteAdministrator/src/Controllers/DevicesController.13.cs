@@ -1,0 +1,9 @@
+using Microsoft.AspNetCore.Mvc;
+
+
+namespace Valvarel.RemoteAdministrator.Controllers
+{
+    public partial class DevicesController : Controller
+    {
+    }
+}

@@ -1,0 +1,504 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Extensions;
+using Valvarel.RemoteAdministrator.Helpers;
+using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.RateLimiting;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Http;
+using Valvarel.RemoteAdministrator.Models.DataContracts.AuditLog;
+using Valvarel.RemoteAdministrator.Models.Localization;
+
+namespace Valvarel.RemoteAdministrator.Controllers
+{
+    public partial class FileWhitelistController : Controller
+    {
+        [HttpPost("addWhiteListOnAllDevices")]
+        public async Task<IActionResult> AddWhiteListOnAllDevices([FromBody] FilelistEntryDto value)
+        {
+            if (value == null || !value.SelectedDevices.Any())
+            {
+                return BadRequest();
+            }
+
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.NoPermission,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.FileWhitelist
+            };
+            var user = await this.FindAuthenticatedUserAsync(_context);
+
+            if (!ModelState.IsValid)
+            {
+                return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
+            }
+            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+            var fileScanLogEntry = await _context.FileScanLogEntries.FirstOrDefaultAsync(x => x.Id == value.Id);
+
+            if (fileScanLogEntry == null)
+            {
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+                return NotFound();
+            }
+
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+
+            if (value.IsOutOfQuarantine)
+            {
+                if (checkUserAdminResponse.IsAdmin)
+                {
+                    var otherFiles = _context.FileScanLogEntries.Where(x =>
+                            x.Fingerprint == fileScanLogEntry.Fingerprint
+                            && x.Size == fileScanLogEntry.Size
+                            && x.Action == ScanAction.QuarantineFile)
+                        .ToList();
+
+                    foreach (var item in otherFiles)
+                    {
+                        await GetInsertTaskInternalDataAsync(item, _context, Request);
+                    }
+                }
+                else
+                {
+                    if (user.PermittedGroups == null || !user.PermittedGroups.Any())
+                    {
+                        await GetInsertTaskInternalDataAsync(fileScanLogEntry, _context, Request);
+                    }
+                    else
+                    {
+                        var allGroups = new List<Guid?>();
+
+                        foreach (var group in user.PermittedGroups)
+                        {
+                            allGroups.Add(group.GroupId);
+                            allGroups.AddRange(await GroupHelper.GetChildren(_context, group.GroupId));
+                        }
+
+                        allGroups = allGroups.Where(x => x.HasValue).Distinct().ToList();
+
+                        var otherFiles = _context.FileScanLogEntries
+                            .Include(x => x.Agent)
+                            .ThenInclude(x => x.Device)
+                            .Where(x =>
+                                x.Fingerprint == fileScanLogEntry.Fingerprint
+                                && x.Size == fileScanLogEntry.Size
+                                && x.Action == ScanAction.QuarantineFile
+                                && x.Agent != null && x.Agent.Device != null && allGroups.Contains(x.Agent.Device.GroupId))
+                            .ToList();
+
+                        foreach (var item in otherFiles)
+                        {
+                            await GetInsertTaskInternalDataAsync(item, _context, Request);
+                        }
+                    }
+                }
+            }
+
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, checkUserAdminResponse);
+
+            var fileWhiteItem =
+                await _context.FileWhitelist.FirstOrDefaultAsync(x =>
+                    x.Fingerprint == fileScanLogEntry.Fingerprint
+                    && x.Size == fileScanLogEntry.Size);
+
+            if (checkUserAdminResponse.IsAdmin)
+            {
+                if (fileWhiteItem == null)
+                {
+                    var entry = value.Map<FileWhitelistEntry>();
+                    entry.Id = Guid.NewGuid();
+                    entry.UserId = user.Id;
+                    entry.Fingerprint = fileScanLogEntry.Fingerprint;
+                    entry.Size = fileScanLogEntry.Size;
+                    _context.FileWhitelist.Add(entry);
+                    attemptLog.Details = entry.Fingerprint;
+                }
+                else
+                {
+                    attemptLog.Details = fileWhiteItem.Fingerprint;
+                    _context.DeviceBlackAndWhitelist.RemoveRange(_context.DeviceBlackAndWhitelist.Where(x =>
+                        x.FileWhitelistEntryId == fileWhiteItem.Id));
+                    _context.GroupBlackAndWhitelist.RemoveRange(_context.GroupBlackAndWhitelist.Where(x =>
+                        x.FileWhitelistEntryId == fileWhiteItem.Id));
+                }
+            }
+            else
+            {
+                if (user.PermittedGroups == null || !user.PermittedGroups.Any())
+                {
+                    var selectedDeviceId = value.SelectedDevices.FirstOrDefault();
+
+                    if (fileWhiteItem != null)
+                    {
+                        if (!_context.DeviceBlackAndWhitelist.Any(x =>
+                                x.DeviceId == selectedDeviceId
+                                && x.FileWhitelistEntryId == fileWhiteItem.Id))
+                        {
+                            _context.DeviceBlackAndWhitelist.Add(
+                                new DeviceBlackAndWhiteEntry(selectedDeviceId, user.Id, null, fileWhiteItem.Id, null));
+                        }
+
+                        attemptLog.Details = fileWhiteItem.Fingerprint;
+                    }
+                    else
+                    {
+                        var entry = value.Map<FileWhitelistEntry>();
+                        entry.Id = Guid.NewGuid();
+                        entry.UserId = user.Id;
+                        entry.Fingerprint = fileScanLogEntry.Fingerprint;
+                        entry.Size = fileScanLogEntry.Size;
+                        await _context.FileWhitelist.AddAsync(entry);
+                        _context.DeviceBlackAndWhitelist.Add(
+                            new DeviceBlackAndWhiteEntry(selectedDeviceId, user.Id, null, entry.Id, null));
+                        attemptLog.Details = entry.Fingerprint;
+                    }
+                }
+                else
+                {
+                    if (fileWhiteItem != null)
+                    {
+                        foreach (var userGroup in user.PermittedGroups)
+                        {
+                            if (!_context.GroupBlackAndWhitelist.Any(x =>
+                                    x.GroupId == userGroup.GroupId
+                                    && x.FileWhitelistEntryId == fileWhiteItem.Id))
+                            {
+                                _context.GroupBlackAndWhitelist.Add(
+                                    new GroupBlackAndWhiteEntry(userGroup.GroupId, user.Id, null, fileWhiteItem.Id,
+                                        null));
+                            }
+                        }
+                        
+                        attemptLog.Details = fileWhiteItem.Fingerprint;
+                    }
+                    else
+                    {
+                        var entry = value.Map<FileWhitelistEntry>();
+                        entry.Id = Guid.NewGuid();
+                        entry.UserId = user.Id;
+                        entry.Fingerprint = fileScanLogEntry.Fingerprint;
+                        entry.Size = fileScanLogEntry.Size;
+                        await _context.FileWhitelist.AddAsync(entry);
+
+                        foreach (var userGroup in user.PermittedGroups)
+                        {
+                            _context.GroupBlackAndWhitelist.Add(
+                                new GroupBlackAndWhiteEntry(userGroup.GroupId, user.Id, null, entry.Id, null));
+                        }
+                        
+                        attemptLog.Details = entry.Fingerprint;
+                    }
+                }
+            }
+
+            await _context.SaveChangesAsync();
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+            return Ok();
+        }
+
+
+        [HttpPost("addWhiteListOnDevice")]
+        public async Task<IActionResult> AddWhiteListOnDevice([FromBody] FilelistEntryDto value)
+        {
+            if (value == null || !value.SelectedDevices.Any())
+            {
+                return BadRequest();
+            }
+
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.NoPermission,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.FileWhitelist
+            };
+            var user = await this.FindAuthenticatedUserAsync(_context);
+
+            if (!ModelState.IsValid)
+            {
+                return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
+            }
+            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+
+            if (!value.SelectedDevices.Any())
+            {
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+                return NotFound();
+            }
+
+            var fileScanLogEntry = await _context.FileScanLogEntries.FirstOrDefaultAsync(x => x.Id == value.Id);
+
+            if (fileScanLogEntry == null)
+            {
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+                return NotFound();
+            }
+
+            if (value.IsOutOfQuarantine)
+            {
+                if (fileScanLogEntry.Action == ScanAction.QuarantineFile)
+                {
+                    await GetInsertTaskInternalDataAsync(fileScanLogEntry, _context, Request);
+                }
+            }
+
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, null);
+
+            var fileWhiteItem =
+                await _context.FileWhitelist.FirstOrDefaultAsync(x =>
+                    x.Fingerprint == fileScanLogEntry.Fingerprint
+                    && x.Size == fileScanLogEntry.Size);
+
+            var selectedDeviceId = value.SelectedDevices.FirstOrDefault();
+
+            if (fileWhiteItem != null)
+            {
+                if (!_context.DeviceBlackAndWhitelist.Any(x =>
+                        x.DeviceId == selectedDeviceId
+                        && x.FileWhitelistEntryId == fileWhiteItem.Id))
+                {
+                    _context.DeviceBlackAndWhitelist.Add(new DeviceBlackAndWhiteEntry(selectedDeviceId, user.Id, null,
+                        fileWhiteItem.Id, null));
+                }
+
+                attemptLog.Details = fileWhiteItem.Fingerprint;
+            }
+            else
+            {
+                var entry = value.Map<FileWhitelistEntry>();
+                entry.Id = Guid.NewGuid();
+                entry.UserId = user.Id;
+                entry.Fingerprint = fileScanLogEntry.Fingerprint;
+                entry.Size = fileScanLogEntry.Size;
+                _context.DeviceBlackAndWhitelist.Add(new DeviceBlackAndWhiteEntry(selectedDeviceId, user.Id, null,
+                    entry.Id, null));
+                await _context.FileWhitelist.AddAsync(entry);
+                attemptLog.Details = entry.Fingerprint;
+            }
+
+            await _context.SaveChangesAsync();
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+            return Ok();
+        }
+
+        [HttpPost("export")]
+        public async Task<IActionResult> ExportFileWhitelist([FromBody] List<string> selectedValues)
+        {
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.NoPermission,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.FileWhitelist
+            };
+            var user = await this.FindAuthenticatedUserAsync(_context);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+
+            const string eventType = AuditLogEvents.ExportFileWhitelist;
+            ExportTypes exportType;
+
+            switch (Request.Headers["ExportType"].ToString())
+            {
+                case "Excel":
+                    exportType = ExportTypes.Excel;
+                    break;
+                case "Csv Semicolon":
+                    exportType = ExportTypes.CsvSemicolon;
+                    break;
+                case "Csv Tab":
+                    exportType = ExportTypes.CsvTab;
+                    break;
+                default:
+                    exportType = ExportTypes.CsvSemicolon;
+                    break;
+            }
+
+            var description = AuditLogEvents.ExportFileWhitelistDescription(exportType.ToString());
+            var importantEvents = new List<string> { eventType };
+
+            _context.AddUserAuditLogEvent(user, eventType, description, Request, importantDomainIds: new List<string>(), importantEventTypes: importantEvents);
+
+            var allfiles = await _context.FileWhitelist.ToListAsync().ConfigureAwait(false);
+
+            if (selectedValues != null)
+            {
+                allfiles = allfiles.Where(x => selectedValues.Contains(x.Id.ToString())).ToList();
+            }
+
+            var items = allfiles.Select(x => new { x.Fingerprint, x.Size })
+                .ToList();
+            var fileName = ItemListHelper.ExportItemList(items, a => a.Fingerprint, a => a.Size, exportType, eventType);
+
+            return Ok(new ExportFileDto
+            {
+                Filename = fileName
+            });
+        }
+
+        [HttpGet("download/{fileName}")]
+        public async Task<IActionResult> DownloadFileWhitelist(string fileName)
+        {
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.DownloadList,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.FileWhitelist
+            };
+            var user = await this.FindAuthenticatedUserAsync(_context);
+            var result = ItemListHelper.DownloadExportedItem(fileName, HttpContext);
+
+            if (result == null)
+            {
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+                return BadRequest();
+            }
+
+            attemptLog.Details = fileName;
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+            return result;
+        }
+
+        /// <summary>
+        /// crea tarea para marcar archivo/s
+        /// </summary>
+        public static async Task GetInsertTaskInternalDataAsync(FileScanLogEntry item, ValvarelDbContext dbContext, HttpRequest request)
+        {
+            if (item == null)
+            {
+                return;
+            }
+
+            var obj = new { QuarantineId = item.UniqueId, Action = ScanAction.RemoveFile };
+            var taskSubmittionDto = new TaskSubmissionDto
+            {
+                Parameters = JsonConvert.SerializeObject(obj),
+                Type = AgentTaskType.FileProcessor,
+                QuarantineId = item.Id,
+                IsAllSelected = true,
+                AgentId = item.AgentId
+            };
+
+            if (item != null && (taskSubmittionDto.QuarantineId != default || taskSubmittionDto.AgentId != default))
+            {
+                var agent = await dbContext.Agents.Include(x => x.Device)
+                    .FirstOrDefaultAsync(x => x.Id == taskSubmittionDto.AgentId.Value);
+
+                if (agent?.Device != null)
+                {
+                    var selectedAgentIds = new[] { agent.Id };
+
+                    await TaskHelper.InsertTaskInternal(dbContext, request, taskSubmittionDto, selectedAgentIds);
+                }
+
+                item.Action = ScanAction.RemoveFile;
+                await dbContext.SaveChangesAsync();
+            }
+        }
+
+
+        [HttpPost("import")]
+        public async Task<IActionResult> Import([FromBody] ImportTextDto importValue)
+        {
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.ImportList,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.FileWhitelist,
+                AuditLogSeverity = AuditLogSeverity.Success
+            };
+
+            var user = await this.FindAuthenticatedUserAsync(_context);
+
+            if (!ModelState.IsValid)
+            {
+                return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
+            }
+
+            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+
+            var values = importValue.ValuesToImport.Select(a => (a.Value1, a.Value2)).ToList();
+            var uniqueValues = values.Where(x => x.Value1 != null).Select(x => x.Value1.Trim()).Distinct()
+                .OrderBy(x => x).ToList();
+            var existingItems = _context.FileWhitelist.Where(x => uniqueValues.Contains(x.Fingerprint))
+                .OrderBy(x => x.Fingerprint).ToList();
+            var intersect = uniqueValues.Select(a => a.ToLower().Trim()).ToList()
+                .Intersect(existingItems.Select(a => a.Fingerprint.ToLower().Trim())).ToList();
+            var itemsToAdd = values.Where(x => x.Value1 != null).Select(a => a.Value1).Except(intersect)
+                .ToList();
+            var itemsDeleted = existingItems.Where(x => !uniqueValues.Contains(x.Fingerprint)).ToList();
+            var itemsIgnored = values.Where(x => x.Value1 != null).Select(a => a.Value1)
+                .Intersect(intersect).ToList();
+            var itemsForImportedList = importValue.ValuesToImport.Where(x => x.Value1 != null).ToList();
+
+            foreach (var value in itemsToAdd)
+            {
+                var size = long.Parse(itemsForImportedList.FirstOrDefault(x => x.Value1?.Trim() == value?.Trim())
+                    ?.Value2 ?? "0");
+
+                _context.FileWhitelist.Add(new FileWhitelistEntry
+                {
+                    Id = Guid.NewGuid(),
+                    Fingerprint = value,
+                    UserId = user.Id,
+                    Size = size,
+                });
+            }
+
+            attemptLog.Details = $"Add: {itemsToAdd.Count}";
+            await _context.SaveChangesAsync();
+            var newItems = await _context.FileWhitelist.Where(x => itemsToAdd.Contains(x.Fingerprint))
+                .ToListAsync().ConfigureAwait(false);
+
+            if (importValue.DeleteExistingTags)
+            {
+                _context.FileWhitelist.RemoveRange(itemsDeleted);
+                attemptLog.Details += $"; Deleted: {itemsDeleted.Count}";
+            }
+
+            attemptLog.Details += $"; Already exist: {itemsIgnored.Count}";
+
+            var exportType = importValue.ExportDuplicatedType;
+            var eventType = AuditLogEvents.DuplicatedFileWhitelistExportOnImport;
+
+            if (exportType != ExportTypes.None && itemsIgnored.Count != 0)
+            {
+                itemsIgnored = itemsIgnored.Distinct().ToList();
+                var items = itemsIgnored.Select(x => new Tuple<string, long>(x,
+                        itemsForImportedList.FirstOrDefault(c => c.Value1 == x)?.Value2.ToLongOrNull() ?? 0))
+                    .ToList();
+                var duplicatedFileName = ItemListHelper.ExportItemList(items, a => a.Item1, a => a.Item2, exportType,
+                    eventType);
+
+                newItems.ForEach(a => a.FromFileExportId = duplicatedFileName);
+                attemptLog.Details += "; Duplicated File exported on: " + duplicatedFileName;
+            }
+
+            attemptLog.AuditLogDomain = AuditLogDomain.FileWhitelist;
+            await _context.CreateAuditLogAsync(attemptLog, user, null);
+
+            await _context.SaveChangesAsync();
+
+            return Ok();
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using Valvarel.RemoteAdministrator.Models;
+
+namespace Valvarel.RemoteAdministrator.Extensions
+{
+    /// <summary>
+    /// Maps each server task type to a display name, English for Language.EN and Turkish for any
+    /// other language.
+    /// </summary>
+    public static class ServerTaskTypeExtensions
+    {
+        public static string GetName(this ServerTaskType serverTaskType, Language culture)
+        {
+            switch (serverTaskType)
+            {
+                case ServerTaskType.None:
+                    return string.Empty;
+                case ServerTaskType.Deployment:
+                    // Any culture other than EN, including ones added later, falls through to the
+                    // Turkish text.
+                    return culture != Language.EN ? "Dağıtım" : "Deployment";
+                case ServerTaskType.Report:
+                    return culture != Language.EN ? "Raporlama" : "Report";
+                case ServerTaskType.Mail:
+                    return culture != Language.EN ? "E-Posta ile Raporla" : "Mail";
+                case ServerTaskType.LdapUserSync:
+                    return culture != Language.EN ? "LDAP Kullanıcılarını Eşitle" : "LDAP User Sync";
+                case ServerTaskType.DatabaseBackup:
+                    return culture != Language.EN ? "Veritabanı Yedeği" : "Database Backup";
+                case ServerTaskType.DatabaseRestore:
+                    return culture != Language.EN ? "Veritabanı Geri Yükleme" : "Database Restore";
+                case ServerTaskType.ShareExceptionReport:
+                    return culture != Language.EN ? "Hata Raporunu Paylaş" : "Share Exception Report";
+                case ServerTaskType.UpdateInstallers:
+                    return culture != Language.EN ? "Dağıtımları Güncelle" : "Update Installers";
+                case ServerTaskType.LdapGroupSync:
+                    return culture != Language.EN ? "LDAP Grup Senkronizasyonu" : "LDAP Group Sync";
+                // Unknown values yield an empty string rather than throwing, matching None.
+                default:
+                    return string.Empty;
+            }
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Valvarel.RemoteAdministrator.Models;
+
+namespace Valvarel.RemoteAdministrator.Extensions
+{
+    /// <summary>
+    /// Gives the display name of a user role, Turkish for any language other than EN.
+    /// </summary>
+    public static class UserRoleExtensions
+    {
+        public static string GetLocalizedName(this UserRole userRole, Language culture = Language.EN)
+        {
+            switch (userRole)
+            {
+                case UserRole.None:
+                    return string.Empty;
+                case UserRole.User:
+                    return culture != Language.EN ? "Kullanıcı" : "User";
+                case UserRole.Administrator:
+                    return culture != Language.EN ? "Yönetici" : "Administrator";
+                case UserRole.System:
+                    return culture != Language.EN ? "Sistem" : "System";
+                case UserRole.Partner:
+                    return culture != Language.EN ? "Bayi" : "Partner";
+                // Unknown roles give an empty string, the same as None.
+                default:
+                    return string.Empty;
+            }
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using Valvarel.RemoteAdministrator.Models;
+
+namespace Valvarel.RemoteAdministrator.Helpers
+{
+    public class DatabaseCleanupHelper
+    {
+        public static string CheckFlag(DatabaseCleanupFlag value, string culture)
+        {
+            string getCleanUpFlag = string.Empty;
+            switch (value)
+            {
+                case DatabaseCleanupFlag.Updates:
+                    getCleanUpFlag = culture == "en" ? "Updates" : "Güncellemeler"; break;
+                case DatabaseCleanupFlag.ServerTasks:
+                    getCleanUpFlag = culture == "en" ? "ServerTasks" : "Sunucu Görevleri"; break;
+                case DatabaseCleanupFlag.ClientTasks:
+                    getCleanUpFlag = culture == "en" ? "Client Tasks" : "İstemci Görevleri"; break;
+                case DatabaseCleanupFlag.FileThreatsReports:
+                    getCleanUpFlag = culture == "en" ? "File Threats" : "Dosya Tehditleri"; break;
+                case DatabaseCleanupFlag.URLThreatsReports:
+                    getCleanUpFlag = culture == "en" ? "URL Threats" : "URL Tehditleri"; break;
+                case DatabaseCleanupFlag.AuditLogs:
+                    getCleanUpFlag = culture == "en" ? "Audit Logs" : "Denetim Günlüğü"; break;
+                case DatabaseCleanupFlag.ExceptionLogs:
+                    getCleanUpFlag = culture == "en" ? "Exception Logs" : "Hata Raporu"; break;
+                case DatabaseCleanupFlag.CommandLineActions:
+                    getCleanUpFlag = culture == "en" ? "Command Line Logs" : "Komut Satırı İşlemleri"; break;
+                case DatabaseCleanupFlag.FileIntegrityReports:
+                    getCleanUpFlag = culture == "en" ? "File Integrity" : "Dosya Bütünlüğü"; break;
+                case DatabaseCleanupFlag.InternetActivities:
+                    getCleanUpFlag = culture == "en" ? "Internet Activity" : "İnternet Aktiviteleri"; break;
+                case DatabaseCleanupFlag.MediaActivities:
+                    getCleanUpFlag = culture == "en" ? "Media Activity" : "Medya Aktiviteleri";
+                    break;
+            }
+            return getCleanUpFlag;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Common.Core;
+using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Extensions;
+
+namespace Valvarel.RemoteAdministrator.Helpers
+{
+    /// <summary>
+    /// Pushes pending mobile tasks and cancels scheduled tasks that were never picked up.
+    /// </summary>
+    public class MobilePushChecker
+    {
+        /// <summary>
+        /// Async void so it can run from a timer; every exception is caught inside because none can
+        /// reach a caller.
+        /// </summary>
+        public static async void CheckThereIsQueuedTaskToSend()
+        {
+            try
+            {
+                var connectionString = ValvarelWebHost.ConnectionString();
+                if (string.IsNullOrEmpty(connectionString))
+                {
+                    return;
+                }
+
+                DbContextOptionsBuilder<ValvarelDbContext> optionsBuilder = new DbContextOptionsBuilder<ValvarelDbContext>();
+                optionsBuilder.UseCustomContextOptionBuilder(connectionString);
+                using var dbContext = new ValvarelDbContext(optionsBuilder.Options);
+
+                var agentSubtasks = (from agentTreeItem in dbContext.AgentSubtasks.Include(x => x.Agent).ThenInclude(x => x.Device)
+                                     where agentTreeItem.Agent.Type == AgentType.MobileDevice
+                                     && (agentTreeItem.State == AgentTaskState.NotDownloaded || agentTreeItem.State == AgentTaskState.WaitingForDownload)
+                                     select agentTreeItem);
+
+                foreach (var agentTreeItem in agentSubtasks)
+                {
+                    var cancelled = false;
+
+                    if (agentTreeItem.IsScheduledTask)
+                    {
+                        var creationDate = agentTreeItem.CreationTime;
+
+                        // A scheduled task still undownloaded one minute after creation is
+                        // cancelled instead of pushed; e.g. created 10:00:00, cancelled from
+                        // 10:01:00 on.
+                        if (DateTime.UtcNow >= creationDate.AddMinutes(1))
+                        {
+                            agentTreeItem.State = AgentTaskState.Cancel_Success;
+                            agentTreeItem.CancelledTime = DateTime.UtcNow;
+                            cancelled = true;
+                        }
+                    }
+
+                    if (!cancelled)
+                    {
+                        SendMobilePush.PushTask(dbContext, agentTreeItem.Agent);
+                    }
+
+                    // Saved per item so cancellations and push changes made so far persist if a
+                    // later item fails.
+                    await dbContext.SaveChangesAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.GetExceptionMessage();
+            }
+        }
+
+    }
+}

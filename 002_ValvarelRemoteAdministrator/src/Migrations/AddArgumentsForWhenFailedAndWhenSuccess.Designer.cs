@@ -1,0 +1,16 @@
+using Valvarel.RemoteAdministrator.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20230703065127_AddArgumentsForWhenFailedAndWhenSuccess")]
+    partial class AddArgumentsForWhenFailedAndWhenSuccess
+    {
+    }
+}

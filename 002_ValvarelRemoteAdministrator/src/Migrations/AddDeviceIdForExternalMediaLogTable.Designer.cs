@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Valvarel.RemoteAdministrator.Models;
+
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20240110085123_AddDeviceIdForExternalMediaLogTable")]
+    public partial class AddDeviceIdForExternalMediaLogTable : Migration
+    {
+    }
+}

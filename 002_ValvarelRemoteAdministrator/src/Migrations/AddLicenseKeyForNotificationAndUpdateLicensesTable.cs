@@ -1,0 +1,17 @@
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    using Microsoft.EntityFrameworkCore;
+    using Microsoft.EntityFrameworkCore.Infrastructure;
+    using Microsoft.EntityFrameworkCore.Migrations;
+    using Microsoft.EntityFrameworkCore.Storage.Json;
+    using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+    using Valvarel.RemoteAdministrator.Models;
+
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20230518072354_AddLicenseKeyForNotificationAndUpdateLicensesTable")]
+    public partial class AddLicenseKeyForNotificationAndUpdateLicensesTable : Migration
+    {
+    }
+}

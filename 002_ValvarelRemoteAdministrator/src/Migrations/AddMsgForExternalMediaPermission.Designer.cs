@@ -1,0 +1,20 @@
+using Valvarel.RemoteAdministrator.Models;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20240806070242_AddMsgForExternalMediaPermission")]
+    public partial class AddMsgForExternalMediaPermission : Migration
+    {
+        public AddMsgForExternalMediaPermission()
+        {
+        }
+    }
+}

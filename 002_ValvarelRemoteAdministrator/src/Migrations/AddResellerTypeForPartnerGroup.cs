@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Valvarel.RemoteAdministrator.Models;
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    public partial class AddResellerTypeForPartnerGroup : Migration
+    {
+
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Valvarel.RemoteAdministrator.Models;
+
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    public partial class AddUserPolicies : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+#nullable disable
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    /// <inheritdoc />
+    public partial class AuditLogUserIdAdded : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Valvarel.RemoteAdministrator.Migrations {
+    public partial class InstalledApplicationTypeAddedToInstalledApplications : Migration {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    public partial class LastRunTimeAddedToScheduledTask : Microsoft.EntityFrameworkCore.Migrations.Migration
+    {
+    }
+}

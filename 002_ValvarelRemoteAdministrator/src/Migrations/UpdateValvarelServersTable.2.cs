@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+#nullable disable
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    /// <inheritdoc />
+    public partial class UpdateValvarelServersTable : Migration
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Valvarel.RemoteAdministrator.Models;
+
+namespace Valvarel.RemoteAdministrator.Migrations
+{
+    public partial class WindowsProcessBlacklistTableAdded : Migration { }
+}

@@ -1,0 +1,56 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+/// <summary>
+/// Area of the console an audit entry belongs to. Values are persisted, so keep existing numbers
+/// and add at the end.
+/// </summary>
+public enum AuditLogDomain
+{
+    Undefined = 0,
+    Login = 1,
+    Agent = 2,
+    ApiCredential = 3,
+    Certificate = 4,
+    ValvarelServer = 5,
+    Csn = 6,
+    Databases = 7,
+    Deploy = 8,
+    Device = 9,
+    BlackList = 10,
+    WhiteList = 11,
+    Group = 12,
+    LookAndFeel = 13,
+    Notification = 14,
+    Policy = 15,
+    ScheduledTask = 16,
+    Setting = 17,
+    MainRepository = 18,
+    UrlBlackList = 19,
+    UrlWhiteList = 20,
+    Usb = 21,
+    User = 22,
+    Register = 23,
+    Ldap = 24,
+    ForgotPassword = 25,
+    Firewall = 26,
+    ExcludedItems = 27,
+    ReportTemplates = 28,
+    Reports = 29,
+    ApiQueries = 30,
+    SystemBackup = 31,
+    WindowsProcessBlackList = 32,
+    LinuxProcessBlackList = 33,
+    ResetEmailSettings = 34,
+    License = 35,
+    FileExtensionExcludedItems = 36,
+    FilePathExcludedItems = 37,
+    WindowsExcludedItems = 38,
+    LinuxExcludedItems = 39,
+    ExternalMediaWhitelist = 40,
+    ExternalMediaBlacklist = 41,
+    MimeTypes = 42,
+    MediaTypes = 43,
+    IoCList = 44,
+    MediaPermissions = 45,
+    LogSettings = 46
+}

@@ -1,0 +1,11 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+/// <summary>
+/// How the server logs in to its database.
+/// </summary>
+public enum DatabaseAuthenticationType
+{
+    Undefined = 0,
+    Windows = 1,
+    SQL = 2
+}

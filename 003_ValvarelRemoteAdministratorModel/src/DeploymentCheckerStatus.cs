@@ -1,0 +1,13 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+/// <summary>
+/// Result of checking for installer or deployment updates.
+/// </summary>
+public enum DeploymentCheckerStatus
+{
+    Undefined = 0,
+    NoUpdateFound = 1,
+    InstallerNotExist = 2,
+    InstallerUpdateFound = 3,
+    DeploymentUpdateFound = 4
+}

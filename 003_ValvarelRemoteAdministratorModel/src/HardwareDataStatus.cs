@@ -1,0 +1,11 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+/// <summary>
+/// Whether a hardware item is up or down.
+/// </summary>
+public enum HardwareDataStatus
+{
+    Undefined = 0,
+    Down = 1,
+    Up = 2
+}

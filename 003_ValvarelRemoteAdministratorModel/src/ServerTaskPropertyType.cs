@@ -1,0 +1,13 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+public enum ServerTaskPropertyType
+{
+    /// <summary>
+    /// Zero means the task property kind was not set.
+    /// </summary>
+    Undefined = 0,
+    MailType = 1,
+    LDAPUserSync = 2,
+    DatabaseBackup = 3,
+    UpdateInstallers = 4,
+}

@@ -1,0 +1,11 @@
+namespace Valvarel.RemoteAdministrator.Models;
+
+public enum ThreatType
+{
+    /// <summary>
+    /// Zero means the threat kind was not set.
+    /// </summary>
+    Undefined = 0,
+    File = 1,
+    Url = 2,
+}

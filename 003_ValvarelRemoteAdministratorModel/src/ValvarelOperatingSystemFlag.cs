@@ -1,0 +1,27 @@
+using System;
+
+namespace Valvarel.RemoteAdministrator.Models;
+
+/// <summary>
+/// Bit n corresponds to ValvarelOperatingSystem value n + 1. Full = (1 &lt;&lt; 13) - 1 = 0x1FFF
+/// covers all thirteen.
+/// </summary>
+[Flags]
+public enum ValvarelOperatingSystemFlag
+{
+    Undefined = 0,
+    Windows7 = 1 << 0,
+    Windows8 = 1 << 1,
+    Windows81 = 1 << 2,
+    Windows10 = 1 << 3,
+    WindowsXP = 1 << 4,
+    WindowsVista = 1 << 5,
+    Android = 1 << 6,
+    iOS = 1 << 7,
+    Debian = 1 << 8,
+    Ubuntu = 1 << 9,
+    Linux = 1 << 10,
+    Windows11 = 1 << 11,
+    MacOS = 1 << 12,
+    Full = (1 << 13) - 1
+}

@@ -1,0 +1,14 @@
+namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+{
+    using Valvarel.RemoteAdministrator.Models;
+
+    /// <summary>
+    /// Task request from the console; Parameters is passed through as a raw string.
+    /// </summary>
+    public class AgentTaskSubmissionDto
+    {
+        public AgentTaskType Type { get; set; }
+
+        public string Parameters { get; set; }
+    }
+}

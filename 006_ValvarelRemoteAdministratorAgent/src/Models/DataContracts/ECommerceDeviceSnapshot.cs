@@ -1,0 +1,71 @@
+using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
+
+namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+{
+    /// <summary>
+    /// Platform details reported by a device.
+    /// </summary>
+    public class DevicePlatformSnapshot
+    {
+        public DevicePlatform Type { get; set; }
+        public DevicePlatformProductType ProductType { get; set; }
+        public DevicePlatformSuiteMask SuiteMask { get; set; }
+        public string Version { get; set; }
+        public string ServicePack { get; set; }
+    }
+
+    public class TimezoneSnapshot
+    {
+        public string Name { get; set; }
+        /// <summary>
+        /// Offset is kept as sent; the unit is not checked here.
+        /// </summary>
+        public int Offset { get; set; }
+    }
+
+    /// <summary>
+    /// Full device report including installed applications; the three collections start empty so a
+    /// missing list is never null.
+    /// </summary>
+    public class DeviceSnapshot
+    {
+        public string Manufacturer { get; set; }
+
+        public string Model { get; set; }
+
+        public string CpuVendor { get; set; }
+
+        public string CpuBrand { get; set; }
+
+        public int ProcessorCount { get; set; }
+
+        public DevicePlatformSnapshot Platform { get; set; }
+
+        public DeviceArchitecture Architecture { get; set; }
+
+        public Memory Memory { get; set; }
+
+        public string UserName { get; set; }
+
+        public string Locale { get; set; }
+
+        public string Language { get; set; }
+
+        public ICollection<NetworkAdapterDto> NetworkAdapters { get; set; } = [];
+
+        public ICollection<StorageDiskDto> StorageDisks { get; set; } = [];
+
+        public TimezoneSnapshot Timezone { get; set; }
+
+        public ICollection<InstalledApplicationDto> InstalledApplications { get; set; } = [];
+
+        public string DeviceUniqueId { get; set; }
+
+        public string InstallLocation { get; set; }
+
+        public string DeviceToken { get; set; }
+
+        public bool IsNewAgent { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+{
+    /// <summary>
+    /// Interface IDataContract
+    /// </summary>
+    public interface IDataContract
+    {
+        /// <summary>
+        /// Validates this instance.
+        /// </summary>
+        /// <returns></returns>
+        bool Validate();
+    }
+}
