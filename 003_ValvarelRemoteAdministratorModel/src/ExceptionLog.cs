@@ -1,6 +1,4 @@
-using weltaRel.ExceptionHandler.Core;
 using weltaRel.ExceptionHandler.Models;
-using weltaRel.ExceptionHandler.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.Models;

@@ -101,7 +101,7 @@ namespace Valvarel.RemoteAdministrator.Models {
 
             switch (reportType)
             {
-                case ReportType.AllThreats:
+                case ReportType.Threats:
                     {
                         fileName = culture == Language.English ? "Threats" : "Tehditler"; ;
                         break;
@@ -116,7 +116,7 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "File_Threats" : "Dosya_Tehditleri";
                         break;
                     }
-                case ReportType.FileTopThreats:
+                case ReportType.TopFileThreats:
                     {
                         fileName = culture == Language.English ? "File_Top_Threats" : "Son_Dosya_Tehditleri";
                         break;
@@ -131,7 +131,7 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "Quarantine" : "Karantina";
                         break;
                     }
-                case ReportType.AllThreatsLast30Days:
+                case ReportType.ThreatsLast30Days:
                     {
                         fileName = culture == Language.English ? "Threats_Last_30_Days" : "Son_30_Gun_Icerisindeki_Tehditler"; ;
                         break;
@@ -161,12 +161,12 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "Server_Tasks_Last_30_Days" : "Son_30_Gun_Icerisindeki_Sunucu_Gorevleri";
                         break;
                     }
-                case ReportType.DevicesNotConnectedMoreThan10Days:
+                case ReportType.ComputersNotConnectedMoreThan10Days:
                     {
                         fileName = culture == Language.English ? "Computers_Not_Connected_More_Than_10_Days" : "10_Gunden_Fazla_Baglanti_Kurmayan_Cihazlar";
                         break;
                     }
-                case ReportType.LastConnections:
+                case ReportType.LastConnection:
                     {
                         fileName = culture == Language.English ? "Last_Connection" : "Son_Baglantilar";
                         break;
@@ -181,12 +181,12 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "Firewall_Threats" : "Guvenlik_Duvari_Tehditleri"; ;
                         break;
                     }
-                case ReportType.FirewallLast30Days:
+                case ReportType.FirewallThreatsLast30Days:
                     {
                         fileName = culture == Language.English ? "Firewall_Threats_Last_30_Days" : "Son_30_Gun_Icerisindeki_Guvenlik_Duvari_Tehditleri"; ;
                         break;
                     }
-                case ReportType.FirewallTopThreatsOnSystem:
+                case ReportType.FirewallTopThreats:
                     {
                         fileName = culture == Language.English ? "Firewall_Top_Threats" : "Sistemde_Gorulen_Son_Guvenlik_Duvari_Tehditleri"; ;
                         break;
@@ -196,17 +196,17 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "Devices_That_Installed_Specific_App" : "Belli_Bir_Uygulama_Yuklu_Olan_Cihazlar";
                         break;
                     }
-                case ReportType.ActionLogs:
+                case ReportType.ThreatLogs:
                     {
                         fileName = culture == Language.English ? "Threat_Logs" : "Tehdit_Gunlukleri";
                         break;
                     }
-                case ReportType.DevicesWithoutInstalledClient:
+                case ReportType.AgentNotInstalled:
                     {
                         fileName = culture == Language.English ? "Devices_without_Client_Installed" : "Istemci_Yuklu_Olmayan_Cihazlar";
                         break;
                     }
-                case ReportType.DevicesWithOutdatedDatabases:
+                case ReportType.NeedUpdate:
                     {
                         fileName = culture == Language.English ? "Devices_with_an_Outdated_Database" : "Veritabani_Guncel_Olmayan_Cihazlar";
                         break;
@@ -259,27 +259,27 @@ namespace Valvarel.RemoteAdministrator.Models {
                         fileName = culture == Language.English ? "Patch_Needed_Applications" : "Yama_Gereken_Uygulamalar";
                         break;
                     }
-                case ReportType.AllWebActivities:
+                case ReportType.InternetActivities:
                     {
                         fileName = culture == Language.English ? "Internet_Activities" : "Internet_Aktiviteleri";
                         break;
                     }
-                case ReportType.AllWebActivitiesLast30Days:
+                case ReportType.InternetActivitiesLast30Days:
                     {
                         fileName = culture == Language.English ? "Internet_Activities_Last_30_Days" : "Son_30_Gun_Icerisindeki_Internet_Aktiviteleri";
                         break;
                     }
-                case ReportType.TopWebActivities:
+                case ReportType.TopInternetActivities:
                     {
                         fileName = culture == Language.English ? "Top_Internet_Activities" : "Son_Internet_Aktiviteleri";
                         break;
                     }
-                case ReportType.ThreatDetectionsOnDevices:
+                case ReportType.ThreatDetails:
                     {
                         fileName = culture == Language.English ? "Threat_Details" : "Tehdit_Detaylari"; ;
                         break;
                     }
-                case ReportType.PassiveUsers:
+                case ReportType.DeactivatedUsers:
                     {
                         // This Turkish name keeps the dotless ı, unlike the other fixed names.
                         fileName = culture == Language.English ? "Deactivated_Users" : "Pasif_Hale_Getirilen_Kullanıcılar";

@@ -1,5 +1,4 @@
 using Valvarel.RemoteAdministrator.Models.Extensions;
-using Valvarel.RemoteAdministrator.Models.Configurations;
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
 
@@ -13,7 +12,6 @@ namespace Valvarel.RemoteAdministrator.Models
     using System.Linq;
     using System.Threading.Tasks;
     using Microsoft.AspNetCore.Http;
-    using AuditLogs;
 
     public class ValvarelDbContext : DbContext, IValvarelDbContext
     {

@@ -1,6 +1,6 @@
 using weltaRel.ExceptionHandler.Languages;
 using weltaRel.ExceptionHandler.Models;
-using weltaRel.ExceptionHandler.Security;
+using Valvarel.RemoteAdministrator.Common.Security;
 using MySql.Data.MySqlClient;
 using Npgsql;
 using System;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace weltaRel.ExceptionHandler.Security
+namespace Valvarel.RemoteAdministrator.Common.Security
 {
     public class StringEncryptor
     {

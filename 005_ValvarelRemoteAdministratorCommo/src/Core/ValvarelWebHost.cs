@@ -76,7 +76,7 @@ public static class ValvarelWebHost
             }
         }
 
-        _connectionString = StringEncryptor.Decrypt(connectionString, "");
+        _connectionString = StringEncryptor.Decrypt(connectionString, "ENCRYPTION_KEY_PLACEHOLDER");
 
         _options = configurationRoot.GetSection("Valvarel").Get<ValvarelServiceOptions>();
         _databaseType = _options.DatabaseType;
@@ -94,10 +94,10 @@ public static class ValvarelWebHost
         var databaseName = string.Empty;
         switch (_databaseType)
         {
-            case DatabaseType.MsSql:
+            case DatabaseType.SqlServer:
                 databaseName = new SqlConnectionStringBuilder(_connectionString).InitialCatalog;
                 break;
-            case DatabaseType.Postgre:
+            case DatabaseType.PostgreSql:
                 databaseName = new NpgsqlConnectionStringBuilder(_connectionString).Database;
                 break;
             default:
@@ -521,7 +521,7 @@ public static class ValvarelWebHost
             case "alpha": 
                 return UpdateChannel.Alpha;
             case "beta": 
-                return UpdateChannel.Canary;
+                return UpdateChannel.Beta;
             case "release":
             default: 
                 return UpdateChannel.Release;

@@ -1,4 +1,3 @@
-using Valvarel.RemoteAdministrator.Enums;
 using System;
 using System.Globalization;
 using System.Linq;
