@@ -1,6 +1,5 @@
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models.ViewModels;
 
 namespace Valvarel.RemoteAdministrator.Configuration
 {

@@ -453,7 +453,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 Id = agent.Id,
                 Architecture = agent.Device?.Architecture ?? DeviceArchitecture.X86,
-                Language = agent.Device?.Language ?? Language.en,
+                Language = agent.Device?.Language ?? Language.English,
                 OperatingSystem = operatingSystem,
                 AntivirusEngineVersion = agent.AntivirusEngineVersion,
                 DeviceUniqueId = DeviceInfo.GetDeviceUniqueId(agent.Device),

@@ -844,7 +844,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 }
                                 catch (Exception ex)
                                 {
-                                    var errorMessage = ExceptionHandler.GetExceptionMessage(ex, Language.Tr);
+                                    var errorMessage = ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
                                     isSucceeded = false;
                                 }
                             }

@@ -69,9 +69,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             // A null user or any culture other than "en" falls back to Turkish.
-            var language = currentUser?.Culture == "en" ? Language.En : Language.Tr;
+            var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.None, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
             var contentType = "application/octet-stream";
             // The stream is not disposed here. The FileResult returned below disposes it once the
             // response has been written.
@@ -97,8 +97,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
-            var language = currentUser?.Culture == "en" ? Language.En : Language.Tr;
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.None, string.Empty);
+            var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
             var databaseName = ValvarelWebHost.GetDatabaseName();
             // A null task ends the request with a failure audit before anything is saved.
             var serverTask = ServerTaskHelper.CreateServerTask(fileName, ServerTaskStatus.Running, ServerTaskType.DatabaseBackup, string.Empty);
@@ -145,9 +145,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
 
-            var language = currentUser?.Culture == "en" ? Language.En : Language.Tr;
+            var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.None, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
 
             // The archive name depends on culture. A null user or any culture other than "en" gets
             // the Turkish name.
@@ -211,9 +211,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return NotFound();
             }
 
-            var language = currentUser?.Culture == "en" ? Language.En : Language.Tr;
+            var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.None, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
             var contentType = "application/octet-stream";
             var fsSource = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             auditLog.AuditLogSeverity = AuditLogSeverity.Success;

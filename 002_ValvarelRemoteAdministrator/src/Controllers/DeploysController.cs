@@ -681,7 +681,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 osFlag = ValvarelOperatingSystemFlag.GeneralLinux;
                 if (agentType == AgentType.AiPV4Agent)
                 {
-                    language = Language.EN;
+                    language = Language.English;
                 }
                 Models.Installer? installer1 = await _context.Installers.FirstOrDefaultAsync(x => x.Architecture == architecture && x.Language == language && osFlag.HasFlag(x.ValvarelOperatingSystem) && x.AgentType == agentType);
 
@@ -711,7 +711,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 osFlag = ValvarelOperatingSystemFlag.MacOsIntel;
                 if (agentType == AgentType.AiPV4Agent)
                 {
-                    language = Language.EN;
+                    language = Language.English;
                 }
 
                 Models.Installer? installer2 = await _context.Installers.FirstOrDefaultAsync(x => x.Architecture == architecture && x.Language == language && osFlag.HasFlag(x.ValvarelOperatingSystem) && x.AgentType == agentType);
@@ -906,9 +906,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
         }
 
-        private string ReplaceFieldValues(string? scriptText, AgentType agentType, string groupId, Language culture = Language.TR, string host = "")
+        private string ReplaceFieldValues(string? scriptText, AgentType agentType, string groupId, Language culture = Language.Turkish, string host = "")
         {
-            var valueIsEn = culture == Language.EN;
+            var valueIsEn = culture == Language.English;
             switch (scriptText)
             {
                 case "AgentType":

@@ -271,7 +271,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         {
                             // A failure while marking one host is swallowed, so the remaining
                             // hosts are still processed and the grid is still returned.
-                            e.GetExceptionMessage(Language.En);
+                            e.GetExceptionMessage(Language.English);
                         }
                     }
 

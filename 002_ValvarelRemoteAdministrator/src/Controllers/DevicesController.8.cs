@@ -385,7 +385,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         // A failure for one host is formatted and dropped, so the other hosts are
                         // still marked.
-                        ex.GetExceptionMessage(Language.en);
+                        ex.GetExceptionMessage(Language.English);
                     }
                 }
 

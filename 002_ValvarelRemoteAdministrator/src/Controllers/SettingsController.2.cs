@@ -498,7 +498,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return BadRequest("FailureSendingMail");
                 }
 
-                return BadRequest(ex.GetExceptionMessage(Language.TR));
+                return BadRequest(ex.GetExceptionMessage(Language.Turkish));
             }
 
             return Ok(true);
@@ -539,7 +539,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             catch (SocketException e)
             {
-                return BadRequest(e.GetExceptionMessage(Language.TR));
+                return BadRequest(e.GetExceptionMessage(Language.Turkish));
             }
 
             return Ok();

@@ -285,7 +285,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Whether any groups were selected is decided before the fallback below replaces the
             // list, so the server task reflects the caller's own choice.
             ServerTask serverTask = await TaskHelper.GetServerTaskValue(_context, user, reportType, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType);
-            ReportCreation report = new ReportCreation(serverTask, reportType, customReportDto, GraphicalReportType.None, null);
+            ReportCreation report = new ReportCreation(serverTask, reportType, customReportDto, GraphicalReportType.Undefined, null);
 
             // With nothing selected, the report is scoped to the user's permitted groups. A user
             // with no permitted groups keeps the empty list.
@@ -354,7 +354,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     // The entry is marked Finished before its report is created, so CreateReport
                     // already sees it as done. Types not yet reached stay Creating.
                     item.Status = ServerTaskStatus.Finished;
-                    ReportCreation creation = new ReportCreation(serverTask, report, customReportDto, GraphicalReportType.None, customReports);
+                    ReportCreation creation = new ReportCreation(serverTask, report, customReportDto, GraphicalReportType.Undefined, customReports);
 
                     // This is the same group fallback as in CreateReport, applied for each report
                     // type.

@@ -646,7 +646,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
             var filter = (string) Request.Query["filter"];
             filter = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToLowerInvariant();
             var culture = user?.Culture == "en" ? Language.English : Language.Turkish;
-            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.ThreatReport, ReportExportType.Excel, false, GraphicalReportType.None, "");
+            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.ThreatReport, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
             var status = string.IsNullOrEmpty(fileName) ? ServerTaskStatus.Error : ServerTaskStatus.Active;
             var action = string.Empty;
 

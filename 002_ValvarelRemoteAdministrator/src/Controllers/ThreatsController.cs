@@ -408,8 +408,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // should compare lowercase text.
             filter = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToLowerInvariant();
             // Any culture other than "en" falls back to Turkish.
-            var culture = user?.Culture == "en" ? Language.en : Language.tr;
-            var taskName = ServerTaskHelper.GenerateFileName(culture, ReportType.ThreatList, ReportExportType.Excel, false, GraphicalReportType.None, "");
+            var culture = user?.Culture == "en" ? Language.English : Language.Turkish;
+            var taskName = ServerTaskHelper.GenerateFileName(culture, ReportType.ThreatList, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
             // An empty task name marks the task as Error with a message. The task is still saved
             // and the export is still scheduled.
             var status = string.IsNullOrEmpty(taskName) ? ServerTaskStatus.Error : ServerTaskStatus.Pending;
@@ -418,7 +418,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (string.IsNullOrEmpty(taskName))
             {
-                message = culture == Language.en ? "Task name not assigned" : "Görev adı atanmamış";
+                message = culture == Language.English ? "Task name not assigned" : "Görev adı atanmamış";
             }
 
             var serverTask = ServerTaskHelper.CreateServerTask(taskName, status, ServerTaskType.ExcelExport, message);

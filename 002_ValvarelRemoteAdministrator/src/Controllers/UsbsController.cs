@@ -259,7 +259,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 else
                 {
                     auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
-                    auditLog.Details = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.En);
+                    auditLog.Details = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                     weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, currentUser.Culture.GetLanguageEnum());

@@ -219,7 +219,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 FullName = resellerCloudCmraDto.Name,
                 Password = resellerCloudCmraDto.Password,
                 ParentUserId = resellerCloudCmraDto.ParentResellerId,
-                Culture = Language.En.GetCulture(),
+                Culture = Language.English.GetCulture(),
                 IsActive = true,
                 IsLoginEnable = true,
                 IsSingleSession = true,

@@ -146,7 +146,7 @@ public partial class ValvarelApiController : Controller
             reportType: reportTypesEnum,
             reportExportType: reportDto.ReportExportType,
             isGroupBased: reportDto.SelectedGroups.Any(),
-            graphicalReportType: GraphicalReportType.None,
+            graphicalReportType: GraphicalReportType.Undefined,
             rootDir: string.Empty);
 
         var serverTask = ServerTaskHelper.CreateServerTask(fileName: fileName,

@@ -38,7 +38,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // The task name comes from fixed report parameters, so it does not depend on the
             // request.
-            string serverTaskEntryValue = ServerTaskHelper.GenerateFileName(Models.Language.En, ReportType.ServiceAccountInformation, ReportExportType.WithHtml, false, GraphicalReportType.GeneralUsage, string.Empty);
+            string serverTaskEntryValue = ServerTaskHelper.GenerateFileName(Models.Language.English, ReportType.ServiceAccountInformation, ReportExportType.WithHtml, false, GraphicalReportType.GeneralUsage, string.Empty);
 
             string databaseName = ValvarelWebHost.GetDatabaseName();
 
@@ -159,7 +159,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 // Exception messages are returned to the caller in Turkish.
-                return BadRequest(new { result = ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Tr) });
+                return BadRequest(new { result = ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish) });
             }
         }
 

@@ -69,14 +69,14 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                             // below Server 2022.
                             if (ver.Build < BuildNumberList.WindowsServer2022)
                             {
-                                s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Unknown || x.ProductType == productType) && (ver.Build < BuildNumberList.WindowsServer2019 || (x.BuildNumber >= ver.Build && x.BuildNumber < BuildNumberList.WindowsServer2022)));
+                                s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Undefined || x.ProductType == productType) && (ver.Build < BuildNumberList.WindowsServer2019 || (x.BuildNumber >= ver.Build && x.BuildNumber < BuildNumberList.WindowsServer2022)));
                             }
                             else
                             {
                                 // From the Server 2022 build on, an entry must have a build number
                                 // at least as high as the reported one. A build above every listed
                                 // number finds no entry and falls back to "Windows".
-                                s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Unknown || x.ProductType == productType) && x.BuildNumber >= ver.Build);
+                                s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Undefined || x.ProductType == productType) && x.BuildNumber >= ver.Build);
                             }
                         }
                         else
@@ -84,7 +84,7 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                             // For workstations, builds below Windows 11 match on version only, so
                             // 10.0 gives "10". Later builds need an entry with a build number at
                             // least as high as the reported one.
-                            s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Unknown || x.ProductType == productType) && (ver.Build < BuildNumberList.Windows11 || x.BuildNumber >= ver.Build));
+                            s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Undefined || x.ProductType == productType) && (ver.Build < BuildNumberList.Windows11 || x.BuildNumber >= ver.Build));
                         }
 
                         if (s != null)
@@ -258,7 +258,7 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
         /// </summary>
         private class WindowsEditionInfo
         {
-            public WindowsEditionInfo(string name, int majorVersion, int minorVersion, DevicePlatformProductType productType = DevicePlatformProductType.Unknown, int buildNumber = 0)
+            public WindowsEditionInfo(string name, int majorVersion, int minorVersion, DevicePlatformProductType productType = DevicePlatformProductType.Undefined, int buildNumber = 0)
             {
                 Name = name;
                 MajorVersion = majorVersion;

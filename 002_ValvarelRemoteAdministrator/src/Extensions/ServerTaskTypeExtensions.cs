@@ -3,7 +3,7 @@ using Valvarel.RemoteAdministrator.Models;
 namespace Valvarel.RemoteAdministrator.Extensions
 {
     /// <summary>
-    /// Maps each server task type to a display name, English for Language.EN and Turkish for any
+    /// Maps each server task type to a display name, English for Language.English and Turkish for any
     /// other language.
     /// </summary>
     public static class ServerTaskTypeExtensions
@@ -17,23 +17,23 @@ namespace Valvarel.RemoteAdministrator.Extensions
                 case ServerTaskType.Deployment:
                     // Any culture other than EN, including ones added later, falls through to the
                     // Turkish text.
-                    return culture != Language.EN ? "Dağıtım" : "Deployment";
+                    return culture != Language.English ? "Dağıtım" : "Deployment";
                 case ServerTaskType.Report:
-                    return culture != Language.EN ? "Raporlama" : "Report";
+                    return culture != Language.English ? "Raporlama" : "Report";
                 case ServerTaskType.Mail:
-                    return culture != Language.EN ? "E-Posta ile Raporla" : "Mail";
+                    return culture != Language.English ? "E-Posta ile Raporla" : "Mail";
                 case ServerTaskType.LdapUserSync:
-                    return culture != Language.EN ? "LDAP Kullanıcılarını Eşitle" : "LDAP User Sync";
+                    return culture != Language.English ? "LDAP Kullanıcılarını Eşitle" : "LDAP User Sync";
                 case ServerTaskType.DatabaseBackup:
-                    return culture != Language.EN ? "Veritabanı Yedeği" : "Database Backup";
+                    return culture != Language.English ? "Veritabanı Yedeği" : "Database Backup";
                 case ServerTaskType.DatabaseRestore:
-                    return culture != Language.EN ? "Veritabanı Geri Yükleme" : "Database Restore";
+                    return culture != Language.English ? "Veritabanı Geri Yükleme" : "Database Restore";
                 case ServerTaskType.ShareExceptionReport:
-                    return culture != Language.EN ? "Hata Raporunu Paylaş" : "Share Exception Report";
+                    return culture != Language.English ? "Hata Raporunu Paylaş" : "Share Exception Report";
                 case ServerTaskType.UpdateInstallers:
-                    return culture != Language.EN ? "Dağıtımları Güncelle" : "Update Installers";
+                    return culture != Language.English ? "Dağıtımları Güncelle" : "Update Installers";
                 case ServerTaskType.LdapGroupSync:
-                    return culture != Language.EN ? "LDAP Grup Senkronizasyonu" : "LDAP Group Sync";
+                    return culture != Language.English ? "LDAP Grup Senkronizasyonu" : "LDAP Group Sync";
                 // Unknown values yield an empty string rather than throwing, matching None.
                 default:
                     return string.Empty;

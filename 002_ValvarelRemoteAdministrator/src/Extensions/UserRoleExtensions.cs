@@ -7,20 +7,20 @@ namespace Valvarel.RemoteAdministrator.Extensions
     /// </summary>
     public static class UserRoleExtensions
     {
-        public static string GetLocalizedName(this UserRole userRole, Language culture = Language.EN)
+        public static string GetLocalizedName(this UserRole userRole, Language culture = Language.English)
         {
             switch (userRole)
             {
                 case UserRole.None:
                     return string.Empty;
                 case UserRole.User:
-                    return culture != Language.EN ? "Kullanıcı" : "User";
+                    return culture != Language.English ? "Kullanıcı" : "User";
                 case UserRole.Administrator:
-                    return culture != Language.EN ? "Yönetici" : "Administrator";
+                    return culture != Language.English ? "Yönetici" : "Administrator";
                 case UserRole.System:
-                    return culture != Language.EN ? "Sistem" : "System";
+                    return culture != Language.English ? "Sistem" : "System";
                 case UserRole.Partner:
-                    return culture != Language.EN ? "Bayi" : "Partner";
+                    return culture != Language.English ? "Bayi" : "Partner";
                 // Unknown roles give an empty string, the same as None.
                 default:
                     return string.Empty;

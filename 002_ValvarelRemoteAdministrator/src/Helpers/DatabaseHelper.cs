@@ -145,7 +145,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 }
                 catch (Exception ex)
                 {
-                    ex.GetExceptionMessage(culture: Language.tr);
+                    ex.GetExceptionMessage(culture: Language.Turkish);
                     serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error;
                 }
 
@@ -363,8 +363,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         }
                         catch (Exception ex)
                         {
-                            string exceptionMessage = ex.GetExceptionMessage(culture: Language.tr);
-                            string exceptionTranslateMessage = ex.GetExceptionTranslateMessage(culture: Language.tr);
+                            string exceptionMessage = ex.GetExceptionMessage(culture: Language.Turkish);
+                            string exceptionTranslateMessage = ex.GetExceptionTranslateMessage(culture: Language.Turkish);
 
                             if (serverTask is not null)
                             {
@@ -499,7 +499,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         {
                             Kernel.SaveException(ex);
 
-                            string exceptionMessage = ex.GetExceptionTranslateMessage(culture: Language.tr);
+                            string exceptionMessage = ex.GetExceptionTranslateMessage(culture: Language.Turkish);
 
                             if (serverTask is not null)
                                 Kernel.ChangeBelronexServerTask(dbContext, serverTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error, serverTask.Name, null);

@@ -368,7 +368,7 @@ public class GroupHelper
                                 selectedDeviceIds.Add(newDevice.Id);
                                 installAppDto.SelectedDevices = selectedDeviceIds;
                                 installAppDto.AgentType = AgentType.Windows;
-                                installAppDto.Language = Language.EN;
+                                installAppDto.Language = Language.English;
                                 await DevicesHelper.InstallSoftware(_context, installAppDto, null);
                             }
 

@@ -150,7 +150,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             catch (Exception exc)
             {
                 // Any failure ends the whole backfill; batches already saved stay saved.
-                exc.GetExceptionMessage(Language.TR);
+                exc.GetExceptionMessage(Language.Turkish);
             }
         }
 
@@ -171,7 +171,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 }
                 catch (Exception exc)
                 {
-                    exc.GetExceptionMessage(Language.TR);
+                    exc.GetExceptionMessage(Language.Turkish);
                 }
             }
         }

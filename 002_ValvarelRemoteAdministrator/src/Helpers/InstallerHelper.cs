@@ -204,7 +204,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 Host = newDeployment.Host
             };
 
-            if (newDeployment.Language != Language.Unknown)
+            if (newDeployment.Language != Language.Undefined)
             {
                 createInstallerDto.Language = newDeployment.Language;
             }

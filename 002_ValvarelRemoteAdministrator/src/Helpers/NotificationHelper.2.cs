@@ -853,7 +853,7 @@ public partial class NotificationHelper
                                 catch (Exception ex)
                                 {
                                     _ = ExceptionHandler.GetExceptionMessage(ex,
-                                        weltaRel.ExceptionHandler.Models.Language.En);
+                                        weltaRel.ExceptionHandler.Models.Language.English);
                                 }
                             }
                         }
@@ -871,7 +871,7 @@ public partial class NotificationHelper
         catch (Exception exception)
         {
             _ = ExceptionHandler.GetExceptionMessage(exception,
-                weltaRel.ExceptionHandler.Models.Language.En);
+                weltaRel.ExceptionHandler.Models.Language.English);
         }
     }
 }

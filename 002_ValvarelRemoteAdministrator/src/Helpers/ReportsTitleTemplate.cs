@@ -500,7 +500,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// with an HTML or PDF export. Any other pairing returns default, which is null for both
         /// types. For example, asking for List&lt;string&gt; with HTML returns null.
         /// </summary>
-        public static T? GetOnlyHeaders<T>(ReportType reportType, ReportExportType reportExportType, ReportColumnsInfo? reportColumnsInfo = null, Language language = Language.tr)
+        public static T? GetOnlyHeaders<T>(ReportType reportType, ReportExportType reportExportType, ReportColumnsInfo? reportColumnsInfo = null, Language language = Language.Turkish)
         {
             List<string> returnData = new List<string>();
             // When reportColumnsInfo is null, every column defined for the report is returned.
@@ -508,9 +508,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // yields no headings at all.
             List<ReportColumnName>? columns = reportColumnsInfo?.Columns;
 
-            // Only Language.en selects English. Every other value, including the default, falls
+            // Only Language.English selects English. Every other value, including the default, falls
             // back to Turkish.
-            if (language == Language.en)
+            if (language == Language.English)
             {
                 if (reportColumnsInfo == null)
                 {
@@ -587,7 +587,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // The title is chosen by list position, not by lookup. Each entry in TitleListEn and
             // TitleListTr must sit at the index equal to its ReportType's integer value. A value
             // past the end of the list throws ArgumentOutOfRangeException.
-            var title = culture == Language.en ? TitleListEn[(int)reportType] : TitleListTr[(int)reportType];
+            var title = culture == Language.English ? TitleListEn[(int)reportType] : TitleListTr[(int)reportType];
 
             switch (htmlText)
             {
@@ -600,7 +600,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     return headers;
                 case ReportResourceNames.CreationTime:
                     {
-                        if (culture == Language.en)
+                        if (culture == Language.English)
                         {
                             // DateTime.UtcNow is formatted with the current thread culture. The
                             // date layout therefore depends on the server's culture, not on the

@@ -41,7 +41,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             catch (Exception ex)
             {
-                ExceptionHandler.GetExceptionMessage(ex, Language.ENGLISH);
+                ExceptionHandler.GetExceptionMessage(ex, Language.English);
                 return default;
             }
         }

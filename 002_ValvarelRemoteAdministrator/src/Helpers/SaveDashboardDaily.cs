@@ -154,7 +154,7 @@ public class SaveDashboardDaily
         {
             // Any failure is handed to the exception handler and the job simply returns. The next
             // scheduled call tries again.
-            weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.TurkishTurkey);
+            weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish);
         }
     }
 
@@ -314,7 +314,7 @@ public class SaveDashboardDaily
         }
         catch (Exception ex)
         {
-            weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.TurkishTurkey);
+            weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish);
         }
     }
 

@@ -247,7 +247,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             catch (Exception ex)
             {
-                weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, Language.TR);
+                weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.Models
         /// serverTask must not be null; customReportDto may be null, leaving its fields null and
         /// ReportExportType at its default.
         /// </summary>
-        public ReportCreation(ServerTask serverTask, ReportType reportType, CustomReportDto customReportDto, GraphicalReportType graphicalReportType = GraphicalReportType.None, List<CustomReport> customReports = null)
+        public ReportCreation(ServerTask serverTask, ReportType reportType, CustomReportDto customReportDto, GraphicalReportType graphicalReportType = GraphicalReportType.Undefined, List<CustomReport> customReports = null)
         {
             this.ServerTaskId = serverTask.Id;
             this.ReportType = reportType;

@@ -102,7 +102,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 {
                     // Only English keeps English. Every other culture gets the Turkish error
                     // message.
-                    var cultureName = reportCreation.Culture == Language.en ? "en" : "tr";
+                    var cultureName = reportCreation.Culture == Language.English ? "en" : "tr";
                     serverTask.ErrorMessage = ExceptionHandler.GetExceptionMessage(ex, cultureName.GetLanguageEnum());
                     serverTask.Status = ServerTaskStatus.Failed;
 
@@ -168,11 +168,11 @@ namespace Valvarel.RemoteAdministrator.Report
                         var concatedQuery = dbThreat.Concat(dbGlobalThreat);
 
 
-                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.en ? "Threat Name" : "Tehdit Adı");
-                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.en ? "First Seen Time" : "İlk Görülme Zamanı");
-                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.en ? "Last Seen Time" : "Son Görülme Zamanı");
-                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.en ? "Affected Device Count" : "Etkilenen Cihaz Sayısı");
-                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.en ? "Report Count" : "Raporlanma Sayısı");
+                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.English ? "Threat Name" : "Tehdit Adı");
+                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.English ? "First Seen Time" : "İlk Görülme Zamanı");
+                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.English ? "Last Seen Time" : "Son Görülme Zamanı");
+                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.English ? "Affected Device Count" : "Etkilenen Cihaz Sayısı");
+                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.English ? "Report Count" : "Raporlanma Sayısı");
                         foreach (var item in concatedQuery)
                         {
                             row = sheet.CreateRow(rowCount);
@@ -189,12 +189,12 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     case ReportType.ThreatStatusReport:
 
-                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.en ? "Date" : "Tarih");
-                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.en ? "Threat" : "Tehdit");
-                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.en ? "Device" : "Cihaz");
-                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.en ? "Application" : "Uygulama");
-                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.en ? "Location" : "Konum");
-                        row.CreateCell(5).SetCellValue(reportCreation.Culture == Language.en ? "Status" : "Uygulanan Eylem");
+                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.English ? "Date" : "Tarih");
+                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.English ? "Threat" : "Tehdit");
+                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.English ? "Device" : "Cihaz");
+                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.English ? "Application" : "Uygulama");
+                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.English ? "Location" : "Konum");
+                        row.CreateCell(5).SetCellValue(reportCreation.Culture == Language.English ? "Status" : "Uygulanan Eylem");
 
 
                         IQueryable<ThreatLogDto> AllThreatLogDto = null;
@@ -218,11 +218,11 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
 
                     case ReportType.FileScan:
-                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.en ? "Date" : "Tarih");
-                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.en ? "Threat" : "Tehdit");
-                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.en ? "Device" : "Cihaz");
-                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.en ? "Application" : "Uygulama");
-                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.en ? "Location" : "Konum");
+                        row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.English ? "Date" : "Tarih");
+                        row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.English ? "Threat" : "Tehdit");
+                        row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.English ? "Device" : "Cihaz");
+                        row.CreateCell(3).SetCellValue(reportCreation.Culture == Language.English ? "Application" : "Uygulama");
+                        row.CreateCell(4).SetCellValue(reportCreation.Culture == Language.English ? "Location" : "Konum");
                         IQueryable<ThreatLogDto> queryWithLoopForFileScan = null;
 
 

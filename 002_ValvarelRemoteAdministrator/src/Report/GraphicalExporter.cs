@@ -675,12 +675,12 @@ public class GraphicalExporter
                 break;
 
             //Doughnut
-            case GraphicalReportType.Donut:
+            case GraphicalReportType.Doughnut:
                 graph = CreateGraph(labels, datas, "doughnut", colors, true);
                 graph += $"<table style=\"margin-top: 230px\">{headers}<tbody>{rows}</tbody></table>";
                 break;
 
-            case GraphicalReportType.None:
+            case GraphicalReportType.Undefined:
                 break;
         }
 

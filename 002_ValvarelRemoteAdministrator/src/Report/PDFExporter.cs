@@ -130,13 +130,13 @@ namespace Valvarel.RemoteAdministrator.Report
 
                             if (firstResult == null || !firstResult.Any())
                                 break;
-                            var deviceNameValue = reportCreation.Culture == Language.Tr ? "Cihaz Adı" : "DeviceName";
-                            var locationValue = reportCreation.Culture == Language.Tr ? "Konum" : "Location";
+                            var deviceNameValue = reportCreation.Culture == Language.Turkish ? "Cihaz Adı" : "DeviceName";
+                            var locationValue = reportCreation.Culture == Language.Turkish ? "Konum" : "Location";
 
-                            var ipAdressValue = reportCreation.Culture == Language.Tr ? "IP Adresi" : "IP Address";
-                            var reportCountValue = reportCreation.Culture == Language.Tr ? "Raporlanma Sayısı" : "Report Count";
-                            var firstSeenTimeValue = reportCreation.Culture == Language.Tr ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
-                            var lastSeenTimeValue = reportCreation.Culture == Language.Tr ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
+                            var ipAdressValue = reportCreation.Culture == Language.Turkish ? "IP Adresi" : "IP Address";
+                            var reportCountValue = reportCreation.Culture == Language.Turkish ? "Raporlanma Sayısı" : "Report Count";
+                            var firstSeenTimeValue = reportCreation.Culture == Language.Turkish ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
+                            var lastSeenTimeValue = reportCreation.Culture == Language.Turkish ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
                             foreach (var threat in firstResult)
                             {
                                 // Devices that hit this threat through URL scans or file scans;
@@ -661,30 +661,30 @@ namespace Valvarel.RemoteAdministrator.Report
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderBy(i => i.Name).AsQueryable();
                         result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
 
-                        var physicalTitle = reportCreation.Culture == Language.En ? "Total Physical" : "Toplam Fiziksel";
-                        var availablePhysical = reportCreation.Culture == Language.En ? "Available Physical" : "Kalan Fiziksel";
-                        var virtualTitle = reportCreation.Culture == Language.En ? "Total Virtual" : "Toplam Sanal";
-                        var availableVirtual = reportCreation.Culture == Language.En ? "Available Virtual" : "Kalan Sanal";
-                        var pageFileTitle = reportCreation.Culture == Language.En ? "Total Page File" : "Toplam Page File";
-                        var availablePageFile = reportCreation.Culture == Language.En ? "Available Page File" : "Kalan Page File";
-                        var platformName = reportCreation.Culture == Language.En ? "Platform Name" : "Platform Adı";
-                        var platformVersion = reportCreation.Culture == Language.En ? "Platform Version" : "Platform Sürümü";
-                        var arch = reportCreation.Culture == Language.En ? "Architecture" : "Mimari";
-                        var networkAdapters = reportCreation.Culture == Language.En ? "Network Adapters" : "Ağ Bağdaştırıcıları";
-                        var networkAdapterName = reportCreation.Culture == Language.En ? "Network Adapter Name" : "Ağ Bağdaştırıcı Adı";
-                        var ipv4Address = reportCreation.Culture == Language.En ? "IPv4 Address" : "IPv4 Adresi";
-                        var ipv4SubnetMask = reportCreation.Culture == Language.En ? "IPv4 Subnet Mask" : "IPv4 Subnet Maskesi";
-                        var totalSize = reportCreation.Culture == Language.En ? "Total Size" : "Toplam Boyut";
-                        var freeSpace = reportCreation.Culture == Language.En ? "Free Space" : "Boş Alan";
-                        var diskName = reportCreation.Culture == Language.En ? "Disk Name" : "Disk Adı";
-                        var memoryInfo = reportCreation.Culture == Language.En ? "Memory Information" : "Hafıza Bilgileri";
-                        var deviceTitle = reportCreation.Culture == Language.En ? "Device" : "Cihaz";
-                        var systemManufacturer = reportCreation.Culture == Language.En ? "System Manufacturer" : "Sistem Üreticisi";
-                        var systemModel = reportCreation.Culture == Language.En ? "System Model" : "Sistem Modeli";
-                        var cpuInfo = reportCreation.Culture == Language.En ? "CPU Information" : "CPU Bilgileri";
-                        var manufacturer = reportCreation.Culture == Language.En ? "Manufacturer" : "Üreticisi";
-                        var model = reportCreation.Culture == Language.En ? "Model" : "Modeli";
-                        var numberOfCores = reportCreation.Culture == Language.En ? "Number of Cores" : "Çekirdek Sayısı";
+                        var physicalTitle = reportCreation.Culture == Language.English ? "Total Physical" : "Toplam Fiziksel";
+                        var availablePhysical = reportCreation.Culture == Language.English ? "Available Physical" : "Kalan Fiziksel";
+                        var virtualTitle = reportCreation.Culture == Language.English ? "Total Virtual" : "Toplam Sanal";
+                        var availableVirtual = reportCreation.Culture == Language.English ? "Available Virtual" : "Kalan Sanal";
+                        var pageFileTitle = reportCreation.Culture == Language.English ? "Total Page File" : "Toplam Page File";
+                        var availablePageFile = reportCreation.Culture == Language.English ? "Available Page File" : "Kalan Page File";
+                        var platformName = reportCreation.Culture == Language.English ? "Platform Name" : "Platform Adı";
+                        var platformVersion = reportCreation.Culture == Language.English ? "Platform Version" : "Platform Sürümü";
+                        var arch = reportCreation.Culture == Language.English ? "Architecture" : "Mimari";
+                        var networkAdapters = reportCreation.Culture == Language.English ? "Network Adapters" : "Ağ Bağdaştırıcıları";
+                        var networkAdapterName = reportCreation.Culture == Language.English ? "Network Adapter Name" : "Ağ Bağdaştırıcı Adı";
+                        var ipv4Address = reportCreation.Culture == Language.English ? "IPv4 Address" : "IPv4 Adresi";
+                        var ipv4SubnetMask = reportCreation.Culture == Language.English ? "IPv4 Subnet Mask" : "IPv4 Subnet Maskesi";
+                        var totalSize = reportCreation.Culture == Language.English ? "Total Size" : "Toplam Boyut";
+                        var freeSpace = reportCreation.Culture == Language.English ? "Free Space" : "Boş Alan";
+                        var diskName = reportCreation.Culture == Language.English ? "Disk Name" : "Disk Adı";
+                        var memoryInfo = reportCreation.Culture == Language.English ? "Memory Information" : "Hafıza Bilgileri";
+                        var deviceTitle = reportCreation.Culture == Language.English ? "Device" : "Cihaz";
+                        var systemManufacturer = reportCreation.Culture == Language.English ? "System Manufacturer" : "Sistem Üreticisi";
+                        var systemModel = reportCreation.Culture == Language.English ? "System Model" : "Sistem Modeli";
+                        var cpuInfo = reportCreation.Culture == Language.English ? "CPU Information" : "CPU Bilgileri";
+                        var manufacturer = reportCreation.Culture == Language.English ? "Manufacturer" : "Üreticisi";
+                        var model = reportCreation.Culture == Language.English ? "Model" : "Modeli";
+                        var numberOfCores = reportCreation.Culture == Language.English ? "Number of Cores" : "Çekirdek Sayısı";
                         foreach (var device in result)
                         {
                             var notInstalledProduct = string.Empty;
@@ -694,7 +694,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             if (!device.Agents.Any())
                             {
                                 deviceColor = "FF9999";
-                                notInstalledProduct = reportCreation.Culture == Language.En
+                                notInstalledProduct = reportCreation.Culture == Language.English
                                                             ? "Could not find a LansaRa product installed on the system"
                                                             : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
                             }
@@ -831,10 +831,10 @@ namespace Valvarel.RemoteAdministrator.Report
                         // gives empty output.
                         if (query != null && query.Any())
                         {
-                            var deactivationTime = reportCreation.Culture == Language.Tr ? "Pasif Edilme Tarihi (UTC)" : "Deactivation Time (UTC)";
-                            var usernameValue = reportCreation.Culture == Language.Tr ? "Kullanıcı Adı" : "Username";
-                            var lastLoginTime = reportCreation.Culture == Language.Tr ? "Son Giriş Tarihi (UTC)" : "Last Login Time (UTC)";
-                            var modificationTime = reportCreation.Culture == Language.Tr ? "Son Değişiklik Tarihi (UTC)" : "Modification Time (UTC)";
+                            var deactivationTime = reportCreation.Culture == Language.Turkish ? "Pasif Edilme Tarihi (UTC)" : "Deactivation Time (UTC)";
+                            var usernameValue = reportCreation.Culture == Language.Turkish ? "Kullanıcı Adı" : "Username";
+                            var lastLoginTime = reportCreation.Culture == Language.Turkish ? "Son Giriş Tarihi (UTC)" : "Last Login Time (UTC)";
+                            var modificationTime = reportCreation.Culture == Language.Turkish ? "Son Değişiklik Tarihi (UTC)" : "Modification Time (UTC)";
                             var title = "<table style=\"page-break-after: always;\" class=\"table table-bordered\">\n<thead style=\"background-color: #efefef\">\n<tr>\n<th>" +
                                                  $"{deactivationTime}</th>\n<th>{usernameValue}</th>\n<th>{lastLoginTime}</th>\n<th>{modificationTime}</th>\n</tr>\n</thead>\n";
 

@@ -765,12 +765,12 @@ namespace Valvarel.RemoteAdministrator.Report
                             var obj = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(ReportType.ThreatDetailedList, ReportExportType.Html, reportColumsInfo, reportCreation.Culture);
                             if (dtoModel != null && dtoModel.Any())
                             {
-                                string iDeviceName = reportCreation.Culture == Models.Language.TR ? "Cihaz Adı" : "DeviceName";
-                                string iLocation = reportCreation.Culture == Models.Language.TR ? "Konum" : "Location";
-                                string iIp = reportCreation.Culture == Models.Language.TR ? "IP Adresi" : "IP Address";
-                                string iRC = reportCreation.Culture == Models.Language.TR ? "Raporlanma Sayısı" : "Report Count";
-                                string ioc = reportCreation.Culture == Models.Language.TR ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
-                                string iic = reportCreation.Culture == Models.Language.TR ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
+                                string iDeviceName = reportCreation.Culture == Models.Language.Turkish ? "Cihaz Adı" : "DeviceName";
+                                string iLocation = reportCreation.Culture == Models.Language.Turkish ? "Konum" : "Location";
+                                string iIp = reportCreation.Culture == Models.Language.Turkish ? "IP Adresi" : "IP Address";
+                                string iRC = reportCreation.Culture == Models.Language.Turkish ? "Raporlanma Sayısı" : "Report Count";
+                                string ioc = reportCreation.Culture == Models.Language.Turkish ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
+                                string iic = reportCreation.Culture == Models.Language.Turkish ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
                                 if (reportCreation.ReportExportType == ReportExportType.Csv)
                                 {
                                     // The header columns may be fewer than four, so four extra
@@ -1601,30 +1601,30 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         IQueryable<Device> deviceInformations = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderBy(x => x.Name);
                         deviceInformations = deviceInformations.LoopIt(counter, isThereLoop);
-                        string totalPhysicalText = reportCreation.Culture == Models.Language.EN ? "Total Physical" : "Toplam Fiziksel";
-                        string availablePhysicalText = reportCreation.Culture == Models.Language.EN ? "Available Physical" : "Kalan Fiziksel";
-                        string totalVirtualText = reportCreation.Culture == Models.Language.EN ? "Total Virtual" : "Toplam Sanal";
-                        string availableVirtualText = reportCreation.Culture == Models.Language.EN ? "Available Virtual" : "Kalan Sanal";
-                        string totalPageFileText = reportCreation.Culture == Models.Language.EN ? "Total Page File" : "Toplam Page File";
-                        string availablePageFileText = reportCreation.Culture == Models.Language.EN ? "Available Page File" : "Kalan Page File";
-                        string platformNameText = reportCreation.Culture == Models.Language.EN ? "Platform Name" : "Platform Adı";
-                        string platformVersionText = reportCreation.Culture == Models.Language.EN ? "Platform Version" : "Platform Sürümü";
-                        string architectureText = reportCreation.Culture == Models.Language.EN ? "Architecture" : "Mimari";
-                        string networkAdaptersText = reportCreation.Culture == Models.Language.EN ? "Network Adapters" : "Ağ Bağdaştırıcıları";
-                        string networkAdapterNameText = reportCreation.Culture == Models.Language.EN ? "Network Adapter Name" : "Ağ Bağdaştırıcı Adı";
-                        string ipv4AddressText = reportCreation.Culture == Models.Language.EN ? "IPv4 Address" : "IPv4 Adresi";
-                        string ipv4SubnetMaskText = reportCreation.Culture == Models.Language.EN ? "IPv4 Subnet Mask" : "IPv4 Subnet Maskesi";
-                        string totalSizeText = reportCreation.Culture == Models.Language.EN ? "Total Size" : "Toplam Boyut";
-                        string freeSpaceText = reportCreation.Culture == Models.Language.EN ? "Free Space" : "Boş Alan";
-                        string diskNameText = reportCreation.Culture == Models.Language.EN ? "Disk Name" : "Disk Adı";
-                        string memoryInformationText = reportCreation.Culture == Models.Language.EN ? "Memory Information" : "Hafıza Bilgileri";
-                        string deviceText = reportCreation.Culture == Models.Language.EN ? "Device" : "Cihaz";
-                        string systemManufacturerText = reportCreation.Culture == Models.Language.EN ? "System Manufacturer" : "Sistem Üreticisi";
-                        string systemModelText = reportCreation.Culture == Models.Language.EN ? "System Model" : "Sistem Modeli";
-                        string cpuInformationText = reportCreation.Culture == Models.Language.EN ? "CPU Information" : "CPU Bilgileri";
-                        string manufacturerText = reportCreation.Culture == Models.Language.EN ? "Manufacturer" : "Üreticisi";
-                        string modelText = reportCreation.Culture == Models.Language.EN ? "Model" : "Modeli";
-                        string numberOfCoresText = reportCreation.Culture == Models.Language.EN ? "Number of Cores" : "Çekirdek Sayısı";
+                        string totalPhysicalText = reportCreation.Culture == Models.Language.English ? "Total Physical" : "Toplam Fiziksel";
+                        string availablePhysicalText = reportCreation.Culture == Models.Language.English ? "Available Physical" : "Kalan Fiziksel";
+                        string totalVirtualText = reportCreation.Culture == Models.Language.English ? "Total Virtual" : "Toplam Sanal";
+                        string availableVirtualText = reportCreation.Culture == Models.Language.English ? "Available Virtual" : "Kalan Sanal";
+                        string totalPageFileText = reportCreation.Culture == Models.Language.English ? "Total Page File" : "Toplam Page File";
+                        string availablePageFileText = reportCreation.Culture == Models.Language.English ? "Available Page File" : "Kalan Page File";
+                        string platformNameText = reportCreation.Culture == Models.Language.English ? "Platform Name" : "Platform Adı";
+                        string platformVersionText = reportCreation.Culture == Models.Language.English ? "Platform Version" : "Platform Sürümü";
+                        string architectureText = reportCreation.Culture == Models.Language.English ? "Architecture" : "Mimari";
+                        string networkAdaptersText = reportCreation.Culture == Models.Language.English ? "Network Adapters" : "Ağ Bağdaştırıcıları";
+                        string networkAdapterNameText = reportCreation.Culture == Models.Language.English ? "Network Adapter Name" : "Ağ Bağdaştırıcı Adı";
+                        string ipv4AddressText = reportCreation.Culture == Models.Language.English ? "IPv4 Address" : "IPv4 Adresi";
+                        string ipv4SubnetMaskText = reportCreation.Culture == Models.Language.English ? "IPv4 Subnet Mask" : "IPv4 Subnet Maskesi";
+                        string totalSizeText = reportCreation.Culture == Models.Language.English ? "Total Size" : "Toplam Boyut";
+                        string freeSpaceText = reportCreation.Culture == Models.Language.English ? "Free Space" : "Boş Alan";
+                        string diskNameText = reportCreation.Culture == Models.Language.English ? "Disk Name" : "Disk Adı";
+                        string memoryInformationText = reportCreation.Culture == Models.Language.English ? "Memory Information" : "Hafıza Bilgileri";
+                        string deviceText = reportCreation.Culture == Models.Language.English ? "Device" : "Cihaz";
+                        string systemManufacturerText = reportCreation.Culture == Models.Language.English ? "System Manufacturer" : "Sistem Üreticisi";
+                        string systemModelText = reportCreation.Culture == Models.Language.English ? "System Model" : "Sistem Modeli";
+                        string cpuInformationText = reportCreation.Culture == Models.Language.English ? "CPU Information" : "CPU Bilgileri";
+                        string manufacturerText = reportCreation.Culture == Models.Language.English ? "Manufacturer" : "Üreticisi";
+                        string modelText = reportCreation.Culture == Models.Language.English ? "Model" : "Modeli";
+                        string numberOfCoresText = reportCreation.Culture == Models.Language.English ? "Number of Cores" : "Çekirdek Sayısı";
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
                             // Device information uses a layout of up to three columns: section
@@ -1638,7 +1638,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 string noProductText = string.Empty;
                                 if (!item.Agents.Any())
                                 {
-                                    noProductText = reportCreation.Culture == Models.Language.EN ? "Could not find a LansaRa product installed on the system" : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
+                                    noProductText = reportCreation.Culture == Models.Language.English ? "Could not find a LansaRa product installed on the system" : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
                                 }
                                 string deviceName = string.IsNullOrEmpty(item.Nickname) ? item.Name : item.Name + " (" + item.Nickname + ")";
                                 if (deviceName.StartsWith("-"))
@@ -1707,7 +1707,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 string noProductText = string.Empty;
                                 if (!item.Agents.Any())
                                 {
-                                    noProductText = reportCreation.Culture == Models.Language.EN ? "Could not find a LansaRa product installed on the system" : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
+                                    noProductText = reportCreation.Culture == Models.Language.English ? "Could not find a LansaRa product installed on the system" : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
                                 }
                                 string deviceName = string.IsNullOrEmpty(item.Nickname) ? item.Name : item.Name + " (" + item.Nickname + ")";
                                 excelRow = sheet.CreateRow(icounter);
@@ -1906,10 +1906,10 @@ namespace Valvarel.RemoteAdministrator.Report
 
                 case ReportType.DeactivatedUsers:
                     var thirtyDaysModel = ExpressionHelper.LoopIt(GetReportQuery.Get<IQueryable<DeactivatedUsersDto>>(reportCreation, dbContext).OrderByDescending(x => x.DeactivatedTime), counter, isThereLoop);
-                    var deactivatedUsersText = (reportCreation.Culture == Models.Language.TR ? @"Pasif Edilme Tarihi (UTC)" : "Deactivation Time (UTC)");
-                    var username = (reportCreation.Culture == Models.Language.TR ? @"Kullanıcı Adı" : "Username");
-                    var lastLoginTime = (reportCreation.Culture == Models.Language.TR ? @"Son Giriş Tarihi (UTC)" : "Last Login Time (UTC)");
-                    var modificationTime = (reportCreation.Culture == Models.Language.TR ? @"Son Değişiklik Tarihi (UTC)" : "Modification Time (UTC)");
+                    var deactivatedUsersText = (reportCreation.Culture == Models.Language.Turkish ? @"Pasif Edilme Tarihi (UTC)" : "Deactivation Time (UTC)");
+                    var username = (reportCreation.Culture == Models.Language.Turkish ? @"Kullanıcı Adı" : "Username");
+                    var lastLoginTime = (reportCreation.Culture == Models.Language.Turkish ? @"Son Giriş Tarihi (UTC)" : "Last Login Time (UTC)");
+                    var modificationTime = (reportCreation.Culture == Models.Language.Turkish ? @"Son Değişiklik Tarihi (UTC)" : "Modification Time (UTC)");
 
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
@@ -2028,7 +2028,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 if(!string.IsNullOrEmpty(reportCreation.InstalledApplicationName)&&reportCreation.ReportType==ReportType.InstalledApplicationsInAgent)
                 {
-                    if(reportCreation.Culture!=Models.Language.EN)
+                    if(reportCreation.Culture!=Models.Language.English)
                         return "<b>Uygulama Adı:</b> " + reportCreation.InstalledApplicationName;
                     else
                         return "<b>App Name:</b> " + reportCreation.InstalledApplicationName;
@@ -2064,7 +2064,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 }
                 catch (Exception exception)
                 {
-                    string exMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, weltaRel.ExceptionHandler.Models.Language.TR);
+                    string exMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, weltaRel.ExceptionHandler.Models.Language.Turkish);
                 }
             }
         }
@@ -2109,7 +2109,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 }
                 catch (Exception exception)
                 {
-                    string exMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, weltaRel.ExceptionHandler.Models.Language.TR);
+                    string exMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, weltaRel.ExceptionHandler.Models.Language.Turkish);
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace Valvarel.RemoteAdministrator.Workflow
                 catch (Exception ex)
                 {
 
-                    var message = ExceptionHandler.GetExceptionMessage(ex, Language.TR);
+                    var message = ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
                     LogHelper.LogExceptionMessage(ex);
                 }
 
@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Workflow
             }
             catch (Exception ex)
             {
-                var exceptionMessage = ExceptionHandler.GetExceptionMessage(ex, Language.TR);
+                var exceptionMessage = ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
                 LogHelper.LogExceptionMessage(ex);
             }
         }

@@ -322,7 +322,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     }
                     catch (Exception ex)
                     {
-                        weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.en);
+                        weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                     }
 
                 }
@@ -358,7 +358,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 }
                 catch (Exception ex)
                 {
-                    weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.en);
+                    weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                 }
             }
 

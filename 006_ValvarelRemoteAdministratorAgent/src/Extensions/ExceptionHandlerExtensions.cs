@@ -35,7 +35,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Extensions
 
                 context.Response.StatusCode = (int)statusCode;
 
-                await context.Response.WriteAsync(ExceptionHandler.GetExceptionMessage(exception.Error, Language.En));
+                await context.Response.WriteAsync(ExceptionHandler.GetExceptionMessage(exception.Error, Language.English));
             });
         }
     }

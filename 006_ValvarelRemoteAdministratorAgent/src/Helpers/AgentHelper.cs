@@ -621,7 +621,7 @@ public class AgentHelper
         }
         catch (Exception ex)
         {
-            ExceptionHandler.GetExceptionMessage(ex, Language.En);
+            ExceptionHandler.GetExceptionMessage(ex, Language.English);
         }
 
         policyReturn = JsonConvert.SerializeObject(samplepolicy, new JsonSerializerSettings()

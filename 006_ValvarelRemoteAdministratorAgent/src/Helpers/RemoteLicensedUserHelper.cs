@@ -56,7 +56,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 }
                 catch (Exception ex)
                 {
-                    weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.En);
+                    weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                 }
             }
         }

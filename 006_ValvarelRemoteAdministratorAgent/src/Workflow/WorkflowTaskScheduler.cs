@@ -59,7 +59,7 @@ public class WorkflowTaskExecutor : IDisposable
             }
             catch (Exception ex)
             {
-                ExceptionHandler.GetExceptionMessage(ex, Language.GB);
+                ExceptionHandler.GetExceptionMessage(ex, Language.English);
                 LogHelper.LogExceptionMessage(ex);
             }
 
@@ -94,7 +94,7 @@ public class WorkflowTaskExecutor : IDisposable
         }
         catch (Exception ex)
         {
-            ExceptionHandler.GetExceptionMessage(ex, Language.GB);
+            ExceptionHandler.GetExceptionMessage(ex, Language.English);
             LogHelper.LogExceptionMessage(ex);
         }
     }

@@ -12,7 +12,7 @@ public class AgentDto
     public DateTime LastSeenTime { get; set; }
     public string HostAddress { get; set; }
     public DeviceSummaryDto Device { get; set; }
-    public AntivirusDto Antivirus { get; set; }
+    public AntivirusSnapshot Antivirus { get; set; }
 }
 
 public class AgentDtoProfile : Profile
@@ -20,11 +20,11 @@ public class AgentDtoProfile : Profile
     public AgentDtoProfile()
     {
         // Antivirus is built from the two version fields, so AgentDto always carries an
-        // AntivirusDto even when both versions are null; host address is renamed.
+        // AntivirusSnapshot even when both versions are null; host address is renamed.
         CreateMap<Agent, AgentDto>()
             .ForMember(
                 d => d.Antivirus,
-                o => o.MapFrom<AntivirusDto>(s => new AntivirusDto
+                o => o.MapFrom<AntivirusSnapshot>(s => new AntivirusSnapshot
                 {
                     EngineVersion = s.AntivirusEngineVersion,
                     DatabaseVersion = s.AntivirusDatabaseVersion

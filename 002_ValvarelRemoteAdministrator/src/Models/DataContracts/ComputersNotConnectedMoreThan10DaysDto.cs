@@ -9,3 +9,15 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
         public ComputersNotConnectedMoreThan10DaysType Type { get; set; }
     }
 }
+
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
+{
+    /// <summary>
+    /// The buckets of devices not connected for more than ten days.
+    /// </summary>
+    public enum ComputersNotConnectedMoreThan10DaysType
+    {
+        MoreThanTenDays = 0,
+        MoreThanThirtyDays = 1
+    }
+}

@@ -14,3 +14,16 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
         public DeviceLastConnectionType Type { get; set; }
     }
 }
+
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
+{
+    /// <summary>
+    /// The buckets of devices by their last connection: within a day, within fourteen days, longer.
+    /// </summary>
+    public enum DeviceLastConnectionType
+    {
+        OneDay = 0,
+        FourteenDays = 1,
+        MoreThanFourteenDays = 2
+    }
+}

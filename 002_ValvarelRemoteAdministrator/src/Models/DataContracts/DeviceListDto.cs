@@ -1,10 +1,8 @@
-using Valvarel.RemoteAdministrator.Common.Infrastructure;
 using Valvarel.RemoteAdministrator.Models;
 using System;
 using AutoMapper;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Collections.Concurrent;
-using Valvarel.RemoteAdministrator.Services.Agent;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Extensions;
 using System.Text.Json.Serialization;

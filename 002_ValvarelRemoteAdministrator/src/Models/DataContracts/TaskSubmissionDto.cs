@@ -1,4 +1,4 @@
-using ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Models;  // for Valvarel.RemoteAdministrator.Models.AgentTaskType
 using Newtonsoft.Json;                     // for JsonConvert
 using System;

@@ -89,19 +89,4 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
                 .ForMember(x => x.ThreatName, opt => opt.MapFrom(o => o.Threat.Name));
         }
     }
-
-    public class ThreatLogMiniDto
-    {
-        public Guid Id { get; set; }
-        public Guid AgentId { get; set; }
-        public AgentType AgentType { get; set; }
-        public Guid DeviceId { get; set; }
-        public string DeviceName { get; set; }
-        public Guid? GroupId { get; set; }
-        public DateTime DetectedAt { get; set; }
-        public string Location { get; set; }
-        public ThreatType ThreatType { get; set; }
-        public bool IsWhitelisted { get; set; }
-        public ScanAction Action { get; set; }
-    }
 }

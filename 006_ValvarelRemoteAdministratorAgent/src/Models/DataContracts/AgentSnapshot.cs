@@ -37,17 +37,6 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
         public bool IsRealtimeProtectionEnabled { get; set; }
     }
 
-    public class Memory
-    {
-        public long? MemoryLoad { get; set; }
-        public long? TotalPhysical { get; set; }
-        public long? AvailablePhysical { get; set; }
-        public long? TotalPageFile { get; set; }
-        public long? AvailablePageFile { get; set; }
-        public long? TotalVirtual { get; set; }
-        public long? AvailableVirtual { get; set; }
-    }
-
     /// <summary>
     /// Same status report without the device and location parts; the protection flags and antivirus
     /// details match AgentSnapshot.

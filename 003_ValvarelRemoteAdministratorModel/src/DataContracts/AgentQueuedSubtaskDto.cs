@@ -2,7 +2,7 @@ using Valvarel.RemoteAdministrator.Models;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
 {
     /// <summary>
     /// Subtask sent to an agent, with Arguments parsed from JSON text into an object so it
@@ -48,7 +48,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
             {
                 // Only the message lookup runs; the error is not rethrown and parsing falls back
                 // to null.
-                ExceptionHandler.GetExceptionMessage(ex, Language.EN);
+                ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                 return null;
             }
         }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Helpers
+namespace Valvarel.RemoteAdministrator.Helpers
 {
     /// <summary>
     /// Carries only the subtask and agent ids, the minimum needed to find a subtask again in Redis.

@@ -1,7 +1,7 @@
 using System;
 using Valvarel.RemoteAdministrator.Models;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
 {
     public class AgentSubtaskDto
     {
