@@ -92,5 +92,6 @@ public enum AuditLogActionType
     ResetPasswordLinkUsed             =      81,
     ResetPasswordLinkUsedFailed       =      82,
     ResetPassword                     =      83,
-    UnacceptableInputFormat = 84
+    UnacceptableInputFormat = 84,
+    UpdateUserVerification = 85
 }

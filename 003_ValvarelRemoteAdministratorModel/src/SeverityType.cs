@@ -13,4 +13,5 @@ public enum SeverityType
     Notice = 5,
     Informational = 6,
     Debug = 7,
+    None = 8,
 }

@@ -446,7 +446,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return NotFound();
             }
 
-            var operatingSystem = agent.Device != null ? PlatformInfo.GetOperatingSystem(agent.Device.PlatformType, agent.Device.PlatformVersion) : ValvarelOperatingSystem.None;
+            var operatingSystem = agent.Device != null ? PlatformInfo.GetOperatingSystem(agent.Device.PlatformType, agent.Device.PlatformVersion) : ValvarelOperatingSystem.Undefined;
 
 
             var dto = new UpdateServerAgentDto

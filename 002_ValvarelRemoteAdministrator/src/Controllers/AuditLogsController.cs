@@ -120,7 +120,7 @@ public class AuditLogsController : Controller
             auditLogs = auditLogs.Where(x => x.AuditLogSeverity == severity);
         }
 
-        if (roleType != UserRole.None)
+        if (roleType != UserRole.Undefined)
         {
             auditLogs = auditLogs.Where(x => x.Role == roleType);
         }

@@ -41,7 +41,7 @@ public static class AuthenticationHelper
         {
             subject,
             new Claim(JwtRegisteredClaimNames.Jti, await options.JtiGenerator()),
-            new Claim(JwtRegisteredClaimNames.Iat, options.IssuedAt.ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64),
+            new Claim(JwtRegisteredClaimNames.Iat, new DateTimeOffset(options.IssuedAt).ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64),
             new Claim(JwtRegisteredClaimNames.Exp, DateTimeOffset.UtcNow.AddMinutes(validForMinutes).ToUnixTimeSeconds().ToString(), ClaimValueTypes.Integer64),
             identity.FindFirst("CustomClaim")
         };
@@ -126,13 +126,13 @@ public static class AuthenticationHelper
     {
         switch (expiredTime)
         {
-            case ExpiredTimeFlag.FifteenMinutes:
+            case ExpiredTimeFlag.FifteenMinute:
                 return 15;
             case ExpiredTimeFlag.OneHour:
                 return 60;
-            case ExpiredTimeFlag.ThreeHours:
+            case ExpiredTimeFlag.ThreeHour:
                 return 180;
-            case ExpiredTimeFlag.SixHours:
+            case ExpiredTimeFlag.SixHour:
                 return 360;
             default:
                 return 30;

@@ -267,9 +267,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             TimeZoneInfo localTimeZone = TimeZoneInfo.Local;
                             DateTime localTime = TimeZoneInfo.ConvertTimeFromUtc(utcNow, localTimeZone);
 
-                            if (identity.User.Role == UserRole.Admin)
+                            if (identity.User.Role == UserRole.Administrator)
                             {
-                                if (loginRestrictionDto.InvolveAdmins && identity.User.Role == UserRole.Admin)
+                                if (loginRestrictionDto.InvolveAdmins && identity.User.Role == UserRole.Administrator)
                                 {
                                     var anyUserSettings = await _context.Users.AnyAsync(u => u.Id == identity.User.Id && (u.CreatedByUserId == null || _context.Settings.Where(s => s.Key == "LoginRestrictionSettings").Any(s => s.ModifedByUserId == (Guid?)identity.User.Id)));
 

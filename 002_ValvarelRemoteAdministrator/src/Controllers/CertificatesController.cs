@@ -94,7 +94,7 @@ public class CertificatesController : Controller
             await _context.Certificates.AddAsync(certificate);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = certificate.Host;
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -125,7 +125,7 @@ public class CertificatesController : Controller
         certificate.Description = info.Description;
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = certificate.Host;
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -159,7 +159,7 @@ public class CertificatesController : Controller
         await _context.SaveChangesAsync();
 
         auditLog.Details = certificate.Host;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         if (isHttpsEnable)
@@ -208,7 +208,7 @@ public class CertificatesController : Controller
         };
 
         auditLog.Details = certificate.Host;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return result;
@@ -249,7 +249,7 @@ public class CertificatesController : Controller
             user?.Culture, certificate);
 
         await _context.SaveChangesAsync();
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = certificate.Host;
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -288,7 +288,7 @@ public class CertificatesController : Controller
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(3), () => ValvarelServiceHelper.RestartService());
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = certificate.Host;
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -352,14 +352,14 @@ public class CertificatesController : Controller
             await _context.SaveChangesAsync();
 
             auditLog.AuditLogActionType = AuditLogActionType.UploadCertificate;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = certificate.Host;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             if (isActive & userExist)
             {
                 auditLog.AuditLogActionType = AuditLogActionType.ActiveCertificate;
-                auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = certificate.Host;
                 await _context.CreateAuditLogAsync(auditLog, user);
 

@@ -49,7 +49,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                                         .ToListAsync();
 
                     case GroupType.iOS:
-                        return await _context.Devices.Where(x => x.PlatformType == DevicePlatform.iOS)
+                        return await _context.Devices.Where(x => x.PlatformType == DevicePlatform.Ios)
                                                         .Select(x => x.Id)
                                                         .ToListAsync();
 
@@ -193,7 +193,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                             // Only push-notification receivers are excluded here.
                                             // A device whose only agent is a third-party engine
                                             // can still match if that agent is Outdated.
-                                            return !(x.Agents.All(y => y.Type == AgentType.PushNotificationReceiver)) && x.Agents.Any(y => y.State == AgentState.Outdated);
+                                            return !(x.Agents.All(y => y.Type == AgentType.PushNotificationReceiver)) && x.Agents.Any(y => y.State == AgentState.UpdateNeeded);
                                         }
                                         // In this rule only, a device with no agents counts as a
                                         // match. The other component rules return false for it.

@@ -109,7 +109,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         AssignedDevices = x.ListedDevices.Count,
                         IsEditable = true,
                         x.IsDisabled,
-                        VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Admin && user.Role == UserRole.RemoteAdmin) ? false : true)
+                        VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true)
                     });
                 List<Guid?> partnerPermittedUserIds = [];
                 List<Guid> partnerPermittedGroupIds = [];
@@ -179,7 +179,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     AssignedDevices = x.ListedDevices.Count,
                                     IsEditable = true,
                                     x.IsDisabled,
-                                    VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Admin && user.Role == UserRole.RemoteAdmin) ? false : true)
+                                    VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true)
                                 });
                         }
                         else if (user.Role == UserRole.RemoteAdmin)
@@ -200,7 +200,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Admin && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
                             });
                         }
                         else
@@ -219,7 +219,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Admin && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
                             });
                         }
                     }
@@ -259,7 +259,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Admin && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
                             });
 
                         // Blende alle Einträge aus, dessen User der Remote Admin ist

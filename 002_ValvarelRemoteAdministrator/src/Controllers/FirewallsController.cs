@@ -52,7 +52,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
 
         if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
         {
-            if (user.Role != UserRole.Admin && user.PermittedGroups.Count != 0)
+            if (user.Role != UserRole.Administrator && user.PermittedGroups.Count != 0)
             {
                 var groupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
 

@@ -253,7 +253,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 permittedGroupIds = user.PermittedGroups.Select(x => x.GroupId)
                     .ToList();
 
-            if (user.Role == UserRole.Admin)
+            if (user.Role == UserRole.Administrator)
             {
                 var networkGroup = new GroupSummaryDto
                 {
@@ -472,7 +472,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!isStatic)
             {
-                if (user.Role == UserRole.Admin)
+                if (user.Role == UserRole.Administrator)
                 {
                     groupList.Add(rootGroup);
 
@@ -1474,7 +1474,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     .OrderBy(x => x.Name)
                     .ProjectTo<PartnerGroupDto>(_mapper.ConfigurationProvider);
 
-                if (user.Role != UserRole.Admin)
+                if (user.Role != UserRole.Administrator)
                 {
                     var partnerPermittedGroups = _context.PermittedGroups.Where(x => x.UserId == user.Id).Select(x => x.GroupId).ToList();
                     resellers = resellers.Where(x => partnerPermittedGroups.Contains(x.Id));

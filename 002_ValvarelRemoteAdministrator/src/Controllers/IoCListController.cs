@@ -437,7 +437,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         }
 
         _context.IoCList.Remove(entry);
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         await _context.SaveChangesAsync();
@@ -504,7 +504,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         _context.IoCList.RemoveRange(entryList);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -580,7 +580,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
 
         auditLog.Details = fileName;
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informational;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return result;

@@ -487,7 +487,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var currentUser = await UserHelper.CheckUserAdmin(_context, user.Id);
 
             var settingsHelper = new SettingsHelper();
-            AgentType agentType = AgentType.None;
+            AgentType agentType = AgentType.Undefined;
 
             if (!string.IsNullOrEmpty(currentUser.Message))
             {

@@ -301,7 +301,7 @@ public class NotificationsController : Controller
 
             if (notificationSettings.Any())
             {
-                if (notificationSettings.Any(x => x.CreatedByUser.Role == UserRole.Admin))
+                if (notificationSettings.Any(x => x.CreatedByUser.Role == UserRole.Administrator))
                 {
                     return BadRequest("NotificationTypeAlreadyExist");
                 }
@@ -752,7 +752,7 @@ public class NotificationsController : Controller
             x.Type == NotificationType.MediaUploadPart && x.CreatedByUserId == user.Id
         );
 
-        if (user.Role == UserRole.Admin)
+        if (user.Role == UserRole.Administrator)
         {
             notification = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
                 x.Type == NotificationType.MediaUploadPart
@@ -804,7 +804,7 @@ public class NotificationsController : Controller
             x.Type == NotificationType.MediaUploadPart
         );
 
-        if (user.Role != UserRole.Admin)
+        if (user.Role != UserRole.Administrator)
         {
             notificationMedia = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
                 x.CreatedByUserId == user.Id

@@ -518,7 +518,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             ModificationTime = DateTime.UtcNow
                         };
 
-                        if (device.PlatformType == DevicePlatform.Android || device.PlatformType == DevicePlatform.iOS)
+                        if (device.PlatformType == DevicePlatform.Android || device.PlatformType == DevicePlatform.Ios)
                         {
                             SendMobilePush.PushPolicies(device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOs, device.DeviceToken, dict["properties"]);
                         }

@@ -100,7 +100,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             List<MimeTypes> mimes = _context.MimeTypes.ToList();
 
             //If user is not admin check which mime types to return for that user
-            if (user.Role != UserRole.Admin)
+            if (user.Role != UserRole.Administrator)
             {
                 if (user.Role == UserRole.Permitted)
                 {
@@ -138,7 +138,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             List<MediaTypes> mediaTypes = _context.MediaTypes.ToList();
 
             //If user is not admin check which media types to return for that user
-            if (user.Role != UserRole.Admin)
+            if (user.Role != UserRole.Administrator)
             {
                 if (user.Role == UserRole.Permitted)
                 {

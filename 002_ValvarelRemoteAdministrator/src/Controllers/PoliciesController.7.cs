@@ -75,10 +75,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.Linux);
                         break;
                     case GroupType.Mac:
-                        devices = devices.Where(x => x.PlatformType == DevicePlatform.Mac);
+                        devices = devices.Where(x => x.PlatformType == DevicePlatform.MacOS);
                         break;
                     case GroupType.iOS:
-                        devices = devices.Where(x => x.PlatformType == DevicePlatform.iOS);
+                        devices = devices.Where(x => x.PlatformType == DevicePlatform.Ios);
                         break;
                     case GroupType.IOAControlled:
                         devices = devices.Where(x => x.Agents.Any(t => t.State == AgentState.IOAControlled));

@@ -397,7 +397,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 .Include(x => x.DevicePolicies)
                 .Where(x => x.DevicePolicies.All(a => a.DeviceId != deviceIdGuid)
                             && ((x.ProductId == ProductInfo.EndpointSecurity.Id && agent.Type == AgentType.EndpointSecurity)
-                                || (x.ProductId == ProductInfo.EndpointMobileSecurity.Id && agent.Type == AgentType.EndpointMobileSecurity))
+                                || (x.ProductId == ProductInfo.EndpointMobileSecurity.Id && agent.Type == AgentType.AndroidAntivirus))
                             && (string.IsNullOrEmpty(x.ProductVersion) || x.ProductVersion == agent.AntivirusEngineVersion))
                 .ProjectTo<PolicyDto>(_mapper.ConfigurationProvider);
 

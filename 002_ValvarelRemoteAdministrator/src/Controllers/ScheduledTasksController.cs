@@ -256,7 +256,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (prop.StartImmediately)
             {
 
-                if (!customDevicesExist && prop.ServerTaskType == ServerTaskType.None)
+                if (!customDevicesExist && prop.ServerTaskType == ServerTaskType.Undefined)
                 {
                     return BadRequest("NoDeviceOrGroupExist");
                 }
@@ -288,7 +288,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
-                else if (prop.ServerTaskType != ServerTaskType.None)
+                else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
@@ -424,7 +424,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (prop.StartImmediately)
             {
 
-                if (!customDevicesExist && prop.ServerTaskType == ServerTaskType.None)
+                if (!customDevicesExist && prop.ServerTaskType == ServerTaskType.Undefined)
                 {
                     return BadRequest("NoDeviceOrGroupExist");
                 }
@@ -520,7 +520,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
-                else if (prop.ServerTaskType != ServerTaskType.None)
+                else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
@@ -742,7 +742,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             var now = DateTime.UtcNow;
-            if (!scheduledTask.ScheduledGroups.Any() && !scheduledTask.ScheduledDevices.Any() && prop.ServerTaskType == ServerTaskType.None)
+            if (!scheduledTask.ScheduledGroups.Any() && !scheduledTask.ScheduledDevices.Any() && prop.ServerTaskType == ServerTaskType.Undefined)
             {
                 return NotFound();
             }

@@ -321,7 +321,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // InvolveAdmins is set. This runs after the save so that new logins see the new rules.
             var usersToLogOut = await _context.Users
                 .Where(u => u.CreatedByUserId != null &&
-                            (loginRestrictionSettings.InvolveAdmins || u.Role != UserRole.Admin))
+                            (loginRestrictionSettings.InvolveAdmins || u.Role != UserRole.Administrator))
                 .Select(u => u.Id)
                 .ToListAsync();
 

@@ -172,7 +172,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 query = query.Where(x => (x.Type == ServerTaskType.QualysReport || x.Type == ServerTaskType.CrowdStrikeReport));
             }
-            else if (serverTaskType != ServerTaskType.None)
+            else if (serverTaskType != ServerTaskType.Undefined)
             {
                 query = query.Where(x => x.Type == serverTaskType);
             }

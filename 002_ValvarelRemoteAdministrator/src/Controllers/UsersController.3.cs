@@ -227,7 +227,7 @@ public partial class UsersController : Controller
             Password = PasswordHasher.HashPassword(registerForTheFirstTimeDto.Password),
             SumOfPageId = PageId.SufficientPolicy,
             PhoneNumber = registerForTheFirstTimeDto.PhoneNumber,
-            Role = UserRole.Admin,
+            Role = UserRole.Administrator,
             WidgetType = GeneralVariables.DefaultWidget,
             IsVisible = true,
             IsLoginEnable = true,
@@ -343,7 +343,7 @@ public partial class UsersController : Controller
 
         UserHelper.CheckUserPermission(_context, currentUser, PageId.User, auditLog: auditLog);
 
-        if (currentUser.Role != UserRole.Admin && currentUser.Role != UserRole.Master)
+        if (currentUser.Role != UserRole.Administrator && currentUser.Role != UserRole.Master)
         {
             UserHelper.CheckUser(_context, null, auditLog);
         }

@@ -46,7 +46,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if ((sameLocalUser == null || sameLocalUser.IsLocalUser) && (user.Name.ToLower() != "admin@vendor.example" && user.Name.ToLower() != GeneralVariables.DefaultRemoteAdmin && sameUser == null))
             {
                 #region PasswordCheck
-                if (userDto.Role == UserRole.Admin)
+                if (userDto.Role == UserRole.Administrator)
                 {
                     user.SumOfPageId = PageId.All;
                     user.WritePermissionId = PageId.All;

@@ -45,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 query = _context.Users.ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
             }
 
-            var queryFiltered = currentUser.Role == UserRole.Reseller ? query.Where(x => x.UserRole == UserRole.Reseller) : query.Where(x => x.UserRole == UserRole.Admin || x.UserRole == UserRole.Reseller);
+            var queryFiltered = currentUser.Role == UserRole.Reseller ? query.Where(x => x.UserRole == UserRole.Reseller) : query.Where(x => x.UserRole == UserRole.Administrator || x.UserRole == UserRole.Reseller);
             var total = await queryFiltered.CountAsync();
             
             var result = await DataTableQuery.ExecuteAsync(this, queryFiltered, x => x, total, false);

@@ -125,7 +125,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (isAdmin)
                 {
                     user.SumOfPageId = (PageId)35182342045695L;
-                    user.Role = UserRole.Admin;
+                    user.Role = UserRole.Administrator;
                 }
                 else
                 {

@@ -84,7 +84,7 @@ public partial class ValvarelApiController : Controller
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Android);
 				break;
 			case GroupType.ByDeviceInfoIos:
-				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.iOS);
+				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Ios);
 				break;
 			case GroupType.ByDeviceInfoMobile:
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.WindowsMobile);

@@ -15,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
         {
             if (identifiers != null)
             {
-                var nameIdentifier = identifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.DeviceName);
+                var nameIdentifier = identifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.ComputerName);
                 if (nameIdentifier != null)
                 {
                     return nameIdentifier.Value;
@@ -43,10 +43,10 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
             {
                 // DeviceIdentifiers must not be null here, because only the FirstOrDefault result
                 // is null-checked.
-                uniqueId = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.MachineId)?.Value;
+                uniqueId = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.SoftwareSerialNumber)?.Value;
                 if (string.IsNullOrEmpty(uniqueId))
                 {
-                    uniqueId = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.BiosSerial)?.Value;
+                    uniqueId = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.HardwareSerialNumber)?.Value;
                     if (string.IsNullOrEmpty(uniqueId))
                     {
                         uniqueId = device.DeviceIdentifiers.FirstOrDefault(x => !string.IsNullOrEmpty(x.Value))?.Value;

@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
         {
             switch (platform)
             {
-                case DevicePlatform.None:
+                case DevicePlatform.Undefined:
                     return string.Empty;
                 case DevicePlatform.Windows:
                     Version ver;
@@ -107,14 +107,14 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
         {
             switch (platform)
             {
-                case DevicePlatform.None:
-                    return ValvarelOperatingSystem.None;
+                case DevicePlatform.Undefined:
+                    return ValvarelOperatingSystem.Undefined;
 
                 case DevicePlatform.Windows:
                     Version ver;
                     if (Version.TryParse(version, out ver))
                     {
-                        var operatingSystem = ValvarelOperatingSystem.None;
+                        var operatingSystem = ValvarelOperatingSystem.Undefined;
 
                         // https://docs.microsoft.com/en-us/windows/win32/sysinfo/operating-system-version
 
@@ -175,11 +175,11 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                     // is tested before "debian".
                     if (version.ToLowerInvariant().Contains("ubuntu"))
                     {
-                        return ValvarelOperatingSystem.LinuxUbuntu;
+                        return ValvarelOperatingSystem.Ubuntu;
                     }
                     else if (version.ToLowerInvariant().Contains("debian"))
                     {
-                        return ValvarelOperatingSystem.LinuxDebian;
+                        return ValvarelOperatingSystem.Debian;
                     }
                     else
                     {
@@ -187,7 +187,7 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                     }
             }
 
-            return ValvarelOperatingSystem.None;
+            return ValvarelOperatingSystem.Undefined;
         }
 
         /// <summary>
@@ -231,19 +231,19 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                 case ValvarelOperatingSystem.Android:
                     devicePlatformAndVersion.Platform = DevicePlatform.Android;
                     break;
-                case ValvarelOperatingSystem.LinuxDebian:
+                case ValvarelOperatingSystem.Debian:
                     devicePlatformAndVersion.Platform = DevicePlatform.Linux;
                     devicePlatformAndVersion.PlatformName = "Debian";
                     break;
-                case ValvarelOperatingSystem.LinuxUbuntu:
+                case ValvarelOperatingSystem.Ubuntu:
                     devicePlatformAndVersion.Platform = DevicePlatform.Linux;
                     devicePlatformAndVersion.PlatformName = "Ubuntu";
                     break;
                 case ValvarelOperatingSystem.Linux:
                     devicePlatformAndVersion.Platform = DevicePlatform.Linux;
                     break;
-                case ValvarelOperatingSystem.Mac:
-                    devicePlatformAndVersion.Platform = DevicePlatform.Mac;
+                case ValvarelOperatingSystem.MacOS:
+                    devicePlatformAndVersion.Platform = DevicePlatform.MacOS;
                     devicePlatformAndVersion.PlatformName = "macOS";
                     break;
                 default:

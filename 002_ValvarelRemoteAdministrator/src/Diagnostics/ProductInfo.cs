@@ -86,9 +86,9 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                 // Compares by name rather than by reference, so any registered product carrying
                 // one of these names gets the matching type.
                 if (product.Name == EndpointSecurity.Name) return AgentType.EndpointSecurity;
-                if (product.Name == EndpointMobileSecurity.Name) return AgentType.EndpointMobileSecurity;
-                if (product.Name == EndpointAgent.Name) return AgentType.EndpointAgent;
-                if (product.Name == CyberSecurityKiosk.Name) return AgentType.CyberSecurityKiosk;
+                if (product.Name == EndpointMobileSecurity.Name) return AgentType.AndroidAntivirus;
+                if (product.Name == EndpointAgent.Name) return AgentType.Agent;
+                if (product.Name == CyberSecurityKiosk.Name) return AgentType.Kiosk;
             }
 
             // Unknown ids, and the antivirus, agent-less and other products not listed above, all
@@ -106,9 +106,9 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
 
             if (agentType == AgentType.EndpointSecurity)
                 result.Add(EndpointSecurity.Id);
-            else if (agentType == AgentType.EndpointMobileSecurity)
+            else if (agentType == AgentType.AndroidAntivirus)
                 result.Add(EndpointMobileSecurity.Id);
-            else if (agentType == AgentType.CyberSecurityKiosk)
+            else if (agentType == AgentType.Kiosk)
                 result.Add(CyberSecurityKiosk.Id);                        
            
             return result;

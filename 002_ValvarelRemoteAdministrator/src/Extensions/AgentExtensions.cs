@@ -43,19 +43,19 @@ public static class AgentExtensions
     /// </summary>
     public static AgentType GetAgentType(this ICollection<Agent> agents)
     {
-        if (agents.All(x => x.Type == AgentType.Firewall))
+        if (agents.All(x => x.Type == AgentType.Agent))
         {
-            return AgentType.Firewall;
+            return AgentType.Agent;
         }
 
         var agent = agents
-            .Where(x => x.Type != AgentType.Firewall)
+            .Where(x => x.Type != AgentType.Agent)
             .OrderByDescending(x => x.CreationTime)
             .FirstOrDefault();
 
         if (agent == null)
         {
-            return AgentType.None;
+            return AgentType.Undefined;
         }
 
         return agent.Type;
@@ -64,7 +64,7 @@ public static class AgentExtensions
     public static string GetSecurityAppVersion(this ICollection<Agent> agents)
     {
         var agent = agents
-            .Where(x => x.Type != AgentType.Firewall)
+            .Where(x => x.Type != AgentType.Agent)
             .OrderByDescending(x => x.CreationTime)
             .FirstOrDefault();
 
@@ -83,10 +83,10 @@ public static class AgentExtensions
     public static string GetAgentAppVersion(this ICollection<Agent> agents)
     {
         Agent agent = null;
-        if (agents.Any(x => x.Type != AgentType.Firewall))
+        if (agents.Any(x => x.Type != AgentType.Agent))
         {
             agent = agents
-                .Where(x => x.Type != AgentType.Firewall)
+                .Where(x => x.Type != AgentType.Agent)
                 .OrderByDescending(x => x.CreationTime)
                 .FirstOrDefault();
         }
@@ -113,7 +113,7 @@ public static class AgentExtensions
     {
         var agent = agents
             .OrderByDescending(x => x.CreationTime)
-            .Where(x => x.Type != AgentType.Firewall)
+            .Where(x => x.Type != AgentType.Agent)
             .FirstOrDefault();
 
         if (agent == null)
@@ -138,25 +138,25 @@ public static class AgentExtensions
     /// </summary>
     public static DeviceRiskStatus GetDeviceRiskStatus(this ICollection<Agent> agents, Device device)
     {
-        DeviceRiskStatus deviceRiskStatus = DeviceRiskStatus.MonitorNotInstalled
-            | DeviceRiskStatus.MonitorNotRunning
-            | DeviceRiskStatus.WebProtectionDisabled
-            | DeviceRiskStatus.EmailProtectionDisabled
-            | DeviceRiskStatus.MonitorUpdateNeeded
-            | DeviceRiskStatus.UpdatesNotApplied
-            | DeviceRiskStatus.FirewallNotActive
-            | DeviceRiskStatus.RealTimeProtectionDisabled;
+        DeviceRiskStatus deviceRiskStatus = DeviceRiskStatus.IsHaveNotAgent
+            | DeviceRiskStatus.IsDeviceProtectionActive
+            | DeviceRiskStatus.IsInternetProtectionActive
+            | DeviceRiskStatus.IsEmailProtectionActive
+            | DeviceRiskStatus.IsDatabaseUpToDate
+            | DeviceRiskStatus.IsHaveWindowsUpdate
+            | DeviceRiskStatus.IsPersonalFirewallActive
+            | DeviceRiskStatus.IsRealtimeProtectionActive;
 
-        // A null, empty or firewall-only collection reports only MonitorNotInstalled, dropping
+        // A null, empty or agent-only collection reports only IsHaveNotAgent, dropping
         // every other flag.
-        if (agents == null || agents.All(x => x.Type == AgentType.Firewall))
+        if (agents == null || agents.All(x => x.Type == AgentType.Agent))
         {
-            return DeviceRiskStatus.MonitorNotInstalled;
+            return DeviceRiskStatus.IsHaveNotAgent;
         }
 
-        deviceRiskStatus &= ~DeviceRiskStatus.MonitorNotInstalled;
+        deviceRiskStatus &= ~DeviceRiskStatus.IsHaveNotAgent;
         // Takes the first matching agent in collection order, not the newest.
-        var agent = agents.FirstOrDefault(x => x.Type != AgentType.Firewall && !String.IsNullOrEmpty(x.AntivirusEngineVersion));
+        var agent = agents.FirstOrDefault(x => x.Type != AgentType.Agent && !String.IsNullOrEmpty(x.AntivirusEngineVersion));
 
         if (agent != null)
         {
@@ -165,64 +165,64 @@ public static class AgentExtensions
             // is cleared for them.
             if (agentVersion < GeneralVariables.MinAppVersionForFirewallActive)
             {
-                deviceRiskStatus &= ~DeviceRiskStatus.FirewallNotActive;
+                deviceRiskStatus &= ~DeviceRiskStatus.IsPersonalFirewallActive;
             }
         }
 
-        bool isAndroidAntivirus = agents.Any(x => x.Type == AgentType.Android);
+        bool isAndroidAntivirus = agents.Any(x => x.Type == AgentType.AndroidAntivirus);
 
         bool isKiosk = agents.Any(x => x.Type == AgentType.Kiosk);
 
-        bool isIOSMDM = (device.PlatformType == DevicePlatform.iOS);
+        bool isIOSMDM = (device.PlatformType == DevicePlatform.Ios);
         // Protection checks only count while every non-firewall agent runs; otherwise
         // MonitorNotRunning alone covers them and the four protection flags are cleared.
-        if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.State == AgentState.Running || x.State == AgentState.UpdateNeeded))
+        if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.State == AgentState.Running || x.State == AgentState.UpdateNeeded))
         {
-            deviceRiskStatus &= ~DeviceRiskStatus.MonitorNotRunning;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsDeviceProtectionActive;
 
 
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.IsWebProtectionEnabled) || isAndroidAntivirus || isKiosk)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.IsWebProtectionEnabled) || isAndroidAntivirus || isKiosk)
             {
-                deviceRiskStatus &= ~DeviceRiskStatus.WebProtectionDisabled;
+                deviceRiskStatus &= ~DeviceRiskStatus.IsInternetProtectionActive;
             }
 
 
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.IsPersonalFirewallActive) || isAndroidAntivirus || isKiosk)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.IsPersonalFirewallActive) || isAndroidAntivirus || isKiosk)
             {
-                deviceRiskStatus &= ~DeviceRiskStatus.FirewallNotActive;
+                deviceRiskStatus &= ~DeviceRiskStatus.IsPersonalFirewallActive;
             }
 
 
             // iOS devices are also exempt from the email check.
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.IsEmailProtectionEnabled) || isAndroidAntivirus || isKiosk || isIOSMDM)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.IsEmailProtectionEnabled) || isAndroidAntivirus || isKiosk || isIOSMDM)
             {
-                deviceRiskStatus &= ~DeviceRiskStatus.EmailProtectionDisabled;
+                deviceRiskStatus &= ~DeviceRiskStatus.IsEmailProtectionActive;
             }
 
 
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.IsRealtimeProtectionEnabled) || isAndroidAntivirus || isKiosk)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.IsRealtimeProtectionEnabled) || isAndroidAntivirus || isKiosk)
             {
-                deviceRiskStatus &= ~DeviceRiskStatus.RealTimeProtectionDisabled;
+                deviceRiskStatus &= ~DeviceRiskStatus.IsRealtimeProtectionActive;
             }
         }
         else
         {
-            deviceRiskStatus &= ~DeviceRiskStatus.WebProtectionDisabled;
-            deviceRiskStatus &= ~DeviceRiskStatus.FirewallNotActive;
-            deviceRiskStatus &= ~DeviceRiskStatus.EmailProtectionDisabled;
-            deviceRiskStatus &= ~DeviceRiskStatus.RealTimeProtectionDisabled;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsInternetProtectionActive;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsPersonalFirewallActive;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsEmailProtectionActive;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsRealtimeProtectionActive;
         }
 
-        if (agents.Where(x => x.Type != AgentType.Firewall).All(x => !x.IsAntivirusNeedToUpdate && x.State != AgentState.UpdateNeeded))
+        if (agents.Where(x => x.Type != AgentType.Agent).All(x => !x.IsAntivirusNeedToUpdate && x.State != AgentState.UpdateNeeded))
         {
-            deviceRiskStatus &= ~DeviceRiskStatus.MonitorUpdateNeeded;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsDatabaseUpToDate;
         }
 
         // The lambda ignores its agent, so this is true whenever an Android or Kiosk agent exists,
         // since the collection is non-empty here.
         if (device.WindowsUpdates.Count() == 0 || agents.Any(x => isAndroidAntivirus || isKiosk ))
         {
-            deviceRiskStatus &= ~DeviceRiskStatus.UpdatesNotApplied;
+            deviceRiskStatus &= ~DeviceRiskStatus.IsHaveWindowsUpdate;
         }
 
         return deviceRiskStatus;
@@ -236,20 +236,20 @@ public static class AgentExtensions
     public static int GetDeviceRiskValue(this ICollection<Agent> agents, Device device)
     {
         if (agents == null ||
-            agents.All(x => x.Type == AgentType.Firewall) ||
-            !agents.Where(x => x.Type != AgentType.Firewall).All(x => x.State == AgentState.Running || x.State == AgentState.UpdateNeeded))
+            agents.All(x => x.Type == AgentType.Agent) ||
+            !agents.Where(x => x.Type != AgentType.Agent).All(x => x.State == AgentState.Running || x.State == AgentState.UpdateNeeded))
         {
             return 100;
         }
 
         int val = 0;
 
-        var agent = agents.FirstOrDefault(x => x.Type != AgentType.Firewall && !String.IsNullOrEmpty(x.AntivirusEngineVersion));
-        bool isAndroidAntivirus = agents.Any(x => x.Type == AgentType.Android);
+        var agent = agents.FirstOrDefault(x => x.Type != AgentType.Agent && !String.IsNullOrEmpty(x.AntivirusEngineVersion));
+        bool isAndroidAntivirus = agents.Any(x => x.Type == AgentType.AndroidAntivirus);
 
         bool isKiosk = agents.Any(x => x.Type == AgentType.Kiosk);
 
-        bool isMobileDevice = device.PlatformType == DevicePlatform.iOS;
+        bool isMobileDevice = device.PlatformType == DevicePlatform.Ios;
 
         bool isAgentVersionOk = false;
 
@@ -263,32 +263,32 @@ public static class AgentExtensions
         // Android and Kiosk devices are scored only on needing an update.
         if (isAndroidAntivirus || isKiosk)
         {
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.State == AgentState.UpdateNeeded))
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.State == AgentState.UpdateNeeded))
             {
                 val += 20;
             }
         }
         else
         {
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => !x.IsWebProtectionEnabled))
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => !x.IsWebProtectionEnabled))
             {
                 // Older agents get heavier web and email weights, and their firewall and realtime
                 // states add nothing.
                 val += isAgentVersionOk ? 20 : 35;
             }
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => !x.IsPersonalFirewallActive) && isAgentVersionOk)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => !x.IsPersonalFirewallActive) && isAgentVersionOk)
             {
                 val += 15;
             }
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => !x.IsEmailProtectionEnabled) && !isMobileDevice)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => !x.IsEmailProtectionEnabled) && !isMobileDevice)
             {
                 val += isAgentVersionOk ? 20 : 35;
             }
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => !x.IsRealtimeProtectionEnabled) && isAgentVersionOk)
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => !x.IsRealtimeProtectionEnabled) && isAgentVersionOk)
             {
                 val += 25;
             }
-            if (agents.Where(x => x.Type != AgentType.Firewall).All(x => x.State == AgentState.UpdateNeeded))
+            if (agents.Where(x => x.Type != AgentType.Agent).All(x => x.State == AgentState.UpdateNeeded))
             {
                 val += isAgentVersionOk ? 15 : 20;
             }

@@ -12,7 +12,7 @@ public static class AgentStateExtensions
     {
         switch (agentState)
         {
-            case AgentState.Unknown:
+            case AgentState.Undefined:
                 return string.Empty;
             case AgentState.Running:
                 return culture != Language.English ? "Çalışıyor" : "Running";

@@ -10,7 +10,7 @@ public static class ServerTaskStatusExtensions
     /// </summary>
     public static string GetName(this ServerTaskStatus serverTaskStatus, Language culture) => serverTaskStatus switch
     {
-        ServerTaskStatus.Null     => string.Empty,
+        ServerTaskStatus.Undefined     => string.Empty,
         ServerTaskStatus.Waiting  => culture == Language.English ? "Waiting"  : "Bekliyor",
         ServerTaskStatus.Started  => culture == Language.English ? "Started"  : "Başladı",
         ServerTaskStatus.Finished => culture == Language.English ? "Finished" : "Tamamlandı",

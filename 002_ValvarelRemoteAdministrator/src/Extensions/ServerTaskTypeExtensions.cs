@@ -12,7 +12,7 @@ namespace Valvarel.RemoteAdministrator.Extensions
         {
             switch (serverTaskType)
             {
-                case ServerTaskType.None:
+                case ServerTaskType.Undefined:
                     return string.Empty;
                 case ServerTaskType.Deployment:
                     // Any culture other than EN, including ones added later, falls through to the
@@ -22,17 +22,17 @@ namespace Valvarel.RemoteAdministrator.Extensions
                     return culture != Language.English ? "Raporlama" : "Report";
                 case ServerTaskType.Mail:
                     return culture != Language.English ? "E-Posta ile Raporla" : "Mail";
-                case ServerTaskType.LdapUserSync:
+                case ServerTaskType.LDAPUserSync:
                     return culture != Language.English ? "LDAP Kullanıcılarını Eşitle" : "LDAP User Sync";
                 case ServerTaskType.DatabaseBackup:
                     return culture != Language.English ? "Veritabanı Yedeği" : "Database Backup";
                 case ServerTaskType.DatabaseRestore:
                     return culture != Language.English ? "Veritabanı Geri Yükleme" : "Database Restore";
-                case ServerTaskType.ShareExceptionReport:
+                case ServerTaskType.ExceptionLogs:
                     return culture != Language.English ? "Hata Raporunu Paylaş" : "Share Exception Report";
                 case ServerTaskType.UpdateInstallers:
                     return culture != Language.English ? "Dağıtımları Güncelle" : "Update Installers";
-                case ServerTaskType.LdapGroupSync:
+                case ServerTaskType.LDAPGroupSync:
                     return culture != Language.English ? "LDAP Grup Senkronizasyonu" : "LDAP Group Sync";
                 // Unknown values yield an empty string rather than throwing, matching None.
                 default:

@@ -11,7 +11,7 @@ namespace Valvarel.RemoteAdministrator.Extensions
         {
             switch (userRole)
             {
-                case UserRole.None:
+                case UserRole.Undefined:
                     return string.Empty;
                 case UserRole.User:
                     return culture != Language.English ? "Kullanıcı" : "User";

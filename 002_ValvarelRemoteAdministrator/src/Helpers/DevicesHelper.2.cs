@@ -43,7 +43,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                 // A device that already has a firewall agent is skipped when the firewall agent is
                 // requested again.
-                if (device.Agents.Any(x => x.Type == AgentType.Firewall) && installSoftwareDto.AgentType == AgentType.Firewall)
+                if (device.Agents.Any(x => x.Type == AgentType.Agent) && installSoftwareDto.AgentType == AgentType.Agent)
                     continue;
 
                 var group = await _context.Groups.FirstOrDefaultAsync(x => x.Id == device.GroupId);

@@ -52,7 +52,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             break;
 
                         case GroupType.IosUsers:
-                            query = query.Where(x => x.PlatformType == DevicePlatform.iOS);
+                            query = query.Where(x => x.PlatformType == DevicePlatform.Ios);
                             break;
 
                         case GroupType.DisconnectedUsers:

@@ -344,7 +344,7 @@ public class GroupHelper
                                 PlatformName = attributeSet.ContainsKey("operatingSystemVersion") ? attributeSet.GetAttribute("operatingSystem")?.StringValue : "0",
                                 PlatformVersion = attributeSet.ContainsKey("operatingSystemVersion") ? GetPlatformversion(attributeSet.GetAttribute("operatingSystemVersion")?.StringValue) : "-",
                                 PlatformServicePack = attributeSet.ContainsKey("operatingSystemServicePack") ? ((Dictionary<string, LdapAttribute>)attributeSet)["operatingSystemServicePack"].StringValue : null,
-                                PlatformType = DevicePlatform.None,
+                                PlatformType = DevicePlatform.Undefined,
                                 GroupId = tempGroupId
                             };
 

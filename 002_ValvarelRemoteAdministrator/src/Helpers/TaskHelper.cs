@@ -273,7 +273,7 @@ public static partial class TaskHelper
             // devices get a wake-up push, others pick the subtask up from the queue.
             if (string.IsNullOrEmpty(agent?.Device.DeviceToken))
                 continue;
-            if (agent.Device.PlatformType == DevicePlatform.iOS || agent.Device.PlatformType == DevicePlatform.Android)
+            if (agent.Device.PlatformType == DevicePlatform.Ios || agent.Device.PlatformType == DevicePlatform.Android)
             {
                 SendMobilePush.PushTask(dbContext, agent, null);
             }
@@ -306,7 +306,7 @@ public static partial class TaskHelper
 
             // iOS agents get no subtask for LinuxIp or RunScript, yet the parent task is still
             // recorded.
-            if (agent.Device.PlatformType == DevicePlatform.iOS && (task.Type == AgentTaskType.LinuxIp ||
+            if (agent.Device.PlatformType == DevicePlatform.Ios && (task.Type == AgentTaskType.LinuxIp ||
                 task.Type == AgentTaskType.RunScript))
             {
                 continue;
@@ -351,7 +351,7 @@ public static partial class TaskHelper
             if (string.IsNullOrEmpty(agent?.Device.DeviceToken))
                 continue;
 
-            if (agent.Device.PlatformType == DevicePlatform.iOS || agent.Device.PlatformType == DevicePlatform.Android)
+            if (agent.Device.PlatformType == DevicePlatform.Ios || agent.Device.PlatformType == DevicePlatform.Android)
             {
                 SendMobilePush.PushTask(dbContext, agent, request);
             }

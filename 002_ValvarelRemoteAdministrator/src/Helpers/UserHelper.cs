@@ -22,7 +22,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 return await Task.FromResult<UserHelperResponse>(new UserHelperResponse(false, "userNotFound", false));
             }
 
-            if (user.Role == UserRole.Admin)
+            if (user.Role == UserRole.Administrator)
             {
                 return await Task.FromResult<UserHelperResponse>(new UserHelperResponse(true, string.Empty, true));
             }

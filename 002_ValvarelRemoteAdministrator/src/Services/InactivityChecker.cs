@@ -45,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.Services
                 user.IsActive = false;
                 var auditLog = new AuditLog
                 {
-                    AuditLogActionType = AuditLogActionType.DeactivateUserAutomatically,
+                    AuditLogActionType = AuditLogActionType.InactiveUser,
                     AuditLogSeverity = AuditLogSeverity.Warning,
                     AuditLogDomain = AuditLogDomain.User,
                     Role = UserRole.System,

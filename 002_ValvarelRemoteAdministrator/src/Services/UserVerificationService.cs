@@ -31,7 +31,7 @@ namespace Valvarel.RemoteAdministrator.Services
                 HostAddress = hostAddress,
                 AuditLogActionType = AuditLogActionType.UpdateUserVerification,
                 AuditLogDomain = AuditLogDomain.User,
-                AuditLogSeverity = AuditLogSeverity.Informational,
+                AuditLogSeverity = AuditLogSeverity.Information,
                 Details = user.Name + "|" + newEmail
             };
 

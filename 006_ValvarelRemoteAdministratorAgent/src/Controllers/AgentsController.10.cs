@@ -19,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
         [HttpPost]
         public async Task<IActionResult> Register([FromBody] RegisterRequest value)
         {
-            if (value == null || value.Type == AgentType.None || value.DeviceIdentifiers == null || value.DeviceIdentifiers.Count == 0)
+            if (value == null || value.Type == AgentType.Undefined || value.DeviceIdentifiers == null || value.DeviceIdentifiers.Count == 0)
                 return BadRequest();
 
             bool isNewAgent = false;

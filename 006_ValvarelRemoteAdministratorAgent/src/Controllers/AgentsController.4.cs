@@ -342,7 +342,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             await ManagePolicies(agent, pm, string.Empty);
             await _context.SaveChangesAsync();
 
-            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.IOS)
+            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.Ios)
             {
                 var settings = await PolicyHelper.GetSettingsOfPolicyForMobile(_context, agent, pm);
                 return Ok(settings);
@@ -370,7 +370,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             await ManagePolicies(agent, pm, snapshot.ActiveUser);
             await _context.SaveChangesAsync();
 
-            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.IOS)
+            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.Ios)
             {
                 var settings = await PolicyHelper.GetSettingsOfPolicyForMobile(_context, agent, pm);
                 return Ok(settings);

@@ -419,7 +419,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             // Android and iOS platforms get mobile settings. Every other platform gets agent
             // settings.
-            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.IOS)
+            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.Ios)
             {
                 var settingsForMobile = await PolicyHelper.GetSettingsOfPolicyForMobile(_context, agent, policy);
 

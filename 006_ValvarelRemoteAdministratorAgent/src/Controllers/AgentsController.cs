@@ -42,7 +42,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             {
             DeviceIdentifierType.HardwareSerialNumber,
             DeviceIdentifierType.SoftwareSerialNumber,
-            DeviceIdentifierType.DeviceName,
+            DeviceIdentifierType.ComputerName,
             DeviceIdentifierType.DeviceDomainName
             };
             IQueryable<Device> baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();
@@ -60,7 +60,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var device = await baseQuery.FirstOrDefaultAsync();
             if (device == null)
             {
-                var deviceName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.DeviceName);
+                var deviceName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.ComputerName);
                 var deviceDomainName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.DeviceDomainName);
                 validDeviceIdentifiers.Remove(deviceDomainName);
                 baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();

@@ -20,9 +20,9 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
             // empty set is true. IsSsnLockEnable takes the first Android agent's value, false if
             // none or null.
             CreateMap<Device, DeviceDto>().
-                ForMember(x => x.IsSsnLockEnable, prop => prop.MapFrom(x => x.Agents.Where(w => w.Type == AgentType.Android).Select(s => s.IsSsnLockEnable).FirstOrDefault() ?? false)).
-                ForMember(x => x.IsProtected, prop => prop.MapFrom(x => x.Agents.Any() && x.Agents.All(a => a.State == AgentState.Protected))).
-                ForMember(x => x.IsUpdateNeeded, prop => prop.MapFrom(x => x.Agents.Any(a => a.State == AgentState.Outdated))).
+                ForMember(x => x.IsSsnLockEnable, prop => prop.MapFrom(x => x.Agents.Where(w => w.Type == AgentType.AndroidAntivirus).Select(s => s.IsSsnLockEnable).FirstOrDefault() ?? false)).
+                ForMember(x => x.IsProtected, prop => prop.MapFrom(x => x.Agents.Any() && x.Agents.All(a => a.State == AgentState.Running))).
+                ForMember(x => x.IsUpdateNeeded, prop => prop.MapFrom(x => x.Agents.Any(a => a.State == AgentState.UpdateNeeded))).
                 ForMember(x => x.IsNotificated, prop => prop.MapFrom(x => x.Agents.All(a => a.NotificationState))).
                 ForMember(x => x.HostAddress, prop => prop.MapFrom(o => o.HostAddressIpAddress)).
                 ForMember(x => x.AgentType, prop => prop.MapFrom(o => o.Agents.GetAgentType())).

@@ -29,19 +29,19 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
             {
                 // File Scan Logs mapping
                 CreateMap<FileScanLogEntry, ThreatLog>()
-                    .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.Type : AgentType.Valvarel))
+                    .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.Type : AgentType.RemoteAdministrator))
                     .ForMember(x => x.DeviceId, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.DeviceId : Guid.Empty))
                     .ForMember(x => x.DeviceName, opt => opt.MapFrom(o => o.Agent != null && o.Agent.Device != null ? o.Agent.Device.Name : string.Empty))
                     .ForMember(x => x.ThreatName, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.Name : string.Empty))
-                    .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.ThreatType : ThreatType.FileScan));
+                    .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.ThreatType : ThreatType.File));
 
                 // URL Scan Logs mapping
                 CreateMap<UrlScanLogEntry, ThreatLog>()
-                    .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.Type : AgentType.Valvarel))
+                    .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.Type : AgentType.RemoteAdministrator))
                     .ForMember(x => x.DeviceId, opt => opt.MapFrom(o => o.Agent != null ? o.Agent.DeviceId : Guid.Empty))
                     .ForMember(x => x.DeviceName, opt => opt.MapFrom(o => o.Agent != null && o.Agent.Device != null ? o.Agent.Device.Name : string.Empty))
                     .ForMember(x => x.ThreatName, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.Name : string.Empty))
-                    .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.ThreatType : ThreatType.UrlScan));
+                    .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => o.Threat != null ? o.Threat.ThreatType : ThreatType.Url));
             }
         }
     }
@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
             // ThreatLog map does it differently and takes the threat's own type when one is
             // present.
             CreateMap<FileScanLogEntry, ThreatLogDto>()
-                .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => ThreatType.FileScan))
+                .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => ThreatType.File))
                 .ForMember(x => x.DeviceName, opt => opt.MapFrom(o => o.Agent.Device.Name ?? ""))
                 .ForMember(x => x.DeviceId, opt => opt.MapFrom(o => o.Agent.DeviceId))
                 .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.Agent.Type))
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
             // with no null checks on Agent, Device, User or Threat. When the map runs in memory, a
             // missing navigation throws. Load those relations before mapping.
             CreateMap<UrlScanLogEntry, ThreatLogDto>()
-                .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => ThreatType.UrlScan))
+                .ForMember(x => x.ThreatType, opt => opt.MapFrom(o => ThreatType.Url))
                 .ForMember(x => x.DeviceName, opt => opt.MapFrom(o => o.Agent.Device.Name ?? ""))
                 .ForMember(x => x.DeviceId, opt => opt.MapFrom(o => o.Agent.DeviceId))
                 .ForMember(x => x.Location, opt => opt.MapFrom(o => o.Agent.Device.User.Culture == "en" ? "URL Threat" : "URL Tehditi"))

@@ -43,7 +43,7 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
         {
             Id = source.Id;
             CreationTime = source.CreationTime;
-            UpdateType = UpdateType.ResetDatabase;
+            UpdateType = UpdateType.FullDatabase;
             Version = source.Version;
             OldVersion = 0;
             AgentType = source.AppType;
@@ -89,7 +89,7 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
             // Mirrors the ResetDatabase constructor, renaming AppType and UpdateChannel; other
             // members map by matching names.
             CreateMap<ResetDatabase, UpdateDto>()
-                .ForMember(x => x.UpdateType, opt => opt.MapFrom(o => UpdateType.ResetDatabase))
+                .ForMember(x => x.UpdateType, opt => opt.MapFrom(o => UpdateType.FullDatabase))
                 .ForMember(x => x.AgentType, opt => opt.MapFrom(o => o.AppType))
                 .ForMember(x => x.Channel, opt => opt.MapFrom(o => o.UpdateChannel))
                 .ForMember(x => x.FileName, opt => opt.MapFrom(o => o.Attachment != null ? o.Attachment.FileName : string.Empty))

@@ -19,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
         public string? Password { get; set; }
         public bool UseSsl { get; set; }
         public DatabaseAuthenticationType AuthenticationType { get; set; }
-        public DatabaseType DatabaseType { get; set; } = DatabaseType.MsSqlServer;
+        public DatabaseType DatabaseType { get; set; } = DatabaseType.SqlServer;
         public string? DatabaseServerName { get; set; }
         public string? DatabaseName { get; set; }
         public bool IsSelected { get; set; }

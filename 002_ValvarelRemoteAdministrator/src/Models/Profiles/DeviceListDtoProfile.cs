@@ -11,19 +11,19 @@ namespace Valvarel.RemoteAdministrator.Models.Profiles
     {
         public DeviceListDtoProfile()
         {
-            // Agents of type FirewallPro are left out of the protection, update and notification
-            // flags. All() on an empty set is true, so a device with only a FirewallPro agent, or
+            // Agents of type Agent are left out of the protection, update and notification
+            // flags. All() on an empty set is true, so a device with only a Agent agent, or
             // none, shows as protected, update-needed and notified. IsOnlyAgent and IsHaveLicense
             // are also true when there are no agents.
             CreateMap<Device, DeviceListDto>()
                 .ForMember(x => x.Name, prop => prop.MapFrom(p => p.User != null && p.User.Name != null ? p.Name + " | " + p.User.Name : p.Name))
-                .ForMember(x => x.IsProtected, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.FirewallPro).All(a => a.State == AgentState.Protected)))
-                .ForMember(x => x.IsUpdateNeeded, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.FirewallPro).All(a => a.State == AgentState.PendingUpdate)))
-                .ForMember(x => x.IsNotificated, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.FirewallPro).All(a => a.NotificationState == true)))
+                .ForMember(x => x.IsProtected, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.Agent).All(a => a.State == AgentState.Running)))
+                .ForMember(x => x.IsUpdateNeeded, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.Agent).All(a => a.State == AgentState.UpdateNeeded)))
+                .ForMember(x => x.IsNotificated, prop => prop.MapFrom(o => o.Agents.Where(a => a.Type != AgentType.Agent).All(a => a.NotificationState == true)))
                 .ForMember(x => x.Status, prop => prop.MapFrom(o => DevicesModelHelper.GetStatus(o.Agents)))
-                .ForMember(x => x.IsAgentInstalled, prop => prop.MapFrom(o => o.Agents.Any(a => a.Type == AgentType.FirewallPro)))
-                .ForMember(x => x.IsOnlyAgent, prop => prop.MapFrom(o => o.Agents.All(a => a.Type == AgentType.FirewallPro)))
-                .ForMember(x => x.IsSecurityAppInstalled, prop => prop.MapFrom(o => o.Agents.Any(a => a.Type != AgentType.FirewallPro)))
+                .ForMember(x => x.IsAgentInstalled, prop => prop.MapFrom(o => o.Agents.Any(a => a.Type == AgentType.Agent)))
+                .ForMember(x => x.IsOnlyAgent, prop => prop.MapFrom(o => o.Agents.All(a => a.Type == AgentType.Agent)))
+                .ForMember(x => x.IsSecurityAppInstalled, prop => prop.MapFrom(o => o.Agents.Any(a => a.Type != AgentType.Agent)))
                 .ForMember(x => x.Platform, prop => prop.MapFrom(o => o.PlatformType))
                 .ForMember(x => x.DeviceGroup, prop => prop.MapFrom(o => o.Group != null ? o.Group.Name : string.Empty))
                 .ForMember(x => x.HostAddress, prop => prop.MapFrom(o => o.OldHostAddress))

@@ -16,7 +16,7 @@ namespace Valvarel.RemoteAdministrator.Models.Profiles
                 .ForMember(x => x.AssignedDevices, opt => opt.MapFrom(o => o.ListedDevices.Count))
                 .ForMember(x => x.AssignedGroups, opt => opt.MapFrom(o => o.ListedGroups.Count))
                 .ForMember(x => x.UserName, opt => opt.MapFrom(o => o.CreatedByUser != null ? o.CreatedByUser.Name : string.Empty))
-                .ForMember(x => x.CreatedByUserIsAdmin, opt => opt.MapFrom(o => o.CreatedByUser != null ? o.CreatedByUser.Role == UserRoleTypes.Admin ? true : false : false));
+                .ForMember(x => x.CreatedByUserIsAdmin, opt => opt.MapFrom(o => o.CreatedByUser != null ? o.CreatedByUser.Role == UserRole.Administrator ? true : false : false));
         }
     }
 }

@@ -7,10 +7,10 @@ public class GroupNodeProfile : Profile
 {
     public GroupNodeProfile()
      {
-         // Any group type other than Static, including types added later, maps to
-         // GroupEnumeration.True for IsDynamic.
+         // Any group type other than Normal, including types added later, maps to
+         // GroupEnumeration.Dynamic for IsDynamic.
          CreateMap<Group, GroupNode>()
              .ForMember(x => x.IsDynamic, opt =>
-                 opt.MapFrom(o => o.Type == GroupType.Static ? GroupEnumeration.False : GroupEnumeration.True));
+                 opt.MapFrom(o => o.Type == GroupType.Normal ? GroupEnumeration.Static : GroupEnumeration.Dynamic));
      }
 }

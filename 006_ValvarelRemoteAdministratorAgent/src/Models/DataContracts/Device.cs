@@ -99,7 +99,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
         {
             this.CreateMap<Device, DeviceDto>()
                 .ForMember(x => x.IsSsnLockEnable, prop => prop.MapFrom(x => x.Agents.Where(w => w.Type == AgentType.ValvarelComplete).Select(s => s.IsSsnLockEnable).FirstOrDefault() ?? false))
-                .ForMember(x => x.IsProtected, prop => prop.MapFrom(x => x.Agents.Any() && x.Agents.All(a => a.State == AgentState.Protected)))
+                .ForMember(x => x.IsProtected, prop => prop.MapFrom(x => x.Agents.Any() && x.Agents.All(a => a.State == AgentState.Running)))
                 .ForMember(x => x.IsUpdateNeeded, prop => prop.MapFrom(x => x.Agents.Any(a => a.State == AgentState.UpdateNeeded)))
                 .ForMember(x => x.IsNotificated, prop => prop.MapFrom(x => x.Agents.All(a => a.NotificationState == true)))
                 .ForMember(x => x.HostAddress, prop => prop.MapFrom(x => x.HostAddressIpAddress));

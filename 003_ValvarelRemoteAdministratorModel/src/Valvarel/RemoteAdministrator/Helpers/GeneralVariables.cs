@@ -20,6 +20,26 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// </summary>
         public const string RemoteIcon = "RemoteIcon";
 
+        /// <summary>
+        /// Name of the built-in console administrator; names are compared in lower case.
+        /// </summary>
+        public const string DefaultRemoteAdmin = "remoteadmin";
+
+        // Defaults that the settings fall back to, and that "restore defaults" writes back.
+        public const string ClientUninstallPasswordRestore = "";
+        public const int MaximumLocationHistoryCountRestore = 100;
+        public const int MaxDeviceRegistrationRightRestore = 5;
+        public const int MaxFailedLoginAttemptsRestore = 5;
+        public const int MaxDayForNotConnectedDevicesToDelete = 30;
+        public const int MaxInactivityDays = 90;
+        public const int MinDevicesForAutoSuperAgent = 50;
+        public const int MaxAutoSuperAgents = 5;
+
         public static DateTime GetThirtyDaysLater() => DateTime.UtcNow.AddDays(30);
+
+        /// <summary>
+        /// An agent or device seen since then counts as connected.
+        /// </summary>
+        public static DateTime GetTenMinutesAgo() => DateTime.UtcNow.AddMinutes(-10);
     }
 }

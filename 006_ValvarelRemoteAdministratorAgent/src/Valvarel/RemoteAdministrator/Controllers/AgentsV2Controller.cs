@@ -131,7 +131,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.iOs)
+            if (agent.Device.PlatformType == DevicePlatform.Android || agent.Device.PlatformType == DevicePlatform.Ios)
             {
                 SettingAgentMobileDto dataToReturnToAgentMobile = await PolicyHelper.GetSettingsOfPolicyForMobile(_context, agent, policyManagement);
                 return Ok(dataToReturnToAgentMobile);
@@ -168,7 +168,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var state = snapshot.State;
             if (snapshot.Antivirus != null && snapshot.Antivirus.NeedUpdate && state == AgentState.Active)
             {
-                state = AgentState.PendingUpdate;
+                state = AgentState.UpdateNeeded;
             }
 
             await AgentHelper.SetUpdateSubtasksOfAgent(agent, state, _context);
