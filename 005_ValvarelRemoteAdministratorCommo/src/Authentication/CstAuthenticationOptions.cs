@@ -5,7 +5,7 @@ using Microsoft.IdentityModel.Tokens;
 
 using System;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Authentication
+namespace Valvarel.RemoteAdministrator.Authentication
 {
     /// <summary>
     /// Class CstAuthenticationOptions

@@ -1,4 +1,4 @@
-namespace Valvarel.RemoteAdministrator.AgentService.Authentication
+namespace Valvarel.RemoteAdministrator.Authentication
 {
     /// <summary>
     /// Class CstAuthentication

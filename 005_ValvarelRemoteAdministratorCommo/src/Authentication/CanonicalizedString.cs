@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Authentication
+namespace Valvarel.RemoteAdministrator.Authentication
 {
     /// <summary>
     /// Class CanonicalizedString

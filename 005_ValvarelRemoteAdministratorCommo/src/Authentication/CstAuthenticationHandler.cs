@@ -7,7 +7,7 @@ using System.Security.Claims;
 using System.Text.Encodings.Web;
 using System.Threading.Tasks;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Authentication
+namespace Valvarel.RemoteAdministrator.Authentication
 {
     /// <summary>
     /// Class CstAuthenticationHandler

@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Http;
 using System;
 using System.Threading.Tasks;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Authentication
+namespace Valvarel.RemoteAdministrator.Authentication
 {
     /// <summary>
     /// Class CstAuthenticationMiddleware
