@@ -24,7 +24,7 @@ public class LibraryTests
 
     private const string plain = "Server=127.0.0.1;Port=5432;Database=valvarel;User Id=valvarel;Password=secret";
 
-    private static string InitWithPlainSettings()
+    internal static string InitWithPlainSettings()
     {
         var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
         File.WriteAllText(path, new JObject
