@@ -40,7 +40,7 @@ namespace Valvarel.RemoteAdministrator.Authentication
         /// <param name="token">The token.</param>
         /// <returns></returns>
         /// <exception cref="SecurityTokenInvalidSignatureException"></exception>
-        /// <exception cref="InvalidOperationException">Request does not have neither 'Date' nor 'X-LansaRa-Date' header.</exception>
+        /// <exception cref="InvalidOperationException">Request does not have neither 'Date' nor 'X-Valvarel-Date' header.</exception>
         /// <exception cref="InvalidOperationException">Request time is too skewed.</exception>
         public ClaimsPrincipal Validate(HttpRequest request, string userName, string token)
         {
@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Authentication
 
             DateTime requestTime;
             if (!GetRequestTime(request, out requestTime))
-                throw new InvalidOperationException("Request does not have neither 'Date' nor 'X-LansaRa-Date' header.");
+                throw new InvalidOperationException("Request does not have neither 'Date' nor 'X-Valvarel-Date' header.");
 
             var requestSkew = _options.SystemClock.UtcNow - requestTime;
             if (requestSkew > _options.MaxClockSkew)
