@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20230703132036_AddArgumentsForWhenFailedAndWhenSuccess")]
     public partial class AddArgumentsForWhenFailedAndWhenSuccess : Migration
     {
     }

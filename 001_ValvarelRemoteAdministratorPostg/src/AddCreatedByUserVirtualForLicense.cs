@@ -12,10 +12,40 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20230522093015_AddCreatedByUserVirtualForLicense")]
     public partial class AddCreatedByUserVirtualForLicense : Migration
     {
         public AddCreatedByUserVirtualForLicense()
         {
+        }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateIndex(
+                name: "IX_Licenses_CreatedByUserId",
+                table: "Licenses",
+                column: "CreatedByUserId");
+
+            migrationBuilder.AddForeignKey(
+                name: "FK_Licenses_Users_CreatedByUserId",
+                table: "Licenses",
+                column: "CreatedByUserId",
+                principalTable: "Users",
+                principalColumn: "Id");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropForeignKey(
+                name: "FK_Licenses_Users_CreatedByUserId",
+                table: "Licenses");
+
+            migrationBuilder.DropIndex(
+                name: "IX_Licenses_CreatedByUserId",
+                table: "Licenses");
         }
     }
 }

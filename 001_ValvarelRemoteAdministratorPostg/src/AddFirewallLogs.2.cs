@@ -9,6 +9,8 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20250430063254_AddFirewallLogs")]
     public partial class AddFirewallLogs : Migration
     {
     }

@@ -14,6 +14,23 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
     [Migration("20241011085227_AddIsRealtimeProtectionForAgent")]
     public partial class AddIsRealtimeProtectionForAgent : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "IsRealtimeProtectionEnabled",
+                table: "Agents",
+                type: "boolean",
+                nullable: false,
+                defaultValue: false);
+        }
 
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "IsRealtimeProtectionEnabled",
+                table: "Agents");
+        }
     }
 }

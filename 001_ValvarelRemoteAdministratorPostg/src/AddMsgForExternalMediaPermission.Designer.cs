@@ -9,8 +9,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240806070513_AddMsgForExternalMediaPermission")]
     partial class AddMsgForExternalMediaPermission
     {
     }

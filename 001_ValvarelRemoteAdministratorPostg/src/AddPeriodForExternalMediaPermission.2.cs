@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240806145729_AddPeriodForExternalMediaPermission")]
     public partial class AddPeriodForExternalMediaPermission : Migration
     {
     }

@@ -9,7 +9,27 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
+    [DbContext(typeof(ValvarelDbContext))]
+    [Migration("20240624084210_AddThemeModeForUser")]
     public partial class AddThemeModeForUser : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<int>(
+                name: "ThemeMode",
+                table: "Users",
+                type: "integer",
+                nullable: false,
+                defaultValue: 0);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ThemeMode",
+                table: "Users");
+        }
     }
 }

@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20230828135610_DatabaseUpdateForExternalMedia")]
     public partial class DatabaseUpdateForExternalMedia : Migration
     {
     }

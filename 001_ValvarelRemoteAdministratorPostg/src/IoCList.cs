@@ -96,23 +96,23 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
             // and group rules can be copied straight into IoCListItemId. Ids must be unique across
             // all four source tables, or the primary key rejects the insert. The source tables get
             // IoCType 3 (URL), 1 (file), 5 (Windows process) and 6 (Linux process).
-            migrationBuilder.Sql(@"INSERT INTO IoCList (Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, IoCType, Url) SELECT Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, 3, Url FROM UrlBlacklist");
-            migrationBuilder.Sql(@"INSERT INTO IoCList (Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, IoCType, Fingerprint, Size, Pattern) SELECT Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, 1, Fingerprint, Size, Pattern FROM FileBlacklist");
-            migrationBuilder.Sql(@"INSERT INTO IoCList (Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, IoCType, Process) SELECT Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, 5, WindowsProcess FROM WindowsProcessBlacklist");
-            migrationBuilder.Sql(@"INSERT INTO IoCList (Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, IoCType, Process) SELECT Id, CreationTime, CreatedByUserId, ModificationTime, ModifedByUserId, IsDisabled, UserId, Description, 6, LinuxProcess FROM LinuxProcessBlacklist");
+            migrationBuilder.Sql(@"INSERT INTO ""IoCList"" (""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", ""IoCType"", ""Url"") SELECT ""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", 3, ""Url"" FROM ""UrlBlacklist""");
+            migrationBuilder.Sql(@"INSERT INTO ""IoCList"" (""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", ""IoCType"", ""Fingerprint"", ""Size"", ""Pattern"") SELECT ""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", 1, ""Fingerprint"", ""Size"", ""Pattern"" FROM ""FileBlacklist""");
+            migrationBuilder.Sql(@"INSERT INTO ""IoCList"" (""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", ""IoCType"", ""Process"") SELECT ""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", 5, ""WindowsProcess"" FROM ""WindowsProcessBlacklist""");
+            migrationBuilder.Sql(@"INSERT INTO ""IoCList"" (""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", ""IoCType"", ""Process"") SELECT ""Id"", ""CreationTime"", ""CreatedByUserId"", ""ModificationTime"", ""ModifedByUserId"", ""IsDisabled"", ""UserId"", ""Description"", 6, ""LinuxProcess"" FROM ""LinuxProcessBlacklist""");
 
             // These updates must run after the inserts because of the foreign key checks. The
             // statements overwrite one another: a rule with more than one old id set ends up
             // linked to the last one, in the order file, URL, Windows process, Linux process.
-            migrationBuilder.Sql(@"UPDATE DeviceBlackAndWhitelist SET IoCListItemId=FileBlacklistEntryId WHERE FileBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE DeviceBlackAndWhitelist SET IoCListItemId=UrlBlacklistEntryId WHERE UrlBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE DeviceBlackAndWhitelist SET IoCListItemId=WindowsProcessBlacklistEntryId WHERE WindowsProcessBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE DeviceBlackAndWhitelist SET IoCListItemId=LinuxProcessBlacklistEntryId WHERE LinuxProcessBlacklistEntryId IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""DeviceBlackAndWhitelist"" SET ""IoCListItemId""=""FileBlacklistEntryId"" WHERE ""FileBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""DeviceBlackAndWhitelist"" SET ""IoCListItemId""=""UrlBlacklistEntryId"" WHERE ""UrlBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""DeviceBlackAndWhitelist"" SET ""IoCListItemId""=""WindowsProcessBlacklistEntryId"" WHERE ""WindowsProcessBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""DeviceBlackAndWhitelist"" SET ""IoCListItemId""=""LinuxProcessBlacklistEntryId"" WHERE ""LinuxProcessBlacklistEntryId"" IS NOT NULL");
             // Group rules are linked the same way, with the same overwrite order.
-            migrationBuilder.Sql(@"UPDATE GroupBlackAndWhitelist SET IoCListItemId=FileBlacklistEntryId WHERE FileBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE GroupBlackAndWhitelist SET IoCListItemId=UrlBlacklistEntryId WHERE UrlBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE GroupBlackAndWhitelist SET IoCListItemId=WindowsProcessBlacklistEntryId WHERE WindowsProcessBlacklistEntryId IS NOT NULL");
-            migrationBuilder.Sql(@"UPDATE GroupBlackAndWhitelist SET IoCListItemId=LinuxProcessBlacklistEntryId WHERE LinuxProcessBlacklistEntryId IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""GroupBlackAndWhitelist"" SET ""IoCListItemId""=""FileBlacklistEntryId"" WHERE ""FileBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""GroupBlackAndWhitelist"" SET ""IoCListItemId""=""UrlBlacklistEntryId"" WHERE ""UrlBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""GroupBlackAndWhitelist"" SET ""IoCListItemId""=""WindowsProcessBlacklistEntryId"" WHERE ""WindowsProcessBlacklistEntryId"" IS NOT NULL");
+            migrationBuilder.Sql(@"UPDATE ""GroupBlackAndWhitelist"" SET ""IoCListItemId""=""LinuxProcessBlacklistEntryId"" WHERE ""LinuxProcessBlacklistEntryId"" IS NOT NULL");
         }
 
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using Valvarel.RemoteAdministrator.Models;
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240711102537_UpdateDeviceGroupBlackAndWhiteEntryTable")]
     public partial class UpdateDeviceGroupBlackAndWhiteEntryTable : Migration
     {
     }

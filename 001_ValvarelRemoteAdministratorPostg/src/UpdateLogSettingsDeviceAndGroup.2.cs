@@ -8,8 +8,6 @@ using Valvarel.RemoteAdministrator.Models;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240718121837_UpdateLogSettingsDeviceAndGroup")]
     public partial class UpdateLogSettingsDeviceAndGroup : Migration
     {
     }

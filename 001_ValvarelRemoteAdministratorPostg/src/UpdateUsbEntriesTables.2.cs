@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20231114145537_UpdateUsbEntriesTables")]
     public partial class UpdateUsbEntriesTables : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240705104307_UpdateValvarelServersTable")]
     public partial class UpdateValvarelServersTable : Migration
     {
     }
