@@ -9,9 +9,9 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
 {
     /// <summary>
     /// Brings the schema to the model: the user, token and server columns that no earlier
-    /// PostgreSQL migration made, and the columns of SettingsForPartnerUser, UsbBlacklistEntries and
-    /// ExternalMediaLogs, which were made with other names than the model maps. Columns with the
-    /// same meaning are renamed so their data stays; the others are dropped and added.
+    /// PostgreSQL migration made, and the columns of SettingsForPartnerUser, UsbBlacklistEntries
+    /// and ExternalMediaLogs, which were made with other names than the model maps. Columns with
+    /// the same meaning are renamed so their data stays; the others are dropped and added.
     /// </summary>
     [DbContext(typeof(ValvarelDbContext))]
     [Migration("20261213172256_AlignSchemaWithModel")]

@@ -15,7 +15,8 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // The keys and indexes on DeviceId and GroupId come with UpdateLogSettingsDeviceAndGroup.
+            // The keys and indexes on DeviceId and GroupId come with
+            // UpdateLogSettingsDeviceAndGroup.
             migrationBuilder.CreateTable(
                 name: "LogSettingsDeviceAndGroup",
                 columns: table => new

@@ -140,8 +140,8 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // The exact inverse of Up: the link columns, their indexes, the four blacklist tables and
-            // then the keys, under the same names. The rows dropped by Up are not brought back.
+            // The exact inverse of Up: the link columns, their indexes, the four blacklist tables
+            // and then the keys, under the same names. The rows dropped by Up are not brought back.
             migrationBuilder.AddColumn<Guid>(
                 name: "WindowsProcessBlacklistEntryId",
                 table: "DeviceBlackAndWhitelist",
