@@ -47,7 +47,7 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                     IoCType = table.Column<int>(type: "integer", nullable: false),
                     Url = table.Column<string>(type: "text", nullable: true),
                     Fingerprint = table.Column<string>(type: "text", nullable: true),
-                    Size = table.Column<long>(type: "bigint", nullable: false),
+                    Size = table.Column<long>(type: "bigint", nullable: false, defaultValue: 0L),
                     Pattern = table.Column<string>(type: "text", nullable: true),
                     Process = table.Column<string>(type: "text", nullable: true)
                 },
