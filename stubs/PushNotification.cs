@@ -16,3 +16,21 @@ namespace PushNotification.Core
     {
     }
 }
+
+namespace Valvarel.RemoteAdministrator.Net
+{
+    using Valvarel.RemoteAdministrator.Models;
+
+    /// <summary>
+    /// Stand-in for the push manager that hands a payload to Apple's or Google's push service for
+    /// a mobile agent. Those services are out of reach here: nothing is sent, and each call says so
+    /// on the console.
+    /// </summary>
+    public class PushNotificationManager
+    {
+        public void SendCustomPush(ValvarelOperatingSystem operatingSystem, string deviceToken, AgentTaskType taskType, object payload)
+        {
+            Console.WriteLine($"Push to {operatingSystem} device not sent ({taskType}): no push service is reachable.");
+        }
+    }
+}

@@ -17,7 +17,7 @@ namespace Valvarel.RemoteAdministrator.Models
     {
         private readonly IHttpContextAccessor? _httpContextAccessor;
 
-        public ValvarelDbContext(DbContextOptions<ValvarelDbContext> options, IHttpContextAccessor httpContextAccessor) : base(options)
+        public ValvarelDbContext(DbContextOptions<ValvarelDbContext> options, IHttpContextAccessor httpContextAccessor = null) : base(options)
         {
             _httpContextAccessor = httpContextAccessor;
             // Raises the command timeout for every command this context runs to five minutes, so

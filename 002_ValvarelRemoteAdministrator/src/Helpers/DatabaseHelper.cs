@@ -1,6 +1,5 @@
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Enums;
 using Valvarel.RemoteAdministrator.Common.Signalr;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;

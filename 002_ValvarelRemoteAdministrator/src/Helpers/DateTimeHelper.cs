@@ -1,5 +1,4 @@
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Enums;
 using Valvarel.RemoteAdministrator.Models;
 using System.Data.SqlClient;
 

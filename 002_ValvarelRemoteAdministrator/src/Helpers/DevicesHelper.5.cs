@@ -8,7 +8,6 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
-using static Valvarel.RemoteAdministrator.Common.Enums.LoginEnums;
 using System;
 using Group = Valvarel.RemoteAdministrator.Models.Group;
 

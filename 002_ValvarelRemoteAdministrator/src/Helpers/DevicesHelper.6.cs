@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 
-public class DevicesHelper
+public partial class DevicesHelper
 {
     public static async Task<RemoteInstallationLdapDto?> GetLdapConfigurationAsync(ValvarelDbContext context,
         List<GroupHierarchyLevelDto> groupHierarchy)

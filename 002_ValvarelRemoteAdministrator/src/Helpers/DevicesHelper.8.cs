@@ -1,15 +1,5 @@
 using AutoMapper;
-using Valvarel.RemoteAdministrator.Common.Enums;
-using Valvarel.RemoteAdministrator.Common.Models.Extensions;
-using Valvarel.RemoteAdministrator.Common.Models.MQTT;
-using Valvarel.RemoteAdministrator.Common.Models.Request;
-using Valvarel.RemoteAdministrator.Common.Models.Request.MQTTClientRequestGeneric;
-using Valvarel.RemoteAdministrator.Common.Models.Request.Update;
-using Valvarel.RemoteAdministrator.Common.Models.Response;
-using Valvarel.RemoteAdministrator.Common.Models.ViewModel;
-using Valvarel.RemoteAdministrator.Common.Models.ViewModel.CompositeModel;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.Common.Models.ViewModel.LocationTracking;
 using Valvarel.RemoteAdministrator.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

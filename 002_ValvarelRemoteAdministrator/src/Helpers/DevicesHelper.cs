@@ -1,7 +1,5 @@
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Services;
-using Valvarel.RemoteAdministrator.Constants;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -12,23 +10,18 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using NPOI.HSSF.Record;
 using NPOI.Util.Collections;
-using PushNotificationCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PushNotification.Apple.Models;
-using PushNotification.Apple;
-using PushNotification.Android.Models;
-using Valvarel.RemoteAdministrator.Enums;
-using PushNotification.Android;
 using System.Linq.Expressions;
+using Expression = System.Linq.Expressions.Expression;
 using System.Web;
 using Microsoft.Extensions.Logging;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
-    public class DevicesHelper
+    public partial class DevicesHelper
     {
         private static IMapper _mapper;
 

@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Enum = System.Enum;
 using Newtonsoft.Json;
 using Exception = System.Exception;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models.AuditLogUtil;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Workflow;
 using Novell.Directory.Ldap;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using Valvarel.RemoteAdministrator.Common.Extensions;
 using Valvarel.RemoteAdministrator.Common.Helpers;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;

@@ -9,7 +9,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
     /// Small extension methods that await a task without resuming on the captured context and route
     /// its outcome somewhere other than the caller.
     /// </summary>
-    public static class TaskHelper
+    public static partial class TaskHelper
     {
         /// <summary>
         /// Awaits the task and hands any exception to the handler instead of rethrowing, so the

@@ -8,10 +8,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Extensions;
-using Valvarel.RemoteAdministrator.Graphs;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Report;
 using Valvarel.RemoteAdministrator.Workflow;
 using Microsoft.Extensions.Configuration;
@@ -358,7 +357,7 @@ public static partial class TaskHelper
         }
     }
 
-    internal static async Task<ServerTask> GetServerTaskValue(ValvarelDbContext dbContext, User user, ReportType reportType, bool isSelectedGroups, ReportExportType reportExportType = ReportExportType.Pdf, bool isMail = false, GraphicalReportType graphicalReport = GraphicalReportType.Anonymous, string reportTemplateName = "")
+    internal static async Task<ServerTask> GetServerTaskValue(ValvarelDbContext dbContext, User user, ReportType reportType, bool isSelectedGroups, ReportExportType reportExportType = ReportExportType.Pdf, bool isMail = false, GraphicalReportType graphicalReport = GraphicalReportType.Undefined, string reportTemplateName = "")
     {
         // Any culture other than exactly "en", null included, yields Turkish names.
         Language language = (user?.Culture == "en" ? Language.English : Language.Turkish);

@@ -18,7 +18,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// FileScanLogEntries; the report type decides the date filter, the action filter and the
         /// ordering.
         /// </summary>
-        public static string GetFileThreatsSQLCommands(ValvarelDbContext dbContext, bool isPermitted, List<Guid> permittedGroupsIds, ReportType type = ReportType.Unknown)
+        public static string GetFileThreatsSQLCommands(ValvarelDbContext dbContext, bool isPermitted, List<Guid> permittedGroupsIds, ReportType type = ReportType.Undefined)
         {
             var thirtyDaysAgo = GeneralVariables.GetThirtyDaysAgo();
             var culture = new CultureInfo(ValvarelWebHost.GetDatabaseCultureFormat());
@@ -93,7 +93,7 @@ INNER JOIN Threats T WITH (NOLOCK) ON T.Id = C.ThreatId
         /// Same shape as the file report but over UrlScanLogEntries; only TotalManagedUrlThreats
         /// restricts to the last thirty days, and ordering is always by threat creation time.
         /// </summary>
-        public static string GetUrlThreatsSQLCommands(ValvarelDbContext dbContext, bool isPermitted, List<Guid> permittedGroupsIds, ReportType type = ReportType.Unknown)
+        public static string GetUrlThreatsSQLCommands(ValvarelDbContext dbContext, bool isPermitted, List<Guid> permittedGroupsIds, ReportType type = ReportType.Undefined)
         {
             var thirtyDaysAgo = GeneralVariables.GetThirtyDaysAgo();
             var culture = new CultureInfo(ValvarelWebHost.GetDatabaseCultureFormat());

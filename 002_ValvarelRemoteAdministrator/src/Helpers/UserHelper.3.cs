@@ -1,6 +1,5 @@
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Helpers;
-using Valvarel.RemoteAdministrator.Common.Web;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Workflow;
 using weltaRel.ExceptionHandler;

@@ -6,7 +6,7 @@ using System.Web.Http;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
-    public static class UserHelper
+    public static partial class UserHelper
     {
         public static async Task<UserHelperResponse> CheckUserAdmin(ValvarelDbContext dbContext, Guid? userId)
         {
@@ -34,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             return await Task.FromResult(new UserHelperResponse(false, string.Empty, false));
         }
 
-        public static async Task<UserHelperResponse> IsUserHasPermissionOnGroup(ValvarelDbContext dbContext, User user, Guid? groupId, Guid? parentId = null, GroupPermissionType grupPermissionType = GroupPermissionType.Deny)
+        public static async Task<UserHelperResponse> IsUserHasPermissionOnGroup(ValvarelDbContext dbContext, User user, Guid? groupId, Guid? parentId = null, GroupPermissionType grupPermissionType = GroupPermissionType.Undefined)
         {
             if (user == null)
             {

@@ -20,6 +20,7 @@ using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Models.Helpers;
+using Valvarel.RemoteAdministrator.Hubs;
 using weltaRel.ExceptionHandler;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;

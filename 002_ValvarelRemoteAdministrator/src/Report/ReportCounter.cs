@@ -1,4 +1,3 @@
-using Valvarel.RemoteAdministrator.Constants;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;

@@ -1,5 +1,4 @@
 using Valvarel.RemoteAdministrator.Models;
-using weltaRel.ExceptionHandler.Services;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.Http;
@@ -25,7 +24,7 @@ using System.Threading.Tasks;
 using System.IO.Compression;
 using static Valvarel.RemoteAdministrator.Helpers.ReportsTitleTemplate;
 using Valvarel.RemoteAdministrator.Common;
-using static Valvarel.RemoteAdministrator.Models.NotificationSettingDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.NotificationSettingDto;
 using weltaRel.ExceptionHandler.Models;
 
 namespace Valvarel.RemoteAdministrator.Report

@@ -1,7 +1,7 @@
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 
-namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
 {
     /// <summary>
     /// Full device report including installed applications; the three collections start empty so a
