@@ -10,5 +10,6 @@ public enum DeviceIdentifierType
     SoftwareSerialNumber = 2,
     ComputerName = 3,
     FullyQualifiedDomainName = 4,
-    Workgroup = 5
+    Workgroup = 5,
+    Imei = 6
 }

@@ -53,10 +53,10 @@ public class GroupHelper
 
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.Block,
+                AuditLogActionType = AuditLogActionType.InactiveUser,
                 HostAddress = hostAddress,
-                AuditLogDomain = AuditLogDomain.UserOfRemoteAdmin,
-                AuditLogSeverity = AuditLogSeverity.Info,
+                AuditLogDomain = AuditLogDomain.User,
+                AuditLogSeverity = AuditLogSeverity.Information,
                 Details = string.Join(",", managedUsers.Select(x => x.Name))
             };
             await dbContext.CreateAuditLogAsync(auditLog, user);
@@ -97,14 +97,14 @@ public class GroupHelper
             // Completed deployments are stored as a single file at the path. Other deployments
             // keep a directory whose name is the path with "zipFile" appended, and that directory
             // is deleted a minute later through the scheduler rather than right away.
-            if (deployment != null && deployment.Status == DeploymentStatus.Completed)
+            if (deployment != null && deployment.Status == DeploymentStatus.Finished)
             {
                 if (File.Exists(storagepath))
                 {
                     File.Delete(storagepath);
                 }
             }
-            else if (deployment != null && deployment.Status != DeploymentStatus.Completed && Directory.Exists(storagepath + "zipFile"))
+            else if (deployment != null && deployment.Status != DeploymentStatus.Finished && Directory.Exists(storagepath + "zipFile"))
             {
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromMinutes(1), (() => {Directory.Delete(storagepath + "zipFile", true);}), true);
             }
@@ -141,7 +141,7 @@ public class GroupHelper
     /// <summary>
     /// Breadth-first walk from groupId. The returned queue starts with groupId and then holds each
     /// descendant it reaches. When isForSetting is true, only child groups with
-    /// ResellerType.Unknown are followed. A null groupId throws at the cast when it is dequeued.
+    /// ResellerType.Undefined are followed. A null groupId throws at the cast when it is dequeued.
     /// </summary>
     public static async Task<Queue<Guid?>> GetChildren(ValvarelDbContext dbContext, Guid? groupId, bool isForSetting = false)
     {
@@ -161,7 +161,7 @@ public class GroupHelper
 
             // The x.Id != parentId check stops a group that lists itself as its own parent from
             // looping forever.
-            var collection = groups.Where(x => (x.ParentId == parentId) && x.Id != parentId && ((isForSetting && x.ResellerType == ResellerType.Unknown) || !isForSetting));
+            var collection = groups.Where(x => (x.ParentId == parentId) && x.Id != parentId && ((isForSetting && x.ResellerType == ResellerType.Undefined) || !isForSetting));
 
             foreach (var entry in collection)
             {
@@ -205,7 +205,7 @@ public class GroupHelper
 
         try
         {
-            var checkUserAdminResponse = new UserHelperResponse(true, string.Empty, isAdmin: true);
+            var checkUserAdminResponse = new UserHelperResponse(true, string.Empty, isPermitted: true);
             // Every device is loaded up front. Matching is done in memory, and new devices are
             // appended so that later entries within the same run can match them.
             var devices = await _context.Devices.Include(x => x.DeviceIdentifiers).Include(x => x.Agents).ToListAsync();
@@ -257,15 +257,15 @@ public class GroupHelper
                         // When userAccountControl is missing, the entry is treated as disabled. A
                         // value that is not a valid enum name throws an exception that is not
                         // LdapException, and that ends the whole sync.
-                        LdapUserAccountControlType userAccountControl = userAccountControlValue == null ? LdapUserAccountControlType.AccountDisabled : Enum.Parse<LdapUserAccountControlType>(userAccountControlValue);
+                        LdapUserAccountControlType userAccountControl = userAccountControlValue == null ? LdapUserAccountControlType.ACCOUNTDISABLE : Enum.Parse<LdapUserAccountControlType>(userAccountControlValue);
                         var cn = attributeSet.ContainsKey("name") ? attributeSet.GetAttribute("name")?.StringValue : "";
                         List<DeviceIdentifierDto> deviceIdentifiers = new List<DeviceIdentifierDto>()
                         {
-                            new DeviceIdentifierDto() { Id = Guid.NewGuid(), Type = DeviceIdentifierType.NetBiosName, Value = cn },
-                            new DeviceIdentifierDto() { Id = Guid.NewGuid(), Type = DeviceIdentifierType.QualifiedDomainName, Value = attributeSet.ContainsKey("dNSHostName") ? attributeSet.GetAttribute("dNSHostName")?.StringValue : "" }
+                            new DeviceIdentifierDto() { Id = Guid.NewGuid(), Type = DeviceIdentifierType.ComputerName, Value = cn },
+                            new DeviceIdentifierDto() { Id = Guid.NewGuid(), Type = DeviceIdentifierType.FullyQualifiedDomainName, Value = attributeSet.ContainsKey("dNSHostName") ? attributeSet.GetAttribute("dNSHostName")?.StringValue : "" }
                         };
 
-                        fullyQualifiedDomainNames.Add(deviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.QualifiedDomainName)?.Value);
+                        fullyQualifiedDomainNames.Add(deviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName)?.Value);
 
                         var distinguishedName = attributeSet.ContainsKey("distinguishedName") ? attributeSet.GetAttribute("distinguishedName").ToString() : "";
 
@@ -328,11 +328,11 @@ public class GroupHelper
 
                         var currentDevice = await FindDeviceAsync(devices, deviceIdentifiers);
 
-                        if (currentDevice == null && deviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.QualifiedDomainName && x.Value != null))
+                        if (currentDevice == null && deviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value != null))
                         {
                             // A disabled computer that has no matching device is skipped and never
                             // created.
-                            if (userAccountControl.HasAny(LdapUserAccountControlType.AccountDisabled))
+                            if (userAccountControl.HasAny(LdapUserAccountControlType.ACCOUNTDISABLE))
                             {
                                 continue;
                             }
@@ -385,9 +385,9 @@ public class GroupHelper
                         }
                         else if (currentDevice != null)
                         {
-                            var fullyQualifiedDomainName = deviceIdentifiers.FirstOrDefault(y => y.Type == DeviceIdentifierType.QualifiedDomainName).Value;
+                            var fullyQualifiedDomainName = deviceIdentifiers.FirstOrDefault(y => y.Type == DeviceIdentifierType.FullyQualifiedDomainName).Value;
 
-                            var devicesFound = _context.DeviceIdentifiers.Where(x => x.Type == DeviceIdentifierType.QualifiedDomainName && x.Value == fullyQualifiedDomainName && x.Device != null).Select(x => x.Device);
+                            var devicesFound = _context.DeviceIdentifiers.Where(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value == fullyQualifiedDomainName && x.Device != null).Select(x => x.Device);
                             
                             // When several devices share this FQDN, the ones with no agents are
                             // removed as duplicates. The matched device can be one of them.
@@ -405,7 +405,7 @@ public class GroupHelper
 
                             // A disabled computer that matches an existing device is removed only
                             // if no agent is bound to it.
-                            if (userAccountControl.HasAny(LdapUserAccountControlType.AccountDisabled))
+                            if (userAccountControl.HasAny(LdapUserAccountControlType.ACCOUNTDISABLE))
                             {
                                 var foundAgent = await _context.Agents.FirstOrDefaultAsync(x => x.DeviceId == currentDevice.Id);
                                 if (foundAgent == null)
@@ -449,7 +449,7 @@ public class GroupHelper
             await _context.SaveChangesAsync();
 
             // Devices that already have agents are never removed as missing from the directory.
-            var devicesHasFQDN = devices.Where(x => x.DeviceIdentifiers.Any(a => a.Type == DeviceIdentifierType.QualifiedDomainName) && !x.Agents.Any());
+            var devicesHasFQDN = devices.Where(x => x.DeviceIdentifiers.Any(a => a.Type == DeviceIdentifierType.FullyQualifiedDomainName) && !x.Agents.Any());
             RemoveDeviceNotInLdap(_context, devicesHasFQDN.Select(x => x.DeviceIdentifiers), fullyQualifiedDomainNames, entry.DistinguishedName);
         }
         catch (Exception ex)
@@ -504,7 +504,7 @@ public class GroupHelper
 
         foreach (var deviceIdenfier in ldapDevices)
         {
-            var qualifiedDomainName = deviceIdenfier.FirstOrDefault(x => x.Type == DeviceIdentifierType.QualifiedDomainName);
+            var qualifiedDomainName = deviceIdenfier.FirstOrDefault(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName);
 
             if (qualifiedDomainName.Value != null && qualifiedDomainName.Value.EndsWith(removeDevices) && !qualifiedDomainNames.Any(x => x == qualifiedDomainName.Value))
             {
@@ -536,9 +536,9 @@ public class GroupHelper
         // but skipped by the loop below.
         DeviceIdentifierType[] identifiers = new DeviceIdentifierType[]
         {
-            DeviceIdentifierType.AppleUdidSerialNumber,
-            DeviceIdentifierType.QualifiedDomainName,
-            DeviceIdentifierType.NetBiosName,
+            DeviceIdentifierType.HardwareSerialNumber,
+            DeviceIdentifierType.FullyQualifiedDomainName,
+            DeviceIdentifierType.ComputerName,
             DeviceIdentifierType.Imei,
         };
 
@@ -563,7 +563,7 @@ public class GroupHelper
 
         foreach (var deviceIdentifier in identifiersToCheck)
         {
-            if (deviceIdentifier.Type == DeviceIdentifierType.QualifiedDomainName) //We will check QualifierdDomainName
+            if (deviceIdentifier.Type == DeviceIdentifierType.FullyQualifiedDomainName) //We will check QualifierdDomainName
             {
                 // The FQDN comparison ignores case, so "PC1.corp" matches "pc1.CORP". When several
                 // devices match, the first one in the loaded list wins.

@@ -4,6 +4,7 @@ using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.Extensions;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using SyslogNet.Client;
@@ -33,7 +34,7 @@ public class SyslogHelper
             builder.UseCustomContextOptionBuilder(connection);
             using var dbContext = new ValvarelDbContext(builder.Options, null);
 
-            var valvarelServer = dbContext.ValvarelServers.FirstOrDefault(x => x.Type == ValvarelServerTypeEnum.Syslog);
+            var valvarelServer = dbContext.ValvarelServers.FirstOrDefault(x => x.Type == ValvarelServerType.SyslogServer);
 
             // Nothing is exported unless a Syslog-type server row exists with export switched on.
             // Only the first matching row is used.
@@ -178,7 +179,7 @@ public class SyslogHelper
             SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
 
         }
-        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.Json)
+        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.JSON)
         {
             // JSON carries every public property of the message object, not just the fields listed
             // in the text formats.
@@ -186,7 +187,7 @@ public class SyslogHelper
 
             SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
         }
-        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.CEFW3C)
+        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.CEF)
         {
             var message = $"{DateTime.UtcNow} LansaRaSecurityCenter - - {(char)65279}CEF:0|LansaRa|LansaRa Security Center|{threatSyslogMessage.RemoteVersion}|{threatSyslogMessage.EventId}|{threatSyslogMessage.Cat}|{threatSyslogMessage.Severity}";
 
@@ -226,13 +227,13 @@ public class SyslogHelper
             SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
 
         }
-        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.Json)
+        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.JSON)
         {
             var message = JsonConvert.SerializeObject(new { Notification = notificationSetting.Message }); //Newtonsoft.Json
 
             SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
         }
-        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.CEFW3C)
+        else if (valvarelServer.LogsFormatType == ExportedLogsFormat.CEF)
         {
             // The CEF event name is the English notification name.
             var message = $"{DateTime.UtcNow} LansaRaSecurityCenter - - {(char)65279}CEF:0|LansaRa|LansaRa Security Center|{System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString()}|{notificationSetting.Type.GetNotificationNameString("en")}|LansaRa Notifications|{notificationSetting.SeverityType}";
@@ -332,11 +333,11 @@ public class SyslogHelper
                 {
                     return "has been restored";
                 }
-            case ScanAction.WhiteList:
+            case ScanAction.AddWhiteList:
                 {
                     return "added white list";
                 }
-            case ScanAction.Ignore:
+            case ScanAction.NoAction:
                 {
                     return "no action taken";
                 }
