@@ -46,4 +46,8 @@ public enum AgentTaskType
     Rollback = 37,
     InstallEndpoint = 38,
     DownloadQuarantineFiles = 39,
+    /// <summary>
+    /// A push to a mobile agent that carries settings or a scheduled subtask list rather than one task.
+    /// </summary>
+    Agent = 40,
 }

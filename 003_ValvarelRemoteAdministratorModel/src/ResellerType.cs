@@ -13,5 +13,9 @@ public enum ResellerType
     /// <summary>
     /// Undefined is 0 and adds nothing to the OR.
     /// </summary>
-    Full = Undefined | POS | AuthorizedReseller | Wholesaler | Distributor
+    Full = Undefined | POS | AuthorizedReseller | Wholesaler | Distributor,
+    /// <summary>
+    /// A group kept for another user (a reseller's customer); outside Full.
+    /// </summary>
+    AnotherUser = 16
 }

@@ -9,27 +9,27 @@ namespace Valvarel.RemoteAdministrator.Helpers
             string getCleanUpFlag = string.Empty;
             switch (value)
             {
-                case DatabaseCleanupFlag.Updates:
+                case DatabaseCleanupFlag.UpdatesFromMasterRepository:
                     getCleanUpFlag = culture == "en" ? "Updates" : "Güncellemeler"; break;
                 case DatabaseCleanupFlag.ServerTasks:
                     getCleanUpFlag = culture == "en" ? "ServerTasks" : "Sunucu Görevleri"; break;
                 case DatabaseCleanupFlag.ClientTasks:
                     getCleanUpFlag = culture == "en" ? "Client Tasks" : "İstemci Görevleri"; break;
-                case DatabaseCleanupFlag.FileThreatsReports:
+                case DatabaseCleanupFlag.FileThreats:
                     getCleanUpFlag = culture == "en" ? "File Threats" : "Dosya Tehditleri"; break;
-                case DatabaseCleanupFlag.URLThreatsReports:
+                case DatabaseCleanupFlag.UrlThreats:
                     getCleanUpFlag = culture == "en" ? "URL Threats" : "URL Tehditleri"; break;
                 case DatabaseCleanupFlag.AuditLogs:
                     getCleanUpFlag = culture == "en" ? "Audit Logs" : "Denetim Günlüğü"; break;
                 case DatabaseCleanupFlag.ExceptionLogs:
                     getCleanUpFlag = culture == "en" ? "Exception Logs" : "Hata Raporu"; break;
-                case DatabaseCleanupFlag.CommandLineActions:
+                case DatabaseCleanupFlag.CommandLineLogs:
                     getCleanUpFlag = culture == "en" ? "Command Line Logs" : "Komut Satırı İşlemleri"; break;
-                case DatabaseCleanupFlag.FileIntegrityReports:
+                case DatabaseCleanupFlag.FileIntegrity:
                     getCleanUpFlag = culture == "en" ? "File Integrity" : "Dosya Bütünlüğü"; break;
-                case DatabaseCleanupFlag.InternetActivities:
+                case DatabaseCleanupFlag.InternetActivity:
                     getCleanUpFlag = culture == "en" ? "Internet Activity" : "İnternet Aktiviteleri"; break;
-                case DatabaseCleanupFlag.MediaActivities:
+                case DatabaseCleanupFlag.MediaActivity:
                     getCleanUpFlag = culture == "en" ? "Media Activity" : "Medya Aktiviteleri";
                     break;
             }

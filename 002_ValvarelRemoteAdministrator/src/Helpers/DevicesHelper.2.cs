@@ -1,7 +1,4 @@
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Core.Colors;
-using Valvarel.RemoteAdministrator.Common.Core.Extentions;
-using Valvarel.RemoteAdministrator.Helper.Core;
 using Valvarel.RemoteAdministrator.Installer;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -30,7 +27,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             var agentHost = ValvarelWebHost.GetAgentServiceHostAndPort();
             // Checked once per call. True only when some update server runs on a host other than
             // this web host, the agent service host or the update URL.
-            var checkUpdateServer = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.Update && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl());
+            var checkUpdateServer = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.UpdateServer && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl());
 
             var remoteInstallationGroupDtos = new List<RemoteInstallationGroupDto>();
             var excludedUpdateServerIds = new List<Guid>();
@@ -54,7 +51,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     // The same query runs for each device while checkUpdateServer is true, so the
                     // list is rebuilt each time rather than added to.
-                    excludedUpdateServerIds = await _context.ValvarelServers.Where(x => (x.Type == ValvarelServerType.Update && x.Host == valvarelHost) || x.Host == agentHost || x.Host == ValvarelWebHost.GetUpdateUrl()).Select(x => x.Id).ToListAsync();
+                    excludedUpdateServerIds = await _context.ValvarelServers.Where(x => (x.Type == ValvarelServerType.UpdateServer && x.Host == valvarelHost) || x.Host == agentHost || x.Host == ValvarelWebHost.GetUpdateUrl()).Select(x => x.Id).ToListAsync();
                 }
 
                 var remoteInstallationLdapDto = new RemoteInstallationLdapDto
@@ -104,7 +101,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 // The task row is saved first so that serverTask.Id is set before the delayed job
                 // reads it.
-                var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Continue, ServerTaskType.RemoteInstallation);
+                var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Started, ServerTaskType.Deployment);
                 _context.ServerTasks.Add(serverTask);
                 await _context.SaveChangesAsync();
 
@@ -131,75 +128,6 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
             // False means no device produced an installer entry.
             return false;
-        }
-
-        public static async Task<RemoteInstallationLdapDto> CheckIfParentConnectedToServer(ValvarelDbContext _context, Group group, RemoteInstallationLdapDto remoteInstallationLdapDto)
-        {
-            // Callers may pass a DTO without a list, so one is created before the visited check.
-            if(remoteInstallationLdapDto.RemoteInstallationGroupDtos == null)
-                remoteInstallationLdapDto.RemoteInstallationGroupDtos = new List<RemoteInstallationGroupDto>();
-
-            // A group already in the list returns null. This stops the walk from repeating a
-            // group, including a loop in the parent chain.
-            if (remoteInstallationLdapDto.RemoteInstallationGroupDtos.Any(x => x.Groups.Contains(group.Id)))
-                return null;
-
-            // While a parent exists, the result comes from the parent. This group's own directory
-            // server is read only at the top of the chain or when the parent row is missing.
-            if (group.ParentId.HasValue)
-            {
-                remoteInstallationLdapDto.RemoteInstallationGroupDtos.Add(new RemoteInstallationGroupDto()
-                {
-                    Groups = new List<Guid>() { group.Id }
-                });
-
-                var parent = await _context.Groups.FirstOrDefaultAsync(x => x.Id == group.ParentId.Value);
-                if (parent != null)
-                    return await CheckIfParentConnectedToServer(_context, parent, remoteInstallationLdapDto);
-            }
-
-            if (group.LdapServerId.HasValue)
-            {
-                // The id must point to a server of type LdapServer; a server of any other type
-                // ends the walk with null.
-                var ldapServer = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Id == group.LdapServerId.Value && x.Type == ValvarelServerType.LdapServer);
-
-                if (ldapServer != null)
-                {
-                    remoteInstallationLdapDto.LdapServer = ldapServer;
-                    if (remoteInstallationLdapDto.CheckUpdateServer)
-                    {
-                        var partnerDevices = (from partner in _context.Partners
-                                              join partnerDevice in _context.PartnerDevices
-                                              on partner.Id equals partnerDevice.PartnerId
-                                              join device in _context.Devices
-                                              on partnerDevice.DeviceId equals device.Id
-                                              where partner.ValvarelServerId == null && device.GroupId == @group.Id
-                                              && (partner.Type == PartnerType.DistributionPoint || partner.Type == PartnerType.UpdateServer)
-                                              select partner).ToList();
-
-                        // Rows are grouped by partner id because the joins return one row per
-                        // device. Each partner keeps its latest connection time, and the list is
-                        // sorted newest first.
-                        var activePartners = partnerDevices.GroupBy(x => x.Id, (carGroup, carItems) => new { carGroup, carItems = carItems.ToList() })
-                            .Select(x => new PartnerDto()
-                            {
-                                Partner = x.carItems.FirstOrDefault(),
-                                Id = x.carGroup,
-                                LastConnectionTime = x.carItems.OrderByDescending(x => x.LastServerConnectionTime).First().LastServerConnectionTime
-                            }).OrderByDescending(x => x.LastConnectionTime).ToList();
-
-                        // Partner hosts are compared with the excluded server ids as strings.
-                        var updateServers = activePartners.Where(x => x.Partner.Type == PartnerType.UpdateServer).Where(x => !remoteInstallationLdapDto.ExcludedUpdateServerIds.Any(z => z.ToString() == x.Partner.Host)).ToList();
-                        var distPoints = activePartners.Where(x => x.Partner.Type == PartnerType.DistributionPoint).Where(x => !remoteInstallationLdapDto.ExcludedUpdateServerIds.Any(z => z.ToString() == x.Partner.Host)).ToList();
-
-                    }
-
-                    return remoteInstallationLdapDto;
-                }
-            }
-
-            return null;
         }
         
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Extensions;
 using weltaRel.ExceptionHandler.Models;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 
@@ -48,7 +49,7 @@ public partial class DevicesHelper
                         {
                             foreach (var agent in device.Agents)
                             {
-                                agent.State = AgentState.MarkedForDelete;
+                                agent.State = AgentState.RemovePlanned;
                             }
                             isSaveChanges = true;
                         }
@@ -74,12 +75,12 @@ public partial class DevicesHelper
                     // setting. If there is none, the group owner's setting is used.
                     if (partnerDevice.Group.ResellerType == ResellerType.AnotherUser)
                     {
-                        var reseller = await dbContext.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && x.Role == UserRole.Reseller);
+                        var reseller = await dbContext.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && x.Role == UserRole.Partner);
                         if (reseller != null)
                             userId = reseller.Id;
                     }
-                    // Without a "Settings" entry for that user, the device never expires.
-                    var setting = settingsForPartnerUser.FirstOrDefault(x => x.UserId == userId && x.Key == "Settings");
+                    // Without a settings entry for that user, the device never expires.
+                    var setting = settingsForPartnerUser.FirstOrDefault(x => x.UserId == userId);
                     if (setting != null)
                     {
                         var settingType = Newtonsoft.Json.JsonConvert.DeserializeObject<SettingTypeForPartner>(setting.Value);
@@ -97,7 +98,7 @@ public partial class DevicesHelper
                             {
                                 foreach (var agent in partnerDevice.Agents)
                                 {
-                                    agent.State = AgentState.MarkedForDelete;
+                                    agent.State = AgentState.RemovePlanned;
                                 }
                                 isSaveChanges = true;
                             }

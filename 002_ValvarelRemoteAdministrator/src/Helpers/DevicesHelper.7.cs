@@ -23,20 +23,20 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 // SaveChangesAsync below, so a failure there leaves every table unchanged.
                 context.DevicePolicies.RemoveRange(context.DevicePolicies.Where(x => x.DeviceId == deviceId 
                     && x.CreatedByUserId != default &&
-                 context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != DBEnums.UserRole.ADMIN));
+                 context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != UserRole.Administrator));
 
 
                 context.ScheduledDevices.RemoveRange(context.ScheduledDevices.Where(x => x.DeviceId == deviceId
                     && x.CreatedByUserId != default &&
-                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != DBEnums.UserRole.ADMIN));
+                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != UserRole.Administrator));
 
                 context.DeviceBlackAndWhitelist.RemoveRange(context.DeviceBlackAndWhitelist.Where(x => x.DeviceId == deviceId
                     && x.CreatedByUserId != default &&
-                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != DBEnums.UserRole.ADMIN));
+                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != UserRole.Administrator));
 
                 context.DeviceExcludedItemList.RemoveRange(context.DeviceExcludedItemList.Where(x => x.DeviceId == deviceId
                     && x.CreatedByUserId != default &&
-                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != DBEnums.UserRole.ADMIN));
+                context.Users.FirstOrDefault(u => u.Id == x.CreatedByUserId).Role != UserRole.Administrator));
             }
             await context.SaveChangesAsync();
         }

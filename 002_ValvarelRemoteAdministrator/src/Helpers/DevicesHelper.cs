@@ -38,7 +38,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
             builder.UseCustomContextOptionBuilder(ValvarelWebHost.ConnectionString());
 
             using var db = new ValvarelDbContext(builder.Options, null);
-            var policies = db.Policies.Where(x =>x.Id != Constant.GlobalGroupPolicyDbID && x.Type == (int)PolicyTypes.DevicePolicy && x.GroupId == null).ToList();
+            // A policy's day limit is its "MaxDaysForNoContact" property; policies linked to no group
+            // apply to every device.
+            var policies = db.Policies.Include(x => x.PolicyProperties).Where(x => !x.GroupPolicies.Any() && x.PolicyProperties.Any(y => y.Name == "MaxDaysForNoContact")).ToList();
             if (policies is null)
                 return;
 
@@ -48,12 +50,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 // The cutoff is now minus the policy's day limit. For example, MaxDaysForNoContact
                 // 30 run on the 31st gives a cutoff on the 1st at the same time of day.
-                deleteDate = DateTime.UtcNow.Subtract(new TimeSpan((int)policy.MaxDaysForNoContact,0,0,0));
+                deleteDate = DateTime.UtcNow.Subtract(new TimeSpan(MaxDaysForNoContact(policy),0,0,0));
 
-                // This query has no group filter. A device matches when its last communication is
-                // at or before the cutoff, or when it was never activated, is not flagged deleted
-                // and was recorded at or before the cutoff.
-                var devices = db.Devices.Where(x => x.CommunicationDate <= deleteDate || (x.IsActivated == false && x.IsDeleted == false && x.RecordDate <= deleteDate));
+                // This query has no group filter. A device matches when it was last seen at or
+                // before the cutoff, or when it never connected (LastSeenTime unset) and was
+                // recorded at or before the cutoff.
+                var devices = db.Devices.Where(x => (x.LastSeenTime != DateTime.MinValue && x.LastSeenTime <= deleteDate) || (x.LastSeenTime == DateTime.MinValue && x.CreationTime <= deleteDate));
 
                 foreach(var device in devices)
                 {
@@ -62,22 +64,29 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 }
             }
 
-            policies = db.Policies.Where(x => x.Id != Constant.GlobalGroupPolicyDbID && x.Type == (int)PolicyTypes.DevicePolicy && x.GroupId != null).ToList();
-            if (policies is null)
+            // A policy linked to groups applies to the devices of each of its groups.
+            var groupPolicies = db.GroupPolicies.Include(x => x.Policy).ThenInclude(x => x.PolicyProperties).Where(x => x.Policy.PolicyProperties.Any(y => y.Name == "MaxDaysForNoContact")).ToList();
+            if (groupPolicies is null)
                 return;
 
-            foreach (var policy in policies)
+            foreach (var policy in groupPolicies)
             {
-                deleteDate = DateTime.UtcNow.Subtract(new TimeSpan((int)policy.MaxDaysForNoContact, 0, 0, 0));
+                deleteDate = DateTime.UtcNow.Subtract(new TimeSpan(MaxDaysForNoContact(policy.Policy), 0, 0, 0));
                 // These are device ids, not group ids. The match rule is the same as above,
                 // limited to devices in this policy's group.
-                var groupIds = db.Devices.Where(x => x.GroupId == policy.GroupId && (x.CommunicationDate <= deleteDate || (x.IsActivated == false && x.IsDeleted == false && x.RecordDate <= deleteDate))).Select(x => x.Id);
+                var groupIds = db.Devices.Where(x => x.GroupId == policy.GroupId && ((x.LastSeenTime != DateTime.MinValue && x.LastSeenTime <= deleteDate) || (x.LastSeenTime == DateTime.MinValue && x.CreationTime <= deleteDate))).Select(x => x.Id);
 
                 foreach (var groupId in groupIds)
                 {
                     await RemoveDevice(groupId);
                 }
             }
+        }
+
+        private static int MaxDaysForNoContact(Policy policy)
+        {
+            int.TryParse(policy.PolicyProperties.FirstOrDefault(x => x.Name == "MaxDaysForNoContact")?.Value, out var days);
+            return days;
         }
 
         public static async Task RemoveDevice(Guid deviceId)
@@ -343,12 +352,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Check device via group ids.
             if (groupId is not null)
             {
-                // Null means the caller may not see this group. It differs from an empty query and
-                // has to be checked by callers.
-                if (!await new Groups(dbContext).IsOwnerOrSharedGroup(groupId.Value))
+                // Null means the group does not exist. It differs from an empty query and has to be
+                // checked by callers.
+                if (!await dbContext.Groups.AnyAsync(x => x.Id == groupId.Value))
                     return null;
 
-                var subGroupIds = await new Groups(dbContext).GetAllLinkedGroupIdsAsync(groupId.Value);
+                var subGroupIds = (await GroupHelper.GetChildren(dbContext, groupId.Value)).Select(x => x.Value).ToList();
                 // The filter covers the group and every linked group. Devices with no group never
                 // match.
                 query = query.Where(x => x.GroupId.HasValue && subGroupIds.Contains(x.GroupId.Value));

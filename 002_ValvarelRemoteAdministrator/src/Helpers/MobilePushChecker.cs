@@ -2,6 +2,7 @@ using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Extensions;
+using weltaRel.ExceptionHandler;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
@@ -29,8 +30,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 using var dbContext = new ValvarelDbContext(optionsBuilder.Options);
 
                 var agentSubtasks = (from agentTreeItem in dbContext.AgentSubtasks.Include(x => x.Agent).ThenInclude(x => x.Device)
-                                     where agentTreeItem.Agent.Type == AgentType.MobileDevice
-                                     && (agentTreeItem.State == AgentTaskState.NotDownloaded || agentTreeItem.State == AgentTaskState.WaitingForDownload)
+                                     where (agentTreeItem.Agent.Type == AgentType.AndroidAntivirus || agentTreeItem.Agent.Type == AgentType.iOSMobileSecurity)
+                                     && (agentTreeItem.State == AgentTaskState.Pending || agentTreeItem.State == AgentTaskState.Queued)
                                      select agentTreeItem);
 
                 foreach (var agentTreeItem in agentSubtasks)
@@ -46,7 +47,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         // 10:01:00 on.
                         if (DateTime.UtcNow >= creationDate.AddMinutes(1))
                         {
-                            agentTreeItem.State = AgentTaskState.Cancel_Success;
+                            agentTreeItem.State = AgentTaskState.Cancelled;
                             agentTreeItem.CancelledTime = DateTime.UtcNow;
                             cancelled = true;
                         }

@@ -51,7 +51,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(default), async () =>
                 {
                     await DeleteDeviceOneByOneAsync();
-                }, isRepeating: true);
+                }, scheduleOnce: false);
             }
 
             // Empty Guids are ignored and do not wake the worker.

@@ -35,18 +35,18 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 // Key is compared in camelCase, e.g. "updateServers", matching how the setting
                 // name is serialized.
-                if (keyValuePair.Key == nameof(ComputerEngineSetting.UpdateServers).FirstCharToLower())
+                if (keyValuePair.Key == nameof(SettingAgentMobileDto.UpdateServers).FirstCharToLower())
                 {
                     var propertyEntryDto = JsonConvert.DeserializeObject<PropertyEntryDto>(keyValuePair.Value.ToString());
                     // The update servers value is rebuilt before sending instead of being
                     // forwarded as received.
                     propertyEntryDto.Value = UpdateServerJsonGenerator.JsonGenerator(propertyEntryDto.Value, true);
                     var newValue = new KeyValuePair<string, object>(keyValuePair.Key, propertyEntryDto);
-                    _pushNotificationManager.SendCustomPush(operatingSystem, deviceToken, AgentTaskType.UpdatePolicies, newValue);
+                    _pushNotificationManager.SendCustomPush(operatingSystem, deviceToken, AgentTaskType.Policies, newValue);
                 }
                 else if (keyValuePair.Value != null)
                 {
-                    _pushNotificationManager.SendCustomPush(operatingSystem, deviceToken, AgentTaskType.UpdatePolicies, keyValuePair);
+                    _pushNotificationManager.SendCustomPush(operatingSystem, deviceToken, AgentTaskType.Policies, keyValuePair);
                 }
             }
         }
@@ -67,7 +67,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             nextTaskQuery = nextTaskQuery.Take(1);
             var dispatecherResult = nextTaskQuery.ProjectTo<AgentQueuedSubtaskDto>(_mapper.ConfigurationProvider).ToArray();
             var result = new { Subtasks = dispatecherResult };
-            _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.Ios,
+            _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS,
                 agent.Device.DeviceToken, AgentTaskType.Agent, result);
         }
 
@@ -93,7 +93,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Subtasks of type Agent are never pushed here.
             if (nextSubtaskToReturn.Type != AgentTaskType.Agent)
             {
-                _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.Ios,
+                _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS,
                     agent.Device.DeviceToken, nextSubtaskToReturn.Type, dispatecherResult);
             }
         }
@@ -103,7 +103,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             foreach (var device in devices)
             {
                 // Any platform other than Android is sent as iOS.
-                _pushNotificationManager.SendCustomPush(device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.Ios,
+                _pushNotificationManager.SendCustomPush(device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS,
                     device.DeviceToken, AgentTaskType.Agent, settingEntryDto);
             }
         }

@@ -7,6 +7,7 @@ using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using weltaRel.ExceptionHandler.Models;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -79,7 +80,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     Id = x.Id,
                     ParentId = x.ParentId,
                     Name = x.Name,
-                    IsDynamic = x.Type != GroupType.Static ? GroupEnumeration.Dynamic : GroupEnumeration.Static
+                    IsDynamic = x.Type != GroupType.Normal ? GroupEnumeration.Dynamic : GroupEnumeration.Static
                 }).ToArrayAsync();
                 // Dynamic groups are skipped; only static groups are candidates.
                 groupNodeList = groupNodeList.Where(x => x.IsDynamic == GroupEnumeration.Static).ToArray();
@@ -114,7 +115,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // Hardware filters run in the database; the agent version check below runs in
                     // memory per agent.
                     deviceInGroups = deviceInGroups.Where(x =>
-                        x.PlatformType == PlatformType.Windows
+                        x.PlatformType == DevicePlatform.Windows
                         && x.ProcessorCount >= GeneralVariables.MinProcessorForSuperAgent
                         && x.TotalPhysical >= GeneralVariables.MinMemoryForSuperAgent
                         && x.StorageDisks.Any(y => y.FreeSize >= GeneralVariables.MinSizeForSuperAgent));
@@ -143,7 +144,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     {
                         var taskSetting = new TaskSubmissionDto()
                         {
-                            Type = AgentTaskType.SetAgentAsSuperAgent
+                            Type = AgentTaskType.SuperAgent
                         };
                         // One task per group covers all chosen agents and is attributed to the
                         // user who created the AutomaticSuperAgent setting.
@@ -174,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 var valvarelHost = ValvarelWebHost.GetHostAndPort();
                 var agentHost = ValvarelWebHost.GetAgentServiceHostAndPort();
                 var queryServer = await dbContext.ValvarelServers
-                    .Where(x => x.Type == Common.Enums.ValvarelServerType.On_Premise && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl())
+                    .Where(x => x.Type == ValvarelServerType.UpdateServer && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl())
                     .AsNoTracking().ToListAsync();
                 foreach (var server in queryServer)
                 {

@@ -41,5 +41,15 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// An agent or device seen since then counts as connected.
         /// </summary>
         public static DateTime GetTenMinutesAgo() => DateTime.UtcNow.AddMinutes(-10);
+
+        /// <summary>
+        /// What a Windows device needs before its agent is made a super agent automatically:
+        /// engine version (last part, as GetAgentVersion reads it), processor count, physical
+        /// memory in bytes and free space on one disk in bytes.
+        /// </summary>
+        public const int MinAppVersionForSuperAgent = 250;
+        public const int MinProcessorForSuperAgent = 4;
+        public const long MinMemoryForSuperAgent = 8L * 1024 * 1024 * 1024;
+        public const long MinSizeForSuperAgent = 20L * 1024 * 1024 * 1024;
     }
 }
