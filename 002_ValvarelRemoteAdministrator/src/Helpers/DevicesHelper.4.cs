@@ -1,9 +1,7 @@
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Diagnostics;
-using Valvarel.RemoteAdministrator.Interfaces;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Utils;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Primitives;
@@ -21,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// the query unchanged, and so does an id that matches no group. The result is only
         /// filtered; no devices are added.
         /// </summary>
-        public static async Task<IQueryable<Device>> DevicesWithGroupPropertiesAsync(IQueryable<Device> query, Guid? groupId, DataContext dbContext)
+        public static async Task<IQueryable<Device>> DevicesWithGroupPropertiesAsync(IQueryable<Device> query, Guid? groupId, ValvarelDbContext dbContext)
         {
             if (groupId.HasValue && groupId != Guid.Empty)
             {
