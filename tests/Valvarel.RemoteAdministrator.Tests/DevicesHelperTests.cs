@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Common.Core;
+using Valvarel.RemoteAdministrator.Helpers;
+using Valvarel.RemoteAdministrator.Models;
+using Xunit;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The device rules that the device list and the expiry of unconnected devices rest on, on a fresh
+/// PostgreSQL database migrated with 001.
+/// </summary>
+[Collection("ValvarelWebHost")]
+public class DevicesHelperTests : IDisposable
+{
+    private readonly string _connection = $"Server=127.0.0.1;Port=5432;Database=devices_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+    private readonly ValvarelDbContext _db;
+
+    public DevicesHelperTests()
+    {
+        _db = NewContext();
+        _db.Database.Migrate();
+    }
+
+    public void Dispose()
+    {
+        _db.Database.EnsureDeleted();
+        _db.Dispose();
+    }
+
+    private ValvarelDbContext NewContext() => new(new DbContextOptionsBuilder<ValvarelDbContext>()
+        .UseCustomContextOptionBuilder(_connection, DatabaseType.PostgreSql).Options, null);
+
+    private Group AddGroup(string name, Guid? parentId = null)
+    {
+        var group = new Group { Id = Guid.NewGuid(), Name = name, ParentId = parentId, Description = "", DistinguishedName = "", Parameters = "", Subnet = "" };
+        _db.Groups.Add(group);
+        return group;
+    }
+
+    private Device AddDevice(string name, Guid? groupId, DateTime lastSeen)
+    {
+        var device = new Device { Id = Guid.NewGuid(), Name = name, GroupId = groupId, LastSeenTime = lastSeen };
+        _db.Devices.Add(device);
+        return device;
+    }
+
+    [Fact]
+    public async Task GroupFilterKeepsDevicesOfTheGroupAndItsSubgroupsOnly()
+    {
+        var parent = AddGroup("parent");
+        var child = AddGroup("child", parent.Id);
+        var other = AddGroup("other");
+        var now = DateTime.UtcNow;
+        var inParent = AddDevice("p", parent.Id, now);
+        var inChild = AddDevice("c", child.Id, now);
+        AddDevice("o", other.Id, now);
+        AddDevice("none", null, now);
+        await _db.SaveChangesAsync();
+
+        var query = await DevicesHelper.CheckGroupDevice(_db, _db.Devices, parent.Id);
+        Assert.Equal(new[] { inParent.Id, inChild.Id }.OrderBy(x => x), query.Select(x => x.Id).AsEnumerable().OrderBy(x => x));
+
+        // No group: the query comes back unfiltered; a group that does not exist gives null.
+        Assert.Equal(4, (await DevicesHelper.CheckGroupDevice(_db, _db.Devices, null)).Count());
+        Assert.Null(await DevicesHelper.CheckGroupDevice(_db, _db.Devices, Guid.NewGuid()));
+    }
+
+    [Fact]
+    public async Task DevicesNotSeenForMoreThanTheSettingsDaysAreRemoved()
+    {
+        var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+        File.WriteAllText(path, new JObject
+        {
+            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = _connection },
+            ["Valvarel"] = new JObject { ["DatabaseType"] = 2 }
+        }.ToString());
+        ValvarelWebHost.Init();
+
+        var group = AddGroup("office");
+        var old = AddDevice("old", group.Id, DateTime.UtcNow.AddDays(-40));
+        var recent = AddDevice("recent", group.Id, DateTime.UtcNow.AddDays(-1));
+        _db.Agents.Add(new Agent { Id = Guid.NewGuid(), DeviceId = old.Id });
+        _db.Settings.Add(new Setting { Key = "MaxDayForNotConnectedDevicesToDelete", Value = "30" });
+        await _db.SaveChangesAsync();
+
+        new DevicesHelper().DevicesExpirationDate();
+
+        // The removal runs on the background queue: wait for it.
+        var watch = Stopwatch.StartNew();
+        while (watch.Elapsed < TimeSpan.FromSeconds(30))
+        {
+            using var check = NewContext();
+            if (!await check.Devices.AnyAsync(x => x.Id == old.Id))
+                break;
+            Thread.Sleep(200);
+        }
+
+        using var db = NewContext();
+        Assert.False(await db.Devices.AnyAsync(x => x.Id == old.Id));
+        Assert.False(await db.Agents.AnyAsync(x => x.DeviceId == old.Id));
+        Assert.True(await db.Devices.AnyAsync(x => x.Id == recent.Id));
+    }
+}
