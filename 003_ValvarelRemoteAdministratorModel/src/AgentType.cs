@@ -29,5 +29,7 @@ public enum AgentType
     AndroidSmartTvSecurity = 20,
     Agent = 21,
     LogServer = 22,
-    UpdateServer = 23
+    UpdateServer = 23,
+    MacAgent = 24,
+    ServerAgentTool = 25
 }

@@ -31,5 +31,6 @@ public enum AppTypeFlag
     WindowsFileShredder = 1 << 18,
     AndroidSmartTvSecurity = 1 << 19,
     Agent = 1 << 20,
-    Full = (1 << 21) - 1
+    Full = (1 << 21) - 1,
+    Mac = 1 << 21
 }

@@ -9,5 +9,9 @@ public enum DeploymentCheckerStatus
     NoUpdateFound = 1,
     InstallerNotExist = 2,
     InstallerUpdateFound = 3,
-    DeploymentUpdateFound = 4
+    DeploymentUpdateFound = 4,
+    NoDeploymentNoInstaller = 5,
+    HasInstallerButNoDeployment = 6,
+    HasUpdateDeploymentAndHasUpdateInstaller = 7,
+    NoUpdateDeploymentAndHasUpdateInstaller = 8
 }

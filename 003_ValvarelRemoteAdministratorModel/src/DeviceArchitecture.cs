@@ -15,5 +15,6 @@ public enum DeviceArchitecture
     ArmV6 = 7,
     ArmV7 = 8,
     ArmV8 = 9,
-    AArch64 = 10
+    AArch64 = 10,
+    Arm = 11
 }

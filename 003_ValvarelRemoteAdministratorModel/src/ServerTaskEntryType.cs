@@ -9,4 +9,6 @@ public enum ServerTaskEntryType
     IntType = 1,
     StringType = 2,
     BoolType = 3,
+    JSON = 4,
+    Html = 5,
 }

@@ -23,5 +23,9 @@ public enum ValvarelOperatingSystemFlag
     Linux = 1 << 10,
     Windows11 = 1 << 11,
     MacOS = 1 << 12,
-    Full = (1 << 13) - 1
+    Full = (1 << 13) - 1,
+    Windows = Windows7 | Windows8 | Windows81 | Windows10 | WindowsXP | WindowsVista | Windows11,
+    WindowsServer = 1 << 13,
+    Pardus = 1 << 14,
+    Chromebook = 1 << 15
 }

@@ -10,7 +10,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
     {
         private static readonly List<DownloadInstallerFromCloud> _downloadInstallers = [];
 
-        public static void AddInstaller(Guid serverTaskId, Guid installerId, bool isCancelled, long taskId)
+        public static void AddInstaller(Guid serverTaskId, Guid installerId, bool isCancelled = false, long taskId = 0)
         {
             _downloadInstallers.Add(new DownloadInstallerFromCloud
             {
@@ -25,7 +25,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// The isCancelled argument is not used: cancelled entries are always skipped. An empty
         /// serverTaskId matches any server task.
         /// </summary>
-        public static DownloadInstallerFromCloud? GetInstaller(Guid serverTaskId, Guid installerId, bool isCancelled)
+        public static DownloadInstallerFromCloud? GetInstaller(Guid serverTaskId, Guid installerId, bool isCancelled = false)
         {
             if (serverTaskId == Guid.Empty)
             {

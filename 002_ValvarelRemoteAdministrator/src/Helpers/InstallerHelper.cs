@@ -137,7 +137,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             if ((!isUpdateAvailableInstaller && deployment.Version == nowVersion) ||
                 !isUpdateAvailableDeployment)
             {
-                status = DeploymentCheckerStatus.NoUpdate;
+                status = DeploymentCheckerStatus.NoUpdateFound;
             }
             else if (isUpdateAvailableInstaller)
             {
@@ -178,7 +178,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             catch (Exception e)
             {
-                ExceptionHandler.GetExceptionMessage(e, ExceptionLanguage.tr);
+                ExceptionHandler.GetExceptionMessage(e, ExceptionLanguage.Turkish);
             }
 
             var newDeployment = new Deployment

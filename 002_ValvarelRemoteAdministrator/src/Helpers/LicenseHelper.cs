@@ -4,6 +4,7 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using weltaRel.ExceptionHandler;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 
@@ -45,11 +46,11 @@ public static class LicenseHelper
             // in the catch, returning null.
             var licenseCheckResult = JsonConvert.DeserializeObject<RemoteAdminLicenseResponse>(jsonString);
 
-            // A successful check that carries no status is reported as Normal; an explicit status
+            // A successful check that carries no status is reported as Approved; an explicit status
             // from the service is kept.
-            if (licenseCheckResult != null && (licenseCheckResult.LicenseResult && licenseCheckResult.Status == LicenseStatus.None))
+            if (licenseCheckResult != null && (licenseCheckResult.LicenseResult && licenseCheckResult.Status == LicenseStatus.Undefined))
             {
-                licenseCheckResult.Status = LicenseStatus.Normal;
+                licenseCheckResult.Status = LicenseStatus.Approved;
             }
 
             return licenseCheckResult;
@@ -228,7 +229,7 @@ public static class LicenseHelper
                 license.CloudScanType = cloudscanType;
                 Enum.TryParse(licenseAppType.Value, out AppTypeFlag appType);
                 license.AppType = appType;
-                license.Status = LicenseStatus.Normal;
+                license.Status = LicenseStatus.Approved;
             }
             else
             {
@@ -251,7 +252,7 @@ public static class LicenseHelper
                     license.CloudScanType = cloudscanType;
                     Enum.TryParse(licenseAppType.Value, out AppTypeFlag appType);
                     license.AppType = appType;
-                    license.Status = LicenseStatus.Normal;
+                    license.Status = LicenseStatus.Approved;
                 }
                 else
                 {
@@ -260,7 +261,7 @@ public static class LicenseHelper
                     license = _mapper.Map<License>(licenseResult);
                     license.UserCount = licenseResult.TotalLicenseCount;
                     license.AvailableLicenseCount = license.UserCount - license.UsedLicenseCount;
-                    license.Status = licenseResult.LicenseResult ? LicenseStatus.Normal : LicenseStatus.None;
+                    license.Status = licenseResult.LicenseResult ? LicenseStatus.Approved : LicenseStatus.Undefined;
                 }
             }
 

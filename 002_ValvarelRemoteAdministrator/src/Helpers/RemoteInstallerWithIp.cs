@@ -33,7 +33,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(5), () =>
                     {
                             LansaRaInstaller.BeginInstallationWithIp(iip);
-                    }, isRepeating: true);
+                    }, scheduleOnce: false);
                     // Marking a process active here is what blocks further dequeues until
                     // SetProcess(false).
                     SetProcess(processValue: true);

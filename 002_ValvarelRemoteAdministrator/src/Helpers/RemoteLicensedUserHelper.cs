@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Diagnostics;
-using weltaRel.ExceptionHandler.Models;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 using ExceptionHandler = weltaRel.ExceptionHandler.ExceptionHandler;
 
 namespace Valvarel.RemoteAdministrator.Helpers

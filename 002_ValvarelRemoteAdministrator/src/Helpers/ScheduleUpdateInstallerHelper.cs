@@ -41,7 +41,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             // Remembered so that Done can ignore completions that belong to an
                             // earlier job.
                             _isIdInProgress = scheduleUpdateInstaller.InstallerDto.Id;
-                            if (scheduleUpdateInstaller.Deployment != null && scheduleUpdateInstaller.DeploymentCheckerStatus != DeploymentCheckerStatus.None)
+                            if (scheduleUpdateInstaller.Deployment != null && scheduleUpdateInstaller.DeploymentCheckerStatus != DeploymentCheckerStatus.Undefined)
                             {
                                 await InstallerHelper.CreateNewDeployment(scheduleUpdateInstaller);
                             }

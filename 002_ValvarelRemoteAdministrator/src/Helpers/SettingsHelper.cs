@@ -15,6 +15,8 @@ using ExceptionLanguage = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 
+using Installer = Valvarel.RemoteAdministrator.Models.Installer;
+
 public class SettingsHelper
 {
     public async Task<List<License>> ManageRemoteLicense(ValvarelDbContext dbContext, License currentLicense = null)
@@ -70,13 +72,13 @@ public class SettingsHelper
                     {
                         if (!licenseResult.LicenseResult)
                         {
-                            license.Status = LicenseStatus.NotValid;
+                            license.Status = LicenseStatus.Canceled;
                         }
                         else
                         {
                             license.ModifyLicenseWithRemoteLicense(licenseResult);
 
-                            license.Status = LicenseStatus.Valid;
+                            license.Status = LicenseStatus.Approved;
                         }
 
                         if (licenseResult.AppType.HasFlag(AppTypeFlag.Mac) && !listOfFlags.Contains(AgentType.MacAgent))
@@ -145,7 +147,7 @@ public class SettingsHelper
     {
         // DbSet.Any runs against the database, so rows added earlier in this call and not yet
         // saved are not seen by later checks.
-        if (!dbContext.Installers.Any(x => x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.Mac
+        if (!dbContext.Installers.Any(x => x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.MacOS
                                            && x.AgentType == AgentType.MacAgent))
         {
             // Two Mac agent rows, English and Turkish, both Arm64.
@@ -153,8 +155,8 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.MacAgent,
-                    Architecture = DeviceArchitecture.Arm64,
-                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Mac,
+                    Architecture = DeviceArchitecture.AArch64,
+                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.MacOS,
                     Language = Language.English,
                     LicenseId = licenseId
                 });
@@ -163,22 +165,22 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.MacAgent,
-                    Architecture = DeviceArchitecture.Arm64,
-                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Mac,
+                    Architecture = DeviceArchitecture.AArch64,
+                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.MacOS,
                     Language = Language.Turkish,
                     LicenseId = licenseId
                 });
         }
 
-        if (!dbContext.Installers.Any(x => x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.Mac
+        if (!dbContext.Installers.Any(x => x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.MacOS
                                            && x.AgentType == AgentType.ServerAgentTool))
         {
             if (agentTypes.Any(x => x == AgentType.ServerAgentTool))
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
-                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Mac,
+                    Architecture = DeviceArchitecture.AArch64,
+                    ValvarelOperatingSystem = ValvarelOperatingSystemFlag.MacOS,
                     Language = Language.Turkish,
                     LicenseId = licenseId
                 });
@@ -192,7 +194,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows,
                     Language = Language.Turkish,
                     LicenseId = licenseId
@@ -201,7 +203,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows,
                     Language = Language.English,
                     LicenseId = licenseId
@@ -239,7 +241,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = (ValvarelOperatingSystemFlag.WindowsServer
                                             | ValvarelOperatingSystemFlag.Ubuntu
                                             | ValvarelOperatingSystemFlag.Linux
@@ -251,7 +253,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = (ValvarelOperatingSystemFlag.WindowsServer
                                             | ValvarelOperatingSystemFlag.Ubuntu
                                             | ValvarelOperatingSystemFlag.Linux
@@ -299,7 +301,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = AgentType.ServerAgentTool,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Chromebook,
                     Language = Language.Turkish,
                     LicenseId = licenseId
@@ -326,7 +328,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = agentType,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows,
                     Language = Language.Turkish,
                     LicenseId = licenseId
@@ -343,7 +345,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = agentType,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows,
                     Language = Language.English,
                     LicenseId = licenseId
@@ -366,7 +368,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = agentType,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = (ValvarelOperatingSystemFlag.WindowsServer | ValvarelOperatingSystemFlag.Ubuntu | ValvarelOperatingSystemFlag.Linux | ValvarelOperatingSystemFlag.Pardus),
                     Language = Language.Turkish,
                     LicenseId = licenseId
@@ -382,7 +384,7 @@ public class SettingsHelper
                 dbContext.Installers.Add(new Installer
                 {
                     AgentType = agentType,
-                    Architecture = DeviceArchitecture.Arm64,
+                    Architecture = DeviceArchitecture.AArch64,
                     ValvarelOperatingSystem = (ValvarelOperatingSystemFlag.WindowsServer | ValvarelOperatingSystemFlag.Ubuntu | ValvarelOperatingSystemFlag.Linux | ValvarelOperatingSystemFlag.Pardus),
                     Language = Language.English,
                     LicenseId = licenseId
@@ -438,7 +440,7 @@ public class SettingsHelper
         if (!hasOtherLicense)
         {
             var installersAgentTool = installers.Where(x =>
-                x.AgentType == AgentType.AgentTool);
+                x.AgentType == AgentType.ServerAgentTool);
             if (installersAgentTool.Any())
             {
                 foreach (var installer in installersAgentTool)

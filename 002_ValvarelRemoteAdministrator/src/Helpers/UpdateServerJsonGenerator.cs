@@ -63,7 +63,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     if (success)
                     {
                         // One query per id; result order follows the order of the input ids.
-                        var us = dbContext.ValvarelServers.FirstOrDefault(x => x.Id == updateServerIdGuid && x.Type == ServerType.UpdateServer);
+                        var us = dbContext.ValvarelServers.FirstOrDefault(x => x.Id == updateServerIdGuid && x.Type == ValvarelServerType.UpdateServer);
                         if (us != null)
                         {
                             policyUpdateServerDto.UpdateServers.Add(new UpdateServerAddress()

@@ -143,12 +143,12 @@ namespace Valvarel.RemoteAdministrator.Installer
                 if(serverTask is null)
                 {
                     serverTask = ServerTaskHelper.CreateServerTask("Remote Installation",
-                        ServerTaskStatus.Build, ServerTaskType.Common);
+                        ServerTaskStatus.Started, ServerTaskType.Common);
                     dbContext.ServerTasks.Add(serverTask);
                 }
-                // The task is saved as Build before any work starts. At the end, Build is read as
-                // "nothing set it to Failed" and becomes Success.
-                serverTask.Status = ServerTaskStatus.Build;
+                // The task is saved as Started before any work starts. At the end, Started is read as
+                // "nothing set it to Failed" and becomes Finished.
+                serverTask.Status = ServerTaskStatus.Started;
                 dbContext.SaveChanges();
 
                 var exceptions = new List<string>();
@@ -158,7 +158,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                 {
                     foreach (var lansaraInstallerDto in lansaraInstallerDtos)
                     {
-                        var valvarelOperatingSystem = lansaraInstallerDto.Device.PlatformType.GetOperatingSystem(lansaraInstallerDto.Device.PlatformVersion);
+                        var valvarelOperatingSystem = PlatformInfo.GetOperatingSystem(lansaraInstallerDto.Device.PlatformType, lansaraInstallerDto.Device.PlatformVersion);
 
                         var groupDistinguishedName = lansaraInstallerDto.Device.Group?.DistinguishedName ?? string.Empty;
                         var domainName = groupDistinguishedName.GetDomainNameFromDistinGuishedName();
@@ -205,19 +205,19 @@ namespace Valvarel.RemoteAdministrator.Installer
                             continue;
                         }
 
-                        // Any non-Linux-server system maps to Win10RS5Up. HasFlag then matches
+                        // Any non-Linux-server system maps to Windows10. HasFlag then matches
                         // every installer whose flags include that bit, for example a combined
-                        // Win10RS5Up|Win81|Win7 entry.
-                        var valvarelOperatingSystemFlag = valvarelOperatingSystem == ValvarelOperatingSystem.LinuxServer
+                        // Windows10|Windows81|Windows7 entry.
+                        var valvarelOperatingSystemFlag = valvarelOperatingSystem == ValvarelOperatingSystem.Linux
                             ? ValvarelOperatingSystemFlag.Linux
-                            : ValvarelOperatingSystemFlag.Win10RS5Up;
+                            : ValvarelOperatingSystemFlag.Windows10;
 
                         var savedInstaller = dbContext.Installers.FirstOrDefault(x => (int)x.AgentType == (int)lansaraInstallerDto.AgentType
                                                    && x.ValvarelOperatingSystem.HasFlag((Enum)valvarelOperatingSystemFlag) &&
                                                    (int)x.Architecture == (int)tempDeviceInfo.Architecture
                                                    && (int)x.Language == (int)lansaraInstallerDto.Language
                             );
-                        var installerFileName = savedInstaller != null ? savedInstaller.GetInstallerFileName() : string.Empty;
+                        var installerFileName = savedInstaller != null ? InstallerModelHelper.GetInstallerFileName(savedInstaller, false) : string.Empty;
                         // An installer row whose Version is empty counts as missing. Version is
                         // cleared while a download is in progress, so a half-downloaded installer
                         // is never pushed.
@@ -255,7 +255,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                         File.Copy(Path.Combine(_storageDirectory, "" + savedInstaller.Id), msiPackageStoragePath, true);
                         var batFileName = "LansaRaInstallerProcess.bat";
                         var batFilePath = Path.Combine(_storageDirectory, batFileName);
-                        var exeFileName = tempDeviceInfo.Architecture == DeviceArchitecture.X32
+                        var exeFileName = tempDeviceInfo.Architecture == DeviceArchitecture.X86
                             ? "LansaRaPushInstaller_x86.exe"
                             : "LansaRaPushInstaller_x64.exe";
                         // This batch file runs on the remote machine from %WINDIR%\Temp\valvarel.
@@ -443,9 +443,9 @@ namespace Valvarel.RemoteAdministrator.Installer
                     serverTask.Status = ServerTaskStatus.Failed;
                 }
 
-                // Build means no step recorded a failure, so the task becomes Success.
-                serverTask.Status = serverTask.Status == ServerTaskStatus.Build 
-                    ? ServerTaskStatus.Success : serverTask.Status;
+                // Started means no step recorded a failure, so the task becomes Finished.
+                serverTask.Status = serverTask.Status == ServerTaskStatus.Started 
+                    ? ServerTaskStatus.Finished : serverTask.Status;
 
                 if (exceptions.Any() || warnings.Any())
                 {
@@ -456,7 +456,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                     // message list.
                     if (warnings.Count() > 0)
                     {
-                        serverTask.Status = ServerTaskStatus.Success;
+                        serverTask.Status = ServerTaskStatus.Finished;
                         messages = exceptions.Concat(warnings).ToList();
                         serverTask.SuccessMessage = JsonConvert.SerializeObject(messages);
                         serverTask.ErrorMessage = "";
@@ -490,10 +490,10 @@ namespace Valvarel.RemoteAdministrator.Installer
                 {
                     var exceptions = new List<string>();
 
-                    var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Build, ServerTaskType.Common);
+                    var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Started, ServerTaskType.Common);
                     serverTask.CreatedByUserId = userId;
                     dbContext.ServerTasks.Add(serverTask);
-                    serverTask.Status = ServerTaskStatus.Build;
+                    serverTask.Status = ServerTaskStatus.Started;
                     await dbContext.SaveChangesAsync();
 
                     using (var httpClient = new HttpClient())
@@ -561,11 +561,11 @@ namespace Valvarel.RemoteAdministrator.Installer
                     var savedServerTask = dbContext.ServerTasks.FirstOrDefault(x => x.Id == ipInstallationProperty.TaskIdOfProperty);
                     if (savedServerTask is null)
                     {
-                        savedServerTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Build, ServerTaskType.Common, null);
+                        savedServerTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Started, ServerTaskType.Common, null);
                         dbContext.ServerTasks.Add(savedServerTask);
                     }
 
-                    savedServerTask.Status = ServerTaskStatus.Build;
+                    savedServerTask.Status = ServerTaskStatus.Started;
                     dbContext.SaveChanges();
 
                     var errorMessage = string.Empty;
@@ -600,13 +600,13 @@ namespace Valvarel.RemoteAdministrator.Installer
                         {
                             var valvarelOperatingSystemFlag = ipInstallationProperty.OperatingSystem.GetValvarelOperatingSystemFlag();
                             // Every architecture other than x86 maps to X64.
-                            var architecture = ipInstallationProperty.Architecture == ArchitectureFlag.x86 ? DeviceArchitecture.X32 : DeviceArchitecture.X64;
+                            var architecture = ipInstallationProperty.Architecture == ArchitectureFlag.X86 ? DeviceArchitecture.X86 : DeviceArchitecture.Amd64;
                             var savedInstaller = dbContext.Installers.FirstOrDefault(x => x.AgentType == (AgentType)ipInstallationProperty.Edition
                                                       && x.ValvarelOperatingSystem.HasFlag((Enum)valvarelOperatingSystemFlag)
                                                       && (int)x.Architecture == (int)architecture
                                                       && (int)x.Language == (int)ipInstallationProperty.Language
                                );
-                            var installerFileName = savedInstaller != null ? savedInstaller.GetInstallerFileName() : string.Empty;
+                            var installerFileName = savedInstaller != null ? InstallerModelHelper.GetInstallerFileName(savedInstaller, false) : string.Empty;
 
                             if (savedInstaller is null || string.IsNullOrEmpty(savedInstaller.Version))
                             {
@@ -636,7 +636,7 @@ namespace Valvarel.RemoteAdministrator.Installer
 
                                 var batFileName = "LansaRaInstallerProcess.bat";
                                 var batFilePath = Path.Combine(_storageDirectory, batFileName);
-                                var exeFileName = architecture == DeviceArchitecture.X32
+                                var exeFileName = architecture == DeviceArchitecture.X86
                                     ? "LansaRaPushInstaller_x86.exe"
                                     : "LansaRaPushInstaller_x64.exe";
 
@@ -815,7 +815,7 @@ namespace Valvarel.RemoteAdministrator.Installer
 
                             savedServerTask.SuccessMessage = JsonConvert.SerializeObject(warnMessage);
                             savedServerTask.ErrorMessage = "";
-                            savedServerTask.Status = ServerTaskStatus.Success;
+                            savedServerTask.Status = ServerTaskStatus.Finished;
 
                             dbContext.ServerTaskEntries.Add(serverTaskEntry);
                         }
@@ -925,9 +925,9 @@ namespace Valvarel.RemoteAdministrator.Installer
                         var deployment = await dbContext.Deployments.FirstOrDefaultAsync(x => x.Id == deploymentId);
                         if (deployment != null)
                         {
-                            // Zipping is saved before the work starts, so a crash leaves
-                            // deployments in Zipping and not Completed.
-                            deployment.Status = DeploymentStatus.Zipping;
+                            // Started is saved before the work starts, so a crash leaves
+                            // deployments in Started and not Finished.
+                            deployment.Status = DeploymentStatus.Started;
                             await dbContext.SaveChangesAsync();
 
                             var installer = await dbContext.Installers.FirstOrDefaultAsync(x => 
@@ -937,23 +937,23 @@ namespace Valvarel.RemoteAdministrator.Installer
                                 && (int)x.Language == (int)deployment.Language);
 
                             // An exact flag match is tried first. If it fails, the fallback tries
-                            // the other of Win10RS5Up alone and the combined
-                            // Win10RS5Up|Win81|Win7, so each form falls back to the other.
+                            // the other of Windows10 alone and the combined
+                            // Windows10|Windows81|Windows7, so each form falls back to the other.
                             if (installer == null &&
-                                deployment.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.Win10RS5Up)
+                                deployment.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.Windows10)
                             {
-                                var operatingSystemFlag = ValvarelOperatingSystemFlag.Win10RS5Up
-                                                          |  ValvarelOperatingSystemFlag.Win81 | ValvarelOperatingSystemFlag.Win7;
+                                var operatingSystemFlag = ValvarelOperatingSystemFlag.Windows10
+                                                          |  ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows7;
                                 installer = await dbContext.Installers.FirstOrDefaultAsync(x =>
                                     (int)x.AgentType == (int)deployment.AgentType &&
                                     (int)x.Architecture == (int)deployment.Architecture &&
                                     (int)x.ValvarelOperatingSystem == (int)operatingSystemFlag &&
                                     (int)x.Language == (int)deployment.Language);
                             }
-                            else if(installer == null && deployment.ValvarelOperatingSystem == (ValvarelOperatingSystemFlag.Win10RS5Up
-                                         |  ValvarelOperatingSystemFlag.Win81 | ValvarelOperatingSystemFlag.Win7))
+                            else if(installer == null && deployment.ValvarelOperatingSystem == (ValvarelOperatingSystemFlag.Windows10
+                                         |  ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows7))
                             {
-                                var operatingSystemFlag = ValvarelOperatingSystemFlag.Win10RS5Up;
+                                var operatingSystemFlag = ValvarelOperatingSystemFlag.Windows10;
                                 installer = await dbContext.Installers.FirstOrDefaultAsync(x =>
                                     (int)x.AgentType == (int)deployment.AgentType &&
                                     (int)x.Architecture == (int)deployment.Architecture &&
@@ -994,7 +994,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                             }
 
                             deployment.Version = installer.Version;
-                            var installerFileName = installer.GetInstallerFileName();
+                            var installerFileName = InstallerModelHelper.GetInstallerFileName(installer, false);
                             var msiPackageName = installerFileName + ".msi";
 
                             if (CertificatesHelper.IsHttpsEnable() && createInstallerDto.Host.StartsWith("http://"))
@@ -1070,7 +1070,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                                 // File.Move throws and the deployment is marked Failed.
                                 File.Move(Path.Combine(extractPath, deployment.Id.ToString()), Path.Combine(offlineInstallerPath, deployment.Id.ToString()));
                                 Directory.Delete(extractPath, true);
-                                deployment.Status = DeploymentStatus.Completed;
+                                deployment.Status = DeploymentStatus.Finished;
                                 await dbContext.SaveChangesAsync();
                             }
                             catch (Exception exception)
@@ -1095,32 +1095,32 @@ namespace Valvarel.RemoteAdministrator.Installer
         }
         /// <summary>
         /// Maps a numeric platform code to an OS and architecture. Any code other than 1 to 4
-        /// leaves NotSet and normally matches nothing. Codes 3 and 4 map to the same values.
+        /// leaves Undefined and normally matches nothing. Codes 3 and 4 map to the same values.
         /// </summary>
         private async Task<Valvarel.RemoteAdministrator.Models.Installer> FindInstaller(ValvarelDbContext dbContext, int platform, string edition, string language)
         {
             AgentType agentType = Enum.Parse<AgentType>(edition);
             // Any language other than "en" maps to Turkish.
             var languageEnum = language == "en" ? Language.English : Language.Turkish;
-            DeviceArchitecture architecture = DeviceArchitecture.NotSet;
-            ValvarelOperatingSystemFlag valvarelOperatingSystem = ValvarelOperatingSystemFlag.NotSet;
+            DeviceArchitecture architecture = DeviceArchitecture.Undefined;
+            ValvarelOperatingSystemFlag valvarelOperatingSystem = ValvarelOperatingSystemFlag.Undefined;
             switch (platform)
             {
                 case 1:
                     valvarelOperatingSystem = ValvarelOperatingSystemFlag.Linux;
-                    architecture = DeviceArchitecture.X64;
+                    architecture = DeviceArchitecture.Amd64;
                     break;
                 case 2:
                     valvarelOperatingSystem = ValvarelOperatingSystemFlag.Linux;
-                    architecture = DeviceArchitecture.X32;
+                    architecture = DeviceArchitecture.X86;
                     break;
                 case 3:
-                    valvarelOperatingSystem = ValvarelOperatingSystemFlag.Win10RS5Up;
-                    architecture = DeviceArchitecture.X64;
+                    valvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows10;
+                    architecture = DeviceArchitecture.Amd64;
                     break;
                 case 4:
-                    valvarelOperatingSystem = ValvarelOperatingSystemFlag.Win10RS5Up;
-                    architecture = DeviceArchitecture.X64;
+                    valvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows10;
+                    architecture = DeviceArchitecture.Amd64;
                     break;
             }
 
@@ -1192,7 +1192,7 @@ namespace Valvarel.RemoteAdministrator.Installer
             if (serverTask is null)
             {
                 var eventName = savedInstaller.AgentType == AgentType.UpdateServer ? "Update Server Installer Download" : "Installer Download";
-                serverTask = ServerTaskHelper.CreateServerTask(eventName, ServerTaskStatus.Build, ServerTaskType.Common, string.Empty, userId);
+                serverTask = ServerTaskHelper.CreateServerTask(eventName, ServerTaskStatus.Started, ServerTaskType.Common, string.Empty, userId);
 
                 // The entry links the task to the installer Id so the UI can relate progress to
                 // the installer.
@@ -1208,7 +1208,7 @@ namespace Valvarel.RemoteAdministrator.Installer
 
             if (savedInstaller.AgentType == AgentType.UpdateServer)
             {
-                if (savedInstaller.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.LinuxServer)
+                if (savedInstaller.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.Linux)
                 {
                     fileName = "setups/csc_linux_update_server_installer_bundle";
                 }
@@ -1219,7 +1219,7 @@ namespace Valvarel.RemoteAdministrator.Installer
             }
             else
             {
-                fileName = savedInstaller.GetInstallerFileName();
+                fileName = InstallerModelHelper.GetInstallerFileName(savedInstaller, false);
             }
             fileName += ".zip";
 
@@ -1331,7 +1331,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                                         savedInstaller.DotnetVersion = installer.AgentType == AgentType.UpdateServer
                                             ? installer.DotnetVersion
                                             : string.Empty;
-                                        serverTask.Status = ServerTaskStatus.Success;
+                                        serverTask.Status = ServerTaskStatus.Finished;
                                         await _hub.Clients.All.SendAsync("onDownloadProgressData", new { Id = savedInstaller.Id, Version = installer.Version });
                                         await dbContext.SaveChangesAsync();
                                     }

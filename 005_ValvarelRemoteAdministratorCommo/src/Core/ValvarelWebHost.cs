@@ -634,4 +634,13 @@ public static class ValvarelWebHost
             }
         }
     }
+
+    /// <summary>
+    /// The passphrase that stored server passwords (ValvarelServer.Password) are encrypted with, so
+    /// the installer decrypts them with the same one.
+    /// </summary>
+    public static string PassKey()
+    {
+        return "ENCRYPTION_KEY_PLACEHOLDER";
+    }
 }

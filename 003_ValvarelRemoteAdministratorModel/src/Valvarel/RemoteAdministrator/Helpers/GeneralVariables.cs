@@ -41,5 +41,10 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// An agent or device seen since then counts as connected.
         /// </summary>
         public static DateTime GetTenMinutesAgo() => DateTime.UtcNow.AddMinutes(-10);
+
+        /// <summary>
+        /// Page size for batched reads.
+        /// </summary>
+        public const int AHundred = 100;
     }
 }
