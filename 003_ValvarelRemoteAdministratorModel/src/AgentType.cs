@@ -30,5 +30,7 @@ public enum AgentType
     Agent = 21,
     LogServer = 22,
     UpdateServer = 23,
-    Windows = 24
+    Windows = 24,
+    MacAgent = 25,
+    ServerAgentTool = 26
 }

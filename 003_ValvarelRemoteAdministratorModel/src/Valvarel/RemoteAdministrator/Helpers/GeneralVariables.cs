@@ -51,5 +51,10 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public const int MinProcessorForSuperAgent = 4;
         public const long MinMemoryForSuperAgent = 8L * 1024 * 1024 * 1024;
         public const long MinSizeForSuperAgent = 20L * 1024 * 1024 * 1024;
+
+        /// <summary>
+        /// Page size for batched reads.
+        /// </summary>
+        public const int AHundred = 100;
     }
 }
