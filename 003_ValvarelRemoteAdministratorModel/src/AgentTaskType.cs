@@ -46,4 +46,7 @@ public enum AgentTaskType
     Rollback = 37,
     InstallEndpoint = 38,
     DownloadQuarantineFiles = 39,
+    LinuxIp = 40,
+    RunScript = 41,
+    ProductActivation = 42,
 }

@@ -24,4 +24,24 @@ public static class AuditLogExtensions
         context.AuditLogs.Add(auditLog);
         await context.SaveChangesAsync();
     }
+
+    /// <summary>
+    /// The same as CreateAuditLogAsync, for callers that are not async.
+    /// </summary>
+    public static void CreateAuditLog(this ValvarelDbContext context, AuditLog auditLog, User performedOnUser = null, string apiKey = null)
+    {
+        if (performedOnUser != null)
+        {
+            auditLog.UserId = performedOnUser.Id;
+            auditLog.UserName = performedOnUser.Name;
+            auditLog.Role = performedOnUser.Role;
+        }
+        else if (!string.IsNullOrEmpty(apiKey) && string.IsNullOrEmpty(auditLog.UserName))
+        {
+            auditLog.UserName = "API";
+        }
+
+        context.AuditLogs.Add(auditLog);
+        context.SaveChanges();
+    }
 }

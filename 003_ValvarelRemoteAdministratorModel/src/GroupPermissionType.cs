@@ -7,5 +7,6 @@ public enum GroupPermissionType
 {
     Undefined = 0,
     GroupTask = 1,
-    GroupProcess = 2
+    GroupProcess = 2,
+    Allow = 3
 }

@@ -13,4 +13,10 @@ public enum ItemListType
     UrlWhitelist = 4,
     WindowsProcessBlacklist = 5,
     LinuxProcessBlacklist = 6,
+    ExternalMediaWhitelist = 7,
+    ExternalMediaBlacklist = 8,
+    MediaTypes = 9,
+    MimeTypes = 10,
+    CertificateWhitelist = 11,
+    Firewall = 12,
 }

@@ -128,4 +128,6 @@ public enum PageId : long
                   Firewall | LDAPServer | UpdateServers | ExternalMediaPermission |
                   WindowsProcessBlacklist | LinuxProcessBlacklist | Licenses | ExternalMediaBlackList | ExternalMediaLog | MimeTypes | 
                   MediaTypes | ExcludedExtensions | ExcludedPaths | ExcludedWindowsProcesses | ExcludedLinuxProcesses | IoCList,
+
+    ScanPaths = 1L << 45,
 }

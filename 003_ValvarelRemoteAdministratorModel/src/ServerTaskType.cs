@@ -18,5 +18,9 @@ namespace Valvarel.RemoteAdministrator.Models
         SystemBackup = 9,
         SystemRestore = 10,
         LDAPGroupSync = 11,
+        CleanDeviceLogs = 12,
+        CleanRemovableDiskEventLogs = 13,
+        UpdateScanPaths = 14,
+        TransferResellerWindowsLogs = 15,
     }
 }

@@ -17,7 +17,7 @@ namespace Valvarel.RemoteAdministrator.Data
             return Int64.TryParse(value, out var result) ? result : (Int64?) null;
         }
 
-        public static Guid? ParseGuid(String value)
+        public static Guid? ParseGuid(this String value)
         {
             return Guid.TryParse(value, out var result) ? result : (Guid?) null;
         }

@@ -8,6 +8,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {

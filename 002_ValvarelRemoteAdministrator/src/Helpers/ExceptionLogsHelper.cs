@@ -33,7 +33,7 @@ public class ExceptionLogsHelper {
             }
 
             // Saved before the export starts, so Processing is visible while the batches run.
-            serverTask.Status = ServerTaskStatus.Processing;
+            serverTask.Status = ServerTaskStatus.Started;
 
             await dbContext.SaveChangesAsync();
 
@@ -86,7 +86,7 @@ public class ExceptionLogsHelper {
 
             // The name gains ".zip" to match the archive file created from folderPath.
             serverTask.Name += ".zip";
-            serverTask.Status = ServerTaskStatus.Completed;
+            serverTask.Status = ServerTaskStatus.Finished;
 
             await dbContext.SaveChangesAsync();
         }

@@ -37,7 +37,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 case "eventType":
                     // The event type is dropped unless TimeType is already EventType when this key
                     // is reached.
-                    if(prop.TimeType == TimeType.EventType)
+                    if(prop.TimeType == TimeType.VirusAttackDetection)
                         prop.EventType = (ScheduledEventType)Enum.ToObject(typeof(ScheduledEventType), int.Parse(propertyValue.Value.ToString()));
                     break;
                 case "startDate":
@@ -89,9 +89,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     break;
                 case "hour":
                 {
-                    // A HourAndMinute hour is stored exactly as sent. Any other time type treats
+                    // An Hour-type hour is stored exactly as sent. Any other time type treats
                     // the hour as server-local and keeps only the UTC hour.
-                    if (prop.TimeType == TimeType.HourAndMinute)
+                    if (prop.TimeType == TimeType.Hour)
                     {
                         prop.Hour = int.Parse(propertyValue.Value.ToString());
                     }
@@ -106,7 +106,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     break;
                 }
                 case "day":
-                    if (prop.TimeType == TimeType.Monthly)
+                    if (prop.TimeType == TimeType.Month)
                         prop.Day = int.Parse(propertyValue.Value.ToString());
                     break;
                 case "isEnd":
@@ -364,47 +364,47 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             var now = DateTime.UtcNow;
             // Only the first property row decides the status. A task with no properties returns
-            // Continue.
+            // Undefined.
             var equal = scheduledTask.ScheduledTaskProperties.FirstOrDefault();
             if (equal != null)
             {
-                // An AfterMinute task counts as started once its date and stored hour and minute
+                // An Hour task counts as started once its date and stored hour and minute
                 // are behind the current UTC time. Any other type counts as started from its start
                 // date, compared by date only.
-                if ((equal.TimeType == TimeType.AfterMinute && equal.StartDate.Date < now.Date) ||
-                    (equal.TimeType == TimeType.AfterMinute && equal.StartDate.Date == now.Date &&
+                if ((equal.TimeType == TimeType.Hour && equal.StartDate.Date < now.Date) ||
+                    (equal.TimeType == TimeType.Hour && equal.StartDate.Date == now.Date &&
                      (equal.Hour < now.Hour || (equal.Hour == now.Hour && equal.Minute < now.Minute))) ||
-                    (equal.TimeType != TimeType.AfterMinute && equal.StartDate.Date <= now.Date))
+                    (equal.TimeType != TimeType.Hour && equal.StartDate.Date <= now.Date))
                 {
                     // A started task stays Active only while its EndDate is set and not yet
-                    // passed. AfterMinute tasks, and tasks with no EndDate, always fall through to
-                    // Overdue.
-                    if (equal.TimeType != TimeType.AfterMinute && (equal.EndDate != null && equal.EndDate >= now))
+                    // passed. Hour tasks, and tasks with no EndDate, always fall through to
+                    // Expired.
+                    if (equal.TimeType != TimeType.Hour && (equal.EndDate != null && equal.EndDate >= now))
                     {
                         // Report tasks need no targets. Other task types need at least one device
-                        // or group, or they report StillDeviceRemains.
+                        // or group, or they report NoAssign.
                         return scheduledTask.IsActive
-                            ? (equal.TaskType == AgentTaskType.Report ||
+                            ? (equal.ServerTaskType == ServerTaskType.Report ||
                                scheduledTask.ScheduledDevices.Count != 0 ||
                                scheduledTask.ScheduledGroups.Count != 0
                                 ? ScheduledTaskStatus.Active
-                                : ScheduledTaskStatus.StillDeviceRemains)
-                            : ScheduledTaskStatus.Closed;
+                                : ScheduledTaskStatus.NoAssign)
+                            : ScheduledTaskStatus.Passive;
                     }
 
-                    return ScheduledTaskStatus.Overdue;
+                    return ScheduledTaskStatus.Expired;
                 }
 
                 if(scheduledTask.IsActive)
                 {
-                    // A task that has not started and is inactive is Closed. If it is active, it
-                    // is Running for every time type except AfterMinute, which reports Active.
-                    return equal.TaskType != AgentTaskType.Report && scheduledTask.ScheduledDevices.Count == 0 && scheduledTask.ScheduledGroups.Count == 0 ? ScheduledTaskStatus.StillDeviceRemains : equal.TimeType != TimeType.AfterMinute ? ScheduledTaskStatus.Running : ScheduledTaskStatus.Active;
+                    // A task that has not started and is inactive is Passive. If it is active, it
+                    // is WaitingStart for every time type except Hour, which reports Active.
+                    return equal.ServerTaskType != ServerTaskType.Report && scheduledTask.ScheduledDevices.Count == 0 && scheduledTask.ScheduledGroups.Count == 0 ? ScheduledTaskStatus.NoAssign : equal.TimeType != TimeType.Hour ? ScheduledTaskStatus.WaitingStart : ScheduledTaskStatus.Active;
                 }
 
-                return ScheduledTaskStatus.Closed;
+                return ScheduledTaskStatus.Passive;
             }
-            return ScheduledTaskStatus.Continue;
+            return ScheduledTaskStatus.Undefined;
         }
     }
 }

@@ -2,6 +2,7 @@ using Valvarel.RemoteAdministrator.Models;
 using weltaRel.ExceptionHandler.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 using System.Linq;
 
 namespace Valvarel.RemoteAdministrator.Helpers

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Lang = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
@@ -17,208 +18,208 @@ namespace Valvarel.RemoteAdministrator.Helpers
     {
         internal static async Task DeleteWhatTheyCreatedWithTheUserAndModifed(ValvarelDbContext dbContext, User user, Guid id, PageId sumOfPageId, Controller controller)
         {
-            if ((sumOfPageId.HasAny(PageId.DeviceTasks)))
+            if ((sumOfPageId.HasAny(PageId.Tasks)))
             {
-                var deviceTasks = dbContext.DeviceTask.Where(x => x.CreatedByUserId == id);
+                var deviceTasks = dbContext.AgentTasks.Where(x => x.CreatedByUserId == id);
                 foreach (var item in deviceTasks)
                 {
-                    dbContext.DeviceTask.Remove(item);
+                    dbContext.AgentTasks.Remove(item);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.ServerTaskType))
+            if (sumOfPageId.HasAny(PageId.ServerTasks))
             {
-                var serverTasks = dbContext.ServerTask.Where(x => x.CreatedByUserId == id);
+                var serverTasks = dbContext.ServerTasks.Where(x => x.CreatedByUserId == id);
                 foreach (var item in serverTasks)
                 {
-                    dbContext.ServerTask.Remove(item);
+                    dbContext.ServerTasks.Remove(item);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.LDAPTask))
+            if (sumOfPageId.HasAny(PageId.LDAPServer))
             {
-                var ldapServerTasks = dbContext.LDAPServerTask.Where(x => x.CreatedByUserId == id);
+                var ldapServerTasks = dbContext.ValvarelServers.Where(x => x.Type == ValvarelServerType.LDAPServer && x.CreatedByUserId == id);
                 foreach (var item in ldapServerTasks)
                 {
-                    dbContext.LDAPServerTask.Remove(item);
+                    dbContext.ValvarelServers.Remove(item);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.SyslogTask))
+            if (sumOfPageId.HasAny(PageId.SyslogServer))
             {
-                var syslogServerTasks = dbContext.SyslogServerTask.Where(x => x.CreatedByUserId == id);
+                var syslogServerTasks = dbContext.ValvarelServers.Where(x => x.Type == ValvarelServerType.SyslogServer && x.CreatedByUserId == id);
                 foreach (var item in syslogServerTasks)
                 {
-                    dbContext.SyslogServerTask.Remove(item);
+                    dbContext.ValvarelServers.Remove(item);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.UpdateServerTask))
+            if (sumOfPageId.HasAny(PageId.UpdateServers))
             {
-                var updateServerTasks = dbContext.UpdateServerTask.Where(x => x.CreatedByUserId == id);
+                var updateServerTasks = dbContext.ValvarelServers.Where(x => x.Type == ValvarelServerType.UpdateServer && x.CreatedByUserId == id);
                 foreach (var item in updateServerTasks)
                 {
-                    dbContext.UpdateServerTask.Remove(item);
+                    dbContext.ValvarelServers.Remove(item);
                 }
             }
             if (sumOfPageId.HasAny(PageId.ApiCredentials))
             {
-                var apiCredentials = dbContext.ApiCredential.Where(x => x.CreatedByUserId == id);
+                var apiCredentials = dbContext.ApiAccessTokens.Where(x => x.CreatedByUserId == id);
                 foreach (var item in apiCredentials)
                 {
-                    dbContext.ApiCredential.Remove(item);
+                    dbContext.ApiAccessTokens.Remove(item);
                 }
             }
 
             if (sumOfPageId.HasAny(PageId.Policies))
             {
-                var policies = dbContext.Policy.Where(x => x.CreatedByUserId == id);
+                var policies = dbContext.Policies.Where(x => x.CreatedByUserId == id);
                 foreach (var item in policies)
                 {
-                    dbContext.Policy.Remove(item);
+                    dbContext.Policies.Remove(item);
                 }
             }
 
             if (sumOfPageId.HasAny(PageId.Notifications))
             {
-                var notifications = dbContext.Notification.Where(x => x.CreatedByUserId == id);
+                var notifications = dbContext.Notifications.Where(x => x.CreatedByUserId == id);
                 foreach (var item in notifications)
                 {
-                    dbContext.Notification.Remove(item);
+                    dbContext.Notifications.Remove(item);
                 }
             }
 
-            if (sumOfPageId.HasAny(PageId.ScheduledTaskPage))
+            if (sumOfPageId.HasAny(PageId.ScheduledTasks))
             {
-                var scheduledTasks = dbContext.ScheduledTask.Where(x => x.CreatedByUserId == id);
+                var scheduledTasks = dbContext.ScheduledTasks.Where(x => x.CreatedByUserId == id);
                 foreach (var item in scheduledTasks)
                 {
-                    dbContext.ScheduledTask.Remove(item);
+                    dbContext.ScheduledTasks.Remove(item);
                 }
             }
             //Exclude Path Extension
             if (sumOfPageId.HasAny(PageId.FileWhitelist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.FileWhiteList.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.FileWhitelist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.FileWhiteList.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.FileWhitelist.ToString(), item.ExcludeName);
                 }
             }
             if (sumOfPageId.HasAny(PageId.FileBlacklist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.FileBlackList.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.FileBlacklist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.FileBlackList.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.FileBlacklist.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaWhitelist))
+            if (sumOfPageId.HasAny(PageId.ExternalMediaWhiteList))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.ExternalMediaWhitelist.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.ExternalMediaWhitelist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.ExternalMediaWhitelist.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.ExternalMediaWhitelist.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaWhitelist))
+            if (sumOfPageId.HasAny(PageId.ExternalMediaBlackList))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.ExternalMediaBlacklist.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.ExternalMediaBlacklist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.ExternalMediaBlacklist.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.ExternalMediaBlacklist.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaMediaTypes))
+            if (sumOfPageId.HasAny(PageId.MediaTypes))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.ExternalMediaMediaTypes.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.MediaTypes.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.ExternalMediaMediaTypes.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.MediaTypes.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaMimeTypes))
+            if (sumOfPageId.HasAny(PageId.MimeTypes))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.ExternalMediaMimeTypes.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.MimeTypes.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.ExternalMediaMimeTypes.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.MimeTypes.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.CertificateWhitelist))
+            if (sumOfPageId.HasAny(PageId.Certificates))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.CertificateWhiteList.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.CertificateWhitelist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.CertificateWhiteList.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.CertificateWhitelist.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.URLWhitelist))
+            if (sumOfPageId.HasAny(PageId.UrlWhitelist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.URLWhitelist.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.UrlWhitelist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.URLWhitelist.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.UrlWhitelist.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.URLBlacklist))
+            if (sumOfPageId.HasAny(PageId.UrlBlacklist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.URLBlackList.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.UrlBlacklist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.URLBlackList.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.UrlBlacklist.ToString(), item.ExcludeName);
                 }
             }
             if (sumOfPageId.HasAny(PageId.WindowsProcessBlacklist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.WindowsProcessBlacklist.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.WindowsProcessBlacklist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.WindowsProcessBlacklist.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.WindowsProcessBlacklist.ToString(), item.ExcludeName);
                 }
             }
             if (sumOfPageId.HasAny(PageId.LinuxProcessBlacklist))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.LinuxProcessBlacklist.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.LinuxProcessBlacklist.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.LinuxProcessBlacklist.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.LinuxProcessBlacklist.ToString(), item.ExcludeName);
                 }
             }
             if (sumOfPageId.HasAny(PageId.Firewall))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.Firewall.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ItemListType.Firewall.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.Firewall.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ItemListType.Firewall.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.FileExtensions))
+            if (sumOfPageId.HasAny(PageId.ExcludedExtensions))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.FileExtensions.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludedItemType.ExcludedExtensions.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.FileExtensions.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ExcludedItemType.ExcludedExtensions.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.FilePaths))
+            if (sumOfPageId.HasAny(PageId.ExcludedPaths))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.FilePaths.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludedItemType.ExcludedPaths.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.FilePaths.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ExcludedItemType.ExcludedPaths.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.WindowsProcesses))
+            if (sumOfPageId.HasAny(PageId.ExcludedWindowsProcesses))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.WindowsProcesses.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludedItemType.ExcludedWindowsProcesses.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.WindowsProcesses.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ExcludedItemType.ExcludedWindowsProcesses.ToString(), item.ExcludeName);
                 }
             }
-            if (sumOfPageId.HasAny(PageId.LinuxProcesses))
+            if (sumOfPageId.HasAny(PageId.ExcludedLinuxProcesses))
             {
-                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludePathType.LinuxProcesses.ToString());
+                var excludePathAndExtensions = dbContext.ExcludePathAndExtensions.Where(x => x.CreatedByUserId == id && x.ExcludeType == ExcludedItemType.ExcludedLinuxProcesses.ToString());
                 foreach (var item in excludePathAndExtensions)
                 {
-                    RemoveExcludePathAndExtensions(dbContext, ExcludePathType.LinuxProcesses.ToString(), item.ExcludeName);
+                    RemoveExcludePathAndExtensions(dbContext, ExcludedItemType.ExcludedLinuxProcesses.ToString(), item.ExcludeName);
                 }
             }
 
@@ -229,23 +230,23 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             var isEnUser = user.Culture == "en" ? true : false;
             var result = new List<string>();
-            if (sumOfPageId.HasAny(PageId.DeviceTasks))
+            if (sumOfPageId.HasAny(PageId.Tasks))
             {
                 result.Add(isEnUser == true ? "Client Tasks" : "İstemci Görevleri");
             }
-            if (sumOfPageId.HasAny(PageId.ServerTaskType))
+            if (sumOfPageId.HasAny(PageId.ServerTasks))
             {
                 result.Add(isEnUser == true ? "Server Tasks" : "Sunucu Görevleri");
             }
-            if (sumOfPageId.HasAny(PageId.LDAPTask))
+            if (sumOfPageId.HasAny(PageId.LDAPServer))
             {
                 result.Add(isEnUser == true ? "LDAPServer" : "LDAP Sunucusu");
             }
-            if (sumOfPageId.HasAny(PageId.SyslogTask))
+            if (sumOfPageId.HasAny(PageId.SyslogServer))
             {
                 result.Add(isEnUser == true ? "SyslogServer" : "Syslog Sunucusu");
             }
-            if (sumOfPageId.HasAny(PageId.UpdateServerTask))
+            if (sumOfPageId.HasAny(PageId.UpdateServers))
             {
                 result.Add(isEnUser == true ? "Update Servers" : "Güncelleme Sunucusu");
             }
@@ -268,7 +269,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
 
             //Scheduled Task
-            if (sumOfPageId.HasAny(PageId.ScheduledTaskPage))
+            if (sumOfPageId.HasAny(PageId.ScheduledTasks))
             {
                 result.Add(isEnUser == true ? "ScheduledTasks" : "Zamanlanmış Görevler");
             }
@@ -282,35 +283,35 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 result.Add(isEnUser == true ? "File Blacklist" : "Dosya Kara Listesi");
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaWhitelist))
+            if (sumOfPageId.HasAny(PageId.ExternalMediaWhiteList))
             {
                 result.Add(isEnUser == true ? "External Media Whitelist" : "Harici Medya Beyaz Listesi");
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaWhitelist))
+            if (sumOfPageId.HasAny(PageId.ExternalMediaBlackList))
             {
                 result.Add(isEnUser == true ? "External Media Blacklist" : "Harici Medya Kara Listesi");
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaMediaTypes))
+            if (sumOfPageId.HasAny(PageId.MediaTypes))
             {
                 result.Add(isEnUser == true ? "Media Types" : "Medya Tipleri");
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaMimeTypes))
+            if (sumOfPageId.HasAny(PageId.MimeTypes))
             {
                 result.Add("MIME Types");
             }
-            if (sumOfPageId.HasAny(PageId.ExternalMediaEventLog))
+            if (sumOfPageId.HasAny(PageId.ExternalMediaLog))
             {
                 result.Add(isEnUser == true ? "External Media Event Log" : "Harici Medya Olay Günlüğü");
             }
-            if (sumOfPageId.HasAny(PageId.CertificateWhitelist))
+            if (sumOfPageId.HasAny(PageId.Certificates))
             {
                 result.Add(isEnUser == true ? "Certificates" : "Sertifikalar");
             }
-            if (sumOfPageId.HasAny(PageId.URLWhitelist))
+            if (sumOfPageId.HasAny(PageId.UrlWhitelist))
             {
                 result.Add(isEnUser == true ? "URL Whitelist" : "URL Beyaz Listesi");
             }
-            if (sumOfPageId.HasAny(PageId.URLBlacklist))
+            if (sumOfPageId.HasAny(PageId.UrlBlacklist))
             {
                 result.Add(isEnUser == true ? "URL Blacklist" : "URL Kara Listesi");
             }
@@ -326,19 +327,19 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 result.Add(isEnUser == true ? "Firewall" : "Güvenlik Duvarı");
             }
-            if (sumOfPageId.HasAny(PageId.FileExtensions))
+            if (sumOfPageId.HasAny(PageId.ExcludedExtensions))
             {
                 result.Add(isEnUser == true ? "File Extensions" : "Dosya Uzantıları");
             }
-            if (sumOfPageId.HasAny(PageId.FilePaths))
+            if (sumOfPageId.HasAny(PageId.ExcludedPaths))
             {
                 result.Add(isEnUser == true ? "File Paths" : "Dosya Yolları");
             }
-            if (sumOfPageId.HasAny(PageId.WindowsProcesses))
+            if (sumOfPageId.HasAny(PageId.ExcludedWindowsProcesses))
             {
                 result.Add(isEnUser == true ? "Windows Processes" : "Windows İşlemleri");
             }
-            if (sumOfPageId.HasAny(PageId.LinuxProcesses))
+            if (sumOfPageId.HasAny(PageId.ExcludedLinuxProcesses))
             {
                 result.Add(isEnUser == true ? "Linux Processes" : "Linux İşlemleri");
             }
@@ -386,11 +387,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
             switch (taskType)
             {
                 case ServerTaskType.CleanDeviceLogs:
-                    CheckUserPermission(dbContext, user, PageId.DeviceLogs, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.Devices, 0, auditLog);
                     break;
 
                 case ServerTaskType.CleanRemovableDiskEventLogs:
-                    CheckUserPermission(dbContext, user, PageId.RemovableDiskEventLogs, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.ExternalMediaLog, 0, auditLog);
                     break;
 
                 case ServerTaskType.UpdateScanPaths:
@@ -398,7 +399,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     break;
 
                 case ServerTaskType.TransferResellerWindowsLogs:
-                    CheckUserPermission(dbContext, user, PageId.ClientTask, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.Tasks, 0, auditLog);
                     break;
 
                 default:
@@ -455,8 +456,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             optBuilder.UseCustomContextOptionBuilder(ValvarelWebHost.ConnectionString());
 
             using var context = new ValvarelDbContext(optBuilder.Options);
-            var group = context.Groups.FirstOrDefault(g => g.UserId == userId && g.ResellerType != ResellerType.None);
-            return group?.ResellerType ?? ResellerType.None;
+            var group = context.Groups.FirstOrDefault(g => g.UserId == userId && g.ResellerType != ResellerType.Undefined);
+            return group?.ResellerType ?? ResellerType.Undefined;
         }
 
         public static async Task<ICollection<Guid>> GetPartnerPermittedGroupsIds(ValvarelDbContext context, HttpRequest request)

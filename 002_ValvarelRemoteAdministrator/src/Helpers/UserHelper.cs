@@ -205,7 +205,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             checkUserAdminResponse = checkUserAdminResponse ?? await UserHelper.CheckUserAdmin(dbContext, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.High;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                 await dbContext.CreateAuditLogAsync(auditLog, user);
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
             }
@@ -217,7 +217,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             Guid? groupId = null;
 
             var expressionGetAllDevices = ExpressionHelper.DevicesCreateWhereExpressionForGroupId(dbContext, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);
-            var isDynamicCheck = user.PermittedGroups.Any(x => x.Group.Type == GroupType.Dynamic);
+            var isDynamicCheck = user.PermittedGroups.Any(x => x.Group.Type != GroupType.Normal);
 
             // Use selectedGroupOrDeviceGuids if available
             if (selectedGroupOrDeviceGuids != null && selectedGroupOrDeviceGuids.Any())
@@ -288,7 +288,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             checkUserAdminResponse = checkUserAdminResponse ?? await UserHelper.CheckUserAdmin(dbContext, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.High;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                 await dbContext.CreateAuditLogAsync(auditLog, user);
                 throw new HttpResponseException(HttpStatusCode.BadRequest);
             }
@@ -336,19 +336,19 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public static void CheckUserPermission(ValvarelDbContext dbContext, User user, PageId writePermissionId, PageId sumOfPageId, AuditLog? auditLog = null)
         {
             CheckUser(dbContext, user, auditLog);
-            if (sumOfPageId != PageId.None && !user.SumOfPageId.HasAll(sumOfPageId))
+            if (sumOfPageId != PageId.Undefined && !user.SumOfPageId.HasAll(sumOfPageId))
             {
                 CreateAuditLog(dbContext, user, auditLog);
                 throw new HttpResponseException(HttpStatusCode.Forbidden);
             }
 
-            if (writePermissionId != PageId.None && !user.WritePermissionId.HasAll(writePermissionId))
+            if (writePermissionId != PageId.Undefined && !user.WritePermissionId.HasAll(writePermissionId))
             {
                 CreateAuditLog(dbContext, user, auditLog);
                 throw new HttpResponseException(HttpStatusCode.Forbidden);
             }
 
-            if (sumOfPageId == PageId.None && writePermissionId == PageId.None)
+            if (sumOfPageId == PageId.Undefined && writePermissionId == PageId.Undefined)
             {
                 CreateAuditLog(dbContext, user, auditLog);
                 throw new HttpResponseException(HttpStatusCode.Forbidden);
@@ -359,7 +359,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             if (auditLog != null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.High;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                 dbContext.CreateAuditLog(auditLog, user);
             }
         }

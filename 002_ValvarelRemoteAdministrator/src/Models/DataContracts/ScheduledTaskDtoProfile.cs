@@ -13,7 +13,7 @@ public class ScheduledTaskDtoProfile : Profile
         CreateMap<ScheduledTask, ScheduledTaskDto>()
             .ForMember(x => x.UserName, prop => prop.MapFrom(o => o.CreatedByUser == null ? string.Empty : o.CreatedByUser.Name))
             .ForMember(x => x.Properties, prop => prop.MapFrom(o => o.ScheduledTaskProperties.Select(prop => new ScheduledTaskPropertyDto(prop))))
-            .ForMember(x => x.Status, prop => prop.MapFrom(o => Helpers.ScheduledTaskHelper.GetScheduledTaskStatus(o)))
+            .ForMember(x => x.Status, prop => prop.MapFrom(o => ScheduledTaskHelper.GetScheduledTaskStatus(o)))
             .ForMember(x => x.AssignedDevices, prop => prop.MapFrom(x => x.ScheduledDevices.Count))
             .ForMember(x => x.AssignedGroups, prop => prop.MapFrom(x => x.ScheduledGroups.Count));
     }
