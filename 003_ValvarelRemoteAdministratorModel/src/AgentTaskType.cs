@@ -50,4 +50,7 @@ public enum AgentTaskType
     /// A push to a mobile agent that carries settings or a scheduled subtask list rather than one task.
     /// </summary>
     Agent = 40,
+    LinuxIp = 41,
+    RunScript = 42,
+    ProductActivation = 43,
 }

@@ -19,5 +19,9 @@ namespace Valvarel.RemoteAdministrator.Models
         SystemRestore = 10,
         LDAPGroupSync = 11,
         Common = 12,
+        CleanDeviceLogs = 13,
+        CleanRemovableDiskEventLogs = 14,
+        UpdateScanPaths = 15,
+        TransferResellerWindowsLogs = 16,
     }
 }
