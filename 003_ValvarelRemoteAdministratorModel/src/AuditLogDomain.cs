@@ -52,5 +52,6 @@ public enum AuditLogDomain
     MediaTypes = 43,
     IoCList = 44,
     MediaPermissions = 45,
-    LogSettings = 46
+    LogSettings = 46,
+    IoTManagement = 47
 }

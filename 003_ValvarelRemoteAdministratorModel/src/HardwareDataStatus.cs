@@ -7,5 +7,6 @@ public enum HardwareDataStatus
 {
     Undefined = 0,
     Down = 1,
-    Up = 2
+    Up = 2,
+    Unchanged = 3
 }

@@ -33,8 +33,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
 
             var combinedMessage = string.Join(", ", errorMessages);
-            auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
-            auditLog.AuditLogActionType = AuditLogActionType.ManageLineGroup;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
+            auditLog.AuditLogActionType = AuditLogActionType.UnacceptableInputFormat;
             auditLog.AuditLogDomain = AuditLogDomain.IoTManagement;
             auditLog.Details = combinedMessage;
 

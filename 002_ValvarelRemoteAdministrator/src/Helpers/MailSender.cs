@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Mail;
 using Valvarel.RemoteAdministrator.Extensions;
+using weltaRel.ExceptionHandler;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 

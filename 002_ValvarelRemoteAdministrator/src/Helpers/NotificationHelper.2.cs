@@ -55,7 +55,7 @@ public partial class NotificationHelper
                 IQueryable<Guid> faultyTaskUserIds = null;
                 // CPU and memory usage also live across rules and users, so every notification in
                 // this pass is sent with the last measured usage, which is 0 until a
-                // SystemResourceUsage rule has run.
+                // SourceLimitWarning rule has run.
                 var cpuUsage = 0;
                 var memoryUsage = 0;
                 foreach (var notificationSetting in notificationSettings)
@@ -87,7 +87,7 @@ public partial class NotificationHelper
                         // The null-forgiving operator assumes every subscription points at an
                         // existing user; a missing user makes this throw, and the outer catch then
                         // ends the whole pass.
-                        if (user!.Role == UserRole.Supervisor)
+                        if (user!.Role == UserRole.User)
                         {
                             // For supervisors, every query below is limited to the users and
                             // groups they are permitted to see. The lists are loaded up front so
@@ -106,7 +106,7 @@ public partial class NotificationHelper
 
                             switch (notificationSetting.Type)
                             {
-                                case NotificationType.InstantNotification:
+                                case NotificationType.OutdatedDatabaseWarning:
                                 {
                                     // Only devices in a permitted group are counted. A device with
                                     // no group fails the cast inside Contains and is never
@@ -126,7 +126,7 @@ public partial class NotificationHelper
                                         .Include(x => x.Agents)
                                         .Include(x => x.Group)
                                         .Where(x => permittedGroupIds.Contains((Guid)x.GroupId)
-                                                    && x.Agents.Any(a => a.State == 3))
+                                                    && x.Agents.Any(a => a.State == AgentState.UpdateNeeded))
                                         .Select(x => x.GroupId == null ? Guid.Empty : (Guid)x.GroupId);
 
                                     // With no devices the rule cannot fire, and the check also
@@ -154,7 +154,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.Tasks:
+                                case NotificationType.FailedServerTaskAlert:
                                 {
                                     // The window for faulted tasks is fixed at two days and
                                     // ignores the rule's own Day and Minutes settings.
@@ -166,7 +166,7 @@ public partial class NotificationHelper
                                         .ServerTasks
                                         .AsNoTracking()
                                         .Where(x => permittedUserIds.Contains((Guid)x.CreatedByUserId)
-                                                    && x.Status == ServerTaskStatus.Faulted
+                                                    && x.Status == ServerTaskStatus.Failed
                                                     && x.CreationTime > dateTime)
                                         .GroupBy(x => new { Type = x.Type, CreatedByUserId = x.CreatedByUserId });
 
@@ -190,7 +190,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.NaSignedAgentVersions:
+                                case NotificationType.OfflineDeviceAlert:
                                 {
                                     // Day sets how many days an agent may go unseen before its
                                     // device counts as stale.
@@ -236,7 +236,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.SafeBrowsingSiteDetail:
+                                case NotificationType.MaliciousAttackAlert:
                                 {
                                     // Minutes sets how far back scan log entries are counted.
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
@@ -297,7 +297,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.UnsafeBrowsingSiteDetail:
+                                case NotificationType.FirewallAttackAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
 
@@ -328,7 +328,7 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = unSafeBrowsingSite;
                                     break;
                                 }
-                                case NotificationType.MalwareProgramDetails:
+                                case NotificationType.MaliciousFileAttackAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
 
@@ -355,7 +355,7 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = malwareProgram;
                                     break;
                                 }
-                                case NotificationType.InstallerUpdate:
+                                case NotificationType.CurrentInstallerAlert:
                                 {
                                     // The installer check does not depend on a user's groups, so
                                     // it runs the same way for every subscribed user.
@@ -384,7 +384,7 @@ public partial class NotificationHelper
                                     sendEmail = isUpdate;
                                     break;
                                 }
-                                case NotificationType.AgentMissingTooMuch:
+                                case NotificationType.NewDeviceAlert:
                                 {
                                     // The ten-minute window here is fixed and ignores the rule's
                                     // settings.
@@ -410,14 +410,14 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = query;
                                     break;
                                 }
-                                case NotificationType.LaptopOffline:
+                                case NotificationType.ProtectionDisabledWarning:
                                 {
                                     // Devices with any agent in state 2 match; the Any() before it
                                     // is already implied by the second Any.
                                     var query = context.Devices
                                         .Where(x => permittedGroupIds.Contains((Guid)x.GroupId)
                                                     && x.Agents.Any()
-                                                    && x.Agents.Any(a => a.State == 2));
+                                                    && x.Agents.Any(a => a.State == AgentState.Suspended));
 
                                     if (query == null || !query.Any())
                                     {
@@ -429,7 +429,7 @@ public partial class NotificationHelper
                                         .Select(x => x.GroupId == null ? Guid.Empty : (Guid)x.GroupId);
                                     break;
                                 }
-                                case NotificationType.SystemResourceUsage:
+                                case NotificationType.SourceLimitWarning:
                                 {
                                     // The sum of the counter samples is divided by a fixed 30, not
                                     // by the number of samples; it is the mean only when exactly
@@ -467,7 +467,7 @@ public partial class NotificationHelper
                             // or user limit, so every device and task counts.
                             switch (notificationSetting.Type)
                             {
-                                case NotificationType.InstantNotification:
+                                case NotificationType.OutdatedDatabaseWarning:
                                 {
                                     // Counts and the offline query both use all devices, including
                                     // devices with no group, which map to Guid.Empty.
@@ -477,7 +477,7 @@ public partial class NotificationHelper
                                         .AsNoTracking();
 
                                     var offlineLaptopCount = devices
-                                        .Where(x => x.Agents.Any(a => a.State == 3))
+                                        .Where(x => x.Agents.Any(a => a.State == AgentState.UpdateNeeded))
                                         .Select(x => x.GroupId == null ? Guid.Empty : (Guid)x.GroupId);
 
                                     var totalCount = await devices.CountAsync();
@@ -500,7 +500,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.Tasks:
+                                case NotificationType.FailedServerTaskAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddDays(-2);
 
@@ -509,7 +509,7 @@ public partial class NotificationHelper
                                     var serverTaskTypeUserId = context
                                         .ServerTasks
                                         .AsNoTracking()
-                                        .Where(x => x.Status == ServerTaskStatus.Faulted
+                                        .Where(x => x.Status == ServerTaskStatus.Failed
                                                     && x.CreationTime > dateTime)
                                         .GroupBy(x => new { Type = x.Type, CreatedByUserId = x.CreatedByUserId });
 
@@ -529,7 +529,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.NaSignedAgentVersions:
+                                case NotificationType.OfflineDeviceAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddDays(-(notificationSetting.Day));
 
@@ -565,7 +565,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.SafeBrowsingSiteDetail:
+                                case NotificationType.MaliciousAttackAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
 
@@ -617,7 +617,7 @@ public partial class NotificationHelper
 
                                     break;
                                 }
-                                case NotificationType.UnsafeBrowsingSiteDetail:
+                                case NotificationType.FirewallAttackAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
 
@@ -642,7 +642,7 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = unSafeBrowsingSite;
                                     break;
                                 }
-                                case NotificationType.MalwareProgramDetails:
+                                case NotificationType.MaliciousFileAttackAlert:
                                 {
                                     var dateTime = DateTime.UtcNow.AddMinutes(-notificationSetting.Minutes);
 
@@ -666,7 +666,7 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = malwareProgram;
                                     break;
                                 }
-                                case NotificationType.InstallerUpdate:
+                                case NotificationType.CurrentInstallerAlert:
                                 {
                                     var installers =
                                         context.Installers.AsNoTracking().Where(x => x.Version != null);
@@ -691,7 +691,7 @@ public partial class NotificationHelper
                                     sendEmail = isUpdate;
                                     break;
                                 }
-                                case NotificationType.AgentMissingTooMuch:
+                                case NotificationType.NewDeviceAlert:
                                 {
                                     var dateTime = GeneralVariables.GetTenMinutesAgo();
 
@@ -713,12 +713,12 @@ public partial class NotificationHelper
                                     groupIdsPermittedTasksBelongTo = query;
                                     break;
                                 }
-                                case NotificationType.LaptopOffline:
+                                case NotificationType.ProtectionDisabledWarning:
                                 {
                                     // Offline check over all devices, whatever group they are in.
                                     var query = context.Devices
                                         .Where(x => x.Agents.Any()
-                                                    && x.Agents.Any(a => a.State == 2));
+                                                    && x.Agents.Any(a => a.State == AgentState.Suspended));
 
                                     if (query == null || !query.Any())
                                     {
@@ -730,7 +730,7 @@ public partial class NotificationHelper
                                         .Select(x => x.GroupId == null ? Guid.Empty : (Guid)x.GroupId);
                                     break;
                                 }
-                                case NotificationType.SystemResourceUsage:
+                                case NotificationType.SourceLimitWarning:
                                 {
                                     cpuUsage = SystemInfo.GlobalCpuUsageCounter().GetValues()
                                         .Select(x => (int)Math.Ceiling(x))
@@ -770,7 +770,7 @@ public partial class NotificationHelper
                             if (!userHelper.IsAdmin)
                             {
                                 // A non-supervisor is skipped for types 1 and 2.
-                                if (user.Role != UserRole.Supervisor)
+                                if (user.Role != UserRole.User)
                                 {
                                     //check if user is not supervisor
                                     if ((int)notificationSetting.Type is 1 or 2)
@@ -782,9 +782,9 @@ public partial class NotificationHelper
                                 // Installer update alerts need NotificationCenter write
                                 // permission.
                                 var readWritePermission =
-                                    user.WritePermissionId.HasAny(PageId.NotificationCenter);
+                                    user.WritePermissionId.HasAny(PageId.Notifications);
 
-                                if (notificationSetting.Type == NotificationType.InstallerUpdate
+                                if (notificationSetting.Type == NotificationType.CurrentInstallerAlert
                                     && !readWritePermission)
                                 {
                                     //Installer update notification requires NotificationCenter write permission.
@@ -797,7 +797,7 @@ public partial class NotificationHelper
                                                     && faultyTaskUserIds.Contains(user.Id);
 
                                 //Server Tasks do not have a matching group, Right Click Task do not have a matching group
-                                if (notificationSetting.Type == NotificationType.Tasks
+                                if (notificationSetting.Type == NotificationType.FailedServerTaskAlert
                                     && !permittedUser)
                                 {
                                     continue;
@@ -806,8 +806,8 @@ public partial class NotificationHelper
                                 // Rules without a group result, like resource usage, skip the
                                 // group match entirely.
                                 if (groupIdsPermittedTasksBelongTo != null
-                                    && notificationSetting.Type != NotificationType.InstallerUpdate
-                                    && notificationSetting.Type != NotificationType.Tasks)
+                                    && notificationSetting.Type != NotificationType.CurrentInstallerAlert
+                                    && notificationSetting.Type != NotificationType.FailedServerTaskAlert)
                                 {
                                     var usersPermittedGroups =
                                         user.PermittedGroups.Select(x => x.GroupId);

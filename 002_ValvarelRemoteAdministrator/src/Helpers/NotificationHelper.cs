@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // notification types are raised elsewhere through SendNotificationAsync.
                     var notificationSettings = dbContext.NotificationSettings
                         .AsNoTracking()
-                        .Where(x => x.IsActive && (x.Type == NotificationType.LicenseExpire || x.Type == NotificationType.UserLimitCountExceeded));
+                        .Where(x => x.IsActive && (x.Type == NotificationType.LicenseKeyExpiredWarning || x.Type == NotificationType.LicenseKeyUserLimitWarning));
                     if (!notificationSettings.Any())
                     {
                         return;
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             {
                                 var permittedUserIds = dbContext.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                                 var usersLicenses = dbContext.Licenses.Where(x => permittedUserIds.Contains(x.CreatedByUserId)).ToList();
-                                if (notificationSetting.Type == NotificationType.UserLimitCountExceeded)
+                                if (notificationSetting.Type == NotificationType.LicenseKeyUserLimitWarning)
                                 {
                                     if (usersLicenses == null)
                                     {
@@ -96,7 +96,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                         isFoundNotification = true;
                                     }
                                 }
-                                else if (notificationSetting.Type == NotificationType.LicenseExpire)
+                                else if (notificationSetting.Type == NotificationType.LicenseKeyExpiredWarning)
                                 {
                                     if (usersLicenses == null)
                                     {
@@ -115,7 +115,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 // The remote licence is fetched again for each non-User user
                                 // notification within the same setting.
                                 var remoteLicense = await settingsHelper.ManageRemoteLicense(dbContext);
-                                if (notificationSetting.Type == NotificationType.UserLimitCountExceeded)
+                                if (notificationSetting.Type == NotificationType.LicenseKeyUserLimitWarning)
                                 {
                                     if (remoteLicense == null)
                                     {
@@ -128,7 +128,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                         isFoundNotification = true;
                                     }
                                 }
-                                else if (notificationSetting.Type == NotificationType.LicenseExpire)
+                                else if (notificationSetting.Type == NotificationType.LicenseKeyExpiredWarning)
                                 {
                                     if (remoteLicense == null)
                                     {
@@ -200,12 +200,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     UserNotificationId = userNotification.Id,
                     LicenseKey = licenseKeyList != null ? licenseKeys : null
                 };
-                if (devicesInfo != null && notificationSetting.Type == NotificationType.MoveDeviceToGroup)
+                if (devicesInfo != null && notificationSetting.Type == NotificationType.GroupChangeWarning)
                 {
                     // Device details are stored as JSON in Arguments only for MoveDeviceToGroup.
                     notification.Arguments = JsonConvert.SerializeObject(new MoveDeviceToGroupDto { DevicesInfo = devicesInfo });
                 }
-                if (notificationSetting.Type == NotificationType.SendLicenseUsage)
+                if (notificationSetting.Type == NotificationType.SourceLimitWarning)
                 {
                     // For licence usage the CPU and memory totals are stored as strings, with
                     // empty strings when none are given.
@@ -226,7 +226,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     Notification? notificationExist = await dbContext.Notifications.FirstOrDefaultAsync(x => x.UserNotificationId == userNotification.Id && !x.IsRead);
                     if (notificationExist != null)
                     {
-                        if (notificationExist?.Arguments != null && notificationSetting.Type == NotificationType.MoveDeviceToGroup)
+                        if (notificationExist?.Arguments != null && notificationSetting.Type == NotificationType.GroupChangeWarning)
                         {
                             var moveDeviceToGroupDtos = JsonConvert.DeserializeObject<MoveDeviceToGroupDto>(notificationExist?.Arguments);
                             if (moveDeviceToGroupDtos != null && devicesInfo.Any())
@@ -248,9 +248,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
         public static async Task SendEmailAndSyslog(ValvarelDbContext? dbContext, NotificationSetting? notificationSetting, string? licenseKeys = null)
         {
-            if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.SendViaSyslog))
+            if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsSyslog))
             {
-                var chomarserver = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.UserNotificationSetting);
+                var chomarserver = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.SyslogServer);
                 var settingslog = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
                 // Syslog forwarding also needs the server row of type UserNotificationSetting with
                 // ExportLogsToSyslog enabled; the flag on the setting alone is not enough.
@@ -263,7 +263,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
             // Syslog and mail are independent. Syslog is handled first, so it is sent even when
             // mail is off.
-            if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.SendViaMail))
+            if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsEmail))
             {
                 return;
             }
@@ -291,7 +291,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 notificationSetting.MailContent = notificationSetting.Message;
             }
-            if (notificationSetting.Type == NotificationType.LicenseExpire || notificationSetting.Type == NotificationType.UserLimitCountExceeded)
+            if (notificationSetting.Type == NotificationType.LicenseKeyExpiredWarning || notificationSetting.Type == NotificationType.LicenseKeyUserLimitWarning)
             {
                 if (licenseKeys != null)
                 {
@@ -338,7 +338,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     deviceMemory.Memory.AmountOfChange = memoryValue * -1;
                 }
-                deviceMemory.Memory.HardwareDataStatus = memoryValue > 0 ? HardwareDataStatus.Added : (memoryValue == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Removed);
+                deviceMemory.Memory.HardwareDataStatus = memoryValue > 0 ? HardwareDataStatus.Up : (memoryValue == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Down);
                 // An unchanged memory total is cleared so that only real changes are reported. The
                 // DeviceMemory object itself stays, because adapters, disks or CPU may still fill
                 // it.
@@ -367,7 +367,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             IpAddress = adapters.IPv4Address,
                             Name = adapters.Name,
                             Mac = adapters.Mac,
-                            HardwareDataStatus = HardwareDataStatus.Added,
+                            HardwareDataStatus = HardwareDataStatus.Up,
                             ChangeDate = DateTime.UtcNow
 
                         });
@@ -385,7 +385,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             IpAddress = adapters.IPv4Address,
                             Name = adapters.Name,
                             Mac = adapters.Mac,
-                            HardwareDataStatus = HardwareDataStatus.Removed,
+                            HardwareDataStatus = HardwareDataStatus.Down,
                             ChangeDate = DateTime.UtcNow
                         });
                     }
@@ -415,7 +415,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         data.NewData = disk.TotalSize;
                         data.ChangeDate = DateTime.UtcNow;
                         data.AmountOfChange = disk.TotalSize;
-                        data.HardwareDataStatus = HardwareDataStatus.Added;
+                        data.HardwareDataStatus = HardwareDataStatus.Up;
                         deviceMemory.Storages.Add(data);
                     }
                     else
@@ -430,7 +430,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         {
                             data.AmountOfChange = data.AmountOfChange * -1;
                         }
-                        data.HardwareDataStatus = difference > 0 ? HardwareDataStatus.Added : (difference == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Removed);
+                        data.HardwareDataStatus = difference > 0 ? HardwareDataStatus.Up : (difference == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Down);
                         if (data.AmountOfChange != 0)
                         {
                             deviceMemory.Storages.Add(data);

@@ -19,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public static List<AgentSubtaskDto> GetAgentSubTasksWithAgentId(Guid agentId)
         {
             var redisService = new RedisCacheService();
-            var result = redisService.Get<List<AgentSubtaskDto>>(agentId.ToString(), RedisDatabaseIndex.Tasks);
+            var result = redisService.Get<List<AgentSubtaskDto>>(agentId.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
             return result;
         }
         /// <summary>
@@ -43,7 +43,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // not atomic; two concurrent calls for one agent can lose one caller's tasks.
             fetchAgentSubtasks.AddRange(agentSubtasks);
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Add(agentId.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.Tasks);
+            redisService.Add(agentId.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         public static void RemoveAgentSubTasksWithAgentId(List<AgentSubTaskRedisDto> agentSubTaskRedisDtos)
         {
@@ -63,11 +63,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // seeing null rather than an empty list.
                     if (fetchAgentSubtasks.Any())
                     {
-                        redisService.Add(agents.Key.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.Tasks);
+                        redisService.Add(agents.Key.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.AgentSubTasksWithAgentId);
                     }
                     else
                     {
-                        redisService.Remove(agents.Key.ToString(), RedisDatabaseIndex.Tasks);
+                        redisService.Remove(agents.Key.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
                     }
 
                 }
@@ -108,7 +108,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             fetchAgentSubtasks.AddRange(agentSubtasks);
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Add(agentId.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.Tasks);
+            redisService.Add(agentId.ToString(), fetchAgentSubtasks, RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         public static void ChangeAgentSubTaskWithAgentId(Guid agentId, AgentSubtask agentSubtask)
         {
@@ -117,12 +117,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public static void ClearAgentSubTasks()
         {
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Clear(RedisDatabaseIndex.Tasks);
+            redisService.Clear(RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         public static void ClearAgentSubTasksWithAgentId(Guid agentId)
         {
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Remove(agentId.ToString(), RedisDatabaseIndex.Tasks);
+            redisService.Remove(agentId.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
 
         #endregion
@@ -133,21 +133,21 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public static Agent GetInfoWithAgentId(Guid agentId)
         {
             var redisService = new RedisCacheService();
-            var result = redisService.Get<Agent>(agentId.ToString(), RedisDatabaseIndex.Agents);
+            var result = redisService.Get<Agent>(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId);
             return result;
         }
         public static void ClearInfoWithAgentId(Guid agentId)
         {
             var redisService = new RedisCacheService();
-            if (redisService.Any(agentId.ToString(), RedisDatabaseIndex.Agents))
+            if (redisService.Any(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId))
             {
-                redisService.Remove(agentId.ToString(), RedisDatabaseIndex.Agents);
+                redisService.Remove(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId);
             }
         }
         public static void SetInfoWithAgentId(Guid agentId, Agent agent)
         {
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Add(agentId.ToString(), agent, RedisDatabaseIndex.Agents);
+            redisService.Add(agentId.ToString(), agent, RedisDatabaseIndex.AgentInfoWithAgentId);
         }
         /// <summary>
         /// Only Nickname, or GroupId when isGroupChange is true, is copied onto the cached agent;
@@ -164,7 +164,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     fetchAgent.Device.Nickname = device.Nickname;
                 }
                 RedisCacheService redisService = new RedisCacheService();
-                redisService.Add(agentId.ToString(), fetchAgent, RedisDatabaseIndex.Agents);
+                redisService.Add(agentId.ToString(), fetchAgent, RedisDatabaseIndex.AgentInfoWithAgentId);
             }
         }
 
@@ -174,26 +174,26 @@ namespace Valvarel.RemoteAdministrator.Helpers
         public static UpdateCheckResponseForClientDto GetUpdateWithUniqueId(string uniqueId)
         {
             var redisService = new RedisCacheService();
-            var result = redisService.Get<UpdateCheckResponseForClientDto>(uniqueId, RedisDatabaseIndex.Updates);
+            var result = redisService.Get<UpdateCheckResponseForClientDto>(uniqueId, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
             return result;
         }
         public static void SetUpdateWithUniqueId(string uniqueId, UpdateCheckResponseForClientDto update)
         {
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Add(uniqueId, update, RedisDatabaseIndex.Updates);
+            redisService.Add(uniqueId, update, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
         }
         public static void ClearUpdateWithUniqueId(string uniqueId)
         {
             var redisService = new RedisCacheService();
-            if (redisService.Any(uniqueId, RedisDatabaseIndex.Updates))
+            if (redisService.Any(uniqueId, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId))
             {
-                redisService.Remove(uniqueId.ToString(), RedisDatabaseIndex.Updates);
+                redisService.Remove(uniqueId.ToString(), RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
             }
         }
         public static void ClearUpdates()
         {
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Clear(RedisDatabaseIndex.Updates);
+            redisService.Clear(RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
         }
         #endregion
 
@@ -208,10 +208,10 @@ namespace Valvarel.RemoteAdministrator.Helpers
             var redisService = new RedisCacheService();
             // Every key in the threats database is read here, including the "version" counter key,
             // which is also fetched as a ThreatsForRedisDto.
-            var allKeys = redisService.GetAllKeys(RedisDatabaseIndex.Threats);
+            var allKeys = redisService.GetAllKeys(RedisDatabaseIndex.ThreatsWithHash);
             foreach (var key in allKeys)
             {
-                var value = redisService.Get<ThreatsForRedisDto>(key, RedisDatabaseIndex.Threats);
+                var value = redisService.Get<ThreatsForRedisDto>(key, RedisDatabaseIndex.ThreatsWithHash);
                 if (value.Version > version)
                 {
                     var item = new ThreatsForRedisResponse()
@@ -233,7 +233,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             var redisService = new RedisCacheService();
             // A missing "version" key reads as 0, which SetThreatsToRedis treats as "not yet
             // initialised".
-            var result = redisService.Get<int>("version", RedisDatabaseIndex.Threats);
+            var result = redisService.Get<int>("version", RedisDatabaseIndex.ThreatsWithHash);
             return result;
         }
         public static void SetThreatsToRedis(string hash, ThreatsForRedisDto threat)
@@ -243,13 +243,13 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // numbering starts at 1.
             if (RedisHelper.GetThreatsLastVersion() == 0)
             {
-                redisService.Add("version", _version, RedisDatabaseIndex.Threats);
+                redisService.Add("version", _version, RedisDatabaseIndex.ThreatsWithHash);
             }
 
             // First write wins: an existing hash keeps its stored name and version.
-            if (!redisService.Any(hash, RedisDatabaseIndex.Threats))
+            if (!redisService.Any(hash, RedisDatabaseIndex.ThreatsWithHash))
             {
-                redisService.Add(hash, threat, RedisDatabaseIndex.Threats);
+                redisService.Add(hash, threat, RedisDatabaseIndex.ThreatsWithHash);
             }
         }
         /// <summary>
@@ -260,7 +260,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             var versionWillBe = version + 1;
             RedisCacheService redisService = new RedisCacheService();
-            redisService.Add("version", versionWillBe, RedisDatabaseIndex.Threats);
+            redisService.Add("version", versionWillBe, RedisDatabaseIndex.ThreatsWithHash);
         }
 
         #region Account Email Verification 
@@ -269,19 +269,19 @@ namespace Valvarel.RemoteAdministrator.Helpers
             var redisService = new RedisCacheService();
             // Codes are keyed per email with a "VerificationCode:" prefix in the accounts
             // database, so other account keys must not start with this prefix.
-            return redisService.Get<string>("VerificationCode:" + email, RedisDatabaseIndex.Accounts);
+            return redisService.Get<string>("VerificationCode:" + email, RedisDatabaseIndex.VerificationCodes);
         }
 
         public static void SetVerificationCode(string email, string verificationCode, TimeSpan expiration)
         {
             var redisService = new RedisCacheService();
-            redisService.Add("VerificationCode:" + email, verificationCode, RedisDatabaseIndex.Accounts, expiration);
+            redisService.Add("VerificationCode:" + email, verificationCode, RedisDatabaseIndex.VerificationCodes, expiration);
         }
 
         public static void RemoveVerificationCode(string email)
         {
             var redisService = new RedisCacheService();
-            redisService.Remove("VerificationCode:" + email, RedisDatabaseIndex.Accounts);
+            redisService.Remove("VerificationCode:" + email, RedisDatabaseIndex.VerificationCodes);
         }
 
         // Giriş denemelerini artır
@@ -291,8 +291,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // from the latest attempt, not the first. Read and write are separate, so concurrent
             // increments can count once.
             var redisService = new RedisCacheService();
-            var attempts = redisService.Get<int>(key, RedisDatabaseIndex.Accounts);
-            redisService.Add(key, attempts + 1, RedisDatabaseIndex.Accounts, expiration);
+            var attempts = redisService.Get<int>(key, RedisDatabaseIndex.VerificationCodes);
+            redisService.Add(key, attempts + 1, RedisDatabaseIndex.VerificationCodes, expiration);
         }
 
         // Giriş denemesi sayısını al
@@ -300,14 +300,14 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             var redisService = new RedisCacheService();
             // A missing or expired key reads as 0 attempts.
-            return redisService.Get<int>(key, RedisDatabaseIndex.Accounts);
+            return redisService.Get<int>(key, RedisDatabaseIndex.VerificationCodes);
         }
 
         // Giriş denemelerini sıfırla
         public static void ResetAttemptCount(string key)
         {
             var redisService = new RedisCacheService();
-            redisService.Remove(key, RedisDatabaseIndex.Accounts);
+            redisService.Remove(key, RedisDatabaseIndex.VerificationCodes);
         }
 
         #endregion

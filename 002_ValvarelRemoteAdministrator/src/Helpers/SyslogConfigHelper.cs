@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using Valvarel.RemoteAdministrator.Models;
 using weltaRel.ExceptionHandler.Models;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using AutoMapper;
 
 namespace Valvarel.RemoteAdministrator.Models.DataContracts;
 
 /// <summary>
 /// A request for external media permission, with messages from both the agent and the admin.
+/// Agents send UniqueId and MediaStatus; the console's list reads the request back with its Id,
+/// device, admin and Status.
 /// </summary>
 public class ExternalMediaPermissionDto
 {
@@ -20,4 +23,28 @@ public class ExternalMediaPermissionDto
     public string AgentMessage { get; set; }
     public string AdminMessage { get; set; }
     public ICollection<NetworkAdapterDto> NetworkAdapters { get; set; } = new List<NetworkAdapterDto>();
+
+    public Guid Id { get; set; }
+
+    public DateTime CreationTime { get; set; }
+
+    public string Admin { get; set; }
+
+    public string ComputerName { get; set; }
+
+    public string IpAddress { get; set; }
+
+    public DateTime RemovedDate { get; set; }
+
+    public MediaStatusType Status { get; set; }
+}
+
+public class ExternalMediaPermissionDtoProfile : Profile
+{
+    public ExternalMediaPermissionDtoProfile()
+    {
+        // ComputerName comes from Device.Name and Admin from User.Name; both related records have
+        // to be loaded before mapping.
+        CreateMap<ExternalMediaPermission, ExternalMediaPermissionDto>().ForMember(x => x.ComputerName, prop => prop.MapFrom(x => x.Device.Name)).ForMember(x => x.Admin, prop => prop.MapFrom(o => o.User.Name));
+    }
 }
