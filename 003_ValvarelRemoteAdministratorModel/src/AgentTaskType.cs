@@ -46,4 +46,5 @@ public enum AgentTaskType
     Rollback = 37,
     InstallEndpoint = 38,
     DownloadQuarantineFiles = 39,
+    RestartSupportUser = 40,
 }

@@ -7,5 +7,6 @@ public enum DatabaseAuthenticationType
 {
     Undefined = 0,
     Windows = 1,
-    SQL = 2
+    SQL = 2,
+    CustomAuthentication = 3
 }

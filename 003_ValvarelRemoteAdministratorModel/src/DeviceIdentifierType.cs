@@ -10,5 +10,7 @@ public enum DeviceIdentifierType
     SoftwareSerialNumber = 2,
     ComputerName = 3,
     FullyQualifiedDomainName = 4,
-    Workgroup = 5
+    Workgroup = 5,
+    MachineGuid = 6,
+    MachineName = 7
 }

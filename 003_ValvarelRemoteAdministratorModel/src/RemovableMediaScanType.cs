@@ -9,6 +9,8 @@ public enum RemovableMediaScanType
     DoNotScan = 1,
     AutoScan = 2,
     AutoScanCancelWithPassword = 3,
-    ShowOptions = 4
+    ShowOptions = 4,
+    AllDrives = 5,
+    RemovableDrives = 6
         
 }

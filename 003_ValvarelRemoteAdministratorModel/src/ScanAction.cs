@@ -11,5 +11,6 @@ public enum ScanAction
     Restore = 3,
     AddWhiteList = 4,
     NoAction = 5,
-    Block = 6
+    Block = 6,
+    Clean = 7
 }

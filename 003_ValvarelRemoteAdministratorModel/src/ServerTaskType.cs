@@ -18,5 +18,6 @@ namespace Valvarel.RemoteAdministrator.Models
         SystemBackup = 9,
         SystemRestore = 10,
         LDAPGroupSync = 11,
+        Policy = 12,
     }
 }

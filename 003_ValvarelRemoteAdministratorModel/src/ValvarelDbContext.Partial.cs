@@ -187,6 +187,14 @@ namespace Valvarel.RemoteAdministrator.Models
         public DbSet<DeviceUser> DeviceUsers { get; set; }
         public DbSet<FirewallLog> FirewallLogs { get; set; }
 
+        public DbSet<GroupingAttribute> GroupingAttributes { get; set; }
+
+        public DbSet<GroupToThreat> GroupToThreats { get; set; }
+
+        public DbSet<ReportCriteria> ReportCriterias { get; set; }
+
+        public DbSet<ScheduledTaskReport> ScheduledTaskReports { get; set; }
+
         /// <summary>
         /// Only a non-empty string setting read as string comes back as stored; every other type,
         /// and a null or empty value, yields default(T), so a stored "5" read as int gives 0.

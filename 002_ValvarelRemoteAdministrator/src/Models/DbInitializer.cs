@@ -4,13 +4,11 @@ using Valvarel.RemoteAdministrator.Common.Security;
 using Valvarel.RemoteAdministrator.Configuration;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.Valvarel.E8;
 using Valvarel.RemoteAdministrator.Diagnostics;
 using Valvarel.RemoteAdministrator.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
-using Valvarel.RemoteAdministrator.Models.Valvarel.E8;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,7 +16,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
-using Valvarel.RemoteAdministrator.Models.Common;
 
 namespace Valvarel.RemoteAdministrator.Models
 {
@@ -354,7 +351,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = threat,
-                    ThreatType = IsThreatFile() ? ThreatType.FileThreat : ThreatType.UrlThreat,
+                    ThreatType = IsThreatFile() ? ThreatType.File : ThreatType.Url,
                     CreationTime = DateTime.UtcNow,
                     ModificationTime = DateTime.UtcNow,
                 });
@@ -384,12 +381,16 @@ namespace Valvarel.RemoteAdministrator.Models
         }
 
         /// <summary>
-        /// async void: callers cannot await this or see its exceptions, and the synchronous parts
-        /// run on the caller's thread. Seeding is skipped when any device exists, so running it
-        /// again on a seeded database does nothing.
+        /// The caller awaits the returned task while the context is still alive. The default
+        /// servers and dynamic groups are checked on every run; the rest is skipped when any device
+        /// exists, so running it again on a seeded database adds nothing more.
         /// </summary>
-        public static async void Initialize(ValvarelDbContext context, string connectionString, IMapper mapper)
+        public static async Task Initialize(ValvarelDbContext context, string connectionString, IMapper mapper)
         {
+            DbInitializer.CreateDefaultValvarelServers(context, connectionString);
+            DbInitializer.CreateDefaultDynamicGroups(context);
+            context.SaveChanges();
+
             if (context.Devices.Any())
             {
                 return;
@@ -453,13 +454,13 @@ namespace Valvarel.RemoteAdministrator.Models
             context.GroupingAttributes.UpdateRange(groupingAttributes);
 
 
-            var admin = context.Admins.FirstOrDefault(x => x.Username == "admin");
+            var admin = context.Users.FirstOrDefault(x => x.Name == "admin");
             if (admin != null)
             {
-                admin.Language = "en-US";
-                admin.TimeZone = TimeZones.ApplicationDefaultTimeZone;
+                admin.Culture = "en-US";
+                admin.TimezoneOffset = TimeZones.ApplicationDefaultTimeZone;
 
-                context.Admins.Update(admin);
+                context.Users.Update(admin);
                 context.SaveChanges();
             }
 
@@ -476,48 +477,49 @@ namespace Valvarel.RemoteAdministrator.Models
                     Name = "Support Test",
                     ParentId = null,
                     Ordinal = 0,
-                    ScheduledTasks = new List<ScheduledTask>
+                };
+
+                // A scheduled task reaches its groups through ScheduledGroups; what it runs and
+                // when is on its property (TaskType, StartDate, Arguments).
+                var supportUserTasks = new List<ScheduledTask>
                     {
                         new ScheduledTask()
                         {
                             Name = "Policy",
-                            IsEnabled = true,
-                            Type = ScheduledTaskType.Policy,
-                            Scope = ScheduledTaskScope.Agent,
-                            ScheduledTime = DateTime.UtcNow.AddMinutes(5),
+                            IsActive = true,
+                            ScheduledGroups = { new ScheduledGroup { GroupId = groupSupportUser.Id } },
                             ScheduledTaskProperties = new List<ScheduledTaskProperty>
                             {
                                 new ScheduledTaskProperty
                                 {
                                     Id = Guid.NewGuid(),
                                     Name = "SelectedPolicyIds",
-                                    Value = string.Join(",",context.Policies.Select(i => i.PolicyId ).ToList()),
-                                    Type = new string(value: "").GetType().FullName,
+                                    TaskType = AgentTaskType.Policies,
+                                    StartDate = DateTime.UtcNow.AddMinutes(5),
+                                    Arguments = string.Join(",",context.Policies.Select(i => i.Id ).ToList()),
                                 },
                             }
                         },
                         new ScheduledTask()
                         {
                             Name = "RestartSupportUser",
-                            IsEnabled = true,
-                            Type = ScheduledTaskType.Command,
-                            Scope = ScheduledTaskScope.Agent,
-                            ScheduledTime = DateTime.UtcNow.AddMinutes(5),
+                            IsActive = true,
+                            ScheduledGroups = { new ScheduledGroup { GroupId = groupSupportUser.Id } },
                             ScheduledTaskProperties = new List<ScheduledTaskProperty>()
                             {
                                 new ScheduledTaskProperty
                                 {
                                     Id = Guid.NewGuid(),
                                     Name = "Command",
-                                    Value = ServerTaskCommandName.RestartSupportUser,
-                                    Type = new string(value: "").GetType().FullName,
+                                    TaskType = AgentTaskType.RestartSupportUser,
+                                    StartDate = DateTime.UtcNow.AddMinutes(5),
                                 },
                             }
                         }
-                    }
-                };
+                    };
 
                 context.Groups.Add(groupSupportUser);
+                context.ScheduledTasks.AddRange(supportUserTasks);
                 context.SaveChanges();
             }
 
@@ -651,23 +653,28 @@ namespace Valvarel.RemoteAdministrator.Models
                 // Looks the policy up by name. If InitializePolicies did not create it, policy is
                 // null and the property below throws.
                 var policy = context.Policies.Where(x => x.Name == "Maximum Endpoint Security").FirstOrDefault();
+                // The task's group and the policies it applies are its entries; it is created now
+                // (CreationTime).
                 var groupApplyPolicy = new ServerTask
                 {
                     Name = "Policy",
-                    ScheduledTime = DateTime.UtcNow,
-                    Scope = ServerTaskScope.Group,
-                    Status = ServerTaskStatus.NotStarted,
+                    Status = ServerTaskStatus.Waiting,
                     Type = ServerTaskType.Policy,
 
-                    GroupId = groupPolicy.Id,
-                    ServerTaskProperties = new List<ServerTaskProperty>
+                    ServerTaskEntries = new List<ServerTaskEntry>
                     {
-                        new ServerTaskProperty
+                        new ServerTaskEntry
+                        {
+                            Key = "GroupId",
+                            Type = ServerTaskEntryType.StringType,
+                            Value = groupPolicy.Id.ToString()
+                        },
+                        new ServerTaskEntry
                         {
                             Id = Guid.NewGuid(),
-                            Name = "SelectedPolicyIds",
-                            Type = string.Empty.GetType().FullName,
-                            Value = policy.PolicyId.ToString()
+                            Key = "SelectedPolicyIds",
+                            Type = ServerTaskEntryType.StringType,
+                            Value = policy.Id.ToString()
                         }
                     },
                 };
@@ -676,12 +683,12 @@ namespace Valvarel.RemoteAdministrator.Models
                 context.SaveChanges();
             }
 
-            // Moves every server task, including ones created before this run, from NotStarted to
-            // WaitingForAgentToConnect.
+            // Sets every server task, including ones created before this run, to Waiting (for the
+            // agents to connect).
             var serverTaskList = context.ServerTasks.ToList();
             foreach (var task in serverTaskList)
             {
-                task.Status = ServerTaskStatus.WaitingForAgentToConnect;
+                task.Status = ServerTaskStatus.Waiting;
             }
             context.ServerTasks.UpdateRange(serverTaskList);
             context.SaveChanges();
@@ -713,35 +720,29 @@ namespace Valvarel.RemoteAdministrator.Models
                 var fullScanNowTaskDto = new ScheduledTaskDto
                 {
                     Name = ToolLocalization.FullScanTask,
-                    IsEnabled = true,
-                    Scope = ScheduledTaskScope.Agent,
-                    ScheduledTaskProperties = new List<ScheduledTaskProperty>
-                    {
-                        new ScheduledTaskProperty
-                        {
-                            Id = Guid.NewGuid(),
-                            Name = ScheduledTaskPropertyName.Command,
-                            Type = string.Empty.GetType().FullName,
-                            Value = ServerTaskCommandName.FullScanNow
-                        }
-                    },
-                    Type = ScheduledTaskType.Command
+                    IsActive = true,
+                };
+                var fullScanNowTaskDtoProperty = new ScheduledTaskProperty
+                {
+                    Id = Guid.NewGuid(),
+                    Name = "Command",
+                    TaskType = AgentTaskType.FullScan,
+                    StartDate = DateTime.UtcNow
                 };
 
 
                 var fullScanTask = new ScheduledTask();
-                // Takes the newest Default or Generic group by CreationTime. If no such group
-                // exists, groupAssignScanTask is null and line 700 throws. The groups added above
-                // set no Type, so whether they match depends on the entity's default.
-                var groupAssignScanTask = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Default || x.Type == GroupType.Generic);
+                // Takes the newest Normal group by CreationTime. The groups added above set no
+                // Type, so they are Normal (the enum's default).
+                var groupAssignScanTask = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Normal);
 
                 // Copies the DTO's matching scalar values onto the new entity. Id, GroupId and
                 // ScheduledTime are set afterwards so the DTO cannot override them.
                 context.Entry(fullScanTask).CurrentValues.SetValues(fullScanNowTaskDto);
 
                 fullScanTask.Id = Guid.NewGuid();
-                fullScanTask.GroupId = groupAssignScanTask.Id;
-                fullScanTask.ScheduledTime = DateTime.UtcNow;
+                fullScanTask.ScheduledGroups.Add(new ScheduledGroup { GroupId = groupAssignScanTask.Id });
+                fullScanTask.ScheduledTaskProperties.Add(fullScanNowTaskDtoProperty);
 
                 context.ScheduledTasks.Add(fullScanTask);
                 context.SaveChanges();
@@ -774,29 +775,24 @@ namespace Valvarel.RemoteAdministrator.Models
                 var quickScanNowTaskDto = new ScheduledTaskDto
                 {
                     Name = ToolLocalization.QuickScanTask,
-                    IsEnabled = true,
-                    Scope = ScheduledTaskScope.Agent,
-                    ScheduledTaskProperties = new List<ScheduledTaskProperty>
-                    {
-                        new ScheduledTaskProperty
-                        {
-                            Id = Guid.NewGuid(),
-                            Name = ScheduledTaskPropertyName.Command,
-                            Type = string.Empty.GetType().FullName,
-                            Value = ServerTaskCommandName.QuickScanNow
-                        }
-                    },
-                    Type = ScheduledTaskType.Command
+                    IsActive = true,
+                };
+                var quickScanNowTaskDtoProperty = new ScheduledTaskProperty
+                {
+                    Id = Guid.NewGuid(),
+                    Name = "Command",
+                    TaskType = AgentTaskType.QuickScan,
+                    StartDate = DateTime.UtcNow
                 };
 
                 var quickScanTask = new ScheduledTask();
-                var majorGroupTask2 = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Default || x.Type == GroupType.Generic);
+                var majorGroupTask2 = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Normal);
 
                 context.Entry(quickScanTask).CurrentValues.SetValues(quickScanNowTaskDto);
 
                 quickScanTask.Id = Guid.NewGuid();
-                quickScanTask.GroupId = majorGroupTask2.Id;
-                quickScanTask.ScheduledTime = DateTime.UtcNow;
+                quickScanTask.ScheduledGroups.Add(new ScheduledGroup { GroupId = majorGroupTask2.Id });
+                quickScanTask.ScheduledTaskProperties.Add(quickScanNowTaskDtoProperty);
 
                 context.ScheduledTasks.Add(quickScanTask);
                 context.SaveChanges();
@@ -805,36 +801,33 @@ namespace Valvarel.RemoteAdministrator.Models
                 var periodicFullScanTask = new ScheduledTaskDto
                 {
                     Name = ToolLocalization.PeriodicFullScanTask,
-                    IsEnabled = true,
-                    Scope = ScheduledTaskScope.Agent,
-                    ScheduledTaskProperties = new List<ScheduledTaskProperty>
-                    {
-                        new ScheduledTaskProperty
-                        {
-                            Id = Guid.NewGuid(),
-                            Name = ScheduledTaskPropertyName.Command,
-                            Type = string.Empty.GetType().FullName,
-                            Value = ServerTaskCommandName.FullScanNow
-                        }
-                    },
-                    Type = ScheduledTaskType.Command
+                    IsActive = true,
+                };
+                var periodicFullScanTaskProperty = new ScheduledTaskProperty
+                {
+                    Id = Guid.NewGuid(),
+                    Name = "Command",
+                    TaskType = AgentTaskType.FullScan,
+                    StartDate = DateTime.UtcNow
                 };
 
 
                 var periodicTask1 = new ScheduledTask();
-                var defaultGroup = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Default || x.Type == GroupType.Generic);
+                var defaultGroup = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Normal);
 
                 context.Entry(periodicTask1).CurrentValues.SetValues(periodicFullScanTask);
 
                 periodicTask1.Id = Guid.NewGuid();
-                periodicTask1.GroupId = defaultGroup.Id;
+                periodicTask1.ScheduledGroups.Add(new ScheduledGroup { GroupId = defaultGroup.Id });
                 // Kind is Unspecified, unlike the UTC times used elsewhere.
-                periodicTask1.ScheduledTime = new DateTime(2019, 3, 6, 9, 0, 0);
-                periodicTask1.ExecutionFrequency = ExecutionFrequency.Weekly;
-                // Start and end offsets span days: 2 days 08:59 up to 5 days 16:59.
-                periodicTask1.ExecutionStartTime = new TimeSpan(2, 8, 59, 0);
-                periodicTask1.ExecutionEndTime = new TimeSpan(5, 16, 59, 0);
-                periodicTask1.IsExecutionOnceOnly = false;
+                periodicFullScanTaskProperty.StartDate = new DateTime(2019, 3, 6, 9, 0, 0);
+                // Weekly, on day 2 of the week (Tuesday) at 08:59, with no end.
+                periodicFullScanTaskProperty.TimeType = TimeType.Week;
+                periodicFullScanTaskProperty.WeekType = ScheduledWeekType.Tuesday;
+                periodicFullScanTaskProperty.Hour = 8;
+                periodicFullScanTaskProperty.Minute = 59;
+                periodicFullScanTaskProperty.IsEnd = false;
+                periodicTask1.ScheduledTaskProperties.Add(periodicFullScanTaskProperty);
 
                 context.ScheduledTasks.Add(periodicTask1);
                 context.SaveChanges();
@@ -889,24 +882,25 @@ namespace Valvarel.RemoteAdministrator.Models
 
             context.SaveChanges();
 
-            // Needs a super admin to exist. With none, the reports below throw on
-            // firstAdminUser.Id.
-            var firstAdminUser = context.Admins.Where(x => x.IsSuperAdmin).FirstOrDefault();
+            // The reports belong to the first administrator. On a fresh install no console user
+            // exists yet (the first one registers after the start), and no reports are added.
+            var firstAdminUser = context.Users.Where(x => x.Role == UserRole.Administrator).FirstOrDefault();
 
             // Reports
+            if (firstAdminUser != null)
             {
                 var reportList = new List<ReportCriteria> {
                         new ReportCriteria
                         {
                             Id = Guid.NewGuid(),
                             UserId = firstAdminUser.Id,
-                            UserName = firstAdminUser.Username,
+                            UserName = firstAdminUser.Name,
                             DeliveryType =  new ReportDeliveryType { Email = true, SaveToFile = true },
                             FileFormat = "pdf",
                             IsForExecutiveSummary = false,
                             IsMultipleGroupFilter = false,
                             Name = "Device Inventory",
-                            ReportType = ReportType.DeviceInventory,
+                            ReportType = ReportType.Devices,
                             SelectedGroupID = context.Groups.FirstOrDefault().Id,
                             Status = true,
                             StartDate = DateTime.UtcNow.AddHours(-1),
@@ -916,7 +910,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         {
                             Id = Guid.NewGuid(),
                             UserId = firstAdminUser.Id,
-                            UserName = firstAdminUser.Username,
+                            UserName = firstAdminUser.Name,
                             DeliveryType = new ReportDeliveryType { Email = true, SaveToFile = true },
                             FileFormat = "pdf",
                             IsForExecutiveSummary = false,
@@ -932,7 +926,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         {
                             Id = Guid.NewGuid(),
                             UserId = firstAdminUser.Id,
-                            UserName = firstAdminUser.Username,
+                            UserName = firstAdminUser.Name,
                             DeliveryType = new ReportDeliveryType { Email = true, SaveToFile = true },
                             FileFormat = "pdf",
                             IsForExecutiveSummary = false,
@@ -948,13 +942,13 @@ namespace Valvarel.RemoteAdministrator.Models
                         {
                             Id = Guid.NewGuid(),
                             UserId = firstAdminUser.Id,
-                            UserName = firstAdminUser.Username,
+                            UserName = firstAdminUser.Name,
                             DeliveryType = new ReportDeliveryType { Email = true, SaveToFile = true },
                             FileFormat = "pdf",
                             IsForExecutiveSummary = false,
                             IsMultipleGroupFilter = false,
                             Name = "Update",
-                            ReportType = ReportType.Update,
+                            ReportType = ReportType.NeedUpdate,
                             SelectedGroupID = context.Groups.FirstOrDefault().Id,
                             Status = true,
                             StartDate = DateTime.UtcNow.AddHours(-1),
@@ -964,7 +958,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         {
                             Id = Guid.NewGuid(),
                             UserId = firstAdminUser.Id,
-                            UserName = firstAdminUser.Username,
+                            UserName = firstAdminUser.Name,
                             DeliveryType = new ReportDeliveryType { Email = true, SaveToFile = true },
                             FileFormat = "pdf",
                             IsForExecutiveSummary = false,
@@ -980,6 +974,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 context.ReportCriterias.AddRange(reportList);
                 context.SaveChanges();
             }
+            if (firstAdminUser != null)
             {
                 var reportList = context.ReportCriterias.ToList();
                 var scheduleReportList = (from e in reportList
@@ -1011,7 +1006,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AskBeforeDownloadUpdate",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1022,7 +1017,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleAuto",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1033,7 +1028,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleServer",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1044,7 +1039,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleUsername",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1055,7 +1050,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModulePassword",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1066,7 +1061,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AutoUpdatePeriod",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = p.Id,
                     Type = 1.GetType().FullName
@@ -1077,7 +1072,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AllowAutoUpdate",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1088,7 +1083,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RealTimeAtStart",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1099,7 +1094,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloseNotifications",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = false.ToString(),
                     PolicyId = p.Id,
                     Type = false.GetType().FullName
@@ -1110,7 +1105,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AutoScanUsb",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1121,7 +1116,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "MaxFileSizeForScanning",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 0.ToString(),
                     PolicyId = p.Id,
                     Type = 0.GetType().FullName
@@ -1132,7 +1127,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "ThreatDetectionAction",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = Convert.ToInt64(ScanAction.Clean).ToString(),
                     PolicyId = p.Id,
                     Type = ScanAction.Clean.GetType().FullName
@@ -1143,7 +1138,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RemovableMediaScanType",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = Convert.ToInt64(RemovableMediaScanType.AllDrives).ToString(),
                     PolicyId = p.Id,
                     Type = RemovableMediaScanType.AllDrives.GetType().FullName
@@ -1154,7 +1149,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "SystemProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1165,7 +1160,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "WebProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1176,7 +1171,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "FirewallActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1187,7 +1182,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "EmailProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1198,7 +1193,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RealtimeProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1209,7 +1204,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "TimerDuties",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = string.Empty,
                     PolicyId = p.Id,
                     Type = string.Empty.GetType().FullName
@@ -1220,7 +1215,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloudScanEnable",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = p.Id,
                     Type = true.GetType().FullName
@@ -1231,7 +1226,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "IsArchiveScanEnabled",
-                    State = PolicyPropertyState.None,
+                    State = PolicyPropertyState.Disabled,
                     Value = false.ToString(),
                     PolicyId = p.Id,
                     Type = false.GetType().FullName
@@ -1242,7 +1237,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "IsAssignToUserEnabled",
-                    State = PolicyPropertyState.None,
+                    State = PolicyPropertyState.Disabled,
                     Value = false.ToString(),
                     PolicyId = p.Id,
                     Type = false.GetType().FullName
@@ -1260,7 +1255,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AskBeforeDownloadUpdate",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1271,7 +1266,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleAuto",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1282,7 +1277,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleServer",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1293,7 +1288,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModuleUsername",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1304,7 +1299,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "UpdateModulePassword",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1315,7 +1310,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AutoUpdatePeriod",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 1.ToString(),
                     PolicyId = q.Id,
                     Type = 1.GetType().FullName
@@ -1326,7 +1321,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AllowAutoUpdate",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1337,7 +1332,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RealTimeAtStart",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1348,7 +1343,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloseNotifications",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = false.ToString(),
                     PolicyId = q.Id,
                     Type = false.GetType().FullName
@@ -1359,7 +1354,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AutoScanUsb",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1370,7 +1365,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "MaxFileSizeForScanning",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = 0.ToString(),
                     PolicyId = q.Id,
                     Type = 0.GetType().FullName
@@ -1381,7 +1376,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "ThreatDetectionAction",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = Convert.ToInt64(ScanAction.Clean).ToString(),
                     PolicyId = q.Id,
                     Type = ScanAction.Clean.GetType().FullName
@@ -1392,7 +1387,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RemovableMediaScanType",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = Convert.ToInt64(RemovableMediaScanType.RemovableDrives).ToString(),
                     PolicyId = q.Id,
                     Type = RemovableMediaScanType.RemovableDrives.GetType().FullName
@@ -1403,7 +1398,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "SystemProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1414,7 +1409,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "WebProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1425,7 +1420,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "FirewallActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1436,7 +1431,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "EmailProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1447,7 +1442,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "TimerDuties",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = string.Empty,
                     PolicyId = q.Id,
                     Type = string.Empty.GetType().FullName
@@ -1458,7 +1453,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloudScanEnable",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = q.Id,
                     Type = true.GetType().FullName
@@ -1469,7 +1464,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "IsArchiveScanEnabled",
-                    State = PolicyPropertyState.None,
+                    State = PolicyPropertyState.Disabled,
                     Value = false.ToString(),
                     PolicyId = q.Id,
                     Type = false.GetType().FullName
@@ -1480,7 +1475,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "IsAssignToUserEnabled",
-                    State = PolicyPropertyState.None,
+                    State = PolicyPropertyState.Disabled,
                     Value = false.ToString(),
                     PolicyId = q.Id,
                     Type = false.GetType().FullName
@@ -1496,7 +1491,7 @@ namespace Valvarel.RemoteAdministrator.Models
             {
                 Id = Guid.NewGuid(),
                 Name = "FileTypeToScan",
-                State = PolicyPropertyState.Locked,
+                State = PolicyPropertyState.Forced,
                 Value = 1.ToString(),
                 PolicyId = r.Id,
                 Type = 1.GetType().FullName
@@ -1506,7 +1501,7 @@ namespace Valvarel.RemoteAdministrator.Models
             {
                 Id = Guid.NewGuid(),
                 Name = "UpdateModuleAuto",
-                State = PolicyPropertyState.Locked,
+                State = PolicyPropertyState.Forced,
                 Value = true.ToString(),
                 PolicyId = r.Id,
                 Type = 1.GetType().FullName
@@ -1517,7 +1512,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "AllowAutoUpdate",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = r.Id,
                     Type = true.GetType().FullName
@@ -1528,7 +1523,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "RealTimeAtStart",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = r.Id,
                     Type = true.GetType().FullName
@@ -1539,7 +1534,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloseNotifications",
-                    State = PolicyPropertyState.None,
+                    State = PolicyPropertyState.Disabled,
                     Value = false.ToString(),
                     PolicyId = r.Id,
                     Type = false.GetType().FullName
@@ -1550,7 +1545,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "ThreatDetectionAction",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = Convert.ToInt64(ScanAction.Clean).ToString(),
                     PolicyId = r.Id,
                     Type = ScanAction.Clean.GetType().FullName
@@ -1561,7 +1556,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "SystemProtectionActive",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = r.Id,
                     Type = true.GetType().FullName
@@ -1572,7 +1567,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "CloudScanEnable",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = true.ToString(),
                     PolicyId = r.Id,
                     Type = true.GetType().FullName
@@ -1583,7 +1578,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 {
                     Id = Guid.NewGuid(),
                     Name = "IsAssignToUserEnabled",
-                    State = PolicyPropertyState.Locked,
+                    State = PolicyPropertyState.Forced,
                     Value = false.ToString(),
                     PolicyId = r.Id,
                     Type = false.GetType().FullName
@@ -1759,7 +1754,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         {
                             // Selected USB media are also copied into the whitelist. Running this
                             // twice adds duplicates to both lists.
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.UsbDrives))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.USB))
                             {
                                 dcObj.MediaTypeList.Add("USB Drives");
 
@@ -1771,23 +1766,23 @@ namespace Valvarel.RemoteAdministrator.Models
                                     });
                                 }
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.CdRom))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.CDDVD))
                             {
                                 dcObj.MediaTypeList.Add("CD/DVD");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.BluetoothDevices))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.Bluetooth))
                             {
                                 dcObj.MediaTypeList.Add("Bluetooth Devices");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.WifiNic))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.Wifi))
                             {
                                 dcObj.MediaTypeList.Add("Wireless Ethernet");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.PrinterDevice))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.Printer))
                             {
                                 dcObj.MediaTypeList.Add("Printers");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.SmartCardReaderDevice))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.SmartCardReaders))
                             {
                                 dcObj.MediaTypeList.Add("Smart Card Readers");
                             }
@@ -1795,19 +1790,19 @@ namespace Valvarel.RemoteAdministrator.Models
                             {
                                 dcObj.MediaTypeList.Add("Modem");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.DiskDrive))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.DiskDrives))
                             {
                                 dcObj.MediaTypeList.Add("Disk Drives");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.StorageVolume))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.StorageVolumes))
                             {
                                 dcObj.MediaTypeList.Add("Storage Volumes");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.FloppyDisk))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.FloppyDiskControllers))
                             {
                                 dcObj.MediaTypeList.Add("Floppy Disk Controllers");
                             }
-                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.PortableDevice))
+                            if (((MediaType)(int)dcObj.MediaTypes).HasFlag(MediaType.PortableDevices))
                             {
                                 dcObj.MediaTypeList.Add("Portable Devices");
                             }
@@ -1850,8 +1845,6 @@ namespace Valvarel.RemoteAdministrator.Models
 
         private static void CreateDefaultValvarelServers(ValvarelDbContext context, string connectionString)
         {
-            // This query is not tracked, so the rename at 1813 changes an untracked object and
-            // SaveChanges does not persist it.
             var remoteAdmins = context.RemoteAdmins.AsNoTracking();
 
             if (!remoteAdmins.Any(x => x.Host == ValvarelWebHost.GetAudience()))
@@ -1859,7 +1852,7 @@ namespace Valvarel.RemoteAdministrator.Models
                 var server = new RemoteAdmin()
                 {
                     Host = ValvarelWebHost.GetAudience(),
-                    Status = ServerStatus.Active,
+                    Status = ServerStatus.Online,
                     MasterSlaveStatus = context.RemoteAdmins.Any()
                                        ? MasterSlaveStatus.Slave
                                        : MasterSlaveStatus.Master,
@@ -1877,7 +1870,8 @@ namespace Valvarel.RemoteAdministrator.Models
 
             if (remoteAdmins.Any())
             {
-                foreach (var remoteAdmin in remoteAdmins)
+                // Renames through tracked rows, read before the loop saves.
+                foreach (var remoteAdmin in context.RemoteAdmins.ToList())
                 {
                     if (remoteAdmin.Name == "LansaRa Remote Admin")
                     {
@@ -1906,7 +1900,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         Name = "LansaRa Security Center",
 
                         Description = "Default Server",
-                        AuthenticationType = DatabaseAuthenticationType.SqlServerAuthentication,
+                        AuthenticationType = DatabaseAuthenticationType.SQL,
                     };
 
                     foreach (var credentialString in connectionStringSpanList)
@@ -1980,34 +1974,34 @@ namespace Valvarel.RemoteAdministrator.Models
         /// </summary>
         private static void CreateDefaultDynamicGroups(ValvarelDbContext context)
         {
-            if (!context.Groups.Any(x => x.Type == GroupType.Windows))
+            if (!context.Groups.Any(x => x.Type == GroupType.WindowsMachines))
             {
-                context.Groups.Add(new Group { Name = "Windows Computers", Type = GroupType.Windows });
+                context.Groups.Add(new Group { Name = "Windows Computers", Type = GroupType.WindowsMachines });
             }
 
-            if (!context.Groups.Any(x => x.Type == GroupType.OutdatedSignatureDb))
+            if (!context.Groups.Any(x => x.Type == GroupType.NotUpToData))
             {
-                context.Groups.Add(new Group { Name = "Computers with outdated virus signature database", Type = GroupType.OutdatedSignatureDb });
+                context.Groups.Add(new Group { Name = "Computers with outdated virus signature database", Type = GroupType.NotUpToData });
             }
 
-            if (!context.Groups.Any(x => x.Type == GroupType.Linux))
+            if (!context.Groups.Any(x => x.Type == GroupType.LinuxMachines))
             {
-                context.Groups.Add(new Group { Name = "Linux Computers", Type = GroupType.Linux });
+                context.Groups.Add(new Group { Name = "Linux Computers", Type = GroupType.LinuxMachines });
             }
 
-            if (!context.Groups.Any(x => x.Type == GroupType.MacOs))
+            if (!context.Groups.Any(x => x.Type == GroupType.MacOSMachines))
             {
-                context.Groups.Add(new Group { Name = "Mac Computers", Type = GroupType.MacOs });
+                context.Groups.Add(new Group { Name = "Mac Computers", Type = GroupType.MacOSMachines });
             }
 
-            if (!context.Groups.Any(x => x.Type == GroupType.Android))
+            if (!context.Groups.Any(x => x.Type == GroupType.AndroidDevices))
             {
-                context.Groups.Add(new Group { Name = "Android Devices", Type = GroupType.Android });
+                context.Groups.Add(new Group { Name = "Android Devices", Type = GroupType.AndroidDevices });
             }
 
-            if (!context.Groups.Any(x => x.Type == GroupType.Ios))
+            if (!context.Groups.Any(x => x.Type == GroupType.IOSDevices))
             {
-                context.Groups.Add(new Group { Name = "iOS Devices", Type = GroupType.Ios });
+                context.Groups.Add(new Group { Name = "iOS Devices", Type = GroupType.IOSDevices });
             }
         }
 
@@ -2050,8 +2044,8 @@ namespace Valvarel.RemoteAdministrator.Models
             {
                 Id = Guid.NewGuid(),
                 DeviceId = deviceId,
-                Type = AgentType.ValvarelEndpointSecurity,
-                State = AgentState.Active,
+                Type = AgentType.EndpointSecurity,
+                State = AgentState.Running,
                 LastSeenTime = DateTime.UtcNow,
                 HostAddress = IPHelper.GetIntFromIpAddress(ipAddress),
                 AntivirusEngineVersion = "1.0.0.270",
@@ -2090,7 +2084,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         var threat = GetRandomItem(threatIdArray);
                         var location = GetRandomItem(_locationList);
                         // Threats that are neither file nor URL type produce no log entry.
-                        if (threat.ThreatType == ThreatType.FileThreat)
+                        if (threat.ThreatType == ThreatType.File)
                         {
                             var threatLogEntry = new FileScanLogEntry
                             {
@@ -2105,7 +2099,7 @@ namespace Valvarel.RemoteAdministrator.Models
                             };
                             context.FileScanLogEntries.Add(threatLogEntry);
                         }
-                        else if (threat.ThreatType == ThreatType.UrlThreat)
+                        else if (threat.ThreatType == ThreatType.Url)
                         {
                             var urlThreat = new UrlScanLogEntry
                             {
@@ -2161,8 +2155,8 @@ namespace Valvarel.RemoteAdministrator.Models
         {
             var weightedValues = new[]
             {
-                new WeightedValue<DeviceArchitecture>(DeviceArchitecture.Bit64, 8),
-                new WeightedValue<DeviceArchitecture>(DeviceArchitecture.Bit32, 2),
+                new WeightedValue<DeviceArchitecture>(DeviceArchitecture.Amd64, 8),
+                new WeightedValue<DeviceArchitecture>(DeviceArchitecture.X86, 2),
             };
 
             return WeightedValue<DeviceArchitecture>.GetRandomValue(weightedValues, _rng).Value;
@@ -2221,7 +2215,7 @@ namespace Valvarel.RemoteAdministrator.Models
             device.DeviceIdentifiers.Add(new DeviceIdentifier { Id = Guid.NewGuid(), Type = DeviceIdentifierType.MachineGuid, Value = "0" });
             device.DeviceIdentifiers.Add(new DeviceIdentifier { Id = Guid.NewGuid(), Type = DeviceIdentifierType.ComputerName, Value = computerName });
             device.DeviceIdentifiers.Add(new DeviceIdentifier { Id = Guid.NewGuid(), Type = DeviceIdentifierType.MachineName, Value = machineName });
-            device.DeviceIdentifiers.Add(new DeviceIdentifier { Id = Guid.NewGuid(), Type = DeviceIdentifierType.DomainName, Value = "WORKGROUP" });
+            device.DeviceIdentifiers.Add(new DeviceIdentifier { Id = Guid.NewGuid(), Type = DeviceIdentifierType.Workgroup, Value = "WORKGROUP" });
 
             var ipAddress = IPAddress.Parse(subnet);
             var ipAddressBytes = ipAddress.GetAddressBytes();

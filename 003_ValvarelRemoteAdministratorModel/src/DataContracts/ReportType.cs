@@ -41,4 +41,7 @@ public enum ReportType: long
     TopInternetActivities = 32,
     ThreatDetails =33,
     DeactivatedUsers = 34,
+    ActionTaken = 35,
+    WebScan = 36,
+    PolicyCompliance = 37,
 }
