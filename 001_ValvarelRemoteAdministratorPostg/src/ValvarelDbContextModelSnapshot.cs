@@ -1528,6 +1528,46 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                     b.ToTable("GroupPolicies");
                 });
 
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.GroupToThreat", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid");
+
+                    b.Property<Guid>("GroupId")
+                        .HasColumnType("uuid");
+
+                    b.Property<Guid>("ThreatId")
+                        .HasColumnType("uuid");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("GroupToThreats");
+                });
+
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.GroupingAttribute", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid");
+
+                    b.Property<string>("DisplayType")
+                        .HasColumnType("text");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("text");
+
+                    b.Property<int>("Ordinal")
+                        .HasColumnType("integer");
+
+                    b.Property<bool>("Status")
+                        .HasColumnType("boolean");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("GroupingAttributes");
+                });
+
             modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.InstalledApplication", b =>
                 {
                     b.Property<Guid>("Id")
@@ -2542,6 +2582,50 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                     b.ToTable("RemoteAdmins");
                 });
 
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ReportCriteria", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid");
+
+                    b.Property<DateTime>("EndDate")
+                        .HasColumnType("timestamp with time zone");
+
+                    b.Property<string>("FileFormat")
+                        .HasColumnType("text");
+
+                    b.Property<bool>("IsForExecutiveSummary")
+                        .HasColumnType("boolean");
+
+                    b.Property<bool>("IsMultipleGroupFilter")
+                        .HasColumnType("boolean");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("text");
+
+                    b.Property<long>("ReportType")
+                        .HasColumnType("bigint");
+
+                    b.Property<Guid>("SelectedGroupID")
+                        .HasColumnType("uuid");
+
+                    b.Property<DateTime>("StartDate")
+                        .HasColumnType("timestamp with time zone");
+
+                    b.Property<bool>("Status")
+                        .HasColumnType("boolean");
+
+                    b.Property<Guid>("UserId")
+                        .HasColumnType("uuid");
+
+                    b.Property<string>("UserName")
+                        .HasColumnType("text");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ReportCriterias");
+                });
+
             modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ReportTemplate", b =>
                 {
                     b.Property<Guid>("Id")
@@ -2902,6 +2986,28 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                     b.HasIndex("ScheduledTaskId");
 
                     b.ToTable("ScheduledTaskProperties");
+                });
+
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ScheduledTaskReport", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uuid");
+
+                    b.Property<DateTime>("CreationTime")
+                        .HasColumnType("timestamp with time zone");
+
+                    b.Property<Guid?>("MainReportCriteriasId")
+                        .HasColumnType("uuid");
+
+                    b.Property<Guid>("ScheduledTaskId")
+                        .HasColumnType("uuid");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("MainReportCriteriasId");
+
+                    b.ToTable("ScheduledTaskReports");
                 });
 
             modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ServerTask", b =>
@@ -4309,6 +4415,30 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                     b.Navigation("Policy");
                 });
 
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ReportCriteria", b =>
+                {
+                    b.OwnsOne("Valvarel.RemoteAdministrator.Models.ReportDeliveryType", "DeliveryType", b1 =>
+                        {
+                            b1.Property<Guid>("ReportCriteriaId")
+                                .HasColumnType("uuid");
+
+                            b1.Property<bool>("Email")
+                                .HasColumnType("boolean");
+
+                            b1.Property<bool>("SaveToFile")
+                                .HasColumnType("boolean");
+
+                            b1.HasKey("ReportCriteriaId");
+
+                            b1.ToTable("ReportCriterias");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ReportCriteriaId");
+                        });
+
+                    b.Navigation("DeliveryType");
+                });
+
             modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ReportTemplate", b =>
                 {
                     b.HasOne("Valvarel.RemoteAdministrator.Models.User", "CreatedByUser")
@@ -4394,6 +4524,15 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                         .IsRequired();
 
                     b.Navigation("ScheduledTask");
+                });
+
+            modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ScheduledTaskReport", b =>
+                {
+                    b.HasOne("Valvarel.RemoteAdministrator.Models.ReportCriteria", "MainReportCriterias")
+                        .WithMany()
+                        .HasForeignKey("MainReportCriteriasId");
+
+                    b.Navigation("MainReportCriterias");
                 });
 
             modelBuilder.Entity("Valvarel.RemoteAdministrator.Models.ServerTask", b =>
