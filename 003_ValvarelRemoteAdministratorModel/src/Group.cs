@@ -37,7 +37,7 @@ public class Group : ITrackableEntity
     #region Entity Fields
 
     public string Name { get; set; }
-    public string Description { get; set; }
+    public string Description { get; set; } = string.Empty;
     public Guid? ExpressionId { get; set; }
     public Expression? Expression { get; set; }
 
@@ -48,14 +48,14 @@ public class Group : ITrackableEntity
     public long? IpFrom { get; set; }
 
     public long? IpTo { get; set; }
-    public string Subnet { get; set; }
+    public string Subnet { get; set; } = string.Empty;
 
     public Guid? ValvarelServerId { get; set; }
     public ValvarelServer? ValvarelServer { get; set; }
 
-    public string DistinguishedName { get; set; }
+    public string DistinguishedName { get; set; } = string.Empty;
     public GroupType Type { get; set; }
-    public string Parameters { get; set; }
+    public string Parameters { get; set; } = string.Empty;
 
     public bool IsAssignedLDAPUser { get; set; }
     public bool IsSyncToLDAP { get; set; }

@@ -819,8 +819,7 @@ namespace Valvarel.RemoteAdministrator.Models
 
                 periodicTask1.Id = Guid.NewGuid();
                 periodicTask1.ScheduledGroups.Add(new ScheduledGroup { GroupId = defaultGroup.Id });
-                // Kind is Unspecified, unlike the UTC times used elsewhere.
-                periodicFullScanTaskProperty.StartDate = new DateTime(2019, 3, 6, 9, 0, 0);
+                periodicFullScanTaskProperty.StartDate = new DateTime(2019, 3, 6, 9, 0, 0, DateTimeKind.Utc);
                 // Weekly, on day 2 of the week (Tuesday) at 08:59, with no end.
                 periodicFullScanTaskProperty.TimeType = TimeType.Week;
                 periodicFullScanTaskProperty.WeekType = ScheduledWeekType.Tuesday;

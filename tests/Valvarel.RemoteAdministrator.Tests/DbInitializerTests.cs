@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using AutoMapper;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Common.Core;
+using Valvarel.RemoteAdministrator.Common.Security;
+using Valvarel.RemoteAdministrator.Models;
+using Xunit;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The seeding at start (DbInitializer.Initialize) on a fresh PostgreSQL database made by the 001
+/// migrations, on 127.0.0.1.
+/// </summary>
+[Collection("ValvarelWebHost")]
+public class DbInitializerTests
+{
+    private const string Audience = "http://127.0.0.1:7501";
+
+    // DbInitializer is internal to the console server.
+    private static Task Initialize(ValvarelDbContext db, string connection) =>
+        (Task)typeof(DesignTimeDbContextFactoryValvarelDbContext).Assembly
+            .GetType("Valvarel.RemoteAdministrator.Models.DbInitializer")
+            .GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static)
+            .Invoke(null, new object[] { db, connection, (IMapper)null });
+
+    private static async Task OnFreshDatabase(Func<ValvarelDbContext, string, Task> test)
+    {
+        var connection = $"Server=127.0.0.1;Port=5432;Database=seed_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), new JObject
+        {
+            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = connection },
+            ["Valvarel"] = new JObject
+            {
+                ["DatabaseType"] = 2,
+                ["UserAuthentication"] = new JObject { ["Audience"] = Audience }
+            }
+        }.ToString());
+        ValvarelWebHost.Init();
+
+        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
+            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
+        try
+        {
+            db.Database.Migrate();
+            await test(db, connection);
+        }
+        finally
+        {
+            db.Database.EnsureDeleted();
+        }
+    }
+
+    [Fact]
+    public Task FreshInstallGetsItsDefaultsOnceAndNoReportsWithoutAnAdministrator() => OnFreshDatabase(async (db, connection) =>
+    {
+        await Initialize(db, connection);
+
+        Assert.Equal(new[] { "Maximum Endpoint Security", "Mobile Security", "Silent Endpoint Security" },
+            db.Policies.Select(x => x.Name).OrderBy(x => x).ToArray());
+        Assert.Equal(6, db.Groups.Count(x => x.Type != GroupType.Normal));
+        var master = Assert.Single(db.RemoteAdmins);
+        Assert.Equal((Audience, MasterSlaveStatus.Master), (master.Host, master.MasterSlaveStatus));
+        var database = Assert.Single(db.ValvarelServers, x => x.Type == ValvarelServerType.DatabaseServer);
+        Assert.Equal("valvarel", StringEncryptor.Decrypt(database.Password, "ENCRYPTION_KEY_PLACEHOLDER"));
+        Assert.Equal(2, db.ValvarelServers.Count(x => x.Type == ValvarelServerType.UpdateServer));
+        Assert.NotEmpty(db.Devices);
+        Assert.Empty(db.ReportCriterias);
+
+        var counts = new[] { db.Policies.Count(), db.Groups.Count(), db.ValvarelServers.Count(), db.MimeTypes.Count(), db.Devices.Count(), db.ScheduledTasks.Count() };
+        db.ChangeTracker.Clear();
+        await Initialize(db, connection);
+        Assert.Equal(counts, new[] { db.Policies.Count(), db.Groups.Count(), db.ValvarelServers.Count(), db.MimeTypes.Count(), db.Devices.Count(), db.ScheduledTasks.Count() });
+        Assert.Single(db.RemoteAdmins);
+    });
+
+    [Fact]
+    public Task ReportsGoToTheFirstAdministratorAndAScheduledTask() => OnFreshDatabase(async (db, connection) =>
+    {
+        var admin = new User { Id = Guid.NewGuid(), Name = "admin", Role = UserRole.Administrator };
+        db.Users.Add(admin);
+        db.SaveChanges();
+
+        await Initialize(db, connection);
+
+        db.ChangeTracker.Clear();
+        Assert.Equal("en-US", db.Users.Single().Culture);
+        var reports = db.ScheduledTaskReports.Include(x => x.MainReportCriterias).ToList();
+        Assert.Equal(5, reports.Count);
+        Assert.All(reports, x => Assert.Equal((admin.Id, "admin"), (x.MainReportCriterias.UserId, x.MainReportCriterias.UserName)));
+        Assert.All(reports, x => Assert.True(db.ScheduledTasks.Any(t => t.Id == x.ScheduledTaskId)));
+    });
+}
