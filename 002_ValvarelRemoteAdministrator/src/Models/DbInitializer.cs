@@ -736,8 +736,8 @@ namespace Valvarel.RemoteAdministrator.Models
                 // Type, so they are Normal (the enum's default).
                 var groupAssignScanTask = context.Groups.OrderByDescending(p => p.CreationTime).FirstOrDefault(x => x.Type == GroupType.Normal);
 
-                // Copies the DTO's matching scalar values onto the new entity. Id, GroupId and
-                // ScheduledTime are set afterwards so the DTO cannot override them.
+                // Copies the DTO's matching scalar values onto the new entity. Id, the group and the
+                // property are set afterwards so the DTO cannot override them.
                 context.Entry(fullScanTask).CurrentValues.SetValues(fullScanNowTaskDto);
 
                 fullScanTask.Id = Guid.NewGuid();
