@@ -53,4 +53,5 @@ public enum AgentTaskType
     LinuxIp = 41,
     RunScript = 42,
     ProductActivation = 43,
+    RestartSupportUser = 44,
 }

@@ -11,5 +11,7 @@ public enum DeviceIdentifierType
     ComputerName = 3,
     FullyQualifiedDomainName = 4,
     Workgroup = 5,
-    Imei = 6
+    Imei = 6,
+    MachineGuid = 7,
+    MachineName = 8
 }

@@ -23,5 +23,6 @@ namespace Valvarel.RemoteAdministrator.Models
         CleanRemovableDiskEventLogs = 14,
         UpdateScanPaths = 15,
         TransferResellerWindowsLogs = 16,
+        Policy = 17,
     }
 }
