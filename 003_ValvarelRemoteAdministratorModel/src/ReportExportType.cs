@@ -11,5 +11,8 @@ public enum ReportExportType
     Bak = 3,
     Csv = 4,
     Html = 5,
-    Zip = 6
+    Zip = 6,
+    PdfLandscape = 7,
+    Word = 8,
+    JSON = 9
 }

@@ -4,188 +4,188 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
-    public class ReportsTitleTemplate
+    public static class ReportsTitleTemplate
     {
         /// <summary>
         /// These are the Turkish column headings, keyed by report type and column id. Within one
         /// report, the order of entries is the order of columns in the exported file. The same
-        /// column id can carry different text in different reports; for example, ColumnName1 is a
+        /// column id can carry different text in different reports; for example, Name is a
         /// threat name in one report and a device name in another. This list is public, static and
         /// mutable, and it is shared by every caller in the process.
         /// </summary>
         public static List<HeaderTranslateDto> ColumnNamesTr = new List<HeaderTranslateDto>()
         {
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.Threats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.Threats, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.Threats, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.Threats, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.Threats, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.FilterTopThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FilterTopThreats, ReportColumnName.ColumnName5, "Toplam"),
+            new(ReportType.TopThreats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.TopThreats, ReportColumnName.ReportCount, "Toplam"),
 
 
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.FileThreats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.FileThreats, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.FileThreats, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.FileThreats, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.FileThreats, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.FilterQuarantine, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FilterQuarantine, ReportColumnName.ColumnName5, "Toplam"),
+            new(ReportType.TopFileThreats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.TopFileThreats, ReportColumnName.ReportCount, "Toplam"),
 
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName6, "Tarih (UTC)"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName7, "Tehdit"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName9, "Konum"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName22, "Uygulama"),
+            new(ReportType.Quarantine, ReportColumnName.DetectedAt, "Tarih (UTC)"),
+            new(ReportType.Quarantine, ReportColumnName.ThreatName, "Tehdit"),
+            new(ReportType.Quarantine, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.Quarantine, ReportColumnName.Location, "Konum"),
+            new(ReportType.Quarantine, ReportColumnName.AgentType, "Uygulama"),
 
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName6, "Tarih (UTC)"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName7, "Tehdit"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName9, "Konum"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName22, "Uygulama"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.DetectedAt, "Tarih (UTC)"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.ThreatName, "Tehdit"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.Location, "Konum"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.AgentType, "Uygulama"),
 
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName1, "Cihaz Adı"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName12, "Veritabanı Versiyonu"),
+            new(ReportType.Devices, ReportColumnName.Name, "Cihaz Adı"),
+            new(ReportType.Devices, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.Devices, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.Devices, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.Devices, ReportColumnName.DatabaseVersion, "Veritabanı Versiyonu"),
 
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName13, "Uygulama"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName14, "Sürüm"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName15, "Durum"),
+            new(ReportType.Agents, ReportColumnName.Type, "Uygulama"),
+            new(ReportType.Agents, ReportColumnName.AntivirusEngineVersion, "Sürüm"),
+            new(ReportType.Agents, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.Agents, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.Agents, ReportColumnName.State, "Durum"),
 
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName16, "Oluşturulma Zamanı (UTC)"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName1, "Rapor Adı"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName17, "Durum"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName13, "Tip"),
+            new(ReportType.ServerTasks, ReportColumnName.CreationTime, "Oluşturulma Zamanı (UTC)"),
+            new(ReportType.ServerTasks, ReportColumnName.Name, "Rapor Adı"),
+            new(ReportType.ServerTasks, ReportColumnName.Status, "Durum"),
+            new(ReportType.ServerTasks, ReportColumnName.Type, "Tip"),
 
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName16, "Oluşturulma Zamanı (UTC)"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName1, "Rapor Adı"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName17, "Durum"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName13, "Tip"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.CreationTime, "Oluşturulma Zamanı (UTC)"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Name, "Rapor Adı"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Status, "Durum"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Type, "Tip"),
 
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName1, "Cihaz Adı"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.Name, "Cihaz Adı"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
 
-            new(ReportType.ColServerSoftwareLicense, ReportColumnName.ColumnName13, "Tip"),
-            new(ReportType.ColServerSoftwareLicense, ReportColumnName.ColumnName18, "Toplam"),
+            new(ReportType.LastConnection, ReportColumnName.Type, "Tip"),
+            new(ReportType.LastConnection, ReportColumnName.Count, "Toplam"),
 
-            new(ReportType.ColServerOs, ReportColumnName.ColumnName1, "İşletim Sistemi"),
-            new(ReportType.ColServerOs, ReportColumnName.ColumnName18, "Toplam"),
+            new(ReportType.OperatingSystems, ReportColumnName.Name, "İşletim Sistemi"),
+            new(ReportType.OperatingSystems, ReportColumnName.Count, "Toplam"),
 
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.FirewallThreats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.FirewallThreats, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.FirewallThreats, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.FirewallThreats, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.FirewallThreats, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName2, "İlk Görülme Zamanı (UTC)"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName4, "Etkilenen Cihaz Sayısı"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName5, "Raporlanma Sayısı"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.FirstSeenTime, "İlk Görülme Zamanı (UTC)"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.AffectedDeviceCount, "Etkilenen Cihaz Sayısı"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.ReportCount, "Raporlanma Sayısı"),
 
-            new(ReportType.FirewallTopThreatsLast30Days, ReportColumnName.ColumnName1, "Tehdit Adı"),
-            new(ReportType.FirewallTopThreatsLast30Days, ReportColumnName.ColumnName5, "Toplam"),
+            new(ReportType.FirewallThreatsLast30Days, ReportColumnName.Name, "Tehdit Adı"),
+            new(ReportType.FirewallThreatsLast30Days, ReportColumnName.ReportCount, "Toplam"),
 
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName1, "Uygulama Adı"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName19, "Sürüm"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName20, "Yayımcı"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Name, "Uygulama Adı"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Version, "Sürüm"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Publisher, "Yayımcı"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
 
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName1, "Uygulama Adı"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName19, "Sürüm"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName20, "Yayımcı"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Name, "Uygulama Adı"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Version, "Sürüm"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Publisher, "Yayımcı"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
 
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName1, "Uygulama Adı"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName19, "Sürüm"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName20, "Yayımcı"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Name, "Uygulama Adı"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Version, "Sürüm"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Publisher, "Yayımcı"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
 
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName6, "Tarih (UTC)"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName7, "Tehdit "),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName9, "Konum"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName22, "Uygulama"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName34, "Uygulanan Eylem"),
+            new(ReportType.ThreatLogs, ReportColumnName.DetectedAt, "Tarih (UTC)"),
+            new(ReportType.ThreatLogs, ReportColumnName.ThreatName, "Tehdit "),
+            new(ReportType.ThreatLogs, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.ThreatLogs, ReportColumnName.Location, "Konum"),
+            new(ReportType.ThreatLogs, ReportColumnName.AgentType, "Uygulama"),
+            new(ReportType.ThreatLogs, ReportColumnName.Action, "Uygulanan Eylem"),
 
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName1, "Cihaz Adı"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName24, "Grup Adı"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.Name, "Cihaz Adı"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.DeviceGroup, "Grup Adı"),
 
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName1, "Cihaz Adı"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName21, "IP Adresi"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName11, "İşletim Sistemi"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName12, "Veritabanı Versiyonu"),
+            new(ReportType.NeedUpdate, ReportColumnName.Name, "Cihaz Adı"),
+            new(ReportType.NeedUpdate, ReportColumnName.HostAddress, "IP Adresi"),
+            new(ReportType.NeedUpdate, ReportColumnName.PlatformName, "İşletim Sistemi"),
+            new(ReportType.NeedUpdate, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.NeedUpdate, ReportColumnName.DatabaseVersion, "Veritabanı Versiyonu"),
 
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName1, "Cihaz Adı"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName24, "Grup Adı"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName21, "IP Adresi"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName23, "Toplam Tehdit"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName11, "Platform"),
+            new(ReportType.InfectedDevices, ReportColumnName.Name, "Cihaz Adı"),
+            new(ReportType.InfectedDevices, ReportColumnName.DeviceGroup, "Grup Adı"),
+            new(ReportType.InfectedDevices, ReportColumnName.HostAddress, "IP Adresi"),
+            new(ReportType.InfectedDevices, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.InfectedDevices, ReportColumnName.ThreatCount, "Toplam Tehdit"),
+            new(ReportType.InfectedDevices, ReportColumnName.PlatformName, "Platform"),
 
-            new(ReportType.DataLoss, ReportColumnName.ColumnName16, "Oluşturulma Zamanı (UTC)"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName25, "Etki Alanları"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName26, "Önem Dereceleri"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName27, "Eylemler"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName28, "Detaylar"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName29, "Kullanıcı Adı"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName30, "Kullanıcı Rolü"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName10, "IP Adresi"),
+            new(ReportType.AuditLogs, ReportColumnName.CreationTime, "Oluşturulma Zamanı (UTC)"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogDomain, "Etki Alanları"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogSeverity, "Önem Dereceleri"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogActionType, "Eylemler"),
+            new(ReportType.AuditLogs, ReportColumnName.Details, "Detaylar"),
+            new(ReportType.AuditLogs, ReportColumnName.Username, "Kullanıcı Adı"),
+            new(ReportType.AuditLogs, ReportColumnName.RoleName, "Kullanıcı Rolü"),
+            new(ReportType.AuditLogs, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
 
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName1, "Uygulama Adı"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName19, "Sürüm"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName20, "Yayımcı"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName8, "Cihaz"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName10, "IP Adresi"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName3, "Son Görülme Zamanı (UTC)"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Name, "Uygulama Adı"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Version, "Sürüm"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Publisher, "Yayımcı"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.DeviceName, "Cihaz"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.HostAddressIpAddress, "IP Adresi"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.LastSeenTime, "Son Görülme Zamanı (UTC)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName16, "Oluşturulma Zamanı (UTC)"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName31, "Uygulama Adı"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName32, "Yükleme (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName33, "İndirme (MB)"),
+            new(ReportType.InternetActivities, ReportColumnName.CreationTime, "Oluşturulma Zamanı (UTC)"),
+            new(ReportType.InternetActivities, ReportColumnName.AppName, "Uygulama Adı"),
+            new(ReportType.InternetActivities, ReportColumnName.Upload, "Yükleme (MB)"),
+            new(ReportType.InternetActivities, ReportColumnName.Download, "İndirme (MB)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName16, "Oluşturulma Zamanı (UTC)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName31, "Uygulama Adı"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName32, "Yükleme (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName33, "İndirme (MB)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.CreationTime, "Oluşturulma Zamanı (UTC)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.AppName, "Uygulama Adı"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.Upload, "Yükleme (MB)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.Download, "İndirme (MB)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName16, "Oluşturulma Zamanı"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName31, "Uygulama Adı"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName32, "Yükleme (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName33, "İndirme (MB)")
+            new(ReportType.TopInternetActivities, ReportColumnName.CreationTime, "Oluşturulma Zamanı"),
+            new(ReportType.TopInternetActivities, ReportColumnName.AppName, "Uygulama Adı"),
+            new(ReportType.TopInternetActivities, ReportColumnName.Upload, "Yükleme (MB)"),
+            new(ReportType.TopInternetActivities, ReportColumnName.Download, "İndirme (MB)")
         };
 
         /// <summary>
@@ -196,177 +196,177 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// </summary>
         public static List<HeaderTranslateDto> ColumnNamesEn = new List<HeaderTranslateDto>()
         {
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.FilterThreats, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.Threats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.Threats, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.Threats, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.Threats, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.Threats, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.FilterTopThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FilterTopThreats, ReportColumnName.ColumnName5, "Total"),
+            new(ReportType.TopThreats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.TopThreats, ReportColumnName.ReportCount, "Total"),
 
 
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.ColServerThreats, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.ThreatsLast30Days, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.FilterTopQuarantine, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.FileThreats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.FileThreats, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.FileThreats, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.FileThreats, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.FileThreats, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.FilterQuarantine, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FilterQuarantine, ReportColumnName.ColumnName5, "Total"),
+            new(ReportType.TopFileThreats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.TopFileThreats, ReportColumnName.ReportCount, "Total"),
 
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName6, "Date (UTC)"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName7, "Threat"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName9, "Location"),
-            new(ReportType.FilterEvent, ReportColumnName.ColumnName22, "Application"),
+            new(ReportType.Quarantine, ReportColumnName.DetectedAt, "Date (UTC)"),
+            new(ReportType.Quarantine, ReportColumnName.ThreatName, "Threat"),
+            new(ReportType.Quarantine, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.Quarantine, ReportColumnName.Location, "Location"),
+            new(ReportType.Quarantine, ReportColumnName.AgentType, "Application"),
 
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName6, "Date (UTC)"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName7, "Threat"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName9, "Location"),
-            new(ReportType.ColServerQuarantine, ReportColumnName.ColumnName22, "Application"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.DetectedAt, "Date (UTC)"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.ThreatName, "Threat"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.Location, "Location"),
+            new(ReportType.QuarantineLast30Days, ReportColumnName.AgentType, "Application"),
 
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.FilterFirewallThreats, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.FileThreatsLast30Days, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName1, "Device Name"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.ColServerDevices, ReportColumnName.ColumnName12, "Database Version"),
+            new(ReportType.Devices, ReportColumnName.Name, "Device Name"),
+            new(ReportType.Devices, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.Devices, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.Devices, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.Devices, ReportColumnName.DatabaseVersion, "Database Version"),
 
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName13, "Application"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName14, "Version"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.ColServerAgents, ReportColumnName.ColumnName15, "State"),
+            new(ReportType.Agents, ReportColumnName.Type, "Application"),
+            new(ReportType.Agents, ReportColumnName.AntivirusEngineVersion, "Version"),
+            new(ReportType.Agents, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.Agents, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.Agents, ReportColumnName.State, "State"),
 
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName1, "Report Name"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName17, "Status"),
-            new(ReportType.ColServerServerTasks, ReportColumnName.ColumnName13, "Type"),
+            new(ReportType.ServerTasks, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.ServerTasks, ReportColumnName.Name, "Report Name"),
+            new(ReportType.ServerTasks, ReportColumnName.Status, "Status"),
+            new(ReportType.ServerTasks, ReportColumnName.Type, "Type"),
 
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName1, "Report Name"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName17, "Status"),
-            new(ReportType.ColServerServerTasksLast30Days, ReportColumnName.ColumnName13, "Type"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Name, "Report Name"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Status, "Status"),
+            new(ReportType.ServerTasksLast30Days, ReportColumnName.Type, "Type"),
 
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName1, "Device Name"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ColServerDevicesNotConnectedMoreThan10Days, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.Name, "Device Name"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ComputersNotConnectedMoreThan10Days, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
 
-            new(ReportType.ColServerSoftwareLicense, ReportColumnName.ColumnName13, "Type"),
-            new(ReportType.ColServerSoftwareLicense, ReportColumnName.ColumnName18, "Total"),
+            new(ReportType.LastConnection, ReportColumnName.Type, "Type"),
+            new(ReportType.LastConnection, ReportColumnName.Count, "Total"),
 
-            new(ReportType.ColServerOs, ReportColumnName.ColumnName1, "Operating System"),
-            new(ReportType.ColServerOs, ReportColumnName.ColumnName18, "Total"),
+            new(ReportType.OperatingSystems, ReportColumnName.Name, "Operating System"),
+            new(ReportType.OperatingSystems, ReportColumnName.Count, "Total"),
 
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.FirewallThreats, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.FirewallThreats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.FirewallThreats, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.FirewallThreats, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.FirewallThreats, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.FirewallThreats, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName2, "First Seen Time (UTC)"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName4, "Affected Device Count"),
-            new(ReportType.FirewallTopThreats, ReportColumnName.ColumnName5, "Report Count"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.FirstSeenTime, "First Seen Time (UTC)"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.AffectedDeviceCount, "Affected Device Count"),
+            new(ReportType.FirewallTopThreats, ReportColumnName.ReportCount, "Report Count"),
 
-            new(ReportType.FirewallTopThreatsLast30Days, ReportColumnName.ColumnName1, "Threat Name"),
-            new(ReportType.FirewallTopThreatsLast30Days, ReportColumnName.ColumnName5, "Total"),
+            new(ReportType.FirewallThreatsLast30Days, ReportColumnName.Name, "Threat Name"),
+            new(ReportType.FirewallThreatsLast30Days, ReportColumnName.ReportCount, "Total"),
 
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName1, "Application Name"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName19, "Version"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName20, "Publisher"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceByUsedApp, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Name, "Application Name"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Version, "Version"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.Publisher, "Publisher"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ApplicationsOnDevices, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
 
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName1, "Application Name"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName19, "Version"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName20, "Publisher"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DevicesWithSpecificApp, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Name, "Application Name"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Version, "Version"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.Publisher, "Publisher"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.DevicesThatInstalledSpecificApp, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
 
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName1, "Application Name"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName19, "Version"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName20, "Publisher"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceWebApps, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Name, "Application Name"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Version, "Version"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.Publisher, "Publisher"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.ApplicationsOnSelectedDevicesAndOrGroups, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
 
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName6, "Date (UTC)"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName7, "Threat "),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName9, "Location"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName22, "Application"),
-            new(ReportType.FilterEvents, ReportColumnName.ColumnName34, "Status"),
+            new(ReportType.ThreatLogs, ReportColumnName.DetectedAt, "Date (UTC)"),
+            new(ReportType.ThreatLogs, ReportColumnName.ThreatName, "Threat "),
+            new(ReportType.ThreatLogs, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.ThreatLogs, ReportColumnName.Location, "Location"),
+            new(ReportType.ThreatLogs, ReportColumnName.AgentType, "Application"),
+            new(ReportType.ThreatLogs, ReportColumnName.Action, "Status"),
 
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName1, "Device Name"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.DeviceWithoutClient, ReportColumnName.ColumnName24, "Group Name"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.Name, "Device Name"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.AgentNotInstalled, ReportColumnName.DeviceGroup, "Group Name"),
 
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName1, "Device Name"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName21, "IP Address"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName11, "Operating System"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.DeviceWithAnOutDatedDatabase, ReportColumnName.ColumnName12, "Database Version"),
+            new(ReportType.NeedUpdate, ReportColumnName.Name, "Device Name"),
+            new(ReportType.NeedUpdate, ReportColumnName.HostAddress, "IP Address"),
+            new(ReportType.NeedUpdate, ReportColumnName.PlatformName, "Operating System"),
+            new(ReportType.NeedUpdate, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.NeedUpdate, ReportColumnName.DatabaseVersion, "Database Version"),
 
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName1, "Device Name"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName24, "Group Name"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName21, "IP Address"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName23, "Total Threat"),
-            new(ReportType.DevicesWithMaximumThreat, ReportColumnName.ColumnName11, "Platform"),
+            new(ReportType.InfectedDevices, ReportColumnName.Name, "Device Name"),
+            new(ReportType.InfectedDevices, ReportColumnName.DeviceGroup, "Group Name"),
+            new(ReportType.InfectedDevices, ReportColumnName.HostAddress, "IP Address"),
+            new(ReportType.InfectedDevices, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
+            new(ReportType.InfectedDevices, ReportColumnName.ThreatCount, "Total Threat"),
+            new(ReportType.InfectedDevices, ReportColumnName.PlatformName, "Platform"),
 
-            new(ReportType.DataLoss, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName25, "Domains"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName26, "Severities"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName27, "Action"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName28, "Details"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName29, "User Name"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName30, "User Role"),
-            new(ReportType.DataLoss, ReportColumnName.ColumnName10, "IP Address"),
+            new(ReportType.AuditLogs, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogDomain, "Domains"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogSeverity, "Severities"),
+            new(ReportType.AuditLogs, ReportColumnName.AuditLogActionType, "Action"),
+            new(ReportType.AuditLogs, ReportColumnName.Details, "Details"),
+            new(ReportType.AuditLogs, ReportColumnName.Username, "User Name"),
+            new(ReportType.AuditLogs, ReportColumnName.RoleName, "User Role"),
+            new(ReportType.AuditLogs, ReportColumnName.HostAddressIpAddress, "IP Address"),
 
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName1, "Application Name"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName19, "Version"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName20, "Publisher"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName8, "Device"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName10, "IP Address"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName11, "Platform"),
-            new(ReportType.ReportWebFilterDevicesTotal, ReportColumnName.ColumnName3, "Last Seen Time (UTC)"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Name, "Application Name"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Version, "Version"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.Publisher, "Publisher"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.DeviceName, "Device"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.HostAddressIpAddress, "IP Address"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.PlatformName, "Platform"),
+            new(ReportType.PatchNeededApplications, ReportColumnName.LastSeenTime, "Last Seen Time (UTC)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName31, "Application Name"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName32, "Upload (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceALL, ReportColumnName.ColumnName33, "Download (MB)"),
+            new(ReportType.InternetActivities, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.InternetActivities, ReportColumnName.AppName, "Application Name"),
+            new(ReportType.InternetActivities, ReportColumnName.Upload, "Upload (MB)"),
+            new(ReportType.InternetActivities, ReportColumnName.Download, "Download (MB)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName31, "Application Name"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName32, "Upload (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDevice, ReportColumnName.ColumnName33, "Download (MB)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.AppName, "Application Name"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.Upload, "Upload (MB)"),
+            new(ReportType.InternetActivitiesLast30Days, ReportColumnName.Download, "Download (MB)"),
 
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName16, "Creation Time (UTC)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName31, "Application Name"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName32, "Upload (MB)"),
-            new(ReportType.ReportWebFilterInternetMBalanceDeviceAll, ReportColumnName.ColumnName33, "Download (MB)")
+            new(ReportType.TopInternetActivities, ReportColumnName.CreationTime, "Creation Time (UTC)"),
+            new(ReportType.TopInternetActivities, ReportColumnName.AppName, "Application Name"),
+            new(ReportType.TopInternetActivities, ReportColumnName.Upload, "Upload (MB)"),
+            new(ReportType.TopInternetActivities, ReportColumnName.Download, "Download (MB)")
 
         };
 
@@ -553,7 +553,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 // For HTML and PDF exports, the headings are joined into consecutive table-header
                 // cells with no surrounding row tag.
-                if (reportExportType == ReportExportType.HTML || reportExportType == ReportExportType.PDF)
+                if (reportExportType == ReportExportType.Html || reportExportType == ReportExportType.Pdf)
                 {
                     var header = string.Empty;
                     foreach (var title in returnData)
@@ -579,17 +579,17 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// the localized report title. RowHeaders gets the th markup. CreationTime gets a timestamp
         /// line. Any other placeholder gets an empty string.
         /// </summary>
-        public static string SetTitleByCulture(string htmlText, ReportColumnsInfo? reportColumnsInfo, ReportType reportType, Language culture)
+        public static string SetTitleByCulture(this string htmlText, ReportColumnsInfo? reportColumnsInfo, ReportType reportType, Language culture)
         {
             // The headings are built on every call, even when the placeholder is not RowHeaders.
             // With string and HTML this call never returns null.
-            var headers = GetOnlyHeaders<string>(reportType, ReportExportType.HTML, reportColumnsInfo, culture);
+            var headers = GetOnlyHeaders<string>(reportType, ReportExportType.Html, reportColumnsInfo, culture);
             // The title is chosen by list position, not by lookup. Each entry in TitleListEn and
             // TitleListTr must sit at the index equal to its ReportType's integer value. A value
             // past the end of the list throws ArgumentOutOfRangeException.
             var title = culture == Language.English ? TitleListEn[(int)reportType] : TitleListTr[(int)reportType];
 
-            switch (htmlText)
+            switch (htmlText.ToLowerInvariant())
             {
                 // Header and Title deliberately resolve to the same text.
                 case ReportResourceNames.Header:
@@ -619,5 +619,17 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // disappear from the rendered template.
             return string.Empty;
         }
+    }
+
+    /// <summary>
+    /// The ${...} placeholders of the report templates that SetTitleByCulture fills, in lower
+    /// case as it compares them.
+    /// </summary>
+    public static class ReportResourceNames
+    {
+        public const string Header = "header";
+        public const string Title = "title";
+        public const string RowHeaders = "rowheaders";
+        public const string CreationTime = "creationtime";
     }
 }

@@ -39,20 +39,20 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Unknown and any type not named here get no date filter, so the counts cover every
             // stored entry.
             if (type == ReportType.InfectedFileAction ||
-                type == ReportType.TotalManagedFileThreats)
+                type == ReportType.FileThreatsLast30Days)
             {
                 conditions.Add($"F.DetectedAt > '{formattedDate}'");
             }
-            else if (type == ReportType.FileQuarantineActions)
+            else if (type == ReportType.QuarantineLast30Days)
             {
                 // The action is compared as the enum's integer value written inside quotes.
-                conditions.Add($"F.Action = '{(int)FileAction.Quarantined}' AND F.DetectedAt > '{formattedDate}'");
+                conditions.Add($"F.Action = '{(int)ScanAction.Quarantine}' AND F.DetectedAt > '{formattedDate}'");
             }
 
             var whereClause = conditions.Count > 0 ? "WHERE " + string.Join(" AND ", conditions) : "";
 
             string orderClause;
-            if (type == ReportType.TopManagedFileThreats || type == ReportType.ManagedCompanyFileThreats)
+            if (type == ReportType.TopFileThreats || type == ReportType.ManagedCompanyFileThreats)
             {
                 // Top lists keep the ten rows with the most reports; OFFSET/FETCH needs the ORDER
                 // BY it follows.
@@ -106,7 +106,7 @@ INNER JOIN Threats T WITH (NOLOCK) ON T.Id = C.ThreatId
             }
 
             string whereClause = string.Empty;
-            if (type == ReportType.TotalManagedUrlThreats)
+            if (type == ReportType.ThreatsLast30Days)
             {
                 whereClause = $"WHERE F.DetectedAt > '{formattedDate}'";
             }

@@ -86,7 +86,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         // name already points at the archive.
                         await dbContext.SaveChangesAsync();
                         PrintItPartly(totalCount, dbContext, reportCreation, folderPath, filter);
-                        serverTask.Status = ServerTaskStatus.Completed;
+                        serverTask.Status = ServerTaskStatus.Finished;
                     }
                     else
                     {
@@ -95,7 +95,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             Directory.CreateDirectory(_reportSaveDirectory);
                         }
                         PrintItAsExcel(_reportSaveDirectory, serverTaskName, 0, reportCreation, dbContext, filter: filter);
-                        serverTask.Status = ServerTaskStatus.Completed;
+                        serverTask.Status = ServerTaskStatus.Finished;
                     }
                 }
                 catch (Exception ex)
@@ -133,7 +133,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 // line and the header.
                 var rowCount = 1;
 
-                var filteredParameters = ReportDescriptionHelper.GetFilteredGroupsName(reportCreation);
+                var filteredParameters = ReportDescriptionHelper.GetFilteredGroupsName(reportCreation, ReportExportType.Excel);
 
                 // When filters apply, row 0 shows them and the column headers move to row 1.
                 if (!string.IsNullOrEmpty(filteredParameters))
@@ -145,7 +145,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                 switch (reportCreation.ReportType)
                 {
-                    case ReportType.ThreatReport:
+                    case ReportType.Threats:
 
                         // The filter value is passed to the query as a parameter instead of being
                         // joined into the SQL text.
@@ -155,9 +155,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         // ReportType is changed for a moment to build the global-threat query,
                         // then set back. The switch and later parts read it, so it has to be
                         // restored before they run.
-                        reportCreation.ReportType = ReportType.GlobalThreatReport;
+                        reportCreation.ReportType = ReportType.FileThreats;
                         var globalThreatQuery = GetReportQuery.Get<string>(reportCreation, dbContext);
-                        reportCreation.ReportType = ReportType.ThreatReport;
+                        reportCreation.ReportType = ReportType.Threats;
 
                         globalThreatQuery += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop);
 
@@ -187,7 +187,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
 
-                    case ReportType.ThreatStatusReport:
+                    case ReportType.ThreatLogs:
 
                         row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.English ? "Date" : "Tarih");
                         row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.English ? "Threat" : "Tehdit");
@@ -217,7 +217,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
 
-                    case ReportType.FileScan:
+                    case ReportType.Quarantine:
                         row.CreateCell(0).SetCellValue(reportCreation.Culture == Language.English ? "Date" : "Tarih");
                         row.CreateCell(1).SetCellValue(reportCreation.Culture == Language.English ? "Threat" : "Tehdit");
                         row.CreateCell(2).SetCellValue(reportCreation.Culture == Language.English ? "Device" : "Cihaz");

@@ -6,6 +6,7 @@ using AutoMapper.QueryableExtensions;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
+using DataContracts = Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.EntityFrameworkCore;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -285,7 +286,7 @@ public class GraphicalExporter
 
                 break;
 
-            case DataContracts.ReportType.ComputerConnections:
+            case DataContracts.ReportType.LastConnection:
 
                 var computerLastConnectionResult = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).Where(x => x.Agents.Any()).AsNoTracking();
                 if (!computerLastConnectionResult.Any()) break;
@@ -329,7 +330,7 @@ public class GraphicalExporter
 
                 break;
 
-            case DataContracts.ReportType.DeviceOperatingSystems:
+            case DataContracts.ReportType.OperatingSystems:
 
                 var devicesOsQuery = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext);
                 if (!devicesOsQuery.Any()) break;
@@ -487,7 +488,7 @@ public class GraphicalExporter
             case DataContracts.ReportType.NetworkSystemInfectionAlertsList:
             case DataContracts.ReportType.NetworkSystemInfectionAlertsList24:
 
-                var networkSystemInfectionAlertListQuery = GetReportQuery.Get<IQueryable<AlertType>>(reportCreation, dbContext);
+                var networkSystemInfectionAlertListQuery = GetReportQuery.Get<IQueryable<DataContracts.AlertType>>(reportCreation, dbContext);
                 if (!networkSystemInfectionAlertListQuery.Any()) break;
 
                 var networkSystemInfectionAlerType = networkSystemInfectionAlertListQuery.Select(x => x.Name)
@@ -594,7 +595,7 @@ public class GraphicalExporter
                 break;
 
             case DataContracts.ReportType.AgentApplications:
-            case DataContracts.ReportType.DeviceOperatingSystems:
+            case DataContracts.ReportType.OperatingSystems:
             case DataContracts.ReportType.RemoteConnectionType:
             case DataContracts.ReportType.OsDistribution:
 

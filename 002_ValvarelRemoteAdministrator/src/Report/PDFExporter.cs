@@ -48,10 +48,10 @@ namespace Valvarel.RemoteAdministrator.Report
                    .Select(x => x.ReportColumnName).ToList();
             switch (reportCreation.ReportType)
             {
-                case ReportType.MalwareScanReport:
+                case ReportType.ContinuingThreatsInReport:
                     {
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
-                        query += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop, ReportExportType.Excel);
+                        query += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop, reportCreation.ReportExportType);
                         IEnumerable<ThreatDto> threats = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
                         foreach (ThreatDto threat in threats)
                             sb.Append($"{GetStringByColumnName(columns, threat)}");
@@ -60,7 +60,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 case ReportType.MalwareRemovalFailedReport:
                     {
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
-                        query += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop, ReportExportType.Excel);
+                        query += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop, reportCreation.ReportExportType);
                         IEnumerable<ThreatDto> threats = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
 
                         foreach (ThreatDto threat in threats)
@@ -70,14 +70,14 @@ namespace Valvarel.RemoteAdministrator.Report
                 case ReportType.InfectedDevicesReport:
                     {
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
-                        query += ExpressionHelper.LoopIt("LastSeenTime", counter, isThereLoop, ReportExportType.Excel);
+                        query += ExpressionHelper.LoopIt("LastSeenTime", counter, isThereLoop, reportCreation.ReportExportType);
                         IEnumerable<ThreatDto> threats = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
                         foreach (ThreatDto threat in threats)
                             sb.Append($"{GetStringByColumnName(columns, threat)}");
                         break;
                     }
-                case ReportType.ThreatHitsReport:
-                case ReportType.AffectedDevicesReport:
+                case ReportType.ThreatDetails:
+                case ReportType.ThreatByAgentsInDetail:
                     {
                         ReportType reportType = reportCreation.ReportType;
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
@@ -93,7 +93,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         // The shared ReportType is switched so GetReportQuery builds the file-scan
                         // IP threat query; it must be restored before the type is read again,
                         // which happens a few lines below.
-                        reportCreation.ReportType = ReportType.IPThreatFileScanErrorsReport;
+                        reportCreation.ReportType = ReportType.FileThreats;
                         string queryForThreatNames = GetReportQuery.Get<string>(reportCreation, dbContext);
 
                         // Three outcomes: both queries give rows and they are merged with Union,
@@ -115,18 +115,18 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         // Paging is applied to the combined in-memory sequence, after both sources
                         // are merged, so one page window covers both queries together.
-                        firstResult = ExpressionHelper.LoopIt(firstResult, counter, isThereLoop, ReportExportType.Excel);
+                        firstResult = ExpressionHelper.LoopIt(firstResult, counter, isThereLoop, reportCreation.ReportExportType);
                         // Restoring the original type here is what lets the AffectedDevicesReport
                         // branch below still match; moving this after that check would send
                         // affected-device reports down the generic row path.
                         reportCreation.ReportType = reportType;
 
-                        if (reportCreation.ReportType == ReportType.AffectedDevicesReport)
+                        if (reportCreation.ReportType == ReportType.ThreatByAgentsInDetail)
                         {
                             // Keeps only threats the user picked; an empty SelectedThreats list
                             // yields no rows and the branch ends before any table is written.
                             firstResult = firstResult.Where(x => reportCreation.SelectedThreats.Contains(x.Id));
-                            List<string> anyHeader = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(ReportType.AffectedDevicesReport, ReportExportType.Pdf, columnsInfo, reportCreation.Culture);
+                            List<string> anyHeader = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(ReportType.ThreatByAgentsInDetail, ReportExportType.Pdf, columnsInfo, reportCreation.Culture);
 
                             if (firstResult == null || !firstResult.Any())
                                 break;
@@ -196,7 +196,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.TopAffectedDevicesReport:
+                case ReportType.TopThreats:
                     {
 
                         string topDevices = GetReportQuery.Get<string>(reportCreation, dbContext);
@@ -210,7 +210,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         // Same type swap as in the threat-hits branch: the shared ReportType is
                         // used to build the file-scan IP query and is set back below.
-                        reportCreation.ReportType = ReportType.IPThreatFileScanErrorsReport;
+                        reportCreation.ReportType = ReportType.FileThreats;
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
 
                         if (query.Any() && firstResult != null && firstResult.Any())
@@ -223,7 +223,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             firstResult = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
                         }
 
-                        reportCreation.ReportType = ReportType.TopAffectedDevicesReport;
+                        reportCreation.ReportType = ReportType.TopThreats;
                         if (firstResult is { } && firstResult.Any())
                         {
                             // Keeps the ten devices with the highest ReportCount after merging,
@@ -237,11 +237,11 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.InvestigationNeededFiles:
-                case ReportType.ScanErrorHistory:
+                case ReportType.ThreatsBehaviourLogs:
+                case ReportType.ThreatsBehaviourLogsInDetail:
                     {
                         IQueryable<ThreatLog> result = GetReportQuery.Get<IQueryable<ThreatLog>>(reportCreation, dbContext).OrderByDescending(x => x.DetectedAt).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
 
                         // The device column is taken out of the generic column list and written by
                         // hand as the agent type name, always as the last cell of the row.
@@ -264,7 +264,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.ThreatHitsPerDayReport:
+                case ReportType.ThreatsLast30Days:
                     {
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
                         IEnumerable<ThreatDto> firstResult = null;
@@ -276,7 +276,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         // This branch merges with the traffic-error IP query, not the file-scan
                         // one used by the other threat branches.
-                        reportCreation.ReportType = ReportType.IPThreatTrafficErrorsReport;
+                        reportCreation.ReportType = ReportType.FileThreatsLast30Days;
                         string ipThreatQuery = GetReportQuery.Get<string>(reportCreation, dbContext);
 
                         if (ipThreatQuery.Any() && firstResult != null && firstResult.Any())
@@ -289,24 +289,24 @@ namespace Valvarel.RemoteAdministrator.Report
                             firstResult = dbContext.Database.GetModelFromQuery<ThreatDto>(ipThreatQuery);
                         }
 
-                        reportCreation.ReportType = ReportType.ThreatHitsPerDayReport;
+                        reportCreation.ReportType = ReportType.ThreatsLast30Days;
                         if (firstResult == null || !firstResult.Any())
                             break;
 
                         // The thirty-day filter and newest-first order are applied after the merge
                         // and before paging, so paging counts only rows inside the window.
                         firstResult = firstResult.Where(x => x.LastSeenTime > thirtyDaysAgo).OrderByDescending(x => x.LastSeenTime);
-                        firstResult = ExpressionHelper.LoopIt(firstResult, counter, isThereLoop, ReportExportType.Excel);
+                        firstResult = ExpressionHelper.LoopIt(firstResult, counter, isThereLoop, reportCreation.ReportExportType);
 
                         foreach (ThreatDto threat in firstResult)
                             sb.Append($"{GetStringByColumnName(columns, threat)}");
                         break;
                     }
-                case ReportType.ExlaredAgainstReport:
+                case ReportType.NeedUpdate:
                     {
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).OrderByDescending(x => x.LastSeenTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
-                        var versionIncluded = columns.Any(x => x == ReportColumnName.ProtectionVersion);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
+                        var versionIncluded = columns.Any(x => x == ReportColumnName.DatabaseVersion);
 
                         foreach (var value in result)
                         {
@@ -316,7 +316,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                             if (versionIncluded)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.ProtectionVersion).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.DatabaseVersion).ToList();
                             }
 
                             sb.Append($"<tr>\n");
@@ -329,20 +329,20 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.ProtectionOutOfDateReport:
+                case ReportType.Agents:
                     {
                         IQueryable<Agent> result = GetReportQuery.Get<IQueryable<Agent>>(reportCreation, dbContext).OrderByDescending(x => x.LastSeenTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         // Despite the variable name, this flag tracks the ProtectionStatus column,
                         // which is written as the localized agent state.
-                        var versionIncluded = columns.Any(x => x == ReportColumnName.ProtectionStatus);
+                        var versionIncluded = columns.Any(x => x == ReportColumnName.State);
                         var typeIncluded = columns.Any(x => x == ReportColumnName.AgentType);
 
                         foreach (var agent in result)
                         {
                             if (versionIncluded)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.ProtectionStatus).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.State).ToList();
                             }
                             if (typeIncluded)
                             {
@@ -363,12 +363,12 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.ScanTaskStatusReport:
+                case ReportType.ServerTasks:
                     {
                         IQueryable<ServerTask> result = GetReportQuery.Get<IQueryable<ServerTask>>(reportCreation, dbContext, userId).OrderByDescending(x => x.ModificationTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         var typeIncluded = columns.Any(x => x == ReportColumnName.AgentType);
-                        var statusIncluded = columns.Any(x => x == ReportColumnName.TaskStatus);
+                        var statusIncluded = columns.Any(x => x == ReportColumnName.Status);
 
                         foreach (ServerTask serverTask in result)
                         {
@@ -378,7 +378,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             }
                             if (statusIncluded)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.TaskStatus).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                             }
 
                             sb.Append($"<tr>\n");
@@ -397,12 +397,12 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.ScanTaskReport:
+                case ReportType.ServerTasksLast30Days:
                     {
                         IQueryable<ServerTask> result = GetReportQuery.Get<IQueryable<ServerTask>>(reportCreation, dbContext, userId).OrderByDescending(x => x.ModificationTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         var typeIncluded = columns.Any(x => x == ReportColumnName.AgentType);
-                        var statusIncluded = columns.Any(x => x == ReportColumnName.TaskStatus);
+                        var statusIncluded = columns.Any(x => x == ReportColumnName.Status);
 
                         foreach (ServerTask serverTask in result)
                         {
@@ -412,7 +412,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             }
                             if (statusIncluded)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.TaskStatus).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                             }
 
                             sb.Append($"<tr>\n");
@@ -429,13 +429,13 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.InactiveDevicesReport:
+                case ReportType.ComputersNotConnectedMoreThan10Days:
                     {
                         DateTime tenDaysTime = GeneralVariables.GetTenDaysAgo();
                         // Inactive means last seen more than ten days ago; devices without any
                         // agent are left out.
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).Where(x => x.LastSeenTime < tenDaysTime && x.Agents.Any()).OrderByDescending(x => x.LastSeenTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
 
                         foreach (Device value in result)
                         {
@@ -444,7 +444,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.DeviceConnectionsReport:
+                case ReportType.LastConnection:
                     {
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).Where(x => x.Agents.Any()).AsQueryable();
 
@@ -489,7 +489,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.DeviceGroupReport:
+                case ReportType.OperatingSystems:
                     {
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext);
                         // Devices are grouped by platform name; devices with a null platform form
@@ -502,18 +502,18 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.IPThreatFileScanErrorsReport:
-                case ReportType.IPThreatTrafficErrorsReport:
+                case ReportType.FileThreats:
+                case ReportType.FileThreatsLast30Days:
                     {
                         string query = GetReportQuery.Get<string>(reportCreation, dbContext);
-                        query += ExpressionHelper.LoopIt("LastSeenTime", counter, isThereLoop, ReportExportType.Excel);
+                        query += ExpressionHelper.LoopIt("LastSeenTime", counter, isThereLoop, reportCreation.ReportExportType);
                         IEnumerable<ThreatDto> threats = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
 
                         foreach (ThreatDto threat in threats)
                             sb.Append($"{GetStringByColumnName(columns, threat)}");
                         break;
                     }
-                case ReportType.VulnerabilityScannerFindingsReport:
+                case ReportType.Threats:
                     {
                         IQueryable<Threat> query = GetReportQuery.Get<IQueryable<Threat>>(reportCreation, dbContext);
                         // ProjectTo converts the query on the database side using the mapper set
@@ -526,24 +526,24 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.InstalledSoftwaresReport:
-                case ReportType.PatchableSoftwaresReport:
-                case ReportType.LocalSoftwaresReport:
-                case ReportType.LocalPatchableSoftwaresReport:
+                case ReportType.ApplicationsOnDevices:
+                case ReportType.DevicesThatInstalledSpecificApp:
+                case ReportType.ApplicationsOnSelectedDevicesAndOrGroups:
+                case ReportType.PatchNeededApplications:
                     {
                         // A patchable-software report without an application name writes no rows
                         // at all.
-                        if (reportCreation.InstalledApplicationName == null && reportCreation.ReportType == ReportType.PatchableSoftwaresReport)
+                        if (reportCreation.InstalledApplicationName == null && reportCreation.ReportType == ReportType.DevicesThatInstalledSpecificApp)
                         {
                             break;
                         }
 
                         IQueryable<InstalledApplicationExportDto> result = GetReportQuery.Get<IQueryable<InstalledApplicationExportDto>>(reportCreation, dbContext).OrderBy(x => x.Name).AsQueryable().AsNoTracking();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
 
                         // The patch filter runs after LoopIt, so a page can come out with fewer
                         // rows than the page size.
-                        if (reportCreation.ReportType == ReportType.LocalPatchableSoftwaresReport)
+                        if (reportCreation.ReportType == ReportType.PatchNeededApplications)
                         {
                             result = result.Where(x => x.IsPatchNeeded);
                         }
@@ -554,15 +554,15 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.ThreatLogReport:
+                case ReportType.ThreatLogs:
                     {
                         IQueryable<ThreatLogDto> result = GetReportQuery.Get<IQueryable<ThreatLogDto>>(reportCreation, dbContext).OrderByDescending(x => x.DetectedAt).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         // This count is not used further on.
                         var count = result.Count();
 
                         var typeIncluded = columns.Any(x => x == ReportColumnName.DeviceName);
-                        var thirdPartyAction = columns.Any(x => x == ReportColumnName.ThirdPartyAction);
+                        var thirdPartyAction = columns.Any(x => x == ReportColumnName.Action);
                         foreach (ThreatLogDto threatLogDto in result)
                         {
                             if (typeIncluded)
@@ -572,7 +572,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                             if (thirdPartyAction)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.ThirdPartyAction).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.Action).ToList();
                             }
 
                             sb.Append($"<tr>\n");
@@ -592,17 +592,17 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.SchedulerTaskReport:
+                case ReportType.Devices:
                     {
                         var result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderByDescending(x => x.LastSeenTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         // The column is removed once before the loop, unlike the other branches,
                         // and the group name is always added as the last cell.
-                        var groupExists = columns.Any(x => x == ReportColumnName.Group);
+                        var groupExists = columns.Any(x => x == ReportColumnName.DeviceGroup);
 
                         if (groupExists)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.Group).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.DeviceGroup).ToList();
                         }
 
                         foreach (var device in result)
@@ -619,10 +619,10 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.NeedsUpdateAgents:
+                case ReportType.AgentNotInstalled:
                     {
                         var result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderByDescending(x => x.LastSeenTime).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
                         var agents = result.ProjectTo<AgentNeedUpdateDto>(_mapper.ConfigurationProvider);
                         foreach (var agent in agents)
                         {
@@ -630,17 +630,17 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.InfectedDevicesPerDayReport:
+                case ReportType.InfectedDevices:
                     {
                         var devices = GetReportQuery.Get<IQueryable<InfectedDevicesDto>>(reportCreation, dbContext);
-                        devices = ExpressionHelper.LoopIt(devices, counter, isThereLoop, ReportExportType.Excel);
-                        var platformIncluded = columns.Any(x => x == ReportColumnName.Platform);
+                        devices = ExpressionHelper.LoopIt(devices, counter, isThereLoop, reportCreation.ReportExportType);
+                        var platformIncluded = columns.Any(x => x == ReportColumnName.PlatformName);
 
                         foreach (InfectedDevicesDto infectedDevicesDto in devices)
                         {
                             if (platformIncluded)
                             {
-                                columns = columns.Where(x => x != ReportColumnName.Platform).ToList();
+                                columns = columns.Where(x => x != ReportColumnName.PlatformName).ToList();
                             }
                             sb.Append($"<tr>\n");
                             sb.Append($"{GetStringByColumnName(columns, infectedDevicesDto, false)}");
@@ -656,10 +656,10 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         break;
                     }
-                case ReportType.HardwareInventoryReport:
+                case ReportType.HardwaresOnDevices:
                     {
                         IQueryable<Device> result = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderBy(i => i.Name).AsQueryable();
-                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, ReportExportType.Excel);
+                        result = ExpressionHelper.LoopIt(result, counter, isThereLoop, reportCreation.ReportExportType);
 
                         var physicalTitle = reportCreation.Culture == Language.English ? "Total Physical" : "Toplam Fiziksel";
                         var availablePhysical = reportCreation.Culture == Language.English ? "Available Physical" : "Kalan Fiziksel";
@@ -770,7 +770,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.AuditLogReport:
+                case ReportType.AuditLogs:
                     {
                         string culture = null;
                         IQueryable<AuditLog> query = GetReportQuery.Get<IQueryable<AuditLog>>(reportCreation, dbContext, userId).AsNoTracking();
@@ -780,7 +780,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         if (string.IsNullOrEmpty(culture))
                             culture = "tr";
                         var language = culture.GetLanguageFromCulture();
-                        query = ExpressionHelper.LoopIt(query, counter, isThereLoop, ReportExportType.Excel);
+                        query = ExpressionHelper.LoopIt(query, counter, isThereLoop, reportCreation.ReportExportType);
                         IEnumerable<AuditLogDto> result;
                         
                         // The culture is passed to the mapper through the "lang" item so the
@@ -808,12 +808,12 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.FilterLogAggregatedReport:
-                case ReportType.FilterLogDetailedReport:
-                case ReportType.FilterLogTopListReport:
+                case ReportType.InternetActivities:
+                case ReportType.InternetActivitiesLast30Days:
+                case ReportType.TopInternetActivities:
                     {
                         IQueryable<InternetActivityLog> queryable = GetReportQuery.Get<IQueryable<InternetActivityLog>>(reportCreation, dbContext);
-                        queryable = ExpressionHelper.LoopIt(queryable, counter, isThereLoop, ReportExportType.Excel);
+                        queryable = ExpressionHelper.LoopIt(queryable, counter, isThereLoop, reportCreation.ReportExportType);
                         foreach (InternetActivityLog internetActivityLog in queryable)
                         {
                             sb.Append($"<tr>\n");
@@ -823,10 +823,10 @@ namespace Valvarel.RemoteAdministrator.Report
 
                         break;
                     }
-                case ReportType.DeactivatedManagedUsersReport:
+                case ReportType.DeactivatedUsers:
                     {
                         IQueryable<DeactivatedUsersDto> query = GetReportQuery.Get<IQueryable<DeactivatedUsersDto>>(reportCreation, dbContext);
-                        query = ExpressionHelper.LoopIt(query, counter, isThereLoop, ReportExportType.Excel);
+                        query = ExpressionHelper.LoopIt(query, counter, isThereLoop, reportCreation.ReportExportType);
                         // The header table is written only when there are rows, so an empty page
                         // gives empty output.
                         if (query != null && query.Any())

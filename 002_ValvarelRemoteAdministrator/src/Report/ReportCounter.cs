@@ -27,7 +27,7 @@ public class ReportCounter
             case ReportType.Threats:
             case ReportType.NotQuarantinedThreat:
             {
-                // Threat totals combine two raw SQL results: the threat query, then the quarantine
+                // Threat totals combine two raw SQL results: the threat query, then the file-threat
                 // query built from the same request with its type switched.
                 var thrQuery = GetReportQuery.Get<string>(reportCreation, dbContext);                
 
@@ -37,11 +37,11 @@ public class ReportCounter
                 var oldReportType = reportCreation.ReportType;
                 
                 // The report type is changed on the caller's object so the query builder produces
-                // the quarantine query; it is put back afterwards. If a call in between throws,
-                // the caller's object keeps QuarantineThreat.
-                reportCreation.ReportType = ReportType.QuarantineThreat;
+                // the file-threat query; it is put back afterwards. If a call in between throws,
+                // the caller's object keeps FileThreats.
+                reportCreation.ReportType = ReportType.FileThreats;
                 
-                // Only the quarantine half receives userId; the threat half is built without it.
+                // Only the file-threat half receives userId; the threat half is built without it.
                 var quarantineQuery = GetReportQuery.Get<string>(reportCreation, dbContext, userId);
                 
                 // The filter value is passed to both raw queries; null ReportByFilter falls back
@@ -72,7 +72,7 @@ public class ReportCounter
 
                 return Task.FromResult(mobileThrCount);
             }
-            case ReportType.DeviceThreatCount:
+            case ReportType.FileThreatsLast30Days:
             case ReportType.MobileDeviceThreatCount:
             {
                 var deviceThrQuery = GetReportQuery.Get<string>(reportCreation, dbContext);    
@@ -81,18 +81,17 @@ public class ReportCounter
                 
                 return Task.FromResult(deviceThrCount);
             }
-            case ReportType.ThreatLogEntries:
+            case ReportType.ThreatsBehaviourLogs:
             {
                 var query = GetReportQuery.Get<IQueryable<ThreatLog>>(reportCreation, dbContext);
 
                 return query.CountAsync();
             }
-            case ReportType.ScannedFile:
+            case ReportType.Quarantine:
             {
                 return GetReportQuery.Get<IQueryable<FileScanLogEntry>>(reportCreation, dbContext).CountAsync();
             }
-            case ReportType.AllDevices:
-            case ReportType.DeviceList:
+            case ReportType.Devices:
             {
                 // Projecting to Id keeps the count query from selecting whole device rows.
                 return GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext)
@@ -103,8 +102,8 @@ public class ReportCounter
                 return GetReportQuery.Get<IQueryable<Agent>>(reportCreation, dbContext)
                     .Select(x => x.Id).CountAsync();
             }
-            case ReportType.ActiveTasks:
-            case ReportType.CompletedTasks:
+            case ReportType.ServerTasks:
+            case ReportType.ServerTasksLast30Days:
             {
                 return GetReportQuery.Get<IQueryable<ServerTask>>(reportCreation, dbContext, userId).CountAsync();
             }
@@ -114,7 +113,7 @@ public class ReportCounter
                     .CountAsync();
             }
             
-            case ReportType.QuarantineThreat:
+            case ReportType.FileThreats:
             case ReportType.MobileThreat:
             {
                 var query = GetReportQuery.Get<string>(reportCreation, dbContext, userId);
@@ -123,7 +122,7 @@ public class ReportCounter
 
                 return Task.FromResult(count);
             }
-            case ReportType.None:
+            case ReportType.Undefined:
             case ReportType.ThreatSummary:
             case ReportType.DeviceSummary:
             case ReportType.Dashboard:
@@ -131,42 +130,42 @@ public class ReportCounter
             case ReportType.ApplicationComplianceByDevice:
             // ApplicationComplianceByApplication counts as zero only when no application name is
             // set; with a name it falls through to the case labelled at 126.
-            case ReportType.ApplicationComplianceByApplication
+            case ReportType.DevicesThatInstalledSpecificApp
                 when 
                 reportCreation.InstalledApplicationName is null &&
-                reportCreation.ReportType == ReportType.ApplicationComplianceByApplication:
+                reportCreation.ReportType == ReportType.DevicesThatInstalledSpecificApp:
             {
                 // These types have no row count of their own.
                 return Task.FromResult(0);
             }
-            case ReportType.InstalledApplicationList:
-            case ReportType.NotCompliantApplications:
-            case ReportType.ApplicationComplianceByApplication:
+            case ReportType.ApplicationsOnDevices:
+            case ReportType.PatchNeededApplications:
+            case ReportType.DevicesThatInstalledSpecificApp:
             {
                 var query = GetReportQuery.Get<IQueryable<InstalledApplicationExportDto>>(reportCreation, dbContext);
 
                 // The shared query covers all three application types; only
                 // NotCompliantApplications narrows it to rows needing a patch.
-                if (reportCreation.ReportType == ReportType.NotCompliantApplications)
+                if (reportCreation.ReportType == ReportType.PatchNeededApplications)
                 {
                     query = query.Where(x => x.IsPatchNeeded);
                 }
 
                 return query.CountAsync();
             }
-            case ReportType.InstalledApplicationReport:
+            case ReportType.ApplicationsOnSelectedDevicesAndOrGroups:
             {
                 var query = GetReportQuery.Get<IQueryable<InstalledApplicationExportDto>>(reportCreation, dbContext);
 
                 return query.CountAsync();
             }
-            case ReportType.ThreatLog:
+            case ReportType.ThreatLogs:
             {
                 var query = GetReportQuery.Get<IQueryable<ThreatLogDto>>(reportCreation, dbContext);
 
                 return query.CountAsync();
             }
-            case ReportType.DeviceReport:
+            case ReportType.HardwaresOnDevices:
             {
                 var query = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext);
 
@@ -178,7 +177,7 @@ public class ReportCounter
 
                 return query.CountAsync();
             }
-            case ReportType.DevicesWithoutPatchByApp:
+            case ReportType.InfectedDevices:
             {
                 var query = GetReportQuery.Get<IQueryable<InfectedDevicesDto>>(reportCreation, dbContext);
 
@@ -192,9 +191,9 @@ public class ReportCounter
 
                 return Task.FromResult(query.Count());
             }
-            case ReportType.PolicyCompliance:
-            case ReportType.PolicyComplianceSummary:
-            case ReportType.DevicePolicyCompliance:
+            case ReportType.InternetActivities:
+            case ReportType.InternetActivitiesLast30Days:
+            case ReportType.TopInternetActivities:
             {
                 var query = GetReportQuery.Get<IQueryable<InternetActivityLog>>(reportCreation, dbContext);
 

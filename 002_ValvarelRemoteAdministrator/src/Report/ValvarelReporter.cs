@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Net.Mail;
+using Attachment = System.Net.Mail.Attachment;
 using System.Reflection;
 using System.Text;
 using System.Data;
@@ -80,10 +81,10 @@ namespace Valvarel.RemoteAdministrator.Report
             var serverTask = await dbContext.ServerTasks.FirstOrDefaultAsync(x => x.Id == reportCreation.ServerTaskId);
             if (serverTask == null)
             {
-                serverTask = ServerTaskHelper.CreateServerTask(reportCreation.ServerTaskName, ServerTaskStatus.Pending, ServerTaskType.ReportDownload);
+                serverTask = ServerTaskHelper.CreateServerTask(reportCreation.ServerTaskName, ServerTaskStatus.Waiting, ServerTaskType.Report);
                 await dbContext.ServerTasks.AddAsync(serverTask);
             }
-            serverTask.Status = ServerTaskStatus.Pending;
+            serverTask.Status = ServerTaskStatus.Waiting;
             await dbContext.SaveChangesAsync();
 
             try
@@ -131,16 +132,16 @@ namespace Valvarel.RemoteAdministrator.Report
                             var customReport = reportCreation.CustomReports.FirstOrDefault(x => x.ReportType == reportCreation.ReportType);
                             if (customReport != null)
                             {
-                                customReport.Status = ServerTaskStatus.Completed;
-                                if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed))
+                                customReport.Status = ServerTaskStatus.Finished;
+                                if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished))
                                 {
-                                    serverTask.Status = ServerTaskStatus.Completed;
+                                    serverTask.Status = ServerTaskStatus.Finished;
                                 }
                             }
                         }
                         else
                         {
-                            serverTask.Status = ServerTaskStatus.Completed;
+                            serverTask.Status = ServerTaskStatus.Finished;
                         }
                     }
                     else if (reportCreation.CustomReports != null && reportCreation.CustomReports.Count() > 1)
@@ -165,11 +166,11 @@ namespace Valvarel.RemoteAdministrator.Report
                         switch (reportCreation.ReportExportType)
                         {
                             case ReportExportType.Excel:
-                                fileName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes, reportTemplateName) + "_1.xlsx";
+                                fileName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined, reportTemplateName) + "_1.xlsx";
                                 break;
 
                             case ReportExportType.Csv:
-                                fileName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes, reportTemplateName) + "_1.csv";
+                                fileName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined, reportTemplateName) + "_1.csv";
                                 break;
                         }
                         // Part index 0 and isThereLoop false mean the whole result goes into this
@@ -178,8 +179,8 @@ namespace Valvarel.RemoteAdministrator.Report
                         var customReport = reportCreation.CustomReports.FirstOrDefault(x => x.ReportType == reportCreation.ReportType);
                         if (customReport != null)
                         {
-                            customReport.Status = ServerTaskStatus.Completed;
-                            if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed))
+                            customReport.Status = ServerTaskStatus.Finished;
+                            if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished))
                             {
                                 try
                                 {
@@ -196,7 +197,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                     }
                                 }
                                 serverTask.Name = folderName + ".zip";
-                                serverTask.Status = ServerTaskStatus.Completed;
+                                serverTask.Status = ServerTaskStatus.Finished;
                             }
                         }
                     }
@@ -210,10 +211,10 @@ namespace Valvarel.RemoteAdministrator.Report
                         // under the task name.
                         PrintItAsExcelAndCsv(_reportSaveDirectory, reportCreation.ServerTaskName, 0, reportCreation, dbContext, false, culture, id: serverTask.CreatedByUserId);
                         fileName = GetFileName(_reportSaveDirectory, reportCreation.ServerTaskName, reportCreation, dbContext, serverTask.CreatedByUserId);
-                        serverTask.Status = ServerTaskStatus.Completed;
+                        serverTask.Status = ServerTaskStatus.Finished;
                         if (reportCreation.CustomReports != null && reportCreation.CustomReports.Count() == 1)
                         {
-                            reportCreation.CustomReports.FirstOrDefault().Status = ServerTaskStatus.Completed;
+                            reportCreation.CustomReports.FirstOrDefault().Status = ServerTaskStatus.Finished;
                         }
                     }
                     // When every custom report is complete, the attachment is the zip named by the
@@ -224,7 +225,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     bool loop = true;
                     if (reportCreation.CustomReports != null)
                     {
-                        loop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed));
+                        loop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished));
                     }
                     if (settingval != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && loop)
                     {
@@ -233,7 +234,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         Attachment attachment = new Attachment(fileName);
                         bool sendMailResult = await MailSender.SendAsync(reportCreation.ReceiverInformation.MailTo, reportCreation.ReceiverInformation.MailSubject, reportCreation.ReceiverInformation.MailContent, reportCreation.ReceiverInformation.CcList, reportCreation.ReceiverInformation.BccList, culture: culture, attachment);
                         // A failed send turns an otherwise finished task into an error.
-                        serverTask.Status = sendMailResult ? ServerTaskStatus.Completed : ServerTaskStatus.Error;
+                        serverTask.Status = sendMailResult ? ServerTaskStatus.Finished : ServerTaskStatus.Failed;
                         serverTask.ErrorMessage = culture == "en" ? @"Mail not send" : @"Mail gönderilemedi";
                     }
                 }
@@ -246,7 +247,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     string fileName = string.Empty;
                     // Only AllTypes reports are split. Graphical reports are always rendered as
                     // one document.
-                    if (totalCount > ReportCounter._tenThousand && reportCreation.GraphicalReportType == GraphicalReportType.AllTypes)
+                    if (totalCount > ReportCounter._tenThousand && reportCreation.GraphicalReportType == GraphicalReportType.Undefined)
                     {
                         switch (reportCreation.ReportExportType)
                         {
@@ -275,16 +276,16 @@ namespace Valvarel.RemoteAdministrator.Report
                             var customReport = reportCreation.CustomReports.FirstOrDefault(x => x.ReportType == reportCreation.ReportType);
                             if (customReport != null)
                             {
-                                customReport.Status = ServerTaskStatus.Completed;
-                                if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed))
+                                customReport.Status = ServerTaskStatus.Finished;
+                                if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished))
                                 {
-                                    serverTask.Status = ServerTaskStatus.Completed;
+                                    serverTask.Status = ServerTaskStatus.Finished;
                                 }
                             }
                         }
                         else
                         {
-                            serverTask.Status = ServerTaskStatus.Completed;
+                            serverTask.Status = ServerTaskStatus.Finished;
                         }
                     }
                     else if (reportCreation.CustomReports != null && reportCreation.CustomReports.Count() > 1)
@@ -310,11 +311,11 @@ namespace Valvarel.RemoteAdministrator.Report
                         switch (reportCreation.ReportExportType)
                         {
                             case ReportExportType.Pdf:
-                                folderName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes, reportTemplateName) + "_1.pdf";
+                                folderName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined, reportTemplateName) + "_1.pdf";
                                 break;
 
                             case ReportExportType.Html:
-                                folderName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes, reportTemplateName) + "_1.html";
+                                folderName = ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined, reportTemplateName) + "_1.html";
 
                                 break;
                         }
@@ -324,8 +325,8 @@ namespace Valvarel.RemoteAdministrator.Report
                         var customReport = reportCreation.CustomReports.FirstOrDefault(x => x.ReportType == reportCreation.ReportType);
                         if (customReport != null)
                         {
-                            customReport.Status = ServerTaskStatus.Completed;
-                            if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed))
+                            customReport.Status = ServerTaskStatus.Finished;
+                            if (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished))
                             {
                                 try
                                 {
@@ -339,7 +340,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                     }
                                 }
                                 serverTask.Name = fileName + ".zip";
-                                serverTask.Status = ServerTaskStatus.Completed;
+                                serverTask.Status = ServerTaskStatus.Finished;
                             }
                         }
                     }
@@ -348,10 +349,10 @@ namespace Valvarel.RemoteAdministrator.Report
                         // Single-document path. The PDF or HTML is written directly into the save
                         // directory.
                         folderName = GetFileName(_reportSaveDirectory, reportCreation.ServerTaskName, reportCreation, dbContext, serverTask.CreatedByUserId);
-                        serverTask.Status = ServerTaskStatus.Completed;
+                        serverTask.Status = ServerTaskStatus.Finished;
                         if (reportCreation.CustomReports != null && reportCreation.CustomReports.Count() == 1)
                         {
-                            reportCreation.CustomReports.FirstOrDefault().Status = ServerTaskStatus.Completed;
+                            reportCreation.CustomReports.FirstOrDefault().Status = ServerTaskStatus.Finished;
                         }
                     }
                     folderName = CheckCustomReport(reportCreation.CustomReports, reportCreation.ReportType) ? Path.Combine(_reportSaveDirectory, serverTask.Name) : Path.Combine(_reportSaveDirectory, folderName);
@@ -359,21 +360,21 @@ namespace Valvarel.RemoteAdministrator.Report
                     bool equalityForLoop = true;
                     if (reportCreation.CustomReports != null)
                     {
-                        equalityForLoop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Completed));
+                        equalityForLoop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished));
                     }
                     if (settingval != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && equalityForLoop)
                     {
                         Attachment attachment = new Attachment(folderName);
                         bool sendMailResult = await MailSender.SendAsync(reportCreation.ReceiverInformation.MailTo, reportCreation.ReceiverInformation.MailSubject, reportCreation.ReceiverInformation.MailContent, reportCreation.ReceiverInformation.CcList, reportCreation.ReceiverInformation.BccList, culture: culture, attachment);
-                        serverTask.Status = sendMailResult ? ServerTaskStatus.Completed : ServerTaskStatus.Error;
+                        serverTask.Status = sendMailResult ? ServerTaskStatus.Finished : ServerTaskStatus.Failed;
                         serverTask.ErrorMessage = culture == "en" ? @"Mail not send" : @"Mail gönderilemedi";
                     }
                 }
             }
             catch (Exception exception)
             {
-                serverTask.ErrorMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, LanguageExtensions.GetLanguageEnum(culture));
-                serverTask.Status = ServerTaskStatus.Error;
+                serverTask.ErrorMessage = weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(exception, Valvarel.RemoteAdministrator.Extensions.LanguageExtensions.GetLanguageEnum(culture));
+                serverTask.Status = ServerTaskStatus.Failed;
             }
 
             await dbContext.SaveChangesAsync();
@@ -392,13 +393,13 @@ namespace Valvarel.RemoteAdministrator.Report
             }
             // AllTypes reports use the tabular template. Every other graphical type uses the chart
             // template.
-            var tempName = reportCreation.GraphicalReportType == GraphicalReportType.AllTypes ? "allkindOfType.cshtml" : "graphicalReport.cshtml";
+            var tempName = reportCreation.GraphicalReportType == GraphicalReportType.Undefined ? "allkindOfType.cshtml" : "graphicalReport.cshtml";
             using StreamReader reader = new StreamReader(Path.Combine(_reportTemplatesDirectory, tempName));
             string htmlText = reader.ReadToEnd();
             htmlText = FieldPattern.Replace(htmlText, m => ReplaceFieldValues(m.Groups["name"].Value, reportCreation, dbContext, userId));
             string delay = string.Empty;
 
-            if (reportCreation.GraphicalReportType != GraphicalReportType.AllTypes)
+            if (reportCreation.GraphicalReportType != GraphicalReportType.Undefined)
             {
                 // Graphical pages get a 10000 ms JavaScript delay so charts can finish drawing
                 // before wkhtmltopdf captures the page.
@@ -532,7 +533,7 @@ namespace Valvarel.RemoteAdministrator.Report
         internal static bool CheckCustomReport(List<CustomReport> customReports, ReportType reportType)
         {
             var customReport = customReports != null ? customReports.FirstOrDefault(x => x.ReportType == reportType) : null;
-            if (customReport != null && customReports.All(x => x.Status == ServerTaskStatus.Completed))
+            if (customReport != null && customReports.All(x => x.Status == ServerTaskStatus.Finished))
             {
                 return true;
             }
@@ -551,7 +552,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 do
                 {
-                    var xlsxFileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes)}_{counter}.xlsx";
+                    var xlsxFileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined)}_{counter}.xlsx";
                     PrintItAsExcelAndCsv(folderPath, xlsxFileName, counter, reportCreation, dbContext, true, culture, id);
                     counter++;
                 } while (totalCount - ReportCounter.OneHundredThousandByCounter(counter) > 0);
@@ -560,7 +561,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 do
                 {
-                    var xlsxFileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes)}_{counter}.csv";
+                    var xlsxFileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined)}_{counter}.csv";
                     PrintItAsExcelAndCsv(folderPath, xlsxFileName, counter, reportCreation, dbContext, true, culture, id);
                     counter++;
                 } while (totalCount - ReportCounter.OneHundredThousandByCounter(counter) > 0);
@@ -585,7 +586,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 }
                 else
                 {
-                    customReport.Status = ServerTaskStatus.Completed;
+                    customReport.Status = ServerTaskStatus.Finished;
                     if (!CheckCustomReport(reportCreation.CustomReports, reportCreation.ReportType))
                     {
                         return;
@@ -606,7 +607,7 @@ namespace Valvarel.RemoteAdministrator.Report
             using var xlsxFileStream = new FileStream(Path.Combine(folderPath, fileName), FileMode.Create, FileAccess.Write);
 
             IWorkbook workbook = new XSSFWorkbook();
-            ISheet sheet = workbook.CreateSheet(ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes));
+            ISheet sheet = workbook.CreateSheet(ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined));
             IRow excelRow = sheet.CreateRow(0);
             DataRow workRow;
             // icounter is the next sheet row to write. It starts at 1 after the header row, or at
@@ -629,7 +630,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 columns = ReportsTitleTemplate.ColumnNamesEn.Where(x => x.ReportType == reportCreation.ReportType).Select(x => x.ReportColumnName).ToList();
             }
             DataTable dataTableForCvs = new DataTable();
-            if (reportCreation.ReportType != ReportType.DeviceInformation || reportCreation.ReportType != ReportType.ThreatDetailedList)
+            if (reportCreation.ReportType != ReportType.HardwaresOnDevices || reportCreation.ReportType != ReportType.ThreatDetails)
             {
                 List<string> onlyHeaders = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(reportCreation.ReportType, ReportExportType.Excel, reportColumsInfo, reportCreation.Culture);
                 int headerCounter = 0;
@@ -728,7 +729,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     break;
 
-                case ReportType.ThreatDetailedList:
+                case ReportType.ThreatDetails:
                 case ReportType.ThreatByAgentsInDetail:
                     {
                         var currentReportType = reportCreation.ReportType;
@@ -741,7 +742,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         // ReportType is switched temporarily so GetReportQuery builds the
                         // device-threats query. It is restored below, and the checks after that
                         // point depend on the restored value.
-                        reportCreation.ReportType = ReportType.DeviceThreats;
+                        reportCreation.ReportType = ReportType.FileThreats;
                         var rsecondRawQuery = GetReportQuery.Get<string>(reportCreation, dbContext);
                         // The first result set is combined with the device-threats results. If the
                         // first is null or empty, the second is used alone.
@@ -756,12 +757,12 @@ namespace Valvarel.RemoteAdministrator.Report
                         dtoModel = dtoModel.LoopIt(counter, isThereLoop);
                         reportCreation.ReportType = currentReportType;
 
-                        if (reportCreation.ReportType == ReportType.ThreatDetailedList)
+                        if (reportCreation.ReportType == ReportType.ThreatDetails)
                         {
                             // Only threats selected in the request are kept. Each one is followed
                             // by a header line and one line per agent that reported it.
                             dtoModel = dtoModel.Where(x => reportCreation.SelectedThreats.Contains(x.Id));
-                            var obj = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(ReportType.ThreatDetailedList, ReportExportType.Html, reportColumsInfo, reportCreation.Culture);
+                            var obj = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(ReportType.ThreatDetails, ReportExportType.Html, reportColumsInfo, reportCreation.Culture);
                             if (dtoModel != null && dtoModel.Any())
                             {
                                 string iDeviceName = reportCreation.Culture == Models.Language.Turkish ? "Cihaz Adı" : "DeviceName";
@@ -882,7 +883,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.MostCommonThreats:
+                case ReportType.TopThreats:
                     {
                         var query4 = GetReportQuery.Get<string>(reportCreation, dbContext);
                         IEnumerable<ThreatDto> allThreats = null;
@@ -890,7 +891,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             allThreats = dbContext.Database.GetModelFromQuery<ThreatDto>(query4);
                         }
-                        reportCreation.ReportType = ReportType.DeviceThreats;
+                        reportCreation.ReportType = ReportType.FileThreats;
                         var rsecondRawQuery = GetReportQuery.Get<string>(reportCreation, dbContext);
                         if (rsecondRawQuery.Any() && allThreats != null && allThreats.Any())
                         {
@@ -900,7 +901,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             allThreats = dbContext.Database.GetModelFromQuery<ThreatDto>(rsecondRawQuery);
                         }
-                        reportCreation.ReportType = ReportType.MostCommonThreats;
+                        reportCreation.ReportType = ReportType.TopThreats;
                         if (allThreats != null && allThreats.Any())
                         {
                             // Only the ten threats with the highest report count are written, so
@@ -933,10 +934,10 @@ namespace Valvarel.RemoteAdministrator.Report
                     var ThreatsBehaviourLogsInDetail = ExpressionHelper.LoopIt(GetReportQuery.Get<IQueryable<ThreatLog>>(reportCreation, dbContext).OrderByDescending(x => x.DetectedAt), counter, isThereLoop);
                     // Columns that need formatting are taken out of the reflected list and written
                     // after it, at index columns.Count.
-                    bool loginType2 = columns.Any(x => x == ReportColumnName.AgentTypes);
+                    bool loginType2 = columns.Any(x => x == ReportColumnName.AgentType);
                     if (loginType2)
                     {
-                        columns = columns.Where(x => x != ReportColumnName.AgentTypes).ToList();
+                        columns = columns.Where(x => x != ReportColumnName.AgentType).ToList();
                     }
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
@@ -969,7 +970,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     break;
 
-                case ReportType.ThreatsSeenLast30Days:
+                case ReportType.ThreatsLast30Days:
                     {
                         var query4 = GetReportQuery.Get<string>(reportCreation, dbContext);
                         IEnumerable<ThreatDto> allThreats = null;
@@ -977,7 +978,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             allThreats = dbContext.Database.GetModelFromQuery<ThreatDto>(query4);
                         }
-                        reportCreation.ReportType = ReportType.DeviceThreatsInDetail;
+                        reportCreation.ReportType = ReportType.FileThreatsLast30Days;
                         var rsecondRawQuery = GetReportQuery.Get<string>(reportCreation, dbContext);
                         if (rsecondRawQuery.Any() && allThreats != null && allThreats.Any())
                         {
@@ -987,7 +988,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             allThreats = dbContext.Database.GetModelFromQuery<ThreatDto>(rsecondRawQuery);
                         }
-                        reportCreation.ReportType = ReportType.ThreatsSeenLast30Days;
+                        reportCreation.ReportType = ReportType.ThreatsLast30Days;
                         if (allThreats != null && allThreats.Any())
                         {
                             // Rows are kept only when last seen after the cutoff from
@@ -1016,14 +1017,14 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.DatabaseVersionsInDevice:
+                case ReportType.NeedUpdate:
                     {
                         var devicesInMostThreatenedDevices = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).OrderByDescending(x => x.LastSeenTime);
                         var m = ExpressionHelper.LoopIt(devicesInMostThreatenedDevices, counter, isThereLoop);
-                        bool ifContainsColumnNameDatabaseVersion = columns.Any(x => x == ReportColumnName.AntivirusDatabaseVersion);
+                        bool ifContainsColumnNameDatabaseVersion = columns.Any(x => x == ReportColumnName.DatabaseVersion);
                         if (ifContainsColumnNameDatabaseVersion)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.AntivirusDatabaseVersion).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.DatabaseVersion).ToList();
                         }
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
@@ -1063,12 +1064,12 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     agents = agents.LoopIt(counter, isThereLoop);
 
-                    bool ifContainsColumnNameАgentStates1 = columns.Any(x => x == ReportColumnName.AgentStates);
+                    bool ifContainsColumnNameАgentStates1 = columns.Any(x => x == ReportColumnName.State);
                     bool ifContainsColumnNameАgentTypes1 = columns.Any(x => x == ReportColumnName.Type);
 
                     if (ifContainsColumnNameАgentStates1)
                     {
-                        columns = columns.Where(x => x != ReportColumnName.AgentStates).ToList();
+                        columns = columns.Where(x => x != ReportColumnName.State).ToList();
                     }
                     if (ifContainsColumnNameАgentTypes1)
                     {
@@ -1119,17 +1120,17 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     break;
 
-                case ReportType.ComputerTasks:
+                case ReportType.ServerTasks:
                     IQueryable<ServerTask> serverTasks = GetReportQuery.Get<IQueryable<ServerTask>>(reportCreation, dbContext, id).OrderByDescending(x => x.ModificationTime);
 
                     serverTasks = serverTasks.LoopIt(counter, isThereLoop);
 
-                    bool ifContainsColumnNameAtаskStates = columns.Any(x => x == ReportColumnName.TaskStatus);
+                    bool ifContainsColumnNameAtаskStates = columns.Any(x => x == ReportColumnName.Status);
                     bool ifContainsColumnNameAtаskType = columns.Any(x => x == ReportColumnName.Type);
 
                     if (ifContainsColumnNameAtаskStates)
                     {
-                        columns = columns.Where(x => x != ReportColumnName.TaskStatus).ToList();
+                        columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                     }
                     if (ifContainsColumnNameAtаskType)
                     {
@@ -1177,17 +1178,17 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     break;
 
-                case ReportType.ComputerTasksInGroup:
+                case ReportType.ServerTasksLast30Days:
                     IQueryable<ServerTask> serverTasksInGroup = GetReportQuery.Get<IQueryable<ServerTask>>(reportCreation, dbContext, id).OrderByDescending(x => x.ModificationTime);
 
                     serverTasksInGroup = serverTasksInGroup.LoopIt(counter, isThereLoop);
 
-                    bool loginStates = columns.Any(x => x == ReportColumnName.TaskStatus);
+                    bool loginStates = columns.Any(x => x == ReportColumnName.Status);
                     bool loginType = columns.Any(x => x == ReportColumnName.Type);
 
                     if (loginStates)
                     {
-                        columns = columns.Where(x => x != ReportColumnName.TaskStatus).ToList();
+                        columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                     }
                     if (loginType)
                     {
@@ -1234,7 +1235,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     break;
 
-                case ReportType.NotInstalledAgents:
+                case ReportType.ComputersNotConnectedMoreThan10Days:
                     DateTime tenDaysTime = GeneralVariables.GetTenDaysAgo();
                     // Lists devices with at least one agent that were last seen before the cutoff
                     // from GetTenDaysAgo.
@@ -1260,7 +1261,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     break;
 
-                case ReportType.NotConnectedAgents:
+                case ReportType.LastConnection:
 
                     var datetime = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).Where(x => x.Agents.Any()).AsNoTracking();
                     var oneDayTime = GeneralVariables.GetOneDayAgo();
@@ -1293,7 +1294,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 workRow[deviceCounter] = item.Type.GetName(reportCreation.Culture);
                                 deviceCounter++;
                             }
-                            if (columns.Contains(ReportColumnName.DeviceCount))
+                            if (columns.Contains(ReportColumnName.Count))
                             {
                                 workRow[deviceCounter] = item.Count;
                             }
@@ -1311,7 +1312,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 excelRow.CreateCell(deviceCounter).SetCellValue(item.Type.GetName(reportCreation.Culture));
                                 deviceCounter++;
                             }
-                            if (columns.Contains(ReportColumnName.DeviceCount))
+                            if (columns.Contains(ReportColumnName.Count))
                             {
                                 excelRow.CreateCell(deviceCounter).SetCellValue(item.Count);
                             }
@@ -1322,7 +1323,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     break;
 
-                case ReportType.OperatingSystemsDistribution:
+                case ReportType.OperatingSystems:
                     {
                         var CpOperatingSystemsDistributionvalueModel5 = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).GroupBy(x => x.PlatformName);
                         // Counts devices per platform name, largest group first. This is a grouped
@@ -1349,8 +1350,8 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.DeviceThreats:
-                case ReportType.DeviceThreatsInDetail:
+                case ReportType.FileThreats:
+                case ReportType.FileThreatsLast30Days:
                     {
                         var query6 = GetReportQuery.Get<string>(reportCreation, dbContext);
                         query6 += ExpressionHelper.LoopIt("LastSeenTime", counter, isThereLoop);
@@ -1400,13 +1401,13 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     break;
 
-                case ReportType.InstalledApplicationsInAgent:
-                case ReportType.InstalledApplications:
-                case ReportType.InstalledApplicationsInGroup:
-                case ReportType.PatchableInstalledApplicationsInGroup:
+                case ReportType.DevicesThatInstalledSpecificApp:
+                case ReportType.ApplicationsOnDevices:
+                case ReportType.ApplicationsOnSelectedDevicesAndOrGroups:
+                case ReportType.PatchNeededApplications:
                     IQueryable<InstalledApplicationExportDto> query5 = GetReportQuery.Get<IQueryable<InstalledApplicationExportDto>>(reportCreation, dbContext).OrderBy(x => x.Name);
                     query5 = query5.LoopIt(counter, isThereLoop);
-                    if (reportCreation.ReportType == ReportType.PatchableInstalledApplicationsInGroup)
+                    if (reportCreation.ReportType == ReportType.PatchNeededApplications)
                     {
                         // The filter is applied after paging, so a part can hold fewer rows than a
                         // full page.
@@ -1432,19 +1433,19 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     break;
 
-                case ReportType.FileScanLogs:
+                case ReportType.ThreatLogs:
                     {
                         IQueryable<ThreatLogDto> fileScanLogs = GetReportQuery.Get<IQueryable<ThreatLogDto>>(reportCreation, dbContext).OrderByDescending(x => x.DetectedAt);
                         fileScanLogs = fileScanLogs.LoopIt(counter, isThereLoop);
-                        bool ifContainsColumnNameAgentTypes = columns.Any(x => x == ReportColumnName.AgentTypes);
-                        bool ifContainsColumnNameActionType = columns.Any(x => x == ReportColumnName.ActionType);
+                        bool ifContainsColumnNameAgentTypes = columns.Any(x => x == ReportColumnName.AgentType);
+                        bool ifContainsColumnNameActionType = columns.Any(x => x == ReportColumnName.Action);
                         if (ifContainsColumnNameAgentTypes)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.AgentTypes).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.AgentType).ToList();
                         }
                         if (ifContainsColumnNameActionType)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.ActionType).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.Action).ToList();
                         }
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
@@ -1494,10 +1495,10 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         IQueryable<Device> devicesWithGroup = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderByDescending(x => x.LastSeenTime);
                         devicesWithGroup = devicesWithGroup.LoopIt(counter, isThereLoop);
-                        bool ifContainsColumnNameGroupName = columns.Any(x => x == ReportColumnName.GroupName);
+                        bool ifContainsColumnNameGroupName = columns.Any(x => x == ReportColumnName.DeviceGroup);
                         if (ifContainsColumnNameGroupName)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.GroupName).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.DeviceGroup).ToList();
                         }
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
@@ -1530,7 +1531,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.AgentsInMostThreatenedDevices:
+                case ReportType.AgentNotInstalled:
                     {
                         IQueryable<Device> mostThreatenedDevices = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderByDescending(x => x.LastSeenTime);
                         mostThreatenedDevices = mostThreatenedDevices.LoopIt(counter, isThereLoop);
@@ -1560,10 +1561,10 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         var infectedDevices = GetReportQuery.Get<IQueryable<InfectedDevicesDto>>(reportCreation, dbContext);
                         infectedDevices = infectedDevices.LoopIt(counter, isThereLoop);
-                        bool ifContainsColumnNameOperatingSystem = columns.Any(x => x == ReportColumnName.OperatingSystem);
+                        bool ifContainsColumnNameOperatingSystem = columns.Any(x => x == ReportColumnName.PlatformName);
                         if (ifContainsColumnNameOperatingSystem)
                         {
-                            columns = columns.Where(x => x != ReportColumnName.OperatingSystem).ToList();
+                            columns = columns.Where(x => x != ReportColumnName.PlatformName).ToList();
                         }
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
@@ -1596,7 +1597,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.DeviceInformation:
+                case ReportType.HardwaresOnDevices:
                     {
                         IQueryable<Device> deviceInformations = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).OrderBy(x => x.Name);
                         deviceInformations = deviceInformations.LoopIt(counter, isThereLoop);
@@ -1879,9 +1880,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         break;
                     }
 
-                case ReportType.InternetActivityLogs:
-                case ReportType.ExcludedAppsActivityLogs:
-                case ReportType.SuppressedAgentActionLogs:
+                case ReportType.InternetActivities:
+                case ReportType.InternetActivitiesLast30Days:
+                case ReportType.TopInternetActivities:
                     var InternetActivityLogs = ExpressionHelper.LoopIt(GetReportQuery.Get<IQueryable<InternetActivityLog>>(reportCreation, dbContext).OrderByDescending(x => x.CreationTime), counter, isThereLoop).ProjectTo<InternetActivityLogDto>(_mapper.ConfigurationProvider);
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
@@ -1971,7 +1972,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 Directory.CreateDirectory(folderPath);
             }
-            var fileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.AllTypes)}_{counter}.pdf";
+            var fileName = $"{ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined)}_{counter}.pdf";
             var templateName = "allkindOfType.cshtml";
             using StreamReader reader = new StreamReader(Path.Combine(_reportTemplatesDirectory, templateName));
             string htmlText = reader.ReadToEnd();
@@ -2008,7 +2009,7 @@ namespace Valvarel.RemoteAdministrator.Report
             }
             else if (htmlText.ToLower() == "body")
             {
-                if (reportCreation.GraphicalReportType != GraphicalReportType.AllTypes)
+                if (reportCreation.GraphicalReportType != GraphicalReportType.Undefined)
                 {
                     // Graphical reports build their body with GraphicalExporter and ignore paging.
                     return GraphicalExporter.GetValues(reportCreation, dbContext, userId).ToString();
@@ -2025,7 +2026,7 @@ namespace Valvarel.RemoteAdministrator.Report
             }
             else if(htmlText.ToLower()=="appname")
             {
-                if(!string.IsNullOrEmpty(reportCreation.InstalledApplicationName)&&reportCreation.ReportType==ReportType.InstalledApplicationsInAgent)
+                if(!string.IsNullOrEmpty(reportCreation.InstalledApplicationName)&&reportCreation.ReportType==ReportType.DevicesThatInstalledSpecificApp)
                 {
                     if(reportCreation.Culture!=Models.Language.English)
                         return "<b>Uygulama Adı:</b> " + reportCreation.InstalledApplicationName;
@@ -2085,7 +2086,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 {
                     PropertyInfo prop = typeof(T).GetProperty(itemProp.FirstCharToUpper());
                     object propertieValue = prop.GetValue(value, null);
-                    if (itemProp == "DeviceName" || ((reportType == ReportType.DatabaseVersionsInDevice || reportType == ReportType.NotInstalledAgents || reportType == ReportType.Devices || reportType == ReportType.AgentsInMostThreatenedDevices || reportType == ReportType.InfectedDevices) && itemProp == "Name"))
+                    if (itemProp == "DeviceName" || ((reportType == ReportType.NeedUpdate || reportType == ReportType.ComputersNotConnectedMoreThan10Days || reportType == ReportType.Devices || reportType == ReportType.AgentNotInstalled || reportType == ReportType.InfectedDevices) && itemProp == "Name"))
                     {
                         data = propertieValue.ToString();
                         if (data.StartsWith("-"))

@@ -41,5 +41,18 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// An agent or device seen since then counts as connected.
         /// </summary>
         public static DateTime GetTenMinutesAgo() => DateTime.UtcNow.AddMinutes(-10);
+
+        // Cutoffs of the reports and charts, counted back from now (UTC).
+        public static DateTime GetOneDayAgo() => DateTime.UtcNow.AddDays(-1);
+        public static DateTime GetTenDaysAgo() => DateTime.UtcNow.AddDays(-10);
+        public static DateTime GetFourTeenDaysAgo() => DateTime.UtcNow.AddDays(-14);
+        public static DateTime GetThirtyDaysAgo() => DateTime.UtcNow.AddDays(-30);
+
+        /// <summary>
+        /// Logo put in the report templates' ${logo}: ReportLogo when set, else the default file
+        /// beside the templates.
+        /// </summary>
+        public static string ReportLogo { get; set; }
+        public const string DefaultReportLogo = "logo.png";
     }
 }
