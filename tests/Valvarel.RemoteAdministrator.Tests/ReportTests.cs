@@ -35,8 +35,8 @@ public sealed class ReportDatabase : IDisposable
         var childDevice = new Device { Id = ChildDeviceId, Name = "child-pc", GroupId = childGroup.Id, LastSeenTime = DateTime.UtcNow };
         var otherDevice = new Device { Id = Guid.NewGuid(), Name = "other-pc", GroupId = otherGroup.Id, LastSeenTime = DateTime.UtcNow };
         Db.Devices.AddRange(childDevice, otherDevice);
-        var childAgent = new Agent { Id = Guid.NewGuid(), DeviceId = childDevice.Id, Type = AgentType.EndpointSecurity };
-        var otherAgent = new Agent { Id = Guid.NewGuid(), DeviceId = otherDevice.Id, Type = AgentType.EndpointSecurity };
+        var childAgent = new Agent { Id = Guid.NewGuid(), DeviceId = childDevice.Id, Type = AgentType.EndpointSecurity, LastSeenTime = DateTime.UtcNow };
+        var otherAgent = new Agent { Id = Guid.NewGuid(), DeviceId = otherDevice.Id, Type = AgentType.EndpointSecurity, LastSeenTime = DateTime.UtcNow };
         Db.Agents.AddRange(childAgent, otherAgent);
         var otherThreat = new Threat { Id = Guid.NewGuid(), Name = "Other.Threat", ThreatType = ThreatType.File };
         Db.Threats.AddRange(new Threat { Id = ChildThreatId, Name = "Child.Threat", ThreatType = ThreatType.File }, otherThreat);
