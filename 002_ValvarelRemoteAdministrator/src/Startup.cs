@@ -43,7 +43,7 @@ using Valvarel.RemoteAdministrator.Routes;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Authorization;
 using Swashbuckle.AspNetCore.SwaggerGen;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using Valvarel.RemoteAdministrator.Extensions;
 using Swashbuckle.AspNetCore.SwaggerUI;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -51,7 +51,6 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.EntityFrameworkCore;
 using System.Xml;
 using Microsoft.AspNetCore.Rewrite;
-using Valvarel.RemoteAdministrator.Core.Middleware;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
 using System.Threading.Tasks;
@@ -81,7 +80,7 @@ public class Startup
         services.AddCors(options => options.AddPolicy("CorsPolicy", builder =>
         {
             builder.AllowCredentials()
-                .WithOrigins("http://" + ValvarelWebHost.GetHostAndPort(), "https://" + ValvarelWebHost.GetHostAndPort())
+                .WithOrigins(ValvarelWebHost.GetHostAndPort())
                 .WithMethods("GET", "POST", "PUT", "DELETE")
                 .WithHeaders("Content-Type", "Content-Security-Policy", "X-Frame-Options")
                 .AllowCredentials();
@@ -212,20 +211,10 @@ public class Startup
                 Type = SecuritySchemeType.ApiKey
             });
 
-            c.AddSecurityRequirement(new OpenApiSecurityRequirement
+            c.AddSecurityRequirement(doc => new OpenApiSecurityRequirement
             {
                 {
-                    new OpenApiSecurityScheme()
-                    {
-                        Reference = new OpenApiReference
-                        {
-                            Type = ReferenceType.SecurityScheme,
-                            Id = "Authorization"
-                        },
-                        Scheme = "apiKey",
-                        Name = "Authorization",
-                        In = ParameterLocation.Header
-                    },
+                    new OpenApiSecuritySchemeReference("Authorization", doc),
                     new List<string>()
                 }
             });
@@ -424,12 +413,12 @@ public class Startup
         // so that the scoped InactivityChecker and its DbContext are released after every pass.
         lifetime.ApplicationStarted.Register(() =>
         {
-            WorkflowTaskScheduler.Schedule(TimeSpan.FromHours(1), async ()=> 
+            WorkflowTaskScheduler.Schedule(TimeSpan.FromHours(1), () => 
             {
                 using (var scope = app.ApplicationServices.CreateScope())
                 {
                     var inactivityChecker = scope.ServiceProvider.GetRequiredService<InactivityChecker>();
-                    await inactivityChecker.CheckInactiveUsersAsync();
+                    inactivityChecker.CheckInactiveUsersAsync().GetAwaiter().GetResult();
                 }
             }, false);
         });
@@ -458,7 +447,7 @@ public class Startup
 
         app.UseStaticFiles(new StaticFileOptions
         {
-            FileProvider = new PhysicalFileProvider(ValvarelWebHost.ReportTemplatePath()),
+            FileProvider = new PhysicalFileProvider(Directory.CreateDirectory(ValvarelWebHost.ReportTemplatePath()).FullName),
             RequestPath = "/reportTemplates",
             ContentTypeProvider = provider
         });
@@ -480,8 +469,9 @@ public class Startup
         // Enable middleware to serve generated Swagger as a JSON endpoint.
         app.UseSwagger(c =>
         {
-            // The spec is emitted in Swagger 2.0 format.
-            c.SerializeAsV2 = true;
+            // The spec is emitted in Swagger 2.0 format, at the path the UI below loads.
+            c.OpenApiVersion = OpenApiSpecVersion.OpenApi2_0;
+            c.RouteTemplate = "chomarapi/{documentName}/cmraapi.json";
         });
 
         // Enable middleware to serve swagger-ui (HTML, JS, CSS, etc.), specifying the Swagger JSON endpoint.
@@ -525,7 +515,7 @@ public class Startup
 
         // The database is initialized first, before any static helper that reads from it is set up
         // with the connection string.
-        DbInitializer.Initialize(dbContext, connectionString, mapper);
+        DbInitializer.Initialize(dbContext, connectionString, mapper).GetAwaiter().GetResult();
         LansaRaInstaller.Init(connectionString, hubContext);
         ValvarelReporter.Init(connectionString, env.WebRootPath, mapper);
         Report.ExcelExporter.Init(connectionString, mapper);
@@ -534,7 +524,7 @@ public class Startup
         ProductInfo.Init();
         // Registers this application's type flag and the numeric value of the database type with
         // the exception handler.
-        ExceptionHandler.Init(connectionString, AppTypeFlag.RemoteEndpointAdmin.GetHashCode(), (int)ValvarelWebHost.GetDatabaseType());
+        ExceptionHandler.Init(connectionString, AppTypeFlag.RemoteAdministrator.GetHashCode(), (int)ValvarelWebHost.GetDatabaseType());
         ExceptionHandler.SetAppVersion(Assembly.GetEntryAssembly().GetName().Version.ToString());
 
         InstallerHelper.Init(connectionString, mapper);

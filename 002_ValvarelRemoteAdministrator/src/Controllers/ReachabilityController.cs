@@ -2,7 +2,6 @@ using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.Middleware;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Workflow;

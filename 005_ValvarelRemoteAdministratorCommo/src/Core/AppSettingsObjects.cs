@@ -57,6 +57,28 @@ namespace Valvarel.RemoteAdministrator.Common.Core
         public string AgentServiceProxyUrl { get; set; }
         public string RedisHostAndPort { get; set; }
         public bool SeedDemoData { get; set; }
+        /// <summary>
+        /// The other ValvarelServiceOptions keys, so that rewriting the file keeps them; an
+        /// absent key stays absent, and its reader's default applies.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string FrontendUrl { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string UpdateUrl { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public LBProxy LBProxy { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string RequestLimit { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string RequestLimitSeconds { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string ApiRequestLimit { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string ApiRequestLimitSeconds { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string MaxRequestBodySize { get; set; }
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public string MultipartBodyLengthLimit { get; set; }
     }
 
     public class UserAuthentication
