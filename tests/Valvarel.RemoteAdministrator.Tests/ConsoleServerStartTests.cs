@@ -1,0 +1,152 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Models;
+using Xunit;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The console server started as `dotnet run` starts it (Program with no flag), from a copy of
+/// its build output whose shipped settings point at a fresh database of its own and a free port.
+/// </summary>
+public class ConsoleServerStartTests
+{
+    [Fact]
+    public async Task StartedServerIsReachableAndServesTheSwaggerDocumentItsUiLoads()
+    {
+        var connection = $"Server=127.0.0.1;Port=5432;Database=start_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
+            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
+        var folder = Directory.CreateTempSubdirectory("console-server-").FullName;
+        var output = new StringBuilder();
+        Process server = null;
+        try
+        {
+            db.Database.Migrate();
+            CopyFolder(BuildOutput(), folder);
+            var url = $"http://127.0.0.1:{FreePort()}";
+            var settings = Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = connection);
+            Edit(folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(url));
+
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Valvarel.RemoteAdministrator.dll")}\"")
+            {
+                WorkingDirectory = Path.GetTempPath(),
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            });
+            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            server.BeginOutputReadLine();
+            server.BeginErrorReadLine();
+
+            using var client = new HttpClient { BaseAddress = new Uri(url) };
+            Assert.Equal("true", await WaitUntilReachable(client, server, output));
+
+            // The UI's JSON path is where the document is served.
+            var ui = await client.GetStringAsync("/docs/index.js");
+            var documentPath = Regex.Match(ui, "\"urls\":\\[\\{\"url\":\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal("/chomarapi/v1/cmraapi.json", documentPath);
+            var document = JObject.Parse(await client.GetStringAsync(documentPath));
+            Assert.Equal("2.0", (string)document["swagger"]);
+            Assert.Equal("LansaRa Security Center API", (string)document["info"]["title"]);
+
+            // The start stored the connection string encrypted and kept the other settings.
+            var stored = JObject.Parse(File.ReadAllText(Path.Combine(folder, "appsettings.json")));
+            Assert.NotEqual(connection, (string)stored["ConnectionStrings"]["DefaultConnection"]);
+            Assert.Equal((string)settings["Valvarel"]["UpdateUrl"], (string)stored["Valvarel"]["UpdateUrl"]);
+        }
+        finally
+        {
+            if (server != null)
+            {
+                server.Kill(entireProcessTree: true);
+                server.WaitForExit();
+            }
+            db.Database.EnsureDeleted();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    private static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(120);
+        while (DateTime.UtcNow < deadline && !server.HasExited)
+        {
+            try
+            {
+                using var response = await client.GetAsync("/api/Reachability/V1/check");
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    return await response.Content.ReadAsStringAsync();
+                }
+            }
+            catch (HttpRequestException)
+            {
+            }
+            await Task.Delay(500);
+        }
+
+        lock (output)
+        {
+            Assert.Fail("The console server did not answer:\n" + output);
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// The console server's own build output, of the configuration and framework these tests are
+    /// built for.
+    /// </summary>
+    private static string BuildOutput()
+    {
+        var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var root = testOutput;
+        while (!File.Exists(Path.Combine(root.FullName, "Valvarel.RemoteAdministrator.slnx")))
+        {
+            root = root.Parent;
+        }
+
+        var path = Path.Combine(root.FullName, "002_ValvarelRemoteAdministrator", "bin", testOutput.Parent.Name, testOutput.Name);
+        Assert.True(File.Exists(Path.Combine(path, "Valvarel.RemoteAdministrator.dll")), path);
+        return path;
+    }
+
+    private static void CopyFolder(string from, string to)
+    {
+        foreach (var directory in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+        {
+            Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, directory)));
+        }
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            File.Copy(file, Path.Combine(to, Path.GetRelativePath(from, file)));
+        }
+    }
+
+    private static JObject Edit(string folder, string file, Action<JObject> change)
+    {
+        var path = Path.Combine(folder, file);
+        var json = JObject.Parse(File.ReadAllText(path));
+        change(json);
+        File.WriteAllText(path, json.ToString());
+        return json;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
