@@ -163,7 +163,7 @@ public class Startup
             .AddNewtonsoftJson();
 
         services.AddSwaggerGenNewtonsoftSupport();
-        services.AddAutoMapper(typeof(Startup));
+        services.AddAutoMapper(typeof(Startup), typeof(ValvarelDbContext));
         services.AddRouting();
 
         services.AddAuthorization(options =>
@@ -410,7 +410,8 @@ public class Startup
         }
 
         // Work is scheduled only after the host has started. Each hourly run uses its own DI scope
-        // so that the scoped InactivityChecker and its DbContext are released after every pass.
+        // so that the scoped InactivityChecker and its DbContext are released after every pass; the
+        // online licences are checked with it.
         lifetime.ApplicationStarted.Register(() =>
         {
             WorkflowTaskScheduler.Schedule(TimeSpan.FromHours(1), () => 
@@ -420,6 +421,7 @@ public class Startup
                     var inactivityChecker = scope.ServiceProvider.GetRequiredService<InactivityChecker>();
                     inactivityChecker.CheckInactiveUsersAsync().GetAwaiter().GetResult();
                 }
+                LicenseHelper.RegularLicenseChecks();
             }, false);
         });
        

@@ -23,6 +23,7 @@ namespace Valvarel.RemoteAdministrator.Workflow
             _action = action;
             _cancellationTokenSource = new CancellationTokenSource();
             _thread = scheduleOnce ? new Thread(RunOnce) : new Thread(ThreadMain);
+            _thread.IsBackground = true;
             _thread.Start();
         }
 
