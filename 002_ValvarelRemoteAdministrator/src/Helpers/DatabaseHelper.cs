@@ -1,24 +1,18 @@
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Signalr;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models.Response;
-using Valvarel.RemoteAdministrator.Services.Business.Av;
-using Valvarel.RemoteAdministrator.Services.Business.Crypto;
-using Valvarel.RemoteAdministrator.Services.Business.Log;
-using weltaRel.ExceptionHandler.Exceptions;
-using weltaRel.ExceptionHandler.ExceptionHandler;
-using weltaRel.ExceptionHandler.Models;
+using weltaRel.ExceptionHandler;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Transactions;
+using Language = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
@@ -138,18 +132,18 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // The staging folder is removed only after the zip succeeds; on failure it
                     // stays on disk.
                     Directory.Delete(uniquePathDir.FullName, true);
-                    serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Completed;
+                    serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Finished;
 
 
                 }
                 catch (Exception ex)
                 {
-                    ex.GetExceptionMessage(culture: Language.Turkish);
-                    serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error;
+                    serverTask.ErrorMessage = ex.GetExceptionMessage(Language.Turkish);
+                    serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Failed;
                 }
 
                 #endregion
-                // Saves the Completed or Error status in both outcomes.
+                // Saves the Finished or Failed status in both outcomes.
                 db.SaveChanges();
             }
         }
@@ -159,7 +153,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// subdirectory in the same way. Files are copied without overwrite, so an existing target
         /// file throws.
         /// </summary>
-        private static void CopyDirectory(string sourceDir, string destinationDir, bool recursive)
+        internal static void CopyDirectory(string sourceDir, string destinationDir, bool recursive)
         {
             var dir = new DirectoryInfo(sourceDir);
             if (!dir.Exists)
@@ -194,27 +188,28 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// <summary>
         ///  Yuklenen yedek dosyasini calisma dizinine geri yukler
         /// </summary>
-        public static async void Restore(string databaseName, string fileFullPath, ServerTask serverTask, User currentUser, string? culture = null)
+        public static async void Restore(string databaseName, string fileFullPath, ServerTask serverTask, User currentUser = null, string? culture = null)
         {
             var connectionString = ValvarelWebHost.ConnectionString();
 
-            using (ValvarelDbContext valvarelDbContext = new ValvarelDbContext(connectionString, null))
+            using (ValvarelDbContext valvarelDbContext = CreateDbContext(connectionString))
             {
                 // Reloads the user by user name so the Id stamped on the entry comes from this
                 // context; a missing user makes currentUser null and the next use throws.
-                currentUser = await valvarelDbContext.Users.FirstOrDefaultAsync(x => x.UserName == currentUser.UserName);
+                var userName = currentUser?.Name;
+                currentUser = await valvarelDbContext.Users.FirstOrDefaultAsync(x => x.Name == userName);
                 var systemBackup = serverTask.ServerTaskEntries.FirstOrDefault(x => x.Key == "DatabaseBackupId");
                 if (systemBackup is not null)
                 {
                     // Update attaches the entry from the caller's graph so the changed audit
                     // fields are saved by this context.
                     valvarelDbContext.ServerTaskEntries.Update(systemBackup);
-                    systemBackup.UpdatedById = currentUser.Id;
-                    systemBackup.UpdatedDate = DateTime.Now;
+                    systemBackup.ModifedByUserId = currentUser?.Id;
+                    systemBackup.ModificationTime = DateTime.Now;
                 }
                 else
                 {
-                    valvarelDbContext.ServerTaskEntries.Add(new ServerTaskEntry(Common.Enums.ServerTaskEntryProccessType.SystemBackup, serverTask, serverTask.Id.ToString(), currentUser));
+                    valvarelDbContext.ServerTaskEntries.Add(ServerTaskHelper.CreateServerTaskEntry("SystemBackupId", serverTask.Id.ToString(), ServerTaskEntryType.StringType, serverTask.Id, currentUser?.Id));
                 }
                 // This record is saved before the connection-string check below, so it is written
                 // even when the restore itself does not run.
@@ -222,42 +217,40 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             if (string.IsNullOrEmpty(connectionString))
                 return;
-            // TimeSpan.Zero as the timeout requests the maximum allowed timeout rather than an
-            // immediate expiry, so long file operations are not cut short by the scope.
-            using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions { Timeout = TimeSpan.Zero }))
+            // The connection is made inside the try, so a server that refuses it marks the task
+            // failed instead of escaping this async void method.
+            using (ValvarelDbContext db = CreateDbContext(connectionString))
             {
-                // Create sql connection object
-                using (SqlConnection sqlConnection = new SqlConnection(connectionString))
+                try
                 {
-                    sqlConnection.Open();
-                    using (ValvarelDbContext db = new ValvarelDbContext(connectionString, null))
+                    // TimeSpan.Zero as the timeout requests the maximum allowed timeout rather than an
+                    // immediate expiry, so long file operations are not cut short by the scope.
+                    using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions { Timeout = TimeSpan.Zero }, TransactionScopeAsyncFlowOption.Enabled))
                     {
-                        try
+                        // Create sql connection object
+                        using (SqlConnection sqlConnection = new SqlConnection(connectionString))
                         {
+                            sqlConnection.Open();
                             if (serverTask is not null)
                             {
-                                serverTask.Name = Kernel.ValvarelLocalizer(Message.Database, culture) + ": " + databaseName + " " + Kernel.ValvarelLocalizer(Message.ComponentUploadInProgress, culture);
+                                serverTask.Name = Localize(culture, "Database", "Veritabanı") + ": " + databaseName + " " + Localize(culture, "upload in progress", "yükleniyor");
                                 ServerTask? belronexServerTask = await db.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTask.Id);
                                 if (belronexServerTask is not null)
-                                    Kernel.ChangeBelronexServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.InProgress, serverTask.Name, null);
+                                    ChangeServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Started, serverTask.Name, null);
                                 else
                                     await db.ServerTasks.AddAsync(serverTask);
                             }
-                            // Convert.ToInt32 throws FormatException when databaseName is not
-                            // numeric; the catch below then marks the task as failed.
-                            var uploadedFiles = await db.Files.FirstOrDefaultAsync(x => x.Id == Convert.ToInt32(databaseName));
-                            if (uploadedFiles is null)
-                                throw new Exception("Files not found!");
-
-                            if (!File.Exists(uploadedFiles.FullPath))
+                            // fileFullPath is the uploaded backup the caller saved under the database
+                            // backup folder.
+                            if (!File.Exists(fileFullPath))
                                 throw new Exception("Files not found in db but exits in db: " + databaseName);
 
                             // The upload is renamed with a trailing "_" first, so the file at the
                             // original path is not used while the contents are extracted from the
                             // copy.
-                            File.Move(uploadedFiles.FullPath, uploadedFiles.FullPath + "_");
+                            File.Move(fileFullPath, fileFullPath + "_");
                             string tempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-                            ZipFile.ExtractToDirectory(uploadedFiles.FullPath + "_", tempFolder);
+                            ZipFile.ExtractToDirectory(fileFullPath + "_", tempFolder);
 
                             // Takes the third '_'-separated part of databaseName as the archive's
                             // root folder; fewer than three parts throws IndexOutOfRangeException.
@@ -267,7 +260,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             {
                                 foreach (var item in Directory.EnumerateFileSystemEntries(uniquePath))
                                 {
-                                    string workingDir = item.ReplaceAll(@"\", "/").GetFileNameWithoutExtension();
+                                    string workingDir = Path.GetFileNameWithoutExtension(item.Replace(@"\", "/"));
                                     if (File.Exists(item))
                                     {
                                         var fileName = Path.GetFileName(item);
@@ -309,11 +302,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                                 {
                                                     foreach (var installerItem in Directory.EnumerateFileSystemEntries(installerTable))
                                                     {
-                                                        var installerFolder = installerItem.ReplaceAll(@"\", "/").GetFileNameWithoutExtension();
+                                                        var installerFolder = Path.GetFileNameWithoutExtension(installerItem.Replace(@"\", "/"));
 
                                                         if (installerFolder.Equals("chomarapi") || installerFolder.Equals("Interface") || installerFolder.Equals("RemoteIcon") || installerFolder.Equals("reportTemplates"))
                                                         {
-                                                            Directory.Move(installerItem, ValvarelWebHost.SetWwwroot(installerFolder));
+                                                            Directory.Move(installerItem, Path.Combine(ValvarelWebHost.WebRootPath(), installerFolder));
                                                         }
                                                     }
                                                 }
@@ -322,15 +315,10 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                     }
                                 }
                             }
-                            // Read again after the file moves so the cleanup below works on the
-                            // row as it is now.
-                            uploadedFiles = await db.Files.FirstOrDefaultAsync(x => x.Id == Convert.ToInt32(databaseName));
-                            if (uploadedFiles is null)
-                                throw new Exception("Files not found!");
-                            if (File.Exists(uploadedFiles.FullPath + "_"))
-                                File.Delete(uploadedFiles.FullPath + "_");
-                            if (File.Exists(uploadedFiles.FullPath))
-                                File.Delete(uploadedFiles.FullPath);
+                            if (File.Exists(fileFullPath + "_"))
+                                File.Delete(fileFullPath + "_");
+                            if (File.Exists(fileFullPath))
+                                File.Delete(fileFullPath);
                             if (Directory.Exists(uniquePath))
                                 Directory.Delete(uniquePath, true);
                             // Empties the temporary extraction folder, but the folder itself
@@ -347,68 +335,59 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             {
                                 ServerTask? belronexServerTask = await db.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTask.Id);
                                 if (belronexServerTask is not null)
-                                    Kernel.ChangeBelronexServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Completed, serverTask.Name, null);
+                                    ChangeServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Finished, serverTask.Name, null);
                                 else
                                     await db.ServerTasks.AddAsync(serverTask);
                             }
 
-                            // Marks the scope complete before the antivirus update, so a failure
-                            // in that call is not a reason to roll back.
                             transactionScope.Complete();
-
-                            if (!string.IsNullOrEmpty(fileFullPath))
-                                await new AvService().UpdateAvByAvListActions();
-
-                        }
-                        catch (Exception ex)
-                        {
-                            string exceptionMessage = ex.GetExceptionMessage(culture: Language.Turkish);
-                            string exceptionTranslateMessage = ex.GetExceptionTranslateMessage(culture: Language.Turkish);
-
-                            if (serverTask is not null)
-                            {
-                                ServerTask? belronexServerTask = await db.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTask.Id);
-
-                                if (belronexServerTask is not null)
-                                    Kernel.ChangeBelronexServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error, serverTask.Name, null);
-
-                                else
-                                {
-                                    serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error;
-
-                                    await db.ServerTasks.AddAsync(serverTask);
-                                }
-                            }
-
-                            Kernel.SaveException(ex, Source.DbContext, new { is_partial = false, culture = culture });
-
-                            // Rollback of the renamed files uses databaseName as a path, while the
-                            // rename above used the file row's FullPath.
-                            if (File.Exists(databaseName + "_"))
-                                File.Move(databaseName + "_", databaseName, true);
-                            // These paths have no separator before "runtimes", unlike the
-                            // "/runtimes" paths used above.
-                            if (Directory.Exists(ValvarelWebHost.WorkingDirectory() + @"runtimes_"))
-                            {
-                                var diAbsolutePath = new DirectoryInfo(ValvarelWebHost.WorkingDirectory() + @"runtimes");
-
-                                foreach (var file in diAbsolutePath.GetFiles())
-                                    file.Delete();
-
-                                foreach (var subDirectory in diAbsolutePath.GetDirectories())
-                                    subDirectory.Delete(true);
-
-                                Directory.Delete(ValvarelWebHost.WorkingDirectory() + @"runtimes");
-
-                                Directory.Move(ValvarelWebHost.WorkingDirectory() + @"runtimes_", ValvarelWebHost.WorkingDirectory() + @"runtimes");
-                            }
-                            db.ChangeCurrentDatabaseHash();
+                            sqlConnection.Close();
+                            // Clears every pool in the process, not only this connection's pool, so other
+                            // open work has to reconnect.
+                            SqlConnection.ClearAllPools();
                         }
                     }
-                    sqlConnection.Close();
-                    // Clears every pool in the process, not only this connection's pool, so other
-                    // open work has to reconnect.
-                    SqlConnection.ClearAllPools();
+                }
+                catch (Exception ex)
+                {
+                    // Logs the exception and returns its translated message.
+                    string exceptionMessage = ex.GetExceptionMessage(Language.Turkish);
+
+                    if (serverTask is not null)
+                    {
+                        ServerTask? belronexServerTask = await db.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTask.Id);
+
+                        if (belronexServerTask is not null)
+                            ChangeServerTask(db, belronexServerTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Failed, serverTask.Name, exceptionMessage);
+
+                        else
+                        {
+                            serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Failed;
+                            serverTask.ErrorMessage = exceptionMessage;
+
+                            await db.ServerTasks.AddAsync(serverTask);
+                            await db.SaveChangesAsync();
+                        }
+                    }
+
+                    if (File.Exists(fileFullPath + "_"))
+                        File.Move(fileFullPath + "_", fileFullPath, true);
+                    // These paths have no separator before "runtimes", unlike the
+                    // "/runtimes" paths used above.
+                    if (Directory.Exists(ValvarelWebHost.WorkingDirectory() + @"runtimes_"))
+                    {
+                        var diAbsolutePath = new DirectoryInfo(ValvarelWebHost.WorkingDirectory() + @"runtimes");
+
+                        foreach (var file in diAbsolutePath.GetFiles())
+                            file.Delete();
+
+                        foreach (var subDirectory in diAbsolutePath.GetDirectories())
+                            subDirectory.Delete(true);
+
+                        Directory.Delete(ValvarelWebHost.WorkingDirectory() + @"runtimes");
+
+                        Directory.Move(ValvarelWebHost.WorkingDirectory() + @"runtimes_", ValvarelWebHost.WorkingDirectory() + @"runtimes");
+                    }
                 }
             }
         }
@@ -424,18 +403,20 @@ namespace Valvarel.RemoteAdministrator.Helpers
             var connectionString = ValvarelWebHost.ConnectionString();
             if (string.IsNullOrEmpty(connectionString))
                 return;
-            using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions { Timeout = TimeSpan.Zero }))
+            // The SQL Server connection is made inside the try, so a server that refuses it (or a
+            // connection string of another database type) marks the task failed.
+            using (ValvarelDbContext dbContext = CreateDbContext(connectionString))
             {
-                // Create sql connection object
-                using (SqlConnection sqlConnection = new SqlConnection(connectionString))
+                ServerTask? serverTask = await dbContext.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTaskId);
+                var collectionFile = new BackupCollectionModel();
+                try
                 {
-                    sqlConnection.Open();
-                    using (ValvarelDbContext dbContext = new ValvarelDbContext(connectionString, null))
+                    using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.RequiresNew, new TransactionOptions { Timeout = TimeSpan.Zero }, TransactionScopeAsyncFlowOption.Enabled))
                     {
-                        ServerTask? serverTask = await dbContext.ServerTasks.Include(x => x.ServerTaskEntries).FirstOrDefaultAsync(x => x.Id == serverTaskId);
-                        var collectionFile = new BackupCollectionModel();
-                        try
+                        // Create sql connection object
+                        using (SqlConnection sqlConnection = new SqlConnection(connectionString))
                         {
+                            sqlConnection.Open();
                             // Directory'nin var olup olmadığı kontrol edilmesi
                             workingDirectory = ValvarelWebHost.WorkingDirectory();
                             // An early return here still runs the finally block, so SaveChanges is
@@ -444,16 +425,17 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 return;
 
                             // The databaseName argument is only checked for emptiness; the backup
-                            // target path comes from the Files row named by the task's
-                            // SelectedItem.
-                            databaseName = dbContext.Files.FirstOrDefault(x => x.Id == Convert.ToInt32(serverTask.SelectedItem))?.FullPath;
+                            // target path comes from the task's "DatabaseBackupId" entry: the .bak
+                            // is written beside the archive that DownloadBackup reads by that Value.
+                            var backupEntry = serverTask.ServerTaskEntries.FirstOrDefault(x => x.Key == "DatabaseBackupId");
+                            databaseName = backupEntry is null ? null : Path.Combine(ValvarelWebHost.GetDatabaseBackupPath(), backupEntry.Value + ".bak");
                             if (string.IsNullOrEmpty(databaseName))
-                                throw new ValvarelException("File not found.");
+                                throw new FileNotFoundException("File not found.");
 
                             // The database name is placed into the SQL text with string.Format
                             // because identifiers cannot be passed as parameters; only the disk
                             // path is a parameter.
-                            string createSingleDbBackup = string.Format(@"use {0} alter database {0} set multi_user BACKUP DATABASE {0}" + " TO DISK = @backupPath", Valvarel.RemoteAdministrator.Models.Constants.DataBaseName);
+                            string createSingleDbBackup = string.Format(@"use {0} alter database {0} set multi_user BACKUP DATABASE {0}" + " TO DISK = @backupPath", ValvarelWebHost.GetDatabaseName());
                             using (SqlCommand sqlCommand = new SqlCommand(createSingleDbBackup, sqlConnection))
                             {
                                 sqlCommand.Parameters.AddWithValue("@backupPath", databaseName);
@@ -467,8 +449,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             collectionFile.DatabaseFile = new BackupModel
                             {
                                 Type = BackupType.Database,
-                                File = databaseName,
-                                States = backupCollection.GetCollectionStates(BackupType.Database)
+                                File = databaseName
                             };
 
                             List<string> installerFolders = new List<string>();
@@ -489,31 +470,60 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             if (File.Exists(collectionFile.DatabaseFile.File))
                                 File.Delete(collectionFile.DatabaseFile.File);
 
-                            serverTask.Name = Kernel.ValvarelLocalizer(Message.Database, culture) + ": " + databaseName + " " + Kernel.ValvarelLocalizer(Message.ComponentUploadReady, culture);
-                            serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Completed;
+                            serverTask.Name = Localize(culture, "Database", "Veritabanı") + ": " + databaseName + " " + Localize(culture, "ready", "hazır");
+                            serverTask.Status = Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Finished;
 
                             transactionScope.Complete();
-                        }
-                        catch (Exception ex)
-                        {
-                            Kernel.SaveException(ex);
-
-                            string exceptionMessage = ex.GetExceptionTranslateMessage(culture: Language.Turkish);
-
-                            if (serverTask is not null)
-                                Kernel.ChangeBelronexServerTask(dbContext, serverTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Error, serverTask.Name, null);
-                        }
-                        finally
-                        {
-                            // Runs on every path, storing either the Completed status or the Error
-                            // status set in the catch.
-                            dbContext.SaveChanges();
+                            sqlConnection.Close();
+                            SqlConnection.ClearAllPools();
                         }
                     }
-                    sqlConnection.Close();
-                    SqlConnection.ClearAllPools();
+                }
+                catch (Exception ex)
+                {
+                    // Logs the exception and returns its translated message.
+                    string exceptionMessage = ex.GetExceptionMessage(Language.Turkish);
+
+                    if (serverTask is not null)
+                        ChangeServerTask(dbContext, serverTask, Valvarel.RemoteAdministrator.Models.ServerTaskStatus.Failed, serverTask.Name, exceptionMessage);
+                }
+                finally
+                {
+                    // Runs on every path, storing either the Finished status or the Failed
+                    // status set in the catch.
+                    dbContext.SaveChanges();
                 }
             }
+        }
+
+        /// <summary>
+        /// Sets a task's status, name and error message and saves them at once, so the state is
+        /// visible while the work goes on.
+        /// </summary>
+        private static void ChangeServerTask(ValvarelDbContext db, ServerTask serverTask, ServerTaskStatus status, string name, string? errorMessage)
+        {
+            serverTask.Status = status;
+            serverTask.Name = name;
+            serverTask.ErrorMessage = errorMessage;
+            db.SaveChanges();
+        }
+
+        /// <summary>
+        /// The English text for culture "en", else the Turkish one, as the controllers choose.
+        /// </summary>
+        private static string Localize(string? culture, string english, string turkish)
+        {
+            return culture == "en" ? english : turkish;
+        }
+
+        /// <summary>
+        /// A context of its own on the given connection string, as the background jobs build it.
+        /// </summary>
+        private static ValvarelDbContext CreateDbContext(string connectionString)
+        {
+            var optionsBuilder = new DbContextOptionsBuilder<ValvarelDbContext>();
+            optionsBuilder.UseCustomContextOptionBuilder(connectionString);
+            return new ValvarelDbContext(optionsBuilder.Options, null);
         }
         #endregion
     }
