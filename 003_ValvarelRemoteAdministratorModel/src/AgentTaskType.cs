@@ -53,4 +53,6 @@ public enum AgentTaskType
     LinuxIp = 41,
     RunScript = 42,
     ProductActivation = 43,
+    Uninstallation = 44,
+    ForceUninstallation = 45,
 }

@@ -6,12 +6,13 @@ using Valvarel.RemoteAdministrator.Models;
 namespace Valvarel.RemoteAdministrator.Graphs
 {
     /// <summary>
-    /// One group in the tree that GroupGraphBuilder makes. The root holds no group and has an
-    /// empty Id, so a caller passing Guid.Empty gets the whole tree.
+    /// One group in the tree that GroupGraphBuilder makes. Id is nullable like Device.GroupId, so
+    /// the Ids of a subtree match devices directly; the root holds no group and a null Id, so the
+    /// whole tree also takes in the devices that are in no group.
     /// </summary>
     public class GroupGraphNode
     {
-        public Guid Id { get; set; }
+        public Guid? Id { get; set; }
         public Group Group { get; set; }
         public List<GroupGraphNode> Children { get; } = new List<GroupGraphNode>();
 
@@ -46,9 +47,9 @@ namespace Valvarel.RemoteAdministrator.Graphs
         /// </summary>
         public GroupGraphNode Build(IEnumerable<Group> groups)
         {
-            var root = new GroupGraphNode { Id = Guid.Empty };
+            var root = new GroupGraphNode();
             var nodes = groups.OrderBy(x => x.Ordinal).Select(x => new GroupGraphNode { Id = x.Id, Group = x }).ToList();
-            var nodesById = nodes.ToDictionary(x => x.Id);
+            var nodesById = nodes.ToDictionary(x => x.Group.Id);
 
             foreach (var node in nodes)
             {

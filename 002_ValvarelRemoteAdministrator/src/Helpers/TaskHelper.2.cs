@@ -26,7 +26,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // For installation-type tasks this is only an existence check. Either the agent id or
             // the device id may match, and the agent found here is not used to pick the targets
             // below.
-            if (taskSubmissionDto.Type == AgentTaskType.Installation || taskSubmissionDto.Type == AgentTaskType.Uninstallation || taskSubmissionDto.Type == AgentTaskType.ForceUninstallation)
+            if (taskSubmissionDto.Type == AgentTaskType.InstallEndpoint || taskSubmissionDto.Type == AgentTaskType.Uninstallation || taskSubmissionDto.Type == AgentTaskType.ForceUninstallation)
             {
                 var agent = await dbContext.Agents.Include(x => x.Device).FirstOrDefaultAsync(x => x.Id == taskSubmissionDto.AgentId || x.DeviceId == taskSubmissionDto.DeviceId);
 
@@ -69,7 +69,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                 if (!isPermitted)
                 {
-                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, agent.Device.GroupId, null, GroupPermissionType.Operations);
+                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, agent.Device.GroupId, null, GroupPermissionType.GroupTask);
 
                     // A non-empty message from the permission helper is rethrown as it stands. It
                     // is checked before IsAdmin, so the helper's own error wins over
@@ -101,7 +101,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     // Select-all checks rights on the submitted group id itself, not on the groups
                     // the devices belong to.
-                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, taskSubmissionDto.GroupId, null, GroupPermissionType.Operations);
+                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, taskSubmissionDto.GroupId, null, GroupPermissionType.GroupTask);
 
                     if (!string.IsNullOrEmpty(userHelperResponse.Message))
                     {
@@ -162,7 +162,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                 if (!isPermitted)
                 {
-                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, device.GroupId, null, GroupPermissionType.Operations);
+                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, device.GroupId, null, GroupPermissionType.GroupTask);
 
                     if (!string.IsNullOrEmpty(userHelperResponse.Message))
                     {
@@ -195,7 +195,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                 if (!isPermitted)
                 {
-                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, agent.Device.GroupId, null, GroupPermissionType.Operations);
+                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, agent.Device.GroupId, null, GroupPermissionType.GroupTask);
 
                     if (!string.IsNullOrEmpty(userHelperResponse.Message))
                     {
@@ -238,7 +238,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                         if (!isPermitted)
                         {
-                            var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, device.GroupId, null, GroupPermissionType.Operations);
+                            var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, device.GroupId, null, GroupPermissionType.GroupTask);
 
                             // Unlike the other branches, the helper's Message is not checked here;
                             // only IsAdmin decides.
@@ -271,7 +271,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     // In the group branch the helper's Message is ignored; only IsAdmin == false
                     // is rejected.
-                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, taskSubmissionDto.GroupId, null, GroupPermissionType.Operations);
+                    var userHelperResponse = await UserHelper.IsUserHasPermissionOnGroup(dbContext, user, taskSubmissionDto.GroupId, null, GroupPermissionType.GroupTask);
 
                     if (userHelperResponse.IsAdmin == false)
                     {
@@ -308,7 +308,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // A group whose type is not None is rule-based. Its members are computed from
                     // agent and device properties across all agents, not from group membership. A
                     // None group falls to the tree walk in the else branch.
-                    if (rootGroup != null && rootGroup.Type != GroupType.None)
+                    if (rootGroup != null && rootGroup.Type != GroupType.Normal)
                     {
                         var queryable = dbContext.Agents
                             .Include(x => x.Device)
@@ -318,36 +318,36 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         // agent is selected.
                         switch (rootGroup.Type)
                         {
-                            case GroupType.Windows:
+                            case GroupType.WindowsMachines:
                                 queryable = queryable.Where(x => (int)x.Device.PlatformType == 5);
                                 break;
 
-                            case GroupType.Windows7:
+                            case GroupType.LinuxMachines:
                                 queryable = queryable.Where(x => (int)x.Device.PlatformType == 3);
                                 break;
 
-                            case GroupType.WindowsXp:
+                            case GroupType.MacOSMachines:
                                 queryable = queryable.Where(x => (int)x.Device.PlatformType == 4);
                                 break;
 
-                            case GroupType.Android:
+                            case GroupType.AndroidDevices:
                                 queryable = queryable.Where(x => (int)x.Device.PlatformType == 1);
                                 break;
 
-                            case GroupType.Ios:
+                            case GroupType.IOSDevices:
                                 queryable = queryable.Where(x => (int)x.Device.PlatformType == 2);
                                 break;
 
-                            case GroupType.IosToggle:
+                            case GroupType.NotUpToData:
                                 // This case filters on agent state, not on the platform.
                                 queryable = queryable.Where(x => (int)x.State == 3);
                                 break;
 
-                            case GroupType.WindowsUpdate:
+                            case GroupType.NeedWindowsUpdate:
                                 queryable = queryable.Where(x => x.Device.WindowsUpdates != null && x.Device.WindowsUpdates.Any(d => d.DeviceId == x.Device.Id));
                                 break;
 
-                            case GroupType.OperatingSystemType:
+                            case GroupType.OperatingSystem:
 
                                 // If the parameters deserialize to null, no filter is applied and
                                 // every agent is selected.
@@ -384,7 +384,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                                 break;
 
-                            case GroupType.OperatingSystemHostname:
+                            case GroupType.Hostname:
 
                                 operatingSystemDetailWithGroup = JsonConvert.DeserializeObject<OperatingSystemDetailWithGroup>(rootGroup.Parameters);
 
@@ -435,21 +435,21 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                     // component type leaves the query unfiltered.
                                     switch (rootGroup.SystemComponentsType)
                                     {
-                                        case SystemComponentsType.WindowsDefender:
+                                        case SystemComponentsType.InternetProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
                                                             !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
                                                             x.Device.Agents.Any(y => y.IsWebProtectionEnabled == false));
                                             break;
 
-                                        case SystemComponentsType.WebProtection:
+                                        case SystemComponentsType.EmailProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
                                                             !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
                                                             x.Device.Agents.Any(y => y.IsEmailProtectionEnabled == false));
                                             break;
 
-                                        case SystemComponentsType.RealtimeProtection:
+                                        case SystemComponentsType.RealtimeProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
                                                             !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
@@ -459,14 +459,14 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                         // Matches devices with no agents, devices whose agents are
                                         // all of type 21, or devices where any agent is in state
                                         // 2.
-                                        case SystemComponentsType.ActiveState:
+                                        case SystemComponentsType.DeviceProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => !x.Device.Agents.Any() ||
                                                             x.Device.Agents.All(y => (int)y.Type == 21) ||
                                                             x.Device.Agents.Any(y => (int)y.State == 2));
                                             break;
 
-                                        case SystemComponentsType.FirewallActive:
+                                        case SystemComponentsType.FirewallDisabled:
 
                                             var versionNumber = $"1.0.0.{GeneralVariables.MinAppVersionForFirewallActive}";
 
@@ -484,22 +484,22 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             case GroupType.RiskLevel:
                                 switch (rootGroup.RiskLevel)
                                 {
-                                    case RiskLevel.Low:
-                                        // Low risk also matches devices that have only type 21
+                                    case RiskLevel.NoRisk:
+                                        // No risk also matches devices that have only type 21
                                         // agents, or no agents at all.
                                         queryable = queryable
                                             .Where(x => !x.Device.Agents.Any(a => (int)a.Type != 21) ||
-                                                        x.Device.Agents.Any(a => (int)a.RiskLevel == 1));
+                                                        x.Device.Agents.Any(a => a.RiskLevel == RiskLevel.NoRisk));
                                         break;
 
                                     case RiskLevel.Medium:
                                         queryable = queryable
-                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && (int)a.RiskLevel == 2));
+                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && a.RiskLevel == RiskLevel.Medium));
                                         break;
 
                                     case RiskLevel.High:
                                         queryable = queryable
-                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && (int)a.State == 1 && (int)a.RiskLevel == 3));
+                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && (int)a.State == 1 && a.RiskLevel == RiskLevel.High));
                                         break;
 
                                     default:
@@ -507,7 +507,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 }
                                 break;
 
-                            case GroupType.None:
+                            case GroupType.Normal:
                             default:
                                 break;
                         }
