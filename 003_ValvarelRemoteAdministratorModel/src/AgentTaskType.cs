@@ -54,4 +54,6 @@ public enum AgentTaskType
     RunScript = 42,
     ProductActivation = 43,
     RestartSupportUser = 44,
+    Uninstallation = 45,
+    ForceUninstallation = 46,
 }
