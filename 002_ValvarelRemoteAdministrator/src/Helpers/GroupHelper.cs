@@ -165,15 +165,7 @@ public class GroupHelper
 
             foreach (var entry in collection)
             {
-                // Each entry in the navigation path is enqueued as well. A group can therefore be
-                // visited more than once and appear repeatedly in the result.
-                var pathOf = DevicesHelper.GetNavigationPath(groups, entry);
                 queue.Enqueue(entry.Id);
-
-                while (pathOf.Count > 0)
-                {
-                    queue.Enqueue(pathOf.Pop().Id);
-                }
             }
         }
 
