@@ -30,18 +30,6 @@ public static class AuditLogExtensions
     /// </summary>
     public static void CreateAuditLog(this ValvarelDbContext context, AuditLog auditLog, User performedOnUser = null, string apiKey = null)
     {
-        if (performedOnUser != null)
-        {
-            auditLog.UserId = performedOnUser.Id;
-            auditLog.UserName = performedOnUser.Name;
-            auditLog.Role = performedOnUser.Role;
-        }
-        else if (!string.IsNullOrEmpty(apiKey) && string.IsNullOrEmpty(auditLog.UserName))
-        {
-            auditLog.UserName = "API";
-        }
-
-        context.AuditLogs.Add(auditLog);
-        context.SaveChanges();
+        context.CreateAuditLogAsync(auditLog, performedOnUser, apiKey).GetAwaiter().GetResult();
     }
 }
