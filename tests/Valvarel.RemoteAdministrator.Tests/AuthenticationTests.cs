@@ -92,36 +92,29 @@ public class AuthenticationTests
     [Fact]
     public async Task ApiAuthAcceptsStoredUnexpiredKeysOnly()
     {
-        var connectionString = $"Host=127.0.0.1;Port=5432;Database=valvarel_auth_{Guid.NewGuid():N};Username=valvarel;Password=valvarel";
-        var services = Services(connectionString);
+        using var database = new TestDatabase("valvarel_auth", migrate: false);
+        var services = Services(database.Connection);
         using var scope = services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ValvarelDbContext>();
         db.Database.EnsureCreated();
-        try
-        {
-            db.ApiAccessTokens.AddRange(
-                new ApiAccessToken { Id = Guid.NewGuid(), Name = "valid", Token = "valid-key", ExpirationTime = DateTime.UtcNow.AddDays(1) },
-                new ApiAccessToken { Id = Guid.NewGuid(), Name = "skewed", Token = "skewed-key", ExpirationTime = DateTime.UtcNow.AddMinutes(-5) },
-                new ApiAccessToken { Id = Guid.NewGuid(), Name = "expired", Token = "expired-key", ExpirationTime = DateTime.UtcNow.AddMinutes(-20) });
-            db.SaveChanges();
-            Task<AuthenticateResult> Send(string header) => Authenticate(services, "ApiAuth", r => r.Headers.Authorization = header);
+        db.ApiAccessTokens.AddRange(
+            new ApiAccessToken { Id = Guid.NewGuid(), Name = "valid", Token = "valid-key", ExpirationTime = DateTime.UtcNow.AddDays(1) },
+            new ApiAccessToken { Id = Guid.NewGuid(), Name = "skewed", Token = "skewed-key", ExpirationTime = DateTime.UtcNow.AddMinutes(-5) },
+            new ApiAccessToken { Id = Guid.NewGuid(), Name = "expired", Token = "expired-key", ExpirationTime = DateTime.UtcNow.AddMinutes(-20) });
+        db.SaveChanges();
+        Task<AuthenticateResult> Send(string header) => Authenticate(services, "ApiAuth", r => r.Headers.Authorization = header);
 
-            var accepted = await Send("ApiAuth valid-key");
-            Assert.True(accepted.Succeeded, accepted.Failure?.Message);
-            // The API controllers read the key back as the Name of the "ApiAuth" identity.
-            Assert.Equal("ApiAuth", accepted.Principal.Identity.AuthenticationType);
-            Assert.Equal("valid-key", accepted.Principal.Identity.Name);
-            Assert.True(accepted.Principal.IsInRole("ApiAuth"));
-            Assert.True((await Send("ApiAuth skewed-key")).Succeeded);
+        var accepted = await Send("ApiAuth valid-key");
+        Assert.True(accepted.Succeeded, accepted.Failure?.Message);
+        // The API controllers read the key back as the Name of the "ApiAuth" identity.
+        Assert.Equal("ApiAuth", accepted.Principal.Identity.AuthenticationType);
+        Assert.Equal("valid-key", accepted.Principal.Identity.Name);
+        Assert.True(accepted.Principal.IsInRole("ApiAuth"));
+        Assert.True((await Send("ApiAuth skewed-key")).Succeeded);
 
-            Assert.Equal("The API key has expired.", (await Send("ApiAuth expired-key")).Failure?.Message);
-            Assert.Equal("Unknown API key.", (await Send("ApiAuth other-key")).Failure?.Message);
-            Assert.True((await Authenticate(services, "ApiAuth", r => { })).None);
-        }
-        finally
-        {
-            db.Database.EnsureDeleted();
-        }
+        Assert.Equal("The API key has expired.", (await Send("ApiAuth expired-key")).Failure?.Message);
+        Assert.Equal("Unknown API key.", (await Send("ApiAuth other-key")).Failure?.Message);
+        Assert.True((await Authenticate(services, "ApiAuth", r => { })).None);
     }
 
     [Fact]

@@ -3,13 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using Valvarel.RemoteAdministrator.Models;
 using Xunit;
 
 namespace Valvarel.RemoteAdministrator.Tests;
@@ -23,17 +20,15 @@ public class ConsoleServerStartTests
     [Fact]
     public async Task StartedServerIsReachableAndServesTheSwaggerDocumentItsUiLoads()
     {
-        var connection = $"Server=127.0.0.1;Port=5432;Database=start_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
+        using var database = new TestDatabase("start_test");
+        var connection = database.Connection;
         var folder = Directory.CreateTempSubdirectory("console-server-").FullName;
         var output = new StringBuilder();
         Process server = null;
         try
         {
-            db.Database.Migrate();
             CopyFolder(BuildOutput(), folder);
-            var url = $"http://127.0.0.1:{FreePort()}";
+            var url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
             var settings = Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = connection);
             Edit(folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(url));
 
@@ -71,7 +66,6 @@ public class ConsoleServerStartTests
                 server.Kill(entireProcessTree: true);
                 server.WaitForExit();
             }
-            db.Database.EnsureDeleted();
             Directory.Delete(folder, true);
         }
     }
@@ -139,14 +133,5 @@ public class ConsoleServerStartTests
         change(json);
         File.WriteAllText(path, json.ToString());
         return json;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,9 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Security;
 using Valvarel.RemoteAdministrator.Graphs;
@@ -20,36 +17,19 @@ namespace Valvarel.RemoteAdministrator.Tests;
 [Collection("ValvarelWebHost")]
 public class DatabaseHelperTests : IDisposable
 {
-    private readonly string _connection = $"Server=127.0.0.1;Port=5432;Database=dbhelper_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+    private readonly TestDatabase _database = new("dbhelper_test");
 
-    public DatabaseHelperTests()
-    {
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = StringEncryptor.Encrypt(_connection, "ENCRYPTION_KEY_PLACEHOLDER") },
-            ["Valvarel"] = new JObject { ["DatabaseType"] = 2 }
-        }.ToString());
-        ValvarelWebHost.Init();
+    public DatabaseHelperTests() =>
+        TestDatabase.InitWebHost(StringEncryptor.Encrypt(_database.Connection, "ENCRYPTION_KEY_PLACEHOLDER"));
 
-        using var db = Context();
-        db.Database.Migrate();
-    }
-
-    public void Dispose()
-    {
-        using var db = Context();
-        db.Database.EnsureDeleted();
-    }
-
-    private ValvarelDbContext Context() => new(new DbContextOptionsBuilder<ValvarelDbContext>()
-        .UseCustomContextOptionBuilder(_connection, DatabaseType.PostgreSql).Options, null);
+    public void Dispose() => _database.Dispose();
 
     [Fact]
     public async Task BackupThatCannotRunMarksItsServerTaskFailed()
     {
         var serverTask = ServerTaskHelper.CreateServerTask("backup.bak", ServerTaskStatus.Waiting, ServerTaskType.DatabaseBackup, string.Empty);
         serverTask.ServerTaskEntries.Add(ServerTaskHelper.CreateServerTaskEntry("DatabaseBackupId", Guid.NewGuid().ToString(), ServerTaskEntryType.StringType, serverTask.Id));
-        using (var db = Context())
+        using (var db = _database.Context())
         {
             db.ServerTasks.Add(serverTask);
             db.SaveChanges();
@@ -57,7 +37,7 @@ public class DatabaseHelperTests : IDisposable
 
         await DatabaseHelper.Backup(ValvarelWebHost.GetDatabaseName(), serverTask.Id, "en");
 
-        using var check = Context();
+        using var check = _database.Context();
         var stored = check.ServerTasks.Single(x => x.Id == serverTask.Id);
         Assert.Equal(ServerTaskStatus.Failed, stored.Status);
         Assert.False(string.IsNullOrEmpty(stored.ErrorMessage));

@@ -1,12 +1,10 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Security;
 using Valvarel.RemoteAdministrator.Models;
 using Xunit;
@@ -31,29 +29,10 @@ public class DbInitializerTests
 
     private static async Task OnFreshDatabase(Func<ValvarelDbContext, string, Task> test)
     {
-        var connection = $"Server=127.0.0.1;Port=5432;Database=seed_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = connection },
-            ["Valvarel"] = new JObject
-            {
-                ["DatabaseType"] = 2,
-                ["UserAuthentication"] = new JObject { ["Audience"] = Audience }
-            }
-        }.ToString());
-        ValvarelWebHost.Init();
-
-        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
-        try
-        {
-            db.Database.Migrate();
-            await test(db, connection);
-        }
-        finally
-        {
-            db.Database.EnsureDeleted();
-        }
+        using var database = new TestDatabase("seed_test");
+        TestDatabase.InitWebHost(database.Connection, new JObject { ["UserAuthentication"] = new JObject { ["Audience"] = Audience } });
+        using var db = database.Context();
+        await test(db, database.Connection);
     }
 
     [Fact]

@@ -1,12 +1,9 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json.Linq;
-using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Xunit;
@@ -20,23 +17,16 @@ namespace Valvarel.RemoteAdministrator.Tests;
 [Collection("ValvarelWebHost")]
 public class DevicesHelperTests : IDisposable
 {
-    private readonly string _connection = $"Server=127.0.0.1;Port=5432;Database=devices_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+    private readonly TestDatabase _database = new("devices_test");
     private readonly ValvarelDbContext _db;
 
-    public DevicesHelperTests()
-    {
-        _db = NewContext();
-        _db.Database.Migrate();
-    }
+    public DevicesHelperTests() => _db = _database.Context();
 
     public void Dispose()
     {
-        _db.Database.EnsureDeleted();
         _db.Dispose();
+        _database.Dispose();
     }
-
-    private ValvarelDbContext NewContext() => new(new DbContextOptionsBuilder<ValvarelDbContext>()
-        .UseCustomContextOptionBuilder(_connection, DatabaseType.PostgreSql).Options, null);
 
     private Group AddGroup(string name, Guid? parentId = null)
     {
@@ -76,13 +66,7 @@ public class DevicesHelperTests : IDisposable
     [Fact]
     public async Task DevicesNotSeenForMoreThanTheSettingsDaysAreRemoved()
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-        File.WriteAllText(path, new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = _connection },
-            ["Valvarel"] = new JObject { ["DatabaseType"] = 2 }
-        }.ToString());
-        ValvarelWebHost.Init();
+        TestDatabase.InitWebHost(_database.Connection);
 
         var group = AddGroup("office");
         var old = AddDevice("old", group.Id, DateTime.UtcNow.AddDays(-40));
@@ -97,13 +81,13 @@ public class DevicesHelperTests : IDisposable
         var watch = Stopwatch.StartNew();
         while (watch.Elapsed < TimeSpan.FromSeconds(30))
         {
-            using var check = NewContext();
+            using var check = _database.Context();
             if (!await check.Devices.AnyAsync(x => x.Id == old.Id))
                 break;
             Thread.Sleep(200);
         }
 
-        using var db = NewContext();
+        using var db = _database.Context();
         Assert.False(await db.Devices.AnyAsync(x => x.Id == old.Id));
         Assert.False(await db.Agents.AnyAsync(x => x.DeviceId == old.Id));
         Assert.True(await db.Devices.AnyAsync(x => x.Id == recent.Id));

@@ -20,15 +20,6 @@ namespace Valvarel.RemoteAdministrator.Tests;
 /// </summary>
 public class LdapAndSyslogTests
 {
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task NotificationReachesSyslogServerOverUdpAsRfc5424()
     {
@@ -61,7 +52,7 @@ public class LdapAndSyslogTests
     {
         using var connection = new LdapConnection { SecureSocketLayer = false };
 
-        var error = Assert.Throws<LdapException>(() => connection.Connect("127.0.0.1", FreePort()));
+        var error = Assert.Throws<LdapException>(() => connection.Connect("127.0.0.1", TestDatabase.FreePort()));
 
         // GroupsController turns exactly this message into its "LdapConnectionError" answer.
         Assert.Equal("Connect Error", error.Message);
@@ -77,7 +68,7 @@ public class LdapAndSyslogTests
     public async Task BindAndSortedVirtualListSearchAgainstSlapd()
     {
         var dir = Directory.CreateTempSubdirectory("slapd-test-").FullName;
-        var port = FreePort();
+        var port = TestDatabase.FreePort();
         Process slapd = null;
         try
         {

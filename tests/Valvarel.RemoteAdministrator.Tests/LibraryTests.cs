@@ -24,17 +24,8 @@ public class LibraryTests
 
     private const string plain = "Server=127.0.0.1;Port=5432;Database=valvarel;User Id=valvarel;Password=secret";
 
-    internal static string InitWithPlainSettings()
-    {
-        var path = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-        File.WriteAllText(path, new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = plain },
-            ["Valvarel"] = new JObject { ["DatabaseType"] = 2, ["RedisHostAndPort"] = "127.0.0.1:6379" }
-        }.ToString());
-        ValvarelWebHost.Init();
-        return path;
-    }
+    internal static string InitWithPlainSettings() =>
+        TestDatabase.InitWebHost(plain, new JObject { ["RedisHostAndPort"] = "127.0.0.1:6379" });
 
     [Fact]
     public void WebHostInitEncryptsPlainConnectionStringAndReadsItBack()

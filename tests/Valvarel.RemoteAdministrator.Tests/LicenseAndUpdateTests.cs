@@ -1,10 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Security;
@@ -22,44 +18,30 @@ namespace Valvarel.RemoteAdministrator.Tests;
 [Collection("ValvarelWebHost")]
 public class LicenseAndUpdateTests : IDisposable
 {
-    private readonly string _connection = $"Server=127.0.0.1;Port=5432;Database=license_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
+    private readonly TestDatabase _database = new("license_test");
     private readonly VendorCloud _cloud;
 
     public LicenseAndUpdateTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestDatabase.FreePort();
         _cloud = VendorCloud.Start(port);
 
         // The connection string is stored encrypted, as the program leaves it, so the file is read
         // as written.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = StringEncryptor.Encrypt(_connection, "ENCRYPTION_KEY_PLACEHOLDER") },
-            ["Valvarel"] = new JObject { ["DatabaseType"] = 2, ["UpdateUrl"] = $"http://127.0.0.1:{port}", ["PatchManagementUrl"] = $"http://127.0.0.1:{port}/" }
-        }.ToString());
-        ValvarelWebHost.Init();
-
-        using var db = Context();
-        db.Database.Migrate();
+        TestDatabase.InitWebHost(StringEncryptor.Encrypt(_database.Connection, "ENCRYPTION_KEY_PLACEHOLDER"),
+            new JObject { ["UpdateUrl"] = $"http://127.0.0.1:{port}", ["PatchManagementUrl"] = $"http://127.0.0.1:{port}/" });
     }
 
     public void Dispose()
     {
         _cloud.Dispose();
-        using var db = Context();
-        db.Database.EnsureDeleted();
+        _database.Dispose();
     }
-
-    private ValvarelDbContext Context() => new(new DbContextOptionsBuilder<ValvarelDbContext>()
-        .UseCustomContextOptionBuilder(_connection, DatabaseType.PostgreSql).Options, null);
 
     [Fact]
     public async Task OnlineLicenceRefusedByTheLicenceServerIsMarkedNotValid()
     {
-        using (var db = Context())
+        using (var db = _database.Context())
         {
             db.Licenses.Add(new License
             {
@@ -72,7 +54,7 @@ public class LicenseAndUpdateTests : IDisposable
             Assert.NotNull(checkedLicenses);
         }
 
-        using var check = Context();
+        using var check = _database.Context();
         var license = check.Licenses.Single();
         Assert.Equal(LicenseStatus.Canceled, license.Status);
         // Nothing from the refused answer is copied onto the licence.

@@ -17,28 +17,20 @@ public class MigrationTests
     [Fact]
     public void AllMigrationsMakeTheModelsSchemaAndEveryDownRuns()
     {
-        var connection = $"Server=127.0.0.1;Port=5432;Database=schema_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
-        try
-        {
-            db.Database.Migrate();
-            Assert.False(db.Database.HasPendingModelChanges());
-            Assert.Empty(db.Database.GetPendingMigrations());
+        using var database = new TestDatabase("schema_test", migrate: false);
+        using var db = database.Context();
+        db.Database.Migrate();
+        Assert.False(db.Database.HasPendingModelChanges());
+        Assert.Empty(db.Database.GetPendingMigrations());
 
-            // Every table and column the model maps, with its store type and nullability.
-            var model = db.GetService<IDesignTimeModel>().Model.GetRelationalModel().Tables
-                .SelectMany(t => t.Columns.Select(c => $"{t.Name}.{c.Name} {c.StoreType}{(c.IsNullable ? " null" : "")}"))
-                .Order(StringComparer.Ordinal);
-            Assert.Equal(model, Columns(db));
+        // Every table and column the model maps, with its store type and nullability.
+        var model = db.GetService<IDesignTimeModel>().Model.GetRelationalModel().Tables
+            .SelectMany(t => t.Columns.Select(c => $"{t.Name}.{c.Name} {c.StoreType}{(c.IsNullable ? " null" : "")}"))
+            .Order(StringComparer.Ordinal);
+        Assert.Equal(model, Columns(db));
 
-            db.GetService<IMigrator>().Migrate("0");
-            Assert.Empty(Columns(db));
-        }
-        finally
-        {
-            db.Database.EnsureDeleted();
-        }
+        db.GetService<IMigrator>().Migrate("0");
+        Assert.Empty(Columns(db));
     }
 
     private static string[] Columns(ValvarelDbContext db) => db.Database.SqlQueryRaw<string>(

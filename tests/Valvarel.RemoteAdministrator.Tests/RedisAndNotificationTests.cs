@@ -53,41 +53,32 @@ public class RedisAndNotificationTests
     [Fact]
     public async Task GroupChangesGatherInOneUnreadNotificationUntilItIsRead()
     {
-        var connection = $"Server=127.0.0.1;Port=5432;Database=notification_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-        using var db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
-        try
+        using var database = new TestDatabase("notification_test");
+        using var db = database.Context();
+        var user = new User { Id = Guid.NewGuid(), Name = "watcher", LastLoginTime = DateTime.UtcNow };
+        var setting = new NotificationSetting { Id = Guid.NewGuid(), Type = NotificationType.GroupChangeWarning, CreatedByUserId = user.Id };
+        var userNotification = new UserNotification { Id = Guid.NewGuid(), NotificationSettingId = setting.Id, UserId = user.Id };
+        db.AddRange(user, setting, userNotification);
+        await db.SaveChangesAsync();
+
+        async Task Move(string deviceName)
         {
-            db.Database.Migrate();
-            var user = new User { Id = Guid.NewGuid(), Name = "watcher", LastLoginTime = DateTime.UtcNow };
-            var setting = new NotificationSetting { Id = Guid.NewGuid(), Type = NotificationType.GroupChangeWarning, CreatedByUserId = user.Id };
-            var userNotification = new UserNotification { Id = Guid.NewGuid(), NotificationSettingId = setting.Id, UserId = user.Id };
-            db.AddRange(user, setting, userNotification);
+            var devices = new List<DevicesInfo> { new DevicesInfo { DeviceName = deviceName, ChangeTime = DateTime.UtcNow } };
+            Assert.True(await NotificationHelper.SendNotificationAsync(db, setting, userNotification, devices));
             await db.SaveChangesAsync();
-
-            async Task Move(string deviceName)
-            {
-                var devices = new List<DevicesInfo> { new DevicesInfo { DeviceName = deviceName, ChangeTime = DateTime.UtcNow } };
-                Assert.True(await NotificationHelper.SendNotificationAsync(db, setting, userNotification, devices));
-                await db.SaveChangesAsync();
-            }
-
-            await Move("PC01");
-            await Move("PC02");
-            var unread = await db.Notifications.AsNoTracking().SingleAsync(x => x.UserNotificationId == userNotification.Id);
-            Assert.False(unread.IsRead);
-            Assert.Equal(new[] { "PC01", "PC02" },
-                JsonConvert.DeserializeObject<MoveDeviceToGroupDto>(unread.Arguments).DevicesInfo.Select(x => x.DeviceName));
-
-            // Once read, the next move opens a new notification.
-            (await db.Notifications.SingleAsync()).IsRead = true;
-            await db.SaveChangesAsync();
-            await Move("PC03");
-            Assert.Equal(2, await db.Notifications.CountAsync(x => x.UserNotificationId == userNotification.Id));
         }
-        finally
-        {
-            db.Database.EnsureDeleted();
-        }
+
+        await Move("PC01");
+        await Move("PC02");
+        var unread = await db.Notifications.AsNoTracking().SingleAsync(x => x.UserNotificationId == userNotification.Id);
+        Assert.False(unread.IsRead);
+        Assert.Equal(new[] { "PC01", "PC02" },
+            JsonConvert.DeserializeObject<MoveDeviceToGroupDto>(unread.Arguments).DevicesInfo.Select(x => x.DeviceName));
+
+        // Once read, the next move opens a new notification.
+        (await db.Notifications.SingleAsync()).IsRead = true;
+        await db.SaveChangesAsync();
+        await Move("PC03");
+        Assert.Equal(2, await db.Notifications.CountAsync(x => x.UserNotificationId == userNotification.Id));
     }
 }

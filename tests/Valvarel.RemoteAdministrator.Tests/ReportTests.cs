@@ -15,19 +15,16 @@ namespace Valvarel.RemoteAdministrator.Tests;
 /// group, one more group, a device with an agent in the child and in the other group, and file
 /// threats reported by both agents.
 /// </summary>
-public sealed class ReportDatabase : IDisposable
+public sealed class ReportDatabase : TestDatabase
 {
     public ValvarelDbContext Db { get; }
     public Guid ParentGroupId { get; } = Guid.NewGuid();
     public Guid ChildDeviceId { get; } = Guid.NewGuid();
     public Guid ChildThreatId { get; } = Guid.NewGuid();
 
-    public ReportDatabase()
+    public ReportDatabase() : base("report_test")
     {
-        var connection = $"Server=127.0.0.1;Port=5432;Database=report_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-        Db = new ValvarelDbContext(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(connection, DatabaseType.PostgreSql).Options, null);
-        Db.Database.Migrate();
+        Db = Context();
 
         var childGroup = new Group { Id = Guid.NewGuid(), Name = "child", ParentId = ParentGroupId };
         var otherGroup = new Group { Id = Guid.NewGuid(), Name = "other" };
@@ -47,10 +44,10 @@ public sealed class ReportDatabase : IDisposable
         Db.SaveChanges();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Db.Database.EnsureDeleted();
         Db.Dispose();
+        base.Dispose();
     }
 }
 

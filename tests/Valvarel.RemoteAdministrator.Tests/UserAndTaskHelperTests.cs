@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json.Linq;
-using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -22,25 +19,7 @@ namespace Valvarel.RemoteAdministrator.Tests;
 [Collection("ValvarelWebHost")]
 public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Database>
 {
-    public class Database : IDisposable
-    {
-        public readonly string Connection = $"Server=127.0.0.1;Port=5432;Database=users_test_{Guid.NewGuid():N};User Id=valvarel;Password=valvarel";
-
-        public Database()
-        {
-            using var db = Open();
-            db.Database.Migrate();
-        }
-
-        public ValvarelDbContext Open() => new(new DbContextOptionsBuilder<ValvarelDbContext>()
-            .UseCustomContextOptionBuilder(Connection, DatabaseType.PostgreSql).Options, null);
-
-        public void Dispose()
-        {
-            using var db = Open();
-            db.Database.EnsureDeleted();
-        }
-    }
+    public class Database() : TestDatabase("users_test");
 
     private readonly Database database;
 
@@ -57,7 +36,7 @@ public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Datab
         var permitted = NewGroup("permitted");
         var other = NewGroup("other");
         var userId = Guid.NewGuid();
-        using (var db = database.Open())
+        using (var db = database.Context())
         {
             db.Groups.AddRange(permitted, other);
             db.Users.Add(new User
@@ -68,7 +47,7 @@ public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Datab
             await db.SaveChangesAsync();
         }
 
-        using var context = database.Open();
+        using var context = database.Context();
         var user = await context.Users.Include(x => x.PermittedGroups).ThenInclude(x => x.Group).FirstAsync(x => x.Id == userId);
 
         Assert.True((await UserHelper.IsUserHasPermissionOnGroup(context, user, permitted.Id)).IsAdmin);
@@ -86,12 +65,7 @@ public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Datab
     public async Task TaskSubmissionQueuesOneSubtaskForEachTargetedAgent()
     {
         // The helper asks the web host whether Redis is in use: settings without Redis.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), new JObject
-        {
-            ["ConnectionStrings"] = new JObject { ["DefaultConnection"] = database.Connection },
-            ["Valvarel"] = new JObject { ["DatabaseType"] = 2 }
-        }.ToString());
-        ValvarelWebHost.Init();
+        TestDatabase.InitWebHost(database.Connection);
 
         var group = NewGroup("targets");
         var agents = Enumerable.Range(0, 3).Select(i => new Agent
@@ -99,7 +73,7 @@ public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Datab
             Id = Guid.NewGuid(), Type = AgentType.Undefined,
             Device = new Device { Id = Guid.NewGuid(), Name = $"pc-{i}", GroupId = group.Id, PlatformType = DevicePlatform.Windows }
         }).ToList();
-        using (var db = database.Open())
+        using (var db = database.Context())
         {
             db.Groups.Add(group);
             db.Agents.AddRange(agents);
@@ -107,12 +81,12 @@ public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Datab
         }
 
         var targets = new[] { agents[0].Id, agents[2].Id };
-        using (var db = database.Open())
+        using (var db = database.Context())
         {
             await TaskHelper.InsertTaskInternal(db, null, new TaskSubmissionDto { Type = AgentTaskType.QuickScan, Parameters = "{\"Filepaths\":[]}" }, targets);
         }
 
-        using var check = database.Open();
+        using var check = database.Context();
         var task = await check.AgentTasks.SingleAsync(x => x.Type == AgentTaskType.QuickScan);
         var subtasks = await check.AgentSubtasks.Where(x => x.TaskId == task.Id).ToListAsync();
         Assert.Equal(targets.OrderBy(x => x), subtasks.Select(x => x.AgentId.Value).OrderBy(x => x));
