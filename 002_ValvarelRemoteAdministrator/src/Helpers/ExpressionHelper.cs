@@ -1,4 +1,6 @@
 using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Graphs;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Report;
 
@@ -76,91 +78,53 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// </summary>
         internal static List<Guid?> GetGroupIdsWithChildren(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds)
         {
-            var groups = dbContext.Groups.Select(x => new { x.Id, x.ParentId }).ToList();
-            var result = new HashSet<Guid>(groupIds);
-            var queue = new Queue<Guid>(result);
-            while (queue.Count > 0)
-            {
-                var parentId = queue.Dequeue();
-                foreach (var child in groups.Where(x => x.ParentId == parentId))
-                {
-                    if (result.Add(child.Id))
-                    {
-                        queue.Enqueue(child.Id);
-                    }
-                }
-            }
-            return result.Select(x => (Guid?)x).ToList();
+            var root = new GroupGraphBuilder().Build(dbContext.Groups.AsNoTracking().ToList());
+            return groupIds.Select(root.FindRecursive).Where(x => x != null)
+                .SelectMany(x => x.DescendantsAndSelf()).Select(x => x.Id).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// The filter that the given expression makes from the ids of the groups and their
+        /// descendants; null (no filter) when no group list is given.
+        /// </summary>
+        private static Expression<Func<T, bool>> GroupFilter<T>(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, Func<List<Guid?>, Expression<Func<T, bool>>> filter)
+        {
+            return groupIds == null ? null : filter(GetGroupIdsWithChildren(dbContext, groupIds));
         }
 
         public static Expression<Func<Device, bool>> DevicesCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.GroupId);
+            return GroupFilter<Device>(dbContext, groupIds, ids => x => ids.Contains(x.GroupId));
         }
 
         public static Expression<Func<Agent, bool>> AgentsCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Device.GroupId);
+            return GroupFilter<Agent>(dbContext, groupIds, ids => x => ids.Contains(x.Device.GroupId));
         }
 
         public static Expression<Func<FileScanLogEntry, bool>> FileScanLogEntryCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Agent.Device.GroupId);
+            return GroupFilter<FileScanLogEntry>(dbContext, groupIds, ids => x => ids.Contains(x.Agent.Device.GroupId));
         }
 
         public static Expression<Func<UrlScanLogEntry, bool>> UrlScanLogEntryCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Agent.Device.GroupId);
+            return GroupFilter<UrlScanLogEntry>(dbContext, groupIds, ids => x => ids.Contains(x.Agent.Device.GroupId));
         }
 
         public static Expression<Func<FirewallLog, bool>> FirewallLogEntryCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Agent.Device.GroupId);
+            return GroupFilter<FirewallLog>(dbContext, groupIds, ids => x => ids.Contains(x.Agent.Device.GroupId));
         }
 
         public static Expression<Func<IoCLog, bool>> IoCLogEntryCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Agent.Device.GroupId);
+            return GroupFilter<IoCLog>(dbContext, groupIds, ids => x => ids.Contains(x.Agent.Device.GroupId));
         }
 
         public static Expression<Func<InstalledApplication, bool>> InstalledApplicationCreateWhereExpressionForGroupId(ValvarelDbContext dbContext, IEnumerable<Guid> groupIds, string culture = null)
         {
-            if (groupIds == null)
-            {
-                return null;
-            }
-            var ids = GetGroupIdsWithChildren(dbContext, groupIds);
-            return x => ids.Contains(x.Device.GroupId);
+            return GroupFilter<InstalledApplication>(dbContext, groupIds, ids => x => ids.Contains(x.Device.GroupId));
         }
 
         public static Expression<Func<InstalledApplication, bool>> InstalledApplicationCreateWhereExpressionForDeviceId(ValvarelDbContext dbContext, IEnumerable<Guid> deviceIds, string culture = null)
@@ -177,8 +141,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// The raw SQL form of the group filter over scan log rows. As a join (isJoin) it goes
         /// right after "FROM ... F" and keeps the rows of F whose agent's device is in the groups;
         /// otherwise it is a condition on the row's AgentId, opened with AND when the query already
-        /// has a WHERE (isWhereExists), else with WHERE. The group ids are Guids read from the
-        /// database and written as literals.
+        /// has a WHERE (isWhereExists), else with WHERE. The group ids are written into the text as
+        /// literals, since the callers append the fragment to a query they run without parameters.
         /// </summary>
         public static string CreateWhereCondition(ValvarelDbContext dbContext, List<Guid> groupIds, bool isWhereExists = false, bool isJoin = false)
         {
