@@ -31,11 +31,12 @@ namespace Valvarel.RemoteAdministrator.Report
         {
             object result;
             var reportType = reportCreation.ReportType;
-            var since = GetSince(reportType);
+            var days = GetDays(reportType);
+            DateTime? since = days.HasValue ? DateTime.UtcNow.AddDays(-days.Value) : null;
 
             if (typeof(T) == typeof(string))
             {
-                result = GetThreatSql(reportCreation, dbContext, since);
+                result = GetThreatSql(reportCreation, dbContext, days);
             }
             else if (typeof(T) == typeof(IQueryable<Device>))
             {
@@ -134,24 +135,24 @@ namespace Valvarel.RemoteAdministrator.Report
         }
 
         /// <summary>
-        /// The time window of the report, by its name: last 24 hours, 7 days or 30 days; null for
-        /// every row.
+        /// The time window of the report in days, by its name: last 24 hours, 7 days or 30 days;
+        /// null for every row.
         /// </summary>
-        private static DateTime? GetSince(ReportType reportType)
+        private static int? GetDays(ReportType reportType)
         {
             switch (reportType)
             {
                 case ReportType.ThreatsSeenLast24Hours:
-                    return GeneralVariables.GetOneDayAgo();
+                    return 1;
                 case ReportType.ThreatsSeenLast7Days:
-                    return DateTime.UtcNow.AddDays(-7);
+                    return 7;
                 case ReportType.ThreatsLast30Days:
                 case ReportType.QuarantineLast30Days:
                 case ReportType.ServerTasksLast30Days:
                 case ReportType.FirewallThreatsLast30Days:
                 case ReportType.FileThreatsLast30Days:
                 case ReportType.InternetActivitiesLast30Days:
-                    return GeneralVariables.GetThirtyDaysAgo();
+                    return 30;
                 default:
                     return null;
             }
@@ -185,14 +186,15 @@ namespace Valvarel.RemoteAdministrator.Report
         /// One row per threat (ThreatDto columns) with its report count and the number of distinct
         /// agents that reported it. The caller appends the ORDER BY (ExpressionHelper.LoopIt).
         /// </summary>
-        private static string GetThreatSql(ReportCreation reportCreation, ValvarelDbContext dbContext, DateTime? since)
+        private static string GetThreatSql(ReportCreation reportCreation, ValvarelDbContext dbContext, int? days)
         {
             var logTable = IsFileThreatReport(reportCreation.ReportType) ? "FileScanLogEntries" : "UrlScanLogEntries";
             var join = string.Empty;
             var conditions = new List<string>();
 
-            // The Guids come from the request's typed lists, and the time window is computed by
-            // the database, so no value of the request is written into the text.
+            // The callers run this text without parameters, so the chosen Guids (from the
+            // request's typed lists) are written into it; the time window is computed by the
+            // database.
             var groupIds = SelectedGroupIds(reportCreation, dbContext);
             var deviceIds = reportCreation.DeviceIds?.Where(x => x != Guid.Empty).ToList();
             if (groupIds != null || (deviceIds != null && deviceIds.Any()))
@@ -209,10 +211,9 @@ namespace Valvarel.RemoteAdministrator.Report
                 }
                 conditions.Add("(" + string.Join(" OR ", deviceConditions) + ")");
             }
-            if (since.HasValue)
+            if (days.HasValue)
             {
-                var days = reportCreation.ReportType == ReportType.ThreatsSeenLast24Hours ? 1 : reportCreation.ReportType == ReportType.ThreatsSeenLast7Days ? 7 : 30;
-                conditions.Add($"F.\"DetectedAt\" > {DaysAgoSql(dbContext, days)}");
+                conditions.Add($"F.\"DetectedAt\" > {DaysAgoSql(dbContext, days.Value)}");
             }
             if (IsQuarantineReport(reportCreation.ReportType))
             {
