@@ -23,8 +23,6 @@ public class RedisCacheService : ICacheService
         ReferenceLoopHandling = ReferenceLoopHandling.Ignore
     };
 
-    private readonly ConnectionMultiplexer _redis;
-
     /// <summary>
     /// One connection is shared by every instance and opened again when the configured host
     /// changes.
@@ -42,13 +40,12 @@ public class RedisCacheService : ICacheService
                 _connection = ConnectionMultiplexer.Connect(options);
                 _connectedHost = host;
             }
-            _redis = _connection;
         }
     }
 
-    private IDatabase Database(RedisDatabaseIndex databaseIndex) => _redis.GetDatabase((int)databaseIndex);
+    private IDatabase Database(RedisDatabaseIndex databaseIndex) => _connection.GetDatabase((int)databaseIndex);
 
-    private IEnumerable<IServer> Servers() => _redis.GetEndPoints().Select(x => _redis.GetServer(x)).Where(x => !x.IsReplica);
+    private IEnumerable<IServer> Servers() => _connection.GetEndPoints().Select(x => _connection.GetServer(x)).Where(x => !x.IsReplica);
 
     /// <summary>
     /// A missing key gives the type's default (null, or 0 for numbers).
