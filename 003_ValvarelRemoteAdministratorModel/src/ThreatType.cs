@@ -8,4 +8,5 @@ public enum ThreatType
     Undefined = 0,
     File = 1,
     Url = 2,
+    All,
 }

@@ -1,12 +1,9 @@
 using Valvarel.RemoteAdministrator.Common.Helpers;
 using Valvarel.RemoteAdministrator.Extensions;
-using Valvarel.RemoteAdministrator.Filters;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.Middlewares;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Options;
-using Valvarel.RemoteAdministrator.Provider;
 using Valvarel.RemoteAdministrator.Security;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;

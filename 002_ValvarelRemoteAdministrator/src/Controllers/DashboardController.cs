@@ -14,7 +14,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using Valvarel.RemoteAdministrator.Models.DataContracts.Pages;
 using Valvarel.RemoteAdministrator.Diagnostics;
 using Valvarel.RemoteAdministrator.Native;
 using Valvarel.RemoteAdministrator.Common.Core;

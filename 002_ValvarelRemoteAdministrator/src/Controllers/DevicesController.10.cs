@@ -14,21 +14,13 @@ using Valvarel.RemoteAdministrator.Diagnostics;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models._Search;
-using Valvarel.RemoteAdministrator.Models.Authorization._Attributes;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.Mail;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
-using LanguageResource = Valvarel.RemoteAdministrator.Models.LanguageResource;
 
 // ReSharper disable once CheckNamespace
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("default")]
     public partial class DevicesController : Controller
     {
         private async Task<IActionResult> GetList()

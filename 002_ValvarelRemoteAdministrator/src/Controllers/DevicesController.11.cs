@@ -5,7 +5,6 @@ using AutoMapper;
 using Valvarel.RemoteAdministrator.Core.Managed;
 using Valvarel.RemoteAdministrator.Data;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.LocalServer;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.Authorization;
@@ -18,7 +17,6 @@ using System.Net.Sockets;
 using AutoMapper.QueryableExtensions;
 using Valvarel.RemoteAdministrator.Common;
 using Microsoft.AspNetCore.RateLimiting;
-using Valvarel.RemoteAdministrator.LocalServer.Helpers;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {

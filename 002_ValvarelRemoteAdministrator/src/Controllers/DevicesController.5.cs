@@ -15,7 +15,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using CompanyPolicyTemplate = Valvarel.RemoteAdministrator.Models.CompanyPolicyTemplate;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 public partial class DevicesController : Controller

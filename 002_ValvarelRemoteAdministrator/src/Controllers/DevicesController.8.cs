@@ -8,7 +8,7 @@ using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.Notification;
+using static Valvarel.RemoteAdministrator.Models.Notification;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
 using Microsoft.AspNetCore.Authorization;

@@ -1,10 +1,8 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Valvarel.RemoteAdministrator;
-using Valvarel.RemoteAdministrator.Attributes;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Helpers;
-using Valvarel.RemoteAdministrator.Common.Log;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;

@@ -13,8 +13,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Http;
-using Valvarel.RemoteAdministrator.Models.DataContracts.AuditLog;
-using Valvarel.RemoteAdministrator.Models.Localization;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {

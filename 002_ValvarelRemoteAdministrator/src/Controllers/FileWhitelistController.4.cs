@@ -7,10 +7,6 @@ using Microsoft.Extensions.Primitives;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Authorize]
-    [Route("api/files/whitelist")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [Microsoft.AspNetCore.RateLimiting.EnableRateLimiting("default")]
     public partial class FileWhitelistController : Controller
     {
         /// <summary>

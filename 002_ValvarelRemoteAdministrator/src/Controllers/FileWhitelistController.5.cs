@@ -11,10 +11,6 @@ namespace Valvarel.RemoteAdministrator.Controllers;
 /// <summary>
 ///     文件上传白名单管理 控制器
 /// </summary>
-[Authorize]
-[EnableRateLimiting("default")]
-[ApiExplorerSettings(IgnoreApi = true)]
-[Route("api/files/whitelist")]
-public class FileWhitelistController : Controller
+public partial class FileWhitelistController : Controller
 {
 }

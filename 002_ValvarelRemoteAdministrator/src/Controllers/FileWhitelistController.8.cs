@@ -10,10 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
-[Authorize]
-[Route("api/files/whitelist")]
-[ApiExplorerSettings(IgnoreApi = true)]
-[EnableRateLimiting("default")]
 public partial class FileWhitelistController : Controller
 {
     #region POST Whitelist

@@ -19,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Controllers;
 [Route("api/files/whitelist")]
 [ApiExplorerSettings(IgnoreApi = true)]
 [EnableRateLimiting("default")]
-public class FileWhitelistController : Controller
+public partial class FileWhitelistController : Controller
 {
     private readonly ValvarelDbContext _context;
     private readonly IMapper _mapper;

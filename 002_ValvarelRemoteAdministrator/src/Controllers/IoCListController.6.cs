@@ -12,7 +12,6 @@ using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Hubs;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models.DTO;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.RateLimiting;
 

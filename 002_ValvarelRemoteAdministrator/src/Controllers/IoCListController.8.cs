@@ -9,10 +9,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Authorize]
-    [Route("api/ioc")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [EnableRateLimiting("default")]
     public partial class IoCListController : Controller
     {
         [HttpGet]

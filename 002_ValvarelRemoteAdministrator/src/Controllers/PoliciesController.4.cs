@@ -1,14 +1,11 @@
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Constants;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DevDbContext;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
-using Valvarel.RemoteAdministrator.Models.DataContracts.Enums;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.EntityFrameworkCore.Storage;
 

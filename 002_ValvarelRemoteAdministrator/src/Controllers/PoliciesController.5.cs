@@ -1,6 +1,5 @@
 using System.Data;
 using System.Dynamic;
-using System.Linq.Dynamic.Core;
 using System.Net.Mime;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
@@ -9,14 +8,12 @@ using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.Synchronization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Policy = Valvarel.RemoteAdministrator.Models.Policy;
-using PolicyLog = Valvarel.RemoteAdministrator.Models.PolicyLog;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 

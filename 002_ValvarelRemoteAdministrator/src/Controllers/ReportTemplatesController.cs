@@ -1,5 +1,4 @@
 using AutoMapper;
-using Valvarel.RemoteAdministrator.Common.Extensions;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;

@@ -14,10 +14,6 @@ using Microsoft.AspNetCore.RateLimiting;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
-    [EnableRateLimiting("default")]
     public partial class SettingsController : Controller
     {
         [HttpPost]

@@ -1,11 +1,8 @@
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Models.AntiVirus.IoC;
-using Valvarel.RemoteAdministrator.Models.AntiVirus.Models;
-using Valvarel.RemoteAdministrator.Models.Cluster;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;

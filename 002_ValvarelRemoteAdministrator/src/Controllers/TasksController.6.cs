@@ -4,7 +4,6 @@ using Valvarel.RemoteAdministrator.Graphs;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.OperatingSystem;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -16,10 +15,6 @@ using System.Threading.Tasks;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
-[Authorize]
-[Route("api/[controller]")]
-[ApiExplorerSettings(IgnoreApi = true)]
-[EnableRateLimiting("default")]
 public partial class TasksController : Controller
 {
     [NonAction]

@@ -13,10 +13,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
-[Authorize]
-[Route("api/urls/whitelist")]
-[ApiExplorerSettings(IgnoreApi = true)]
-[EnableRateLimiting("default")]
 public partial class UrlWhitelistController : Controller
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using Valvarel.RemoteAdministrator.Exceptions;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -20,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Controllers;
 [Authorize]
 [EnableRateLimiting("default")]
 [ApiExplorerSettings(IgnoreApi = true)]
-public class UrlWhitelistController : Controller
+public partial class UrlWhitelistController : Controller
 {
     private readonly ValvarelDbContext _context;
     private readonly IMapper _mapper;

@@ -7,28 +7,12 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Security;
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Core.HttpResponses.Responses;
-using Valvarel.RemoteAdministrator.Common.Core.Logging;
-using Valvarel.RemoteAdministrator.Common.Data.Entities;
-using Valvarel.RemoteAdministrator.Common.Data.Entities.User;
+using static Valvarel.RemoteAdministrator.Common.Core.Logging;
 using Valvarel.RemoteAdministrator.Common.Helpers;
-using Valvarel.RemoteAdministrator.Common.Helpers.Captcha;
 using Valvarel.RemoteAdministrator.Common.Security;
-using Valvarel.RemoteAdministrator.Common.Constants;
 using Valvarel.RemoteAdministrator.Data;
-using Valvarel.RemoteAdministrator.Common.Helpers.Security;
-using Valvarel.RemoteAdministrator.Common.Models.Configuration.Security;
-using Valvarel.RemoteAdministrator.Common.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Common.Models.UserManagemet;
-using Valvarel.RemoteAdministrator.Common.Models.UserManagemet.PasswordPolicy;
-using Valvarel.RemoteAdministrator.Common.Security.Fido;
-using Valvarel.RemoteAdministrator.Common.Security.Services;
-using Valvarel.RemoteAdministrator.Common.Security.Services.TwoFactorAuthenticate;
-using Valvarel.RemoteAdministrator.Common.Serializers;
-using Valvarel.RemoteAdministrator.Dal;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Hubs;
-using Valvarel.RemoteAdministrator.Models.DataTables;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -44,7 +28,7 @@ namespace Valvarel.RemoteAdministrator.Controllers;
 [Authorize]
 [Route("api/[controller]")]
 [EnableRateLimiting("default")]
-public class UsersController : Controller
+public partial class UsersController : Controller
 {
     private readonly ValvarelDbContext _context;
     private readonly IMapper _mapper;

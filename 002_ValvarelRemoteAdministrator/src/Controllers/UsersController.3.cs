@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using AutoMapper;
-using Valvarel.RemoteAdministrator.AgentExtensions;
 using Valvarel.RemoteAdministrator.Authentication;
 using Valvarel.RemoteAdministrator.Common;
 using Valvarel.RemoteAdministrator.Common.Core;

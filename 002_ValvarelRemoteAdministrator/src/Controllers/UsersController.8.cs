@@ -4,11 +4,8 @@ using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Configuration;
 using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.Helpers.TokenHelper;
-using Valvarel.RemoteAdministrator.Middleware;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.ViewModels;
 using Valvarel.RemoteAdministrator.Options;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.DataProtection;
@@ -20,7 +17,6 @@ using System;
 using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static Enums;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {

@@ -7,29 +7,17 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Valvarel.RemoteAdministrator.Common.Loader;
-using Valvarel.RemoteAdministrator.Common.Otp;
-using Valvarel.RemoteAdministrator.Common.SupportUs;
-using Valvarel.RemoteAdministrator.Common.TOTP;
 using Valvarel.RemoteAdministrator.Helpers;
-using Valvarel.RemoteAdministrator.Interfaces;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Security;
-using weltaRel.Cryptography;
 using weltaRel.ExceptionHandler;
-using weltaRel.Models;
-using weltaRel.StringOperations;
 using Microsoft.AspNetCore.RateLimiting;
 using Valvarel.RemoteAdministrator.Extensions;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Route("api/lansara/v1")]
-    [Authorize(Policy = "ApiAuth")]
-    [ApiController]
-    [EnableRateLimiting("api")]
     public partial class ValvarelApiController : Controller
     {
         /// <summary>

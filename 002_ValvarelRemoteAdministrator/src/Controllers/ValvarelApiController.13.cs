@@ -3,12 +3,8 @@ using Valvarel.RemoteAdministrator.Configuration;
 using Valvarel.RemoteAdministrator.Data;
 using Valvarel.RemoteAdministrator.Diagnostics;
 using Valvarel.RemoteAdministrator.Graphs;
-using Valvarel.RemoteAdministrator.Middleware;
-using Valvarel.RemoteAdministrator.Middlewares;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.InputModels;
-using Valvarel.RemoteAdministrator.ModelViews;
 using Valvarel.RemoteAdministrator.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -19,10 +15,6 @@ using Newtonsoft.Json;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
-[Route("api/lansara/v1")]
-[Authorize(Policy = "ApiAuth")]
-[ApiController]
-[EnableRateLimiting("api")]
 public partial class ValvarelApiController : Controller
 {
 	/// <summary>

@@ -18,10 +18,6 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [ApiController]
-    [Route("api/lansara/v1")]
-    [Authorize(Policy = "ApiAuth")]
-    [EnableRateLimiting("api")]
 
     public partial class ValvarelApiController : Controller
     {

@@ -4,7 +4,7 @@ using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
 using Microsoft.AspNetCore.Authorization;
@@ -322,7 +322,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         /// Get Server Tasks
         /// </summary>
         [HttpGet("serverTasks")]
-        public async Task<IActionResult> GetServerTasks([FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ServerTaskType taskType = ServerTaskType.Unknown, [FromQuery] ServerTaskStatus status = ServerTaskStatus.Unknown)
+        public async Task<IActionResult> GetServerTasks([FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ServerTaskType taskType = ServerTaskType.Undefined, [FromQuery] ServerTaskStatus status = ServerTaskStatus.Undefined)
         {
             if (await CheckIpIsBlockedAsync())
             {
@@ -341,12 +341,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             var model = _context.ServerTasks.AsQueryable();
 
-            if (taskType != ServerTaskType.Unknown)
+            if (taskType != ServerTaskType.Undefined)
             {
                 model = model.Where(x => x.Type == taskType);
             }
 
-            if (status != ServerTaskStatus.Unknown)
+            if (status != ServerTaskStatus.Undefined)
             {
                 model = model.Where(x => x.Status == status);
             }

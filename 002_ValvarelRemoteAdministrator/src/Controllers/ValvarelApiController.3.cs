@@ -2,7 +2,7 @@ using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Workflow;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -12,7 +12,6 @@ using Valvarel.RemoteAdministrator.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ScheduledTasks;
 using Valvarel.RemoteAdministrator.Workflow;
 
 namespace Valvarel.RemoteAdministrator.Controllers

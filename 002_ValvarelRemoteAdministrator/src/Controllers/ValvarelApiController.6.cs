@@ -5,7 +5,7 @@ using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Installer;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Models.Helpers;
 using Valvarel.RemoteAdministrator.Workflow;
 using weltaRel.ExceptionHandler;
@@ -370,7 +370,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);
                         break;
                     }
-                case ThreatType.Uri:
+                case ThreatType.Url:
                     {
                         query = _context.UrlScanLogEntries.AsNoTracking()
                             .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);

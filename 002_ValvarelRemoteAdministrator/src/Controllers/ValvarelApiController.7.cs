@@ -1,10 +1,9 @@
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Valvarel.RemoteAdministrator.Common.Security;
-using Valvarel.RemoteAdministrator.Common.Security.Cryptography;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -24,7 +23,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         /// <param name="limit">Total number of records to be return in this call. (default = 100).</param>
         /// <param name="threatType">Threat type.</param>
         [HttpGet("threats/{agentId}/agent")]
-        public async Task<IActionResult> GetThreats(Guid agentId, [FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ThreatType threatType = ThreatType.FileThreat)
+        public async Task<IActionResult> GetThreats(Guid agentId, [FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ThreatType threatType = ThreatType.File)
         {
             // The blocked-address check runs before the audit log is created, so refused calls are
             // never audited.
@@ -47,7 +46,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             IQueryable<ApiThreats> queryable = null;
             switch (threatType)
             {
-                case ThreatType.FileThreat:
+                case ThreatType.File:
 
                     // AsNoTracking fits here because the rows are only read and returned, never
                     // saved.
@@ -120,7 +119,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         /// <param name="limit">Total number of records to be return in this call. (default = 100).</param>
         /// <param name="threatType">Threat type.</param>
         [HttpGet("threats/{deviceId}/device")]
-        public async Task<IActionResult> GetThreatsForDevice(Guid deviceId, [FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ThreatType threatType = ThreatType.FileThreat)
+        public async Task<IActionResult> GetThreatsForDevice(Guid deviceId, [FromQuery] string filter, [FromQuery] int skip = 0, [FromQuery] int limit = 100, [FromQuery] ThreatType threatType = ThreatType.File)
         {
             var blocked = await CheckIpIsBlockedAsync();
             if (blocked)
@@ -139,7 +138,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             IQueryable<ApiThreats> queryable = null;
             switch (threatType)
             {
-                case ThreatType.FileThreat:
+                case ThreatType.File:
 
                     // Rows are matched through the agent's device, so detections from every agent
                     // on the device are included.

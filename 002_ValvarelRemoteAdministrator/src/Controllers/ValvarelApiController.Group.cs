@@ -1,4 +1,4 @@
-using Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
 using Valvarel.RemoteAdministrator.Models;
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Helpers;
@@ -453,8 +453,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             [FromQuery] string ipTo, 
             [FromQuery] int skip = 0, 
             [FromQuery] int limit = 100,
-            [FromQuery] AgentType type = AgentType.Null,
-            [FromQuery] AgentState state = AgentState.Null)
+            [FromQuery] AgentType type = AgentType.Undefined,
+            [FromQuery] AgentState state = AgentState.Undefined)
         {
             var isBlocked = await CheckIpIsBlockedAsync();
             if (isBlocked)
@@ -506,12 +506,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                                             x.HostAddress <= ipToAsAddress.GetIntFromIpAddress());
                 }
 
-                if (state != AgentState.Null)
+                if (state != AgentState.Undefined)
                 {
                     agentIpList = agentIpList.FindAll(x => x.State == state);
                 }
 
-                if (type != AgentType.Null)
+                if (type != AgentType.Undefined)
                 {
                     agentIpList = agentIpList.FindAll(x => x.Type == type);
                 }

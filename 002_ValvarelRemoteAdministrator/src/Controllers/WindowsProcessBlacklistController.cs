@@ -1,7 +1,6 @@
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Models.ViewModels;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
@@ -10,9 +9,7 @@ using System.Security.Claims;
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Common;
 using Microsoft.Extensions.DependencyInjection;
-using Valvarel.RemoteAdministrator.Middleware;
 using Valvarel.RemoteAdministrator.Extensions;
-using static Enums;
 using Valvarel.RemoteAdministrator.Common.Core;
 
 namespace Valvarel.RemoteAdministrator.Controllers

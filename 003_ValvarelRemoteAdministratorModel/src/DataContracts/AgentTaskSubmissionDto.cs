@@ -1,4 +1,4 @@
-namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
+namespace Valvarel.RemoteAdministrator.Models.DataContracts
 {
     using Valvarel.RemoteAdministrator.Models;
 
