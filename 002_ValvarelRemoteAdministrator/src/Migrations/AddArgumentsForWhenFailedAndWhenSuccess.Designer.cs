@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20230703065127_AddArgumentsForWhenFailedAndWhenSuccess")]
     partial class AddArgumentsForWhenFailedAndWhenSuccess
     {
     }

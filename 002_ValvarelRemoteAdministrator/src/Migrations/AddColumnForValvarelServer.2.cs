@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20250122111453_AddColumnForValvarelServer")]
     public partial class AddColumnForValvarelServer : Migration
     {
     }

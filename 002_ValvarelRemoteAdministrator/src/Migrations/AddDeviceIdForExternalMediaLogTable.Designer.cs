@@ -7,8 +7,6 @@ using Valvarel.RemoteAdministrator.Models;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240110085123_AddDeviceIdForExternalMediaLogTable")]
     public partial class AddDeviceIdForExternalMediaLogTable : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20230919135503_AddLicenseIdForInstallers")]
     public partial class AddLicenseIdForInstallers : Migration
     {
     }

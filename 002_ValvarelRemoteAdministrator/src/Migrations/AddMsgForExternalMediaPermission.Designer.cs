@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240806070242_AddMsgForExternalMediaPermission")]
     public partial class AddMsgForExternalMediaPermission : Migration
     {
         public AddMsgForExternalMediaPermission()

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20211208152832_AddedRealVersionToUpdate")]
     public partial class AddedRealVersionToUpdate : Migration
     {
     }

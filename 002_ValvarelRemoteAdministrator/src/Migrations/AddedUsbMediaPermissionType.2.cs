@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20221025114543_AddedUsbMediaPermissionType")]
     public partial class AddedUsbMediaPermissionType : Migration
     {
     }

@@ -7,10 +7,11 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20250426113634_Added_Missing_Indexes")]
     public partial class Added_Missing_Indexes : Migration
     {
+        // Not compiled: this Up and Down index ExchangeContactGroups, a table this model does not
+        // have; Added_Missing_Indexes.cs holds the copy that fits it.
+#if false
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
@@ -31,5 +32,6 @@ namespace Valvarel.RemoteAdministrator.Migrations
                 name: "IX_ExchangeContactGroups_GroupPSCID",
                 table: "ExchangeContactGroups");
         }
+#endif
     }
 }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20211208140249_ApiUpdateFix")]
     public partial class ApiUpdateFix : Migration
     {
     }

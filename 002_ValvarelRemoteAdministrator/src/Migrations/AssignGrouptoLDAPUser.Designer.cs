@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20210726061715_AssignGrouptoLDAPUser")]
     public partial class AssignGrouptoLDAPUser : Migration
     {
         public AssignGrouptoLDAPUser()

@@ -7,8 +7,6 @@ using Valvarel.RemoteAdministrator.Models;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20220520150250_CLLogsTableAdded")]
     public partial class CLLogsTableAdded : Migration
     {
     }

@@ -4,8 +4,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20220528083110_FileIntegeritiesTableAdded")]
     public partial class FileIntegeritiesTableAdded : Migration
     {
     }

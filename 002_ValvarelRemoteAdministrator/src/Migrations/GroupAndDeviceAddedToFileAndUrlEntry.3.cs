@@ -6,8 +6,6 @@ using Valvarel.RemoteAdministrator.Models;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20201105072442_GroupAndDeviceAddedToFileAndUrlEntry")]
     public partial class GroupAndDeviceAddedToFileAndUrlEntry : Migration
     {
     }

@@ -9,8 +9,6 @@ using Valvarel.RemoteAdministrator.Models;
 
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20221012062640_IsGroupOrDeviceDisabled")]
     public partial class IsGroupOrDeviceDisabled : Migration
     {
     }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20210920142006_LdapServerIdAddedToUser")]
     partial class LdapServerIdAddedToUser
     { }
 }

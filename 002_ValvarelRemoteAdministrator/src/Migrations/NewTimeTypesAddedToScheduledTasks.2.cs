@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20221228070436_NewTimeTypesAddedToScheduledTasks")]
     public partial class NewTimeTypesAddedToScheduledTasks : Migration
     {
     }

@@ -10,10 +10,11 @@ using Microsoft.EntityFrameworkCore.Metadata;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ValvarelDbContext))]
-    [Migration("20240718121630_UpdateLogSettingsDeviceAndGroup")]
     public partial class UpdateLogSettingsDeviceAndGroup : Migration
     {
+        // Not compiled: this Up and Down alter DeviceGroups and Settings.LoggingPeriod, which this
+        // model does not have; UpdateLogSettingsDeviceAndGroup.cs holds the copy that fits it.
+#if false
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
@@ -157,5 +158,6 @@ namespace Valvarel.RemoteAdministrator.Migrations
                 name: "ActionType",
                 table: "DeviceGroups");
         }
+#endif
     }
 }
