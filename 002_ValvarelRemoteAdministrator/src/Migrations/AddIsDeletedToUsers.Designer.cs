@@ -8,6 +8,8 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Valvarel.RemoteAdministrator.Migrations;
 
+[Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Valvarel.RemoteAdministrator.Models.ValvarelDbContext))]
+[Microsoft.EntityFrameworkCore.Migrations.Migration("20241223093000_AddIsDeletedToUsers")]
 public partial class AddIsDeletedToUsers : Migration
 {
 }

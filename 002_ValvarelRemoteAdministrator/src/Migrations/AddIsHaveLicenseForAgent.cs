@@ -11,5 +11,23 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20240815120426_AddIsHaveLicenseForAgent")]
     public partial class AddIsHaveLicenseForAgent : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "IsHaveLicense",
+                table: "Agents",
+                type: "bit",
+                nullable: false,
+                defaultValue: false);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "IsHaveLicense",
+                table: "Agents");
+        }
     }
 }

@@ -11,5 +11,22 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20241123093709_AddLastPasswordChangeToUsers")]
     public partial class AddLastPasswordChangeToUsers : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<DateTime>(
+                name: "LastPasswordChange",
+                table: "Users",
+                type: "datetime2",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "LastPasswordChange",
+                table: "Users");
+        }
     }
 }

@@ -13,5 +13,33 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20230518072354_AddLicenseKeyForNotificationAndUpdateLicensesTable")]
     public partial class AddLicenseKeyForNotificationAndUpdateLicensesTable : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "LicenseKey",
+                table: "Notifications",
+                type: "nvarchar(max)",
+                nullable: true);
+
+            migrationBuilder.AddColumn<long>(
+                name: "AvailableLicenseCount",
+                table: "Licenses",
+                type: "bigint",
+                nullable: false,
+                defaultValue: 0L);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "LicenseKey",
+                table: "Notifications");
+
+            migrationBuilder.DropColumn(
+                name: "AvailableLicenseCount",
+                table: "Licenses");
+        }
     }
 }

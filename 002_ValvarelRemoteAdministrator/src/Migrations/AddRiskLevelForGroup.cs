@@ -14,23 +14,23 @@ namespace Valvarel.RemoteAdministrator.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // Nullable so existing ApplicationGroups rows need no default value; they read back as
-            // null until a risk level is set.
+            // Non-nullable, so existing Groups rows get 0 until a risk level is set.
             migrationBuilder.AddColumn<int>(
-                name: "RiskLevelForTesting",
-                table: "ApplicationGroups",
+                name: "RiskLevel",
+                table: "Groups",
                 type: "int",
-                nullable: true);
+                nullable: false,
+                defaultValue: 0);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Rolling back discards every stored RiskLevelForTesting value; reapplying Up restores
-            // the column with nulls only.
+            // Rolling back discards every stored RiskLevel value; reapplying Up restores the column
+            // with 0 only.
             migrationBuilder.DropColumn(
-                name: "RiskLevelForTesting",
-                table: "ApplicationGroups");
+                name: "RiskLevel",
+                table: "Groups");
         }
     }
 }

@@ -10,5 +10,23 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20240708105306_AddSystemComponentsTypeForGroup")]
     public partial class AddSystemComponentsTypeForGroup : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<int>(
+                name: "SystemComponentsType",
+                table: "Groups",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "SystemComponentsType",
+                table: "Groups");
+        }
     }
 }

@@ -11,5 +11,23 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20240624083346_AddThemeModeForUser")]
     public partial class AddThemeModeForUser : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<int>(
+                name: "ThemeMode",
+                table: "Users",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ThemeMode",
+                table: "Users");
+        }
     }
 }

@@ -5,6 +5,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Valvarel.RemoteAdministrator.Migrations
 {
     /// <inheritdoc />
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Valvarel.RemoteAdministrator.Models.ValvarelDbContext))]
+    [Microsoft.EntityFrameworkCore.Migrations.Migration("20230828135610_DatabaseUpdateForExternalMedia")]
     public partial class DatabaseUpdateForExternalMedia : Migration
     {
         /// <inheritdoc />
@@ -48,6 +50,112 @@ namespace Valvarel.RemoteAdministrator.Migrations
             migrationBuilder.DropColumn(
                 name: "SumOfDayIds",
                 table: "UsbEntries");
+        }
+
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "ExternalMediaLogs",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    ActiveUser = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    AddedDate = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    CreationTime = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    DriveName = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    DriveSerialNumber = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    IpAddress = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    LogId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    Model = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    RemovedDate = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    Status = table.Column<int>(type: "int", nullable: false),
+                    Vendor = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    ComputerName = table.Column<string>(type: "nvarchar(max)", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_ExternalMediaLogs", x => x.Id);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "UsbBlacklistEntries",
+                columns: table => new
+                {
+                    Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    CreatedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                    CreationTime = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    Description = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    Model = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    ModifedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                    ModificationTime = table.Column<DateTime>(type: "datetime2", nullable: false),
+                    SerialNumber = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    UserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                    Vendor = table.Column<string>(type: "nvarchar(max)", nullable: true)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_UsbBlacklistEntries", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_UsbBlacklistEntries_Users_UserId",
+                        column: x => x.UserId,
+                        principalTable: "Users",
+                        principalColumn: "Id");
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "IX_UsbBlacklistEntries_UserId",
+                table: "UsbBlacklistEntries",
+                column: "UserId");
+
+            migrationBuilder.AddColumn<int>(
+                name: "EndHour",
+                table: "UsbEntries",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<int>(
+                name: "EndMinute",
+                table: "UsbEntries",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<bool>(
+                name: "IsAllDay",
+                table: "UsbEntries",
+                type: "bit",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.AddColumn<bool>(
+                name: "IsAuthorizationPeriodEnable",
+                table: "UsbEntries",
+                type: "bit",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.AddColumn<int>(
+                name: "StartHour",
+                table: "UsbEntries",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<int>(
+                name: "StartMinute",
+                table: "UsbEntries",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<int>(
+                name: "SumOfDayIds",
+                table: "UsbEntries",
+                type: "int",
+                nullable: false,
+                defaultValue: 0);
         }
     }
 }

@@ -9,5 +9,23 @@ namespace Valvarel.RemoteAdministrator.Migrations
     [Migration("20220106125128_IsScheduledTaskAdded")]
     public partial class IsScheduledTaskAdded : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "IsScheduledTask",
+                table: "AgentSubtasks",
+                type: "bit",
+                nullable: false,
+                defaultValue: false);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "IsScheduledTask",
+                table: "AgentSubtasks");
+        }
     }
 }
