@@ -411,7 +411,8 @@ public class Startup
 
         // Work is scheduled only after the host has started. Each hourly run uses its own DI scope
         // so that the scoped InactivityChecker and its DbContext are released after every pass; the
-        // online licences are checked with it.
+        // online licences, the licence notifications, the automatic super agents, the expiry of
+        // unconnected devices and the pending mobile tasks are checked with it.
         lifetime.ApplicationStarted.Register(() =>
         {
             WorkflowTaskScheduler.Schedule(TimeSpan.FromHours(1), () => 
@@ -422,6 +423,10 @@ public class Startup
                     inactivityChecker.CheckInactiveUsersAsync().GetAwaiter().GetResult();
                 }
                 LicenseHelper.RegularLicenseChecks();
+                NotificationHelper.CheckNotification();
+                SuperAgentHelper.CheckSuperAgent();
+                new DevicesHelper().DevicesExpirationDate();
+                MobilePushChecker.CheckThereIsQueuedTaskToSend();
             }, false);
         });
        

@@ -27,16 +27,23 @@ public class DbInitializerTests
             .GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static)
             .Invoke(null, new object[] { db, connection, (IMapper)null });
 
-    private static async Task OnFreshDatabase(Func<ValvarelDbContext, string, Task> test)
+    private static async Task OnFreshDatabase(bool seedDemoData, Func<ValvarelDbContext, string, Task> test)
     {
         using var database = new TestDatabase("seed_test");
-        TestDatabase.InitWebHost(database.Connection, new JObject { ["UserAuthentication"] = new JObject { ["Audience"] = Audience } });
+        TestDatabase.InitWebHost(database.Connection, new JObject
+        {
+            ["UserAuthentication"] = new JObject { ["Audience"] = Audience },
+            ["SeedDemoData"] = seedDemoData
+        });
         using var db = database.Context();
         await test(db, database.Connection);
     }
 
-    [Fact]
-    public Task FreshInstallGetsItsDefaultsOnceAndNoReportsWithoutAnAdministrator() => OnFreshDatabase(async (db, connection) =>
+    // The demo devices, agents and threats come only with Valvarel:SeedDemoData; the defaults always.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public Task FreshInstallGetsItsDefaultsOnceAndNoReportsWithoutAnAdministrator(bool seedDemoData) => OnFreshDatabase(seedDemoData, async (db, connection) =>
     {
         await Initialize(db, connection);
 
@@ -48,7 +55,11 @@ public class DbInitializerTests
         var database = Assert.Single(db.ValvarelServers, x => x.Type == ValvarelServerType.DatabaseServer);
         Assert.Equal("valvarel", StringEncryptor.Decrypt(database.Password, "ENCRYPTION_KEY_PLACEHOLDER"));
         Assert.Equal(2, db.ValvarelServers.Count(x => x.Type == ValvarelServerType.UpdateServer));
-        Assert.NotEmpty(db.Devices);
+        Assert.Equal(seedDemoData, db.Devices.Any());
+        Assert.Equal(seedDemoData, db.Threats.Any());
+        Assert.Equal(3, db.GroupingAttributes.Count());
+        Assert.NotEmpty(db.MimeTypes);
+        Assert.NotEmpty(db.MediaTypes);
         Assert.Empty(db.ReportCriterias);
 
         var counts = new[] { db.Policies.Count(), db.Groups.Count(), db.ValvarelServers.Count(), db.MimeTypes.Count(), db.Devices.Count(), db.ScheduledTasks.Count() };
@@ -56,10 +67,12 @@ public class DbInitializerTests
         await Initialize(db, connection);
         Assert.Equal(counts, new[] { db.Policies.Count(), db.Groups.Count(), db.ValvarelServers.Count(), db.MimeTypes.Count(), db.Devices.Count(), db.ScheduledTasks.Count() });
         Assert.Single(db.RemoteAdmins);
+        // The second run repairs the defaults: each policy gets its version.
+        Assert.All(db.Policies.ToList(), x => Assert.NotNull(x.Version));
     });
 
     [Fact]
-    public Task ReportsGoToTheFirstAdministratorAndAScheduledTask() => OnFreshDatabase(async (db, connection) =>
+    public Task ReportsGoToTheFirstAdministratorAndAScheduledTask() => OnFreshDatabase(true, async (db, connection) =>
     {
         var admin = new User { Id = Guid.NewGuid(), Name = "admin", Role = UserRole.Administrator };
         db.Users.Add(admin);

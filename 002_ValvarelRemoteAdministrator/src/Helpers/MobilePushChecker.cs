@@ -29,10 +29,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 optionsBuilder.UseCustomContextOptionBuilder(connectionString);
                 using var dbContext = new ValvarelDbContext(optionsBuilder.Options);
 
+                // Read whole before the loop, which queries and saves on the same connection
+                // (PostgreSQL runs one command at a time on it).
                 var agentSubtasks = (from agentTreeItem in dbContext.AgentSubtasks.Include(x => x.Agent).ThenInclude(x => x.Device)
                                      where (agentTreeItem.Agent.Type == AgentType.AndroidAntivirus || agentTreeItem.Agent.Type == AgentType.iOSMobileSecurity)
                                      && (agentTreeItem.State == AgentTaskState.Pending || agentTreeItem.State == AgentTaskState.Queued)
-                                     select agentTreeItem);
+                                     select agentTreeItem).ToList();
 
                 foreach (var agentTreeItem in agentSubtasks)
                 {

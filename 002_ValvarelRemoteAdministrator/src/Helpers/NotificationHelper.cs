@@ -51,10 +51,13 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 using (var dbContext = new ValvarelDbContext(optionsBuilder.Options))
                 {
                     // Only active settings of the two licence types are handled here; other
-                    // notification types are raised elsewhere through SendNotificationAsync.
+                    // notification types are raised elsewhere through SendNotificationAsync. The
+                    // settings and their user notifications are read whole before their loops,
+                    // which query and save on the same connection (PostgreSQL runs one command at
+                    // a time on it).
                     var notificationSettings = dbContext.NotificationSettings
                         .AsNoTracking()
-                        .Where(x => x.IsActive && (x.Type == NotificationType.LicenseKeyExpiredWarning || x.Type == NotificationType.LicenseKeyUserLimitWarning));
+                        .Where(x => x.IsActive && (x.Type == NotificationType.LicenseKeyExpiredWarning || x.Type == NotificationType.LicenseKeyUserLimitWarning)).ToList();
                     if (!notificationSettings.Any())
                     {
                         return;
@@ -65,7 +68,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     foreach (var notificationSetting in notificationSettings)
                     {
                         bool isSentNotification = false;
-                        var userNotifications = dbContext.UserNotifications.AsNoTracking().Where(x => x.NotificationSettingId == notificationSetting.Id);
+                        var userNotifications = dbContext.UserNotifications.AsNoTracking().Where(x => x.NotificationSettingId == notificationSetting.Id).ToList();
                         foreach (var userNotification in userNotifications)
                         {
                             bool isFoundNotification = false;

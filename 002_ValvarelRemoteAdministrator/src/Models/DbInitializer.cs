@@ -382,8 +382,11 @@ namespace Valvarel.RemoteAdministrator.Models
 
         /// <summary>
         /// The caller awaits the returned task while the context is still alive. The default
-        /// servers and dynamic groups are checked on every run; the rest is skipped when any device
-        /// exists, so running it again on a seeded database adds nothing more.
+        /// servers and dynamic groups are checked on every run; on a database already seeded (the
+        /// TestDataCreated marker or any device exists) the MIME types, media types and policy
+        /// versions are repaired and the rest is skipped, so running it again adds nothing more.
+        /// The demo groups, devices, agents, threats, tasks and reports are added only when
+        /// Valvarel:SeedDemoData is on.
         /// </summary>
         public static async Task Initialize(ValvarelDbContext context, string connectionString, IMapper mapper)
         {
@@ -391,17 +394,20 @@ namespace Valvarel.RemoteAdministrator.Models
             DbInitializer.CreateDefaultDynamicGroups(context);
             context.SaveChanges();
 
-            if (context.Devices.Any())
+            if (context.Devices.Any() || context.Settings.Any(x => x.Key == "TestDataCreated"))
             {
+                DbInitializer.UpdateMimeTypes(context);
+                DbInitializer.UpdateMediaTypes(context);
+                DbInitializer.UpdatePolicies(context);
                 return;
             }
 
-            // The TestDataCreated marker is written before any seeding. A run that fails part way
-            // still leaves the marker in place.
+            // The TestDataCreated marker is written before any seeding; its value says whether the
+            // demo data is added. A run that fails part way still leaves the marker in place.
             var txt = context.Settings.FirstOrDefault(x => x.Key.Equals("TestDataCreated"));
             if (txt == null)
             {
-                var setting = new Setting { Key = "TestDataCreated", Value = true.ToString() };
+                var setting = new Setting { Key = "TestDataCreated", Value = ValvarelWebHost.SeedDemoData().ToString() };
                 context.Add(setting);
                 context.SaveChanges();
             }
@@ -440,7 +446,8 @@ namespace Valvarel.RemoteAdministrator.Models
             // InitLocationArray must fill _locationList before the first AddDevice, or
             // GetRandomItem is called on an empty list and throws.
             DbInitializer.InitializeMimeTypes(context);
-            DbInitializer.InitThreats(context);
+            if (ValvarelWebHost.SeedDemoData())
+                DbInitializer.InitThreats(context);
             DbInitializer.InitializeMediaTypes(context);
             // Appends to a static list. A second call in the same process doubles it to 20,000
             // entries.
@@ -466,6 +473,10 @@ namespace Valvarel.RemoteAdministrator.Models
 
 
             DbInitializer.InitializePolicies(context);
+            // The defaults end here; what follows is demo data.
+            if (!ValvarelWebHost.SeedDemoData())
+                return;
+
             // InitThreats only adds to the context without saving; the SaveChanges at the end of
             // InitializePolicies persists them. Reading threatList after that call is what makes
             // it non-empty.

@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Helpers;
+using Valvarel.RemoteAdministrator.Models;
+using Xunit;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The rules of the checks that the console server's hourly pass runs (licence notifications, the
+/// pending mobile tasks), through the helpers themselves on a fresh PostgreSQL database.
+/// </summary>
+[Collection("ValvarelWebHost")]
+public class BackgroundChecksTests : IDisposable
+{
+    private readonly TestDatabase _database = new("background_test");
+    private readonly ValvarelDbContext _db;
+
+    public BackgroundChecksTests()
+    {
+        _db = _database.Context();
+        TestDatabase.InitWebHost(_database.Connection);
+    }
+
+    public void Dispose()
+    {
+        _db.Dispose();
+        _database.Dispose();
+    }
+
+    // The checks run as async void from the timer: wait until the database shows their work.
+    private async Task<T> WaitFor<T>(Func<ValvarelDbContext, Task<T>> read, Func<T, bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        while (true)
+        {
+            using var db = _database.Context();
+            var value = await read(db);
+            if (done(value) || watch.Elapsed > TimeSpan.FromSeconds(30))
+                return value;
+            Thread.Sleep(200);
+        }
+    }
+
+    [Fact]
+    public async Task ActiveLicenceExpiryRuleRaisesItsNotificationForTheLicenceNearItsEnd()
+    {
+        var admin = new User { Id = Guid.NewGuid(), Name = "admin", Role = UserRole.Administrator };
+        var rule = new NotificationSetting { Id = Guid.NewGuid(), Type = NotificationType.LicenseKeyExpiredWarning, IsActive = true };
+        _db.AddRange(admin, rule, new UserNotification { Id = Guid.NewGuid(), NotificationSettingId = rule.Id, UserId = admin.Id });
+        _db.Licenses.AddRange(
+            new License { Id = Guid.NewGuid(), LicenseKey = "NEAR-END", OfflineLicense = true, ExpireTime = DateTime.UtcNow.AddDays(10) },
+            new License { Id = Guid.NewGuid(), LicenseKey = "FAR-END", OfflineLicense = true, ExpireTime = DateTime.UtcNow.AddDays(200) });
+        await _db.SaveChangesAsync();
+
+        NotificationHelper.Init(_database.Connection, null);
+        NotificationHelper.CheckNotification();
+
+        var notification = await WaitFor(db => db.Notifications.SingleOrDefaultAsync(), x => x != null);
+        Assert.NotNull(notification);
+        Assert.Equal(("NEAR-END", false), (notification.LicenseKey, notification.IsRead));
+    }
+
+    [Fact]
+    public async Task ScheduledMobileTaskNotPickedUpWithinAMinuteIsCancelled()
+    {
+        var device = new Device { Id = Guid.NewGuid(), Name = "phone", PlatformType = DevicePlatform.Android };
+        var agent = new Agent { Id = Guid.NewGuid(), DeviceId = device.Id, Type = AgentType.AndroidAntivirus };
+        var task = new AgentTask { Id = Guid.NewGuid(), Type = AgentTaskType.QuickScan };
+        AgentSubtask Subtask() => new() { Id = Guid.NewGuid(), AgentId = agent.Id, TaskId = task.Id, Type = task.Type, State = AgentTaskState.Queued, IsScheduledTask = true };
+        var old = Subtask();
+        var recent = Subtask();
+        _db.AddRange(device, agent, task, old, recent);
+        await _db.SaveChangesAsync();
+        // SaveChanges stamps the creation time: set it back past the minute in the database.
+        await _db.AgentSubtasks.Where(x => x.Id == old.Id).ExecuteUpdateAsync(s => s.SetProperty(x => x.CreationTime, DateTime.UtcNow.AddMinutes(-2)));
+
+        MobilePushChecker.CheckThereIsQueuedTaskToSend();
+
+        var states = await WaitFor(db => db.AgentSubtasks.ToDictionaryAsync(x => x.Id, x => x.State), x => x[old.Id] == AgentTaskState.Cancelled);
+        Assert.Equal(AgentTaskState.Cancelled, states[old.Id]);
+        Assert.Equal(AgentTaskState.Queued, states[recent.Id]);
+    }
+}
