@@ -53,5 +53,6 @@ public enum AuditLogDomain
     IoCList = 44,
     MediaPermissions = 45,
     LogSettings = 46,
-    IoTManagement = 47
+    IoTManagement = 47,
+    System
 }

@@ -16,5 +16,9 @@ public enum DeviceArchitecture
     ArmV7 = 8,
     ArmV8 = 9,
     AArch64 = 10,
-    Arm = 11
+    Arm = 11,
+    Other,
+    Universal,
+    Win3264,
+    Win3264OnWin64
 }

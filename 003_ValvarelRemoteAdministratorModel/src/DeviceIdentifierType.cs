@@ -13,5 +13,6 @@ public enum DeviceIdentifierType
     Workgroup = 5,
     Imei = 6,
     MachineGuid = 7,
-    MachineName = 8
+    MachineName = 8,
+    WindowsUpdateUuid
 }

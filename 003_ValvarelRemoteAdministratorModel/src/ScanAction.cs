@@ -12,5 +12,7 @@ public enum ScanAction
     AddWhiteList = 4,
     NoAction = 5,
     Block = 6,
-    Clean = 7
+    Clean = 7,
+    DenyByUrlFilter,
+    AllowedByUrlFilter
 }

@@ -9,6 +9,7 @@ namespace Valvarel.RemoteAdministrator.Models
         User = 1,
         Administrator = 2,
         System = 3,
-        Partner = 4
+        Partner = 4,
+        Valvarel
     }
 }

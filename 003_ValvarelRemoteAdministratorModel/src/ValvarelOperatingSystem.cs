@@ -19,4 +19,9 @@ public enum ValvarelOperatingSystem
     Linux = 11,
     Windows11 = 12,
     MacOS = 13,
+    Windows,
+    WindowsRT,
+    WindowsCE,
+    WindowsServer,
+    FreeBSD
 }

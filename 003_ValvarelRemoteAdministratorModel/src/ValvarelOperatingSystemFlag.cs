@@ -27,5 +27,9 @@ public enum ValvarelOperatingSystemFlag
     Windows = Windows7 | Windows8 | Windows81 | Windows10 | WindowsXP | WindowsVista | Windows11,
     WindowsServer = 1 << 13,
     Pardus = 1 << 14,
-    Chromebook = 1 << 15
+    Chromebook = 1 << 15,
+    FreeBSD = 1 << 16,
+    NetBSD = 1 << 17,
+    OpenBSD = 1 << 18,
+    Arm64 = 1 << 19
 }

@@ -5,26 +5,14 @@ using System.Net.Http.Headers;
 using AutoMapper;
 using weltaRel.ExceptionHandler;
 using weltaRel.ExceptionHandler.Models;
-using Valvarel.RemoteAdministrator.AgentService.Application.Extensions;
-using Valvarel.RemoteAdministrator.AgentService.Authentication;
+using Valvarel.RemoteAdministrator.Authentication;
 using Valvarel.RemoteAdministrator.AgentService.Authorization;
 using Valvarel.RemoteAdministrator.AgentService.Diagnostics;
 using Valvarel.RemoteAdministrator.AgentService.Extensions;
-using Valvarel.RemoteAdministrator.AgentService.Hubs;
-using Valvarel.RemoteAdministrator.AgentService.Infrastructure.Notifications.Abstract;
-using Valvarel.RemoteAdministrator.AgentService.Infrastructure.Notifications.Concrete;
-using Valvarel.RemoteAdministrator.AgentService.Infrastructure.Validator;
 using Valvarel.RemoteAdministrator.AgentService.Models;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 using Valvarel.RemoteAdministrator.AgentService.Models.Profiles;
-using Valvarel.RemoteAdministrator.AgentService.Models.Response;
-using Valvarel.RemoteAdministrator.AgentService.Remote.Extensions;
 using Valvarel.RemoteAdministrator.AgentService.Routes;
-using Valvarel.RemoteAdministrator.AgentService.Services;
-using Valvarel.RemoteAdministrator.AgentService.Skynet;
-using Valvarel.RemoteAdministrator.AgentService.Skynet.Abstract;
-using Valvarel.RemoteAdministrator.AgentService.Status;
-using Valvarel.RemoteAdministrator.AgentService.UpdateTimers;
 using Valvarel.RemoteAdministrator.AgentService.Updater;
 using Valvarel.RemoteAdministrator.AgentService.Workflow;
 using Valvarel.RemoteAdministrator.Common;
@@ -52,6 +40,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Logging;
+using Valvarel.RemoteAdministrator.Diagnostics;
 
 namespace Valvarel.RemoteAdministrator.AgentService;
 
@@ -111,7 +100,7 @@ public class Startup
             // Endpoint routing is off because Configure uses UseMvc.
             config.EnableEndpointRouting = false;
         }).AddNewtonsoftJson();
-        services.AddAutoMapper(typeof(Startup));
+        services.AddAutoMapper(typeof(Startup), typeof(ValvarelDbContext));
         services.AddRouting();
         
         services.AddAuthorization(options =>

@@ -8,31 +8,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
 {
     public static partial class UserHelper
     {
-        public static async Task<UserHelperResponse> CheckUserAdmin(ValvarelDbContext dbContext, Guid? userId)
-        {
-            if (!userId.HasValue)
-            {
-                return await Task.FromResult<UserHelperResponse>(new UserHelperResponse(false, "userNotFound", false));
-            }
-
-            var user = await dbContext.Users.FirstOrDefaultAsync(x => x.Id == userId);
-
-            if (user == null)
-            {
-                return await Task.FromResult<UserHelperResponse>(new UserHelperResponse(false, "userNotFound", false));
-            }
-
-            if (user.Role == UserRole.Administrator)
-            {
-                return await Task.FromResult<UserHelperResponse>(new UserHelperResponse(true, string.Empty, true));
-            }
-            else if (user.PermittedGroups == null || !user.PermittedGroups.Any())
-            {
-                return await Task.FromResult(new UserHelperResponse(false, string.Empty, true));
-            }
-
-            return await Task.FromResult(new UserHelperResponse(false, string.Empty, false));
-        }
+        // The check itself stands in 005 (UserRoleHelper), where the agent service reaches it too.
+        public static Task<UserHelperResponse> CheckUserAdmin(ValvarelDbContext dbContext, Guid? userId) => UserRoleHelper.CheckUserAdmin(dbContext, userId);
 
         public static async Task<UserHelperResponse> IsUserHasPermissionOnGroup(ValvarelDbContext dbContext, User user, Guid? groupId, Guid? parentId = null, GroupPermissionType grupPermissionType = GroupPermissionType.Undefined)
         {

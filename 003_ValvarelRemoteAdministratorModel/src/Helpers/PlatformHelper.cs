@@ -24,7 +24,7 @@ public static class PlatformHelper
 
     /// <summary>
     /// Codes 1 and 2 mean Windows 7 and 3 means Windows 8 through 11, while code 4 leaves out
-    /// Windows11. Any other code gives Undefined.
+    /// Windows11; 5 is the Linux family and 6 macOS (ValvarelPlatform). Any other code gives Undefined.
     /// </summary>
     public static ValvarelOperatingSystemFlag GetOperatingSystemFromPlatform(int platform)
     {
@@ -38,10 +38,19 @@ public static class PlatformHelper
                 return ValvarelOperatingSystemFlag.Windows8 | ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows10 | ValvarelOperatingSystemFlag.Windows11;
             case 4:
                 return ValvarelOperatingSystemFlag.Windows8 | ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows10;
+            case (int)ValvarelPlatform.Linux:
+                return ValvarelOperatingSystemFlag.Debian | ValvarelOperatingSystemFlag.Ubuntu | ValvarelOperatingSystemFlag.Linux | ValvarelOperatingSystemFlag.Pardus;
+            case (int)ValvarelPlatform.MacOsx:
+                return ValvarelOperatingSystemFlag.MacOS;
             default:
                 return ValvarelOperatingSystemFlag.Undefined;
         }
     }
+
+    /// <summary>
+    /// The same mapping for the agent service's platform names.
+    /// </summary>
+    public static ValvarelOperatingSystemFlag GetOperatingSystemFromPlatform(ValvarelPlatform platform) => GetOperatingSystemFromPlatform((int)platform);
 
     /// <summary>
     /// Builds a label such as "Windows 8/8.1/10/11 x64 Endpoint Security". If both Windows 7 and a

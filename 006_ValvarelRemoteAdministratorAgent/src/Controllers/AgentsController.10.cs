@@ -11,6 +11,8 @@ using Valvarel.RemoteAdministrator.AgentService.Data;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
 using Valvarel.RemoteAdministrator.AgentService.Diagnostics;
 using Valvarel.RemoteAdministrator.Common.Core;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
@@ -44,9 +46,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                                                         .Select(x => x.UserId)
                                                         .ToListAsync();
 
-                        if (group.ResellerType == ResellerType.None)
+                        if (group.ResellerType == ResellerType.Undefined)
                         {
-                            User user = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && x.Role == (int)Role.Admin);
+                            User user = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && x.Role == UserRole.Administrator);
 
                             if (user != null)
                                 userId = user.Id;
@@ -120,13 +122,13 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             agent.LastSeenTime = lastSeenTime;
             agent.HostAddress = ipAddressInt;
-            agent.Subnet = agent.Device?.NetworkAdapters.FirstOrDefault(x => x.IPv4Address != null && x.NetworkAdapterSubTypeId == (int)NetworkAdapterSubType.NetworkInterface && x.IsSelected && x.IsUp)?.IPv4SubnetMask ?? "";
+            agent.Subnet = agent.Device?.NetworkAdapters.FirstOrDefault(x => x.IPv4Address != null)?.IPv4SubnetMask ?? "";
 
             device.LastSeenTime = lastSeenTime;
             device.HostAddress = ipAddressInt;
             device.OldHostAddress = this.GetRemoteIPAddress();
 
-            if (device.Architecture == DeviceArchitecture.Unknown)
+            if (device.Architecture == DeviceArchitecture.Undefined)
                 device.Architecture = DeviceArchitecture.Other;
 
             device.Name = DeviceInfo.GetDeviceName(device.DeviceIdentifiers);

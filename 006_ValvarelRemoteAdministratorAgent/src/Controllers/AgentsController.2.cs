@@ -1,11 +1,8 @@
 using Valvarel.RemoteAdministrator.AgentService.Data;
 using Valvarel.RemoteAdministrator.AgentService.Extensions;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
-using Valvarel.RemoteAdministrator.AgentService.Hubs;
-using Valvarel.RemoteAdministrator.AgentService.Hubs.Clients;
 using Valvarel.RemoteAdministrator.AgentService.Models;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
-using Valvarel.RemoteAdministrator.AgentService.Models.Dtos;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -16,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Data;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
@@ -362,7 +360,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
                     if (ValvarelWebHost.IsRedisInUse() && value.IsEntriesSaveToRedis)
                     {
-                        if (entry.SignatureType == SignatureType.Md5 || entry.SignatureType == SignatureType.Sha1)
+                        if (entry.SignatureType == SignatureType.FileHash)
                         {
                             var threatDto = new ThreatsForRedisDto
                             {

@@ -14,6 +14,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
@@ -61,7 +63,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
                 DateTime detectedTimeAsUtc = ChangeDateTimeToUtc(entry.DetectedAt);
 
-                var threat = await AddOrGetThreat(entry.Threat, ThreatType.FilePath);
+                var threat = await AddOrGetThreat(entry.Threat, ThreatType.File);
 
                 bool isEntryHaveDuplicate = await _context.FileScanLogEntries.AnyAsync(x => x.ThreatId == threat.Id
                  && x.AgentId == agent.Id && x.ScanLogId == value.Id && x.Location == entry.Location);
@@ -94,7 +96,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
                     if (ValvarelWebHost.IsRedisInUse() && value.IsEntriesSaveToRedis)
                     {
-                        if (entry.SignatureType == SignatureType.FileHashMD5 || entry.SignatureType == SignatureType.FileHashSHA256)
+                        if (entry.SignatureType == SignatureType.FileHash)
                         {
                             ThreatsForRedisDto threatsForRedisDto = new ThreatsForRedisDto()
                             {
@@ -200,7 +202,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     ThreatId = threat.Id,
                     CreationTime = DateTime.UtcNow,
                     DetectedAt = detectedTimeAsUtc == DateTime.MinValue ? DateTime.UtcNow : detectedTimeAsUtc,
-                    Action = entry.Action == ScanAction.Deny ? ScanAction.DenyByUrlFilter : ScanAction.AllowedByUrlFilter,
+                    Action = entry.Action == ScanAction.Block ? ScanAction.DenyByUrlFilter : ScanAction.AllowedByUrlFilter,
                     Category = entry.Category,
                 };
 
@@ -235,7 +237,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             if (!string.IsNullOrEmpty(agent.AntivirusEngineVersion))
             {
-                var AgentVer = agent.GetAgentVersion();
+                var AgentVer = DevicesModelHelper.GetAgentVersion(agent);
                 if (AgentVer <= GeneralVariables.MinAppVersionForCustomScan)
                 {
                     bool isFound = false;
@@ -251,13 +253,13 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                                 var dbOne = await _context.AgentSubtasks.FirstOrDefaultAsync(x => x.Id == customScanTask.Id);
                                 if (dbOne != null)
                                 {
-                                    dbOne.State = AgentTaskState.Ready;
+                                    dbOne.State = AgentTaskState.UnsupportedTask;
                                 }
 
                                 var redisOne = cachedSubTasks.FirstOrDefault(x => x.Id == customScanTask.Id);
                                 if (redisOne != null)
                                 {
-                                    redisOne.State = AgentTaskState.Ready;
+                                    redisOne.State = AgentTaskState.UnsupportedTask;
                                 }
                                 else
                                 {
@@ -279,7 +281,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                         foreach (var dbOne in CustomScanTasks)
                         {
                             isFound = true;
-                            dbOne.State = AgentTaskState.Ready;
+                            dbOne.State = AgentTaskState.UnsupportedTask;
                         }
                         if (isFound)
                         {

@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Valvarel.RemoteAdministrator.AgentService.Downloader;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
-using Valvarel.RemoteAdministrator.AgentService.Models.CommonClasses;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -13,13 +11,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Valvarel.RemoteAdministrator.Common.Helpers;
-using static Valvarel.RemoteAdministrator.Common.Enums.Enum;
 using Valvarel.RemoteAdministrator.Models.Helpers;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.AgentService.Workflow;
-using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts.Dto;
+using Valvarel.RemoteAdministrator.Data;
 using Encoding = System.Text.Encoding;
 using File = System.IO.File;
 
@@ -35,12 +32,12 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 return NotFound();
             }
 
-            if (state == AgentTaskState.Completed || state == AgentTaskState.Running)
+            if (state == AgentTaskState.Completed || state == AgentTaskState.Started)
             {
                 var taskStatus = await _context.ScheduledTaskProperties
                     .Include(x => x.ScheduledTask)
                     .FirstOrDefaultAsync(x => x.ScheduledTaskId == taskId);
-                if (taskStatus is { ScheduledTask: not null, TimeType: TimeType.Daily })
+                if (taskStatus is { ScheduledTask: not null, TimeType: TimeType.Day })
                 {
                     taskStatus.ScheduledTask.LastRunTime = DateTime.UtcNow;
                     await _context.SaveChangesAsync();
@@ -61,10 +58,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var now = DateTime.UtcNow;
             switch (state)
             {
-                case AgentTaskState.Running:
+                case AgentTaskState.Started:
                     {
                         var version = DevicesModelHelper.GetAgentVersion(agent);
-                        if (subtask.Type == AgentTaskType.Uninstall)
+                        if (subtask.Type == AgentTaskType.Uninstallation)
                         {
                             if (subtask.Arguments.Contains(ProductIdVariables.EndpointProductId) && version < GeneralVariables.MinAppVersionForEndpointUninstallation ||
                                 subtask.Arguments.Contains(ProductIdVariables.MobileProductId))
@@ -110,37 +107,37 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                         subtask.FinishTime = now;
                         switch (subtask.Type)
                         {
-                            case AgentTaskType.UpdateNotification:
+                            case AgentTaskType.EnableNotifications:
                                 {
                                     agent.NotificationState = true;
                                     break;
                                 }
-                            case AgentTaskType.UpdateNotificationDisable:
+                            case AgentTaskType.DisableNotifications:
                                 {
                                     agent.NotificationState = false;
                                     break;
                                 }
-                            case AgentTaskType.UpdateExternalDriveManagementDisable:
+                            case AgentTaskType.DisableExternalDriveManagement:
                                 {
                                     agent.IsExternalDriveManagementAllowed = false;
                                     break;
                                 }
-                            case AgentTaskType.UpdateExternalDriveManagementEnable:
+                            case AgentTaskType.EnableExternalDriveManagement:
                                 {
                                     agent.IsExternalDriveManagementAllowed = true;
                                     break;
                                 }
-                            case AgentTaskType.EnableListOnSystemTray:
+                            case AgentTaskType.EnableSystemTray:
                                 {
                                     agent.IsSystemTrayDisabled = true;
                                     break;
                                 }
-                            case AgentTaskType.DisableListSystemTray:
+                            case AgentTaskType.DisableSystemTray:
                                 {
                                     agent.IsSystemTrayDisabled = false;
                                     break;
                                 }
-                            case AgentTaskType.RemoveClientFromWhitelist:
+                            case AgentTaskType.DeleteFromWhiteList:
                                 {
                                     var whitelistIds = JsonConvert.DeserializeObject<WhiteListTaskArgumentDto>(subtask.Arguments);
                                     foreach (var clientId in whitelistIds.Ids)
@@ -151,10 +148,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
                                     break;
                                 }
-                            case AgentTaskType.Uninstall:
+                            case AgentTaskType.Uninstallation:
                                 {
                                     var version = DevicesModelHelper.GetAgentVersion(agent);
-                                    if (subtask.Type == AgentTaskType.Uninstall)
+                                    if (subtask.Type == AgentTaskType.Uninstallation)
                                     {
                                         if (subtask.Arguments.Contains(ProductIdVariables.EndpointProductId) && version >= GeneralVariables.MinAppVersionForEndpointUninstallation ||
                                             subtask.Arguments.Contains(ProductIdVariables.MobileProductId))
@@ -228,7 +225,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
         [HttpPatch("{agentId}/tasks/{taskId}/started")]
         public Task<IActionResult> StartAgentTask(Guid agentId, Guid taskId)
         {
-            return ChangeTaskStateAsync(agentId, taskId, AgentTaskState.Running);
+            return ChangeTaskStateAsync(agentId, taskId, AgentTaskState.Started);
         }
 
         /// <summary>
@@ -313,7 +310,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var detailTask = await _context.AgentSubtasks.FirstOrDefaultAsync(x => x.Id == taskId && x.AgentId == agentId);
             if (detailTask != null)
             {
-                agent.IsSsnLockEnable = detailTask.Type == AgentTaskType.SsnEnabled;
+                agent.IsSsnLockEnable = detailTask.Type == AgentTaskType.EnableSsnLock;
                 await _context.SaveChangesAsync();
                 if (ValvarelWebHost.IsRedisInUse())
                 {
@@ -379,5 +376,8 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var resultSettings = await PolicyHelper.GetSettingsOfPolicyForAgent(_context, agent, pm);
             return Ok(resultSettings);
         }
+
+        // Fills the policy lists the settings are built from (PolicyHelper.ManagePolicies).
+        private Task ManagePolicies(Agent agent, PolicyManagement pm, string activeUser) => PolicyHelper.ManagePolicies(_context, agent, pm, activeUser);
     }
 }

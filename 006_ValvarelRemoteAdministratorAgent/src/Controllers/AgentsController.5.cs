@@ -8,10 +8,8 @@ using System.Security.Claims;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AutoMapper;
-using Valvarel.RemoteAdministrator.AgentService.FilterAttributes;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
-using Valvarel.RemoteAdministrator.Common.Constants;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using weltaRel.ExceptionHandler;
@@ -26,6 +24,8 @@ using Newtonsoft.Json;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Common.Helpers;
 using System.Data.SqlClient;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
@@ -235,7 +235,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             return Ok(true);
         }
 
-        private async Task<Threat> AddOrGetThreat(string name, ThreatType threatType = ThreatType.Unknown)
+        private async Task<Threat> AddOrGetThreat(string name, ThreatType threatType = ThreatType.Undefined)
         {
             await _semaphoreSlim.WaitAsync();
 
@@ -243,7 +243,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             try
             {
-                threat = threatType != ThreatType.Unknown
+                threat = threatType != ThreatType.Undefined
                     ? _context.Threats.FirstOrDefault(x => x.Name == name && x.ThreatType == threatType)
                     : _context.Threats.FirstOrDefault(x => x.Name == name);
 
@@ -335,7 +335,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     {
                         Guid userId = (Guid)propertyCreatedBy.GetValue(policy);
                         
-                        UserHelperResponse response = await UserHelper.CheckUserAdmin(_context, userId);
+                        UserHelperResponse response = await UserRoleHelper.CheckUserAdmin(_context, userId);
                         
                         if (response.IsAdmin == true)
                         {

@@ -6,12 +6,11 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Diagnostics;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
-    [Authorize]
-    [Route("api/[controller]")]
-    [ApiExplorerSettings(IgnoreApi = true)]
     public partial class AgentsController : Controller
     {
         /// <summary>
@@ -35,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             // Device is checked for null explicitly because PlatformInfo.GetOperatingSystem takes
             // device fields rather than a nullable device.
-            var operatingSystem = agent.Device != null ? PlatformInfo.GetOperatingSystem(agent.Device.PlatformType, agent.Device.PlatformVersion) : ValvarelOperatingSystem.Unknown;
+            var operatingSystem = agent.Device != null ? PlatformInfo.GetOperatingSystem(agent.Device.PlatformType, agent.Device.PlatformVersion) : ValvarelOperatingSystem.Undefined;
 
             // Fields the device supplies fall back to defaults when the agent has no device row:
             // no architecture, the English culture, and an unknown operating system. This lets the
@@ -43,7 +42,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var serverInfo = new UpdateServerAgentDto
             {
                 Id = agent.Id,
-                Architecture = agent.Device?.Architecture ?? DeviceArchitecture.None,
+                Architecture = agent.Device?.Architecture ?? DeviceArchitecture.Undefined,
                 Language = agent.Device?.Language.GetCulture() ?? Language.English.GetCulture(),
                 OperatingSystem = operatingSystem,
                 AntivirusEngineVersion = agent.AntivirusEngineVersion,

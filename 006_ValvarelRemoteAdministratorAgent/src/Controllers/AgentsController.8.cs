@@ -3,7 +3,6 @@ using Valvarel.RemoteAdministrator.AgentService.Extensions;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Common.Core;
-using Valvarel.RemoteAdministrator.Common.Extensions;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -12,6 +11,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.AgentService.Data;
+using Valvarel.RemoteAdministrator.Diagnostics;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
@@ -22,7 +24,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
         /// or mobile policy settings. A null snapshot gives 400, and an agent id that is neither
         /// cached nor stored gives 404. Mobile agents get a bare true instead of settings.
         /// </summary>
-        public async Task<IActionResult> Upsert(Guid agentId, AgentSnapshot snapshot)
+        private async Task<IActionResult> PrivateSyncAgent(Guid agentId, AgentSnapshot snapshot)
         {
             if (snapshot == null)
                 return BadRequest();
@@ -120,9 +122,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             agent.Device.PlatformName = PlatformInfo.GetPlatformName(agent.Device.PlatformType, agent.Device.PlatformProductType, agent.Device.PlatformSuiteMask, agent.Device.PlatformVersion);
             // ARM64 is stored as x64. Every other architecture is stored as reported, and 0 is
             // stored when the device block is missing.
-            if (snapshot.Device?.Architecture == DeviceArchitecture.ARM64)
+            if (snapshot.Device?.Architecture == DeviceArchitecture.AArch64)
             {
-                agent.Device.Architecture = DeviceArchitecture.x64;
+                agent.Device.Architecture = DeviceArchitecture.Amd64;
             }
             else
             {
@@ -171,9 +173,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
                         // For permitted-group resellers, the first permitted user with the Partner
                         // role supplies the settings. Otherwise the group's own owner does.
-                        if (group.ResellerType == ResellerType.PermittedGroup)
+                        if (group.ResellerType == ResellerType.AnotherUser)
                         {
-                            var partnerUser = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && (int)x.Role == (int)RoleDto.Partner);
+                            var partnerUser = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && (int)x.Role == (int)UserRole.Partner);
                             if (partnerUser != null)
                             {
                                 userId = partnerUser.Id;
@@ -267,11 +269,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var ip = this.GetRemoteIpAddressInt();
 
             var agentState = snapshot.State;
-            // An online agent whose antivirus reports it needs an update is downgraded to Warning.
+            // A running agent whose antivirus reports it needs an update is set to UpdateNeeded.
             // This happens before the update subtasks are set, so they see the adjusted state.
-            if (snapshot.Antivirus != null && snapshot.Antivirus.NeedUpdate && agentState == AgentState.Online)
+            if (snapshot.Antivirus != null && snapshot.Antivirus.NeedUpdate && agentState == AgentState.Running)
             {
-                agentState = AgentState.Warning;
+                agentState = AgentState.UpdateNeeded;
             }
 
             await AgentHelper.SetUpdateSubtasksOfAgent(agent, agentState, _context);
@@ -295,11 +297,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             agent.Device.UniqueId = snapshot.Device?.DeviceUniqueId;
 
             var riskValue = DevicesModelHelper.GetDeviceRiskValue(agent);
-            // Risk over 70 is Extreme, 1 to 70 is Medium, and exactly 0 is Low. A negative value
+            // Risk over 70 is High, 1 to 70 is Medium, and exactly 0 is NoRisk. A negative value
             // leaves the previous level in place.
             if (riskValue > 70)
             {
-                agent.RiskLevel = RiskLevel.Extreme;
+                agent.RiskLevel = RiskLevel.High;
             }
             else if (riskValue <= 70 && riskValue > 0)
             {
@@ -307,7 +309,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             }
             else if (riskValue == 0)
             {
-                agent.RiskLevel = RiskLevel.Low;
+                agent.RiskLevel = RiskLevel.NoRisk;
             }
 
             if (snapshot.ActiveUser != null && !string.IsNullOrEmpty(snapshot.ActiveUser))
@@ -321,8 +323,8 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 {
                     User user = new User();
                     user.Name = snapshot.ActiveUser;
-                    user.SumOfPageId = PageId.None;
-                    user.WritePermissionId = PageId.None;
+                    user.SumOfPageId = PageId.Undefined;
+                    user.WritePermissionId = PageId.Undefined;
                     user.Role = UserRole.Valvarel;
                     user.IsLocalUser = true;
                     user.IsActive = false;

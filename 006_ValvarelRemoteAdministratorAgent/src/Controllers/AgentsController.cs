@@ -17,13 +17,15 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
+using Valvarel.RemoteAdministrator.Data;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
     [Route("api/[controller]")]
     [ApiExplorerSettings(IgnoreApi = true)]
     [Authorize]
-    public class AgentsController : Controller
+    public partial class AgentsController : Controller
     {
         private readonly ValvarelDbContext _context;
         private readonly IMapper _mapper;
@@ -43,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             DeviceIdentifierType.HardwareSerialNumber,
             DeviceIdentifierType.SoftwareSerialNumber,
             DeviceIdentifierType.ComputerName,
-            DeviceIdentifierType.DeviceDomainName
+            DeviceIdentifierType.FullyQualifiedDomainName
             };
             IQueryable<Device> baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();
             var validDeviceIdentifiers = new List<DeviceIdentifierDto>();
@@ -61,7 +63,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             if (device == null)
             {
                 var deviceName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.ComputerName);
-                var deviceDomainName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.DeviceDomainName);
+                var deviceDomainName = validDeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName);
                 validDeviceIdentifiers.Remove(deviceDomainName);
                 baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();
                 foreach (var deviceIdentifier in validDeviceIdentifiers)
@@ -91,7 +93,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();
                 if (deviceDomainName != null && deviceDomainName.Value != deviceName?.Value)
                 {
-                    baseQuery = baseQuery.Where(d => d.DeviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.DeviceDomainName && x.Value == deviceDomainName.Value));
+                    baseQuery = baseQuery.Where(d => d.DeviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value == deviceDomainName.Value));
                     device = await baseQuery.FirstOrDefaultAsync();
                 }
                 else if (!string.IsNullOrEmpty(hardwareSerialNumber?.Value))
@@ -142,7 +144,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 }
                 var asBytes = Convert.FromBase64String(deviceRegisterValvarelAccountDto.Password);
                 deviceRegisterValvarelAccountDto.Password = Encoding.ASCII.GetString(asBytes);
-                var adServers = await _context.ValvarelServers.Where(x => x.Type == ServerType.ActiveDirectoryServer).ToListAsync();
+                var adServers = await _context.ValvarelServers.Where(x => x.Type == ValvarelServerType.LDAPServer).ToListAsync();
                 foreach (var adServer in adServers)
                 {
                     try
@@ -185,7 +187,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     agent.Subnet = device.NetworkAdapters.FirstOrDefault(x => x.IPv4Address == device.OldHostAddress)?.IPv4SubnetMask ?? "";
                     if (device.Architecture == DeviceArchitecture.Universal)
                     {
-                        device.Architecture = DeviceArchitecture.Arm64;
+                        device.Architecture = DeviceArchitecture.AArch64;
                     }
                     device.Name = Diagnostics.DeviceInfo.GetDeviceName(device.DeviceIdentifiers);
                     await _context.Devices.AddAsync(device);

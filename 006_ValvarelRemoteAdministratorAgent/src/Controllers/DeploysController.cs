@@ -11,6 +11,7 @@ using Valvarel.RemoteAdministrator.AgentService.Extensions;
 using Valvarel.RemoteAdministrator.Common.Helpers;
 using Valvarel.RemoteAdministrator.Models.Helpers;
 using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Extensions;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Controllers { [Route("api/[controller]")] [ApiController]
 [ApiExplorerSettings(IgnoreApi = true)] public class DeploysController : Controller { private readonly
@@ -38,15 +39,15 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
 {
     var auditLog = new AuditLog
     {
-        AuditLogActionType = AuditLogActionType.PackageDownload,
+        AuditLogActionType = AuditLogActionType.Download,
         HostAddress = this.GetRemoteIpAddressInt(),
         AuditLogDomain = AuditLogDomain.System,
     };
     var user = await this.FindAuthenticatedUserAsync(_context);
 
     Installer installer = null;
-    var isLinuxFamily = osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Android) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Ios) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Arm64);
-    if (isLinuxFamily || osFlag.HasFlag(ValvarelOperatingSystemFlag.Darwin))
+    var isLinuxFamily = osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Android) || osFlag.HasFlag(ValvarelOperatingSystemFlag.iOS) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Arm64);
+    if (isLinuxFamily || osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOS))
     {
         osFlag = PlatformHelper.GetOperatingSystemFromPlatform(isLinuxFamily ? ValvarelPlatform.Linux : ValvarelPlatform.MacOsx);
 
@@ -99,7 +100,7 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
         }
 
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = PlatformHelper.GetOperatingSystemFromPlatformStr(installer.ValvarelOperatingSystem, installer.AgentType, installer.Architecture);
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -177,14 +178,14 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PackageDownload,
+            AuditLogActionType = AuditLogActionType.Download,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.System,
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Darwin) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux) ||
-            osFlag.HasFlag(ValvarelOperatingSystemFlag.Android) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Ios) ||
+        if (osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOS) || osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux) ||
+            osFlag.HasFlag(ValvarelOperatingSystemFlag.Android) || osFlag.HasFlag(ValvarelOperatingSystemFlag.iOS) ||
             osFlag.HasFlag(ValvarelOperatingSystemFlag.Arm64))
         {
             osFlag = PlatformHelper.GetOperatingSystemFromPlatform(ValvarelPlatform.Linux);
@@ -235,7 +236,7 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
             }
 
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = PlatformHelper.GetOperatingSystemFromPlatformStr(installer.ValvarelOperatingSystem, installer.AgentType, installer.Architecture);
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -322,7 +323,7 @@ public async Task<IActionResult> CreateScript(Language language, ValvarelOperati
     string newFileName = string.Empty;
     var fileType = string.Empty;
 
-    if (operatingSystem == ValvarelOperatingSystem.Linux || operatingSystem == ValvarelOperatingSystem.MacOsx || operatingSystem == ValvarelOperatingSystem.FreeBSD)
+    if (operatingSystem == ValvarelOperatingSystem.Linux || operatingSystem == ValvarelOperatingSystem.MacOS || operatingSystem == ValvarelOperatingSystem.FreeBSD)
     {
         fileType = "sh";
         newFileName = "LansaRa_Linux_Installer" + "." + fileType;
@@ -366,7 +367,7 @@ public async Task<IActionResult> CreateScript(Language language, ValvarelOperati
         var newFileContent = new UTF8Encoding(true).GetBytes(fileText);
         fileStream.Write(newFileContent, 0, newFileContent.Length);
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return File(fileStream.ToArray(), "application/x-" + fileType, newFileName);

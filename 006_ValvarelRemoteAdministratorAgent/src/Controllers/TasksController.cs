@@ -61,11 +61,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             {
                 if (string.IsNullOrEmpty(error) || error == "0")
                 {
-                    serverTask.Status = ServerTaskStatus.Completed;
+                    serverTask.Status = ServerTaskStatus.Finished;
                     await _context.SaveChangesAsync();
                     return Ok(true);
                 }
-                serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.Error, serverTaskId);
+                serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
                 serverTask.ServerTaskEntries.Add(serverTaskEntry);
             }
 
@@ -85,7 +85,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             }
 
             serverTaskEntry.Value = value;
-            serverTask.Status = string.IsNullOrEmpty(error) || error == "0" ? ServerTaskStatus.Completed : ServerTaskStatus.Failed;
+            serverTask.Status = string.IsNullOrEmpty(error) || error == "0" ? ServerTaskStatus.Finished : ServerTaskStatus.Failed;
             serverTask.ErrorMessage = error;
             await _context.SaveChangesAsync();
             return Ok(true);
@@ -110,7 +110,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             var serverTaskEntry = await _context.ServerTaskEntries.FirstOrDefaultAsync(x => x.Key == "ServerTaskEntryException" && x.ServerTaskId == serverTask.Id);
             if (serverTaskEntry is null)
             {
-                serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.Error, serverTaskId);
+                serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
                 serverTask.ServerTaskEntries.Add(serverTaskEntry);
             }
             var value = "Error = Product can't be installed";
@@ -144,7 +144,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 serverTask.ErrorMessage = error;
                 if (!string.IsNullOrEmpty(error))
                 {
-                    var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", error, ServerTaskEntryType.Error, serverTaskId);
+                    var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", error, ServerTaskEntryType.StringType, serverTaskId);
                     _context.ServerTaskEntries.Add(serverTaskEntry);
                 }
                 await _context.SaveChangesAsync();

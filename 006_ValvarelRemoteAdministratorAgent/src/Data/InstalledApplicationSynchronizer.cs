@@ -3,6 +3,8 @@ using Valvarel.RemoteAdministrator.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Data
 {

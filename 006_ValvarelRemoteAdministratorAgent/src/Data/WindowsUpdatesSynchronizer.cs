@@ -3,6 +3,7 @@ using Valvarel.RemoteAdministrator.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Valvarel.RemoteAdministrator.Data;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Data
 {

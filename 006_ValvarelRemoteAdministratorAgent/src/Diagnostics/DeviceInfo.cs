@@ -15,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Diagnostics
         {
             if (identifiers != null)
             {
-                var serialNo = identifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.SerialNumber);
+                var serialNo = identifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.HardwareSerialNumber);
 
                 if (serialNo != null)
                 {
@@ -44,7 +44,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Diagnostics
             if (string.IsNullOrEmpty(uuid))
             {
                 uuid = device.DeviceIdentifiers.FirstOrDefault(
-                    x => x.Type == DeviceIdentifierType.UniqueId
+                    x => x.Type == DeviceIdentifierType.SoftwareSerialNumber
                     )?.Value;
 
                 if (string.IsNullOrEmpty(uuid))

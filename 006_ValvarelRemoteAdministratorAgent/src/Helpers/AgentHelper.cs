@@ -9,6 +9,7 @@ using Valvarel.RemoteAdministrator.Models;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 #endregion
 
@@ -39,7 +40,7 @@ public class AgentHelper
 
             // Only update subtasks still in progress are considered; finished or other task types
             // are left untouched in Redis.
-            var updateTasks = subteaks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.InProgress).ToList();
+            var updateTasks = subteaks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started).ToList();
             if (updateTasks == null || updateTasks.Count == 0)
                 return;
 
@@ -81,7 +82,7 @@ public class AgentHelper
         {
             // This query is not filtered by agent. The state changes are made on tracked entities
             // and are persisted only when the caller saves the context.
-            var updateTasks = context.AgentSubtasks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.InProgress);
+            var updateTasks = context.AgentSubtasks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started);
             foreach (var eachSubtask in updateTasks)
             {
                 if (state != AgentState.Redis)
@@ -106,7 +107,7 @@ public class AgentHelper
         {
             switch (eachBlackEntry.IoCType)
             {
-                case IoCType.Md5:
+                case IoCType.MD5:
                     if (!string.IsNullOrEmpty(eachBlackEntry.Fingerprint))
                         sharedBlacklist.Md5.Add(new IoCListMd5(eachBlackEntry.Fingerprint));
                     break;
@@ -142,7 +143,7 @@ public class AgentHelper
             {
                 switch (entrylistedDevice.IoCListItem.IoCType)
                 {
-                    case IoCType.Md5:
+                    case IoCType.MD5:
                         if (string.IsNullOrEmpty(entrylistedDevice.IoCListItem.Fingerprint) || sharedBlacklist.Md5.Any(x => x.Fingerprint == entrylistedDevice.IoCListItem.Fingerprint))
                             continue;
 
@@ -533,7 +534,7 @@ public class AgentHelper
                         if (sampleExtn != null)
                             samplepolicy.WhitelistUsbMediaEntries.Add(sampleExtn);
                     }
-                    else if (usbData.ControlType == ExternalMediaControlType.Vendor_Model)
+                    else if (usbData.ControlType == ExternalMediaControlType.VendorAndModel)
                     {
                         // For Vendor_Model entries, the SerialNumber field holds a comma-separated
                         // list, and each non-empty part becomes its own entry. Example: "A,,B"
@@ -589,7 +590,7 @@ public class AgentHelper
                         if (usbDeviceBlack != null)
                             samplepolicy.BlacklistUsbMediaEntries.Add(usbDeviceBlack);
                     }
-                    else if (usbData.ControlType == ExternalMediaControlType.Vendor_Model)
+                    else if (usbData.ControlType == ExternalMediaControlType.VendorAndModel)
                     {
                         var vendorData = usbData.SerialNumber.Split(',');
                         foreach (var d in vendorData)
@@ -621,7 +622,7 @@ public class AgentHelper
         }
         catch (Exception ex)
         {
-            ExceptionHandler.GetExceptionMessage(ex, Language.English);
+            ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
         }
 
         policyReturn = JsonConvert.SerializeObject(samplepolicy, new JsonSerializerSettings()
@@ -642,7 +643,7 @@ public class AgentHelper
         {
             switch (eachBlackEntry.IoCType)
             {
-                case IoCType.Md5:
+                case IoCType.MD5:
                     if (!string.IsNullOrEmpty(eachBlackEntry.Fingerprint))
                         sharedBlacklist.Fingerprints.Add(new ListFingerprint(eachBlackEntry.Fingerprint));
                     break;
@@ -668,7 +669,7 @@ public class AgentHelper
                     case IoCType.WindowsProcess:
                     case IoCType.LinuxProcess:
                         continue;
-                    case IoCType.Md5:
+                    case IoCType.MD5:
                         if (string.IsNullOrEmpty(entrylistedDevice.IoCListItem.Fingerprint) || sharedBlacklist.Fingerprints.Any(x => x.Fingerprint == entrylistedDevice.IoCListItem.Fingerprint))
                             continue;
 

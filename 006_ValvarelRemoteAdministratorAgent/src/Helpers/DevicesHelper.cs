@@ -56,7 +56,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                             dbContext.WhiteListData.RemoveRange(dbContext.WhiteListData.Where(x => x.AgentId == agent.Id));
                             // The RemoveAgent subtask is kept; further down it is detached from
                             // the agent to record the device that was removed.
-                            dbContext.AgentSubtasks.RemoveRange(dbContext.AgentSubtasks.Where(x => x.AgentId == agent.Id && x.Type != TaskTypes.RemoveAgent));
+                            dbContext.AgentSubtasks.RemoveRange(dbContext.AgentSubtasks.Where(x => x.AgentId == agent.Id && x.Type != AgentTaskType.Uninstallation));
                             dbContext.UrlScanLogEntries.RemoveRange(dbContext.UrlScanLogEntries.Where(x => x.AgentId == agent.Id));
                             dbContext.FileScanLogEntries.RemoveRange(dbContext.FileScanLogEntries.Where(x => x.AgentId == agent.Id));
 
@@ -65,7 +65,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                             // A task qualifies only when every one of its subtasks belongs to this
                             // agent; a task with no subtasks also passes All and is deleted.
                             var tasksToDelete = dbContext.AgentTasks.Include(x => x.Subtasks)
-                                .Where(x => x.Subtasks.All(y => y.AgentId == agent.Id && x.Type != TaskTypes.RemoveAgent));
+                                .Where(x => x.Subtasks.All(y => y.AgentId == agent.Id && x.Type != AgentTaskType.Uninstallation));
 
                             dbContext.AgentTasks.RemoveRange(tasksToDelete);
 
@@ -91,7 +91,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                             // Clearing AgentId lets the RemoveAgent subtask outlive the agent row,
                             // and the device name and address kept in DeviceName still identify
                             // the machine.
-                            var subTaskForKeepingLastValidTrackOfDevice = await dbContext.AgentSubtasks.FirstOrDefaultAsync(x => x.AgentId == agent.Id && x.Type == TaskTypes.RemoveAgent);
+                            var subTaskForKeepingLastValidTrackOfDevice = await dbContext.AgentSubtasks.FirstOrDefaultAsync(x => x.AgentId == agent.Id && x.Type == AgentTaskType.Uninstallation);
                             if (subTaskForKeepingLastValidTrackOfDevice != null)
                             {
                                 subTaskForKeepingLastValidTrackOfDevice.AgentId = null;

@@ -10,7 +10,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using ValvarelDevice = Valvarel.RemoteAdministrator.Models.Device;
 using ValvarelDeviceMemory = Valvarel.RemoteAdministrator.Models.DeviceMemory;
-using ValvarelDeviceSnapshot = Valvarel.RemoteAdministrator.AgentService.Models.DataContracts.DeviceSnapshot;
+using ValvarelDeviceSnapshot = Valvarel.RemoteAdministrator.Models.DataContracts.DeviceSnapshot;
 using ValvarelDevicesHardwareMemoryList = Valvarel.RemoteAdministrator.Models.DevicesHardwareMemoryList;
 using ValvarelMemoryData = Valvarel.RemoteAdministrator.Models.MemoryData;
 using ValvarelSettingEntryDto = Valvarel.RemoteAdministrator.AgentService.Models.DataContracts.SettingEntryDto;
@@ -27,10 +27,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         /// </summary>
         public static async void SendEmailAndSyslog(ValvarelDbContext dbContext, NotificationSetting notificationSetting)
         {
-            if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.ExportToSyslog))
+            if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsSyslog))
             {
                 var configuration = await dbContext.ValvarelServers
-                    .FirstOrDefaultAsync(x => x.Type == ServerInformationTypes.ConsoleAndService);
+                    .FirstOrDefaultAsync(x => x.Type == ValvarelServerType.SyslogServer);
 
                 var sysLogLogSourceIdentifler = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
 
@@ -40,7 +40,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 }
             }
 
-            if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.SendMail))
+            if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsEmail))
             {
                 return;
             }
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 JsonConvert.DeserializeObject<MailInformation>(mailInformation.Value);
 
                 MailSender.SetDefaults(currentMailInformation.MailServer, currentMailInformation.MailAddress,
-                    StringEncryptor.Decrypt(currentMailInformation.MailPassword, "MAIL_PASSWORD_KEY_PLACEHOLDER"), currentMailInformation.MailAddress, currentMailInformation.Ssl,
+                    StringEncryptor.Decrypt(currentMailInformation.MailPassword, "ENCRYPTION_KEY_PLACEHOLDER"), currentMailInformation.MailAddress, currentMailInformation.Ssl,
                     currentMailInformation.Port);
             }
             else
@@ -134,22 +134,22 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
 
             foreach (var notificationSetting in notifications)
             {
-                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.Memory))
+                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsMemoryChange))
                 {
                     deviceMemory.Memory = null;
                 }
-                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.Storage))
+                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsStorageDiskChange))
                 {
                     deviceMemory.Storages = null;
                 }
-                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.NetworkAdapter))
+                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsNetworkAdapterChangeActive))
                 {
                     deviceMemory.NetworkAdapters = null;
                 }
                 // deviceMemory is one object shared by every setting in this loop, so a section
                 // cleared here stays null for all later settings. CPU data is also dropped when
                 // agents newer than 535 report no CPU change.
-                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.CPU) || (!deviceMemory.isCpuChange && version > 535))
+                if (!notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsCpuChangeActive) || (!deviceMemory.isCpuChange && version > 535))
                 {
                     deviceMemory.DeviceCpu = null;
                     deviceMemory.isCpuChange = false;
@@ -290,7 +290,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                     deviceMemory.Memory.AmountOfChange = amounfOfChange * -1;
                 }
 
-                deviceMemory.Memory.HardwareDataStatus = amounfOfChange > 0 ? HardwareDataStatus.Added : amounfOfChange == 0 ? HardwareDataStatus.NoChange : HardwareDataStatus.Deleted;
+                deviceMemory.Memory.HardwareDataStatus = amounfOfChange > 0 ? HardwareDataStatus.Up : amounfOfChange == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Down;
                 // With no change the memory section is removed, so a non-null Memory always means
                 // a real change.
                 if (deviceMemory.Memory.AmountOfChange == 0)
@@ -319,7 +319,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                         networkAdapterData.IpAddress = agentInfoAdapters.IPv4Address;
                         networkAdapterData.Name = agentInfoAdapters.Name;
                         networkAdapterData.Mac = agentInfoAdapters.Mac;
-                        networkAdapterData.HardwareDataStatus = HardwareDataStatus.Added;
+                        networkAdapterData.HardwareDataStatus = HardwareDataStatus.Up;
                         networkAdapterData.ChangeDate = DateTime.UtcNow;
                         deviceMemory.NetworkAdapters.Add(networkAdapterData);
                     }
@@ -332,7 +332,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                         networkAdapterData.IpAddress = adapters.IPv4Address;
                         networkAdapterData.Name = adapters.Name;
                         networkAdapterData.Mac = adapters.Mac;
-                        networkAdapterData.HardwareDataStatus = HardwareDataStatus.Deleted;
+                        networkAdapterData.HardwareDataStatus = HardwareDataStatus.Down;
                         networkAdapterData.ChangeDate = DateTime.UtcNow;
                         deviceMemory.NetworkAdapters.Add(networkAdapterData);
                     }
@@ -360,7 +360,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                         newData.NewData = storage.TotalSize;
                         newData.ChangeDate = DateTime.UtcNow;
                         newData.AmountOfChange = storage.TotalSize;
-                        newData.HardwareDataStatus = HardwareDataStatus.Added;
+                        newData.HardwareDataStatus = HardwareDataStatus.Up;
                         deviceMemory.Storages.Add(newData);
                         continue;
                     }
@@ -375,7 +375,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                     {
                         newData.AmountOfChange = newData.AmountOfChange * -1;
                     }
-                    newData.HardwareDataStatus = amounfOfChange > 0 ? HardwareDataStatus.Added : amounfOfChange == 0 ? HardwareDataStatus.NoChange : HardwareDataStatus.Deleted;
+                    newData.HardwareDataStatus = amounfOfChange > 0 ? HardwareDataStatus.Up : amounfOfChange == 0 ? HardwareDataStatus.Unchanged : HardwareDataStatus.Down;
                     // Disks whose size is unchanged are left out of the list.
                     if (newData.AmountOfChange != 0)
                     {

@@ -11,6 +11,34 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers;
 public static class PolicyHelper
 {
     /// <summary>
+    /// Fills pm for one agent before the settings are built: the stored settings as base entries,
+    /// the policies assigned to the agent's device and to its group, and, when the agent names its
+    /// signed-in user, that user's policies; each list in assignment order.
+    /// </summary>
+    internal static async Task ManagePolicies(ValvarelDbContext context, Agent agent, PolicyManagement pm, string activeUser = null)
+    {
+        pm.IsFirst = true;
+        pm.SettingEntries = (await context.Settings.ToListAsync()).Select(x => new SettingEntry(x.Key, x.Value)).ToList();
+
+        var device = agent.Device ?? await context.Devices.FirstOrDefaultAsync(x => x.Id == agent.DeviceId);
+        if (device == null)
+            return;
+
+        pm.DevicePolicies = await context.DevicePolicies.Include(x => x.Policy).ThenInclude(x => x.PolicyProperties)
+            .Where(x => x.DeviceId == device.Id).OrderBy(x => x.Ordinal).ToListAsync();
+        if (device.GroupId != null)
+        {
+            pm.GroupPolicies = await context.GroupPolicies.Include(x => x.Policy).ThenInclude(x => x.PolicyProperties)
+                .Where(x => x.GroupId == device.GroupId).OrderBy(x => x.Ordinal).ToListAsync();
+        }
+        if (!string.IsNullOrEmpty(activeUser))
+        {
+            pm.UserPolicies = await context.UserPolicies.Include(x => x.Policy).ThenInclude(x => x.PolicyProperties)
+                .Where(x => x.User.Name == activeUser).OrderBy(x => x.Ordinal).ToListAsync();
+        }
+    }
+
+    /// <summary>
     /// Builds the mobile agent's settings from the first non-empty policy source: device policies,
     /// then group policies, otherwise the base settings alone. It mutates pm (PolicyEntries,
     /// SettingEntries, IsFirst), so a given pm should be passed to only one call.
@@ -25,25 +53,25 @@ public static class PolicyHelper
                 // is skipped.
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Override);
+                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
                     if (b)
                     {
                         continue;
                     }
                 }
-                // With out-of-office off, a policy whose IsOutOfOfficeEnabled is an Override set
+                // With out-of-office off, a policy whose IsOutOfOfficeEnabled is a Forced set
                 // to false is skipped. bool.Parse throws on any value other than "true" or
                 // "false", in any case.
                 if (!pm.IsOutOfOfficeEnabled)
                 {
                     var policyProperty = assignPolicy.Policy.PolicyProperties.FirstOrDefault(x => x.Name == "IsOutOfOfficeEnabled");
-                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Override && !bool.Parse(policyProperty.Value))
+                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Forced && !bool.Parse(policyProperty.Value))
                     {
                         continue;
                     }
                 }
-                // Properties in Default state never take part in the merge.
-                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Default))
+                // Properties in Disabled state never take part in the merge.
+                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Disabled))
                 {
                     // The first applied policy seeds the entries as they are. IsFirst lives on pm,
                     // so it also governs later loops over the same pm.
@@ -53,26 +81,26 @@ public static class PolicyHelper
                     }
                     else
                     {
-                        // An entry already in Merge state is excluded from this scan, so once a
+                        // An entry already in Enabled state is excluded from this scan, so once a
                         // key is merged, later policies never change it.
-                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Merge);
+                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Enabled);
                         foreach (var entry in list)
                         {
                             if (entry.Key == policyProperty.Name)
                             {
-                                // A later Merge property replaces the entry and locks it through
+                                // A later Enabled property replaces the entry and locks it through
                                 // the filter above. The continue only moves to the next entry,
                                 // because keys are not assumed unique.
-                                if (policyProperty.State == PolicyPropertyState.Merge)
+                                if (policyProperty.State == PolicyPropertyState.Enabled)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
                                     continue;
                                 }
-                                // An Override entry is replaced only by a later non-Override,
-                                // non-Default property. A second Override for the same key leaves
+                                // A Forced entry is replaced only by a later non-Forced,
+                                // non-Disabled property. A second Forced for the same key leaves
                                 // the first value in place.
-                                if (entry.State == PolicyPropertyState.Override && policyProperty.State != PolicyPropertyState.Override)
+                                if (entry.State == PolicyPropertyState.Forced && policyProperty.State != PolicyPropertyState.Forced)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
@@ -88,7 +116,7 @@ public static class PolicyHelper
                         }
                     }
                 }
-                // IsFirst is cleared even when a policy had no non-Default properties. A policy
+                // IsFirst is cleared even when a policy had no non-Disabled properties. A policy
                 // skipped by the out-of-office checks never reaches this line.
                 pm.IsFirst = false;
             }
@@ -175,7 +203,7 @@ public static class PolicyHelper
 
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                  var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Override);
+                  var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
                   if (b)
                   {
                       continue;
@@ -184,12 +212,12 @@ public static class PolicyHelper
                 if (!pm.IsOutOfOfficeEnabled)
                 {
                     var policyProperty = assignPolicy.Policy.PolicyProperties.FirstOrDefault(x => x.Name == "IsOutOfOfficeEnabled");
-                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Override && !bool.Parse(policyProperty.Value))
+                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Forced && !bool.Parse(policyProperty.Value))
                     {
                         continue;
                     }
                 }
-                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Default))
+                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Disabled))
                 {
                     if (pm.IsFirst)
                     {
@@ -197,18 +225,18 @@ public static class PolicyHelper
                     }
                     else
                     {
-                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Merge);
+                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Enabled);
                         foreach (var entry in list)
                         {
                             if (entry.Key == policyProperty.Name)
                             {
-                                if (policyProperty.State == PolicyPropertyState.Merge)
+                                if (policyProperty.State == PolicyPropertyState.Enabled)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
                                     continue;
                                 }
-                                if (entry.State == PolicyPropertyState.Override && policyProperty.State != PolicyPropertyState.Override)
+                                if (entry.State == PolicyPropertyState.Forced && policyProperty.State != PolicyPropertyState.Forced)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
@@ -323,7 +351,7 @@ public static class PolicyHelper
             {
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Override);
+                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
                     if (b)
                     {
                         continue;
@@ -333,14 +361,14 @@ public static class PolicyHelper
                 {
                     var policyProperty2 = assignPolicy.Policy.PolicyProperties.FirstOrDefault(x => x.Name == "IsOutOfOfficeEnabled");
                     // Unlike the other branches, this test skips a user policy whose
-                    // IsOutOfOfficeEnabled is true and not in Override state. The lookup assumes
+                    // IsOutOfOfficeEnabled is true and not in Forced state. The lookup assumes
                     // the property exists on every user policy; a missing property throws here.
-                    if (policyProperty2!.State != PolicyPropertyState.Override && bool.Parse(policyProperty2.Value))
+                    if (policyProperty2!.State != PolicyPropertyState.Forced && bool.Parse(policyProperty2.Value))
                     {
                         continue;
                     }
                 }
-                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Default))
+                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Disabled))
                 {
                     if (pm.IsFirst)
                     {
@@ -348,18 +376,18 @@ public static class PolicyHelper
                     }
                     else
                     {
-                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Merge);
+                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Enabled);
                         foreach (var entry in list)
                         {
                             if (entry.Key == policyProperty.Name)
                             {
-                                if (policyProperty.State == PolicyPropertyState.Merge)
+                                if (policyProperty.State == PolicyPropertyState.Enabled)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
                                     continue;
                                 }
-                                if (entry.State == PolicyPropertyState.Override && policyProperty.State != PolicyPropertyState.Override)
+                                if (entry.State == PolicyPropertyState.Forced && policyProperty.State != PolicyPropertyState.Forced)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
@@ -482,7 +510,7 @@ public static class PolicyHelper
                         continue;
                     }
                 }
-                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Default))
+                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Disabled))
                 {
                     if (pm.IsFirst)
                     {
@@ -490,18 +518,18 @@ public static class PolicyHelper
                     }
                     else
                     {
-                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Merge);
+                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Enabled);
                         foreach (var entry in list)
                         {
                             if (entry.Key == policyProperty.Name)
                             {
-                                if (policyProperty.State == PolicyPropertyState.Merge)
+                                if (policyProperty.State == PolicyPropertyState.Enabled)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
                                     continue;
                                 }
-                                if (entry.State == PolicyPropertyState.Override && policyProperty.State != PolicyPropertyState.Override)
+                                if (entry.State == PolicyPropertyState.Forced && policyProperty.State != PolicyPropertyState.Forced)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
@@ -623,7 +651,7 @@ public static class PolicyHelper
             {
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Override);
+                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
                     if (b)
                     {
                         continue;
@@ -632,12 +660,12 @@ public static class PolicyHelper
                 if (!pm.IsOutOfOfficeEnabled)
                 {
                     var policyProperty = assignPolicy.Policy.PolicyProperties.FirstOrDefault(x => x.Name == "IsOutOfOfficeEnabled");
-                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Override && !bool.Parse(policyProperty.Value))
+                    if (policyProperty != null && policyProperty.State == PolicyPropertyState.Forced && !bool.Parse(policyProperty.Value))
                     {
                         continue;
                     }
                 }
-                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Default))
+                foreach (var policyProperty in assignPolicy.Policy.PolicyProperties.Where(x => x.State != PolicyPropertyState.Disabled))
                 {
                     if (pm.IsFirst)
                     {
@@ -645,18 +673,18 @@ public static class PolicyHelper
                     }
                     else
                     {
-                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Merge);
+                        var list = pm.PolicyEntries.Where(x => x.State != PolicyPropertyState.Enabled);
                         foreach (var entry in list)
                         {
                             if (entry.Key == policyProperty.Name)
                             {
-                                if (policyProperty.State == PolicyPropertyState.Merge)
+                                if (policyProperty.State == PolicyPropertyState.Enabled)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;
                                     continue;
                                 }
-                                if (entry.State == PolicyPropertyState.Override && policyProperty.State != PolicyPropertyState.Override)
+                                if (entry.State == PolicyPropertyState.Forced && policyProperty.State != PolicyPropertyState.Forced)
                                 {
                                     entry.Value = policyProperty.Value;
                                     entry.State = policyProperty.State;

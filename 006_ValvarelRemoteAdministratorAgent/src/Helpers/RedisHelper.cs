@@ -1,6 +1,8 @@
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Common.Redis;
 using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
+using Valvarel.RemoteAdministrator.Helpers;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Helpers
 {
@@ -13,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         public static List<AgentSubtaskDto>? GetAgentSubTasksWithAgentId(Guid agentId)
         {
             var redis = new RedisCacheService();
-            var res = redis.Get<List<AgentSubtaskDto>>(agentId.ToString(), RedisDatabaseIndex.AgentsSubtask);
+            var res = redis.Get<List<AgentSubtaskDto>>(agentId.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
             return res;
         }
 
@@ -30,7 +32,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
 
             existList.AddRange(agentSubtasks);
             var redis = new RedisCacheService();
-            redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentsSubtask);
+            redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         /// <summary>
         /// Groups the removals by agent so each agent's list is read and written once. Agents with
@@ -53,11 +55,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                     // as an empty list, so a later read returns null instead of an empty list.
                     if (agentSubTaskList.Any())
                     {
-                        redis.Add(agentSubTaskAgent.Key.ToString(), agentSubTaskList, RedisDatabaseIndex.AgentsSubtask);
+                        redis.Add(agentSubTaskAgent.Key.ToString(), agentSubTaskList, RedisDatabaseIndex.AgentSubTasksWithAgentId);
                     }
                     else
                     {
-                        redis.Remove(agentSubTaskAgent.Key.ToString(), RedisDatabaseIndex.AgentsSubtask);
+                        redis.Remove(agentSubTaskAgent.Key.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
                     }
                 }
             }
@@ -88,7 +90,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             // Replaces each incoming subtask by Id: matching entries were removed above, then all
             // incoming entries are appended, so ones with a new Id are added rather than dropped.
             // On an empty or missing list the whole batch becomes the new list.
-            redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentsSubtask);
+            redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         public static void ChangeAgentSubTaskWithAgentId(Guid agentId, AgentSubtask agentSubtask)
         {
@@ -98,13 +100,13 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         public static void ClearAgentSubTasks()
         {
             var redis = new RedisCacheService();
-            redis.Clear(RedisDatabaseIndex.AgentsSubtask);
+            redis.Clear(RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
 
         public static void ClearAgentSubTasksWithAgentId(Guid agentId)
         {
             var redis = new RedisCacheService();
-            redis.Remove(agentId.ToString(), RedisDatabaseIndex.AgentsSubtask);
+            redis.Remove(agentId.ToString(), RedisDatabaseIndex.AgentSubTasksWithAgentId);
         }
         #endregion
 
@@ -113,20 +115,20 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         public static Agent? GetInfoWithAgentId(Guid agentId)
         {
             var redis = new RedisCacheService();
-            var res = redis.Get<Agent>(agentId.ToString(), RedisDatabaseIndex.AgentInfos);
+            var res = redis.Get<Agent>(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId);
             return res;
         }
 
         public static void ClearInfoWithAgentId(Guid agentId)
         {
             var redis = new RedisCacheService();
-            if (redis.Any(agentId.ToString(), RedisDatabaseIndex.AgentInfos)) redis.Remove(agentId.ToString(), RedisDatabaseIndex.AgentInfos);
+            if (redis.Any(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId)) redis.Remove(agentId.ToString(), RedisDatabaseIndex.AgentInfoWithAgentId);
         }
 
         public static void SetInfoWithAgentId(Guid agentId, Agent agent)
         {
             var redis = new RedisCacheService();
-            redis.Add(agentId.ToString(), agent, RedisDatabaseIndex.AgentInfos);
+            redis.Add(agentId.ToString(), agent, RedisDatabaseIndex.AgentInfoWithAgentId);
         }
 
         /// <summary>
@@ -151,7 +153,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 existList.Device.Name = device.Name;
                 existList.IsHaveLicense = isHaveLicense;
                 var redis = new RedisCacheService();
-                redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentInfos);
+                redis.Add(agentId.ToString(), existList, RedisDatabaseIndex.AgentInfoWithAgentId);
             }
         }
         #endregion
@@ -161,26 +163,26 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         public static UpdateCheckResponseForClientDto? GetAgentUpdateWithUpdateUniqueId(string uniqueId)
         {
             var redis = new RedisCacheService();
-            var res = redis.Get<UpdateCheckResponseForClientDto>(uniqueId, RedisDatabaseIndex.AgentAvailableUpdates);
+            var res = redis.Get<UpdateCheckResponseForClientDto>(uniqueId, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
             return res;
         }
 
         public static void SetUpdateWithUniqueId(string uniqueId, UpdateCheckResponseForClientDto update)
         {
             var redis = new RedisCacheService();
-            redis.Add(uniqueId, update, RedisDatabaseIndex.AgentAvailableUpdates);
+            redis.Add(uniqueId, update, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
         }
 
         public static void ClearUpdateWithUniqueId(string uniqueId)
         {
             var redis = new RedisCacheService();
-            if (redis.Any(uniqueId, RedisDatabaseIndex.AgentAvailableUpdates)) redis.Remove(uniqueId.ToString(), RedisDatabaseIndex.AgentAvailableUpdates);
+            if (redis.Any(uniqueId, RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId)) redis.Remove(uniqueId.ToString(), RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
         }
 
         public static void ClearUpdates()
         {
             var redis = new RedisCacheService();
-            redis.Clear(RedisDatabaseIndex.AgentAvailableUpdates);
+            redis.Clear(RedisDatabaseIndex.AgentUpdateWithUpdateUniqueId);
         }
         #endregion
 
@@ -194,14 +196,14 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         {
             var result = new List<ThreatsForRedisResponse>();
             var redis = new RedisCacheService();
-            var allKeys = redis.GetAllKeys(RedisDatabaseIndex.AntivirusThreats);
+            var allKeys = redis.GetAllKeys(RedisDatabaseIndex.ThreatsWithHash);
 
             // The "version" key lives in the same database as the hashes, so it is also enumerated
             // here and read as a threat record; every key is fetched one by one, which costs one
             // round trip per signature.
             foreach (var key in allKeys)
             {
-                var threat = redis.Get<ThreatsForRedisDto>(key, RedisDatabaseIndex.AntivirusThreats);
+                var threat = redis.Get<ThreatsForRedisDto>(key, RedisDatabaseIndex.ThreatsWithHash);
                 if (threat.Version > version)
                 {
                     var threatDto = new ThreatsForRedisResponse()
@@ -225,7 +227,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         public static int GetThreatsLastVersion()
         {
             var redis = new RedisCacheService();
-            var res = redis.Get<int>("version", RedisDatabaseIndex.AntivirusThreats);
+            var res = redis.Get<int>("version", RedisDatabaseIndex.ThreatsWithHash);
             return res;
         }
 
@@ -235,11 +237,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             // A stored version of 0 is read as "not yet set", so the first signature written seeds
             // the counter from _version; later calls leave an existing version untouched.
             if (GetThreatsLastVersion() == 0)
-                redis.Add("version", _version.ToString(), RedisDatabaseIndex.AntivirusThreats);
+                redis.Add("version", _version.ToString(), RedisDatabaseIndex.ThreatsWithHash);
             // Writes only when the hash is new, so a signature already cached keeps its original
             // name and version.
-            if (!redis.Any(hash, RedisDatabaseIndex.AntivirusThreats))
-                redis.Add(hash, threat, RedisDatabaseIndex.AntivirusThreats);
+            if (!redis.Any(hash, RedisDatabaseIndex.ThreatsWithHash))
+                redis.Add(hash, threat, RedisDatabaseIndex.ThreatsWithHash);
         }
 
         public static void ChangeThreatVersion(int version)
@@ -249,7 +251,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             // stores 8.
             int newVersion = version + 1;
             var redis = new RedisCacheService();
-            redis.Add("version", newVersion, RedisDatabaseIndex.AntivirusThreats);
+            redis.Add("version", newVersion, RedisDatabaseIndex.ThreatsWithHash);
         }
         #endregion
     }

@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Diagnostics;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Helpers
 {
@@ -93,7 +94,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                     // tree to walk.
                     var groups = await dbContext.Groups.OrderBy(x => x.Ordinal).ToArrayAsync();
 
-                    var navigationPath = groups.GetNavigationPath(group);
+                    var navigationPath = DevicesHelper.GetNavigationPath(groups, group);
 
                     if (navigationPath != null && navigationPath.Any())
                     {

@@ -1,5 +1,6 @@
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
 {

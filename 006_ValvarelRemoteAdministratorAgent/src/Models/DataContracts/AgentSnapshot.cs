@@ -1,6 +1,7 @@
 namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
 {
     using Valvarel.RemoteAdministrator.Models;
+    using Valvarel.RemoteAdministrator.Models.DataContracts;
 
     /// <summary>
     /// Agent status report that carries the device, antivirus and location details alongside the

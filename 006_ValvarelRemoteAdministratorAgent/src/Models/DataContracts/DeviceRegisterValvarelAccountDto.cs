@@ -2,6 +2,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
 {
     using System.Collections.Generic;
     using Valvarel.RemoteAdministrator.Models;
+    using Valvarel.RemoteAdministrator.Models.DataContracts;
 
     /// <summary>
     /// Account registration request from a device.

@@ -3,6 +3,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
     using System;
     using System.Collections.Generic;
     using Valvarel.RemoteAdministrator.Models;
+    using Valvarel.RemoteAdministrator.Models.DataContracts;
 
     /// <summary>
     /// A batch of scan results from one scan.

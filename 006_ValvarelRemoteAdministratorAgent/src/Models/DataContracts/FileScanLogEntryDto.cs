@@ -3,6 +3,8 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
     using System;
     using Valvarel.RemoteAdministrator.AgentService.Data;
     using Valvarel.RemoteAdministrator.Models;
+    using Valvarel.RemoteAdministrator.Models.DataContracts;
+    using Valvarel.RemoteAdministrator.Data;
 
     public class FileScanLogEntryDto : IDataContract
     {
@@ -32,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
         /// </summary>
         public bool Validate()
         {
-            return !string.IsNullOrEmpty(this.Threat) && !string.IsNullOrEmpty(this.Location) && this.Fingerprint.ValidateMD5();
+            return !string.IsNullOrEmpty(this.Threat) && !string.IsNullOrEmpty(this.Location) && HashString.ValidateMD5(this.Fingerprint);
         }
     }
 }

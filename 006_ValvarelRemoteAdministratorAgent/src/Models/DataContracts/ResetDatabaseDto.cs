@@ -2,6 +2,7 @@ using AutoMapper;
 using Valvarel.RemoteAdministrator.Models;
 using System;
 using System.ComponentModel.DataAnnotations;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
 {

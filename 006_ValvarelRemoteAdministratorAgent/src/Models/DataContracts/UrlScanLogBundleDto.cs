@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 

@@ -1,5 +1,6 @@
 using Valvarel.RemoteAdministrator.Models;
 using System;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 

@@ -1,5 +1,5 @@
 using System;
-using Valvarel.RemoteAdministrator.AgentService.Authentication;
+using Valvarel.RemoteAdministrator.Authentication;
 using Microsoft.Extensions.Options;
 
 namespace Microsoft.AspNetCore.Builder

@@ -1,10 +1,10 @@
 using Microsoft.AspNetCore.Mvc;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.AgentService.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
-    [Route("api/Agents/V2")]
-    [ApiController]
-    [ApiExplorerSettings(IgnoreApi = true)]
     public partial class AgentsV2Controller : Controller
     {
     }

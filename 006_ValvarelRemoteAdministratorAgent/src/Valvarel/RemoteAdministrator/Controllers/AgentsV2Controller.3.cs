@@ -8,12 +8,12 @@ using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
 using System.Diagnostics.CodeAnalysis;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.AgentService.Data;
+using Valvarel.RemoteAdministrator.Diagnostics;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
-[ApiController]
-[ApiExplorerSettings(IgnoreApi = true)]
-[Route("api/Agents/V2")]
 public partial class AgentsV2Controller : Controller
 {
     [HttpPost("Synchronize/{agentId}")]
@@ -63,7 +63,7 @@ public partial class AgentsV2Controller : Controller
         if (snapshot?.Architecture == DeviceArchitecture.Win3264)
             agent.Device.Architecture = DeviceArchitecture.Win3264OnWin64;
         else
-            agent.Device.Architecture = snapshot?.Architecture ?? DeviceArchitecture.Win32;
+            agent.Device.Architecture = snapshot?.Architecture ?? DeviceArchitecture.X86;
 
         var networkAdapterSynchronizer = new NetworkAdapterSynchronizer(agent.Device);
         networkAdapterSynchronizer.Sync(snapshot?.NetworkAdapters ?? new List<Models.DataContracts.NetworkAdapterDto>(), agent.Device.NetworkAdapters);

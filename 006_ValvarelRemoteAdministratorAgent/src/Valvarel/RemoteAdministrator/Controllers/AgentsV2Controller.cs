@@ -1,11 +1,9 @@
-using Valvarel.RemoteAdministrator.AgentService.Contracts;
 using Valvarel.RemoteAdministrator.AgentService.Extensions;
 using Valvarel.RemoteAdministrator.AgentService.Helpers;
 using Valvarel.RemoteAdministrator.AgentService.Models;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Helpers;
 using Valvarel.RemoteAdministrator.Models;
-using Valvarel.RemoteAdministrator.Platform.Utilities;
 using AutoMapper;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -17,6 +15,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.AgentService.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.Controllers
 {
@@ -49,7 +50,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPatch("{agentId}/device/state")]
         public async Task<IActionResult> SyncDevice(Guid agentId, [FromBody] AgentDeviceSnapshotV2 snapshot)
         {
-            return await PrivateSyncDevice(agentId, snapshot);
+            return await Synchronize(agentId, snapshot);
         }
 
         // POST: api/Agents/V2/5CA94D50-FB85-47DE-AFF9-D9BBDD508998/applications/state
@@ -166,7 +167,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var remoteIP = this.GetRemoteIpAddressInt();
 
             var state = snapshot.State;
-            if (snapshot.Antivirus != null && snapshot.Antivirus.NeedUpdate && state == AgentState.Active)
+            if (snapshot.Antivirus != null && snapshot.Antivirus.NeedUpdate && state == AgentState.Running)
             {
                 state = AgentState.UpdateNeeded;
             }
@@ -194,5 +195,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.DevicePolicies.RemoveRange(devicePolicies);
             await _context.SaveChangesAsync();
         }
+
+        // Fills the policy lists the settings are built from (PolicyHelper.ManagePolicies).
+        private Task ManagePolicies(Agent agent, PolicyManagement pm) => PolicyHelper.ManagePolicies(_context, agent, pm);
     }
 }

@@ -8,6 +8,9 @@ using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Diagnostics;
+using Valvarel.RemoteAdministrator.Extensions;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
@@ -97,7 +100,7 @@ public class UpdatesController(ValvarelDbContext context, AutoMapper.IMapper map
 
         var allowedUpdate = await _context.Updates
             .FirstOrDefaultAsync(x =>
-                (int)x.UpdateType == (int)UpdateType.ValvarelAgent &&
+                (int)x.UpdateType == (int)UpdateType.System &&
                 x.Version == version &&
                 x.OperatingSystem.HasFlag(operatingSystemFlag) &&
                 (int)x.Channel == (int)ValvarelWebHost.UpdateChannelType() &&

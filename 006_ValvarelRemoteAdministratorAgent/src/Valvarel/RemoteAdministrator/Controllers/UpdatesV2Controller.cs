@@ -1,6 +1,5 @@
 using Valvarel.RemoteAdministrator.AgentService.Models;
 using Valvarel.RemoteAdministrator.AgentService.Models.DataContracts;
-using Valvarel.RemoteAdministrator.AgentService.Status;
 using Valvarel.RemoteAdministrator.AgentService.Updater;
 using Valvarel.RemoteAdministrator.AgentService.Workflow;
 using Valvarel.RemoteAdministrator.Common;
@@ -10,6 +9,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using AutoMapper;
+using Valvarel.RemoteAdministrator.Data;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
