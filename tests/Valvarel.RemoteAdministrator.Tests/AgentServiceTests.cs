@@ -29,6 +29,7 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
     public class Service : TestDatabase
     {
         public readonly string SecretKey;
+        public string WebRoot => Path.Combine(folder, "wwwroot");
         public readonly HttpClient Client;
         private readonly Process process;
         private readonly string folder;
@@ -184,6 +185,121 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
         using var check = service.Context();
         Assert.Equal(AgentTaskState.Completed, (await check.AgentSubtasks.SingleAsync(x => x.Id == taskId)).State);
         Assert.Empty((JArray)(await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/tasks")))["subtasks"]);
+    }
+
+    [Fact]
+    public async Task VersionTwoDeviceAndApplicationStatesAreStoredOnTheDevice()
+    {
+        var agentId = await Register("PC-V2");
+        await Read(await Send(HttpMethod.Patch, $"/api/Agents/V2/{agentId}/device/state", new
+        {
+            platform = new { type = (int)DevicePlatform.Windows, version = "10.0.19045" },
+            memory = new { memoryLoad = 20 },
+            networkAdapters = new[] { new { name = "eth0", mac = "00:11:22:33:44:55", iPv4Address = "10.0.0.5", iPv4SubnetMask = "255.255.255.0" } },
+            storageDisks = new[] { new { name = "C:", totalSize = 100 } }
+        }));
+        var settings = await Read(await Send(HttpMethod.Post, $"/api/Agents/V2/{agentId}/applications/state", new
+        {
+            installedApplications = new[] { new { productId = "{APP-1}", name = "Editor", publisher = "Fabrikam", version = "1.0" } }
+        }));
+        Assert.NotNull(settings["policyVersion"]);
+
+        using var db = service.Context();
+        var device = await db.Devices.Include(x => x.NetworkAdapters).Include(x => x.StorageDisks).Include(x => x.InstalledApplications)
+            .SingleAsync(x => x.Agents.Any(a => a.Id == agentId));
+        Assert.Equal("10.0.0.5", device.NetworkAdapters.Single().IPv4Address);
+        Assert.Equal("C:", device.StorageDisks.Single().Name);
+        Assert.Equal("Editor", device.InstalledApplications.Single().Name);
+    }
+
+    [Fact]
+    public async Task ScanAndActivityLogsAreStoredAndNewThreatsServedFromTheThreatCache()
+    {
+        var agentId = await Register("PC-LOGS");
+        var hash = Convert.ToHexString(MD5.HashData(Guid.NewGuid().ToByteArray())).ToLowerInvariant();
+        var version = (long)(await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/0/getThreatsFromRedis/0/1000000"))).Max(x => (long?)x["version"]).GetValueOrDefault();
+        await Read(await Send(HttpMethod.Post, $"/api/Agents/{agentId}/logs/scan", new
+        {
+            id = Guid.NewGuid(), startTime = DateTime.UtcNow.AddMinutes(-1), endTime = DateTime.UtcNow, scanType = 1, totalItems = 10, isEntriesSaveToRedis = true,
+            entries = new[] { new { threat = "Test-Threat-" + hash, location = @"C:\\test.exe", detectedAt = DateTime.UtcNow, fingerprint = hash, size = 68, id = Guid.NewGuid(), action = (int)ScanAction.Quarantine, signatureType = (int)SignatureType.FileHash } }
+        }));
+        await Read(await Send(HttpMethod.Post, $"/api/Agents/{agentId}/logs/internetActivity", "[{\"appName\":\"browser\",\"upload\":2048,\"download\":4096,\"creationTime\":\"2026-01-01T00:00:00Z\"}]"));
+
+        using (var db = service.Context())
+        {
+            Assert.Equal("Test-Threat-" + hash, (await db.FileScanLogEntries.Include(x => x.Threat).SingleAsync(x => x.AgentId == agentId)).Threat.Name);
+            var deviceId = (await db.Agents.SingleAsync(x => x.Id == agentId)).DeviceId;
+            Assert.Equal(4, (await db.InternetActivityLogs.SingleAsync(x => x.DeviceId == deviceId)).Download);
+        }
+        var threats = await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/{version - 1}/getThreatsFromRedis/0/1000000"));
+        Assert.Contains(threats, x => (string)x["hash"] == hash && (string)x["name"] == "Test-Threat-" + hash);
+    }
+
+    [Fact]
+    public async Task AgentAsksForExternalMediaPermissionAndReadsTheConsolesAnswer()
+    {
+        var agentId = await Register("PC-USB");
+        var permissionId = Guid.NewGuid();
+        await Read(await Send(HttpMethod.Post, $"/api/Agents/{agentId}/permission/externalmedia", new
+        {
+            uniqueId = permissionId, activeUser = "alice", driveName = "USB DISK", vendor = "Contoso", model = "Stick", driveSerialNumber = "123", agentMessage = "need it", networkAdapters = new object[0]
+        }));
+
+        // The console answers by setting the request's status and message (its media-permission page).
+        using (var db = service.Context())
+        {
+            var request = await db.ExternalMediaPermissions.SingleAsync(x => x.PermissionId == permissionId);
+            Assert.Equal("alice", request.ActiveUser);
+            request.Status = MediaStatusType.ReadWrite;
+            request.AdminMessage = "granted";
+            await db.SaveChangesAsync();
+        }
+        var answer = await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/{permissionId}/getMediaPermission"));
+        Assert.Equal((int)MediaStatusType.ReadWrite, (int)answer["status"]);
+        Assert.Equal("granted", (string)answer["adminMessage"]);
+    }
+
+    [Theory]
+    [InlineData("0", ServerTaskStatus.Finished)]
+    [InlineData("1603", ServerTaskStatus.Failed)]
+    public async Task RemoteInstallerReportsItsResultOnTheServerTask(string error, ServerTaskStatus expected)
+    {
+        var serverTask = new ServerTask { Id = Guid.NewGuid(), Status = ServerTaskStatus.Started };
+        using (var db = service.Context())
+        {
+            db.ServerTasks.Add(serverTask);
+            await db.SaveChangesAsync();
+        }
+        await Read(await Send(HttpMethod.Post, $"/api/Tasks/{serverTask.Id}/{error}/setServerTaskErrorCode", sign: false));
+
+        using var check = service.Context();
+        Assert.Equal(expected, (await check.ServerTasks.SingleAsync(x => x.Id == serverTask.Id)).Status);
+    }
+
+    [Fact]
+    public async Task ConfigAndInstallerScriptAreServedAndAnUpdateCheckListsNewerDatabaseUpdates()
+    {
+        var config = await (await Send(HttpMethod.Get, "/api/Deploys/createConfigPublic?groupId=&hostAndPort=127.0.0.1:7500", sign: false)).Content.ReadAsStringAsync();
+        Assert.Contains("RemoteSecretKey=" + service.SecretKey, config);
+
+        Directory.CreateDirectory(Path.Combine(service.WebRoot, "OfflineInstaller"));
+        File.WriteAllText(Path.Combine(service.WebRoot, "OfflineInstaller", "LansaRa_Installer.sh"), "AGENT_TYPE=${AgentType}\r\nGROUP=${GroupId}\r\n");
+        var groupId = Guid.NewGuid();
+        var script = await Send(HttpMethod.Get, $"/api/Deploys/English/Linux/Agent/downloadInstallerScript?groupId={groupId}", sign: false);
+        Assert.Equal($"AGENT_TYPE={(int)AgentType.Agent}\nGROUP={groupId}\n", Encoding.UTF8.GetString(await script.Content.ReadAsByteArrayAsync()).TrimStart('\uFEFF'));
+
+        var agentId = await Register("PC-UPD");
+        using (var db = service.Context())
+        {
+            db.Updates.Add(new Update { UpdateType = UpdateType.Database, Version = 42, Channel = UpdateChannel.Release, AgentType = AppTypeFlag.Full, OperatingSystem = ValvarelOperatingSystemFlag.Full, Architecture = ArchitectureFlag.Full });
+            await db.SaveChangesAsync();
+        }
+        var check = await Read(await Send(HttpMethod.Post, $"/api/Updates/V2/{agentId}/check", new
+        {
+            operatingSystem = (int)ValvarelOperatingSystem.Windows10, updateChannel = (int)UpdateChannel.Release, architecture = (int)DeviceArchitecture.Amd64, appType = (int)AgentType.Agent, gmsVersion = 41
+        }));
+        Assert.Equal(42, (long)check["databaseVersion"]);
+        Assert.Equal(42, (long)check["databaseVersions"].Single()["version"]);
     }
 
     [Theory]

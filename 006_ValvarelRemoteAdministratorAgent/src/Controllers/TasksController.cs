@@ -66,7 +66,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     return Ok(true);
                 }
                 serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
-                serverTask.ServerTaskEntries.Add(serverTaskEntry);
+                _context.ServerTaskEntries.Add(serverTaskEntry);
             }
 
             var value = serverTaskEntry.Value;
@@ -111,7 +111,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             if (serverTaskEntry is null)
             {
                 serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
-                serverTask.ServerTaskEntries.Add(serverTaskEntry);
+                _context.ServerTaskEntries.Add(serverTaskEntry);
             }
             var value = "Error = Product can't be installed";
             serverTaskEntry.Value = value;

@@ -198,10 +198,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             var redis = new RedisCacheService();
             var allKeys = redis.GetAllKeys(RedisDatabaseIndex.ThreatsWithHash);
 
-            // The "version" key lives in the same database as the hashes, so it is also enumerated
-            // here and read as a threat record; every key is fetched one by one, which costs one
-            // round trip per signature.
-            foreach (var key in allKeys)
+            // The "version" key lives in the same database as the hashes and holds no threat
+            // record, so it is passed over; every key is fetched one by one, which costs one round
+            // trip per signature.
+            foreach (var key in allKeys.Where(x => x != "version"))
             {
                 var threat = redis.Get<ThreatsForRedisDto>(key, RedisDatabaseIndex.ThreatsWithHash);
                 if (threat.Version > version)
