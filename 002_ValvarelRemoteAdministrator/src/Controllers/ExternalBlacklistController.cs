@@ -39,7 +39,7 @@ public class ExternalBlacklistController(
     public async Task<IActionResult> GetUsbBlacklistEntries()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ExternalMediaControl);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
 
         var query = _context.UsbBlacklistEntries.ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider);
 
@@ -55,9 +55,9 @@ public class ExternalBlacklistController(
 
         if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
         {
-            if (user.Role != UserRole.Valvarel)
+            if (user.Role != UserRole.Administrator)
             {
-                if (user.Role == UserRole.Reseller)
+                if (user.Role == UserRole.Partner)
                 {
                     var permittedUsers = _context.PermittedUsers
                         .Where(x => x.UserId == user.Id)
@@ -98,7 +98,7 @@ public class ExternalBlacklistController(
     public async Task<IActionResult> GetMediaBlacklistEntry(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ExternalMediaControl);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
 
         var usbEntry = await _context.UsbBlacklistEntries
             .ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider)
@@ -114,9 +114,9 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistEdit,
+            AuditLogActionType = AuditLogActionType.Modify,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -126,7 +126,7 @@ public class ExternalBlacklistController(
             return result;
         }
 
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaControl, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var usbEntryInDb = await _context.UsbBlacklistEntries.FindAsync(usbEntry.Id);
         if (usbEntryInDb == null)
@@ -240,7 +240,7 @@ public class ExternalBlacklistController(
             throw;
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
         {
             auditLog.Details = usbEntry.SerialNumber;
@@ -263,15 +263,15 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistAdd,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
 
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaControl, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var usbBlackList = _context.UsbBlacklistEntries.AsQueryable();
         var usbWhiteList = _context.UsbEntries.AsQueryable();
@@ -351,7 +351,7 @@ public class ExternalBlacklistController(
         _context.UsbBlacklistEntries.Add(usbEntry);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
         {
             auditLog.Details = usbEntry.SerialNumber;
@@ -374,14 +374,14 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistImport,
+            AuditLogActionType = AuditLogActionType.Import,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaControl, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         if (string.IsNullOrEmpty(importValue.FileText))
         {
@@ -484,7 +484,7 @@ public class ExternalBlacklistController(
                 }
 
                 if (!isExistedInDb && value.ControlType
-                    != ExternalMediaControlType.Unknown)
+                    != ExternalMediaControlType.Undefined)
                     if (value.ControlType == ExternalMediaControlType.SerialNumber && !value.SerialNumber.IsNullOrEmpty() ||
                         value.ControlType == ExternalMediaControlType.VendorAndModel && !value.Vendor.IsNullOrEmpty() && !value.Model.IsNullOrEmpty())
                     {
@@ -521,7 +521,7 @@ public class ExternalBlacklistController(
         }
 
         auditLog.Details = importValue.FileName;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok();
     }
@@ -531,13 +531,13 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistExport,
+            AuditLogActionType = AuditLogActionType.Export,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaControl, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var objGuid = Guid.Empty;
         var values = selectedValues.Select(x => objGuid = Guid.Parse(x)).ToList();
@@ -577,7 +577,7 @@ public class ExternalBlacklistController(
                 new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
 
         var fileName =
-            ItemListHelper.ExportItemList(ItemListType.ExternalMediaBlackList, serializedValues, "BlackList");
+            ItemListHelper.ExportItemList(ItemListType.ExternalMediaBlacklist, serializedValues, "BlackList");
 
         return Ok(new
         {
@@ -590,9 +590,9 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistExport,
+            AuditLogActionType = AuditLogActionType.Export,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -605,7 +605,7 @@ public class ExternalBlacklistController(
         }
 
         auditLog.Details = fileName;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return result;
     }
@@ -615,13 +615,13 @@ public class ExternalBlacklistController(
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExternalMediaBlacklistDelete,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ExternalMediaControl
+            AuditLogDomain = AuditLogDomain.ExternalMediaBlacklist
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaControl, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var usbEntry = await _context.UsbBlacklistEntries.FindAsync(id);
         if (usbEntry == null)
@@ -634,7 +634,7 @@ public class ExternalBlacklistController(
         _context.UsbBlacklistEntries.Remove(usbEntry);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
         if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
         {

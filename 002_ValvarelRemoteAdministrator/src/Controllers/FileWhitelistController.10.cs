@@ -21,20 +21,20 @@ public partial class FileWhitelistController : Controller
 	{
 		AuditLog auditLog = new()
 		{
-			AuditLogActionType = AuditLogActionType.UpdateAllowlist,
+			AuditLogActionType = AuditLogActionType.Update,
 			HostAddress = this.GetRemoteIpAddressInt(),
-			AuditLogDomain = AuditLogDomain.ApiWhitelist,
+			AuditLogDomain = AuditLogDomain.WhiteList,
 		};
 
 		var user = await this.FindAuthenticatedUserAsync(this._context);
 		if (!ModelState.IsValid)
 			return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-		UserHelper.CheckUserPermission(_context, user, PageId.ManageAllowlist, 0, auditLog);
+		UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, 0, auditLog);
 		var record = await _context.FileWhitelist.FirstOrDefaultAsync(x => x.Id == fileWhitelistEntryId);
 		if (record == null)
 		{
 			// A missing entry is still audited, with Low severity, before returning 404.
-			auditLog.AuditLogSeverity = AuditLogSeverity.Low;
+			auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
 			await _context.CreateAuditLogAsync(auditLog, user);
 			return NotFound();
 		}
@@ -42,7 +42,7 @@ public partial class FileWhitelistController : Controller
 		var response = await UserHelper.CheckUserAdmin(_context, user.Id);
 		if (!string.IsNullOrEmpty(response.Message))
 		{
-			auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+			auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
 			await _context.CreateAuditLogAsync(auditLog, user);
 			return BadRequest(response.Message);
 		}
@@ -89,7 +89,7 @@ public partial class FileWhitelistController : Controller
 		// The field edits, removals and new links are saved together here. The success audit
 		// record is written only after this save returns.
 		await _context.SaveChangesAsync();
-		auditLog.AuditLogSeverity = AuditLogSeverity.Normal;
+		auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 		auditLog.Details = record.Fingerprint;
 		await _context.CreateAuditLogAsync(auditLog, user);
 

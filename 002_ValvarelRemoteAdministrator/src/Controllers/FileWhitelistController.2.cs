@@ -30,7 +30,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.NoPermission,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -38,12 +38,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, default, attemptLog);
             var fileScanLogEntry = await _context.FileScanLogEntries.FirstOrDefaultAsync(x => x.Id == value.Id);
 
             if (fileScanLogEntry == null)
             {
-                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(attemptLog, user, null);
 
                 return NotFound();
@@ -58,7 +58,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var otherFiles = _context.FileScanLogEntries.Where(x =>
                             x.Fingerprint == fileScanLogEntry.Fingerprint
                             && x.Size == fileScanLogEntry.Size
-                            && x.Action == ScanAction.QuarantineFile)
+                            && x.Action == ScanAction.Quarantine)
                         .ToList();
 
                     foreach (var item in otherFiles)
@@ -90,7 +90,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             .Where(x =>
                                 x.Fingerprint == fileScanLogEntry.Fingerprint
                                 && x.Size == fileScanLogEntry.Size
-                                && x.Action == ScanAction.QuarantineFile
+                                && x.Action == ScanAction.Quarantine
                                 && x.Agent != null && x.Agent.Device != null && allGroups.Contains(x.Agent.Device.GroupId))
                             .ToList();
 
@@ -200,7 +200,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             await _context.SaveChangesAsync();
-            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(attemptLog, user, null);
 
             return Ok();
@@ -219,7 +219,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.NoPermission,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -227,11 +227,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, default, attemptLog);
 
             if (!value.SelectedDevices.Any())
             {
-                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(attemptLog, user, null);
 
                 return NotFound();
@@ -241,7 +241,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (fileScanLogEntry == null)
             {
-                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(attemptLog, user, null);
 
                 return NotFound();
@@ -249,7 +249,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (value.IsOutOfQuarantine)
             {
-                if (fileScanLogEntry.Action == ScanAction.QuarantineFile)
+                if (fileScanLogEntry.Action == ScanAction.Quarantine)
                 {
                     await GetInsertTaskInternalDataAsync(fileScanLogEntry, _context, Request);
                 }
@@ -290,7 +290,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             await _context.SaveChangesAsync();
-            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(attemptLog, user, null);
 
             return Ok();
@@ -303,10 +303,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.NoPermission,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, default, attemptLog);
 
             const string eventType = AuditLogEvents.ExportFileWhitelist;
             ExportTypes exportType;
@@ -354,23 +354,23 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var attemptLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.DownloadList,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
             var result = ItemListHelper.DownloadExportedItem(fileName, HttpContext);
 
             if (result == null)
             {
-                attemptLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                attemptLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(attemptLog, user, null);
 
                 return BadRequest();
             }
 
             attemptLog.Details = fileName;
-            attemptLog.AuditLogSeverity = AuditLogSeverity.Success;
+            attemptLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(attemptLog, user, null);
 
             return result;
@@ -386,11 +386,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return;
             }
 
-            var obj = new { QuarantineId = item.UniqueId, Action = ScanAction.RemoveFile };
+            var obj = new { QuarantineId = item.UniqueId, Action = ScanAction.Delete };
             var taskSubmittionDto = new TaskSubmissionDto
             {
                 Parameters = JsonConvert.SerializeObject(obj),
-                Type = AgentTaskType.FileProcessor,
+                Type = AgentTaskType.Quarantine,
                 QuarantineId = item.Id,
                 IsAllSelected = true,
                 AgentId = item.AgentId
@@ -408,95 +408,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await TaskHelper.InsertTaskInternal(dbContext, request, taskSubmittionDto, selectedAgentIds);
                 }
 
-                item.Action = ScanAction.RemoveFile;
+                item.Action = ScanAction.Delete;
                 await dbContext.SaveChangesAsync();
             }
-        }
-
-
-        [HttpPost("import")]
-        public async Task<IActionResult> Import([FromBody] ImportTextDto importValue)
-        {
-            var attemptLog = new AuditLog
-            {
-                AuditLogActionType = AuditLogActionType.ImportList,
-                HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist,
-                AuditLogSeverity = AuditLogSeverity.Success
-            };
-
-            var user = await this.FindAuthenticatedUserAsync(_context);
-
-            if (!ModelState.IsValid)
-            {
-                return await _inputControlHelper.HandleAsync(ModelState, attemptLog, user);
-            }
-
-            UserHelper.CheckUserPermission(_context, user, PageId.FileListAdministration, default, attemptLog);
-
-            var values = importValue.ValuesToImport.Select(a => (a.Value1, a.Value2)).ToList();
-            var uniqueValues = values.Where(x => x.Value1 != null).Select(x => x.Value1.Trim()).Distinct()
-                .OrderBy(x => x).ToList();
-            var existingItems = _context.FileWhitelist.Where(x => uniqueValues.Contains(x.Fingerprint))
-                .OrderBy(x => x.Fingerprint).ToList();
-            var intersect = uniqueValues.Select(a => a.ToLower().Trim()).ToList()
-                .Intersect(existingItems.Select(a => a.Fingerprint.ToLower().Trim())).ToList();
-            var itemsToAdd = values.Where(x => x.Value1 != null).Select(a => a.Value1).Except(intersect)
-                .ToList();
-            var itemsDeleted = existingItems.Where(x => !uniqueValues.Contains(x.Fingerprint)).ToList();
-            var itemsIgnored = values.Where(x => x.Value1 != null).Select(a => a.Value1)
-                .Intersect(intersect).ToList();
-            var itemsForImportedList = importValue.ValuesToImport.Where(x => x.Value1 != null).ToList();
-
-            foreach (var value in itemsToAdd)
-            {
-                var size = long.Parse(itemsForImportedList.FirstOrDefault(x => x.Value1?.Trim() == value?.Trim())
-                    ?.Value2 ?? "0");
-
-                _context.FileWhitelist.Add(new FileWhitelistEntry
-                {
-                    Id = Guid.NewGuid(),
-                    Fingerprint = value,
-                    UserId = user.Id,
-                    Size = size,
-                });
-            }
-
-            attemptLog.Details = $"Add: {itemsToAdd.Count}";
-            await _context.SaveChangesAsync();
-            var newItems = await _context.FileWhitelist.Where(x => itemsToAdd.Contains(x.Fingerprint))
-                .ToListAsync().ConfigureAwait(false);
-
-            if (importValue.DeleteExistingTags)
-            {
-                _context.FileWhitelist.RemoveRange(itemsDeleted);
-                attemptLog.Details += $"; Deleted: {itemsDeleted.Count}";
-            }
-
-            attemptLog.Details += $"; Already exist: {itemsIgnored.Count}";
-
-            var exportType = importValue.ExportDuplicatedType;
-            var eventType = AuditLogEvents.DuplicatedFileWhitelistExportOnImport;
-
-            if (exportType != ExportTypes.None && itemsIgnored.Count != 0)
-            {
-                itemsIgnored = itemsIgnored.Distinct().ToList();
-                var items = itemsIgnored.Select(x => new Tuple<string, long>(x,
-                        itemsForImportedList.FirstOrDefault(c => c.Value1 == x)?.Value2.ToLongOrNull() ?? 0))
-                    .ToList();
-                var duplicatedFileName = ItemListHelper.ExportItemList(items, a => a.Item1, a => a.Item2, exportType,
-                    eventType);
-
-                newItems.ForEach(a => a.FromFileExportId = duplicatedFileName);
-                attemptLog.Details += "; Duplicated File exported on: " + duplicatedFileName;
-            }
-
-            attemptLog.AuditLogDomain = AuditLogDomain.FileWhitelist;
-            await _context.CreateAuditLogAsync(attemptLog, user, null);
-
-            await _context.SaveChangesAsync();
-
-            return Ok();
         }
     }
 }

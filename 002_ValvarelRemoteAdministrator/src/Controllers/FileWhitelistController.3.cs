@@ -38,14 +38,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.View,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.FileWhitelist
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
 
             // Check user permissions
-            UserHelper.CheckUserPermission(_context, user, PageId.Files_Whitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 
             // Get only valid list ids
-            var itemListType = ItemListType.Blob;
+            var itemListType = ItemListType.FileWhitelist;
 
             Guid objGuid = Guid.Empty;
             // Every value must be a GUID string, since Guid.Parse throws FormatException on
@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // With no selectedValues in the query, the list is empty and the request is refused
             // here.
-            if (itemListType == ItemListType.None || !values.Any())
+            if (itemListType == ItemListType.Undefined || !values.Any())
             {
                 // Log audit if nothing is valid.
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
@@ -96,7 +96,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             });
 
-            string downloadText = ItemListHelper.ExportItemList(ItemListType.Blob, serializedObjectText, null);
+            string downloadText = ItemListHelper.ExportItemList(ItemListType.FileWhitelist, serializedObjectText, null);
 
             // The export goes back wrapped in a JSON object under Text, not as a file stream.
             return Ok(new { Text = downloadText });

@@ -13,12 +13,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
         /// Verwaltet Dateien.
         /// </summary>
         [Route("")]
-        [AcceptVerbs("GET", "POST")]
+        [HttpGet]
         [ResponseCache(NoStore = true, Location = ResponseCacheLocation.None)]
         public async Task<IActionResult> HandleFiles()
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.RemoteControl, PageId.UploadExe);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.FileWhitelist);
 
             // Check if user is admin
             UserHelperResponse checkIfAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -36,7 +36,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // These dynamic group Ids are loaded once and used by the visibility filters
                 // below.
                 var dynamicGroupIds = _context.Groups
-                    .Where(x => x.Type == GroupType.DynamicStandard || x.Type == GroupType.DynamicRemote || x.Type == GroupType.DynamicDistribution || x.Type == GroupType.DynamicRemotePlus || x.Type == GroupType.DynamicChat)
+                    .Where(x => x.Type != GroupType.Normal)
                     .Select(x => x.Id).ToList();
 
                 IQueryable<FileWhitelistEntry> whitelistEntries = _context.FileWhitelist
@@ -105,7 +105,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         AssignedDevices = x.ListedDevices.Count,
                         IsEditable = true,
                         x.IsDisabled,
-                        VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true)
+                        VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner) ? false : true)
                     });
                 List<Guid?> partnerPermittedUserIds = [];
                 List<Guid> partnerPermittedGroupIds = [];
@@ -175,10 +175,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     AssignedDevices = x.ListedDevices.Count,
                                     IsEditable = true,
                                     x.IsDisabled,
-                                    VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true)
+                                    VisibilityOfCreatedByUser = x.User == null ? false : ((x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner) ? false : true)
                                 });
                         }
-                        else if (user.Role == UserRole.RemoteAdmin)
+                        else if (user.Role == UserRole.Partner)
                         {
                             // These are the users this caller holds rights for. Only entries
                             // created by one of them are shown.
@@ -196,7 +196,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner) ? false : true
                             });
                         }
                         else
@@ -215,7 +215,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner) ? false : true
                             });
                         }
                     }
@@ -255,7 +255,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 x.IsDisabled,
-                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.RemoteAdmin) ? false : true
+                                VisibilityOfCreatedByUser = (x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner) ? false : true
                             });
 
                         // Blende alle Einträge aus, dessen User der Remote Admin ist

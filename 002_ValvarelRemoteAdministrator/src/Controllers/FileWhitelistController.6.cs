@@ -32,14 +32,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			{
 				AuditLogActionType = AuditLogActionType.Import,
 				HostAddress = this.GetRemoteIpAddressInt(),
-				AuditLogDomain = AuditLogDomain.File
+				AuditLogDomain = AuditLogDomain.WhiteList
 			};
 			var user = await this.FindAuthenticatedUserAsync(_context);
 			if (!ModelState.IsValid)
 			{
 				return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 			}
-			UserHelper.CheckUserPermission(_context, user, PageId.FileSection, PageId.None, auditLog);
+			UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 
 			if(string.IsNullOrEmpty(importValue.FileText))
 			{
@@ -63,7 +63,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				{
 					if (user.PermittedGroups.Count() == 0)
 					{
-						auditLog.AuditLogSeverity = AuditLogSeverity.NoImpact;
+						auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
 						await _context.CreateAuditLogAsync(auditLog, user);
 						return BadRequest();
 					}
@@ -135,7 +135,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			}
 
 			auditLog.Details = importValue.FileName;
-			auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+			auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
 			await _context.CreateAuditLogAsync(auditLog, user);
 			return Ok();
 		}

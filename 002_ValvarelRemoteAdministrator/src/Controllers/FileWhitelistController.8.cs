@@ -29,7 +29,7 @@ public partial class FileWhitelistController : Controller
         {
             AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.WhitelistElement,
+            AuditLogDomain = AuditLogDomain.WhiteList,
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -38,7 +38,7 @@ public partial class FileWhitelistController : Controller
         if (!ModelState.IsValid)
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.Filelist, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 
         var groupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
         var deviceIds = await _context.Devices.Where(x => x.UserId == user.Id).Select(x => x.Id).ToListAsync();
@@ -110,7 +110,7 @@ public partial class FileWhitelistController : Controller
         // One SaveChangesAsync writes the entry and all its device and group links together.
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = entry.Fingerprint;
         await _context.CreateAuditLogAsync(auditLog, user);
 

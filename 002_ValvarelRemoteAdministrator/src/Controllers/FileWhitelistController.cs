@@ -43,7 +43,7 @@ public partial class FileWhitelistController : Controller
         var user = await this.FindAuthenticatedUserAsync(_context);
         // Every read action checks the FilesWhitelistUpdate page in the second slot, while Delete
         // and DeleteAll pass it in the first slot together with the audit log.
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.FileWhitelist);
 
         // The projection runs in the database, so only the fields of FilelistEntryMiniDto are
         // read.
@@ -60,44 +60,6 @@ public partial class FileWhitelistController : Controller
     }
 
     /// <summary>
-    /// Get all items from whitelist.
-    /// </summary>
-    /// <returns>List of whitelist items.</returns>
-    [HttpGet]
-    public async Task<IActionResult> Get()
-    {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
-        var fileWhitelistEntries = await _context.FileWhitelist.ProjectTo<FilelistEntryMiniDto>(_mapper.ConfigurationProvider).ToListAsync();
-        
-        return Ok(fileWhitelistEntries);
-    }
-    
-    [HttpPost]
-    public async Task<IActionResult> CheckExistData([FromBody] FilelistEntryDto value)
-    {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt() };
-
-        // Invalid input goes to the input control helper, which also receives the audit log and
-        // user, before any permission check is made.
-        if (!ModelState.IsValid)
-        {
-            return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-        }
-        
-        // This check runs against the Dashboard page, not the whitelist page used by the other
-        // actions.
-        UserHelper.CheckUserPermission(_context, user, PageId.Dashboard, PageId.Unknown);
-        
-        // A file counts as a known threat only when both fingerprint and size match the same IoC
-        // row; a match on the fingerprint alone returns false.
-        var result = await _context.IoCList.AnyAsync(x => x.Fingerprint == value.Fingerprint && x.Size == value.Size);
-        
-        return Ok(result);
-    }
-
-    /// <summary>
     /// Add new item into the list.
     /// </summary>
     /// <param name="value">Item with new settings.</param>
@@ -105,12 +67,12 @@ public partial class FileWhitelistController : Controller
     [HttpPost("force")]
     public async Task<IActionResult> Post([FromBody] FilelistEntryDto value)
     {
-        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.Create, AuditLogDomain = AuditLogDomain.FilesWhitelistPage };
+        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.Create, AuditLogDomain = AuditLogDomain.WhiteList };
         var user = await this.FindAuthenticatedUserAsync(_context);
         // The entry is built from the request before the permission check runs; it is only added
         // to the context after the check.
         var entry = FileWhitelistEntry.Create(user.Id, value);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.FileWhitelist);
 
         await _context.FileWhitelist.AddAsync(entry);
 
@@ -146,78 +108,7 @@ public partial class FileWhitelistController : Controller
         // One save stores the entry and all its links together.
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Good;
-        await _context.CreateAuditLogAsync(auditLog, user);
-
-        return Ok();
-    }
-
-    /// <summary>
-    /// Change whitelist item with given id to new settings.
-    /// </summary>
-    /// <param name="fileWhitelistEntryId">Id of whitelist item which should be changed.</param>
-    /// <param name="value">Item with new settings.</param>
-    /// <returns>Ok.</returns>
-    [HttpPut("{fileWhitelistEntryId}")]
-    public async Task<IActionResult> Put(Guid fileWhitelistEntryId, [FromBody] FilelistEntryDto value)
-    {
-        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.Update, AuditLogDomain = AuditLogDomain.FilesWhitelistPage };
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
-
-        var entry = await _context.FileWhitelist.FirstOrDefaultAsync(x => x.Id == fileWhitelistEntryId);
-        if (entry == null)
-        {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
-            await _context.CreateAuditLogAsync(auditLog, user);
-            return Ok();
-        }
-        // The audit detail records the new fingerprint, not the one being replaced.
-        auditLog.Details = value.Fingerprint;
-        entry.Fingerprint = value.Fingerprint;
-
-        // Device links are replaced outright rather than merged: every existing row for this entry
-        // is removed and saved before the new set is added, so a null DeviceFingerprintIds leaves
-        // the entry tied to no devices.
-        var deviceEntries = await _context.DeviceBlackAndWhitelist.Where(x => x.FileWhitelistEntryId == entry.Id).ToListAsync();
-        _context.DeviceBlackAndWhitelist.RemoveRange(deviceEntries);
-        await _context.SaveChangesAsync();
-        if (value.DeviceFingerprintIds != null)
-        {
-            foreach (var device in value.DeviceFingerprintIds)
-            {
-                await _context.DeviceBlackAndWhitelist.AddAsync(new DeviceBlackAndWhiteEntry
-                {
-                    FileWhitelistEntryId = entry.Id,
-                    DeviceId = device,
-                    Id = Guid.NewGuid()
-                });
-            }
-        }
-        
-        // Group links are replaced the same way, so a null GroupIds clears every group for this
-        // entry.
-        var groupEntries = await _context.GroupBlackAndWhitelist.Where(x => x.FileWhitelistEntryId == entry.Id).ToListAsync();
-        _context.GroupBlackAndWhitelist.RemoveRange(groupEntries);
-        await _context.SaveChangesAsync();
-        if (value.GroupIds != null)
-        {
-            foreach (var group in value.GroupIds)
-            {
-                await _context.GroupBlackAndWhitelist.AddAsync(new GroupBlackAndWhiteEntry
-                {
-                    FileWhitelistEntryId = entry.Id,
-                    GroupId = group,
-                    Id = Guid.NewGuid()
-                });
-            }
-        }
-
-        entry.Comment = value.Comment;
-
-        await _context.SaveChangesAsync();
-
-        auditLog.AuditLogSeverity = AuditLogSeverity.Good;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -231,9 +122,9 @@ public partial class FileWhitelistController : Controller
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(Guid id)
     {
-        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.Delete, AuditLogDomain = AuditLogDomain.FilesWhitelistPage };
+        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.Delete, AuditLogDomain = AuditLogDomain.WhiteList };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.FilesWhitelistUpdate, PageId.Unknown, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 
         // Link rows are removed before the entry itself is looked up, so an unknown id still
         // clears any device or group rows carrying that id and then logs a Warning.
@@ -262,7 +153,7 @@ public partial class FileWhitelistController : Controller
         _context.FileWhitelist.Remove(entry);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Good;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -275,9 +166,9 @@ public partial class FileWhitelistController : Controller
     [HttpDelete("deleteAll/{isJustAddedItems}")]
     public async Task<IActionResult> DeleteAll(bool isJustAddedItems)
     {
-        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.DeleteAll, AuditLogDomain = AuditLogDomain.FilesWhitelistPage };
+        var auditLog = new AuditLog { HostAddress = this.GetRemoteIpAddressInt(), AuditLogActionType = AuditLogActionType.DeleteAll, AuditLogDomain = AuditLogDomain.WhiteList };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.FilesWhitelistUpdate, PageId.Unknown, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 
         var fileWhitelist = new List<FileWhitelistEntry>();
         var userHelper = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -334,7 +225,7 @@ public partial class FileWhitelistController : Controller
         _context.FileWhitelist.RemoveRange(entryList);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Good;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -349,7 +240,7 @@ public partial class FileWhitelistController : Controller
     public async Task<IActionResult> GetSelectedDevices(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.FileWhitelist);
         
         // An unknown id gives an empty list rather than NotFound.
         var devices = await _context.DeviceBlackAndWhitelist.Where(x => x.FileWhitelistEntryId == id).Select(x => x.DeviceId).ToListAsync();
@@ -366,7 +257,7 @@ public partial class FileWhitelistController : Controller
     public async Task<IActionResult> GetSelectedGroups(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.FilesWhitelistUpdate);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.FileWhitelist);
         
         // As with devices, an unknown id gives an empty list.
         var groups = await _context.GroupBlackAndWhitelist.Where(x => x.FileWhitelistEntryId == id).Select(x => x.GroupId).ToListAsync();

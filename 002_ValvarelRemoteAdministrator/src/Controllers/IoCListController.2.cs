@@ -16,7 +16,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Configuration, PageId.IocList);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.IoCList);
             UserHelperResponse response = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(response.Message))
                 return BadRequest(response.Message);
@@ -27,7 +27,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Entries listed on these group types stay visible in the restricted views below,
             // whatever groups the caller is permitted to see.
-            var dynamicGroupIds = _context.Groups.Where(x => x.Type == GroupType.Dynamic || x.Type == GroupType.ActiveDirectory || x.Type == GroupType.AzureAD || x.Type == GroupType.DisabledActiveDirectory || x.Type == GroupType.DisabledAzureAD).Select(x => x.Id).ToList();
+            var dynamicGroupIds = _context.Groups.Where(x => x.Type != GroupType.Normal).Select(x => x.Id).ToList();
 
             var iocList = _context.IoCList.
                 Include(x => x.User).
@@ -83,7 +83,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 AssignedDevices = x.ListedDevices.Count,
                 IsEditable = true,
                 IsDisabled = x.IsDisabled,
-                VisibilityOfCreatedByUser = x.User == null ? false : x.User.Role == UserRole.RemoteAdmin && user.Role == UserRole.Partner ? false : true
+                VisibilityOfCreatedByUser = x.User == null ? false : x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner ? false : true
             });
 
             // If user is partner
@@ -145,7 +145,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 IsDisabled = x.IsDisabled,
-                                VisibilityOfCreatedByUser = x.User == null ? false : x.User.Role == UserRole.RemoteAdmin && user.Role == UserRole.Partner ? false : true
+                                VisibilityOfCreatedByUser = x.User == null ? false : x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner ? false : true
                             });
                     }
                     else if (user.Role == UserRole.Partner)
@@ -171,7 +171,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 IsDisabled = x.IsDisabled,
-                                VisibilityOfCreatedByUser = x.User.Role == UserRole.RemoteAdmin && user.Role == UserRole.Partner ? false : true
+                                VisibilityOfCreatedByUser = x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner ? false : true
                             });
                     }
                     else
@@ -193,7 +193,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 AssignedDevices = x.ListedDevices.Count,
                                 IsEditable = true,
                                 IsDisabled = x.IsDisabled,
-                                VisibilityOfCreatedByUser = x.User.Role == UserRole.RemoteAdmin && user.Role == UserRole.Partner ? false : true
+                                VisibilityOfCreatedByUser = x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner ? false : true
                             });
                 }
 
@@ -230,7 +230,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         AssignedDevices = x.ListedDevices.Count,
                         IsEditable = true,
                         IsDisabled = x.IsDisabled,
-                        VisibilityOfCreatedByUser = x.User.Role == UserRole.RemoteAdmin && user.Role == UserRole.Partner ? false : true
+                        VisibilityOfCreatedByUser = x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner ? false : true
                     });
                 // Here the default remote admin's entries are hidden even from that user and even
                 // in the dialog.

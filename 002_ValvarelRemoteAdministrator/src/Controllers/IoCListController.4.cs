@@ -27,20 +27,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ImportIoC,
+                AuditLogActionType = AuditLogActionType.Import,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Library,
+                AuditLogDomain = AuditLogDomain.IoCList,
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             try
             {
                 if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-                UserHelper.CheckUserPermission(_context, user, PageId.Libraries_IoC, 0, auditLog);
+                UserHelper.CheckUserPermission(_context, user, PageId.IoCList, 0, auditLog);
 
                 if (string.IsNullOrEmpty(importValue.FileText))
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.StopError;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return BadRequest();
                 }
@@ -49,7 +49,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (data == null)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.StopError;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return BadRequest();
                 }
@@ -123,7 +123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (!entries.Any())
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.StopError;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return NotFound();
                 }
@@ -136,13 +136,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             catch (Exception)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.StopError;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
 
             auditLog.Details = importValue.FileName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Verbose;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
         }

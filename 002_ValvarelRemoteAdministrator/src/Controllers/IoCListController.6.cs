@@ -28,7 +28,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.IoCPolicy
+                AuditLogDomain = AuditLogDomain.IoCList
             };
 
             User user = await this.FindAuthenticatedUserAsync(_context);
@@ -38,7 +38,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ViewIoCList, default, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, default, auditLog);
 
             // Each indicator field is trimmed and null becomes empty, so the audit details below
             // never carry null or surrounding whitespace.
@@ -102,24 +102,24 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.IoCList.AddAsync(entry);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
             // The audit detail records the field that matches the indicator type, and falls back
             // to the description for any other type.
             switch (item.IoCType)
             {
-                case IoCType.SHA256:
+                case IoCType.Sha256:
                 case IoCType.MD5:
                     auditLog.Details = item.Fingerprint;
                     break;
                 case IoCType.FilePath:
                     auditLog.Details = item.FilePath;
                     break;
-                case IoCType.UrlRegex:
+                case IoCType.Url:
                     auditLog.Details = item.Url;
                     break;
-                case IoCType.IntegrityCheck:
-                case IoCType.Tamper:
+                case IoCType.WindowsProcess:
+                case IoCType.LinuxProcess:
                     auditLog.Details = item.Process;
                     break;
                 default:

@@ -24,9 +24,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UpdatingIoCListItem,
+                AuditLogActionType = AuditLogActionType.Update,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.IoC
+                AuditLogDomain = AuditLogDomain.IoCList
             };
 
             // The user is resolved before model validation so that even a rejected request can be
@@ -38,13 +38,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.WebIoC, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, 0, auditLog);
 
             var existingIoC = await _context.IoCList.FirstOrDefaultAsync(x => x.Id == id);
 
             if (null == existingIoC)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return NotFound();
@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!string.IsNullOrEmpty(adminResponse.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest(adminResponse.Message);
             }
@@ -84,17 +84,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             switch (ioc.IoCType)
             {
                 case IoCType.MD5:
-                case IoCType.SHA256:
+                case IoCType.Sha256:
                     auditLog.Details = existingIoC.Fingerprint;
                     break;
-                case IoCType.WEBURL:
+                case IoCType.Url:
                     auditLog.Details = existingIoC.Url;
                     break;
-                case IoCType.FILENAME:
+                case IoCType.FilePath:
                     auditLog.Details = existingIoC.FilePath;
                     break;
-                case IoCType.MUTEX:
-                case IoCType.DNSCLIENT_MESSAGE:
+                case IoCType.WindowsProcess:
+                case IoCType.LinuxProcess:
                     auditLog.Details = existingIoC.Process;
                     break;
                 default:

@@ -26,14 +26,14 @@ public partial class UrlWhitelistController : Controller
 
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.AssignWhitelist, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist
+            AuditLogActionType = AuditLogActionType.Assign, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var urlScanLogEntry = await _context.UrlScanLogEntries.Include(x => x.Threat).FirstOrDefaultAsync(x => x.Id == value.Id);
 
@@ -144,7 +144,7 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -157,14 +157,14 @@ public partial class UrlWhitelistController : Controller
 
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.AssignWhitelist, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist
+            AuditLogActionType = AuditLogActionType.Assign, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var urlScanLogEntry = await _context.UrlScanLogEntries.Include(x => x.Threat).FirstOrDefaultAsync(x => x.Id == value.Id);
 
@@ -219,7 +219,7 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -241,7 +241,7 @@ public partial class UrlWhitelistController : Controller
     [HttpGet("download/{fileName}")]
     public async Task<IActionResult> DownloadUrlWhitelist(string fileName)
     {
-        var auditLog = new AuditLog {AuditLogActionType = AuditLogActionType.ExportUrls, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist};
+        var auditLog = new AuditLog {AuditLogActionType = AuditLogActionType.Export, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList};
 
         var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -255,7 +255,7 @@ public partial class UrlWhitelistController : Controller
         }
 
         auditLog.Details = fileName;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return result;
@@ -264,11 +264,11 @@ public partial class UrlWhitelistController : Controller
     [HttpPost("import")]
     public async Task<IActionResult> Import([FromBody] ImportTextDto importValue)
     {
-        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.ImportUrls, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist };
+        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Import, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var values = importValue.MapFromCsv();
         var stringEncode = new StringEncodeHelper(StringEncodeFactory.CreateEncoder());
@@ -296,7 +296,7 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return NoContent();

@@ -13,48 +13,20 @@ namespace Valvarel.RemoteAdministrator.Controllers;
 
 public partial class UrlWhitelistController : Controller
 {
-    /// <summary>
-    /// Despite its name and verb, this action changes nothing; it only reports whether another
-    /// entry already holds the same URL.
-    /// </summary>
-    [HttpPut("{value:guid}")]
-    public async Task<IActionResult> UpdateUrl([FromForm] UrlEntryDto value)
-    {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        var auditLog = new AuditLog
-        {
-            HostAddress = this.GetRemoteIpAddressInt()
-        };
-
-        if (!ModelState.IsValid)
-            return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-
-        // The permission check runs after validation, so invalid input is handled before any
-        // permission lookup.
-        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.None);
-
-        // Check whether the url is already in the allowlist
-        if (await _context.UrlWhitelist.AnyAsync(x =>
-                x.Url == value.Url &&
-                x.Id != value.Id))
-            return Ok(true);
-        return Ok(false);
-    }
-
     [HttpPost("export/{selectedValues}")]
     public async Task<IActionResult> Export(List<string> selectedValues)
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.ExportUrlWhitelist,
+            AuditLogActionType = AuditLogActionType.Export,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.SetupPages
+            AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
-        const ItemListType itemListType = ItemListType.UrlWhiteList;
+        const ItemListType itemListType = ItemListType.UrlWhitelist;
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.ItemListExport, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Undefined, auditLog);
 
         var objGuid = Guid.Empty;
         // Guid.Parse throws on any malformed id, so one bad value fails the whole export rather

@@ -10,14 +10,15 @@ public partial class UrlWhitelistController : Controller
     /// <summary>
     ///     Asynchronously retrieves a paginated list of URL whitelist entries based on the received query string.
     /// </summary>
+    [HttpGet]
     public async Task<IActionResult> List()
     {
         var user = await this.FindAuthenticatedUserAsync(this._context);
-        UserHelper.CheckUserPermission(this._context, user, PageId.Options, PageId.UrlWhitelists);
+        UserHelper.CheckUserPermission(this._context, user, PageId.Settings, PageId.UrlWhitelist);
         var result = await UserHelper.CheckUserAdmin(this._context, user.Id);
         if (!string.IsNullOrEmpty(result.Message)) return this.BadRequest(result.Message);
         var isAdmin = result.IsAdmin && result.IsPermitted;
-        List<Guid>? dynamicGroupIds = this._context.Groups.Where(x => x.Type == GroupType.Dynamic || x.Type == GroupType.Rdp || x.Type == GroupType.Help || x.Type == GroupType.CloudFotress || x.Type == GroupType.Trial).Select(x => x.Id).ToList();
+        List<Guid>? dynamicGroupIds = this._context.Groups.Where(x => x.Type != GroupType.Normal).Select(x => x.Id).ToList();
         var included = this._context.UrlWhitelist
                                     .Include(x => x.User)
                                     .Include(x => x.ListedDevices);
@@ -58,7 +59,7 @@ public partial class UrlWhitelistController : Controller
                                      AssignedDevices = x.ListedDevices!.Count,
                                      IsEditable = true,
                                      x.IsDisabled,
-                                     VisibilityOfCreatedByUser = x.User != null && !(x.User.Role == UserRole.Partner && user.Role == UserRole.Trial)
+                                     VisibilityOfCreatedByUser = x.User != null && !(x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner)
                                  });
 
         var partnerPermittedUserIds = new List<Guid?>();
@@ -111,10 +112,10 @@ public partial class UrlWhitelistController : Controller
                                              AssignedDevices = x.ListedDevices!.Count,
                                              IsEditable = true,
                                              x.IsDisabled,
-                                             VisibilityOfCreatedByUser = x.User != null && !(x.User.Role == UserRole.Partner && user.Role == UserRole.Trial)
+                                             VisibilityOfCreatedByUser = x.User != null && !(x.User.Role == UserRole.Administrator && user.Role == UserRole.Partner)
                                          });
                 }
-                else if (user.Role == UserRole.Trial)
+                else if (user.Role == UserRole.Partner)
                 {
                     // Runs immediately; the resulting id list is embedded in the following query.
                     var permittedUsers = this._context.PermittedUsers.Where(x => x.UserId == user.Id)
@@ -133,7 +134,7 @@ public partial class UrlWhitelistController : Controller
                                              AssignedDevices = x.ListedDevices!.Count,
                                              IsEditable = true,
                                              x.IsDisabled,
-                                             VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Partner && user.Role == UserRole.Trial)
+                                             VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Administrator && user.Role == UserRole.Partner)
                                          });
                 }
                 else
@@ -151,7 +152,7 @@ public partial class UrlWhitelistController : Controller
                                              AssignedDevices = x.ListedDevices!.Count,
                                              IsEditable = true,
                                              x.IsDisabled,
-                                             VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Partner && user.Role == UserRole.Trial)
+                                             VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Administrator && user.Role == UserRole.Partner)
                                          });
                 }
             }
@@ -176,7 +177,7 @@ public partial class UrlWhitelistController : Controller
                                      AssignedDevices = x.ListedDevices!.Count,
                                      IsEditable = true,
                                      x.IsDisabled,
-                                     VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Partner && user.Role == UserRole.Trial)
+                                     VisibilityOfCreatedByUser = !(x.User!.Role == UserRole.Administrator && user.Role == UserRole.Partner)
                                  });
             // Here the default admin's entries are always hidden, even for the default admin and
             // in dialogs.

@@ -25,16 +25,16 @@ public partial class UrlWhitelistController : Controller
         // with the same action, address and domain.
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.AddNew,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.UrlWhitelist
+            AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid)
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.ControlTheWhitelist, default, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, default, auditLog);
 
         // A null or whitespace-only URL becomes empty here, so the emptiness check below rejects
         // both.
@@ -109,7 +109,7 @@ public partial class UrlWhitelistController : Controller
         await _context.SaveChangesAsync();
 
         // The OK audit entry is written only after the save has succeeded.
-        auditLog.AuditLogSeverity = AuditLogSeverity.OK;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = entry.Url;
         await _context.CreateAuditLogAsync(auditLog, user);
 

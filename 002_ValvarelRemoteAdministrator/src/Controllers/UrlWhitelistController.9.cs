@@ -29,7 +29,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Update,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.UrlWhitelist
+                AuditLogDomain = AuditLogDomain.UrlWhiteList
             };
 
             // The user is resolved before validation so that even an invalid-input audit entry
@@ -49,7 +49,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (string.IsNullOrEmpty(value.Url))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest();
@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (urlWhitelistEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
@@ -68,7 +68,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!string.IsNullOrEmpty(result.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest(result.Message);
@@ -116,7 +116,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Only a successful update is logged at Danger severity with the URL as details.
             // Rejected requests are logged at Info without details.
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
             auditLog.Details = urlWhitelistEntry.Url;
             await _context.CreateAuditLogAsync(auditLog, user);
 

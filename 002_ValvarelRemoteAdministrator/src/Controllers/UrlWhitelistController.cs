@@ -36,7 +36,7 @@ public partial class UrlWhitelistController : Controller
     public async Task<IActionResult> Get(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Settings);
 
         var entity = await _context.UrlWhitelist.ProjectTo<UrllistEntryMiniDto>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id == id);
 
@@ -48,61 +48,11 @@ public partial class UrlWhitelistController : Controller
         return Ok(entity);
     }
 
-    [HttpGet]
-    public async Task<IActionResult> Get()
-    {
-        var auditLog = new AuditLog
-        {
-            AuditLogActionType = AuditLogActionType.OpenApp,
-            HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.UrllistPage
-        };
-
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings, auditLog);
-
-        var response = await UserHelper.CheckUserAdmin(_context, user.Id);
-
-        if (response.IsAdmin)
-        {
-            var data = await _context.DeviceBlackAndWhitelist.Where(x => x.IsBlacklist == false).ProjectTo<WhiteListEntryViewModelDto>(_mapper.ConfigurationProvider).ToListAsync();
-
-            return Ok(data);
-        }
-
-        var userIds = response.Nodes;
-        userIds.Add(user.Id);
-
-        var blackAndWhitelist = await _context.DeviceBlackAndWhitelist.Where(x => userIds.Contains(x.CreatedByUserId) || userIds.Contains(x.Device.ParentDevice.UserId) || userIds.Contains((Guid)x.Device.ParentDevice.User.AssociatedUserId)).ProjectTo<WhiteListEntryViewModelDto>(_mapper.ConfigurationProvider).ToListAsync();
-
-        return Ok(blackAndWhitelist);
-    }
-
-    [HttpPost]
-    public async Task<IActionResult> CheckExistData([FromBody] UrlEntryDto value)
-    {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
-
-        var messages = await UrlHelper.CheckExistData(_context, value, _mapper);
-
-        if (messages.IsExist)
-        {
-            return Ok(messages);
-        }
-
-        await UrlHelper.AddUrl(_context, value, messages, user.Id);
-        messages.IsExist = true;
-
-        return Ok(messages);
-    }
-
-
     [HttpPost("force")]
     public async Task<IActionResult> Post([FromBody] UrlEntryDto value)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Settings);
 
         await _context.AddAsync(_mapper.Map<UrlWhitelistEntry>(new DeviceBlackAndWhiteEntry
         {
@@ -115,46 +65,18 @@ public partial class UrlWhitelistController : Controller
         return Ok();
     }
 
-    [HttpPut("{urlWhitelistEntryId}")]
-    public async Task<IActionResult> Put(Guid urlWhitelistEntryId, [FromBody] UrlEntryDto value)
-    {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
-
-        var response = await UserHelper.CheckUserAdmin(_context, user.Id);
-
-        if (!response.IsAdmin && await _context.UrlWhitelist.AnyAsync(x => x.Id == urlWhitelistEntryId && x.CreatedByUserId != user.Id))
-        {
-            return Forbid();
-        }
-
-        var urlEntry = _mapper.Map<UrlWhitelistEntry>(new DeviceBlackAndWhiteEntry
-        {
-            Url = value.Url,
-            IsBlacklist = value.IsBlackList,
-            CreatedByUserId = user.Id,
-            Device = null,
-            Group = null
-        });
-
-        urlEntry.Id = urlWhitelistEntryId;
-        _context.UrlWhitelist.Update(urlEntry);
-        await _context.SaveChangesAsync();
-        return Ok();
-    }
-
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(Guid id)
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.UrllistDeleted,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.UrllistPage
+            AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.AppSettings, PageId.Urllist, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.UrlWhitelist, auditLog);
 
         var response = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -181,7 +103,7 @@ public partial class UrlWhitelistController : Controller
         await _context.SaveChangesAsync();
 
         auditLog.Details = item.Url;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -192,13 +114,13 @@ public partial class UrlWhitelistController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.UrllistDeletedAll,
+            AuditLogActionType = AuditLogActionType.DeleteAll,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.UrllistPage
+            AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.AppSettings, PageId.Urllist, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.UrlWhitelist, auditLog);
 
         var data = new List<UrlWhitelistEntry>();
 
@@ -251,7 +173,7 @@ public partial class UrlWhitelistController : Controller
         _context.UrlWhitelist.RemoveRange(entryList);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -261,7 +183,7 @@ public partial class UrlWhitelistController : Controller
     public async Task<IActionResult> GetSelectedDevices(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Settings);
 
         var selectedItems = await _context.DeviceBlackAndWhitelist.Where(x => x.UrlWhitelistEntryId == id).Select(x => x.DeviceId).ToListAsync();
 
@@ -272,7 +194,7 @@ public partial class UrlWhitelistController : Controller
     public async Task<IActionResult> GetSelectedGroups(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Urllist, PageId.AppSettings);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Settings);
 
         var selectedItems = await _context.GroupBlackAndWhitelist.Where(x => x.UrlWhitelistEntryId == id).Select(x => x.GroupId).ToListAsync();
 

@@ -45,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetUsbEntries()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ExternalMediaWhitelist);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaWhiteList);
             var query = _context.UsbEntries.ProjectTo<UsbWhitelistDto>(_mapper.ConfigurationProvider);
             var partnerPermittedUserIds = new List<Guid?>();
             try
@@ -59,9 +59,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (user.Role != UserRole.SuperAdministrator)
+                if (user.Role != UserRole.Administrator)
                 {
-                    if (user.Role == UserRole.PartnerAdmin)
+                    if (user.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         query = query.Where(x => permittedUsers.Contains(x.UserId));
@@ -102,17 +102,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ExternalMediaWhitelist);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaWhiteList);
             var usbEntry = await _context.UsbEntries.ProjectTo<UsbWhitelistDto>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id == id);
             if (usbEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return NotFound();
@@ -133,9 +133,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -144,11 +144,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhiteList, PageId.Undefined, auditLog);
             var usbWhitelistEntry = await _context.UsbEntries.FindAsync(usbEntry.Id);
             if (usbWhitelistEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -157,7 +157,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var usbWhitelistQuery = _context.UsbEntries.AsQueryable();
             var usbBlackListQuery = _context.UsbBlacklistEntries.AsQueryable();
 
-            if (usbEntry.ControlType == ExternalMediaControlType.Block)
+            if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 var serialNumbersToDenied = usbEntry.SerialNumber.Split(',');
 
@@ -188,7 +188,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             {
                                 if (serialNumbersToDenied.Any(x => x.Equals(serialNumber)))
                                 {
-                                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                                     return BadRequest("FoundItemFromBlackList");
@@ -198,12 +198,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
             }
-            else if (usbEntry.ControlType == ExternalMediaControlType.ReadWrite)
+            else if (usbEntry.ControlType == ExternalMediaControlType.VendorAndModel)
             {
                 var checkWhiteList = usbWhitelistQuery.FirstOrDefault(x => x.Id != usbEntry.Id && x.Vendor == usbEntry.Vendor && x.Model == usbEntry.Model && x.CreatedByUserId == currentUser.Id);
                 if (checkWhiteList != null)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                     return BadRequest("AlreadyExist");
@@ -213,7 +213,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var checkBlackList = usbBlackListQuery.FirstOrDefault(x => x.Vendor == usbEntry.Vendor && x.Model == usbEntry.Model && x.CreatedByUserId == currentUser.Id);
                     if (checkBlackList != null)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                         return BadRequest("FoundItemFromBlackList");
@@ -237,7 +237,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (id != usbEntry.Id)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return BadRequest();
@@ -251,7 +251,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (!MediaWhitelistEntryExists(id))
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                     return NotFound(weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, currentUser.Culture.GetLanguageEnum()));
@@ -267,12 +267,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-            if (usbEntry.ControlType == ExternalMediaControlType.Block)
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
             }
-            else if (usbEntry.ControlType == ExternalMediaControlType.ReadWrite)
+            else if (usbEntry.ControlType == ExternalMediaControlType.VendorAndModel)
             {
                 if (usbEntry.Vendor != null && usbEntry.Model != null)
                 {
@@ -302,9 +302,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementCreate,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -313,11 +313,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhiteList, PageId.Undefined, auditLog);
 
             var usbWhitelistQuery = _context.UsbEntries.AsQueryable();
             var usbBlackListQuery = _context.UsbBlacklistEntries.AsQueryable();
-            if (usbEntry.ControlType == ExternalMediaControlType.Block)
+            if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 var serialNumbersToDenied = usbEntry.SerialNumber.Split(',');
                 var checkWhiteList = usbWhitelistQuery.Where(x => x.ControlType == usbEntry.ControlType && x.CreatedByUserId == currentUser.Id).ToList();
@@ -330,7 +330,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         {
                             if (serialNumbersToDenied.Any(x => x.Equals(serialNumber)))
                             {
-                                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                                 return BadRequest("AlreadyExist");
@@ -350,7 +350,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             {
                                 if (serialNumbersToDenied.Any(x => x.Equals(serialNumber)))
                                 {
-                                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                                     return BadRequest("FoundItemFromBlackList");
@@ -360,7 +360,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
             }
-            else if (usbEntry.ControlType == ExternalMediaControlType.ReadWrite)
+            else if (usbEntry.ControlType == ExternalMediaControlType.VendorAndModel)
             {
 
                 if (usbWhitelistQuery != null)
@@ -368,7 +368,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var checkWhiteList = usbWhitelistQuery.FirstOrDefault(x => x.Vendor == usbEntry.Vendor && x.Model == usbEntry.Model && x.CreatedByUserId == currentUser.Id);
                     if (checkWhiteList != null)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                         return BadRequest("AlreadyExist");
@@ -379,7 +379,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var checkBlackList = usbBlackListQuery.FirstOrDefault(x => x.Vendor == usbEntry.Vendor && x.Model == usbEntry.Model && x.CreatedByUserId == currentUser.Id);
                     if (checkBlackList != null)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                         return BadRequest("FoundItemFromBlackList");
@@ -399,12 +399,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.UsbEntries.Add(usbEntry);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-            if (usbEntry.ControlType == ExternalMediaControlType.Block)
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
             }
-            else if (usbEntry.ControlType == ExternalMediaControlType.ReadWrite)
+            else if (usbEntry.ControlType == ExternalMediaControlType.VendorAndModel)
             {
                 if (usbEntry.Vendor != null && usbEntry.Model != null)
                 {
@@ -434,17 +434,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementDelete,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaWhiteList, PageId.Undefined, auditLog);
             var usbEntry = await _context.UsbEntries.FindAsync(id);
             if (usbEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -454,12 +454,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.UsbEntries.Remove(usbEntry);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-            if (usbEntry.ControlType == ExternalMediaControlType.Block)
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
             }
-            else if (usbEntry.ControlType == ExternalMediaControlType.ReadWrite)
+            else if (usbEntry.ControlType == ExternalMediaControlType.VendorAndModel)
             {
                 if (usbEntry.Vendor != null && usbEntry.Model != null)
                 {
@@ -553,7 +553,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetMimeTypes()
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.ExternalMediaSettings);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.MimeTypes);
             var query = _context.MimeTypes.ProjectTo<MimeTypesDto>(_mapper.ConfigurationProvider);
 
             var partnerPermittedUserIds = new List<Guid?>();
@@ -568,9 +568,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (currentUser.Role != UserRole.SuperAdministrator)
+                if (currentUser.Role != UserRole.Administrator)
                 {
-                    if (currentUser.Role == UserRole.PartnerAdmin)
+                    if (currentUser.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == currentUser.Id).Select(x => x.PermittedUserId).ToList();
                         query = query.Where(x => permittedUsers.Contains(x.CreatedByUserId) || x.CreatedByUserId == null);
@@ -594,9 +594,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementCreate,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMimeType
+                AuditLogDomain = AuditLogDomain.MimeTypes
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -605,11 +605,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaSettings, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.MimeTypes, PageId.Undefined, auditLog);
             var entry = await _context.MimeTypes.FirstOrDefaultAsync(x => x.MimeType == item.MimeType && (x.CreatedByUserId == user.Id || x.CreatedByUserId == null));
             if (entry != null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest("AlreadyExist");
@@ -618,7 +618,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             item.CreationTime = DateTime.Now;
             _context.MimeTypes.Add(item);
             auditLog.Details = item.MimeType;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             await _context.SaveChangesAsync();
@@ -630,17 +630,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementDelete,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMimeType
+                AuditLogDomain = AuditLogDomain.MimeTypes
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaSettings, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.MimeTypes, PageId.Undefined, auditLog);
             var item = await _context.MimeTypes.FindAsync(id);
             if (item == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -682,7 +682,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.MimeTypes.Remove(item);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             auditLog.Details = item.MimeType;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -694,9 +694,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMimeType
+                AuditLogDomain = AuditLogDomain.MimeTypes
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -705,11 +705,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaSettings, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.MimeTypes, PageId.Undefined, auditLog);
             var entry = await _context.MimeTypes.FindAsync(id);
             if (entry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -717,7 +717,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var checkMimeType = await _context.MimeTypes.FirstOrDefaultAsync(x => x.MimeType == item.MimeType && x.Id != id && (x.CreatedByUserId == currentUser.Id || x.CreatedByUserId == null));
             if (checkMimeType != null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return BadRequest("AlreadyExist");
@@ -726,7 +726,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var oldMimeType = await _context.MimeTypes.FirstOrDefaultAsync(x => x.Id == id);
             if (oldMimeType == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return BadRequest("NotFound");
@@ -769,7 +769,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             entry.MimeType = item.MimeType;
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             auditLog.Details = item.MimeType;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -785,7 +785,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetExternalMediaLogs()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ExternalMediaLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaLog);
             var query = _context.ExternalMediaLogs.Include(x => x.Device).AsQueryable();
 
 
@@ -801,9 +801,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedGroupIds == null || !partnerPermittedGroupIds.Any())
             {
-                if (user.Role != UserRole.SuperAdministrator)
+                if (user.Role != UserRole.Administrator)
                 {
-                    if (user.Role == UserRole.PartnerAdmin)
+                    if (user.Role == UserRole.Partner)
                     {
                         var permittedGroupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
@@ -838,7 +838,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetMediaTypes()
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.ExternalMediaMediaTypes);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.MediaTypes);
             var query = _context.MediaTypes.ProjectTo<MediaTypesDto>(_mapper.ConfigurationProvider);
 
             var partnerPermittedUserIds = new List<Guid?>();
@@ -854,9 +854,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (currentUser.Role != UserRole.SuperAdministrator)
+                if (currentUser.Role != UserRole.Administrator)
                 {
-                    if (currentUser.Role == UserRole.PartnerAdmin)
+                    if (currentUser.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == currentUser.Id).Select(x => x.PermittedUserId).ToList();
                         query = query.Where(x => permittedUsers.Contains(x.CreatedByUserId) || x.CreatedByUserId == null);
@@ -885,19 +885,19 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMediaTypes
+                AuditLogDomain = AuditLogDomain.MediaTypes
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.ExternalMediaMediaTypes);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.MediaTypes);
 
             var entity = await _context.MediaTypes.ProjectTo<MediaTypesDto>(_mapper.ConfigurationProvider).FirstOrDefaultAsync(x => x.Id == id);
 
             if (entity == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -917,9 +917,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementCreate,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMediaTypes
+                AuditLogDomain = AuditLogDomain.MediaTypes
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -928,14 +928,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaMediaTypes, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.MediaTypes, PageId.Undefined, auditLog);
             var guidClassId = Guid.Parse(item.ClassId);
             var currentMediaName = System.Text.RegularExpressions.Regex.Replace(item.MediaName, @"\s+", " ").Trim();
 
             var entry = await _context.MediaTypes.FirstOrDefaultAsync(x => (x.MediaName == currentMediaName || x.ClassId == guidClassId) && (x.CreatedByUserId == user.Id || x.CreatedByUserId == null));
             if (entry != null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest("AlreadyExist");
@@ -948,7 +948,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             _context.MediaTypes.Add(mediaType);
             auditLog.Details = currentMediaName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             await _context.SaveChangesAsync();
@@ -965,9 +965,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMediaTypes
+                AuditLogDomain = AuditLogDomain.MediaTypes
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -976,11 +976,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaMediaTypes, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.MediaTypes, PageId.Undefined, auditLog);
             var oldMediaType = await _context.MediaTypes.FindAsync(id);
             if (oldMediaType == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -991,7 +991,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var entry = await _context.MediaTypes.FirstOrDefaultAsync(x => (x.MediaName == currentMediaName || x.ClassId == guidClassId) && (x.CreatedByUserId == currentUser.Id || x.CreatedByUserId == null));
             if (entry != null && !(entry.Id == oldMediaType.Id))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return BadRequest("AlreadyExist");
@@ -1033,7 +1033,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             auditLog.Details = currentMediaName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1049,17 +1049,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementDelete,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaMediaTypes
+                AuditLogDomain = AuditLogDomain.MediaTypes
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaMediaTypes, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.MediaTypes, PageId.Undefined, auditLog);
             var item = await _context.MediaTypes.FindAsync(id);
             if (item == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -1097,7 +1097,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.MediaTypes.Remove(item);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             auditLog.Details = item.MediaName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1131,9 +1131,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedGroupIds == null || !partnerPermittedGroupIds.Any())
             {
-                if (user.Role != UserRole.SuperAdministrator)
+                if (user.Role != UserRole.Administrator)
                 {
-                    if (user.Role == UserRole.PartnerAdmin)
+                    if (user.Role == UserRole.Partner)
                     {
                         var permittedGroupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
@@ -1168,9 +1168,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementModify,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMediaPermission
+                AuditLogDomain = AuditLogDomain.MediaPermissions
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -1179,14 +1179,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
-            if (currentUser.Role != UserRole.SuperAdministrator)
+            if (currentUser.Role != UserRole.Administrator)
             {
                 return BadRequest();
             }
             var mediaPermission = await _context.ExternalMediaPermissions.FindAsync(id);
             if (mediaPermission == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return NotFound();
@@ -1197,7 +1197,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             mediaPermission.AuthorizationPeriod = permission.AuthorizationPeriod;
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             auditLog.Details = $"{mediaPermission.DriveSerialNumber}|{permission.Status}";
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1211,9 +1211,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementImport,
+                AuditLogActionType = AuditLogActionType.Import,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -1222,11 +1222,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaWhitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaWhiteList, PageId.Undefined, auditLog);
 
             if (string.IsNullOrEmpty(importValue.FileText))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return this.BadRequest();
@@ -1237,7 +1237,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var entities = JsonConvert.DeserializeObject<List<UsbWhitelistDto>>(importValue.FileText);
                 if (entities == null)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     await _context.CreateAuditLogAsync(auditLog, user);
 
                     return this.BadRequest();
@@ -1252,7 +1252,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 foreach (var value in entryNames)
                 {
                     var hasWhiteItemFound = false;
-                    if (value.ControlType == ExternalMediaControlType.Block)
+                    if (value.ControlType == ExternalMediaControlType.SerialNumber)
                     {
                         var serialNumber = value.SerialNumber.Split(',');
 
@@ -1293,7 +1293,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             }
                         }
                     }
-                    else if (value.ControlType == ExternalMediaControlType.ReadWrite)
+                    else if (value.ControlType == ExternalMediaControlType.VendorAndModel)
                     {
                         if (usbWhitelistQuery != null)
                         {
@@ -1317,7 +1317,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     if (!hasWhiteItemFound)
                     {
-                        if ((value.ControlType == ExternalMediaControlType.Block && !value.SerialNumber.IsNullOrEmpty()) || (value.ControlType == ExternalMediaControlType.ReadWrite && !value.Vendor.IsNullOrEmpty() && !value.Model.IsNullOrEmpty()))
+                        if ((value.ControlType == ExternalMediaControlType.SerialNumber && !value.SerialNumber.IsNullOrEmpty()) || (value.ControlType == ExternalMediaControlType.VendorAndModel && !value.Vendor.IsNullOrEmpty() && !value.Model.IsNullOrEmpty()))
                         {
                             var arbitrary = new DateTime(2018, 1, 1, 0, 0, 0, DateTimeKind.Local);
 
@@ -1346,7 +1346,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (!items.Any())
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     await _context.CreateAuditLogAsync(auditLog, user);
 
                     return this.NotFound();
@@ -1357,14 +1357,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             catch (Exception)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return this.BadRequest();
             }
 
             auditLog.Details = importValue.FileName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return this.Ok();
@@ -1376,14 +1376,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementExport,
+                AuditLogActionType = AuditLogActionType.Export,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaWhitelist, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ExternalMediaWhiteList, PageId.Undefined, auditLog);
 
             Guid objGuid = Guid.Empty;
             var values = selectedValues.Select(x => objGuid = Guid.Parse(x)).ToList();
@@ -1409,7 +1409,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!entities.Any())
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest();
@@ -1421,7 +1421,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore
             });
-            var filename = ItemListHelper.ExportItemList(ItemListType.MediaWhiteList, elementList, "WhiteList");
+            var filename = ItemListHelper.ExportItemList(ItemListType.ExternalMediaWhitelist, elementList, "WhiteList");
             return Ok(new { filename });
         }
 
@@ -1430,9 +1430,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ElementExport,
+                AuditLogActionType = AuditLogActionType.Export,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ExternalMedia
+                AuditLogDomain = AuditLogDomain.ExternalMediaWhitelist
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -1441,14 +1441,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var result = ItemListHelper.DownloadExportedItem(fileName, httpContext);
             if (result == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return BadRequest();
             }
 
             auditLog.Details = fileName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return result;
