@@ -36,7 +36,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Create audit log
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.View,
+                AuditLogActionType = AuditLogActionType.Export,
                 HostAddress = this.GetRemoteIpAddressInt(),
                 AuditLogDomain = AuditLogDomain.WhiteList
             };

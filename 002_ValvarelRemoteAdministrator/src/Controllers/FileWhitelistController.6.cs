@@ -135,7 +135,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			}
 
 			auditLog.Details = importValue.FileName;
-			auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+			auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 			await _context.CreateAuditLogAsync(auditLog, user);
 			return Ok();
 		}

@@ -74,7 +74,7 @@ public partial class FileWhitelistController : Controller
 
         // Both selections are checked against the user's permissions before anything is added to
         // the context, so a rejected selection stops the request with nothing staged for saving.
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, value?.SelectedDevices, null, onlyDevice: true);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, value?.SelectedDevices, null, isDevice: true);
         await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, value?.SelectedGroups);
 
         var entry = ObjectMapper.Map<FileWhitelistEntry>(value);

@@ -210,5 +210,58 @@ public partial class FileWhitelistController : Controller
 
             return Ok();
         }
+        [HttpPost("export")]
+        public async Task<IActionResult> ExportFileWhitelist([FromBody] List<string> selectedValues)
+        {
+            var attemptLog = new AuditLog
+            {
+                AuditLogActionType = AuditLogActionType.NoPermission,
+                HostAddress = this.GetRemoteIpAddressInt(),
+                AuditLogDomain = AuditLogDomain.WhiteList
+            };
+            var user = await this.FindAuthenticatedUserAsync(_context);
+            UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, default, attemptLog);
+
+            const string eventType = AuditLogEvents.ExportFileWhitelist;
+            ExportTypes exportType;
+
+            switch (Request.Headers["ExportType"].ToString())
+            {
+                case "Excel":
+                    exportType = ExportTypes.Excel;
+                    break;
+                case "Csv Semicolon":
+                    exportType = ExportTypes.CsvSemicolon;
+                    break;
+                case "Csv Tab":
+                    exportType = ExportTypes.CsvTab;
+                    break;
+                default:
+                    exportType = ExportTypes.CsvSemicolon;
+                    break;
+            }
+
+            var description = AuditLogEvents.ExportFileWhitelistDescription(exportType.ToString());
+            var importantEvents = new List<string> { eventType };
+
+            _context.AddUserAuditLogEvent(user, eventType, description, Request, importantDomainIds: new List<string>(), importantEventTypes: importantEvents);
+
+            var allfiles = await _context.FileWhitelist.ToListAsync().ConfigureAwait(false);
+
+            if (selectedValues != null)
+            {
+                allfiles = allfiles.Where(x => selectedValues.Contains(x.Id.ToString())).ToList();
+            }
+
+            var items = allfiles.Select(x => new { x.Fingerprint, x.Size })
+                .ToList();
+            var fileName = ItemListHelper.ExportItemList(items, a => a.Fingerprint, a => a.Size, exportType, eventType);
+
+            return Ok(new ExportFileDto
+            {
+                Filename = fileName
+            });
+        }
+
 }
 }

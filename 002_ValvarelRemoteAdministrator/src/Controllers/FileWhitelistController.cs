@@ -78,9 +78,9 @@ public partial class FileWhitelistController : Controller
 
         // Device and group lists are optional; null means the new entry gets no links of that
         // kind. Duplicate ids in a list each produce their own link row.
-        if (value.DeviceFingerprintIds != null)
+        if (value.SelectedDevices != null)
         {
-            foreach (var device in value.DeviceFingerprintIds)
+            foreach (var device in value.SelectedDevices)
             {
                 // Each link row references entry.Id, so that id must already be set by
                 // FileWhitelistEntry.Create before the entry is saved.
@@ -92,9 +92,9 @@ public partial class FileWhitelistController : Controller
                 });
             }
         }
-        if (value.GroupIds != null)
+        if (value.SelectedGroups != null)
         {
-            foreach (var group in value.GroupIds)
+            foreach (var group in value.SelectedGroups)
             {
                 await _context.GroupBlackAndWhitelist.AddAsync(new GroupBlackAndWhiteEntry
                 {

@@ -44,7 +44,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (null == existingIoC)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
                 return NotFound();
@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!string.IsNullOrEmpty(adminResponse.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest(adminResponse.Message);
             }
@@ -69,7 +69,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Both selections are checked after the defaulting above, so the filled-in groups go
             // through the same permission check.
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedDevices);
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedGroups, checkGroupIdOnly: false);
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedGroups, isDevice: false);
 
             existingIoC.Url = ioc.Url;
             existingIoC.FilePath = ioc.FilePath;

@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installationId != null)
             {
                 // This is applied after the group filter, so it can only narrow the result.
-                query = query.Where(x => x.InstallationId == installationId.Value);
+                query = query.Where(x => x.AgentId == installationId.Value);
             }
 
             try

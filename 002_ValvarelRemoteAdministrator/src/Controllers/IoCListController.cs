@@ -77,7 +77,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         {
             AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.IoCListList,
+            AuditLogDomain = AuditLogDomain.IoCList,
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -117,7 +117,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         }
 
         _context.IoCList.Remove(entry);
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         await _context.SaveChangesAsync();
@@ -132,7 +132,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         {
             AuditLogActionType = AuditLogActionType.DeleteAll,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.IoCListList,
+            AuditLogDomain = AuditLogDomain.IoCList,
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -184,7 +184,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         _context.IoCList.RemoveRange(entryList);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -224,12 +224,10 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
                 Fingerprint = x.Fingerprint,
                 Size = x.Size,
                 IoCType = x.IoCType,
-                ScanType = x.ScanType,
                 Url = x.Url,
                 FilePath = x.FilePath,
                 Description = x.Description,
-                Process = x.Process,
-                Massage = x.Massage
+                Process = x.Process
             }).ToListAsync();
             return IoCItemHelper.CreateExcelByData(iocListEntries);
         }
@@ -246,7 +244,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         {
             AuditLogActionType = AuditLogActionType.Download,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.IoCListList,
+            AuditLogDomain = AuditLogDomain.IoCList,
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
         var result = ItemListHelper.DownloadExportedItem(fileName, HttpContext);
@@ -260,7 +258,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
 
         auditLog.Details = fileName;
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return result;

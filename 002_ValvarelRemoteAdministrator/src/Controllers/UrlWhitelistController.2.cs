@@ -144,7 +144,7 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -219,23 +219,10 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
-    }
-
-    [HttpPost("export")]
-    public async Task<IActionResult> ExportUrlWhiteList([FromBody] List<string> selectedValues)
-    {
-        var values = selectedValues.Select(x => Guid.TryParse(x, out var objGuid) ? objGuid : Guid.Empty)
-            .Where(x => x != Guid.Empty).ToList();
-
-        var whiteList = await _context.UrlWhitelist.Where(x => values.Contains(x.Id)).ToListAsync();
-        var stringEncoder = StringEncodeFactory.CreateEncoder();
-        var path = await IoCListItemExportHelper.ExportAsync(Valvarel.RemoteAdministrator.Data.IoCListItems.ExportCsvContent(whiteList), stringEncoder.Media.Url);
-
-        return Ok(path);
     }
 
     [HttpGet("download/{fileName}")]
@@ -255,7 +242,7 @@ public partial class UrlWhitelistController : Controller
         }
 
         auditLog.Details = fileName;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return result;
@@ -296,7 +283,7 @@ public partial class UrlWhitelistController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return NoContent();

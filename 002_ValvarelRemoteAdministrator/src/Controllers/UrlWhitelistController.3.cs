@@ -34,7 +34,7 @@ public partial class UrlWhitelistController : Controller
         var values = selectedValues.Select(s => objGuid = Guid.Parse(s)).ToList();
 
         // Check that there are items selected to export
-        if (itemListType != ItemListType.ChatTemplate && values.Any())
+        if (itemListType != ItemListType.Undefined && values.Any())
         {
             // Ids that match no row are dropped silently; only an entirely unmatched selection is
             // treated as a failure.

@@ -98,8 +98,8 @@ public partial class UrlWhitelistController : Controller
 
                 if (groupIds.Any() || deviceIds.Any())
                 {
-                    // Entries assigned to nothing, or to a dynamic, RDP, help, CloudFotress or
-                    // trial group, stay visible regardless of the caller's own groups.
+                    // Entries assigned to nothing, or to a smart group (any but a static one),
+                    // stay visible regardless of the caller's own groups.
                     list = q.Where(x => x.ListedGroups.Any(l => groupIds.Contains(l.GroupId)) || x.ListedDevices.Any(l => deviceIds.Contains(l.DeviceId)) || (x.ListedDevices.Count == 0 && x.ListedGroups.Count == 0) || x.ListedGroups.Any(l => dynamicGroupIds.Contains(l.GroupId)))
                             .Select(x => new
                                          {

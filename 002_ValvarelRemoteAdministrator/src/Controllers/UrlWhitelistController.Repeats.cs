@@ -126,5 +126,18 @@ public partial class UrlWhitelistController : Controller
         return Ok(false);
     }
 
+    [HttpPost("export")]
+    public async Task<IActionResult> ExportUrlWhiteList([FromBody] List<string> selectedValues)
+    {
+        var values = selectedValues.Select(x => Guid.TryParse(x, out var objGuid) ? objGuid : Guid.Empty)
+            .Where(x => x != Guid.Empty).ToList();
+
+        var whiteList = await _context.UrlWhitelist.Where(x => values.Contains(x.Id)).ToListAsync();
+        var stringEncoder = StringEncodeFactory.CreateEncoder();
+        var path = await IoCListItemExportHelper.ExportAsync(Valvarel.RemoteAdministrator.Data.IoCListItems.ExportCsvContent(whiteList), stringEncoder.Media.Url);
+
+        return Ok(path);
+    }
+
 }
 }

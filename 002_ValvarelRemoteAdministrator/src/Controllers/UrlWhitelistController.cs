@@ -54,12 +54,11 @@ public partial class UrlWhitelistController : Controller
         var user = await this.FindAuthenticatedUserAsync(_context);
         UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Settings);
 
-        await _context.AddAsync(_mapper.Map<UrlWhitelistEntry>(new DeviceBlackAndWhiteEntry
+        await _context.AddAsync(new UrlWhitelistEntry
         {
             Url = value.Url,
-            IsBlacklist = value.IsBlackList,
             CreatedByUserId = user.Id
-        }));
+        });
 
         await _context.SaveChangesAsync();
         return Ok();

@@ -267,7 +267,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
@@ -399,7 +399,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.UsbEntries.Add(usbEntry);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
@@ -454,7 +454,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.UsbEntries.Remove(usbEntry);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             if (usbEntry.ControlType == ExternalMediaControlType.SerialNumber)
             {
                 auditLog.Details = usbEntry.SerialNumber;
@@ -618,7 +618,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             item.CreationTime = DateTime.Now;
             _context.MimeTypes.Add(item);
             auditLog.Details = item.MimeType;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             await _context.SaveChangesAsync();
@@ -682,7 +682,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.MimeTypes.Remove(item);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = item.MimeType;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -769,7 +769,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             entry.MimeType = item.MimeType;
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = item.MimeType;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -948,7 +948,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             _context.MediaTypes.Add(mediaType);
             auditLog.Details = currentMediaName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             await _context.SaveChangesAsync();
@@ -1033,7 +1033,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = currentMediaName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1097,7 +1097,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.MediaTypes.Remove(item);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = item.MediaName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1197,7 +1197,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             mediaPermission.AuthorizationPeriod = permission.AuthorizationPeriod;
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = $"{mediaPermission.DriveSerialNumber}|{permission.Status}";
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -1364,7 +1364,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             auditLog.Details = importValue.FileName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return this.Ok();
@@ -1448,7 +1448,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             auditLog.Details = fileName;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Informationrmation;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return result;

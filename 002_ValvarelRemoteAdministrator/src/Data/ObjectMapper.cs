@@ -32,7 +32,7 @@ namespace Valvarel.RemoteAdministrator.Data
             }
         }
 
-        public static T Map<T>(Object source) where T : new()
+        public static T Map<T>(this Object source) where T : new()
         {
             var target = new T();
             Map(source, target);
