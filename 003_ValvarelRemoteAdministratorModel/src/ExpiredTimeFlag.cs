@@ -10,5 +10,7 @@ public enum ExpiredTimeFlag
     ThirtyMinute = 1 << 1,
     OneHour = 1 << 2,
     ThreeHour = 1 << 3,
-    SixHour = 1 << 4
+    SixHour = 1 << 4,
+    OneDay,
+    Seven
 }

@@ -130,4 +130,12 @@ public enum PageId : long
                   MediaTypes | ExcludedExtensions | ExcludedPaths | ExcludedWindowsProcesses | ExcludedLinuxProcesses | IoCList,
 
     ScanPaths = 1L << 45,
+    Dashboard = 1L << 46,
+    Profile = 1L << 47,
+    SettingsEditInviteCodeGroupId = 1L << 48,
+    SettingsEditInviteCodeUserId = 1L << 49,
+    PermittedGroupsSelectToUserParentId = 1L << 50,
+    DepartmentsSelectToUserGroupId = 1L << 51,
+    PermittedGroupsPageId = 1L << 52,
+    MeasurementPageId = 1L << 53,
 }

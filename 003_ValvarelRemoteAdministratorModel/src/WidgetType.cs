@@ -15,4 +15,13 @@ public enum WidgetType
     CpuUsage=1<<6,
     MemoryUsage=1<<7,
     LastConnections=1<<8,
+    Client=1<<9,
+    ClientV2=1<<10,
+    Investigation=1<<11,
+    Server=1<<12,
+    DefinedCertificate=1<<13,
+    DefinedLicenses=1<<14,
+    Groups=1<<15,
+    Connectivity=1<<16,
+    DefinedLicensesPerApps=1<<17,
 }

@@ -15,7 +15,7 @@ using Valvarel.RemoteAdministrator.Extensions;
 namespace Valvarel.RemoteAdministrator.Controllers;
 
 /// <summary>
-/// Every action here loads the calling user and checks rights on PageId.ApiAccessToken before
+/// Every action here loads the calling user and checks rights on PageId.ApiCredentials before
 /// reading or changing tokens.
 /// </summary>
 [Authorize]
@@ -40,7 +40,7 @@ public class ApiAccessTokensController : Controller
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
         
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ApiAccessToken);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ApiCredentials);
 
         // Projection runs in the database, so only the DTO columns are selected. Paging and
         // sorting are then applied by DataTableQuery.
@@ -55,7 +55,7 @@ public class ApiAccessTokensController : Controller
     public async Task<IActionResult> GetToken(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ApiAccessToken);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ApiCredentials);
 
         var token = await _context.ApiAccessTokens.FirstOrDefaultAsync(x => x.Id == id);
         // Mapping a null entity yields null, so a missing id ends in NotFound rather than an
@@ -75,7 +75,7 @@ public class ApiAccessTokensController : Controller
     [HttpPut("{id}")]
     public async Task<IActionResult> PutToken(Guid id, [FromBody] ApiAccessTokenDto apiAccessTokenDto)
     {
-        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.ApiAccessTokenEdit, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiAccessToken };
+        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Modify, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiCredential };
         var user = await this.FindAuthenticatedUserAsync(_context);
         
         // Invalid input goes to the input-control helper with the audit entry, so even rejected
@@ -83,7 +83,7 @@ public class ApiAccessTokensController : Controller
         if (!ModelState.IsValid)
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.ApiAccessToken, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.ApiCredentials, PageId.Undefined, auditLog);
 
         // A mismatch between route and body is logged as an Error before the request is refused.
         if (id != apiAccessTokenDto.Id)
@@ -113,7 +113,7 @@ public class ApiAccessTokensController : Controller
 
         // The audit entry is written only after SaveChangesAsync succeeds. A failed save throws
         // first and leaves no OK entry.
-        auditLog.AuditLogSeverity = AuditLogSeverity.OK;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok();
     }
@@ -121,13 +121,13 @@ public class ApiAccessTokensController : Controller
     [HttpPost]
     public async Task<IActionResult> PostToken([FromBody] ApiAccessTokenDto apiAccessTokenDto)
     {
-        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.ApiAccessTokenAdd, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiAccessToken };
+        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Create, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiCredential };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         if (!ModelState.IsValid)
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ApiAccessToken, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ApiCredentials, auditLog);
         
         var key = string.Empty;
 
@@ -154,7 +154,7 @@ public class ApiAccessTokensController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.OK;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = token.Name;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok();
@@ -163,10 +163,10 @@ public class ApiAccessTokensController : Controller
     [HttpDelete("{id}")]
     public async Task<IActionResult> DeleteToken(Guid id)
     {
-        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.ApiAccessTokenDelete, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiAccessToken };
+        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Delete, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ApiCredential };
         var user = await this.FindAuthenticatedUserAsync(_context);
         
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ApiAccessToken, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ApiCredentials, auditLog);
 
         var token = await _context.ApiAccessTokens.FirstOrDefaultAsync(x => x.Id == id);
 
@@ -183,7 +183,7 @@ public class ApiAccessTokensController : Controller
         await _context.SaveChangesAsync();
 
         auditLog.Details = token.Name;
-        auditLog.AuditLogSeverity = AuditLogSeverity.OK;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok();
     }

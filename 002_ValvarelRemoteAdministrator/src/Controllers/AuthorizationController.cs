@@ -54,9 +54,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var encryptedData = EncryptionHelper.EncryptResponse("");
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Login,
+                AuditLogActionType = AuditLogActionType.LoginAttempt,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Account
+                AuditLogDomain = AuditLogDomain.Login
             };
 
             if (!ModelState.IsValid)
@@ -110,7 +110,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (user.UserName != RemoteAdministrator.Helpers.GeneralVariables.DefaultRemoteAdmin)
                 {
-                    userSession.SessionResult = UserSessionResult.NotPermitted;
+                    userSession.SessionResult = UserSessionResult.Failed;
 
                     await _context.UserSessions.AddAsync(userSession);
                     await _context.SaveChangesAsync();
@@ -128,7 +128,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .Take(maxFailedLoginAttempts)
                         .ToListAsync();
 
-                    var isSameIpAddress = userSessions.All(x => x.SessionResult == UserSessionResult.NotPermitted);
+                    var isSameIpAddress = userSessions.All(x => x.SessionResult == UserSessionResult.Failed);
 
                     if (userSessions.Count() == maxFailedLoginAttempts && isSameIpAddress && user.UserName != RemoteAdministrator.Helpers.GeneralVariables.DefaultRemoteAdmin && !isLocalIp)
                     {
@@ -141,8 +141,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         };
 
                         await _context.BlockedIpAddresses.AddAsync(blockedIpAddress);
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Low;
-                        auditLog.AuditLogActionType = AuditLogActionType.BlockedIpAddress;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+                        auditLog.AuditLogActionType = AuditLogActionType.IPBlockAuto;
                         auditLog.Details = blockedIpAddress.IpAddress;
 
                         await _context.CreateAuditLogAsync(auditLog);
@@ -164,13 +164,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .OrderByDescending(x => x.CreationTime)
                         .ToListAsync();
 
-                    var isSameIpAddress = sessions.All(x => x.SessionResult == UserSessionResult.NotPermitted);
+                    var isSameIpAddress = sessions.All(x => x.SessionResult == UserSessionResult.Failed);
 
                     var isAllRecentNotPermitted = await _context.UserSessions
                         .Where(x => x.HostAddress == this.GetRemoteIpAddressInt())
                         .OrderByDescending(x => x.CreationTime > DateTime.UtcNow.AddMinutes(-1))
                         .Take(maxFailedLoginAttemptsCaptcha * 2)
-                        .AllAsync(x => x.SessionResult == UserSessionResult.NotPermitted);
+                        .AllAsync(x => x.SessionResult == UserSessionResult.Failed);
 
                     if (sessions.Count() == maxFailedLoginAttemptsCaptcha * 2 && isAllRecentNotPermitted && user.UserName != GeneralVariables.DefaultRemoteAdmin && localIp != this.GetRemoteIPAddress())
                     {
@@ -183,7 +183,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         };
 
                         await _context.BlockedIpAddresses.AddAsync(blockedIpAddress);
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Low;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog);
                         await _context.SaveChangesAsync();
                         return Ok(new { Data = EncryptionHelper.EncryptResponse(new { resultCode = 403 }) });
@@ -202,7 +202,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var passwordPolicySetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "PasswordPolicySettings");
                 var mailInformationSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MailInformation");
                 var mailInformationJson = mailInformationSetting?.Value;
-                var mailInfo = JsonConvert.DeserializeObject<MailInformation>(mailInformationJson);
+                var mailInfo = mailInformationJson == null ? null : JsonConvert.DeserializeObject<MailInformation>(mailInformationJson);
 
                 if (mailInfo?.MailServer.Length > 0 && mailInfo?.MailAddress.Length > 0 && mailInfo?.MailPassword.Length > 0)
                 {
@@ -210,9 +210,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 var passwordPolicyJson = passwordPolicySetting?.Value;
-                var passwordPolicyDto = JsonConvert.DeserializeObject<PasswordPolicyDto>(passwordPolicyJson);
+                var passwordPolicyDto = passwordPolicyJson == null ? null : JsonConvert.DeserializeObject<PasswordPolicyDto>(passwordPolicyJson);
 
-                var isCompliant = IsPasswordCompliantWithPolicy(user.Password, passwordPolicyDto, identity.User.LastPasswordChange);
+                // Until a policy is stored (Settings), none applies.
+                var isCompliant = passwordPolicyDto == null || IsPasswordCompliantWithPolicy(user.Password, passwordPolicyDto, identity.User.LastPasswordChange);
 
                 if (!isCompliant)
                 {
@@ -346,7 +347,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 Console.WriteLine("Refresh token not found or invalid. Creating a new token.");
             }
 
-            userSession.SessionResult = UserSessionResult.Successfully;
+            userSession.SessionResult = UserSessionResult.Success;
             await _context.UserSessions.AddAsync(userSession);
 
             var validForMinutes = AuthenticationHelper.GetUserExpireTimeMinute(identity.User.ExpireTime);
@@ -403,10 +404,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!UserHelper.CheckUserAdmin(_context, identity.User.Id).Result.IsAdmin)
             {
-                if (identity.User.SumOfPageId.HasFlag(PageId.UserManagement) || identity.User.WritePermissionId.HasFlag(PageId.UserManagement))
+                if (identity.User.SumOfPageId.HasFlag(PageId.Users) || identity.User.WritePermissionId.HasFlag(PageId.Users))
                 {
-                    identity.User.SumOfPageId &= ~PageId.UserManagement;
-                    identity.User.WritePermissionId &= ~PageId.UserManagement;
+                    identity.User.SumOfPageId &= ~PageId.Users;
+                    identity.User.WritePermissionId &= ~PageId.Users;
                 }
             }
 
@@ -699,9 +700,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var auditLog = new AuditLog
                 {
                     AuditLogActionType = AuditLogActionType.Logout,
-                    AuditLogSeverity = AuditLogSeverity.Low,
+                    AuditLogSeverity = AuditLogSeverity.Information,
                     Details = user.Name,
-                    AuditLogDomain = AuditLogDomain.Account,
+                    AuditLogDomain = AuditLogDomain.Login,
                     HostAddress = this.GetRemoteIpAddressInt(),
                 };
 
@@ -762,7 +763,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     .Where(x => x.HostAddress == this.GetRemoteIpAddressInt())
                     .OrderByDescending(x => x.CreationTime)
                     .Take(maxFailedLoginAttemptsRestore)
-                    .AllAsync(x => x.SessionResult == UserSessionResult.NotPermitted);
+                    .AllAsync(x => x.SessionResult == UserSessionResult.Failed);
 
                 return Ok(isamen);
             }
@@ -774,9 +775,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog
             {
                 Details = request.UserName,
-                AuditLogActionType = AuditLogActionType.Login,
+                AuditLogActionType = AuditLogActionType.LoginAttempt,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Account,
+                AuditLogDomain = AuditLogDomain.Login,
             };
 
             string culture = "tr";
@@ -797,10 +798,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                         var auditLog2 = new AuditLog
                         {
-                            AuditLogActionType = AuditLogActionType.AutomaticReactivate,
+                            AuditLogActionType = AuditLogActionType.ActiveUser,
                             HostAddress = this.GetRemoteIpAddressInt(),
-                            AuditLogDomain = AuditLogDomain.Users,
-                            AuditLogSeverity = AuditLogSeverity.Low,
+                            AuditLogDomain = AuditLogDomain.User,
+                            AuditLogSeverity = AuditLogSeverity.Information,
                             Details = user.Name
                         };
 
@@ -809,7 +810,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     if (!user.IsActive)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.High;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                         await _context.CreateAuditLogAsync(auditLog);
                         return await Task.FromResult<ClaimsIdentityWithUser>(null);
                     }
@@ -824,7 +825,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         {
                             if (user.LdapServerId != null)
                             {
-                                var valvarelServer = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ServerType.LDAP && x.Id == user.LdapServerId);
+                                var valvarelServer = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.LDAPServer && x.Id == user.LdapServerId);
 
                                 try
                                 {
@@ -841,7 +842,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 }
                                 catch (Exception ex)
                                 {
-                                    var errorMessage = ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
+                                    var errorMessage = ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish);
                                     isSucceeded = false;
                                 }
                             }
@@ -877,7 +878,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 IsFistLogin = isFistLogin
                             };
 
-                            auditLog.AuditLogSeverity = AuditLogSeverity.Low;
+                            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                             await _context.CreateAuditLogAsync(auditLog, user);
 
                             return claimsIdentityWithUser;
@@ -885,13 +886,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
-                auditLog.AuditLogSeverity = AuditLogSeverity.High;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                 await _context.CreateAuditLogAsync(auditLog);
                 return await Task.FromResult<ClaimsIdentityWithUser>(null);
             }
             catch (Exception ex)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog);
                 var errorMessage = ExceptionHandler.GetExceptionMessage(ex, culture.GetLanguageEnum());
                 return await Task.FromResult<ClaimsIdentityWithUser>(null);

@@ -64,7 +64,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (sessions.Count == 0)
                 SessionManagementHub.UserSessions.Remove(request.UserId);
 
-            return Ok(new Data<string>("Session terminated successfully."));
+            return Ok(new Response<string>("Session terminated successfully."));
         }
 
         [AllowAnonymous]
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             SessionManagementHub.UserSessions.Remove(request.UserId);
 
-            return Ok(new Data<string>("All sessions terminated successfully."));
+            return Ok(new Response<string>("All sessions terminated successfully."));
         }
     }
 }

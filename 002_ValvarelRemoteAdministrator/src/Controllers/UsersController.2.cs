@@ -50,7 +50,7 @@ public partial class UsersController : Controller
     {
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.HomePage, PageId.User);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Users);
         var filter = Request.Query["filter"];
         var filterRole = (UserRole)(ObjectParser.ParseInt(Request.Query["role"]) ?? 0); // Filtreleme roluAdı
         var filterResellerType = (ResellerType)(ObjectParser.ParseInt(Request.Query["resellerType"]) ?? 0);
@@ -63,7 +63,7 @@ public partial class UsersController : Controller
                 .Where(x => x.IsVisible && !x.IsDeleted)
                 .ProjectTo<UserListDto>(_mapper.ConfigurationProvider);
 
-            if (currentUser.Role == UserRole.Reseller)
+            if (currentUser.Role == UserRole.Partner)
             {
                 var permittedUsers = _context.PermittedUsers
                     .Where(x => x.UserId == currentUser.Id)
@@ -87,12 +87,12 @@ public partial class UsersController : Controller
                 .ProjectTo<UserListDto>(_mapper.ConfigurationProvider);
         }
 
-        if (filterRole != UserRole.NotSet) 
+        if (filterRole != UserRole.Undefined) 
         {
             query = query.Where(x => (int)x.UserRole == (int)filterRole);
         }
 
-            if (filterResellerType != ResellerType.Nothing) 
+            if (filterResellerType != ResellerType.Undefined) 
         {
             query = query.Where(x => (int)x.ResellerType == (int)filterResellerType);
         }
@@ -129,7 +129,7 @@ public partial class UsersController : Controller
     public async Task<IActionResult> GetRegisteredDevices(Guid id)
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.HomePage, PageId.User);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Users);
         var user = await _context.Users.Include(x => x.Devices).FirstOrDefaultAsync(x => x.Id == id);
 
         if (user is null) return NotFound();
@@ -157,7 +157,7 @@ public partial class UsersController : Controller
         // Check if the authenticated user has permission to view
         try 
         {
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.HomePage, PageId.User);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Users);
         }
         // If the authenticated user does not have permission, it checks if it is their account
         catch
@@ -181,7 +181,7 @@ public partial class UsersController : Controller
         }
 
         // If the authenticated user is a reseller
-        if (currentUser.Role == UserRole.Reseller)
+        if (currentUser.Role == UserRole.Partner)
         {
             // List the users allowed for this reseller
             var permittedUsers = _context.PermittedUsers
@@ -190,7 +190,7 @@ public partial class UsersController : Controller
                 .ToList();
 
             // Check if the user sought is in the list of those allowed for the reseller
-            if (user.Role == UserRole.Operator || !permittedUsers.Contains(id))
+            if (user.Role == UserRole.User || !permittedUsers.Contains(id))
             {
                 return NotFound();
             }
@@ -210,7 +210,7 @@ public partial class UsersController : Controller
     public async Task<IActionResult> GetDefaultUser()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.HomePage, PageId.User);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Users);
 
         var userDto = new UserDto
         {
@@ -227,17 +227,21 @@ public partial class UsersController : Controller
         return Ok(userDto);
     }
 
+    // Left out of the build: a create written against another design (a TokenGeneratorKey and
+    // SecurityStamp on User, ConfigurationHelper settings, a nullable user Id) that nothing here
+    // declares; the console creates users through CreateUser (UsersController.6).
+#if USERS_POST_OTHER_DESIGN
     [HttpPost]
     public async Task<IActionResult> Post([FromBody] UserDto userDto)
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.HomePage, PageId.User);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Users);
         var auditLog = new AuditLog
         {
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogActionType = AuditLogActionType.CreateUser,
-            AuditLogSeverity = AuditLogSeverity.Notice,
-            AuditLogDomain = AuditLogDomain.UserPanel
+            AuditLogActionType = AuditLogActionType.Create,
+            AuditLogSeverity = AuditLogSeverity.Information,
+            AuditLogDomain = AuditLogDomain.User
         };
 
         if (!ModelState.IsValid) {
@@ -294,6 +298,7 @@ public partial class UsersController : Controller
 
         return Ok(entity.Id);
     }
+#endif
 
     private string GenerateSecurePassword(int length = 12)
     {
@@ -313,7 +318,7 @@ public partial class UsersController : Controller
     public async Task<IActionResult> GenerateResetLink(Guid userId)
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.HomePage, PageId.User);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Users);
 
         var user = await _context.Users.FirstOrDefaultAsync(x => x.Id == userId);
         if (user is null) return NotFound("User not found.");
@@ -382,9 +387,9 @@ public partial class UsersController : Controller
         var auditLog = new AuditLog
         {
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogActionType = AuditLogActionType.ResetRequest,
-            AuditLogSeverity = AuditLogSeverity.Notice,
-            AuditLogDomain = AuditLogDomain.UserPanel
+            AuditLogActionType = AuditLogActionType.ResetPassword,
+            AuditLogSeverity = AuditLogSeverity.Information,
+            AuditLogDomain = AuditLogDomain.User
         }; 
         
         var isValid = await ValidateAndConsumeTokenAsync(userId, token);
@@ -401,7 +406,7 @@ public partial class UsersController : Controller
             return NotFound("User not found.");
         }
 
-        auditLog.AuditLogActionType = AuditLogActionType.ResetSuccess;
+        auditLog.AuditLogActionType = AuditLogActionType.ResetPasswordLinkUsed;
         auditLog.Details = user.Name  ?? "";
 
         await _context.CreateAuditLogAsync(auditLog, performedOnUser:user);
@@ -418,9 +423,9 @@ public partial class UsersController : Controller
         var auditLog = new AuditLog
         {
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogActionType = AuditLogActionType.ResetFailed,
-            AuditLogSeverity = AuditLogSeverity.Notice,
-            AuditLogDomain = AuditLogDomain.UserPanel
+            AuditLogActionType = AuditLogActionType.ResetPasswordLinkUsedFailed,
+            AuditLogSeverity = AuditLogSeverity.Information,
+            AuditLogDomain = AuditLogDomain.User
         }; 
 
         // Handle exceeded length violations

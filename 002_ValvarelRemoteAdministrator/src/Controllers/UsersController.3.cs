@@ -143,21 +143,21 @@ public partial class UsersController : Controller
             currentUser.WidgetType &= ~WidgetType.ClientV2;
             currentUser.WidgetType &= ~WidgetType.Client;
 
-            if (!currentUser.SumOfPageId.HasAny(PageId.Investigation))
+            if (!currentUser.SumOfPageId.HasAny(PageId.Threats))
             {
                 currentUser.WidgetType &= ~WidgetType.Investigation;
             }
 
             // İkinci olarak, sunucu Server yetkisi kontrol ediliyor.
             // Eğer kullanıcı yetkisi ile örtüşmüyorsa, mevcut widget ayarlarından çıkarılıyor.
-            if (!currentUser.SumOfPageId.HasAny(PageId.ServerDashboard))
+            if (!currentUser.SumOfPageId.HasAny(PageId.ValvarelServers))
             {
                 currentUser.WidgetType &= ~WidgetType.Server;
                 currentUser.WidgetType &= ~WidgetType.DefinedCertificate;
                 currentUser.WidgetType &= ~WidgetType.DefinedLicenses;
             }
 
-            if (!currentUser.SumOfPageId.HasAny(PageId.AgentDashboard))
+            if (!currentUser.SumOfPageId.HasAny(PageId.Devices))
             {
                 currentUser.WidgetType &= ~WidgetType.Groups;
                 currentUser.WidgetType &= ~WidgetType.Connectivity;
@@ -189,9 +189,9 @@ public partial class UsersController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.Modifed,
+            AuditLogActionType = AuditLogActionType.Modify,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.CommandServerRegistiration
+            AuditLogDomain = AuditLogDomain.Register
         };
 
         if (!ModelState.IsValid)
@@ -224,7 +224,7 @@ public partial class UsersController : Controller
             TimezoneOffset = registerForTheFirstTimeDto.TimezoneOffset,
             Culture = string.IsNullOrEmpty(registerForTheFirstTimeDto.Culture) ? "tr" : registerForTheFirstTimeDto.Culture,
             Password = PasswordHasher.HashPassword(registerForTheFirstTimeDto.Password),
-            SumOfPageId = PageId.SufficientPolicy,
+            SumOfPageId = PageId.Full,
             PhoneNumber = registerForTheFirstTimeDto.PhoneNumber,
             Role = UserRole.Administrator,
             WidgetType = GeneralVariables.DefaultWidget,
@@ -234,7 +234,7 @@ public partial class UsersController : Controller
             IsVerified = false,
             Is2FAEnabled = false,
             IsDeleted = false,
-            WritePermissionId = PageId.SufficientPolicy,
+            WritePermissionId = PageId.Full,
             ThemeMode = ThemeMode.Dark,
             LastPasswordChange = DateTime.UtcNow,
             ExpireTime = ExpiredTimeFlag.OneDay
@@ -265,7 +265,7 @@ public partial class UsersController : Controller
         }
 
 
-        var server = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelWebServerType.Server && x.Description == "Default Local Server");
+        var server = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.UpdateServer && x.Description == "Default Local Server");
         if (server is not null)
         {
             server.Host = agentUrl;
@@ -289,7 +289,7 @@ public partial class UsersController : Controller
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(3), () => ValvarelServiceHelper.RestartService(), true);
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = user.Name;
         await _context.CreateAuditLogAsync(auditLog);
 
@@ -333,16 +333,16 @@ public partial class UsersController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.Deleted,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.User
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.User, auditLog: auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Users, PageId.Undefined, auditLog);
 
-        if (currentUser.Role != UserRole.Administrator && currentUser.Role != UserRole.Master)
+        if (currentUser.Role != UserRole.Administrator && currentUser.Role != UserRole.System)
         {
             UserHelper.CheckUser(_context, null, auditLog);
         }
@@ -356,7 +356,7 @@ public partial class UsersController : Controller
             return NotFound("userNotFound");
         }
 
-        if (currentUser.Role == UserRole.Master)
+        if (currentUser.Role == UserRole.System)
         {
             var allowedCreatorIds = _context.PermittedUsers
                     .Where(x => x.UserId == currentUser.Id)
@@ -403,8 +403,8 @@ public partial class UsersController : Controller
 
         var userRole = await UserHelper.CheckUserAdmin(_context, user.Id);
 
-        if ((sumOfPageId == PageId.SystemUserList && userRole.IsAdmin) ||
-            (sumOfPageId == PageId.SystemUsers && !userRole.IsAdmin))
+        if ((sumOfPageId == PageId.DeleteAdminFull && userRole.IsAdmin) ||
+            (sumOfPageId == PageId.DeleteUserFull && !userRole.IsAdmin))
         {
             deletedPageList = (user.Culture == "en" ? "all" : "tüm");
         }
@@ -416,7 +416,7 @@ public partial class UsersController : Controller
         if (auditLogList.Count() == 0)
         {
             auditLog.Details = (user.Name ?? "");
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
             return Ok(true);
@@ -425,7 +425,7 @@ public partial class UsersController : Controller
         var type = deletedPageList.GetType();
 
         auditLog.Details = user.Name + "|" + deletedPageList;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Question;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
         return Ok(true);

@@ -64,7 +64,7 @@ public partial class UsersController : Controller
             return BadRequest("NoAccessDenied");
         }
         
-        if (currentUser.Role == UserRole.RemoteAdmin && (long)currentUser.SumOfPageId != 35182342045695)
+        if (currentUser.Role == UserRole.System && (long)currentUser.SumOfPageId != 35182342045695)
         {
             var user = _context.Users.FirstOrDefault(x => x.Id == currentUser.Id);
             if (user != null)
@@ -112,7 +112,7 @@ public partial class UsersController : Controller
         {
             AuditLogActionType = AuditLogActionType.Update,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ManageUsers
+            AuditLogDomain = AuditLogDomain.User
         };
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
         UserHelper.CheckUser(_context, currentUser, auditLog);
@@ -126,7 +126,7 @@ public partial class UsersController : Controller
         }
         switch (permissionType)
         {
-            case UserPermissionType.UserNameAndPassword:
+            case UserPermissionType.LoginEnable:
             {
                 if (user == currentUser)
                 {
@@ -137,7 +137,7 @@ public partial class UsersController : Controller
                 user.IsLoginEnable = !user.IsLoginEnable;
                 break;
             }
-            case UserPermissionType.RegisteringActiveDevice:
+            case UserPermissionType.RegisterDevice:
             {
                 if (user == currentUser)
                 {
@@ -153,7 +153,7 @@ public partial class UsersController : Controller
         }
         await _context.SaveChangesAsync();
         await SessionHelper.TerminateUserSessionsAsync(user.Id, _hub);
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = user.Name;
         await _context.CreateAuditLogAsync(auditLog, currentUser);
         return Ok();
@@ -166,14 +166,14 @@ public partial class UsersController : Controller
         {
             AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ManageLdap
+            AuditLogDomain = AuditLogDomain.Ldap
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid)
         {
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
-        UserHelper.CheckUserPermission(_context, user, PageId.ManageLdap, 0, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Users, 0, auditLog);
         var actionResult = await LdapHelper.Load(_context, user, ldapUser);
         switch (actionResult)
         {
@@ -181,13 +181,13 @@ public partial class UsersController : Controller
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
-            case LdapHelperActionResult.NotValid:
+            case LdapHelperActionResult.NoContent:
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NoContent();
-            case LdapHelperActionResult.UsersAdded:
+            case LdapHelperActionResult.FoundUsers:
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = ldapUser.DistinguishedName;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return Ok(new
@@ -195,9 +195,9 @@ public partial class UsersController : Controller
                     status = true
                 });
             }
-            case LdapHelperActionResult.NoUsers:
+            case LdapHelperActionResult.NoNewUsers:
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = ldapUser.DistinguishedName;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return Ok(new
@@ -220,18 +220,18 @@ public partial class UsersController : Controller
         {
             AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ManageLdap
+            AuditLogDomain = AuditLogDomain.Ldap
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid)
         {
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
-        UserHelper.CheckUserPermission(_context, user, PageId.ManageLdap, 0, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Users, 0, auditLog);
         var isNullValuesExists = await LdapHelper.DeleteUsersEndsWithDistinguishedName(_context, ldapUserDto.DistinguishedName);
         if (isNullValuesExists)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = ldapUserDto.DistinguishedName;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
@@ -249,7 +249,7 @@ public partial class UsersController : Controller
         {
             AuditLogActionType = AuditLogActionType.Update,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ManagePanel
+            AuditLogDomain = AuditLogDomain.ForgotPassword
         };
         if (!ModelState.IsValid)
         {
@@ -259,7 +259,7 @@ public partial class UsersController : Controller
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(auditLog);
-            return Ok(ForgotPasswordResult.UserNotFound);
+            return Ok(ForgotPasswordResult.Failed);
         }
         var user = await _context.Users.FirstOrDefaultAsync(x => x.Name == forgotPassword.UserName.Trim().ToLowerInvariant());
         if (user != null)
@@ -274,7 +274,7 @@ public partial class UsersController : Controller
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                         await _context.CreateAuditLogAsync(auditLog);
-                        return Ok(ForgotPasswordResult.UserNotFound);
+                        return Ok(ForgotPasswordResult.Failed);
                     }
                     user.ModificationTime = DateTime.UtcNow;
                     var hashedNewPassword = PasswordHasher.HashPassword(forgotPassword.NewPassword);
@@ -282,19 +282,19 @@ public partial class UsersController : Controller
                     await userTokens.ForEachAsync(x => x.ExpireTime = DateTime.UtcNow);
                     user.Password = hashedNewPassword;
                     await _context.SaveChangesAsync();
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     auditLog.Details = user.Name;
                     await _context.CreateAuditLogAsync(auditLog);
-                    return Ok(ForgotPasswordResult.PasswordChangedSuccessfully);
+                    return Ok(ForgotPasswordResult.Success);
                 }
-                return Ok(ForgotPasswordResult.IncorrectInformation);
+                return Ok(ForgotPasswordResult.NewPassword);
             }
         }
 
         auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
         await _context.CreateAuditLogAsync(auditLog);
         
-        return Ok(ForgotPasswordResult.UserNotFound);
+        return Ok(ForgotPasswordResult.Failed);
     }
     
     [HttpGet("currentUser")]

@@ -22,16 +22,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (user.SumOfPageId.HasAny(PageId.SettingsEditInviteCodeUserId))
                 user.SumOfPageId &= ~PageId.SettingsEditInviteCodeUserId;
 
-            if (!user.SumOfPageId.HasAny(PageId.UsersPageId))
+            if (!user.SumOfPageId.HasAny(PageId.Users))
             {
-                if (user.SumOfPageId.HasAny(PageId.UsersAddPageId))
-                    user.SumOfPageId &= ~PageId.UsersAddPageId;
+                if (user.SumOfPageId.HasAny(PageId.Users))
+                    user.SumOfPageId &= ~PageId.Users;
 
-                if (user.SumOfPageId.HasAny(PageId.UsersRemoverPageId))
-                    user.SumOfPageId &= ~PageId.UsersRemoverPageId;
+                if (user.SumOfPageId.HasAny(PageId.Users))
+                    user.SumOfPageId &= ~PageId.Users;
 
-                if (user.SumOfPageId.HasAny(PageId.UsersEditPageId))
-                    user.SumOfPageId &= ~PageId.UsersEditPageId;
+                if (user.SumOfPageId.HasAny(PageId.Users))
+                    user.SumOfPageId &= ~PageId.Users;
                 
                 if (user.SumOfPageId.HasAny(PageId.PermittedGroupsSelectToUserParentId))
                     user.SumOfPageId &= ~PageId.PermittedGroupsSelectToUserParentId;
@@ -40,14 +40,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     user.SumOfPageId &= ~PageId.DepartmentsSelectToUserGroupId;
             }
 
-            if (user.SumOfPageId.HasAny(PageId.UsersPageId) || user.SumOfPageId.HasAny(PageId.UsersEditPageId))
+            if (user.SumOfPageId.HasAny(PageId.Users) || user.SumOfPageId.HasAny(PageId.Users))
             {
                 if (!user.SumOfPageId.HasAny(PageId.PermittedGroupsPageId))
                     user.SumOfPageId |= PageId.PermittedGroupsPageId;
             }
 
-            if (user.SumOfPageId.HasAny(PageId.MeasurementPageId) && !user.SumOfPageId.HasAny(PageId.UsersPageId))
-                user.SumOfPageId |= PageId.UsersPageId;
+            if (user.SumOfPageId.HasAny(PageId.MeasurementPageId) && !user.SumOfPageId.HasAny(PageId.Users))
+                user.SumOfPageId |= PageId.Users;
 
 
 
@@ -57,16 +57,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (user.WritePermissionId.HasAny(PageId.SettingsEditInviteCodeUserId))
                 user.WritePermissionId &= ~PageId.SettingsEditInviteCodeUserId;
 
-            if (!user.WritePermissionId.HasAny(PageId.UsersPageId))
+            if (!user.WritePermissionId.HasAny(PageId.Users))
             {
-                if (user.WritePermissionId.HasAny(PageId.UsersAddPageId))
-                    user.WritePermissionId &= ~PageId.UsersAddPageId;
+                if (user.WritePermissionId.HasAny(PageId.Users))
+                    user.WritePermissionId &= ~PageId.Users;
 
-                if (user.WritePermissionId.HasAny(PageId.UsersRemoverPageId))
-                    user.WritePermissionId &= ~PageId.UsersRemoverPageId;
+                if (user.WritePermissionId.HasAny(PageId.Users))
+                    user.WritePermissionId &= ~PageId.Users;
 
-                if (user.WritePermissionId.HasAny(PageId.UsersEditPageId))
-                    user.WritePermissionId &= ~PageId.UsersEditPageId;
+                if (user.WritePermissionId.HasAny(PageId.Users))
+                    user.WritePermissionId &= ~PageId.Users;
 
                 if (user.WritePermissionId.HasAny(PageId.PermittedGroupsSelectToUserParentId))
                     user.WritePermissionId &= ~PageId.PermittedGroupsSelectToUserParentId;

@@ -27,7 +27,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 AuditLogDomain = AuditLogDomain.User
             };
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.UserManagementPage, default, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Users, default, auditLog);
             if (userDto == null)
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Error;
@@ -46,8 +46,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 #region PasswordCheck
                 if (userDto.Role == UserRole.Administrator)
                 {
-                    user.SumOfPageId = PageId.All;
-                    user.WritePermissionId = PageId.All;
+                    user.SumOfPageId = PageId.Full;
+                    user.WritePermissionId = PageId.Full;
                 }
                 else
                 {
@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 user.Role = userDto.Role;
                 var generatedPassword = GenerateSecurePassword(12);
                 int userCount = await _context.Users.CountAsync(); // normalde UserCount demek normalde lokalde 1 user var
-                if (userCount == 1 || user.Role == UserRole.PartnerAdmin)
+                if (userCount == 1 || user.Role == UserRole.Partner)
                 {
                     user.Password = PasswordHasher.HashPassword(userDto.Password);
                     user.LastPasswordChange = (DateTime)DateTime.UtcNow;
@@ -84,7 +84,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.SaveChangesAsync();
 
                 //LOGIC FOR PERMITTEDUSERS 
-                if (currentUser.Role == UserRole.PartnerAdmin)
+                if (currentUser.Role == UserRole.Partner)
                 {
                     var permittedUser = new PermittedUsers
                     {
@@ -148,7 +148,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
 
                 #region Create Audit Log
-                auditLog.AuditLogSeverity = AuditLogSeverity.Valid;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = user.Name;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 

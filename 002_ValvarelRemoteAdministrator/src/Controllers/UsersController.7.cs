@@ -29,9 +29,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UserManagement,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ValvarelRemoteAdministrator
+                AuditLogDomain = AuditLogDomain.User
             };
 
             if (!ModelState.IsValid)
@@ -49,7 +49,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var passwordChanged = !string.IsNullOrEmpty(userDto.Password) && !string.Equals(existingUser.Password, PasswordHasher.HashPassword(userDto.Password));
             var groupsChanged = !existingUser.PermittedGroups.Select(g => g.GroupId).SequenceEqual(userDto.PermittedGroupIds);
-            var isPermissionChanged = (existingUser.SumOfPageId != userDto.SumOfPageId || existingUser.WritePermissionId != userDto.WritePermissionId) && existingUser.Role != UserRole.SuperAdmin;
+            var isPermissionChanged = (existingUser.SumOfPageId != userDto.SumOfPageId || existingUser.WritePermissionId != userDto.WritePermissionId) && existingUser.Role != UserRole.Administrator;
                                          
             var userRestrictionDto = JsonConvert.SerializeObject(userDto.LoginUserRestrictionDto);
             var isLoginUserRestrictionChanged = !string.Equals(existingUser.LoginUserRestriction, userRestrictionDto, StringComparison.Ordinal);
@@ -58,8 +58,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             try
             {
-                UserHelper.CheckUserPermission(_context, currentUser, PageId.UserManagement,
-                        PageId.None, currentUser.Id == id ? null : auditLog);
+                UserHelper.CheckUserPermission(_context, currentUser, PageId.Users,
+                        PageId.Undefined, currentUser.Id == id ? null : auditLog);
             }
             catch (Exception)
             {
@@ -75,12 +75,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (userDto.Name.ToLower() == GeneralVariables.DefaultLocalAdmin || userDto.Name.ToLower() == GeneralVariables.DefaultRemoteAdmin
                     )
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
                         return BadRequest("UserAlreadyExists");
                     }
 
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                     var logDetail = user.Name;
 
                     //Full name null geliyor
@@ -182,7 +182,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (user == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -231,7 +231,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (currentUser.Id == userDto.Id && currentUser.Role != userDto.Role)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
 
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("UserRoleCannotBeChanged");
@@ -242,7 +242,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if ((users.Count > 1 && !users.Any(x => x.IsLocalUser)) || (userDto.Name.ToLower() == GeneralVariables.DefaultLocalAdmin && currentUser.Name.ToLower() != GeneralVariables.DefaultLocalAdmin) || (user.Name.ToLower() == GeneralVariables.DefaultRemoteAdmin && currentUser.Name.ToLower() != GeneralVariables.DefaultRemoteAdmin))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("UserAlreadyExists");
             }
@@ -251,7 +251,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 users.FirstOrDefault()?.IsLocalUser == false) || (user.Name.ToLower() == GeneralVariables.DefaultLocalAdmin && currentUser.Name.ToLower() != GeneralVariables.DefaultLocalAdmin) || (user.Name.ToLower() == GeneralVariables.DefaultRemoteAdmin && currentUser.Name.ToLower() != GeneralVariables.DefaultRemoteAdmin))
             )
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Medium;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("UserAlreadyExists");
             }
@@ -299,17 +299,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             user.DefaultPagination = userNewValues.DefaultPagination;
             user.Role = userDto.Role;
 
-            if (userDto.Role == UserRole.SuperAdmin)
+            if (userDto.Role == UserRole.Administrator)
             {
-                userNewValues.SumOfPageId = PageId.All;
-                userNewValues.WritePermissionId = PageId.All;
+                userNewValues.SumOfPageId = PageId.Full;
+                userNewValues.WritePermissionId = PageId.Full;
                 userDto.PermittedGroupIds = new List<Guid>();
             }
             else
             {
                 var removedUser = RemoveAdminPermissionsFromUser(userNewValues);
-                userNewValues.SumOfPageId = user.Role == UserRole.ReadOnly ? removedUser.SumOfPageId | PageId.UserManagement : removedUser.SumOfPageId; //viewer için
-                userNewValues.WritePermissionId = user.Role == UserRole.ReadOnly ? removedUser.WritePermissionId | PageId.UserManagement : removedUser.WritePermissionId;
+                userNewValues.SumOfPageId = user.Role == UserRole.User ? removedUser.SumOfPageId | PageId.Users : removedUser.SumOfPageId; //viewer için
+                userNewValues.WritePermissionId = user.Role == UserRole.User ? removedUser.WritePermissionId | PageId.Users : removedUser.WritePermissionId;
             }
 
             if (userDto.LoginUserRestrictionDto != null && isLoginUserRestrictionChanged)
@@ -325,16 +325,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     userDto.LoginUserRestrictionDto.EndHour, userDto.LoginUserRestrictionDto.EndMinute,
                     userDto.LoginUserRestrictionDto.IsAllDay);
 
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details =
                     $"{user.Name}|{loginRestrictionEnable}|{dayNumbers}|{userDto.LoginUserRestrictionDto.IsAllDay}|{timeRange}";
-                auditLog.AuditLogActionType = AuditLogActionType.UserLoginRestrictionManagement;
+                auditLog.AuditLogActionType = AuditLogActionType.LoginUserRestrictionSettingsModify;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
             }
 
             // Generate a new list from permittedGroup objects.
             var userGroups = _context.Groups
-                .Where(x => userDto.PermittedGroupIds.Any(g => g == x.Id) && (x.Type == GroupType.Machine || x.Type == GroupType.Machine_MachinePolicy)) //sadece machine ve machine policy grpları kabul ediyoruz
+                .Where(x => userDto.PermittedGroupIds.Any(g => g == x.Id) && (x.Type == GroupType.Normal)) //sadece machine ve machine policy grpları kabul ediyoruz
                 .Select(x => new PermittedGroup(user.Id, currentUser.Id, x.Id));
 
             if (user.PermittedGroups.Any())
@@ -362,7 +362,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             user.WritePermissionId = userNewValues.WritePermissionId;
 
-            if (user.FavoritePageId != PageId.None)
+            if (user.FavoritePageId != PageId.Undefined)
             {
                 // Favori sayfaların tüm sayfalar içinde oldugndan emın ol.
                 var allFavPage = Enum.GetValues(typeof(PageId)).Cast<PageId>().Where(x => (ulong)(long)x != 0).ToList();
@@ -393,14 +393,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
 
             auditLog.AuditLogSeverity =
-                AuditLogSeverity.Success;
+                AuditLogSeverity.Information;
 
             var valueSeparator = user.Name;
 
             if (!oldName.Equals(user.Name))
             {
                 valueSeparator = $"{oldName}|{user.Name}";
-                auditLog.AuditLogActionType = AuditLogActionType.UpdateUserName;
+                auditLog.AuditLogActionType = AuditLogActionType.ModifyUserName;
             }
 
             auditLog.Details = valueSeparator;

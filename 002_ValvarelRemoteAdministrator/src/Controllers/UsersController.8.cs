@@ -29,7 +29,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 		{
 			var user = await this.FindAuthenticatedUserAsync(_context);
 
-			UserHelper.CheckUser(_context, user, this);
+			UserHelper.CheckUser(_context, user);
 
 			if (user.FavoritePageId.HasFlag(pageId))
 				user.FavoritePageId &= ~pageId;

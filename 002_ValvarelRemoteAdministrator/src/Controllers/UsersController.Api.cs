@@ -30,7 +30,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (currentUser == null || currentUser.Name != GeneralVariables.DefaultRemoteAdmin)
             {
                 query = _context.Users.Where(x => x.IsVisible).ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
-                if (currentUser.Role == UserRole.Reseller)
+                if (currentUser.Role == UserRole.Partner)
                 {
                     var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == currentUser.Id).Select(x => x.PermittedUserId).ToList();
                     query = query.Where(x => permittedUsers.Contains(x.Id));
@@ -45,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 query = _context.Users.ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
             }
 
-            var queryFiltered = currentUser.Role == UserRole.Reseller ? query.Where(x => x.UserRole == UserRole.Reseller) : query.Where(x => x.UserRole == UserRole.Administrator || x.UserRole == UserRole.Reseller);
+            var queryFiltered = currentUser.Role == UserRole.Partner ? query.Where(x => x.UserRole == UserRole.Partner) : query.Where(x => x.UserRole == UserRole.Administrator || x.UserRole == UserRole.Partner);
             var total = await queryFiltered.CountAsync();
             
             var result = await DataTableQuery.ExecuteAsync(this, queryFiltered, x => x, total, false);
@@ -63,8 +63,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             IQueryable<NotificationForUserDto> query;
             if (currentUser == null || currentUser.Name != GeneralVariables.DefaultRemoteAdmin)
             {
-                query = _context.Users.Where(x => x.IsVisible && ((x.SumOfPageId & PageId.NotificationProfile) != 0)).ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
-                if (currentUser.Role == UserRole.Reseller)
+                query = _context.Users.Where(x => x.IsVisible && ((x.SumOfPageId & PageId.Notifications) != 0)).ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
+                if (currentUser.Role == UserRole.Partner)
                 {
                     var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == currentUser.Id).Select(x => x.PermittedUserId).ToList();
                     query = query.Where(x => permittedUsers.Contains(x.Id));
@@ -76,7 +76,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             else
             {
-                query = _context.Users.Where(x => (x.SumOfPageId & PageId.NotificationProfile) != 0).ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
+                query = _context.Users.Where(x => (x.SumOfPageId & PageId.Notifications) != 0).ProjectTo<NotificationForUserDto>(_mapper.ConfigurationProvider);
             }
 
             var total = await query.CountAsync();
@@ -92,18 +92,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = isActive ? AuditLogActionType.UserActivated : AuditLogActionType.UserDeactivated,
+                AuditLogActionType = isActive ? AuditLogActionType.ActiveUser : AuditLogActionType.InactiveUser,
                 HostAddress = this.GetRemoteIpAddressInt(),
                 AuditLogDomain = AuditLogDomain.User
             };
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ChangeUserState, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Users, PageId.Undefined, auditLog);
 
             var user = await _context.Users.FirstOrDefaultAsync(x => x.Id == id);
             if (user is null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Warn;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -127,7 +127,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await SessionHelper.TerminateUserSessionsAsync(user.Id, _hub);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = user.Name;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok();
@@ -192,7 +192,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return BadRequest();
                 }
 
-                var parentGroup = await _context.Groups.FirstOrDefaultAsync(x => x.UserId == parentUser.Id && x.ResellerType != ResellerType.None);
+                var parentGroup = await _context.Groups.FirstOrDefaultAsync(x => x.UserId == parentUser.Id && x.ResellerType != ResellerType.Undefined);
                 if(parentGroup is null)
                 {
                     return BadRequest();
@@ -205,7 +205,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 Id = Guid.NewGuid(),
                 Name = resellerCloudCmraDto.CompanyName,
-                Type = GroupType.User,
+                Type = GroupType.Normal,
                 ParentId = parentGroupId,
                 UserId = resellerCloudCmraDto.Id,
                 ResellerType = resellerCloudCmraDto.ResellerType
@@ -227,13 +227,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IsVisible = true,
                 Is2FAEnabled = false,
                 IsVerified = true,
-                SumOfPageId = PageId.AllReseller,
-                WritePermissionId = PageId.AllReseller,
-                Role = UserRole.Reseller,
+                SumOfPageId = PageId.PartnerFull,
+                WritePermissionId = PageId.PartnerFull,
+                Role = UserRole.Partner,
                 WidgetType = GeneralVariables.DefaultWidget,
                 ResellerType = resellerCloudCmraDto.ResellerType,
                 ThemeMode = ThemeMode.Light,
-                ExpireTime = ExpiredTimeFlag.M30
+                ExpireTime = ExpiredTimeFlag.ThirtyMinute
             };
             var permittedGroup = new PermittedGroup
             {
@@ -270,7 +270,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpGet("getResellerTypes")]
         public async Task<IActionResult> GetResellerTypes()
         {
-            var result = _context.Users.Where(x => x.Role == UserRole.Reseller).Select(x => x.ResellerType).Distinct().ToList();
+            var result = _context.Users.Where(x => x.Role == UserRole.Partner).Select(x => x.ResellerType).Distinct().ToList();
             return Ok(result);
         }
     }

@@ -349,10 +349,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var auditLog = new AuditLog
 			{
 				HostAddress = this.GetRemoteIpAddressInt(),
-				AuditLogActionType = AuditLogActionType.Error,
-				AuditLogSeverity = AuditLogSeverity.Medium,
+				AuditLogActionType = AuditLogActionType.ResetPasswordViaEmailFailure,
+				AuditLogSeverity = AuditLogSeverity.Warning,
 				Details = request.Email ?? "",
-				AuditLogDomain = AuditLogDomain.UserPassword
+				AuditLogDomain = AuditLogDomain.ForgotPassword
 			};
 			// Handle input value control anomaly
 			if (!ModelState.IsValid)
@@ -418,7 +418,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var isSent = await MailSender.SendAsync(request.Email, subject, htmlContent, request.Culture);
 			if (!isSent)
 			{
-				auditLog.AuditLogSeverity = AuditLogSeverity.High;
+				auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
 				await _context.CreateAuditLogAsync(auditLog, user);
 
 				return Ok(new Response<string>(
@@ -430,7 +430,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			}
 
 
-			auditLog.AuditLogActionType = AuditLogActionType.Reset_Password;
+			auditLog.AuditLogActionType = AuditLogActionType.ResetPassword;
 			await _context.CreateAuditLogAsync(auditLog, user);
 
 			return Ok(new Response<string>(
