@@ -70,7 +70,7 @@ public class ConsoleServerStartTests
         }
     }
 
-    private static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output)
+    internal static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output)
     {
         var deadline = DateTime.UtcNow.AddSeconds(120);
         while (DateTime.UtcNow < deadline && !server.HasExited)
@@ -100,7 +100,7 @@ public class ConsoleServerStartTests
     /// The console server's own build output, of the configuration and framework these tests are
     /// built for.
     /// </summary>
-    private static string BuildOutput()
+    internal static string BuildOutput()
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = testOutput;
@@ -114,7 +114,7 @@ public class ConsoleServerStartTests
         return path;
     }
 
-    private static void CopyFolder(string from, string to)
+    internal static void CopyFolder(string from, string to)
     {
         foreach (var directory in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
         {
@@ -126,7 +126,7 @@ public class ConsoleServerStartTests
         }
     }
 
-    private static JObject Edit(string folder, string file, Action<JObject> change)
+    internal static JObject Edit(string folder, string file, Action<JObject> change)
     {
         var path = Path.Combine(folder, file);
         var json = JObject.Parse(File.ReadAllText(path));
