@@ -86,7 +86,7 @@ public class ListsControllerTests
         using (var db = _server.Database.Context())
         {
             Assert.Equal(ScanAction.Delete, db.FileScanLogEntries.Single(x => x.Id == seed.File.Id).Action);
-            Assert.True(db.AgentTasks.Any(x => x.AgentId == db.Agents.Single(a => a.DeviceId == seed.Device).Id));
+            Assert.True(db.AgentTasks.Any(x => x.Type == AgentTaskType.Quarantine && x.Subtasks.Any(s => s.Agent.DeviceId == seed.Device)));
         }
 
         // export, download, import
@@ -143,16 +143,18 @@ public class ListsControllerTests
         Assert.Contains(edited, await client.GetStringAsync($"api/urls/whitelist/download/{fileName}"));
         var imported = $"https://{Hex(8)}.example/a b";
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/urls/whitelist/import",
-            Json(new { fileName = "urls.csv", fileText = $"Url;Description\n{imported};<b>imported</b>" }))).StatusCode);
+            Json(new { fileName = "urls.csv", fileText = $"Url;Description\n{imported};Tom & Jerry" }))).StatusCode);
         var importedRow = (await Rows(client, list)).Single(r => ((string)r["url"]).StartsWith(imported[..20]));
         Assert.Equal(imported.Replace(" ", "%20"), (string)importedRow["url"]);
-        Assert.Equal("&lt;b&gt;imported&lt;/b&gt;", (string)importedRow["description"]);
+        Assert.Equal("Tom &amp; Jerry", (string)importedRow["description"]);
 
         await Read(client.DeleteAsync($"api/urls/whitelist/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/urls/whitelist/{id}")).StatusCode);
         await Read(client.DeleteAsync("api/urls/whitelist/deleteAll/false"));
         Assert.Empty(await Rows(client, list));
     }
+
+    private static readonly object AllDay = new { isAuthorizationPeriodEnable = false, isAllDay = true, startHour = 0, endHour = 23 };
 
     [Fact]
     public async Task ExternalMedia()
@@ -174,6 +176,7 @@ public class ListsControllerTests
         await Read(client.PostAsync("api/usbs/import", Json(new
         {
             fileName = "media.txt",
+            authPeriod = AllDay,
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", ControlType = 1, SerialNumber = importedSerial, IsAllDay = true } })
         })));
         Assert.Contains(await Rows(client, whitelist), r => (string)r["serialNumber"] == importedSerial);
@@ -188,12 +191,13 @@ public class ListsControllerTests
         Assert.Equal("M1", (string)(await Read(client.GetAsync($"api/usbs/blacklist/{blackId}")))["model"]);
         await Read(client.PutAsync($"api/usbs/blacklist/{blackId}", Json(new { id = blackId, description = "bad", controlType = 2, vendor = (string)black["vendor"], model = "M2" })));
         Assert.Equal("M2", (string)(await Read(client.GetAsync($"api/usbs/blacklist/{blackId}")))["model"]);
-        fileName = (string)(await Read(client.PostAsync("api/usbs/blacklist/export", Json(new[] { blackId }))))["filename"];
+        fileName = (string)(await Read(client.PostAsync("api/usbs/blacklist/export", Json(new[] { blackId }))))["fileName"];
         Assert.Contains("M2", await client.GetStringAsync($"api/usbs/blacklist/download/{fileName}"));
         var importedVendor = "V" + Hex(4);
         await Read(client.PostAsync("api/usbs/blacklist/import", Json(new
         {
             fileName = "black.txt",
+            authPeriod = AllDay,
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", ControlType = 2, Vendor = importedVendor, Model = "M3" } })
         })));
         Assert.Contains(await Rows(client, blacklist), r => (string)r["vendor"] == importedVendor);
@@ -270,7 +274,7 @@ public class ListsControllerTests
         await Read(client.PostAsync("api/ioc/import", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["FileName"] = "ioc.json",
-            ["FileText"] = JsonConvert.SerializeObject(new[] { new { IoCType = IoCType.Sha256, Fingerprint = imported, Size = 7 } })
+            ["FileText"] = JsonConvert.SerializeObject(new[] { new { IoCType = IoCType.Sha256, Fingerprint = imported, Size = 7, Description = "imported", Url = (string)null, Process = (string)null, FilePath = (string)null } })
         })));
         Assert.Contains(await Rows(client, list), r => (string)r["fingerprint"] == imported);
 
@@ -305,15 +309,14 @@ public class ListsControllerTests
     }
 
     [Theory]
-    [InlineData("api/files/whitelist/import", "{\"fileName\":\"a\",\"fileText\":\"\"}")]
-    [InlineData("api/files/whitelist/import", "{\"fileName\":\"a\",\"fileText\":\"[{\\\"Description\\\":\\\"x\\\",\\\"Fingerprint\\\":\\\"not-a-hash\\\",\\\"Size\\\":1}]\"}")]
-    [InlineData("api/usbs/import", "{\"fileName\":\"a\",\"fileText\":\"\"}")]
-    [InlineData("api/usbs/blacklist/import", "{\"fileName\":\"a\",\"fileText\":\"\"}")]
-    public async Task AnImportWithNothingToTakeIsRefused(string url, string body)
+    [InlineData("api/files/whitelist/import", "", HttpStatusCode.BadRequest)]
+    [InlineData("api/files/whitelist/import", "[{\"Description\":\"x\",\"Fingerprint\":\"not-a-hash\",\"Size\":1}]", HttpStatusCode.NotFound)]
+    [InlineData("api/usbs/import", "", HttpStatusCode.BadRequest)]
+    [InlineData("api/usbs/blacklist/import", "", HttpStatusCode.BadRequest)]
+    public async Task AnImportWithNothingToTakeIsRefused(string url, string fileText, HttpStatusCode expected)
     {
         var client = await _server.SignInAsync();
-        var response = await client.PostAsync(url, new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
-        Assert.Contains(response.StatusCode, new[] { HttpStatusCode.BadRequest, HttpStatusCode.NotFound });
+        Assert.Equal(expected, (await client.PostAsync(url, Json(new { fileName = "a.txt", fileText, authPeriod = AllDay }))).StatusCode);
     }
 
     [Fact]
