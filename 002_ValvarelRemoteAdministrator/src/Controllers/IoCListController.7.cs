@@ -24,9 +24,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UpdatingIoCListItem,
+                AuditLogActionType = AuditLogActionType.Update,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.IoC
+                AuditLogDomain = AuditLogDomain.IoCList
             };
 
             // The user is resolved before model validation so that even a rejected request can be
@@ -38,7 +38,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.WebIoC, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, 0, auditLog);
 
             var existingIoC = await _context.IoCList.FirstOrDefaultAsync(x => x.Id == id);
 
@@ -69,7 +69,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Both selections are checked after the defaulting above, so the filled-in groups go
             // through the same permission check.
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedDevices);
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedGroups, checkGroupIdOnly: false);
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedGroups, isDevice: false);
 
             existingIoC.Url = ioc.Url;
             existingIoC.FilePath = ioc.FilePath;
@@ -84,17 +84,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             switch (ioc.IoCType)
             {
                 case IoCType.MD5:
-                case IoCType.SHA256:
+                case IoCType.Sha256:
                     auditLog.Details = existingIoC.Fingerprint;
                     break;
-                case IoCType.WEBURL:
+                case IoCType.Url:
                     auditLog.Details = existingIoC.Url;
                     break;
-                case IoCType.FILENAME:
+                case IoCType.FilePath:
                     auditLog.Details = existingIoC.FilePath;
                     break;
-                case IoCType.MUTEX:
-                case IoCType.DNSCLIENT_MESSAGE:
+                case IoCType.WindowsProcess:
+                case IoCType.LinuxProcess:
                     auditLog.Details = existingIoC.Process;
                     break;
                 default:

@@ -16,7 +16,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.IoCDetection, PageId.IoCDetectionView);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.IoCList);
 
             // A non-empty message means the admin check failed, and it is returned before any
             // query is built.
@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installationId != null)
             {
                 // This is applied after the group filter, so it can only narrow the result.
-                query = query.Where(x => x.InstallationId == installationId.Value);
+                query = query.Where(x => x.AgentId == installationId.Value);
             }
 
             try

@@ -26,14 +26,14 @@ public partial class UrlWhitelistController : Controller
 
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.AssignWhitelist, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist
+            AuditLogActionType = AuditLogActionType.Assign, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var urlScanLogEntry = await _context.UrlScanLogEntries.Include(x => x.Threat).FirstOrDefaultAsync(x => x.Id == value.Id);
 
@@ -157,14 +157,14 @@ public partial class UrlWhitelistController : Controller
 
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.AssignWhitelist, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist
+            AuditLogActionType = AuditLogActionType.Assign, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var urlScanLogEntry = await _context.UrlScanLogEntries.Include(x => x.Threat).FirstOrDefaultAsync(x => x.Id == value.Id);
 
@@ -225,23 +225,10 @@ public partial class UrlWhitelistController : Controller
         return Ok();
     }
 
-    [HttpPost("export")]
-    public async Task<IActionResult> ExportUrlWhiteList([FromBody] List<string> selectedValues)
-    {
-        var values = selectedValues.Select(x => Guid.TryParse(x, out var objGuid) ? objGuid : Guid.Empty)
-            .Where(x => x != Guid.Empty).ToList();
-
-        var whiteList = await _context.UrlWhitelist.Where(x => values.Contains(x.Id)).ToListAsync();
-        var stringEncoder = StringEncodeFactory.CreateEncoder();
-        var path = await IoCListItemExportHelper.ExportAsync(Valvarel.RemoteAdministrator.Data.IoCListItems.ExportCsvContent(whiteList), stringEncoder.Media.Url);
-
-        return Ok(path);
-    }
-
     [HttpGet("download/{fileName}")]
     public async Task<IActionResult> DownloadUrlWhitelist(string fileName)
     {
-        var auditLog = new AuditLog {AuditLogActionType = AuditLogActionType.ExportUrls, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist};
+        var auditLog = new AuditLog {AuditLogActionType = AuditLogActionType.Export, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList};
 
         var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -264,11 +251,11 @@ public partial class UrlWhitelistController : Controller
     [HttpPost("import")]
     public async Task<IActionResult> Import([FromBody] ImportTextDto importValue)
     {
-        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.ImportUrls, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlScanLogWhitelist };
+        var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Import, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.UrlWhiteList };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         // check permission
-        UserHelper.CheckUserPermission(_context, user, PageId.Whitelist, PageId._Management, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.UrlWhitelist, auditLog);
 
         var values = importValue.MapFromCsv();
         var stringEncode = new StringEncodeHelper(StringEncodeFactory.CreateEncoder());
