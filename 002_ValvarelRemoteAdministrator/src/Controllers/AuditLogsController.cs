@@ -40,7 +40,7 @@ public class AuditLogsController : Controller
             return Unauthorized();
         }
         // Holding the AuditLog page flag is required before anything is queried.
-        if (!user.SumOfPageId.HasFlag(PageId.AuditLog))
+        if (!user.SumOfPageId.HasFlag(PageId.AuditLogs))
         {
             return Forbid();
         }
@@ -105,17 +105,17 @@ public class AuditLogsController : Controller
             auditLogs = auditLogs.Where(x => partnerPermittedUserIds.Contains(x.UserId));
         }
 
-        if (actionType != AuditLogActionType.Unknown)
+        if (actionType != AuditLogActionType.Undefined)
         {
             auditLogs = auditLogs.Where(x => x.AuditLogActionType == actionType);
         }
 
-        if (domain != AuditLogDomain.Unknown)
+        if (domain != AuditLogDomain.Undefined)
         {
             auditLogs = auditLogs.Where(x => x.AuditLogDomain == domain);
         }
 
-        if (severity != AuditLogSeverity.Unknown)
+        if (severity != AuditLogSeverity.Undefined)
         {
             auditLogs = auditLogs.Where(x => x.AuditLogSeverity == severity);
         }

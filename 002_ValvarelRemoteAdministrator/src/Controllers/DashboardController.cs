@@ -201,7 +201,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // PermittedGroups, and admins see everything. A null filter expression leaves the
             // query unfiltered.
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -278,7 +278,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             // Get logged-in user and control permission
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -334,7 +334,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
                 {
                     Expression<Func<UrlScanLogEntry, bool>> whereExpression = ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture, false);
+                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);
                     if (whereExpression != null)
                     {
                         urlScanLogEntryQuery = urlScanLogEntryQuery.Where(whereExpression);
@@ -344,7 +344,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             else
             {
                 Expression<Func<UrlScanLogEntry, bool>> whereExpression = ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, partnerPermittedGroupIds, user?.Culture, false);
+                    (_context, partnerPermittedGroupIds, user?.Culture);
                 if (whereExpression != null)
                 {
                     urlScanLogEntryQuery = urlScanLogEntryQuery.Where(whereExpression);
@@ -379,7 +379,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetTopThreatsDatatable()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -406,7 +406,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
             {
                 Expression<Func<UrlScanLogEntry, bool>> whereExpression = ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture, false);
+                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);
                 if (whereExpression != null)
                 {
                     urlScanLogEntryQuery = urlScanLogEntryQuery.Where(whereExpression);
@@ -434,7 +434,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetTopFileThreatsDatatable()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
@@ -461,7 +461,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetTopFirewallThreatsDatatable()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
@@ -474,7 +474,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 Expression<Func<UrlScanLogEntry, bool>> whereExpression =
                     ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture, false);
+                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);
                 if (whereExpression != null)
                 {
                     urlScanLogEntryQuery = urlScanLogEntryQuery.Where(whereExpression);
@@ -496,7 +496,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetAgentStats()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.DeviceProtection);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -596,7 +596,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // users linked to them in PermittedUsers. Every other role sees all licences.
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (loggedInUser.Role == UserRole.PartnerUser)
+                if (loggedInUser.Role == UserRole.Partner)
                 {
                     // The permitted user ids are loaded into memory so Contains becomes an IN list
                     // in SQL.
@@ -621,9 +621,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 labels.Add("Passive");
                 labels.Add("Expired");
 
-                dataProperties.Add(licenses.Where(x => x.Status == LicenseStatus.Active && !x.IsDisabled).Count());
+                dataProperties.Add(licenses.Where(x => x.Status == LicenseStatus.Approved && !x.IsDisabled).Count());
                 dataProperties.Add(licenses.Where(x => x.IsDisabled).Count());
-                dataProperties.Add(licenses.Where(x => x.Status == LicenseStatus.Passive && !x.IsDisabled).Count());
+                dataProperties.Add(licenses.Where(x => x.Status == LicenseStatus.Expired && !x.IsDisabled).Count());
 
 
                 responseItems.Add(new LicenseWidgetItem()
@@ -664,7 +664,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             // Get logged-in user and control permission
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
             // A partner-specific setting row takes precedence over the global
             // "DashboardLastThirtyDays" setting.
             var settingsForPartnerUser = await _context.SettingsForPartnerUser.Include(x => x.User).ThenInclude(x => x.PermittedGroups).FirstOrDefaultAsync(x => x.UserId == user.Id);
@@ -983,7 +983,7 @@ ORDER BY [t2].[value2]");
         public async Task<IActionResult> Get()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.ThreatLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -1037,7 +1037,7 @@ ORDER BY [t2].[value2]");
                 if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
                 {
                     Expression<Func<UrlScanLogEntry, bool>> whereExpression = ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture, false);
+                    (_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);
                     if (whereExpression != null)
                     {
                         urlScanLogEntries = urlScanLogEntries.Where(whereExpression);
@@ -1047,7 +1047,7 @@ ORDER BY [t2].[value2]");
             else
             {
                 Expression<Func<UrlScanLogEntry, bool>> whereExpression = ExpressionHelper.UrlScanLogEntryCreateWhereExpressionForGroupId
-                    (_context, partnerPermittedGroupIds, user?.Culture, false);
+                    (_context, partnerPermittedGroupIds, user?.Culture);
                 if (whereExpression != null)
                 {
                     urlScanLogEntries = urlScanLogEntries.Where(whereExpression);
@@ -1066,7 +1066,7 @@ ORDER BY [t2].[value2]");
         public async Task<IActionResult> GetDeviceWithoutProtection()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.DeviceProtection);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -1112,7 +1112,7 @@ ORDER BY [t2].[value2]");
             // Unprotected devices are therefore a subset of devices with agents. Protected minus
             // unprotected gives devices whose agents are all Active; for example, 10 devices with
             // agents, 3 of them unprotected, gives 7.
-            var unprotectedCount = devices.Where(d => !d.Agents.All(a => a.State == AgentState.Active)).Count();
+            var unprotectedCount = devices.Where(d => !d.Agents.All(a => a.State == AgentState.Running)).Count();
             var protectedCount = devices.Where(d => d.Agents.Any()).Count();
             // The three counts are separate queries over the same scoped devices, and labels match
             // values by index.
@@ -1149,7 +1149,7 @@ ORDER BY [t2].[value2]");
         public async Task<IActionResult> GetLastConnections(DeviceLastConnectionType type)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.MainDashboard, PageId.DeviceProtection);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))

@@ -39,7 +39,7 @@ public class FirewallLogsController : Controller
     public async Task<IActionResult> Get()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.HomePage, PageId.FirewallLogAccessFullTable, null);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Firewall, null);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 

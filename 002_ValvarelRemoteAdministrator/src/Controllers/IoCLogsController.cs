@@ -32,7 +32,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.IoCDetection, PageId.IoCDetectionView);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.IoCList);
 
 
             // A non-empty message means the admin check failed, and it is returned before any

@@ -45,7 +45,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> Get()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.CONTROL_CENTER_SAB, PageId.CONTROL_CENTER);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Quarantine);
             // sayfa kullanicisinin yetkisi var mi kontrolu
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             // A non-empty Message means the admin check refused the user, so the request stops
@@ -55,7 +55,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest(checkUserAdminResponse.Message);
             }
 
-            var query = _context.FileScanLogEntries.AsNoTracking().Where(x => x.Action == BitdefenderAction.quarantine);
+            var query = _context.FileScanLogEntries.AsNoTracking().Where(x => x.Action == ScanAction.Quarantine);
             var deviceIds = new List<Guid>();
             try
             {
@@ -108,7 +108,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetLast30Days()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.CONTROL_CENTER_SAB, PageId.CONTROL_CENTER);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Quarantine);
             // sayfa kullanicisinin yetkisi var mi kontrolu
             var userHelperResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -119,7 +119,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var startTime = GeneralVariables.GetThirtyDaysAgo();
             // Only quarantine actions detected at or after the thirty-day cutoff are kept. Unlike
             // Get, partner-permitted groups are not consulted here.
-            var query = _context.FileScanLogEntries.AsNoTracking().Where(x => x.Action == BitdefenderAction.quarantine && x.DetectedAt >= startTime);
+            var query = _context.FileScanLogEntries.AsNoTracking().Where(x => x.Action == ScanAction.Quarantine && x.DetectedAt >= startTime);
             if (!userHelperResponse.IsAdmin && !userHelperResponse.IsPermitted)
             {
                 var deviceGroupExpression = ExpressionHelper.FileScanLogEntryCreateWhereExpressionForGroupId(_context, user.PermittedGroups.Select(x => x.GroupId), user.Culture);
@@ -139,7 +139,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> ExportExcell()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.CONTROL_CENTER_SAB, PageId.CONTROL_CENTER);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Quarantine);
             // sayfa kullanicisinin yetkisi var mi kontrolu
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -154,16 +154,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
             filter = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToString().ToLowerInvariant();
             // Only "en" selects English; any other or missing culture falls back to Turkish.
             var culture = user?.Culture == "en" ? Language.English : Language.Turkish;
-            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.QUARANTINE, ReportExportType.Excell, false, 0, "");
+            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.Quarantine, ReportExportType.Excel, false, 0, "");
             // An empty file name still records a task, marked Error with a localized message, so
             // the failure is visible in the task list.
-            var defaultTaskStatus = string.IsNullOrEmpty(fileName) ? ServerTaskStatus.Error : ServerTaskStatus.Working;
+            var defaultTaskStatus = string.IsNullOrEmpty(fileName) ? ServerTaskStatus.Failed : ServerTaskStatus.Started;
             string errorMessage = string.Empty;
             if (string.IsNullOrEmpty(fileName))
             {
                 errorMessage = culture == Language.Turkish ? "Görev adı atanmamış" : "Task name not assigned";
             }
-            var serverTask = ServerTaskHelper.CreateServerTask(fileName, defaultTaskStatus, ServerTaskType.ExcelReport, errorMessage);
+            var serverTask = ServerTaskHelper.CreateServerTask(fileName, defaultTaskStatus, ServerTaskType.Report, errorMessage);
             await _context.ServerTasks.AddAsync(serverTask);
             // The task is saved before scheduling so that serverTask.Id is assigned when the
             // exporter receives it.
@@ -171,7 +171,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var reportRequest = new ReportCreation
             {
-                ReportType = Models.DataContracts.ReportType.QUARANTINE,
+                ReportType = Models.DataContracts.ReportType.Quarantine,
                 Culture = culture,
             };
             if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)

@@ -35,7 +35,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
             // Requires the Devices page View permission before any device data is read.
-            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Undefined);
 
             var query = _context.ScanLogs
                 .AsNoTracking();

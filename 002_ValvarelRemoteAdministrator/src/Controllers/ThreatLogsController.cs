@@ -26,10 +26,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
     public class ThreatLogsController : Controller
     {
         private readonly ValvarelDbContext _context;
-        private readonly IHostingEnvironment _hostingEnvironment;
+        private readonly Microsoft.AspNetCore.Hosting.IHostingEnvironment _hostingEnvironment;
         private readonly IMapper _mapper;
 
-        public ThreatLogsController(ValvarelDbContext context, IHostingEnvironment hostingEnvironment, IMapper mapper)
+        public ThreatLogsController(ValvarelDbContext context, Microsoft.AspNetCore.Hosting.IHostingEnvironment hostingEnvironment, IMapper mapper)
         {
             _context = context;
             _mapper = mapper;
@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (deviceId.HasValue)
             {
-                IQueryable<ThreatLogDto> query = null;
+                IQueryable<ThreatLogDto> deviceQuery = null;
                 IEnumerable<ThreatLogDto> sqlQuery = null;
                 
                 totalCount = _context.FileScanLogEntries
@@ -151,7 +151,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
                 else
                 {
-                    query = _context.FileScanLogEntries
+                    deviceQuery = _context.FileScanLogEntries
                         .Include(x => x.Agent)
                         .Include(x => x.Threat)
                         .Where(x => x.Agent.DeviceId == deviceId.Value)
@@ -176,7 +176,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             .Select(x => new ThreatLogDto
                             {
                                 Id = x.Id,
-                                ThreatType = ThreatType.Http,
+                                ThreatType = ThreatType.Url,
                                 Location = "",
                                 AgentId = x.AgentId,
                                 ThreatId = x.ThreatId,
@@ -189,10 +189,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             }));
                 }
 
-                if (sqlQuery == null && query == null)
+                if (sqlQuery == null && deviceQuery == null)
                     return Ok();
                 
-                var resultReadQuery = await DataTableQuery.ExecuteAsync(this, sqlQuery ?? query, x => x);
+                var resultReadQuery = await DataTableQuery.ExecuteAsync(this, sqlQuery ?? deviceQuery, x => x);
                 return Ok(resultReadQuery);
             }
             if (threatId.HasValue)
@@ -203,7 +203,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (threat == null)
                     return NotFound();
                 
-                UserHelper.CheckUserPermission(_context, user, PageId.Dashboard, PageId.Threats, null);
+                UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Threats, null);
                 
                 if (threat.ThreatType == ThreatType.File)
                 {
@@ -323,7 +323,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var query = _context.FileScanLogEntries
+                        var threatQuery = _context.FileScanLogEntries
                             .AsNoTracking()
                             .Include(x=> x.Agent)
                             .ThenInclude(x=> x.Device)
@@ -340,7 +340,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     .Select(x => x.Id);
 
                                 var groupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
-                                query = query.Where(x => 
+                                threatQuery = threatQuery.Where(x => 
                                     x.Agent.Device.GroupId != null && groupIds.Contains(x.Agent.Device.GroupId.Value) ||
                                     devices.Contains(x.Agent.DeviceId));
                             }
@@ -352,12 +352,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 .AsNoTracking()
                                 .Where(ExpressionHelper.DevicesCreateWhereExpressionForGroupId(_context, partnerPermittedGroupIds, user?.Culture))
                                 .Select(x => x.Id);
-                            query = query.Where(x => 
+                            threatQuery = threatQuery.Where(x => 
                                 x.Agent.Device.GroupId != null && partnerPermittedGroupIds.Contains(x.Agent.Device.GroupId.Value) ||
                                 devices.Contains(x.Agent.DeviceId));
                         }
                     
-                        var fileScanLogDtoQuery = query
+                        var fileScanLogDtoQuery = threatQuery
                             .Select(x => new ThreatLogMiniDto
                                  {
                                      Id = x.Id,
@@ -431,7 +431,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     .Select(x => new ThreatLogMiniDto
                     {
                         Id = x.Id,
-                        ThreatType = ThreatType.Http,
+                        ThreatType = ThreatType.Url,
                         DeviceId = x.Agent.DeviceId,
                         Location = "",
                         DetectedAt = x.DetectedAt,
@@ -492,7 +492,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         case ThreatType.File:
                             query = fileQuery.ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
-                        case ThreatType.Http:
+                        case ThreatType.Url:
                             query = urlQuery.ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
                         default:
@@ -544,8 +544,8 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
         
                             try
                             {
-                                var queryFile = await _context.Database
-                                    .GetModelFromQueryAsync<ThreatLogTableDto>(queryString);
+                                var queryFile = _context.Database
+                                    .GetModelFromQuery<ThreatLogTableDto>(queryString);
 
                                 var fileCountTask = await _context.FileScanLogEntries.AsNoTracking().CountAsync();
                                 var urlCountTask = await _context.UrlScanLogEntries.AsNoTracking().CountAsync();
@@ -565,7 +565,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
                             query = _context.FileScanLogEntries.AsNoTracking()
                                 .ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
-                        case ThreatType.Http:
+                        case ThreatType.Url:
                             query = _context.UrlScanLogEntries.AsNoTracking()
                                 .ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
@@ -615,7 +615,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
                         case ThreatType.File:
                             query = fileQuery.ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
-                        case ThreatType.Http:
+                        case ThreatType.Url:
                             query = urlQuery.ProjectTo<ThreatLogTableDto>(_mapper.ConfigurationProvider);
                             break;
                         default:
@@ -636,7 +636,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
         public async Task<IActionResult> ExportExcel()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.Dashboard, PageId.Threats, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Threats, null);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -646,8 +646,8 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
             var filter = (string) Request.Query["filter"];
             filter = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToLowerInvariant();
             var culture = user?.Culture == "en" ? Language.English : Language.Turkish;
-            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.ThreatReport, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
-            var status = string.IsNullOrEmpty(fileName) ? ServerTaskStatus.Error : ServerTaskStatus.Active;
+            var fileName = ServerTaskHelper.GenerateFileName(culture, Models.DataContracts.ReportType.ThreatLogs, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
+            var status = string.IsNullOrEmpty(fileName) ? ServerTaskStatus.Failed : ServerTaskStatus.Started;
             var action = string.Empty;
 
             if (string.IsNullOrEmpty(fileName))
@@ -656,14 +656,14 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
             }
            
 
-            var serverTask = ServerTaskHelper.CreateServerTask(fileName, status, ServerTaskType.CloudBackup,
+            var serverTask = ServerTaskHelper.CreateServerTask(fileName, status, ServerTaskType.Report,
                 action);
             
             await _context.ServerTasks.AddAsync(serverTask);
             await _context.SaveChangesAsync();
 
             var reportCreation = new ReportCreation();
-            reportCreation.ReportType = Models.DataContracts.ReportType.ThreatReport;
+            reportCreation.ReportType = Models.DataContracts.ReportType.ThreatLogs;
             reportCreation.Culture = culture;
             
             if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
@@ -683,7 +683,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
         public async Task<IActionResult> Get(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.Dashboard, PageId.ScanLogs);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ThreadLogs);
             
             var fileScanLogQuery = _context.FileScanLogEntries
                 .Where(x => x.ScanLogId == id)
@@ -709,7 +709,7 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
                 .Select(x => new ThreatLog
                 {
                     Id = x.Id,
-                    ThreatType = ThreatType.Http,  // Explicitly set for web logs
+                    ThreatType = ThreatType.Url,  // Explicitly set for web logs
                     DeviceId = x.Agent.DeviceId,
                     ThreatId = x.ThreatId,
                     Location = "",                 // Default value for web logs

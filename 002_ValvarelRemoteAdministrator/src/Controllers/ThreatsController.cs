@@ -50,7 +50,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> Get()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             var partnerPermittedGroupIds = new List<Guid>();
@@ -82,12 +82,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // list always scopes to the partner's groups.
                 if (partnerPermittedGroupIds == null || !partnerPermittedGroupIds.Any())
                 {
-                    var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.None);
-                    var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.None);
+                    var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
+                    var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
 
-                    var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.FILE_THREAT);
+                    var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.File);
 
-                    var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.URL_THREAT);
+                    var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url);
 
                     // Union is a set operation, not Concat, so elements equal under ThreatDto's
                     // equality appear only once in the combined file and URL list.
@@ -102,11 +102,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     // Restriction is forced on here, so even an admin sees only the partner's
                     // groups while acting for a partner.
-                    var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, true, partnerPermittedGroupIds, ReportType.None);
-                    var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, true, partnerPermittedGroupIds, ReportType.None);
+                    var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, true, partnerPermittedGroupIds, ReportType.Undefined);
+                    var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, true, partnerPermittedGroupIds, ReportType.Undefined);
 
-                    var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.FILE_THREAT);
-                    var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.URL_THREAT);
+                    var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.File);
+                    var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url);
 
                     var unionResult = fileThreatsResult.Union(urlThreatsResult);
                     var result = await DataTableQuery.ExecuteAsync(this, unionResult, (x) => x);
@@ -127,7 +127,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetFileThreats()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -136,9 +136,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             var isRestricted = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
             // File Threats
-            var sqlCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.None);
+            var sqlCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
 
-            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(sqlCommand, string.Empty, ThreatType.FILE_THREAT);
+            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(sqlCommand, string.Empty, ThreatType.File);
 
             var result = await DataTableQuery.ExecuteAsync(this, queryResult, (x) => x);
             return Ok(result);
@@ -148,7 +148,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetLast30Days()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
             // True only when the user has at least one permitted group. It is passed in the same
@@ -163,9 +163,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // The cutoff from GetThirtyDaysAgo is passed as a query parameter. The helper is asked
             // for a 30-day report type so that the SQL expects it.
-            var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.FILE_THREAT, dateTime);
+            var fileThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.File, dateTime);
 
-            var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.URL_THREAT, dateTime);
+            var urlThreatsResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url, dateTime);
 
             var unionResult = fileThreatsResult.Union(urlThreatsResult);
             // The total is taken by enumerating the union once before DataTableQuery runs, so the
@@ -178,7 +178,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetFileThreatsLast30Days()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
             var canRead = user.PermittedGroups?.Select(x => x.GroupId) != null && user.PermittedGroups.Select(x => x.GroupId).Any();
@@ -186,7 +186,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // File Threats
             var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FileThreatsLast30Days);
 
-            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.FILE_THREAT, dateTime);
+            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.File, dateTime);
 
             var result = await DataTableQuery.ExecuteAsync(this, queryResult, (x) => x, queryResult.Count(), false);
             return Ok(result);
@@ -199,14 +199,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetFirewallThreats()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
             
             var canRead = user.PermittedGroups != null && user.PermittedGroups.Any();
 
             // Url Threats
-            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.None);
+            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
 
-            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.URL_THREAT);
+            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url);
 
             var result = await DataTableQuery.ExecuteAsync(this, queryResult, (x) => x, queryResult.Count(), false);
             return Ok(result);
@@ -219,7 +219,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetLast30DaysFirewallThreats()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
             var canRead = user.PermittedGroups?.Select(x => x.GroupId) != null && user.PermittedGroups.Select(x => x.GroupId).Any();
@@ -227,7 +227,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Url Threats
             var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
 
-            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.URL_THREAT, dateTime);
+            var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url, dateTime);
 
             var result = await DataTableQuery.ExecuteAsync(this, queryResult, (x) => x, queryResult.Count(), false);
             return Ok(result);
@@ -238,7 +238,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> Get(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ManagementThreats, PageId.ManagementThreats_View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             // A missing or unparseable isQueryLoaded value yields null and is treated as false.
             var isQueryLoaded = ObjectParser.ParseBoolean(this.Request.Query["isQueryLoaded"]);
@@ -294,7 +294,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // file threats with no visible entry, get an empty 200.
             if (isQueryLoaded.HasValue && isQueryLoaded.Value)
             {
-                if (threat.ThreatType == ThreatType.FILE_THREAT)
+                if (threat.ThreatType == ThreatType.File)
                 {
                     if (fileScanLogEntry == null)
                     {
@@ -314,7 +314,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             switch (threat.ThreatType)
             {
-                case ThreatType.FILE_THREAT:
+                case ThreatType.File:
                     {
                         // A separate query is built because the aggregates below each run their
                         // own SQL against it, with the same scope rules as the lookup above.
@@ -351,7 +351,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         };
                         return Ok(query);
                     }
-                case ThreatType.URL_THREAT:
+                case ThreatType.Url:
                     {
                         var urlThreat = _context.UrlScanLogEntries.Include(x => x.Agent).ThenInclude(x => x.Device).AsNoTracking().Where(x => x.ThreatId == threat.Id);
                         if (partnerPermittedGroupIds == null || !partnerPermittedGroupIds.Any())
@@ -406,10 +406,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             filter = string.IsNullOrEmpty(filter) ? string.Empty : filter.ToLowerInvariant();
             // Any culture other than "en" falls back to Turkish.
             var culture = user?.Culture == "en" ? Language.English : Language.Turkish;
-            var taskName = ServerTaskHelper.GenerateFileName(culture, ReportType.ThreatList, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
+            var taskName = ServerTaskHelper.GenerateFileName(culture, ReportType.Threats, ReportExportType.Excel, false, GraphicalReportType.Undefined, "");
             // An empty task name marks the task as Error with a message. The task is still saved
             // and the export is still scheduled.
-            var status = string.IsNullOrEmpty(taskName) ? ServerTaskStatus.Error : ServerTaskStatus.Pending;
+            var status = string.IsNullOrEmpty(taskName) ? ServerTaskStatus.Failed : ServerTaskStatus.Waiting;
 
             var message = string.Empty;
 
@@ -418,7 +418,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 message = culture == Language.English ? "Task name not assigned" : "Görev adı atanmamış";
             }
 
-            var serverTask = ServerTaskHelper.CreateServerTask(taskName, status, ServerTaskType.ExcelExport, message);
+            var serverTask = ServerTaskHelper.CreateServerTask(taskName, status, ServerTaskType.Report, message);
 
             await _context.ServerTasks.AddAsync(serverTask);
             // Saving first gives the task row its Id before the scheduled export references
@@ -427,7 +427,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var reportCreation = new ReportCreation
             {
-                ReportType = ReportType.ThreatList,
+                ReportType = ReportType.Threats,
                 Culture = culture
             };
             // GroupIds is left unset for admins and permitted users. It holds the user's permitted

@@ -7,7 +7,7 @@ namespace Valvarel.RemoteAdministrator.Data
     /// </summary>
     public static class ObjectParser
     {
-        public static Int32? ParseInt(String value)
+        public static Int32? ParseInt(this String value)
         {
             return Int32.TryParse(value, out var result) ? result : (Int32?) null;
         }
