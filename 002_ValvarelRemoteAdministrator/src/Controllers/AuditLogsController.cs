@@ -29,7 +29,7 @@ public class AuditLogsController : Controller
     }
 
     /// <summary>
-    /// A value of Unknown, or None for role, in any route segment means that filter is not applied.
+    /// A value of Undefined in any route segment means that filter is not applied.
     /// </summary>
     [HttpGet("{actionType}/{domain}/{severity}/{roleType}")]
     public async Task<IActionResult> GetAll(AuditLogActionType actionType, AuditLogDomain domain, AuditLogSeverity severity, UserRole roleType)
