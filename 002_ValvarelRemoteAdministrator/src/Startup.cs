@@ -412,7 +412,8 @@ public class Startup
         // Work is scheduled only after the host has started. Each hourly run uses its own DI scope
         // so that the scoped InactivityChecker and its DbContext are released after every pass; the
         // online licences, the licence notifications, the automatic super agents, the expiry of
-        // unconnected devices and the pending mobile tasks are checked with it.
+        // unconnected devices and the pending mobile tasks are checked with it, and the dashboard's
+        // daily snapshot is taken (it saves during the 23:00 UTC hour).
         lifetime.ApplicationStarted.Register(() =>
         {
             WorkflowTaskScheduler.Schedule(TimeSpan.FromHours(1), () => 
@@ -427,6 +428,7 @@ public class Startup
                 SuperAgentHelper.CheckSuperAgent();
                 new DevicesHelper().DevicesExpirationDate();
                 MobilePushChecker.CheckThereIsQueuedTaskToSend();
+                SaveDashboardDaily.CheckSaveTimeForAll();
             }, false);
         });
        
@@ -543,5 +545,6 @@ public class Startup
         Report.PDFExporter.Init(mapper);
 
         SuperAgentHelper.Init(connectionString);
+        DateTimeHelper.FindDatabaseCulture(connectionString);
     }
 }
