@@ -9,5 +9,6 @@ public enum AgentState
     Running = 1,
     Suspended = 2,
     UpdateNeeded = 3,
-    RemovePlanned = 4
+    RemovePlanned = 4,
+    IOAControlled
 }

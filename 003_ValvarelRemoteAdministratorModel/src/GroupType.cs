@@ -21,4 +21,5 @@ public enum GroupType
     LinuxVersion = 12,
     SystemComponents = 13,
     RiskLevel = 14,
+    IOAControlled,
 }

@@ -56,11 +56,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             bool isAdmin = checkUserAdminResponse.IsAdmin && checkUserAdminResponse.IsPermitted;
 
             List<Guid> dynamicGroupIds = _context.Groups.Where(x =>
-                    x.Type == GroupType.DynamicDevices ||
-                    x.Type == GroupType.DynamicUsers ||
-                    x.Type == GroupType.SmartDevices ||
-                    x.Type == GroupType.SmartUsers ||
-                    x.Type == GroupType.TagDevices)
+                    x.Type != GroupType.Normal)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -97,7 +93,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             x.ListedGroups.Any(l => dynamicGroupIds.Contains(l.GroupId)))
                             ;
                     }
-                    else if (user.Role == UserRole.PartnerUser)
+                    else if (user.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         extensionList = extensionList.Where(x => permittedUsers.Contains(x.CreatedByUserId));
@@ -153,11 +149,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             bool isAdmin = checkUserAdminResponse.IsAdmin && checkUserAdminResponse.IsPermitted;
 
             List<Guid> dynamicGroupIds = _context.Groups.Where(x =>
-                    x.Type == GroupType.DynamicDevices ||
-                    x.Type == GroupType.DynamicUsers ||
-                    x.Type == GroupType.SmartDevices ||
-                    x.Type == GroupType.SmartUsers ||
-                    x.Type == GroupType.TagDevices)
+                    x.Type != GroupType.Normal)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -199,7 +191,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                                                 x.ListedGroups.Any(l => dynamicGroupIds.Contains(l.GroupId)))
                             ;
                     }
-                    else if (user.Role == UserRole.PartnerUser)
+                    else if (user.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         pathList = pathList.Where(x => permittedUsers.Contains(x.CreatedByUserId));
@@ -256,11 +248,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             bool isAdmin = checkUserAdminResponse.IsAdmin && checkUserAdminResponse.IsPermitted;
 
             List<Guid> dynamicGroupIds = _context.Groups.Where(x =>
-                    x.Type == GroupType.DynamicDevices ||
-                    x.Type == GroupType.DynamicUsers ||
-                    x.Type == GroupType.SmartDevices ||
-                    x.Type == GroupType.SmartUsers ||
-                    x.Type == GroupType.TagDevices)
+                    x.Type != GroupType.Normal)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -304,7 +292,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                                 x.ListedGroups.Any(l => dynamicGroupIds.Contains(l.GroupId)))
                             ;
                     }
-                    else if (user.Role == UserRole.PartnerUser)
+                    else if (user.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         windowsProcessList = windowsProcessList.Where(x => permittedUsers.Contains(x.CreatedByUserId));
@@ -360,11 +348,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             bool isAdmin = checkUserAdminResponse.IsAdmin && checkUserAdminResponse.IsPermitted;
 
             List<Guid> dynamicGroupIds = _context.Groups.Where(x =>
-                    x.Type == GroupType.DynamicDevices ||
-                    x.Type == GroupType.DynamicUsers ||
-                    x.Type == GroupType.SmartDevices ||
-                    x.Type == GroupType.SmartUsers ||
-                    x.Type == GroupType.TagDevices)
+                    x.Type != GroupType.Normal)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -406,7 +390,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                                       x.ListedGroups.Any(l => dynamicGroupIds.Contains(l.GroupId)))
                             ;
                     }
-                    else if (user.Role == UserRole.PartnerUser)
+                    else if (user.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         linuxProcessList = linuxProcessList.Where(x => permittedUsers.Contains(x.CreatedByUserId));
@@ -511,9 +495,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new()
             {
-                AuditLogActionType = AuditLogActionType.AddExcludedItem,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = entry?.Key != null ? GetAuditLogDomain(entry.Key) : AuditLogDomain.UnknownMessage
+                AuditLogDomain = entry?.Key != null ? GetAuditLogDomain(entry.Key) : AuditLogDomain.Undefined
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -550,7 +534,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var firstPageId = GetPageId(entry.Key);
 
-            UserHelper.CheckUserPermission(_context, user, firstPageId | PageId.Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, firstPageId, auditLog: auditLog);
 
             var excludeHelper = JsonConvert.DeserializeObject<ExcludedInfo>(entry?.Value);
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, excludeHelper?.SelectedDevices);
@@ -567,7 +551,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await SettingsHelper.AddExcludePathAndExtension(_context, entry.Key, value, excludeHelper);
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = string.Join(", ", excludedValues);
             await _context.CreateAuditLogAsync(auditLog, user);
             await _context.SaveChangesAsync();
@@ -581,9 +565,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new()
             {
-                AuditLogActionType = AuditLogActionType.UpdateExcludedItem,
+                AuditLogActionType = AuditLogActionType.Update,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = entry?.Key != null ? GetAuditLogDomain(entry.Key) : AuditLogDomain.UnknownMessage
+                AuditLogDomain = entry?.Key != null ? GetAuditLogDomain(entry.Key) : AuditLogDomain.Undefined
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -612,7 +596,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var pageId = GetPageId(entry.Key);
 
-            UserHelper.CheckUserPermission(_context, user, pageId | PageId.Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, pageId, auditLog: auditLog);
 
             if (entry?.Key != "ExcludedPaths" && entry?.Key != "ExcludedExtensions" && entry?.Key != "ExcludedWindowsProcesses" && entry?.Key != "ExcludedLinuxProcesses")
             {
@@ -664,7 +648,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = excludedItem.ExcludeName;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -675,7 +659,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new()
             {
-                AuditLogActionType = AuditLogActionType.RemoveExcludedItem,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
                 AuditLogDomain = GetAuditLogDomain(itemType.ToString()),
             };
@@ -710,7 +694,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var pageId = GetPageId(excludedItem.ExcludeType); 
 
-            UserHelper.CheckUserPermission(_context, user, pageId | PageId.Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, pageId, auditLog: auditLog);
 
             var checkDeviceIds = _context.DeviceExcludedItemList;
             var deviceEntriesList = await _context.DeviceExcludedItemList.Where(x => x.ExcludePathAndExtensionId == excludedItem.Id).ToListAsync();
@@ -722,7 +706,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
 
             auditLog.AuditLogDomain = GetAuditLogDomain(excludedItem.ExcludeType);
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = excludedItem.ExcludeName;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
@@ -732,7 +716,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.RemoveAllExcludedItems,
+                AuditLogActionType = AuditLogActionType.DeleteAll,
                 HostAddress = this.GetRemoteIpAddressInt()
             };
 
@@ -793,7 +777,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.ExcludePathAndExtensions.RemoveRange(entryList);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
         }
@@ -802,7 +786,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.ExportExcludedItem,
+                AuditLogActionType = AuditLogActionType.Export,
                 HostAddress = this.GetRemoteIpAddressInt()
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -813,7 +797,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             Guid objGuid = Guid.Empty;
             var values = item.SelectedValues.Select(x => objGuid = Guid.Parse(x)).ToList();
-            if (item.ExportType == ExcludedItemType.UnknownMessage || !values.Any())
+            if (item.ExportType == ExcludedItemType.Undefined || !values.Any())
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, user);
@@ -880,7 +864,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.DownloadExportedExcludedItemFile,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt()
             };
 
@@ -898,7 +882,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -908,10 +892,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             return keys switch
             {
-                "ExcludedExtensions" => AuditLogDomain.ExcludedExtensions,
-                "ExcludedPaths" => AuditLogDomain.ExcludedPaths,
-                "ExcludedWindowsProcesses" => AuditLogDomain.ExcludedWindowsProcesses,
-                "ExcludedLinuxProcesses" => AuditLogDomain.ExcludedLinuxProcesses,
+                "ExcludedExtensions" => AuditLogDomain.FileExtensionExcludedItems,
+                "ExcludedPaths" => AuditLogDomain.FilePathExcludedItems,
+                "ExcludedWindowsProcesses" => AuditLogDomain.WindowsExcludedItems,
+                "ExcludedLinuxProcesses" => AuditLogDomain.LinuxExcludedItems,
                 _ => default
             };
         }
@@ -930,7 +914,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPost("import")]
         public async Task<IActionResult> Import([FromBody] ImportTextDto importValue)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.ImportExcludedItems, HostAddress = this.GetRemoteIpAddressInt() };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.Import, HostAddress = this.GetRemoteIpAddressInt() };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -1012,7 +996,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return NotFound();
                 }
-                auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = importValue.FileName;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 await _context.SaveChangesAsync();

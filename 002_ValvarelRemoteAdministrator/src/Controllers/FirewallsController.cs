@@ -30,7 +30,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     public async Task<IActionResult> GetAll()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.FIREWALL);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Firewall);
 
         var pfrules = _context.PFRules.Include(x => x.DevicePFRuleEntries).Include(x => x.GroupPFRuleEntries).AsQueryable();
 
@@ -105,7 +105,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     public async Task<IActionResult> GetById(Guid id)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.FIREWALL);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Firewall);
 
         var pfRule = await _context.PFRules
             .Include(x => x.DevicePFRuleEntries)
@@ -128,7 +128,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PFRuleCreate,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Firewall,
             Details = pfRuleDto.Name,
@@ -144,17 +144,17 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return BadRequest(checkUserAdminResponse.Message);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.FIREWALL_CREATE, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Firewall, PageId.Undefined, auditLog);
 
         await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, pfRuleDto?.SelectedDevices);
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, pfRuleDto?.SelectedGroups, groupOrDevice: false);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, pfRuleDto?.SelectedGroups, isDevice: false);
 
         pfRuleDto.PFRuleAddingType = PFRuleAddingType.Local;
 
@@ -233,7 +233,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
             await _context.GroupPFRuleEntries.AddRangeAsync(entry);
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -248,7 +248,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PFRuleModify,
+            AuditLogActionType = AuditLogActionType.Modify,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Firewall,
             Details = pfRuleDto.Name,
@@ -264,17 +264,17 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return BadRequest(checkUserAdminResponse.Message);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.FIREWALL_CREATE, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Firewall, PageId.Undefined, auditLog);
 
         await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, pfRuleDto?.SelectedDevices);
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, pfRuleDto?.SelectedGroups, groupOrDevice: false);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, pfRuleDto?.SelectedGroups, isDevice: false);
 
         if (id != pfRuleDto.Id)
         {
@@ -301,7 +301,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
 
         if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted && pfRule.CreatedByUserId != user.Id)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -405,7 +405,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
 
         #endregion
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
 
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -419,13 +419,13 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PFRuleOrderChange,
+            AuditLogActionType = AuditLogActionType.Move,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Firewall
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.FIREWALL, PageId.FIREWALL, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Firewall, PageId.Firewall, auditLog);
 
         var previewPFRule = await _context.PFRules.FindAsync(previousId);
         if (previewPFRule is null)
@@ -478,7 +478,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
             return Ok();
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = currentPFRule.Name;
 
         await _context.CreateAuditLogAsync(auditLog, user);
@@ -492,13 +492,13 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PFRuleOrderChange,
+            AuditLogActionType = AuditLogActionType.Move,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Firewall
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.FIREWALL, PageId.FIREWALL, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Firewall, PageId.Firewall, auditLog);
 
         var pfRule = await _context.PFRules.FindAsync(id);
         if (pfRule is null)
@@ -512,11 +512,11 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
 
         pfRule.IsActive = !pfRule.IsActive;
 
-        auditLog.AuditLogActionType = pfRule.IsActive ? AuditLogActionType.PFRuleEnable : AuditLogActionType.PFRuleDisable;
+        auditLog.AuditLogActionType = pfRule.IsActive ? AuditLogActionType.Active : AuditLogActionType.Deactivate;
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = pfRule.Name;
 
         await _context.CreateAuditLogAsync(auditLog, user);
@@ -529,13 +529,13 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.PFRuleDelete,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Firewall
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.FIREWALL_CREATE, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Firewall, PageId.Undefined, auditLog);
 
         var pfRule = await _context.PFRules.FindAsync(id);
         if (pfRule is null)
@@ -556,7 +556,7 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
         _context.PFRules.Remove(pfRule);
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = pfRule.Name;
 
         await _context.CreateAuditLogAsync(auditLog, user);

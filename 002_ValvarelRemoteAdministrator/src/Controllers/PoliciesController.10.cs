@@ -19,19 +19,19 @@ namespace Valvarel.RemoteAdministrator.Controllers
     {
 
         #region Methods
-        [HttpPost]
+        [HttpPut("{id}")]
         public async Task<IActionResult> Put(Guid id, [FromBody] dynamic policyDto)
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UpdateSingle,
+                AuditLogActionType = AuditLogActionType.Update,
                 HostAddress = this.GetRemoteIpAddressInt(),
                 AuditLogDomain = AuditLogDomain.Policy
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.ConfigurationPageRead, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Undefined, auditLog);
             
             var p = await _context.Policies.Include(x => x.PolicyProperties).Include(x => x.DevicePolicies).Include(x => x.GroupPolicies).FirstOrDefaultAsync(x => x.Id == id);
             if (p == null)
@@ -520,7 +520,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                         if (device.PlatformType == DevicePlatform.Android || device.PlatformType == DevicePlatform.Ios)
                         {
-                            SendMobilePush.PushPolicies(device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOs, device.DeviceToken, dict["properties"]);
+                            SendMobilePush.PushPolicies(device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS, device.DeviceToken, dict["properties"]);
                         }
 
                         _context.DevicePolicies.Add(devicePolicy);
@@ -727,11 +727,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await CheckLocalUpdateServer();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = p.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
 
-            return CreatedAtRoute("GetById", new { id = p.Id }, new { id = p.Id });
+            return CreatedAtAction(nameof(GetById), new { id = p.Id }, new { id = p.Id });
         }
         #endregion Methods
     }

@@ -19,7 +19,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             //User
             User user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.ManageGroups, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Devices, null);
             UserHelperResponse checkAdmin = await UserHelper.CheckUserAdmin(_context, user.Id);
 
             // A non-empty message from the admin check ends the request before any policy is read.
@@ -102,7 +102,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             //If user is not admin check which mime types to return for that user
             if (user.Role != UserRole.Administrator)
             {
-                if (user.Role == UserRole.Permitted)
+                if (user.Role == UserRole.Partner)
                 {
                     List<Guid?> permittedUsers = _context.PermittedUsers.Where((x) => x.UserId == user.Id).Select((x) => x.PermittedUserId).ToList();
                     // Permitted users see types created by the users they are linked to, plus
@@ -140,7 +140,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             //If user is not admin check which media types to return for that user
             if (user.Role != UserRole.Administrator)
             {
-                if (user.Role == UserRole.Permitted)
+                if (user.Role == UserRole.Partner)
                 {
                     List<Guid?> permittedUsers = _context.PermittedUsers.Where((x) => x.UserId == user.Id).Select((x) => x.PermittedUserId).ToList();
                     // Same rule as for mime types: linked creators plus shared entries with no

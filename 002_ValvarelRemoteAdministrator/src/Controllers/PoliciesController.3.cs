@@ -22,7 +22,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.PoliciesIndex, PageId.Policies);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 
             var policyLogs = new List<PolicyLogDto>();
             var policyProperty =
@@ -151,7 +151,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.PoliciesIndex, PageId.Policies);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 
             // The default is the first policy row this query returns. No ordering is applied here.
             var policy = await _context.Policies.FirstOrDefaultAsync();
@@ -204,7 +204,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.PoliciesIndex, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies, auditLog);
 
             var policy = await _context.Policies.FirstOrDefaultAsync(x => x.Id == id);
 
@@ -272,12 +272,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             // This runs only after the delete has been saved.
             await this.CheckLocalUpdateServer();
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             // The name is read from the in-memory entity, which is still available after removal.
             auditLog.Details = policy.Name;
 
             await _context.CreateAuditLogAsync(auditLog, user);
-            return this.CreatedAtRoute("GetById", new { id = policy.Id },
+            return this.CreatedAtAction(nameof(GetById), new { id = policy.Id },
                 new { id = policy.Id });
         }
 
@@ -287,7 +287,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.PoliciesIndex, PageId.Policies);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 
             // The query is left unmaterialised. It is enumerated when the response is serialised,
             // while the context is still in scope.
@@ -302,7 +302,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.PoliciesIndex, PageId.Policies);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 
             // Only group ids are returned, not their ordinals.
             var selectedGroups = _context.GroupPolicies.Where(x => x.PolicyId == id).Select(x => x.GroupId);
@@ -316,7 +316,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.PoliciesIndex, PageId.Policies);
+            UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 
             // Only user ids are returned, not their ordinals.
             var selectedUsers = _context.UserPolicies.Where(x => x.PolicyId == id).Select(x => x.UserId);

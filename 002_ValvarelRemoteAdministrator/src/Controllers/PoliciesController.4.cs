@@ -8,6 +8,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.VisualBasic;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.EntityFrameworkCore.Storage;
+using Newtonsoft.Json.Linq;
+using System.Globalization;
+using Valvarel.RemoteAdministrator.Extensions;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
 
@@ -26,7 +29,7 @@ public partial class PoliciesController : Controller
         // Other roles keep this unfiltered set of all directory and local users.
         var policyUsers= _context.Users.Where(x=>x.LdapServerId != null || x.IsLocalUser == true).AsEnumerable();
         
-        if (currentUser.Role == UserRole.SuperAdmin)
+        if (currentUser.Role == UserRole.Partner)
         {
             var permittedLocalUsers = _context.LocalUserDevices
                 .Include(x=>x.Device)
@@ -38,7 +41,7 @@ public partial class PoliciesController : Controller
                 .Select(x=>x.PermittedUserId)
                 .ToList();
             var permittedLdapServers = _context.ValvarelServers
-                .Where(x=>x.Type == ValvarelServerType.Ldap && 
+                .Where(x=>x.Type == ValvarelServerType.LDAPServer && 
                           permittedUsers.Contains(x.CreatedByUserId))
                 .Select(x=>x.Id)
                 .AsEnumerable();
@@ -50,7 +53,7 @@ public partial class PoliciesController : Controller
                 (x.IsLocalUser && permittedLocalUsers.Contains(x.Id)) ||
                 (x.LdapServerId.HasValue && permittedLdapServers.Contains(x.LdapServerId.Value)));
         }
-        else if (currentUser.Role == UserRole.GeneralAdmin)
+        else if (currentUser.Role == UserRole.User)
         {
             if (permittedGroups.Any())
             {
@@ -120,7 +123,7 @@ public partial class PoliciesController : Controller
                         // counts as local; one match is enough.
                         if (await _context.ValvarelServers
                                 .FirstOrDefaultAsync(x => x.Id == valvarelServerId &&
-                                                          x.Type == ValvarelServerType.LocalWebserver &&
+                                                          x.Type == ValvarelServerType.UpdateServer &&
                                                           x.Host != ValvarelWebHost.GetUpdateUrl())
                             is {} localWebServer)
                         {
@@ -153,12 +156,12 @@ public partial class PoliciesController : Controller
             // A device not seen since the policy changed has not fetched it yet, so it is Pending.
             if (device.LastSeenTime < ModificationTime)
             {
-                device.DevicePolicyStatus = DevicePolicyStatus.Pending;
+                device.DevicePolicyStatus = DevicePolicyStatus.Assigned;
             }
             else if (device.LastSeenTime > ModificationTime)
             {
                 // Equal times match neither branch and the status is left as it came in.
-                device.DevicePolicyStatus = DevicePolicyStatus.NotApplicable;
+                device.DevicePolicyStatus = DevicePolicyStatus.InUse;
             }
             deviceListDtos.Add(device);
         }
@@ -277,5 +280,51 @@ public partial class PoliciesController : Controller
             devicesList = deviceIds,
             userList = userIds
         });
+    }
+
+    /// <summary>
+    /// For each posted group, device and user, lists the other policies assigned to it that set a
+    /// setting the posted policy entry also sets.
+    /// </summary>
+    private async Task<IActionResult> GetConflictedSettings(GroupOrDevicePolicy groupOrDevicePolicy)
+    {
+        var entry = groupOrDevicePolicy.PolicyEntry == null ? new JObject() : JObject.FromObject(groupOrDevicePolicy.PolicyEntry);
+        var entryProperties = entry["properties"] as JObject ?? entry;
+        var entryNames = entryProperties.Properties()
+            .Select(x => x.Name.FirstCharToUpper(new CultureInfo("en-US")))
+            .Where(x => x != "ChangePolicy" && x != "AssignChange")
+            .ToList();
+
+        var assigned = new List<(string Name, Guid PolicyId)>();
+        assigned.AddRange(await _context.GroupPolicies.Where(x => groupOrDevicePolicy.GroupsList.Contains(x.GroupId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .Select(x => new { x.Group.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
+        assigned.AddRange(await _context.DevicePolicies.Where(x => groupOrDevicePolicy.DevicesList.Contains(x.DeviceId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .Select(x => new { x.Device.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
+        assigned.AddRange(await _context.UserPolicies.Where(x => groupOrDevicePolicy.UsersList.Contains(x.UserId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .Select(x => new { x.User.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
+
+        var policyIds = assigned.Select(x => x.PolicyId).Distinct().ToList();
+        var policies = await _context.Policies.Include(x => x.PolicyProperties).Include(x => x.CreatedByUser)
+            .Where(x => policyIds.Contains(x.Id)).ToListAsync();
+
+        var conflicts = new List<ConflictedPolicySettings>();
+        foreach (var (name, policyId) in assigned)
+        {
+            var policy = policies.First(x => x.Id == policyId);
+            var settings = policy.PolicyProperties.Select(x => x.Name).Where(entryNames.Contains).Distinct().ToList();
+            if (!settings.Any())
+                continue;
+
+            conflicts.Add(new ConflictedPolicySettings
+            {
+                Name = name,
+                PolicyId = policy.Id,
+                PolicyName = policy.Name,
+                Settings = settings,
+                IsAdmin = policy.CreatedByUser?.Role == UserRole.Administrator
+            });
+        }
+
+        return Ok(conflicts);
     }
 }

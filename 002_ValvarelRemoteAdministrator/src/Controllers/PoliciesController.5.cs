@@ -72,7 +72,7 @@ public partial class PoliciesController : Controller
                 // if byte value is not default
                 if(devicePolicyObj.MediaTypes != default)
                 {
-                    if (devicePolicyObj.MediaTypes.HasFlag(MediaType.UsbDrivers))
+                    if (((MediaType)devicePolicyObj.MediaTypes).HasFlag(MediaType.USB))
                     {
                         // Each flag adds one label, so MediaTypes with UsbDrivers and
                         // CompactDiscDvd set yields two entries in flag-check order; labels add to
@@ -88,15 +88,15 @@ public partial class PoliciesController : Controller
                             });
                         }
                     }
-                    if (devicePolicyObj.MediaTypes.HasFlag(MediaType.CompactDiscDvd))
+                    if (((MediaType)devicePolicyObj.MediaTypes).HasFlag(MediaType.CDDVD))
                     {
                         devicePolicyObj.MediaTypeList.Add("CD/DVD");
                     }
-                    if (devicePolicyObj.MediaTypes.HasFlag(MediaType.BluetoothDevices))
+                    if (((MediaType)devicePolicyObj.MediaTypes).HasFlag(MediaType.Bluetooth))
                     {
                         devicePolicyObj.MediaTypeList.Add("Bluetooth Devices");
                     }
-                    if (devicePolicyObj.MediaTypes.HasFlag(MediaType.WirelessEthernet))
+                    if (((MediaType)devicePolicyObj.MediaTypes).HasFlag(MediaType.Wifi))
                     {
                         devicePolicyObj.MediaTypeList.Add("Wireless Ethernet");
                     }
@@ -127,7 +127,7 @@ public partial class PoliciesController : Controller
         // The audit detail is the client-supplied file name, written only on success with Info
         // severity.
         auditLog.Details = file.FileName;
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok(policyObj);
     }
@@ -136,7 +136,7 @@ public partial class PoliciesController : Controller
     public async Task<IActionResult> GetPoliciesForCompare()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.PolicyManagerPage, PageId.PolicyDetailPage);
+        UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
         
         // admin check               
         var userHelperRes = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -151,7 +151,7 @@ public partial class PoliciesController : Controller
 
         IQueryable<PolicyDto>? policiesForCompare = null;
 
-        UserHelper.CheckUserPermission(_context, user, PageId.PolicyManagerPage, PageId.PolicyDetailPage);
+        UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
         var policies =
             _context.Policies
                 .Include(x => x.CreatedByUser)
@@ -181,7 +181,7 @@ public partial class PoliciesController : Controller
             // policies, or those of users they supervise.
             if (!userHelperRes.IsAdmin && (!userHelperRes.IsPermitted || user.PermittedGroups.Count == 0))
             {
-                if (user.Role == UserRole.Supervisor)
+                if (user.Role == UserRole.Partner)
                 {
                     var permittedUsers = _context.PermittedUsers
                         .Where(x => x.UserId == user.Id)

@@ -18,7 +18,7 @@ public partial class PoliciesController : Controller
 	public async Task<IActionResult> Get()
 	{
 		var user = await this.FindAuthenticatedUserAsync(_context);
-		UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies_List);
+		UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 		var userAdmin = await UserHelper.CheckUserAdmin(_context, user.Id);
 		if (!string.IsNullOrEmpty(userAdmin.Message))
 			return BadRequest(userAdmin.Message);
@@ -28,7 +28,7 @@ public partial class PoliciesController : Controller
 		IQueryable<PolicyDto>? dataTableQuery = null;
 		if (!string.IsNullOrEmpty(groupIdValue))
 		{
-			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies_View);
+			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 			var query = _context.GroupPolicies.AsQueryable();
 			if (!userAdmin.IsAdmin && !userAdmin.IsPermitted)
 			{
@@ -60,7 +60,7 @@ public partial class PoliciesController : Controller
 		}
 		else if (!string.IsNullOrEmpty(deviceIdValue))
 		{
-			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies_View);
+			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 			var query = _context.DevicePolicies.AsQueryable();
 			if (!userAdmin.IsAdmin && !userAdmin.IsPermitted)
 			{
@@ -86,7 +86,7 @@ public partial class PoliciesController : Controller
 		}
 		else
 		{
-			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies_List);
+			UserHelper.CheckUserPermission(_context, user, PageId.Policies, PageId.Policies);
 			var dbQuery = _context.Policies.Include(x => x.CreatedByUser).Include(x => x.GroupPolicies).Include(x => x.DevicePolicies);
 			var query = dbQuery.Include(x => x.UserPolicies).AsQueryable();
 			List<Guid?>? partnerPermittedUserIds = null;

@@ -27,7 +27,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             User user = await this.FindAuthenticatedUserAsync(this._context);
 
             //Validate user permissions
-            UserHelper.CheckUserPermission(this._context, user, PageRepository.PolicyModule, PageRepository.View);
+            UserHelper.CheckUserPermission(this._context, user, PageId.Policies, PageId.Policies);
 
             //Indicates if user is superior admin
             UserHelperResponse isSuperiorAdmin = await UserHelper.CheckUserAdmin(this._context, user.Id);
@@ -60,24 +60,24 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // The type-specific filters below only narrow the set, so several filters combine as
             // AND. A group type with no case here adds no filter of its own.
-            if(selectedGroup.Type != GroupType.Dynamic)
+            if(selectedGroup.Type != GroupType.Normal)
             {
                 OperatingSystemDetailWithGroup operatingSystemDetailWithGroup;
                 switch (selectedGroup.Type)
                 {
-                    case GroupType.Android:
+                    case GroupType.AndroidDevices:
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.Android);
                         break;
-                    case GroupType.Windows:
+                    case GroupType.WindowsMachines:
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.Windows);
                         break;
-                    case GroupType.Linux:
+                    case GroupType.LinuxMachines:
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.Linux);
                         break;
-                    case GroupType.Mac:
+                    case GroupType.MacOSMachines:
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.MacOS);
                         break;
-                    case GroupType.iOS:
+                    case GroupType.IOSDevices:
                         devices = devices.Where(x => x.PlatformType == DevicePlatform.Ios);
                         break;
                     case GroupType.IOAControlled:
@@ -92,7 +92,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         && (string.IsNullOrEmpty(selectedGroup.Subnet) ? true : a.NetworkAdapters.Any(y => y.IPv4SubnetMask == selectedGroup.Subnet))
                         ));
                         break;
-                    case GroupType.WindowsCriticalOrImportantMissingUpdates:
+                    case GroupType.NeedWindowsUpdate:
                         devices = devices.Where(x => x.WindowsUpdates != null && x.WindowsUpdates.Any(d => d.DeviceId == x.Id ));
                         break;
                     case GroupType.OperatingSystem:
@@ -123,13 +123,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             }
                         }
                         break;
-                    case GroupType.HostNameList:
+                    case GroupType.Hostname:
                         operatingSystemDetailWithGroup = JsonConvert.DeserializeObject<OperatingSystemDetailWithGroup>(selectedGroup.Parameters);
                         if (operatingSystemDetailWithGroup != null)
                         {
                             // The hostname matches as a substring, so "PC" selects both "PC01" and
                             // "LAPTOP-PC".
-                            devices = devices.Where(x => x.DeviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.Hostname && x.Value.Contains(operatingSystemDetailWithGroup.Hostname)));
+                            devices = devices.Where(x => x.DeviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value.Contains(operatingSystemDetailWithGroup.Hostname)));
                         }
                         break;
                     case GroupType.AgentVersion:
@@ -149,51 +149,51 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     case GroupType.SystemComponents:
                         switch (selectedGroup.SystemComponentsType)
                         {
-                            case SystemComponentsType.WebProtectionNotInstalled:
+                            case SystemComponentsType.InternetProtectionDisabled:
                                 // A device needs at least one agent, and not all of its agents may
                                 // be OfficeAgentWin or AgentMac; those agent types are not checked
                                 // for this component.
-                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == ProductType.OfficeAgentWin || y.Type == ProductType.AgentMac) && x.Agents.Any(y => y.IsWebProtectionEnabled == false));
+                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.MacAgent) && x.Agents.Any(y => y.IsWebProtectionEnabled == false));
                                 break;
-                            case SystemComponentsType.EmailProtectionNotInstalled:
-                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == ProductType.OfficeAgentWin || y.Type == ProductType.AgentMac) && x.Agents.Any(y => y.IsEmailProtectionEnabled == false));
+                            case SystemComponentsType.EmailProtectionDisabled:
+                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.MacAgent) && x.Agents.Any(y => y.IsEmailProtectionEnabled == false));
                                 break;
-                            case SystemComponentsType.AntivirusNotInstalled:
+                            case SystemComponentsType.DeviceProtectionDisabled:
                                 // A device counts as unprotected when it has no agents, has only
                                 // OfficeAgentWin agents, or has any agent in the NotInstalled
                                 // state.
-                                devices = devices.Where(x => !x.Agents.Any() || x.Agents.All(y => y.Type == ProductType.OfficeAgentWin) || x.Agents.Any(y => y.State == AgentState.NotInstalled));
+                                devices = devices.Where(x => !x.Agents.Any() || x.Agents.All(y => y.Type == AgentType.Agent) || x.Agents.Any(y => y.State == AgentState.Suspended));
                                 break;
-                            case SystemComponentsType.PersonalFirewall:
+                            case SystemComponentsType.FirewallDisabled:
                                 // GetAgentVersion is a C# method that cannot run inside the
                                 // database query, so the candidates are loaded into memory here.
                                 // From this point on, every later filter, the projection and the
                                 // paging run in memory.
-                                var devices2 = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == ProductType.OfficeAgentWin || y.Type == ProductType.AgentMac) && x.Agents.Any(y => y.IsPersonalFirewallActive == false)).ToList();
+                                var devices2 = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.MacAgent) && x.Agents.Any(y => y.IsPersonalFirewallActive == false)).ToList();
 
                                 // AsQueryable only keeps the variable's type; it does not send the
                                 // query back to the database.
                                 devices = devices2.Where(x => x.Agents.Any(y => DevicesModelHelper.GetAgentVersion(y) >= GeneralVariables.MinAppVersionForFirewallActive)).AsQueryable();
                                 break;
-                            case SystemComponentsType.RealtimeProtection:
-                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == ProductType.OfficeAgentWin || y.Type == ProductType.AgentMac) && x.Agents.Any(y => y.IsRealtimeProtectionEnabled == false));
+                            case SystemComponentsType.RealtimeProtectionDisabled:
+                                devices = devices.Where(x => x.Agents.Any() && !x.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.MacAgent) && x.Agents.Any(y => y.IsRealtimeProtectionEnabled == false));
                                 break;
                         }
                         break;
                     case GroupType.RiskLevel:
                         switch (selectedGroup.RiskLevel)
                         {
-                            case RiskLevel.NotUpdated:
+                            case RiskLevel.NoRisk:
                                 // Unlike the other risk levels, this case is inverted: it keeps
                                 // devices where no agent other than OfficeAgentWin has the
                                 // NotUpdated risk level, and that includes devices with no agents.
-                                devices = devices.Where(x => !x.Agents.Any(a => a.Type != ProductType.OfficeAgentWin && a.RiskLevel == RiskLevel.NotUpdated));
+                                devices = devices.Where(x => !x.Agents.Any(a => a.Type != AgentType.Agent && a.RiskLevel == RiskLevel.NoRisk));
                                 break;
-                            case RiskLevel.Occasional:
-                                devices = devices.Where(x => x.Agents.Any(a => a.Type != ProductType.OfficeAgentWin && a.RiskLevel == RiskLevel.Occasional));
+                            case RiskLevel.Medium:
+                                devices = devices.Where(x => x.Agents.Any(a => a.Type != AgentType.Agent && a.RiskLevel == RiskLevel.Medium));
                                 break;
-                            case RiskLevel.Permanent:
-                                devices = devices.Where(x => x.Agents.Any(a => a.Type != ProductType.OfficeAgentWin && a.State == AgentState.Active && a.RiskLevel == RiskLevel.Permanent));
+                            case RiskLevel.High:
+                                devices = devices.Where(x => x.Agents.Any(a => a.Type != AgentType.Agent && a.State == AgentState.Running && a.RiskLevel == RiskLevel.High));
                                 break;
                         }
                         break;

@@ -25,13 +25,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Post,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.EditPolicy,
+                AuditLogDomain = AuditLogDomain.Policy,
             };
 
             var authenticatedUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, authenticatedUser, PageId.EditPolicy, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, authenticatedUser, PageId.Policies, PageId.Undefined, auditLog);
 
             JObject policyJson = policyDto;
             Dictionary<string, object> properties = policyJson.ToObject<Dictionary<string, object>>();
@@ -55,7 +55,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             break;
                         case "selectedUsers":
                             string[] userIds = item.Value?.ToString().Split(",");
-                            await UserHelper.CheckPermittedUserAsync(_context, authenticatedUser, auditLog, userIds: userIds);
+                            await UserHelper.CheckPermittedUserAsync(_context, authenticatedUser, auditLog, selectedUserStrs: userIds);
                             break;
                     }
                 }
@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                         foreach (var itemstrDic in jsonStrDic)
                         {
-                            PolicyProperty temp = GetPolicyProperty(itemstrDic.Value);
+                            PolicyPropertyDto temp = GetPolicyProperty(itemstrDic.Value);
 
                             if (temp == null)
                                 continue;
@@ -344,12 +344,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await CheckLocalUpdateServer();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Normal;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = policy.Name;
             await _context.CreateAuditLogAsync(auditLog, authenticatedUser);
 
-            // Returns 201 pointing at the "GetById" route, with the new policy's ID in the body.
-            return CreatedAtRoute("GetById", new { id = policy.Id }, new { id = policy.Id });
+            // Returns 201 pointing at the GetById action, with the new policy's ID in the body.
+            return CreatedAtAction(nameof(GetById), new { id = policy.Id }, new { id = policy.Id });
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
         // GET: api/policies/getAll
         [HttpGet("getAll")]
-        public async Task<IActionResult> Get()
+        public async Task<IActionResult> GetAll()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, user, PageId.Policies);
@@ -377,7 +377,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Gateway agents are offered every visible EndpointAgent policy, with no check for
             // ones already assigned to the device.
-            if (agent.Type == AgentType.GatewayProtection)
+            if (agent.Type == AgentType.Agent)
             {
                 var response = policiesQuery
                     .Where(x => x.ProductId == ProductInfo.EndpointAgent.Id)
