@@ -170,7 +170,7 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Contains(await Rows(client, url), r => (string)r["id"] == id && (string)r["value"] == edited);
 
         var export = await ReadAsync(await client.PostAsync("api/ExcludedItems/export", Json(new { selectedValues = new[] { id }, exportType = type })));
-        var file = await client.GetStringAsync($"api/ExcludedItems/downloadExportedFile?excludedItemType={type}&fileName={export["fileName"]}");
+        var file = await client.GetStringAsync($"api/ExcludedItems/downloadExportedFile?ExcludedItemType={type}&FileName={export["fileName"]}");
         Assert.Equal(prefix + edited, file);
 
         var imported = value.Replace("p1", "p3");
@@ -188,7 +188,7 @@ public class PoliciesControllerTests(ConsoleServer server)
     {
         using var client = await server.SignInAsync();
         var tag = Guid.NewGuid().ToString("N")[..8];
-        object Rule(string name) => new { name, pfRuleActionType = 1, pfRuleDirectionType = 1, pfRuleProtocolType = 1, localPorts = "8080", remotePorts = "", localAddresses = "", remoteAddresses = "", typesAndCodes = "", applicationName = "" };
+        object Rule(string name, JToken id = null) => new { id = (Guid?)id ?? Guid.Empty, name, pfRuleActionType = 1, pfRuleDirectionType = 1, pfRuleProtocolType = 1, localPorts = "8080", remotePorts = "", localAddresses = "", remoteAddresses = "", typesAndCodes = "", applicationName = "" };
         async Task<JToken> Find(string name) => (await Rows(client, "api/Firewalls")).Single(r => (string)r["name"] == name);
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/Firewalls", Json(Rule("a-" + tag)))).StatusCode);
@@ -198,11 +198,12 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Equal((int)a["ordinal"] + 1, (int)b["ordinal"]);
         Assert.True((bool)a["isActive"]);
 
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync($"api/Firewalls/{a["id"]}", Json(Rule("c-" + tag)))).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync($"api/Firewalls/{a["id"]}", Json(Rule("c-" + tag, a["id"])))).StatusCode);
         Assert.Equal("c-" + tag, (string)(await ReadAsync(await client.GetAsync($"api/Firewalls/{a["id"]}")))["name"]);
 
+        var bFirst = (int)(await Find("b-" + tag))["ordinal"] < (int)(await Find("c-" + tag))["ordinal"];
         (await client.GetAsync($"api/Firewalls/{b["id"]}/{a["id"]}/swapRule")).EnsureSuccessStatusCode();
-        Assert.True((int)(await Find("b-" + tag))["ordinal"] < (int)(await Find("c-" + tag))["ordinal"]);
+        Assert.Equal(!bFirst, (int)(await Find("b-" + tag))["ordinal"] < (int)(await Find("c-" + tag))["ordinal"]);
 
         (await client.GetAsync($"api/Firewalls/{a["id"]}/changeFirewallState")).EnsureSuccessStatusCode();
         Assert.False((bool)(await Find("c-" + tag))["isActive"]);

@@ -295,13 +295,17 @@ public partial class PoliciesController : Controller
             .Where(x => x != "ChangePolicy" && x != "AssignChange")
             .ToList();
 
+        var groupNames = await _context.Groups.Where(x => groupOrDevicePolicy.GroupsList.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.Name);
+        var deviceNames = await _context.Devices.Where(x => groupOrDevicePolicy.DevicesList.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.Name);
+        var userNames = await _context.Users.Where(x => groupOrDevicePolicy.UsersList.Contains(x.Id)).ToDictionaryAsync(x => x.Id, x => x.Name);
+
         var assigned = new List<(string Name, Guid PolicyId)>();
-        assigned.AddRange(await _context.GroupPolicies.Where(x => groupOrDevicePolicy.GroupsList.Contains(x.GroupId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
-            .Select(x => new { x.Group.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
-        assigned.AddRange(await _context.DevicePolicies.Where(x => groupOrDevicePolicy.DevicesList.Contains(x.DeviceId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
-            .Select(x => new { x.Device.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
-        assigned.AddRange(await _context.UserPolicies.Where(x => groupOrDevicePolicy.UsersList.Contains(x.UserId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
-            .Select(x => new { x.User.Name, x.PolicyId }).Select(x => ValueTuple.Create(x.Name, x.PolicyId)).ToListAsync());
+        assigned.AddRange((await _context.GroupPolicies.Where(x => groupOrDevicePolicy.GroupsList.Contains(x.GroupId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .ToListAsync()).Select(x => (groupNames.GetValueOrDefault(x.GroupId), x.PolicyId)));
+        assigned.AddRange((await _context.DevicePolicies.Where(x => groupOrDevicePolicy.DevicesList.Contains(x.DeviceId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .ToListAsync()).Select(x => (deviceNames.GetValueOrDefault(x.DeviceId), x.PolicyId)));
+        assigned.AddRange((await _context.UserPolicies.Where(x => groupOrDevicePolicy.UsersList.Contains(x.UserId) && x.PolicyId != groupOrDevicePolicy.PolicyId)
+            .ToListAsync()).Select(x => (userNames.GetValueOrDefault(x.UserId), x.PolicyId)));
 
         var policyIds = assigned.Select(x => x.PolicyId).Distinct().ToList();
         var policies = await _context.Policies.Include(x => x.PolicyProperties).Include(x => x.CreatedByUser)
