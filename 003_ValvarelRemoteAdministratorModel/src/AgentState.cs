@@ -11,5 +11,6 @@ public enum AgentState
     UpdateNeeded = 3,
     RemovePlanned = 4,
     PreventFromAgent,
-    Redis
+    Redis,
+    IOAControlled
 }
