@@ -518,6 +518,8 @@ public class Startup
         // The database is initialized first, before any static helper that reads from it is set up
         // with the connection string.
         DbInitializer.Initialize(dbContext, connectionString, mapper).GetAwaiter().GetResult();
+        // The mail settings that Settings stores are the mail sender's defaults from the start on.
+        MailSender.SetDefaults(dbContext);
         LansaRaInstaller.Init(connectionString, hubContext);
         ValvarelReporter.Init(connectionString, env.WebRootPath, mapper);
         Report.ExcelExporter.Init(connectionString, mapper);

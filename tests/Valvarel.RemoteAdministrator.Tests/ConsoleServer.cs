@@ -8,7 +8,15 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Buffers;
+using System.Collections.Concurrent;
+using SmtpServer;
+using SmtpServer.ComponentModel;
+using SmtpServer.Protocol;
+using SmtpServer.Storage;
 using Newtonsoft.Json;
+using Valvarel.RemoteAdministrator.Common.Security;
+using Valvarel.RemoteAdministrator.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -22,8 +30,22 @@ public class ConsoleCollection : ICollectionFixture<ConsoleServer>
 /// <summary>
 /// The console server, started once for the "console" collection as ConsoleServerStartTests
 /// starts it (a copy of its build output on a fresh database and a free port), and its first
-/// administrator, registered and signed in as the console does.
+/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
+/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
 /// </summary>
+/// <summary>An HttpClient that keeps the server's cookies in Cookies (for a SignalR connection too).</summary>
+public class ConsoleClient : HttpClient
+{
+    public CookieContainer Cookies { get; }
+
+    public ConsoleClient(CookieContainer cookies, string url)
+        : base(new HttpClientHandler { CookieContainer = cookies, UseCookies = true })
+    {
+        Cookies = cookies;
+        BaseAddress = new Uri(url);
+    }
+}
+
 public class ConsoleServer : IDisposable
 {
     public const string AdminName = "admin";
@@ -37,6 +59,8 @@ public class ConsoleServer : IDisposable
 
     public string Url { get; }
     public TestDatabase Database { get; }
+    private readonly CancellationTokenSource _smtpStop = new();
+    private readonly MailStore _mail = new();
 
     /// <summary>What the server has written so far, for failure messages.</summary>
     public string Output { get { lock (_output) return _output.ToString(); } }
@@ -44,6 +68,26 @@ public class ConsoleServer : IDisposable
     public ConsoleServer()
     {
         Database = new TestDatabase("console_test");
+        var smtpPort = TestDatabase.FreePort();
+        var smtpServices = new ServiceProvider();
+        smtpServices.Add(_mail);
+        _ = new SmtpServer.SmtpServer(new SmtpServerOptionsBuilder().ServerName("127.0.0.1")
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, smtpPort))).Build(), smtpServices).StartAsync(_smtpStop.Token);
+        using (var db = Database.Context())
+        {
+            db.Settings.Add(new Setting
+            {
+                Key = "MailInformation",
+                Value = JsonConvert.SerializeObject(new MailInformation
+                {
+                    MailServer = "127.0.0.1",
+                    MailAddress = "console@example.test",
+                    MailPassword = StringEncryptor.Encrypt("mail-password", "ENCRYPTION_KEY_PLACEHOLDER"),
+                    Port = smtpPort
+                })
+            });
+            db.SaveChanges();
+        }
         _folder = Directory.CreateTempSubdirectory("console-server-").FullName;
         ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput(), _folder);
         Url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
@@ -70,10 +114,7 @@ public class ConsoleServer : IDisposable
     }
 
     /// <summary>A client with no credentials, keeping the cookies the server sets.</summary>
-    public HttpClient Client() => new(new HttpClientHandler { CookieContainer = new CookieContainer(), UseCookies = true })
-    {
-        BaseAddress = new Uri(Url)
-    };
+    public ConsoleClient Client() => new(new CookieContainer(), Url);
 
     /// <summary>
     /// Registers the first administrator once (api/Users/registerForFirstTime) and signs in as
@@ -124,7 +165,7 @@ public class ConsoleServer : IDisposable
     public static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     /// <summary>
-    /// The body of an answer: the "data" of the sign-in and verification answers decrypted as the
+    /// The body of an answer: the "data" of the sign-in, verification and session answers decrypted as the
     /// console decrypts it (AES-CBC, the console's fixed key), else the JSON as sent.
     /// </summary>
     public static async Task<JToken> ReadAsync(HttpResponseMessage response)
@@ -133,7 +174,16 @@ public class ConsoleServer : IDisposable
         Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode} {response.RequestMessage?.RequestUri}: {text}");
         var json = string.IsNullOrEmpty(text) ? JValue.CreateNull() : JToken.Parse(text);
         var data = json is JObject o ? o.GetValue("data", StringComparison.OrdinalIgnoreCase) : null;
-        return data?.Type == JTokenType.String ? JToken.Parse(Decrypt((string)data)) : json;
+        if (data?.Type != JTokenType.String)
+            return json;
+        try
+        {
+            return JToken.Parse(Decrypt((string)data));
+        }
+        catch (FormatException)
+        {
+            return data; // a plain message, as the session answers send
+        }
     }
 
     public static string Decrypt(string data)
@@ -145,11 +195,35 @@ public class ConsoleServer : IDisposable
         return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(bytes, 0, bytes.Length));
     }
 
+    /// <summary>The text of the last mail sent to the address, quoted-printable undone.</summary>
+    public string LastMailTo(string address)
+    {
+        var mail = _mail.Received.LastOrDefault(m => m.To == address).Text;
+        Assert.True(mail != null, $"No mail to {address}.\n{Output}");
+        return mail.Replace("=\r\n", "").Replace("=3D", "=");
+    }
+
     public void Dispose()
     {
+        _smtpStop.Cancel();
         _server.Kill(entireProcessTree: true);
         _server.WaitForExit();
         Directory.Delete(_folder, true);
         Database.Dispose();
+    }
+}
+
+/// <summary>The mail the SMTP server received: each recipient with the message's raw text.</summary>
+public class MailStore : MessageStore
+{
+    public ConcurrentQueue<(string To, string Text)> Received { get; } = new();
+
+    public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction,
+        ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+    {
+        var text = Encoding.UTF8.GetString(buffer.ToArray());
+        foreach (var to in transaction.To)
+            Received.Enqueue(($"{to.User}@{to.Host}", text));
+        return Task.FromResult(SmtpResponse.Ok);
     }
 }

@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Mail;
 using Valvarel.RemoteAdministrator.Extensions;
 using weltaRel.ExceptionHandler;
+using Newtonsoft.Json;
+using Valvarel.RemoteAdministrator.Common.Security;
 
 namespace Valvarel.RemoteAdministrator.Helpers;
 
@@ -26,6 +28,21 @@ public static class MailSender
         _defaultMailFrom = mailFrom;
         _defaultSsl = ssl;
         _defaultPort = port;
+    }
+
+    /// <summary>
+    /// The defaults from the stored MailInformation setting (password kept encrypted), as
+    /// Settings' setMailSettings sets them; none when no setting is stored.
+    /// </summary>
+    public static void SetDefaults(Valvarel.RemoteAdministrator.Models.ValvarelDbContext context)
+    {
+        var setting = context.Settings.FirstOrDefault(x => x.Key == "MailInformation");
+        var mail = setting == null ? null : JsonConvert.DeserializeObject<Valvarel.RemoteAdministrator.Models.MailInformation>(setting.Value);
+        if (mail != null)
+        {
+            SetDefaults(mail.MailServer, mail.MailAddress, StringEncryptor.Decrypt(mail.MailPassword, "ENCRYPTION_KEY_PLACEHOLDER"),
+                mail.MailAddress, mail.Ssl, mail.Port);
+        }
     }
 
     public static bool Send(string mailServer, string accountName, string accountPassword,
