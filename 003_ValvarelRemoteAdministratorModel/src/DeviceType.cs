@@ -10,4 +10,6 @@ public enum DeviceType
     NotMobile = 2,
     OnlyWindows = 3,
     OnlyLinux = 4,
+    Android,
+    Apple,
 }

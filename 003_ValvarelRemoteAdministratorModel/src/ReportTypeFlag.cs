@@ -48,5 +48,9 @@ public enum ReportTypeFlag : long
     /// A new report type takes 1L &lt;&lt; 34 and needs a matching entry in ReportType. That enum
     /// numbers the same reports 1, 2, 3 and so on, not by bit.
     /// </summary>
-    DeactivatedUsers = 1L << 33
+    DeactivatedUsers = 1L << 33,
+    /// <summary>
+    /// The last day's internet activity (devices' internetActivity list); not a report of its own.
+    /// </summary>
+    Daily = 1L << 34
 }

@@ -53,9 +53,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Insert,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Agent
             };
 
             // Authenticated user.
@@ -67,7 +67,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.TasksController, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.Undefined, auditLog);
 
             // Agent could not be found.
             var agent = await _context.Agents
@@ -75,7 +75,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (agent == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
@@ -88,7 +88,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 UserId = user.Id,
                 CreationTime = now,
                 QueuedTime = now,
-                State = AgentTaskState.PendingConfiguration,
+                State = AgentTaskState.Pending,
                 Type = value.Type,
                 Arguments = value.Parameters,
                 DeviceName = agent.Device.Name
@@ -97,7 +97,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.AgentSubtasks.AddAsync(agentSubTask);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = agent.Device.Name + "|" + agent.Type.GetNameString();
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -121,7 +121,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Check user permissions.
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             // Get agent.
             var agent = await _context.Agents
@@ -146,7 +146,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             // Helpers
             var result = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -191,7 +191,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             // Helpers
             var device = await _context.Devices.AsNoTracking().Include(x => x.Agents).ThenInclude(x => x.WhiteListData).FirstOrDefaultAsync(x => x.Id == deviceId);
@@ -214,7 +214,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var list = _context.NetworkAdapters.AsQueryable();
             // deviceId
@@ -248,7 +248,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var list = _context.StorageDisks.AsQueryable();
             // deviceId
@@ -277,7 +277,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.ApplicationsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.InstalledApplications);
 
             var list = _context.InstalledApplications.AsQueryable();
             // deviceId
@@ -308,9 +308,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Permission control
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
-            var devices = _context.Devices.Where(x => (x.PlatformType == PlatformType.Windows_Mobile || x.PlatformType == PlatformType.iOS));
+            var devices = _context.Devices.Where(x => (x.PlatformType == DevicePlatform.Android || x.PlatformType == DevicePlatform.Ios));
 
             var app = _context.InstalledApplications;
 
@@ -333,7 +333,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             // Helpers
             var result = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -404,7 +404,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // Check user permissions.
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.AgentsController);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var list = _context.WindowsUpdates.AsQueryable();
             // deviceId
@@ -478,14 +478,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ValvarelController
+                AuditLogDomain = AuditLogDomain.WhiteList
             };
 
-            UserHelper.CheckUserPermission(_context, user, PageId.AgentsController, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Undefined, auditLog);
 
             if (idGuidListDto == null || idGuidListDto.Ids == null || !idGuidListDto.Ids.Any())
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
@@ -498,7 +498,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (whiteListDatum == null)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Fail;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return NotFound();
                 }
@@ -515,7 +515,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = whiteListData.Select(x => x.FileName).Any() ? string.Join(",", whiteListData.Select(x => x.FileName)) : string.Empty;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
@@ -523,14 +523,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
         private async Task AgentSubTaskCreateForWhiteList(Guid userId, Guid agentId, List<int> ids)
         {
-            var task = await _context.AgentTasks.FirstOrDefaultAsync(x => x.Type == AgentTaskType.WhiteListRemoveFileTask && x.CreatedByUserId == userId);
+            var task = await _context.AgentTasks.FirstOrDefaultAsync(x => x.Type == AgentTaskType.DeleteFromWhiteList && x.CreatedByUserId == userId);
 
             if (task == null)
             {
                 task = new AgentTask
                 {
                     Id = Guid.NewGuid(),
-                    Type = AgentTaskType.WhiteListRemoveFileTask,
+                    Type = AgentTaskType.DeleteFromWhiteList,
                     CreatedByUserId = userId
                 };
 
@@ -549,8 +549,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     User = null,
                     TaskId = task.Id,
                     AgentId = agentId,
-                    Type = AgentTaskType.WhiteListRemoveFileTask,
-                    State = AgentTaskState.PendingConfiguration,
+                    Type = AgentTaskType.DeleteFromWhiteList,
+                    State = AgentTaskState.Pending,
                     Arguments = argument,
                     QueuedTime = DateTime.UtcNow,
                     CreatedByUserId = userId

@@ -29,7 +29,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {                
                 User user = await this.FindAuthenticatedUserAsync(_context);
                 // The permission check runs before any device data is queried.
-                UserHelper.CheckUserPermission(_context, user, PageId.Device);
+                UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
                 // AsNoTracking skips change tracking for this read-only list, and ProjectTo makes
                 // the database select only the DeviceUserDto columns. An unknown device id yields

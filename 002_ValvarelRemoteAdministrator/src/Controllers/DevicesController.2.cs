@@ -19,17 +19,17 @@ public partial class DevicesController : Controller
     {
         var syslog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.DeviceMove,
+            AuditLogActionType = AuditLogActionType.Move,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
 
         var authenticatedUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, authenticatedUser, PageId.Devices, syslog: syslog);
+        UserHelper.CheckUserPermission(_context, authenticatedUser, PageId.Devices, auditLog: syslog);
 
         if (value == null)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, authenticatedUser);
             return BadRequest();
         }
@@ -37,7 +37,7 @@ public partial class DevicesController : Controller
         var groupExists = await _context.Groups.AnyAsync(x => x.Id == value.GroupId);
         if (!groupExists && value.GroupId != Guid.Empty)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, authenticatedUser);
             return UnprocessableEntity();
         }
@@ -58,7 +58,7 @@ public partial class DevicesController : Controller
             {
                 var oldGroupId = device.GroupId ?? Guid.Empty;
                 if (oldGroupId != value.GroupId)
-                    notificationSetting = _context.NotificationSettings.FirstOrDefault(x => x.IsActive && x.Type == NotificationType.DeviceMoved);
+                    notificationSetting = _context.NotificationSettings.FirstOrDefault(x => x.IsActive && x.Type == NotificationType.GroupChangeWarning);
 
                 device.GroupId = value.GroupId;
                 if (device.GroupId == Guid.Empty)
@@ -124,7 +124,7 @@ public partial class DevicesController : Controller
 
         await _context.SaveChangesAsync();
 
-        syslog.AuditLogSeverity = AuditLogSeverity.Info;
+        syslog.AuditLogSeverity = AuditLogSeverity.Information;
         syslog.Details = string.Join(",", auditLogValues);
         await _context.CreateAuditLogAsync(syslog, authenticatedUser);
         return Ok();
@@ -155,18 +155,18 @@ public partial class DevicesController : Controller
     {
         var syslog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.DeviceAddPolicy,
+            AuditLogActionType = AuditLogActionType.SetPolicy,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, syslog: syslog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, auditLog: syslog);
 
         var device = await _context.Devices.FirstOrDefaultAsync(x => x.Id == deviceId);
         if (device == null)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, currentUser);
             return NotFound();
         }
@@ -198,7 +198,7 @@ public partial class DevicesController : Controller
         }
 
         await _context.SaveChangesAsync();
-        syslog.AuditLogSeverity = AuditLogSeverity.Info;
+        syslog.AuditLogSeverity = AuditLogSeverity.Information;
         syslog.Details = device.Name + "|" + string.Join(",", auditLogValues);
         await _context.CreateAuditLogAsync(syslog, currentUser);
         return Ok(true);
@@ -209,13 +209,13 @@ public partial class DevicesController : Controller
     {
         var syslog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.DeviceRemovePolicy,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, syslog: syslog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, auditLog: syslog);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -224,14 +224,14 @@ public partial class DevicesController : Controller
         var device = await _context.Devices.FirstOrDefaultAsync(x => x.Id == deviceId);
         if (device == null)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, currentUser);
             return NotFound();
         }
 
         if (checkUserAdminResponse.IsPermitted == false)
         {
-            var isUserHasPermissionOnGroupRes = await UserHelper.IsUserHasPermissionOnGroup(_context, currentUser, device.GroupId, null, GroupPermissionType.Edit);
+            var isUserHasPermissionOnGroupRes = await UserHelper.IsUserHasPermissionOnGroup(_context, currentUser, device.GroupId, null, GroupPermissionType.GroupProcess);
             if (!string.IsNullOrEmpty(isUserHasPermissionOnGroupRes.Message))
             {
                 syslog.AuditLogSeverity = AuditLogSeverity.Error;
@@ -250,7 +250,7 @@ public partial class DevicesController : Controller
         var policy = await _context.Policies.FirstOrDefaultAsync(x => x.Id == policyId);
         if (policy == null)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, currentUser);
             return NotFound();
         }
@@ -258,7 +258,7 @@ public partial class DevicesController : Controller
         var devicePolicy = await _context.DevicePolicies.FirstOrDefaultAsync(x => x.PolicyId == policyId && x.DeviceId == deviceId);
         if (devicePolicy == null)
         {
-            syslog.AuditLogSeverity = AuditLogSeverity.Warn;
+            syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, currentUser);
             return NotFound();
         }
@@ -277,7 +277,7 @@ public partial class DevicesController : Controller
 
         await _context.SaveChangesAsync();
         syslog.Details = device.Name + "|" + policy.Name;
-        syslog.AuditLogSeverity = AuditLogSeverity.Info;
+        syslog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(syslog, currentUser);
         return Ok(true);
     }

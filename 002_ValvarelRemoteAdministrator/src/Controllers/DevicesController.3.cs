@@ -26,12 +26,12 @@ public partial class DevicesController : Controller
     {
         var auditLog = new AuditLog()
         {
-            AuditLogActionType = AuditLogActionType.UpdateDevicePolicy,
+            AuditLogActionType = AuditLogActionType.PolicyMove,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.Device, PageId.Unknown, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, PageId.Undefined, auditLog);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -88,7 +88,7 @@ public partial class DevicesController : Controller
         if (currDevicePolicy == null)
         {
             //policy is already in correct Ordinal
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = device.Name;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok(false);
@@ -97,7 +97,7 @@ public partial class DevicesController : Controller
         currDevicePolicy.Ordinal -= 1;
         devicePolicy.Ordinal += 1;
         await _context.SaveChangesAsync();
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = device.Name;
         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -115,12 +115,12 @@ public partial class DevicesController : Controller
     {
         var auditLog = new AuditLog()
         {
-            AuditLogActionType = AuditLogActionType.UpdateDevicePolicy,
+            AuditLogActionType = AuditLogActionType.PolicyMove,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.Device, PageId.Unknown, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, PageId.Undefined, auditLog);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -176,7 +176,7 @@ public partial class DevicesController : Controller
         if (devicePolicy.Ordinal == 0)
         {
             //Already Minimum Ordinal
-            auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = device.Name;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok(false);
@@ -191,7 +191,7 @@ public partial class DevicesController : Controller
 
         devicePolicy.Ordinal -= 1;
         await _context.SaveChangesAsync();
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = device.Name;
         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -206,7 +206,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> GetAgentNotInstalled()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.Device);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
         var checkUserPermit = await UserHelper.CheckUserAdmin(_context, user.Id);
         if (!string.IsNullOrEmpty(checkUserPermit.Message))
@@ -241,7 +241,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> GetAgentsNeeedToUpdate()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Unknown, PageId.Device);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
         var checkUserPermit = await UserHelper.CheckUserAdmin(_context, user.Id);
         if (!string.IsNullOrEmpty(checkUserPermit.Message))
         {
@@ -250,7 +250,7 @@ public partial class DevicesController : Controller
 
         var devices = _context.Devices
             .Include(x => x.Agents)
-            .Where(x => x.Agents.Any(a => a.State == AgentState.NeedsUpdate))
+            .Where(x => x.Agents.Any(a => a.State == AgentState.UpdateNeeded))
             .AsNoTracking();
 
         if (!checkUserPermit.IsAdmin && !checkUserPermit.IsPermitted)
@@ -279,14 +279,14 @@ public partial class DevicesController : Controller
     {
         var auditLog = new AuditLog()
         {
-            AuditLogActionType = AuditLogActionType.CreateSoftware,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.Device
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Device, PageId.Unknown, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Undefined, auditLog);
 
-        installSoftwareDto.AgentType = AgentType.Valvarel;
+        installSoftwareDto.AgentType = AgentType.Agent;
 
         if (!installSoftwareDto.SelectedDevices.Any() && groupId != Guid.Empty)
         {
@@ -296,6 +296,9 @@ public partial class DevicesController : Controller
         var response = await DevicesHelper.InstallSoftware(_context, installSoftwareDto, user);
         return Ok(response);
     }
+
+    private Task<List<Guid>> getSelectedDevices(Guid groupId)
+        => _context.Devices.Where(x => x.GroupId == groupId).Select(x => x.Id).ToListAsync();
 
     #endregion
 }

@@ -26,7 +26,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> CheckInstallersAreUpdate(Guid groupId, [FromBody] InstallSoftwareDto installSoftwareDto)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Distribution, PageId.None, null);
+        UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined, null);
 
         var updateCheckList = new UpdateCheckList();
         var allInstaller = _context.Installers.ToList();
@@ -37,7 +37,7 @@ public partial class DevicesController : Controller
 
         string valvarelHost= ValvarelWebHost.GetHostAndPort();
         string agentHost = ValvarelWebHost.GetAgentServiceHostAndPort();
-        var checkUpdateServer = await _context.ValvarelServers.AnyAsync(x => x.Type == ServerType.UpdateServer && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl());
+        var checkUpdateServer = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.UpdateServer && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl());
         var excludedUpdateServerIds = new List<Guid>();
         var onlyAgentInstalledDevices = new List<Guid>();
 
@@ -46,7 +46,7 @@ public partial class DevicesController : Controller
             var device = await _context.Devices.Include(x => x.Agents).FirstOrDefaultAsync(x => x.Id == selectedDevice);
             if (device != null)
             {
-                if (device.Agents.Any(x=>x.Type==AgentType.ProtAgent)&& installSoftwareDto.AgentType==AgentType.ProtAgent)
+                if (device.Agents.Any(x=>x.Type==AgentType.Agent)&& installSoftwareDto.AgentType==AgentType.Agent)
                 {
                     updateCheckList.IsAgentFound = true;
                     continue;
@@ -60,7 +60,7 @@ public partial class DevicesController : Controller
                 }
 
                 List<Models.Installer> devicesSelectedInstallers;
-                if (device.Architecture!=DeviceArchitecture.Unknown)
+                if (device.Architecture!=DeviceArchitecture.Undefined)
                 {
                     devicesSelectedInstallers = allInstaller.Where(x => x.AgentType == installSoftwareDto.AgentType
                         && x.Architecture == device.Architecture
@@ -71,7 +71,7 @@ public partial class DevicesController : Controller
                 {
                     if (checkUpdateServer)
                     {
-                        excludedUpdateServerIds = await _context.ValvarelServers.Where(x => x.Type == ServerType.UpdateServer && x.Host == valvarelHost || x.Host == agentHost || x.Host == ValvarelWebHost.GetUpdateUrl()).Select(x => x.Id).ToListAsync();
+                        excludedUpdateServerIds = await _context.ValvarelServers.Where(x => x.Type == ValvarelServerType.UpdateServer && x.Host == valvarelHost || x.Host == agentHost || x.Host == ValvarelWebHost.GetUpdateUrl()).Select(x => x.Id).ToListAsync();
                     }
                     var remoteInstallationGroupDtos = new List<RemoteInstallationGroupDto>();
                     var remoteInstallationLdapDtos = new RemoteInstallationLdapDto()
@@ -179,7 +179,7 @@ public partial class DevicesController : Controller
                 {
                     language=installSoftwareDto.Language,agentType=installSoftwareDto.AgentType,activities=1024
                 }),
-                Type = AgentTaskType.Josf
+                Type = AgentTaskType.InstallEndpoint
             };
             await TaskHelper.InsertTaskInternal(_context, Request, deviceSubmissionDto, onlyAgentInstalledDevices.ToArray());
         }
@@ -190,7 +190,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> GetDevicesByInstalledApplication(ReportTypeFlag reportType)
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.Distribution, null);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy, null);
         var installedApplication = Request.Query["installedApplication"].ToString();
         var selectedDevices = Request.Query["selectedDevices"].ToString().Trim();
         var selectedGroups = Request.Query["selectedGroups"].ToString().Trim();
@@ -270,7 +270,7 @@ public partial class DevicesController : Controller
         }
         var id = src.AsNoTracking().ProjectTo<InstalledApplicationForDeviceDto>(_mapper.ConfigurationProvider);
 
-        if (reportType == ReportTypeFlag.PatchNeeded)
+        if (reportType == ReportTypeFlag.PatchNeededApplications)
         {
             id = id.Where(x => x.IsPatchNeeded);
         }

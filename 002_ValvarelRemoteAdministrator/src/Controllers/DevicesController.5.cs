@@ -26,7 +26,7 @@ public partial class DevicesController : Controller
         var oneDayAgo = GeneralVariables.GetOneDayAgo();
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessableDevices);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -35,7 +35,7 @@ public partial class DevicesController : Controller
         var query = _context.InternetActivityLogs
             .AsNoTracking().AsQueryable();
 
-        if (reportType == ReportTypeFlag.Monthly)
+        if (reportType == ReportTypeFlag.InternetActivitiesLast30Days)
         {
             query = _context.InternetActivityLogs
                 .AsNoTracking()
@@ -61,7 +61,7 @@ public partial class DevicesController : Controller
        
         var deviceList = hub.ProjectTo<InternetActivityLogDto>(_mapper.ConfigurationProvider);
 
-        var result = await this.ExecuteAsync(deviceList, x => x);
+        var result = await DataTableQuery.ExecuteAsync(this, deviceList, x => x);
 
         return Ok(result);
     }
@@ -70,11 +70,11 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> RemoveDevice(Guid deviceId)
     {
         var auditLog = new AuditLog();
-        auditLog.AuditLogActionType = AuditLogActionType.DeviceList;
+        auditLog.AuditLogActionType = AuditLogActionType.Delete;
         auditLog.HostAddress = this.GetRemoteIpAddressInt();
-        auditLog.AuditLogDomain = AuditLogDomain.RemoteAdministrator;
+        auditLog.AuditLogDomain = AuditLogDomain.Device;
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.AccessableDevices, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Undefined, auditLog);
 
         var device = await _context.Devices.Include(x => x.Agents).FirstOrDefaultAsync(x => x.Id == deviceId);
         if (device == null)
@@ -92,7 +92,7 @@ public partial class DevicesController : Controller
         {
             foreach (var deviceAgent in device.Agents)
             {
-                deviceAgent.State = AgentState.Deleted;
+                deviceAgent.State = AgentState.RemovePlanned;
                 if (ValvarelWebHost.IsRedisInUse())
                 {
                     RedisHelper.ClearInfoWithAgentId(deviceAgent.Id);
@@ -107,7 +107,7 @@ public partial class DevicesController : Controller
 
         RemoveDevicesHelper.Enqueue(deviceId);
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
         return Ok();
     }
@@ -116,11 +116,11 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> RemoveDevices([FromBody] List<Guid> devicesWillDelete)
     {
         var auditLog = new AuditLog();
-        auditLog.AuditLogActionType = AuditLogActionType.DeviceList;
+        auditLog.AuditLogActionType = AuditLogActionType.Delete;
         auditLog.HostAddress = this.GetRemoteIpAddressInt();
-        auditLog.AuditLogDomain = AuditLogDomain.RemoteAdministrator;
+        auditLog.AuditLogDomain = AuditLogDomain.Device;
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.AccessableDevices, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, PageId.Undefined, auditLog);
         await UserHelper.CheckUserPermittedGroupAsync(_context, currentUser, null, devicesWillDelete);
 
         var auditLogValues = new List<string>();
@@ -137,7 +137,7 @@ public partial class DevicesController : Controller
                 {
                     foreach (var deviceAgent in device.Agents)
                     {
-                        deviceAgent.State = AgentState.Deleted;
+                        deviceAgent.State = AgentState.RemovePlanned;
                     }
 
                     await _context.SaveChangesAsync();
@@ -147,76 +147,26 @@ public partial class DevicesController : Controller
             }
         }
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = string.Join(",", auditLogValues);
         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
         return Ok();
     }
 
-    private Task<Agent> FindAgentAsync(string deviceUniqueId, AgentType agentType)
-    {
-        return _context.DeviceIdentifiers.Where(x => x.Type == DeviceIdentifierType.UniqueId && x.Value == deviceUniqueId)
-            .SelectMany(x => x.Device.Agents, (x, app) => app).FirstOrDefaultAsync(x => x.Type == agentType);
-    }
-
-    [HttpPost("getDeviceByInstalledApplication")]
-    public async Task<IActionResult> GetDeviceByInstalledApplication(
-        [FromBody] InstalledApplicationInfo applicationInfo)
-    {
-        var agent = await FindAgentAsync(applicationInfo.DeviceUniqueId, AgentType.Usb);
-
-        if (agent == null)
-            return NotFound();
-
-        var installedApplicationInDb = await _context.InstalledApplications.Where(u =>
-            u.DeviceId == agent.DeviceId && u.AppName == applicationInfo.AppName &&
-            u.Version == applicationInfo.AppVersion).FirstOrDefaultAsync();
-
-        ApiResultReturn resultReturn;
-
-        if (installedApplicationInDb != null)
-        {
-            resultReturn = new ApiResultReturn()
-                { Id = installedApplicationInDb.Id, DeviceName = agent.Device.Name };
-            return Ok(resultReturn);
-        }
-
-        var newInstalledApplication = new InstalledApplication()
-        {
-            Id = Guid.NewGuid(),
-            AppName = applicationInfo.AppName,
-            Version = applicationInfo.AppVersion,
-            DeviceId = agent.DeviceId,
-            ProductCode = applicationInfo.ProductCode,
-            InstallLocation = applicationInfo.InstallLocation,
-            PolicyList = new List<InstalledApplicationPolicy>(),
-            IsRejected = false,
-            IntegrationId = agent.IntegrationId
-        };
-
-        await _context.InstalledApplications.AddAsync(newInstalledApplication);
-        await _context.SaveChangesAsync();
-
-        resultReturn = new ApiResultReturn()
-            { Id = newInstalledApplication.Id, DeviceName = agent.Device.Name };
-
-        return Ok(resultReturn);
-    }
-
     [HttpPost("addDeviceNickname")]
     public async Task<IActionResult> AddDeviceNickname([FromBody] DeviceNickname deviceNickname)
     {
         var auditLog = new AuditLog();
-        auditLog.AuditLogActionType = AuditLogActionType.AddDeviceNickname;
+        auditLog.AuditLogActionType = AuditLogActionType.Modify;
         auditLog.HostAddress = this.GetRemoteIpAddressInt();
-        auditLog.AuditLogDomain = AuditLogDomain.RemoteAdministrator;
+        auditLog.AuditLogDomain = AuditLogDomain.Device;
 
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
         if (!ModelState.IsValid)
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
 
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.AccessableDevices, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Devices, PageId.Undefined, auditLog);
         var device = await _context.Devices.Include(x => x.Agents).FirstOrDefaultAsync(x => x.Id == deviceNickname.DeviceId);
         if (device == null)
         {
@@ -231,7 +181,7 @@ public partial class DevicesController : Controller
 
         await _context.SaveChangesAsync();
         
-        auditLog.AuditLogSeverity = AuditLogSeverity.Notice;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = device.Name;
         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -254,19 +204,13 @@ public partial class DevicesController : Controller
 
         var result = _mapper.Map<List<DeviceDto>>(deviceList);
 
-        foreach (var device in result.Where(device => device.PolicyVersion > 0))
-        {
-            device.PolicyVersion =
-                _context.CompanyPolicyTemplateDeviceAssignments.ToList().First(x => x.DeviceId == device.Id).PolicyVersion;
-        }
-
         return Ok(result);
     }
     [HttpGet("getAgentVersionList")]
     public async Task<IActionResult> GetAgentVersions()
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessableDevices);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -282,7 +226,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> GetCommandLineLogs()
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessableDevices);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -296,7 +240,7 @@ public partial class DevicesController : Controller
         
         var commandListDto = commandList.ProjectTo<CLLogDto>(_mapper.ConfigurationProvider);
 
-        var result = await this.ExecuteAsync(commandListDto, x => x);
+        var result = await DataTableQuery.ExecuteAsync(this, commandListDto, x => x);
         
         return Ok(result);
     }
@@ -305,7 +249,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> RemoveCommandLineLog(Guid id)
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessableDevices);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -326,7 +270,7 @@ public partial class DevicesController : Controller
     public async Task<IActionResult> GetFileIntegrityLogs()
     {
         var currentUser = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessableDevices);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
@@ -338,7 +282,7 @@ public partial class DevicesController : Controller
 
         var fileIntegrityListDto = fileIntegrityList.ProjectTo<FileIntegrityDto>(_mapper.ConfigurationProvider);
 
-        var result = await this.ExecuteAsync(fileIntegrityListDto, x => x);
+        var result = await DataTableQuery.ExecuteAsync(this, fileIntegrityListDto, x => x);
 
         return Ok(result);
     }

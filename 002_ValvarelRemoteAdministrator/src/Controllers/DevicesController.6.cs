@@ -24,7 +24,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.DevicesSeeInfo);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Devices);
             // A non-empty message means the caller is not accepted as an admin; the message is
             // sent back as BadRequest.
             var checkAdminResult = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -51,7 +51,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.DevicesSeeInfo);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Devices);
             var checkAdminResult = await UserHelper.CheckUserAdmin(_context, user.Id);
 
             if (!string.IsNullOrEmpty(checkAdminResult.Message))
@@ -61,7 +61,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Agents with no filter version are left out, and Distinct makes each version appear
             // once in the array.
-            var data = await _context.Agents.AsNoTracking().Where(x => x.FilterVersion != null).Select(x => x.FilterVersion).Distinct().ToArrayAsync();
+            var data = await _context.Agents.AsNoTracking().Where(x => x.AntivirusDatabaseVersion != null).Select(x => x.AntivirusDatabaseVersion).Distinct().ToArrayAsync();
             return Ok(data);
         }
 
@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Unlike the other two actions, this one runs no admin check; the page permission is
             // the only gate here.
-            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.DevicesSeeInfo);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Devices);
 
             // The device is looked up first, so an unknown id returns NotFound rather than an
             // empty page of logs.

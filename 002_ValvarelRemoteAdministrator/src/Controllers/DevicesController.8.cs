@@ -33,7 +33,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> Get()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.DevicesList, PageId.Dashboard);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             IQueryable<Device> query = null;
             bool licenseGroupChildrenExists = false;
@@ -73,7 +73,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             switch (deviceFilterType)
             {
-                case DeviceFilterType.RASAppInstalledDevices:
+                case DeviceFilterType.OnlyInstalled:
                     query = _context.Devices.FromSqlRaw(@"
                                     SELECT d.*
                                     FROM Devices d WITH (NOLOCK)
@@ -84,7 +84,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     )
                                 ");
                     break;
-                case DeviceFilterType.RASAppNotInstalledDevices:
+                case DeviceFilterType.OnlyNotInstalled:
                     query = _context.Devices.FromSqlRaw(@"
                                     SELECT d.*
                                     FROM Devices d WITH (NOLOCK)
@@ -92,12 +92,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     WHERE a.Id IS NULL
                                 ");
                     break;
-                case DeviceFilterType.NotLicensedDevices:
+                case DeviceFilterType.OnlyNonLicensed:
                     // If any valid license has no groups, this case keeps the unfiltered default
                     // query, so every device counts as not licensed.
                     licenseGroupChildrenExists = _context.Licenses
                     .Include(x => x.Groups)
-                    .Where(x => x.Status == LicenseStatus.Valid)
+                    .Where(x => x.Status == LicenseStatus.Approved)
                     .Any(y => y.Groups.Count == 0);
 
                     if (licenseGroupChildrenExists == true)
@@ -107,7 +107,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     var licenseGroupsNotLicensed = _context.Groups
                         .Include(x => x.License)
-                        .Where(x => x.LicenseId != null && x.License.Status == LicenseStatus.Valid)
+                        .Where(x => x.LicenseId != null && x.License.Status == LicenseStatus.Approved)
                         .Select(x => x.Id).ToList();
 
                     // Devices in groups that hold a valid license. Devices with no group are
@@ -117,10 +117,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .Include(x => x.User)
                         .Where(x => x.GroupId.HasValue && licenseGroupsNotLicensed.Contains((Guid)x.GroupId));
                     break;
-                case DeviceFilterType.LicensedDevices:
+                case DeviceFilterType.OnlyLicensed:
                     licenseGroupChildrenExists = _context.Licenses
                     .Include(x => x.Groups)
-                    .Where(x => x.Status == LicenseStatus.Valid)
+                    .Where(x => x.Status == LicenseStatus.Approved)
                     .Any(y => y.Groups.Count == 0);
 
                     // When a valid license with no groups exists, this filter returns an empty
@@ -133,7 +133,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     var licenseGroupsLicensed = _context.Groups
                         .Include(x => x.License)
-                        .Where(x => x.LicenseId != null && x.License.Status == LicenseStatus.Valid)
+                        .Where(x => x.LicenseId != null && x.License.Status == LicenseStatus.Approved)
                         .Select(x => x.Id).ToList();
 
                     // Devices in a group that holds no valid license. Devices with no group are
@@ -143,9 +143,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .Include(x => x.User)
                         .Where(x => x.GroupId.HasValue && !licenseGroupsLicensed.Contains((Guid)x.GroupId));
                     break;
-                case DeviceFilterType.AllDevices:
-                case DeviceFilterType.DevicesWhichHaveBeenConnected:
-                case DeviceFilterType.DevicesWhichHaveNotBeenConnected:
+                case DeviceFilterType.Undefined:
+                case DeviceFilterType.OnlyOnline:
+                case DeviceFilterType.OnlyOffline:
                     break;
                 default:
                     return BadRequest();
@@ -179,25 +179,25 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             deviceType = deviceType.Trim();
             // An unknown deviceType falls back to All and adds no platform filter.
-            DeviceType deviceTypeTyped = deviceType.ParseEnum<DeviceType>(DeviceType.All);
+            DeviceType deviceTypeTyped = deviceType.ParseEnum<DeviceType>(DeviceType.Undefined);
 
             switch (deviceTypeTyped)
             {
-                case DeviceType.Windows:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatformType.Win64 || (int)x.PlatformType == (int)DevicePlatformType.Win32);
+                case DeviceType.OnlyWindows:
+                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.Windows || (int)x.PlatformType == (int)DevicePlatform.Windows);
                     break;
-                case DeviceType.Linux:
+                case DeviceType.OnlyLinux:
                     // The Linux filter matches every non-Windows platform, including Android and
                     // Mac.
-                    query = query.Where(x => (int)x.PlatformType != (int)DevicePlatformType.Win64 && (int)x.PlatformType != (int)DevicePlatformType.Win32);
+                    query = query.Where(x => (int)x.PlatformType != (int)DevicePlatform.Windows && (int)x.PlatformType != (int)DevicePlatform.Windows);
                     break;
                 case DeviceType.Android:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatformType.Android);
+                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.Android);
                     break;
                 case DeviceType.Apple:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatformType.Mac);
+                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.MacOS);
                     break;
-                case DeviceType.All:
+                case DeviceType.Undefined:
                 default:
                     break;
             }
@@ -208,7 +208,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             string productVersion = Request.Query["productVersion"].ToString().Trim();
 
             AgentType agentType = ProductInfo.GetAgentType(productId);
-            if (agentType != AgentType.Unknown)
+            if (agentType != AgentType.Undefined)
             {
                 // Only agents of the product's type qualify. Unknown product ids skip this filter.
                 query = query.Where(x => x.Agents.Any(type => ((int)type.Type == (int)agentType)));
@@ -217,7 +217,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // These two products also require a device platform product type other than None.
             if (productId == ProductInfo.RemoteAdministrator.Id.ToString() || productId == ProductInfo.LogServer.Id.ToString())
             {
-                query = query.Where(x => (int)x.PlatformProductType != (int)PlatformProductType.None);
+                query = query.Where(x => (int)x.PlatformProductType != (int)DevicePlatformProductType.Undefined);
             }
 
             if (!string.IsNullOrEmpty(productVersion))
@@ -245,7 +245,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     Ipv6AddressList = a.x.HostAddresses.Where(h => h.AddressFamily == AddressFamily.InterNetworkV6).Select(h => h.ToString()).ToArray(),
                     LastSeenTime = a.x.LastSeenTime
                 })
-                .Select(x => new { x, agent = _context.Agents.FirstOrDefault(y => y.Device.HostAddress == x.HostAddress) })
+                .Select(x => new { x, agent = _context.Agents.FirstOrDefault(y => y.Device.HostAddress == IPHelper.GetIntFromIpAddress(x.HostAddress)) })
                 .Select(a => new
                 {
                     Id = a.agent?.DeviceId ?? a.x.Id,
@@ -305,14 +305,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 switch (threatType)
                 {
-                    case ThreatType.UrlScanLog:
+                    case ThreatType.Url:
                         query = query.Where(x => _context.UrlScanLogEntries.Any(t => t.Agent.DeviceId == x.Id && t.ThreatId == threatId.Value)).AsNoTracking();
                         break;
-                    case ThreatType.FileScanLog:
+                    case ThreatType.File:
                         query = query.Where(x => _context.FileScanLogEntries.Any(t => t.Agent.DeviceId == x.Id && t.ThreatId == threatId.Value)).AsNoTracking();
                         break;
                     // Unknown threat types keep every device that passed the earlier filters.
-                    case ThreatType.Unknown:
+                    case ThreatType.Undefined:
                         break;
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -327,13 +327,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Connectivity is known only after projection, so the query runs here and the
             // filtering happens in memory. Paging then operates on the list.
-            if (deviceFilterType == DeviceFilterType.DevicesWhichHaveBeenConnected)
+            if (deviceFilterType == DeviceFilterType.OnlyOnline)
             {
                 var connectedList = new List<DeviceListDto>();
 
                 foreach (var x in data)
                 {
-                    if (x.ConnectivityStatus == AgentConnectivityStatus.Connected)
+                    if (x.ConnectivityStatus == AgentConnectivityStatus.Online)
                     {
                         connectedList.Add(x);
                     }
@@ -341,13 +341,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 data = connectedList.AsQueryable();
             }
-            else if (deviceFilterType == DeviceFilterType.DevicesWhichHaveNotBeenConnected)
+            else if (deviceFilterType == DeviceFilterType.OnlyOffline)
             {
                 var notConnectedList = new List<DeviceListDto>();
 
                 foreach (var x in data)
                 {
-                    if (x.ConnectivityStatus == AgentConnectivityStatus.NotConnected)
+                    if (x.ConnectivityStatus == AgentConnectivityStatus.Offline)
                     {
                         notConnectedList.Add(x);
                     }
@@ -385,7 +385,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         // A failure for one host is formatted and dropped, so the other hosts are
                         // still marked.
-                        ex.GetExceptionMessage(Language.English);
+                        ex.GetExceptionMessage(weltaRel.ExceptionHandler.Models.Language.English);
                     }
                 }
 

@@ -35,13 +35,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetById(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.Device, AuthorizationType.ReadOnly);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
             var device = await _context.Devices.Include(x => x.DeviceIdentifiers).Include(x => x.NetworkAdapters)
                 .Include(x => x.Agents)
                 .FirstOrDefaultAsync(x => x.Id == id);
             if (device == null) return NotFound();
             // Access is checked against the device's groups only after the device has been found.
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, deviceIds: new List<Guid>() {device.Id});
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, new AuditLog(), new List<Guid>() {device.Id}, isDevice: true);
             var result = _mapper.Map<DeviceDto>(device);
 
             // Location and SSN lock state are filled in only for Android and iOS devices. For
@@ -73,19 +73,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!string.IsNullOrEmpty(isAdmin.Message))
                 return BadRequest(isAdmin.Message);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Device, AuthorizationType.ReadOnly);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var devices =
                 _context.Devices
                     .Include(x => x.DeviceIdentifiers)
                     .Include(x => x.NetworkAdapters)
-                    .Include(d => d.DeviceNetworks)
-                    .ThenInclude(d => d.Network)
-                    .ThenInclude(d => d.Vpn)
-                    .Include(d => d.DeviceLicense)
-                    .ThenInclude(d => d.LicenseCart)
-                    .ThenInclude(d => d.LicensePlan)
-                    .ThenInclude(d => d.LicenseType)
                     .Include(x => x.Agents)
                     .AsNoTracking()
                     .Select(x => x);
@@ -176,7 +169,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetNotConnectedMoreThan10Days()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.Device, AuthorizationType.ReadOnly);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
             var check = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(check.Message))
                 return BadRequest(check.Message);
@@ -220,7 +213,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetLastConnections()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.Device, AuthorizationType.ReadOnly);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
             var check = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(check.Message))
                 return BadRequest(check.Message);
@@ -290,7 +283,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!string.IsNullOrEmpty(check.Message))
                 return BadRequest(check.Message);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.Device, AuthorizationType.ReadOnly);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
             var devices = _context.Devices.AsNoTracking();
 
@@ -312,7 +305,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             // Null captions are dropped after Distinct, so the list holds each non-null operating
             // system caption once.
-            var Os = await devices.Select(x => x.OSCaption).Distinct().Where(x => x != null).ToListAsync();
+            var Os = await devices.Select(x => x.PlatformName).Distinct().Where(x => x != null).ToListAsync();
             return Ok(Os);
         }
     }

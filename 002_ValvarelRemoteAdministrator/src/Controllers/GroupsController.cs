@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.Groups);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -86,7 +86,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.Groups);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -122,7 +122,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.Groups);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Devices);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -165,7 +165,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
                 else
                 {
-                    var partnerGroup = _context.Groups.FirstOrDefault(x => x.Id == partnerId && x.ResellerType != (ResellerType)ResellerTypeEnum.None);
+                    var partnerGroup = _context.Groups.FirstOrDefault(x => x.Id == partnerId && x.ResellerType != ResellerType.Undefined);
                     if (partnerGroup != null)
                     {
                         var partnerPermittedGroups = _context.PermittedGroups.Where(x => x.UserId == partnerGroup.UserId).ToList();
@@ -229,7 +229,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (isStatic || isIpRange)
             {
                 if (isIpRange)
-                    groupArray = groupArray.Where(x => x.IsDynamic == GroupEnumeration.Static || x.Type == GroupType.IpRange).ToArray();
+                    groupArray = groupArray.Where(x => x.IsDynamic == GroupEnumeration.Static || x.Type == GroupType.IPRange).ToArray();
                 else
                     groupArray = groupArray.Where(x => x.IsDynamic == GroupEnumeration.Static).ToArray();
             }
@@ -324,7 +324,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Id = x.Id,
                         ParentId = x.ParentId,
                         Name = x.Name,
-                        IsDynamic = x.Type != GroupType.Default ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
+                        IsDynamic = x.Type != GroupType.Normal ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
                         Type = x.Type,
                         IsSyncToLDAP = x.IsSyncToLDAP,
                         ResellerType = x.ResellerType
@@ -332,9 +332,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     groupArray = newOrderList;
 
-                    if (user.Role == UserRole.ResellerAccount)
+                    if (user.Role == UserRole.Partner)
                     {
-                        partnerGroup = allGroups.FirstOrDefault(x => x.UserId == user.Id && x.ResellerType != (ResellerType)ResellerTypeEnum.None);
+                        partnerGroup = allGroups.FirstOrDefault(x => x.UserId == user.Id && x.ResellerType != ResellerType.Undefined);
                         if (partnerGroup is not null)
                         {
                             groupArray = groupArray.Where(x => x.Id == partnerGroup.Id ||
@@ -355,7 +355,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     else
                     {
                         var creator = await _context.Users.FirstOrDefaultAsync(x => x.Id == user.CreatedByUserId);
-                        if (creator is not null && creator.Role == UserRole.ResellerAccount)
+                        if (creator is not null && creator.Role == UserRole.Partner)
                         {
                             var selectedGroups = new List<GroupNode>();
                             foreach (var currentGroup in groupArray)
@@ -407,7 +407,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Id = x.Id,
                         ParentId = x.ParentId,
                         Name = x.Name,
-                        IsDynamic = x.Type != GroupType.Default ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
+                        IsDynamic = x.Type != GroupType.Normal ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
                         Type = x.Type,
                         IsSyncToLDAP = x.IsSyncToLDAP,
                         ResellerType = x.ResellerType
@@ -429,7 +429,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     Id = x.Id,
                     ParentId = x.ParentId,
                     Name = x.Name,
-                    IsDynamic = x.Type != GroupType.Default ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
+                    IsDynamic = x.Type != GroupType.Normal ? GroupEnumeration.Dynamic : GroupEnumeration.Static,
                     Type = x.Type,
                     IsSyncToLDAP = x.IsSyncToLDAP,
                     ResellerType = x.ResellerType
@@ -437,7 +437,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 groupArray = newOrderList;
 
-                partnerGroup = allGroups.FirstOrDefault(x => x.Id == partnerId && x.ResellerType != (ResellerType)ResellerTypeEnum.None);
+                partnerGroup = allGroups.FirstOrDefault(x => x.Id == partnerId && x.ResellerType != ResellerType.Undefined);
                 if (partnerGroup is not null)
                 {
                     groupArray = groupArray.Where(x => x.Id == partnerGroup.Id ||
@@ -497,7 +497,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isIpRange)
                     {
                         nodes = groupArray.Where(
-                            x => x.ParentId == parentId && (x.IsDynamic == GroupEnumeration.Static || x.Type == GroupType.IpRange));
+                            x => x.ParentId == parentId && (x.IsDynamic == GroupEnumeration.Static || x.Type == GroupType.IPRange));
                     }
                     else
                     {
@@ -538,9 +538,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var groupId = new Guid();
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.CreateGroup,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -550,7 +550,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             var isUnderPartnerGroup = false;
@@ -565,7 +565,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
             {
                 if (!user.PermittedGroups
-                    .Any(x => x.GroupId == value.ParentId) || value.Type != GroupType.Default)
+                    .Any(x => x.GroupId == value.ParentId) || value.Type != GroupType.Normal)
                 {
                     auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                     await _context.CreateAuditLogAsync(auditLog, user);
@@ -588,7 +588,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var partnerGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == value.ParentId);
 
-            if (user.Role != UserRole.ResellerAccount)
+            if (user.Role != UserRole.Partner)
             {
                 if (partnerGroup is not null && partnerGroup.UserId.HasValue)
                 {
@@ -598,7 +598,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         var groupArray = await GetGroupArray(checkUserAdminResponse, partnerUser, null);
                         if (groupArray.Any())
                         {
-                            if (groupArray.Any(x => x.ResellerType != (ResellerType)ResellerTypeEnum.None))
+                            if (groupArray.Any(x => x.ResellerType != ResellerType.Undefined))
                             {
                                 isUnderPartnerGroup = true;
                             }
@@ -611,7 +611,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 entry.UserId = partnerGroup.UserId;
             }
 
-            if (user.Role == UserRole.ResellerAccount || isUnderPartnerGroup)
+            if (user.Role == UserRole.Partner || isUnderPartnerGroup)
             {
                 entry.UserId = partnerGroup.UserId;
             }
@@ -630,11 +630,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 var parentGroup = await _context.Groups
-                    .FirstOrDefaultAsync(x => x.Id == entry.ParentId && x.Type != GroupType.Default);
+                    .FirstOrDefaultAsync(x => x.Id == entry.ParentId && x.Type != GroupType.Normal);
 
                 if (parentGroup is not null)
                 {
-                    if (parentGroup.Type != GroupType.IpRange || entry.Type != GroupType.IpRange)
+                    if (parentGroup.Type != GroupType.IPRange || entry.Type != GroupType.IPRange)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, user);
@@ -668,7 +668,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
             {
-                if (user.Role == UserRole.ResellerAccount)
+                if (user.Role == UserRole.Partner)
                     await UserHelper.AddNewGroup(_context, partnerGroup.UserId.Value, entry.Id);
                 else if (isUnderPartnerGroup)
                     await UserHelper.AddNewGroup(_context, user.Id, entry.Id, true);
@@ -680,7 +680,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await UserHelper.AddNewGroup(_context, partnerGroup.UserId.Value, entry.Id);
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = entry.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -698,13 +698,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (isSync)
             {
-                auditLog.AuditLogActionType = AuditLogActionType.GroupSyncToLDAPServer;
-                auditLog.AuditLogDomain = AuditLogDomain.RemoteAdministrator_LDAP;
+                auditLog.AuditLogActionType = AuditLogActionType.Sync;
+                auditLog.AuditLogDomain = AuditLogDomain.Ldap;
             }
             else
             {
-                auditLog.AuditLogActionType = AuditLogActionType.UpdateGroup;
-                auditLog.AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups;
+                auditLog.AuditLogActionType = AuditLogActionType.Update;
+                auditLog.AuditLogDomain = AuditLogDomain.Group;
             }
 
 
@@ -715,7 +715,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             if (value is null || id == value.ParentId)
             {
@@ -771,7 +771,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 var parentGroup = await _context.Groups
-                    .FirstOrDefaultAsync(x => x.Id == value.ParentId && x.Type != GroupType.Default && x.Type != GroupType.IpRange);
+                    .FirstOrDefaultAsync(x => x.Id == value.ParentId && x.Type != GroupType.Normal && x.Type != GroupType.IPRange);
 
                 if (parentGroup is not null)
                 {
@@ -792,7 +792,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!isSync)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = entry.Name;
                 await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -800,7 +800,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return NoContent();
             }
             var taskName = user?.Culture == "en" ? "LDAP Group Sync" : "LDAP Grup Senkronizasyonu";
-            var serverTask = ServerTaskHelper.CreateServerTask(taskName, ServerTaskStatus.InProgress, ServerTaskType.ValvarelServer, string.Empty, user?.Id);
+            var serverTask = ServerTaskHelper.CreateServerTask(taskName, ServerTaskStatus.Started, ServerTaskType.LDAPGroupSync, string.Empty, user?.Id);
             serverTask.CreationTime = serverTask.ModificationTime = DateTime.UtcNow;
             await _context.ServerTasks.AddAsync(serverTask);
             await _context.SaveChangesAsync();
@@ -854,12 +854,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
              if (ldapSyncResult.Result)
              {
-                 auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                 auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                  auditLog.Details = entry.Name + "|" + entry.DistinguishedName;
                  await _context.CreateAuditLogAsync(auditLog, user);
 
                  entry.IsSyncToLDAP = true;
-                 serverTask.Status = ServerTaskStatus.Success;
+                 serverTask.Status = ServerTaskStatus.Finished;
              }
              else
              {
@@ -880,16 +880,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.RemoveGroup,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
-            var isUserHasPermissionOnGroup = await UserHelper.IsUserHasPermissionOnGroup(_context, user, id, null, GroupPermissionType.Drop);
+            var isUserHasPermissionOnGroup = await UserHelper.IsUserHasPermissionOnGroup(_context, user, id, null, GroupPermissionType.GroupProcess);
 
             if (!string.IsNullOrEmpty(isUserHasPermissionOnGroup.Message))
             {
@@ -932,7 +932,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             groups.Clear();
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok(true);
@@ -943,14 +943,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.MoveGroup,
+                AuditLogActionType = AuditLogActionType.Move,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             if (groupId == parentId)
             {
@@ -1028,7 +1028,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         var groupArray = await GetGroupArray(checkUserAdminResponse, partnerUser, null);
                         if (groupArray.Any())
                         {
-                            if (groupArray.Any(x => x.ResellerType != (ResellerType)ResellerTypeEnum.None))
+                            if (groupArray.Any(x => x.ResellerType != ResellerType.Undefined))
                             {
                                 isUnderPartnerGroup = true;
                             }
@@ -1058,7 +1058,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             _context.SaveChanges();
 
                             group.UserId = parentGroup.UserId;
-                            var partners = allUsers.Where(x => x.Role == UserRole.ResellerAccount)
+                            var partners = allUsers.Where(x => x.Role == UserRole.Partner)
                                                     .Select(x => x.Id);
 
                             var reviousArchitecture = _context.PermittedUsers.Where(x => x.PermittedUserId == parentGroup.UserId && partners.Contains(x.UserId))
@@ -1107,7 +1107,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             await _context.SaveChangesAsync();
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = group.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -1137,14 +1137,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.GroupChangePolicy,
+                AuditLogActionType = AuditLogActionType.SetPolicy,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             var group = await _context.Groups.FirstOrDefaultAsync(x => x.Id == groupId);
 
@@ -1188,7 +1188,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = group.Name + "|" + string.Join(",", auditLogValues);
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -1199,14 +1199,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.RemovePolicyFromGroup,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             var group = await _context.Groups.FirstOrDefaultAsync(x => x.Id == groupId);
 
@@ -1246,7 +1246,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = group.Name + "|" + policy.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -1258,14 +1258,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.MovePolicyUpGroup,
+                AuditLogActionType = AuditLogActionType.PolicyMove,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             var group = await _context.Groups.FirstOrDefaultAsync(x => x.Id == groupId);
 
@@ -1302,7 +1302,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (otherPolicy is null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = group.Name;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return Ok(false);
@@ -1313,7 +1313,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = group.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -1324,14 +1324,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.MovePolicyUpGroup,
+                AuditLogActionType = AuditLogActionType.PolicyMove,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_Groups
+                AuditLogDomain = AuditLogDomain.Group
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Groups_Add, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, auditLog: auditLog);
 
             var group = await _context.Groups.FirstOrDefaultAsync(x => x.Id == groupId);
 
@@ -1363,7 +1363,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (groupPolicy.Ordinal == 0)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = group.Name;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return Ok(false);
@@ -1381,7 +1381,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = group.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -1392,7 +1392,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.Deployments);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Deploy);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -1436,7 +1436,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.GPOScripts);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Deploy);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -1447,7 +1447,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var rootGroups = GetRootGroups(groupArray, user, false);
 
             rootGroups.Children.RemoveRange(rootGroups.Children
-                .ToList().Where(x => x.Type == GroupType.Linux || x.Type == GroupType.MacOs || x.Type == GroupType.Android || x.Type == GroupType.Ios));
+                .ToList().Where(x => x.Type == GroupType.LinuxMachines || x.Type == GroupType.MacOSMachines || x.Type == GroupType.AndroidDevices || x.Type == GroupType.IOSDevices));
 
             return Ok(rootGroups);
         }
@@ -1457,7 +1457,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetAssignedGroups()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, default, (PageId)PageDefinitions.Dashboard_StaticGroupsForLDAP);
+            UserHelper.CheckUserPermission(_context, user, default, PageId.Users);
             var assignedGroups = _context.Groups.Where(x => x.IsAssignedLDAPUser == true).Select(x => x.Id);
             return Ok(assignedGroups);
         }
@@ -1470,7 +1470,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (user is not null)
             {
                 var resellers = _context.Groups.Include(x => x.User)
-                    .Where(x => x.ResellerType != (ResellerType)ResellerTypeEnum.None && x.User != null && x.UserId != user.Id)
+                    .Where(x => x.ResellerType != ResellerType.Undefined && x.User != null && x.UserId != user.Id)
                     .OrderBy(x => x.Name)
                     .ProjectTo<PartnerGroupDto>(_mapper.ConfigurationProvider);
 
@@ -1493,13 +1493,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.AddGroup,
-                AuditLogSeverity = AuditLogSeverity.Success,
+                AuditLogActionType = AuditLogActionType.Assign,
+                AuditLogSeverity = AuditLogSeverity.Information,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator_User
+                AuditLogDomain = AuditLogDomain.User
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, (PageId)PageDefinitions.Dashboard_StaticGroupsForLDAP, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Users, auditLog: auditLog);
 
             await _context.Groups.Where(x => x.IsAssignedLDAPUser).ForEachAsync(x => x.IsAssignedLDAPUser = false);
             await _context.SaveChangesAsync();

@@ -30,9 +30,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> CalculateMD5AndSize(IoCType iocType)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            var requiredPageId = PageId.FileAppIocsAddNewFromUpload;
+            var requiredPageId = PageId.IoCList;
             // The same page id is passed as both the page and the required page.
-            UserHelper.CheckUserPermission(_context, user, PageId.FileAppIocsAddNewFromUpload, requiredPageId, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, requiredPageId, null);
 
             var file = Request.Form.Files.Any() ? Request.Form.Files[0] : null;
 
@@ -40,7 +40,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // the action rejects bodies over 20 MB before this point.
             if (file == null || file.Length <= 0)
             {
-                return BadRequest(UploadErrorType.FileIsMissingOrEmpty);
+                return BadRequest(UploadErrorType.Empty);
             }
 
             var fileBytes = default(Byte[]);
@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Any type other than Sha256Hash gets an MD5 hash, so an unexpected type silently
             // yields MD5.
-            if (iocType == IoCType.Sha256Hash)
+            if (iocType == IoCType.Sha256)
             {
                 using (var sha256 = SHA256.Create())
                 {

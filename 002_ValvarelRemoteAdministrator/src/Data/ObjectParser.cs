@@ -26,7 +26,7 @@ namespace Valvarel.RemoteAdministrator.Data
         /// Accepts 1/yes/true and 0/no/false in any case; anything else, including null or empty,
         /// gives null.
         /// </summary>
-        public static Boolean? ParseBoolean(String value)
+        public static Boolean? ParseBoolean(this String value)
         {
             if (String.IsNullOrEmpty(value))
             {
