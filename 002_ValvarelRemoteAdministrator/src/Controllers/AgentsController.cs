@@ -91,7 +91,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 State = AgentTaskState.Pending,
                 Type = value.Type,
                 Arguments = value.Parameters,
-                DeviceName = agent.Device.Name
+                DeviceName = agent.Device.Name,
+                // Every subtask belongs to a task (AgentSubtasks.TaskId is required).
+                Task = new AgentTask { Id = Guid.NewGuid(), Type = value.Type, Arguments = value.Parameters, CreatedByUserId = user.Id }
             };
 
             await _context.AgentSubtasks.AddAsync(agentSubTask);

@@ -47,7 +47,7 @@ public class NetworkController : Controller
                 x.Name,
                 x.HostAddressesIPv4,
                 x.HostAddressesIPv6,
-                IsProtected = _context.Agents.Any(a => x.HostAddresses.Contains(a.HostAddressIpAddress)),
+                IsProtected = _context.Agents.Any(a => x.HostAddresses.Select(h => Valvarel.RemoteAdministrator.Helpers.IPHelper.GetIntFromIpAddress(h)).Contains(a.HostAddress)),
                 x.LastSeenTime
             }
         );

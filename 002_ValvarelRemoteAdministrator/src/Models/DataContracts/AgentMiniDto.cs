@@ -18,3 +18,16 @@ public class AgentMiniDto
     public string Version { get; set; }
     public DevicePlatform Platform { get; set; }
 }
+
+public class AgentMiniDtoProfile : AutoMapper.Profile
+{
+    public AgentMiniDtoProfile()
+    {
+        // The list projects in the database, where the stored address number has no dotted form, so
+        // HostAddress stays empty here (the agent's details give it).
+        CreateMap<Agent, AgentMiniDto>()
+            .ForMember(x => x.HostAddress, o => o.Ignore())
+            .ForMember(x => x.Version, o => o.MapFrom(s => s.AntivirusEngineVersion))
+            .ForMember(x => x.Platform, o => o.MapFrom(s => s.Device.PlatformType));
+    }
+}

@@ -1,0 +1,207 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Models;
+using Xunit;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// Devices, groups, device users, agents' inventory, network, nodes and helpers, called on the
+/// started console server as the console calls them. The devices are made with the program's own
+/// DbContext, as the agent service stores a registration.
+/// </summary>
+[Collection("console")]
+public class DevicesControllerTests
+{
+    private readonly ConsoleServer _server;
+
+    public DevicesControllerTests(ConsoleServer server) => _server = server;
+
+    private async Task<(Guid Device, Guid Agent)> AddDeviceAsync(string name, int daysAgo = 0, bool withAgent = true)
+    {
+        var device = new Device { Id = Guid.NewGuid(), Name = name, PlatformName = name + "-os", PlatformType = DevicePlatform.Linux, LastSeenTime = DateTime.UtcNow.AddDays(-daysAgo) };
+        var agentId = Guid.NewGuid();
+        if (withAgent)
+            device.Agents = new[] { new Agent { Id = agentId, Type = AgentType.Agent, State = AgentState.UpdateNeeded, AntivirusEngineVersion = "9.9." + name } };
+        using var db = _server.Database.Context();
+        db.Devices.Add(device);
+        await db.SaveChangesAsync();
+        return (device.Id, agentId);
+    }
+
+    private static async Task<JToken> Send(HttpClient client, HttpMethod method, string path, object body = null)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = body == null ? null : ConsoleServer.Json(body) };
+        return await ConsoleServer.ReadAsync(await client.SendAsync(request));
+    }
+
+    private static string[] Names(JToken table, string field = "name") => table["pagedRows"].Select(x => (string)x[field]).ToArray();
+
+    [Fact]
+    public async Task DevicesAreListedSearchedShownAndNicknamed()
+    {
+        var client = await _server.SignInAsync();
+        var (id, _) = await AddDeviceAsync("stale-pc", daysAgo: 20);
+        await AddDeviceAsync("bare-pc", withAgent: false);
+
+        var search = await Send(client, HttpMethod.Get, "api/Devices?filter=stale-pc&limit=5");
+        Assert.Equal(new[] { "stale-pc" }, Names(search));
+        Assert.Equal(1, (int)search["iTotalDisplayRecords"]);
+        Assert.Contains("stale-pc-os", (await Send(client, HttpMethod.Get, "api/Devices/operatingSystems")).Values<string>());
+        Assert.Contains("stale-pc", Names(await Send(client, HttpMethod.Get, "api/Devices/notConnectedMoreThan10Days")));
+        Assert.Contains("stale-pc", Names(await Send(client, HttpMethod.Get, "api/Devices/agentsNeedToUpdate")));
+        Assert.Contains("bare-pc", Names(await Send(client, HttpMethod.Get, "api/Devices/agentNotInstalled"), "deviceName"));
+        Assert.Contains("9.9.stale-pc", (await Send(client, HttpMethod.Get, "api/Devices/getAgentVersionList")).Values<string>());
+
+        await Send(client, HttpMethod.Post, "api/Devices/addDeviceNickname", new { deviceId = id, nickname = "front desk" });
+        Assert.Equal("front desk", (string)(await Send(client, HttpMethod.Get, $"api/Devices/{id}"))["nickname"]);
+    }
+
+    [Fact]
+    public async Task DevicesAreMovedToAGroupAndRemoved()
+    {
+        var client = await _server.SignInAsync();
+        var (id, agent) = await AddDeviceAsync("moved-pc");
+        await Send(client, HttpMethod.Post, "api/Groups", new { name = "moved-to", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
+        using var db = _server.Database.Context();
+        var group = await db.Groups.SingleAsync(x => x.Name == "moved-to");
+
+        await Send(client, HttpMethod.Put, "api/Devices/moveDevicesToGroup", new { groupId = group.Id, selectedDevices = new[] { id } });
+        Assert.Equal(group.Id, (Guid)(await Send(client, HttpMethod.Get, $"api/Devices/{id}"))["groupId"]);
+
+        // The vendor portal's host does not resolve here: the licence-seat release runs its error path.
+        await Send(client, HttpMethod.Delete, $"api/Devices/{id}/removeDevice");
+        Assert.Equal((int)AgentState.RemovePlanned, (int)(await Send(client, HttpMethod.Get, $"api/Agents/{agent}"))["state"]);
+    }
+
+    [Fact]
+    public async Task DevicePoliciesAreAddedOrderedAndRemoved()
+    {
+        var client = await _server.SignInAsync();
+        var (id, _) = await AddDeviceAsync("policy-pc");
+        using var db = _server.Database.Context();
+        var policies = await db.Policies.OrderBy(x => x.Name).Select(x => x.Id).Take(2).ToListAsync();
+
+        await Send(client, HttpMethod.Post, $"api/Devices/{id}/policies", policies);
+        await Send(client, HttpMethod.Post, $"api/Devices/{id}/moveDown", new { policyId = policies[0] });
+        Assert.Equal(policies.AsEnumerable().Reverse(), db.DevicePolicies.Where(x => x.DeviceId == id).OrderBy(x => x.Ordinal).Select(x => x.PolicyId));
+
+        await Send(client, HttpMethod.Delete, $"api/Devices/{id}/policies/{policies[0]}");
+        Assert.Equal(new[] { policies[1] }, db.DevicePolicies.Where(x => x.DeviceId == id).Select(x => x.PolicyId));
+    }
+
+    [Fact]
+    public async Task DeviceLogsAndReportsAreRead()
+    {
+        var client = await _server.SignInAsync();
+        var (id, _) = await AddDeviceAsync("logged-pc");
+        var commandId = Guid.NewGuid();
+        using (var db = _server.Database.Context())
+        {
+            db.CLLogs.Add(new CLLog { Id = commandId, DeviceId = id, Application = "bash", Command = "ls -la" });
+            db.FileIntegrities.Add(new FileIntegrity { Id = Guid.NewGuid(), DeviceId = id, FilePath = "/etc/passwd", FileHash = "abc", SerialNumber = "1" });
+            db.InternetActivityLogs.Add(new InternetActivityLog { Id = Guid.NewGuid(), DeviceId = id, AppName = "curl", Upload = 1, Download = 2, CreationTime = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(new[] { "ls -la" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/getCommandLineLogs?deviceId={id}"), "command"));
+        Assert.Equal(new[] { "/etc/passwd" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/getFileIntegrityLogs?deviceId={id}"), "filePath"));
+        Assert.Equal(new[] { "curl" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/{id}/activities"), "appName"));
+        Assert.Contains("curl", Names(await Send(client, HttpMethod.Get, "api/Devices/InternetActivitiesLast30Days/internetActivity"), "appName"));
+        Assert.Empty(Names(await Send(client, HttpMethod.Get, $"api/DeviceUsers/{id}")));
+
+        await Send(client, HttpMethod.Delete, $"api/Devices/{commandId}/removeCommandLineLog");
+        Assert.Empty(Names(await Send(client, HttpMethod.Get, $"api/Devices/getCommandLineLogs?deviceId={id}"), "command"));
+    }
+
+    [Fact]
+    public async Task AgentsInventoryIsReadAndAgentTasksAreCreated()
+    {
+        var client = await _server.SignInAsync();
+        var (id, agent) = await AddDeviceAsync("inventory-pc");
+        using (var db = _server.Database.Context())
+        {
+            db.InstalledApplications.Add(new InstalledApplication { Id = Guid.NewGuid(), DeviceId = id, Name = "nano", Publisher = "GNU", Version = "7" });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(new[] { "nano" }, Names(await Send(client, HttpMethod.Get, $"api/Agents/installedApplications?deviceId={id}")));
+        Assert.Contains("inventory-pc", Names(await Send(client, HttpMethod.Get, "api/Agents"), "deviceName"));
+
+        await Send(client, HttpMethod.Post, $"api/Agents/{agent}/tasks", new { type = (int)AgentTaskType.QuickScan });
+        using var check = _server.Database.Context();
+        Assert.Equal(AgentTaskType.QuickScan, check.AgentSubtasks.Include(x => x.Task).Single(x => x.AgentId == agent).Task.Type);
+    }
+
+    [Fact]
+    public async Task GroupsAreCreatedEditedAndMoved()
+    {
+        var client = await _server.SignInAsync();
+        object Body(string name, Guid parent) => new { name, description = "", type = 0, parentId = parent, subnet = "", distinguishedName = "", parameters = "" };
+        await Send(client, HttpMethod.Post, "api/Groups", Body("parent-g", Guid.Empty));
+        await Send(client, HttpMethod.Post, "api/Groups", Body("child-g", Guid.Empty));
+        using var db = _server.Database.Context();
+        var parent = db.Groups.Single(x => x.Name == "parent-g").Id;
+        var child = db.Groups.Single(x => x.Name == "child-g").Id;
+
+        await Send(client, HttpMethod.Put, $"api/Groups/{child}?isSync=false", new { id = child, name = "child-renamed", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
+        Assert.Equal("child-renamed", (string)(await Send(client, HttpMethod.Get, $"api/Groups/getGroupNameById/{child}"))["value"]);
+
+        await Send(client, HttpMethod.Post, $"api/Groups/{child}/{parent}/move");
+        Assert.Equal(parent, (Guid)(await Send(client, HttpMethod.Get, $"api/Groups/{child}"))["parentId"]);
+        Assert.Contains("parent-g", (await Send(client, HttpMethod.Get, "api/Groups")).ToString());
+    }
+
+    [Fact]
+    public async Task MobileLinksAndTheUninstallKeyAreChecked()
+    {
+        var client = await _server.SignInAsync();
+        Assert.Equal(HttpStatusCode.NotFound, (await _server.Client().GetAsync("api/Devices/registerMobile/unknown")).StatusCode);
+        var wrongKey = await client.PostAsync("api/Devices/any-device/agents/1/confirmlicense", ConsoleServer.Json(new { key = "guess" }));
+        Assert.Equal(HttpStatusCode.BadRequest, wrongKey.StatusCode);
+    }
+
+    [Fact]
+    public async Task NetworkNodesAndUploadedFileHashAreServed()
+    {
+        var client = await _server.SignInAsync();
+        using (var db = _server.Database.Context())
+        {
+            db.ClusterNodes.Add(new ClusterNode { Id = Guid.NewGuid(), Name = "node-1", HostAddress = "127.0.0.1", Secret = "s", LastSeenTime = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Contains("node-1", Names(await Send(client, HttpMethod.Get, "api/Nodes")));
+        Assert.NotNull((await Send(client, HttpMethod.Get, "api/Network"))["pagedRows"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Network/{Guid.NewGuid()}")).StatusCode);
+
+        var form = new MultipartFormDataContent { { new ByteArrayContent("abc"u8.ToArray()), "file", "abc.txt" } };
+        var hash = await ConsoleServer.ReadAsync(await client.PostAsync($"api/Helpers/calculateHashAndSize/{(int)IoCType.Sha256}", form));
+        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", (string)hash["fileHash"]);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("api/Helpers/calculateHashAndSize/1", new MultipartFormDataContent { { new StringContent("x"), "other" } })).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("GET", "api/Devices/{0}", HttpStatusCode.NotFound)]
+    [InlineData("DELETE", "api/Devices/{0}/removeDevice", HttpStatusCode.BadRequest)]
+    [InlineData("POST", "api/Devices/{0}/policies", HttpStatusCode.NotFound)]
+    [InlineData("GET", "api/Groups/{0}", HttpStatusCode.NotFound)]
+    public async Task MissingRecordsAreRefused(string method, string path, HttpStatusCode expected)
+    {
+        var client = await _server.SignInAsync();
+        var request = new HttpRequestMessage(new HttpMethod(method), string.Format(path, Guid.NewGuid())) { Content = method == "POST" ? ConsoleServer.Json(Array.Empty<Guid>()) : null };
+        Assert.Equal(expected, (await client.SendAsync(request)).StatusCode);
+    }
+
+    [Fact]
+    public async Task UnsignedRequestsAreRefused()
+    {
+        var anonymous = _server.Client();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("api/Devices")).StatusCode);
+    }
+}
