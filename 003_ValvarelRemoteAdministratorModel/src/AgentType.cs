@@ -37,5 +37,7 @@ public enum AgentType
     Viewer,
     MobileAgent,
     ValvarelComplete,
-    AutonomousModified
+    AutonomousModified,
+    App,
+    WindowsTde
 }
