@@ -423,6 +423,8 @@ public class Startup
                 }
                 LicenseHelper.RegularLicenseChecks();
             }, false);
+            // Scheduled tasks are started at their time by a check once a minute.
+            WorkflowTaskScheduler.Schedule(TimeSpan.FromMinutes(1), () => ScheduledTaskStarter.StartDueTasks().GetAwaiter().GetResult(), false);
         });
        
         var provider = new FileExtensionContentTypeProvider();

@@ -10,5 +10,6 @@ public enum AnalysisItemType
     SuspiciousSite = 2,
     FalseSuspiciousFile = 3,
     FalseSuspiciousSite = 4,
-    AuditLog = 5
+    AuditLog = 5,
+    ExceptionLog
 }

@@ -17,5 +17,6 @@ public enum DeviceRiskStatus
     IsHaveWindowsUpdate = 1 << 5,
     IsPersonalFirewallActive = 1 << 6,
     IsRealtimeProtectionActive = 1 << 7,
-    Full = (1 << 8) - 1
+    Full = (1 << 8) - 1,
+    AndroidUpdateStatus = 1 << 8
 }

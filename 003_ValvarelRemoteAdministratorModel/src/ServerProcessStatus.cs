@@ -9,4 +9,5 @@ public enum ServerProcessStatus
     Started = 1,
     Completed = 2,
     Failed = 3,
+    Stopped,
 }

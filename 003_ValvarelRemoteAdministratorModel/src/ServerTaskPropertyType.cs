@@ -10,4 +10,6 @@ public enum ServerTaskPropertyType
     LDAPUserSync = 2,
     DatabaseBackup = 3,
     UpdateInstallers = 4,
+    DeleteLdapUser,
+    ExecuteScript,
 }

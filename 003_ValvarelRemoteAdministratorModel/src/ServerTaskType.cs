@@ -24,5 +24,17 @@ namespace Valvarel.RemoteAdministrator.Models
         UpdateScanPaths = 15,
         TransferResellerWindowsLogs = 16,
         Policy = 17,
+        DeleteLdapUser,
+        DeleteUser,
+        ExecuteScript,
+        AllReports,
+        InventoryReport,
+        ScanInventoryReport,
+        SnipeitReport,
+        SnipeitScanReport,
+        ServiceNowLaptopReport,
+        ServiceNowComputerReport,
+        QualysReport,
+        CrowdStrikeReport,
     }
 }

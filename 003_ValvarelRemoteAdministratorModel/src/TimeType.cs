@@ -13,5 +13,8 @@ public enum TimeType
     OneTime = 4,
     Month = 5,
     Immediately = 6,
-    VirusAttackDetection = 7
+    VirusAttackDetection = 7,
+    DailyAt,
+    PeriodInDays,
+    Hourly
 }

@@ -24,7 +24,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
     public async Task<IActionResult> Get()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(context, user, authorizationPageType: PageId.ReportTemplatesAdd);
+        UserHelper.CheckUserPermission(context, user, PageId.Undefined, PageId.Reports);
 
         var query = _mapper.ProjectTo<ReportTemplateDto>(_context.ReportTemplates)
             .Where(x => x.CreatedByUserId == user.Id);
@@ -44,7 +44,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
 
         var logAuditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.Add,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
             AuditLogDomain = AuditLogDomain.ReportTemplates
         };
@@ -55,13 +55,13 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
             return await _inputControlHelper.HandleAsync(this.ModelState, logAuditLog, user);
         }
 
-        UserHelper.CheckUserPermission(context, user, PageId.ReportTemplatesAdd, log: logAuditLog);
+        UserHelper.CheckUserPermission(context, user, PageId.Reports, PageId.Undefined, logAuditLog);
         var userResponse = await UserHelper.CheckUserAdmin(context, user.Id);
         if (!string.IsNullOrEmpty(userResponse.Message))
         {
             return BadRequest(userResponse.Message);
         }
-        UserHelper.CheckUserPermission(context, user, PageId.ReportTemplatesAdd);
+        UserHelper.CheckUserPermission(context, user, PageId.Reports, PageId.Undefined);
 
         var newReportTemplate = new ReportTemplate()
         {
@@ -109,7 +109,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
             AuditLogDomain = AuditLogDomain.ReportTemplates
         };
         var user = await this.FindAuthenticatedUserAsync(context);
-        UserHelper.CheckUserPermission(context, user, PageId.ReportTemplatesAdd, log: logAuditLog);
+        UserHelper.CheckUserPermission(context, user, PageId.Reports, PageId.Undefined, logAuditLog);
         var userHelperResponse = await UserHelper.CheckUserAdmin(context, user.Id);
         if (!string.IsNullOrEmpty(userHelperResponse.Message))
         {
@@ -164,7 +164,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
         {
             return await _inputControlHelper.HandleAsync(this.ModelState, logAuditLog, user);
         }
-        UserHelper.CheckUserPermission(context, user, PageId.ReportPagesEdit, log: logAuditLog);
+        UserHelper.CheckUserPermission(context, user, PageId.Reports, PageId.Undefined, logAuditLog);
         var userResponse = await UserHelper.CheckUserAdmin(context, user.Id);
         if (!string.IsNullOrEmpty(userResponse.Message))
         {
@@ -219,13 +219,13 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
             return await _inputControlHelper.HandleAsync(this.ModelState, logAuditLog, user);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.ReportPagesEdit);
+        UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined);
         var adminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
         if (!string.IsNullOrEmpty(adminResponse.Message))
         {
             return BadRequest(adminResponse.Message);
         }
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, groupIds: customReportDto?.SelectedGroups);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, customReportDto?.SelectedGroups);
         var isAdminUser = adminResponse.IsAdmin && adminResponse.IsPermitted;
         var reportTemplate = await _context.ReportTemplates.FirstOrDefaultAsync(x => x.Id == id && (isAdminUser || x.CreatedByUserId == user.Id));
         if (reportTemplate == null)
@@ -242,9 +242,9 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
     {
         var logAuditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.Add,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ServerTaskCreation
+            AuditLogDomain = AuditLogDomain.Reports
         };
         if (customReportDto == null)
         {
@@ -265,13 +265,13 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
             isMail = true;
         }
 
-        var serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.CustomReport, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType, isMail, graphicalReportType: GraphicalReportType.Pie, name: reportTemplate.Name);
+        var serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.Custom, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType, isMail, GraphicalReportType.Pie, reportTemplate.Name);
         var customReports = new List<CustomReport>();
         customReportDto.ReportTypes.ForEach(x =>
                 customReports.Add(new CustomReport
                 {
                     ReportType = x,
-                    Status = ServerTaskStatus.Created
+                    Status = ServerTaskStatus.Waiting
                 }));
         foreach (var report in customReportDto.ReportTypes)
         {
@@ -281,24 +281,24 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
                 continue;
             }
 
-            customReport.Status = ServerTaskStatus.Prepared;
+            customReport.Status = ServerTaskStatus.Started;
             var reportCreation = new ReportCreation(serverTask, report, customReportDto, GraphicalReportType.Pie, customReports);
 
-            if (customReportDto.ReportTypes.Contains(ReportType.VirusLive) && report == ReportType.VirusLive)
+            if (customReportDto.ReportTypes.Contains(ReportType.ThreatDetails) && report == ReportType.ThreatDetails)
             {
                 reportCreation.SelectedThreats = customReportDto.SelectedThreats;
             }
-            if (customReportDto.ReportTypes.Contains(ReportType.InstalledApplication) && report == ReportType.InstalledApplication)
+            if (customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups) && report == ReportType.ApplicationsOnSelectedDevicesAndOrGroups)
             {
                 reportCreation.GroupIds = customReportDto.SelectedGroups;
                 reportCreation.DeviceIds = customReportDto.DeviceIds;
 
             }
-            else if (customReportDto.ReportTypes.Contains(ReportType.InstalledApplication) && report != ReportType.InstalledApplication)
+            else if (customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups) && report != ReportType.ApplicationsOnSelectedDevicesAndOrGroups)
             {
                 reportCreation.GroupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
             }
-            else if (!customReportDto.ReportTypes.Contains(ReportType.InstalledApplication))
+            else if (!customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups))
             {
                 reportCreation.GroupIds = customReportDto.SelectedGroups;
                 reportCreation.DeviceIds = customReportDto.DeviceIds;
@@ -318,9 +318,9 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
         {
             var mailServerTaskModel = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ServerTaskReport,
+                AuditLogActionType = AuditLogActionType.Send,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.ServerTaskCreation
+                AuditLogDomain = AuditLogDomain.Reports
             };
             mailServerTaskModel.AuditLogSeverity = AuditLogSeverity.Information;
             mailServerTaskModel.Details = serverTask.Name;
@@ -334,22 +334,22 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
     {
         var logAuditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.Add,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.ServerTaskCreation
+            AuditLogDomain = AuditLogDomain.Reports
         };
         var user = await this.FindAuthenticatedUserAsync(_context);
         if (!this.ModelState.IsValid)
         {
             return await _inputControlHelper.HandleAsync(this.ModelState, logAuditLog, user);
         }
-        UserHelper.CheckUserPermission(_context, user, authorizationPageType: PageId.ReportTemplatesAdd, log: logAuditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined, logAuditLog);
         if (customReportDto.SelectedGroups is null)
         {
             customReportDto.SelectedGroups = new();
         }
 
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, groupIds: customReportDto?.SelectedGroups);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, customReportDto?.SelectedGroups);
 
         var adminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
         var isAdminUser = adminResponse.IsAdmin && adminResponse.IsPermitted;
@@ -363,13 +363,13 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
 
         customReportDto.ReportExportType = ReportExportType.Html;
         customReportDto.ReportTypes = reportTemplate.SumOfReportTypeId.GetReportTypeIEnumerable().Where(x =>(long)x != 0).ToList();
-        var serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.CustomReport, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType, false, graphicalReportType,name: reportTemplate.Name);
+        var serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.Custom, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType, false, graphicalReportType, reportTemplate.Name);
         var customReports = new List<CustomReport>();
         customReportDto.ReportTypes.ForEach(x =>
                 customReports.Add(new CustomReport
                 {
                     ReportType = x,
-                    Status = ServerTaskStatus.Created
+                    Status = ServerTaskStatus.Waiting
                 }));
         customReportDto.ReportExportType = ReportExportType.Html;
 
@@ -381,22 +381,22 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
                 continue;
             }
 
-            customReport.Status = ServerTaskStatus.Prepared;
+            customReport.Status = ServerTaskStatus.Started;
             var reportCreation = new ReportCreation(serverTask, report, customReportDto, graphicalReportType, customReports);
 
             if (!customReportDto.SelectedGroups.Any() && user.PermittedGroups.Any())
             {
                 reportCreation.GroupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
             }
-            else if (customReportDto.ReportTypes.Contains(ReportType.InstalledApplication) && report == ReportType.InstalledApplication)
+            else if (customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups) && report == ReportType.ApplicationsOnSelectedDevicesAndOrGroups)
             {
                 reportCreation.GroupIds = customReportDto.SelectedGroups;
             }
-            else if (customReportDto.ReportTypes.Contains(ReportType.InstalledApplication) && report != ReportType.InstalledApplication)
+            else if (customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups) && report != ReportType.ApplicationsOnSelectedDevicesAndOrGroups)
             {
                 reportCreation.GroupIds = null;
             }
-            else if (!customReportDto.ReportTypes.Contains(ReportType.InstalledApplication))
+            else if (!customReportDto.ReportTypes.Contains(ReportType.ApplicationsOnSelectedDevicesAndOrGroups))
             {
                 reportCreation.GroupIds = customReportDto.SelectedGroups;
             }

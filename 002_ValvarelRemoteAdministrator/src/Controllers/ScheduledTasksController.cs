@@ -46,7 +46,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             IQueryable<ScheduledTaskDto> scheduled = null;
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.NoAccess, PageId.ScheduledTasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ScheduledTasks);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
@@ -108,10 +108,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPost]
         public async Task<IActionResult> Post([FromBody] dynamic scheduledTaskDto)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.PostScheduledTask, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.Create, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.NoAccess, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.Undefined, auditLog);
 
             DateTime now = DateTime.UtcNow;
             DateTime localTime = DateTime.Now;
@@ -187,7 +187,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
             }
-            if (prop.TimeType == TimeType.PeriodInHour)
+            if (prop.TimeType == TimeType.Hour)
             {
                 prop.StartDate = now.AddHours(prop.Hour).AddMinutes(prop.Minute);
             }
@@ -229,13 +229,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if ((long)prop.ReportType > 0)
             {
-                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.EmailReport;
+                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.MailType;
                 scheduledTaskProperty.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.ParseReceiverInformation(dictionary));
             }
 
-            if (prop.ServerTaskType == ServerTaskType.CreateLdapUser)
+            if (prop.ServerTaskType == ServerTaskType.LDAPUserSync)
             {
-                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.LdapUser;
+                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.LDAPUserSync;
                 scheduledTaskProperty.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.LdapUserDtoInfo(dictionary));
             }
 
@@ -269,7 +269,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var scheduledTaskProperties = new List<ScheduledTaskProperty>() { scheduledTaskProperty };
             foreach (ScheduledTaskProperty property in scheduledTaskProperties)
             {
-                if (property.ServerTaskPropertyType == ServerTaskPropertyType.EmailReport)
+                if (property.ServerTaskPropertyType == ServerTaskPropertyType.MailType)
                 {
                     var mailSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MailInformation");
                     if (mailSetting is null)
@@ -286,15 +286,15 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (scheduledTask.ScheduledDevices.Any() || scheduledTask.ScheduledGroups.Any())
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
                 }
                 else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
                 }
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = scheduledTask.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
@@ -304,7 +304,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             switch (timeType)
             {
-                case TimeType.PeriodInHour:
+                case TimeType.Hour:
                     return TimeSpan.FromHours(value);
 
                 case TimeType.PeriodInDays:
@@ -322,7 +322,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetById(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.NoAccess, PageId.ScheduledTasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ScheduledTasks);
 
             var scheduledTask = await _context.ScheduledTasks.FirstOrDefaultAsync(x => x.Id == id);
             if (scheduledTask is null)
@@ -343,7 +343,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     var property = selectedTask.FirstOrDefault();
                     int getHourValue = property.Hour;
-                    if (property.TimeType != TimeType.PeriodInHour)
+                    if (property.TimeType != TimeType.Hour)
                     {
                         var dt = new DateTime(2018, 1, 1, getHourValue, 0, 0);
                         getHourValue = dt.ToLocalTime().Hour;
@@ -366,10 +366,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPut("{id}")]
         public async Task<IActionResult> Put(Guid id, [FromBody] dynamic scheduledTaskDto)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.PutScheduledTask, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.Modify, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.NoAccess, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.Undefined, auditLog);
 
             var scheduledTask = await _context.ScheduledTasks
                 .Where(x => x.Id == id)
@@ -379,7 +379,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (scheduledTask is null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
@@ -443,12 +443,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             foreach (ScheduledTaskProperty property in scheduledTask.ScheduledTaskProperties)
             {
-                if (property.ServerTaskPropertyType == ServerTaskPropertyType.EmailReport)
+                if (property.ServerTaskPropertyType == ServerTaskPropertyType.MailType)
                 {
                     var mailSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MailInformation");
                     if (mailSetting is null)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, user);
                         return BadRequest("mailError");
                     }
@@ -477,26 +477,26 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         }
                     }
                     break;
-                case TimeType.PeriodInHour:
+                case TimeType.Hour:
                     prop.StartDate = now.AddHours(prop.Hour).AddMinutes(prop.Minute);
                     break;
                 case TimeType.PeriodInDays:
                 case TimeType.Hourly:
-                case TimeType.Weekly:
-                case TimeType.Daily:
+                case TimeType.Week:
+                case TimeType.Day:
                     prop.StartDate = now;
                     break;
             }
 
             if ((long)prop.ReportType > 0)
             {
-                prop.ServerTaskPropertyType = ServerTaskPropertyType.EmailReport;
+                prop.ServerTaskPropertyType = ServerTaskPropertyType.MailType;
                 prop.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.ParseReceiverInformation(dictionary));
             }
 
-            if (prop.ServerTaskType == ServerTaskType.CreateLdapUser)
+            if (prop.ServerTaskType == ServerTaskType.LDAPUserSync)
             {
-                prop.ServerTaskPropertyType = ServerTaskPropertyType.LdapUser;
+                prop.ServerTaskPropertyType = ServerTaskPropertyType.LDAPUserSync;
                 prop.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.LdapUserDtoInfo(dictionary));
             }
 
@@ -518,15 +518,15 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (scheduledTask.ScheduledDevices.Any() || scheduledTask.ScheduledGroups.Any())
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
                 }
                 else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
                 }
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = scheduledTask.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return CreatedAtRoute("GetById", new { scheduledTask.Id }, new { scheduledTask.Id });
@@ -538,16 +538,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpDelete("{id}")]
         public async Task<IActionResult> Delete(Guid id)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.DeleteScheduledTask, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.Delete, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.NoAccess, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.Undefined, auditLog);
 
             var scheduledTask = await _context.ScheduledTasks
                 .FirstOrDefaultAsync(x => x.Id == id);
             if (scheduledTask is null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
@@ -563,7 +563,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.ScheduledTasks.Remove(scheduledTask);
             await _context.SaveChangesAsync();
             auditLog.Details = scheduledTask.Name;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
             return CreatedAtRoute("GetById", new { scheduledTask.Id }, new { scheduledTask.Id });
         }
@@ -575,7 +575,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetSelectedDevices(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.NoAccess, PageId.ScheduledTasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ScheduledTasks);
             var scheduledTask = await _context.ScheduledTasks.FirstOrDefaultAsync(x => x.Id == id);
             if (scheduledTask is not null)
             {
@@ -593,7 +593,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetSelectedGroups(Guid id)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.NoAccess, PageId.ScheduledTasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ScheduledTasks);
             var scheduledTask = await _context.ScheduledTasks.FirstOrDefaultAsync(x => x.Id == id);
             if (scheduledTask is not null)
             {
@@ -618,7 +618,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.NoAccess, PageId.ScheduledTasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ScheduledTasks);
             bool isSucceeded = false;
             if (ldapUser != null)
             {
@@ -630,7 +630,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         if (valvarelServerDto.Status != ServerProcessStatus.Stopped)
                         {
-                            valvarelServerDto.Password = StringEncryptor.Decrypt(server.Password, "<encryption-key>");
+                            valvarelServerDto.Password = StringEncryptor.Decrypt(server.Password, "ENCRYPTION_KEY_PLACEHOLDER");
                             var checkLdapConnection = await LdapHelper.CheckLdapConnection(valvarelServerDto, user?.Culture);
                             isSucceeded = checkLdapConnection.Result;
                         }
@@ -651,16 +651,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> SetTaskState(Guid id, bool state)
         {
             var auditLog = new AuditLog() { HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
-            auditLog.AuditLogActionType = state ? AuditLogActionType.EnableScheduledTask : AuditLogActionType.DisableScheduledTask;
+            auditLog.AuditLogActionType = state ? AuditLogActionType.Active : AuditLogActionType.Deactivate;
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.NoAccess, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.Undefined, auditLog);
 
             var task = await _context.ScheduledTasks
                 .Include(x => x.ScheduledTaskProperties).FirstOrDefaultAsync(x => x.Id == id);
 
             if (task is null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
@@ -678,7 +678,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             task.IsActive = state;
             await _context.SaveChangesAsync();
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = task.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
@@ -690,10 +690,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPost("{id}/runImmediately")]
         public async Task<IActionResult> RunImmediately(Guid id)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.ScheduleRunImmediate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.Start, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.ScheduledTask };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.NoAccess, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ScheduledTasks, PageId.Undefined, auditLog);
 
             var scheduledTask = await _context.ScheduledTasks
                 .Include(x => x.ScheduledTaskProperties)
@@ -705,7 +705,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (scheduledTask is null || scheduledTask.ScheduledTaskProperties == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
@@ -721,23 +721,23 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 prop.StartImmediately = true;
                 if (prop == null)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return NoContent();
                 }
 
-                if (prop.ServerTaskPropertyType == ServerTaskPropertyType.LdapUser
+                if (prop.ServerTaskPropertyType == ServerTaskPropertyType.LDAPUserSync
                            || prop.ServerTaskPropertyType == ServerTaskPropertyType.DeleteLdapUser
-                           || prop.ServerTaskPropertyType == ServerTaskPropertyType.EmailReport
+                           || prop.ServerTaskPropertyType == ServerTaskPropertyType.MailType
                            || prop.ServerTaskPropertyType == ServerTaskPropertyType.ExecuteScript)
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                        async () => await ScheduledTaskStarter.CreateServerTask(prop, prop.StartImmediately, user.Id));
+                        async () => await ScheduledTaskStarter.CreateServerTask(prop, prop.StartImmediately, user.Id), true);
                 }
                 else
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                        async () => await ScheduledTaskStarter.CreateAgentTasks(prop, prop.StartImmediately));
+                        async () => await ScheduledTaskStarter.CreateAgentTasks(prop, prop.StartImmediately), true);
                 }
             }
 
@@ -748,7 +748,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             scheduledTask.LastRunTime = now;
             await _context.SaveChangesAsync();
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = scheduledTask.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();

@@ -15,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpPost]
         public async Task<IActionResult> Post([FromBody] TaskSubmissionDto value)
         {
-            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.AddTask, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Task };
+            var auditLog = new AuditLog() { AuditLogActionType = AuditLogActionType.SetTask, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Agent };
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             if (!ModelState.IsValid)
@@ -23,24 +23,24 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            var pageId = PageId.Users_ScheduledTasks;
+            var pageId = PageId.Tasks;
             switch (value.Type)
             {
-                case AgentTaskType.QuarantineAction:
-                    pageId = pageId | PageId.AntiVirus | PageId.AntiVirus_Quarantine;
+                case AgentTaskType.Quarantine:
+                    pageId = pageId | PageId.Quarantine;
                     break;
-                case AgentTaskType.UninstallApplication:
+                case AgentTaskType.UninstallInstalledApplication:
                 case AgentTaskType.ConnectWifiNetwork:
                 case AgentTaskType.RemoveNetworkProfile:
                 case AgentTaskType.CreateWifiSsid:
                 case AgentTaskType.EditWifiSsid:
                 case AgentTaskType.ModifyFirewallRule:
                 case AgentTaskType.RemoveFirewallRule:
-                    pageId |= PageId.Networking;
+                    pageId |= PageId.Firewall;
                     break;
             }
 
-            UserHelper.CheckUserPermission(_context, user, pageId, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, pageId, PageId.Undefined, auditLog);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -53,7 +53,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             InstalledApplicationInfo installedApplicationInfo = (!string.IsNullOrEmpty(value.Parameters) && value.Parameters.Contains("publisher")) ? JsonConvert.DeserializeObject<InstalledApplicationInfo>(value.Parameters) : null;
-            if (installedApplicationInfo != null && value.Type == AgentTaskType.UninstallApplication)
+            if (installedApplicationInfo != null && value.Type == AgentTaskType.UninstallInstalledApplication)
             {
                 var applicationsOnAllDevices = await _context.InstalledApplications.Where(x => x.Name == installedApplicationInfo.Name && x.Publisher == installedApplicationInfo.Publisher && x.Version == installedApplicationInfo.Version).ToListAsync();
                 var agentsAndApplications = new List<object>();
@@ -73,7 +73,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return NotFound();
             }
 
-            if (value.Type == AgentTaskType.QuarantineAction)
+            if (value.Type == AgentTaskType.Quarantine)
             {
                 if (!value.QuarantineId.HasValue || value.QuarantineId.Value == Guid.Empty)
                 {
@@ -83,9 +83,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return UnprocessableEntity();
                 }
 
-                var quarantine = await _context.FileScanLogEntries.FirstOrDefaultAsync(x => x.Id == value.QuarantineId.Value && x.Action == QuarantineAction.Quarantine);
+                var quarantine = await _context.FileScanLogEntries.FirstOrDefaultAsync(x => x.Id == value.QuarantineId.Value && x.Action == ScanAction.Quarantine);
                 var quarantineActionDto = JsonConvert.DeserializeObject<QuarantineActionDto>(value.Parameters);
-                var ioc = await _context.IoCLogs.FirstOrDefaultAsync(x => x.UniqueId == quarantineActionDto.UniqueId && x.Action == QuarantineAction.Quarantine);
+                var ioc = await _context.IoCLogs.FirstOrDefaultAsync(x => x.UniqueId == quarantineActionDto.UniqueId && x.Action == ScanAction.Quarantine);
                 if (quarantine == null && ioc == null)
                 {
                     auditLog.AuditLogSeverity = AuditLogSeverity.Error;
@@ -283,7 +283,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         if (device.PlatformType == DevicePlatform.Windows)
                         {
-                            var installerWindows = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == AgentType.HeartBeat && x.ValvarelOperatingSystem != ValvarelOperatingSystem.MacOS);
+                            var installerWindows = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == AgentType.HeartBeat && x.ValvarelOperatingSystem != ValvarelOperatingSystemFlag.MacOS);
                             if (installerWindows != null)
                             {
                                 value.Parameters = JsonConvert.SerializeObject(new { dotnetVersion = installerWindows.DotnetVersion });
@@ -291,7 +291,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         }
                         else if (device.PlatformType == DevicePlatform.MacOS)
                         {
-                            var installerDarwin = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == AgentType.HeartBeat && x.ValvarelOperatingSystem == ValvarelOperatingSystem.MacOS);
+                            var installerDarwin = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == AgentType.HeartBeat && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.MacOS);
                             if (installerDarwin != null)
                             {
                                 value.Parameters = JsonConvert.SerializeObject(new { dotnetVersion = installerDarwin.DotnetVersion });
@@ -308,7 +308,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
                 else if (value.AgentId != null)
                 {
-                    auditLog.AuditLogDomain = AuditLogDomain.Task;
+                    auditLog.AuditLogDomain = AuditLogDomain.Agent;
 
                     var agent = await _context.Agents.Include(x => x.Device).FirstOrDefaultAsync(x => x.Id == value.AgentId.Value);
                     if (agent?.Device == null)
@@ -464,7 +464,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (value.SelectedGroups.Count > 0)
             {
                 var auditLogForGroup = new AuditLog();
-                ObjectCopier.CopyProperties<AuditLog>(auditLog, auditLogForGroup);
+                ObjectCopier.CopyProperties(auditLog, auditLogForGroup);
                 auditLogForGroup.AuditLogDomain = AuditLogDomain.Group;
 
                 var agentIds = new List<Guid>();

@@ -30,7 +30,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 groups = groups.GetGroupsUserCanAccess(_context, user);
 
             // The ids are cast to Guid? so that Contains can be compared against the nullable
-            // Agent.GroupId inside the translated query.
+            // Device.GroupId of the agent inside the translated query.
             Guid?[] subGroupIds = await groups.Select(x => (Guid?)x.Id).ToArrayAsync();
 
             IQueryable<Agent> agentsQuery = _context.Agents
@@ -40,11 +40,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // includes agents outside the groups a network manager may access, because that
             // restriction only narrows subGroupIds.
             if (groupId.HasValue)
-                agentsQuery = agentsQuery.Where(x => subGroupIds.Contains(x.GroupId));
+                agentsQuery = agentsQuery.Where(x => subGroupIds.Contains(x.Device.GroupId));
 
             if (isOptionChecked)
             {
-                agentsQuery = agentsQuery.Where(x => x.AgentStatus == AgentStatus.Online);
+                agentsQuery = agentsQuery.Where(x => x.LastSeenTime >= GeneralVariables.GetTenMinutesAgo());
 
                 if (installedApplicationInfo != null)
                 {
@@ -52,10 +52,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     // "11.2.3". This filter only applies when isOptionChecked is set, so it also
                     // requires the agent to be online.
                     agentsQuery = agentsQuery.Where(x =>
-                        x.AgentInstalledApplications.Any(y =>
-                            y.InstalledApplication.DisplayName.Contains(installedApplicationInfo.DisplayName) &&
-                            y.InstalledApplication.Vendor.Contains(installedApplicationInfo.Vendor) &&
-                            y.InstalledApplication.Version.Contains(installedApplicationInfo.Version)));
+                        x.Device.InstalledApplications.Any(y =>
+                            y.Name.Contains(installedApplicationInfo.Name) &&
+                            y.Publisher.Contains(installedApplicationInfo.Publisher) &&
+                            y.Version.Contains(installedApplicationInfo.Version)));
                 }
             }
 
@@ -88,7 +88,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.TaskManager, PageId.None, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.Undefined, null);
 
             var task = await _context.AgentTasks.Include(x => x.Subtasks).FirstOrDefaultAsync(x => x.Id == taskDto.TaskId);
 
@@ -115,7 +115,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.TaskManager, PageId.None, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.Undefined, null);
 
             var task = await _context.AgentSubtasks.FirstOrDefaultAsync(x => x.Id == taskDto.TaskId);
 
@@ -195,7 +195,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DashBoard, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ServerTasks, null);
 
             var userHelperObject = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -226,7 +226,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DeactivatedUsers, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Users, null);
 
             var userHelperObject = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(userHelperObject.Message))
@@ -235,9 +235,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Only user-information changes logged without a host address are listed. Entries that
             // carry a host address are excluded.
             var query = _context.AuditLogs.Where(log =>
-                    log.AuditLogDomain == AuditLogDomain.UserManagement &&
-                    log.AuditLogSeverity == AuditLogSeverity.Information &&
-                    log.AuditLogActionType == AuditLogActionType.UserInformationChanged &&
+                    log.AuditLogDomain == AuditLogDomain.User &&
+                    log.AuditLogSeverity == AuditLogSeverity.Warning &&
+                    log.AuditLogActionType == AuditLogActionType.InactiveUser &&
                     log.HostAddress == null)
                 .AsNoTracking();
 
@@ -261,9 +261,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // recorded through the input control helper.
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Add,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.TaskManagement
+                AuditLogDomain = AuditLogDomain.Reports
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
 
@@ -271,7 +271,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined, auditLog);
 
             // SelectedGroups is normalised to an empty list before the permission check and the
             // Any calls below, so a missing list means "no groups selected".
@@ -303,7 +303,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Success is logged only after the report is queued. An exception from the permission
             // checks or CreateReport skips this entry.
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = serverTask.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -324,7 +324,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.DashBoard, PageId.None, null);
+            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined, null);
 
             // Unlike CreateReport, the permission check runs before null is replaced, so it may
             // receive a null SelectedGroups.
@@ -341,7 +341,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             List<CustomReport> customReports = new List<CustomReport>();
             customReportDto.ReportTypes.ForEach(x =>
             {
-                customReports.Add(new CustomReport { ReportType = x, Status = ServerTaskStatus.Creating });
+                customReports.Add(new CustomReport { ReportType = x, Status = ServerTaskStatus.Waiting });
             });
 
             foreach (ReportType report in customReportDto.ReportTypes)

@@ -24,13 +24,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Downloaded,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Reports
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
             #region Permission Check
-            UserHelper.CheckUserPermission(_context, user, PagePermission.Tasks, PagePolicySetting.Management, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.Undefined, auditLog);
             #endregion
 
             var serverTask = await _context.ServerTasks.FirstOrDefaultAsync(x => x.Id == id);
@@ -83,13 +83,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Downloaded,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Computers
+                AuditLogDomain = AuditLogDomain.Device
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
             #region Permission Check
-            UserHelper.CheckUserPermission(_context, user, PagePermission.Computers, PagePolicySetting.FileManagement, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Devices, PageId.Quarantine, auditLog);
             #endregion
 
             var deviceName = Request.Query["deviceName"].ToString();
@@ -143,14 +143,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (string.IsNullOrEmpty(error) || error == "0")
                 {
-                    serverTask.Status = ServerTaskStatus.Successed;
+                    serverTask.Status = ServerTaskStatus.Finished;
 
                     await _context.SaveChangesAsync();
 
                     return Ok(true);
                 }
 
-                exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.Error, serverTaskId);
+                exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
                 serverTask.ServerTaskEntries.Add(exception);
             }
 
@@ -173,7 +173,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             exception.Value = exceptionValue;
-            serverTask.Status = string.IsNullOrEmpty(error) || error == "0" ? ServerTaskStatus.Successed : ServerTaskStatus.Failed;
+            serverTask.Status = string.IsNullOrEmpty(error) || error == "0" ? ServerTaskStatus.Finished : ServerTaskStatus.Failed;
             serverTask.ErrorMessage = error;
 
             await _context.SaveChangesAsync();
@@ -196,7 +196,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var exception = await _context.ServerTaskEntries.FirstOrDefaultAsync(x => x.Key == "ServerTaskEntryException" && x.ServerTaskId == serverTask.Id);
             if (exception == null)
             {
-                exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.Error, serverTaskId);
+                exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
                 serverTask.ServerTaskEntries.Add(exception);
             }
 
@@ -249,7 +249,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (!string.IsNullOrEmpty(error))
                 {
-                    var exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", error, ServerTaskEntryType.Error, serverTaskId);
+                    var exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", error, ServerTaskEntryType.StringType, serverTaskId);
                     _context.ServerTaskEntries.Add(exception);
                 }
 
@@ -263,7 +263,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
             #region Permission Check
-            UserHelper.CheckUserPermission(_context, user, PagePolicySetting.Management, PagePermission.Tasks);
+            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.Undefined);
             #endregion
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
@@ -304,14 +304,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Reports
             };
 
             var auditLogMail = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.SystemGenerated,
+                AuditLogActionType = AuditLogActionType.BackgroundTask,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Reports
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -320,7 +320,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
             #region Permission Check
-            UserHelper.CheckUserPermission(_context, user, PagePolicySetting.Management, PagePermission.Reports);
+            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined);
             #endregion
 
             var setting = _context.Settings.FirstOrDefault(x => x.Key == "MailInformation");
@@ -365,16 +365,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.SystemGenerated,
+                AuditLogActionType = AuditLogActionType.BackgroundTask,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Reports
             };
 
             var auditLogMail = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.SystemGenerated,
+                AuditLogActionType = AuditLogActionType.BackgroundTask,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Tasks
+                AuditLogDomain = AuditLogDomain.Reports
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -383,7 +383,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
             #region Permission Check
-            UserHelper.CheckUserPermission(_context, user, PagePolicySetting.Management, PagePermission.Reports);
+            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined);
             #endregion
 
             var setting = _context.Settings.FirstOrDefault(x => x.Key == "MailInformation");
@@ -395,17 +395,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             customReportDto.SelectedGroups ??= new List<Guid>();
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, customReportDto?.SelectedGroups);
 
-            ServerTask serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.CustomReport, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType);
+            ServerTask serverTask = await TaskHelper.GetServerTaskValue(_context, user, ReportType.Custom, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType);
 
             var customReports = new List<CustomReport>();
-            customReportDto.ReportTypes.ForEach(x => customReports.Add(new CustomReport(){ReportType = x, Status = ServerTaskStatus.Pending }));
+            customReportDto.ReportTypes.ForEach(x => customReports.Add(new CustomReport(){ReportType = x, Status = ServerTaskStatus.Waiting }));
 
             foreach (var reportType in customReportDto.ReportTypes)
             {
                 var customReport = customReports.FirstOrDefault(x => x.ReportType == reportType);
                 if (customReport != null)
                 {
-                    customReport.Status = ServerTaskStatus.Processing;
+                    customReport.Status = ServerTaskStatus.Started;
 
                     var reportCreation = new ReportCreation(serverTask, reportType, customReportDto, customReports: customReports);
 

@@ -57,7 +57,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetStatusOfSsn(Guid deviceId, AgentTaskType taskType)
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.NoPage, PageId.DevicesPage);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
             var profile = await _context.Agents.Where(x => x.DeviceId == deviceId && x.Type == AgentType.MobileAgent).FirstOrDefaultAsync();
             if (profile == null)
             {
@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             foreach (var task in taskList)
             {
-                if (task.Subtasks.Any(x => x.AgentId == profile.Id && (x.State == AgentTaskState.SentToAgent || x.State == AgentTaskState.Queued)))
+                if (task.Subtasks.Any(x => x.AgentId == profile.Id && (x.State == AgentTaskState.Started || x.State == AgentTaskState.Queued)))
                 {
                     return Ok();
                 }
@@ -92,7 +92,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.NoPage, PageId.DynamicReportPage);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Reports);
 
             customReportDto.SelectedGroups ??= [];
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, customReportDto?.SelectedGroups, null);
@@ -122,11 +122,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.DashboardAndReports
+                AuditLogDomain = AuditLogDomain.Reports
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.DeleteActionsForReportingPage, PageId.NoPage, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Reports, PageId.Undefined, auditLog);
 
             var serverTask = await _context.ServerTasks.FirstOrDefaultAsync(x => x.Id == id);
             if (serverTask == null)
@@ -227,20 +227,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpGet("{deviceId}/{deviceRiskStatusType}/checkIfThereIsATask")]
         public async Task<IActionResult> CheckIfThereIsATask(Guid deviceId, DeviceRiskStatus deviceRiskStatusType)
         {
-            var type = AgentTaskType.Unknown;
+            var type = AgentTaskType.Undefined;
             switch (deviceRiskStatusType)
             {
-                case DeviceRiskStatus.WindowsFirewallStatus:
-                    type = AgentTaskType.GetWindowFirewallStatus;
+                case DeviceRiskStatus.IsPersonalFirewallActive:
+                    type = AgentTaskType.FirewallStatus;
                     break;
                 case DeviceRiskStatus.AndroidUpdateStatus:
                     type = AgentTaskType.CheckAndroidVersion;
                     break;
             }
 
-            if (type != AgentTaskType.Unknown)
+            if (type != AgentTaskType.Undefined)
             {
-                var relativeTask = await _context.AgentSubtasks.Include(x => x.Agent).Where(x => x.Type == type && x.Agent.DeviceId == deviceId && (x.State == AgentTaskState.SentToAgent || x.State == AgentTaskState.InProgress)).OrderByDescending(x => x.QueuedTime).FirstOrDefaultAsync();
+                var relativeTask = await _context.AgentSubtasks.Include(x => x.Agent).Where(x => x.Type == type && x.Agent.DeviceId == deviceId && (x.State == AgentTaskState.Started || x.State == AgentTaskState.Started)).OrderByDescending(x => x.QueuedTime).FirstOrDefaultAsync();
                 return Ok(relativeTask != null);
             }
 

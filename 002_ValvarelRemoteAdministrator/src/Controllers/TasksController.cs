@@ -43,7 +43,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Runs before the query, so a user without view rights on Tasks never reaches the
             // location data.
-            UserHelper.CheckUserPermission(_context, user, PageId.Tasks, PageId.View);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Tasks);
 
             // Newest row for this device by CreationTime; only one DTO is built and returned, so
             // older reports are never loaded. If two rows share the latest CreationTime, which one

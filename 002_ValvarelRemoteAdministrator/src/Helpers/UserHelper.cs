@@ -34,6 +34,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
             return await Task.FromResult(new UserHelperResponse(false, string.Empty, false));
         }
 
+        /// <summary>
+        /// A user who is no administrator and reaches only the groups given to them.
+        /// </summary>
+        public static bool IsNetworkManager(User user) =>
+            user.Role != UserRole.Administrator && user.PermittedGroups != null && user.PermittedGroups.Any();
+
         public static async Task<UserHelperResponse> IsUserHasPermissionOnGroup(ValvarelDbContext dbContext, User user, Guid? groupId, Guid? parentId = null, GroupPermissionType grupPermissionType = GroupPermissionType.Undefined)
         {
             if (user == null)
