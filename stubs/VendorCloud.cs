@@ -6,6 +6,8 @@
 //   POST /api/Updates/V1/checkInstallerUpdate          installer update check: no update
 //   GET  /api/Settings/v1/GetCurrentTimeInTicks        this machine's UTC time in DateTime ticks
 //   POST /api/cveInfos                                 patch management: no patch needed
+//   POST /api/AnalysisFiles/V1/AnalizeFromClient       an analysis request: its new unique id
+//   POST /api/AnalysisFiles/V1/AnalizeFromClient/{id}  the file of that analysis: taken (true)
 // Any other route answers 404, so the calling code runs its own error path.
 using System;
 using System.Net;
@@ -100,6 +102,15 @@ namespace Valvarel.RemoteAdministrator.Stubs
             {
                 // No CVE data is held here, so no application needs a patch.
                 Write(context, "false");
+            }
+            else if (method == "POST" && path.TrimEnd('/').Equals("/api/AnalysisFiles/V1/AnalizeFromClient", StringComparison.OrdinalIgnoreCase))
+            {
+                Write(context, JsonSerializer.Serialize(new { AnalysisUniqueId = Guid.NewGuid().ToString() }));
+            }
+            else if (method == "POST" && path.StartsWith("/api/AnalysisFiles/V1/AnalizeFromClient/", StringComparison.OrdinalIgnoreCase))
+            {
+                context.Request.InputStream.CopyTo(System.IO.Stream.Null);
+                Write(context, "true");
             }
             else
             {
