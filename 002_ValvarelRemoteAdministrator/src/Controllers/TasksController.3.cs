@@ -351,9 +351,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var item = customReports.FirstOrDefault(x => x.ReportType == report);
                 if (item != null)
                 {
-                    // The entry is marked Finished before its report is created, so CreateReport
-                    // already sees it as done. Types not yet reached stay Creating.
-                    item.Status = ServerTaskStatus.Finished;
+                    // The entry is marked started; the reporter marks it Finished once its file is
+                    // written, and the last one to finish packs them all.
+                    item.Status = ServerTaskStatus.Started;
                     ReportCreation creation = new ReportCreation(serverTask, report, customReportDto, GraphicalReportType.Undefined, customReports);
 
                     // This is the same group fallback as in CreateReport, applied for each report

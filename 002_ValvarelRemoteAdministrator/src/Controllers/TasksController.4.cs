@@ -151,7 +151,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
-                serverTask.ServerTaskEntries.Add(exception);
+                _context.ServerTaskEntries.Add(exception);
             }
 
             var exceptionValue = exception.Value;
@@ -197,7 +197,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (exception == null)
             {
                 exception = ServerTaskHelper.CreateServerTaskEntry("ServerTaskEntryException", null, ServerTaskEntryType.StringType, serverTaskId);
-                serverTask.ServerTaskEntries.Add(exception);
+                _context.ServerTaskEntries.Add(exception);
             }
 
             var exceptionValue = "Error = Product can't be installed";

@@ -98,7 +98,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, customReportDto?.SelectedGroups, null);
 
             var graphicalReportType = (GraphicalReportType)ObjectParser.ParseInt(Request.Query["graphicalReportType"].ToString()).Value;
-            var serverTask = await TaskHelper.GetServerTaskValue(_context, user, reportType, customReportDto.SelectedGroups.Any(), ReportExportType.Excel, false, graphicalReportType);
+            var serverTask = await TaskHelper.GetServerTaskValue(_context, user, reportType, customReportDto.SelectedGroups.Any(), customReportDto.ReportExportType, false, graphicalReportType);
 
             var report = new ReportCreation(serverTask, reportType, customReportDto, graphicalReportType);
             if (!customReportDto.SelectedGroups.Any() && user.PermittedGroups.Any())

@@ -47,9 +47,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         prop.StartDate = (DateTime) propertyValue.Value;
                     else
                         prop.StartDate = new DateTime((Int64) propertyValue.Value);
-                    // Ticks build a DateTime of Unspecified kind, which ToLocalTime treats as UTC.
-                    // A value already of Local kind is left unchanged.
-                    prop.StartDate = prop.StartDate.ToLocalTime();
+                    // Stored as UTC, as PostgreSQL's timestamp with time zone takes only UTC. Ticks
+                    // build a DateTime of Unspecified kind, which ToUniversalTime treats as local.
+                    prop.StartDate = prop.StartDate.ToUniversalTime();
                     break;
                 case "serverTaskType":
                     prop.ServerTaskType = (ServerTaskType)Enum.ToObject(typeof(ServerTaskType), int.Parse(propertyValue.Value.ToString()));
@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // A null endDate is only accepted on the web path. On the API path, the Int64
                     // unboxing throws on null.
                     if (prop.EndDate != null)
-                        prop.EndDate = prop.EndDate.Value.ToLocalTime();
+                        prop.EndDate = prop.EndDate.Value.ToUniversalTime();
                     break;
                 case "minute":
                     prop.Minute = int.Parse(propertyValue.Value.ToString());

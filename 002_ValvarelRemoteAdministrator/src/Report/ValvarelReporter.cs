@@ -242,7 +242,9 @@ namespace Valvarel.RemoteAdministrator.Report
                 {
                     // PDF and HTML use a lower threshold for splitting into parts than Excel and
                     // CSV.
-                    int totalCount = await ReportCounter.GetTotal(reportCreation, dbContext, serverTask.CreatedByUserId);
+                    // Only tabular reports are counted (the count decides their split); the counter
+                    // knows none of the graphical report types.
+                    int totalCount = reportCreation.GraphicalReportType == GraphicalReportType.Undefined ? await ReportCounter.GetTotal(reportCreation, dbContext, serverTask.CreatedByUserId) : 0;
                     string folderName = string.Empty;
                     string fileName = string.Empty;
                     // Only AllTypes reports are split. Graphical reports are always rendered as
