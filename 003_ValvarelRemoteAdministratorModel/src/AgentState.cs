@@ -12,5 +12,6 @@ public enum AgentState
     RemovePlanned = 4,
     PreventFromAgent,
     Redis,
-    IOAControlled
+    IOAControlled,
+    Offline
 }

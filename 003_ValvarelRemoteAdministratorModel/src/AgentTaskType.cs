@@ -69,4 +69,7 @@ public enum AgentTaskType
     DeviceScreenshot,
     HomeScreenScreenshots,
     CheckAndroidVersion,
+    TurnOffAgent,
+    QuarantineRestoreFile,
+    Isolate
 }

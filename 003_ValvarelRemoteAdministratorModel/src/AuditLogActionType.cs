@@ -94,5 +94,6 @@ public enum AuditLogActionType
     ResetPassword                     =      83,
     UnacceptableInputFormat = 84,
     UpdateUserVerification = 85,
-    AgentRedeploy
+    AgentRedeploy,
+    ApiKeyUsed
 }

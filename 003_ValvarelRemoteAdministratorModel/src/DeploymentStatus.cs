@@ -9,5 +9,6 @@ public enum DeploymentStatus
     Waiting = 1,
     Started = 2,
     Finished = 3,
-    Failed = 4
+    Failed = 4,
+    Resolving
 }

@@ -20,5 +20,6 @@ public enum DeviceArchitecture
     Other,
     Universal,
     Win3264,
-    Win3264OnWin64
+    Win3264OnWin64,
+    Isolated
 }

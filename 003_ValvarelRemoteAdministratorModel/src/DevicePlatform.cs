@@ -11,4 +11,5 @@ public enum DevicePlatform
     Linux = 3,
     MacOS = 4,
     Windows = 5,
+    WindowsMobile
 }

@@ -9,6 +9,7 @@ namespace Valvarel.RemoteAdministrator.Models
         Line = 1,
         Bar = 2,
         Pie = 3,
-        Doughnut = 4
-    }
+        Doughnut = 4,
+    GeneralUsage
+}
 }

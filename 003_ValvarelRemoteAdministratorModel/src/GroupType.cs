@@ -22,4 +22,14 @@ public enum GroupType
     SystemComponents = 13,
     RiskLevel = 14,
     IOAControlled,
+    ByDeviceInfoMobile,
+    ByDeviceInfoOffline,
+    TestNode,
+    Juniper,
+    HPProcurve,
+    HPComware,
+    Fortigate,
+    CiscoIOS,
+    CiscoASA,
+    ByIp
 }

@@ -8,4 +8,5 @@ public enum PFRuleAddingType
     Undefined = 0,
     Local = 1,
     Remote = 2,
+    ApiAdded
 }

@@ -14,5 +14,10 @@ public enum ReportExportType
     Zip = 6,
     PdfLandscape = 7,
     Word = 8,
-    JSON = 9
+    JSON = 9,
+    Xml,
+    WithHtml,
+    Popup,
+    DetailedPopup,
+    Chamelheon
 }

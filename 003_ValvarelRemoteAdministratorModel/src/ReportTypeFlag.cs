@@ -52,5 +52,10 @@ public enum ReportTypeFlag : long
     /// <summary>
     /// The last day's internet activity (devices' internetActivity list); not a report of its own.
     /// </summary>
-    Daily = 1L << 34
+    Daily = 1L << 34,
+    AppLogs = 1L << 35,
+    ConnectedDevices = 1L << 36,
+    EventLogList = 1L << 37,
+    RunningPrograms = 1L << 38,
+    RunningServices = 1L << 39
 }

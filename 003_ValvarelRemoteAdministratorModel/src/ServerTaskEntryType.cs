@@ -11,4 +11,5 @@ public enum ServerTaskEntryType
     BoolType = 3,
     JSON = 4,
     Html = 5,
+    Id
 }

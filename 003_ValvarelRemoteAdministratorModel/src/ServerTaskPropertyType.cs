@@ -12,4 +12,9 @@ public enum ServerTaskPropertyType
     UpdateInstallers = 4,
     DeleteLdapUser,
     ExecuteScript,
+    UpdateParameter,
+    UpdateApplication,
+    UpdateApplicationByVersion,
+    UpdateAndRestartApplication,
+    UpdateAndRestartApplicationByVersion
 }

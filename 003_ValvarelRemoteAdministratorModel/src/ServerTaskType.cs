@@ -36,5 +36,8 @@ namespace Valvarel.RemoteAdministrator.Models
         ServiceNowComputerReport,
         QualysReport,
         CrowdStrikeReport,
-    }
+    DeviceReportByMail,
+    UpdateDeploymentTaskApproval,
+    WebApiJob
+}
 }

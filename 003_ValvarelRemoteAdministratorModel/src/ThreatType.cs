@@ -9,4 +9,5 @@ public enum ThreatType
     File = 1,
     Url = 2,
     All,
+    NetworkThreat
 }

@@ -31,5 +31,9 @@ public enum ValvarelOperatingSystemFlag
     FreeBSD = 1 << 16,
     NetBSD = 1 << 17,
     OpenBSD = 1 << 18,
-    Arm64 = 1 << 19
+    Arm64 = 1 << 19,
+    Windows6x = 1 << 20,
+    Windows62AndHigher = 1 << 21,
+    Other = 1 << 22,
+    ForIsolated = 1 << 23
 }

@@ -41,7 +41,7 @@ public partial class ValvarelApiController : Controller
 
         if (string.IsNullOrEmpty(windowsProcess))
         {
-            return BadRequest(new ActionStatus<string>("Process can not be empty."));
+            return BadRequest(new ApiResponse<string>("Process can not be empty."));
         }
 
         // The duplicate check compares the trimmed name against every IoCList entry, Windows and
@@ -49,7 +49,7 @@ public partial class ValvarelApiController : Controller
         bool exist = await _context.IoCList.AnyAsync(x => x.Process == windowsProcess);
         if (exist)
         {
-            return BadRequest(new ActionStatus<string>("Process already in the list."));
+            return BadRequest(new ApiResponse<string>("Process already in the list."));
         }
 
         Guid? userId = apiKey.CreatedByUserId;
@@ -58,7 +58,7 @@ public partial class ValvarelApiController : Controller
         // caught here, and that token would throw inside GetApiKeyDto anyway.
         if (userId.HasValue && userId == Guid.Empty)
         {
-            return BadRequest(new ActionStatus<string>("API Key not found."));
+            return BadRequest(new ApiResponse<string>("API Key not found."));
         }
 
         var entry = new IoCListItem
@@ -73,7 +73,7 @@ public partial class ValvarelApiController : Controller
 
         await AuditLogInformation(auditLog, apiKey.Key, "POST", "IoClist");
 
-        return Ok(new ActionStatus<string>("IoClist process added successfully."));
+        return Ok(new ApiResponse<string>("IoClist process added successfully."));
     }
 
 
@@ -98,7 +98,7 @@ public partial class ValvarelApiController : Controller
         if (item == null)
         {
             await AuditLogError(auditLog, apiKey);
-            return NotFound(new ActionStatus<string>("IoCList windows process not found."));
+            return NotFound(new ApiResponse<string>("IoCList windows process not found."));
         }
 
         // Rows in DeviceBlackAndWhitelist and GroupBlackAndWhitelist that point at this entry are
@@ -116,7 +116,7 @@ public partial class ValvarelApiController : Controller
 
         await AuditLogInformation(auditLog, apiKey, "DELETE", "BlacklistWindowsProcess");
 
-        return Ok(new ActionStatus<string>("IoCList windows process deleted successfully."));
+        return Ok(new ApiResponse<string>("IoCList windows process deleted successfully."));
     }
 
 
@@ -142,7 +142,7 @@ public partial class ValvarelApiController : Controller
         if (!CheckLimitAndSkip(skip, limit, out var message))
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new ActionStatus<string>(message));
+            return BadRequest(new ApiResponse<string>(message));
         }
 
         var query = _context.IoCList.AsNoTracking().ProjectTo<ApiSharedWindowsProcessDto>(_mapper.ConfigurationProvider);
@@ -190,21 +190,21 @@ public partial class ValvarelApiController : Controller
 
         if (string.IsNullOrEmpty(linuxProcess))
         {
-            return BadRequest(new ActionStatus<string>("Linux Process can not be empty."));
+            return BadRequest(new ApiResponse<string>("Linux Process can not be empty."));
         }
 
         // This duplicate check covers the whole IoCList, including Windows entries.
         bool exist = await _context.IoCList.AnyAsync(x => x.Process == linuxProcess);
         if (exist)
         {
-            return BadRequest(new ActionStatus<string>("Process already in the list."));
+            return BadRequest(new ApiResponse<string>("Process already in the list."));
         }
 
         Guid? userId = apiKey.CreatedByUserId;
         // Guid.Empty marks an API key with no matching token row, as in the Windows create.
         if (userId.HasValue && userId == Guid.Empty)
         {
-            return BadRequest(new ActionStatus<string>("API Key not found."));
+            return BadRequest(new ApiResponse<string>("API Key not found."));
         }
 
         var entry = new IoCListItem
@@ -219,7 +219,7 @@ public partial class ValvarelApiController : Controller
 
         await AuditLogInformation(auditLog, apiKey.Key, "POST", "IoClist");
 
-        return Ok(new ActionStatus<string>("Blacklist linux process added successfully."));
+        return Ok(new ApiResponse<string>("Blacklist linux process added successfully."));
     }
 
 
@@ -244,7 +244,7 @@ public partial class ValvarelApiController : Controller
         if (item == null)
         {
             await AuditLogError(auditLog, apiKey);
-            return NotFound(new ActionStatus<string>("IoCList linux process not found."));
+            return NotFound(new ApiResponse<string>("IoCList linux process not found."));
         }
 
         // Referencing device and group rows are removed and saved before the entry, as in the
@@ -258,7 +258,7 @@ public partial class ValvarelApiController : Controller
 
         await AuditLogInformation(auditLog, apiKey, "DELETE", "BlacklistLinuxProcess");
 
-        return Ok(new ActionStatus<string>("IoCList linux process deleted successfully."));
+        return Ok(new ApiResponse<string>("IoCList linux process deleted successfully."));
     }
 
 
@@ -282,7 +282,7 @@ public partial class ValvarelApiController : Controller
         if (!CheckLimitAndSkip(skip, limit, out var message))
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new ActionStatus<string>(message));
+            return BadRequest(new ApiResponse<string>(message));
         }
 
         var query = _context.IoCList.AsNoTracking().ProjectTo<ApiSharedLinuxProcessDto>(_mapper.ConfigurationProvider);
@@ -308,7 +308,7 @@ public partial class ValvarelApiController : Controller
         {
             AuditLogActionType = AuditLogActionType.ApiKeyUsed,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.Externals
+            AuditLogDomain = AuditLogDomain.ApiQueries
         };
 
         return auditLog;

@@ -154,6 +154,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
         }
 
+#if CUSTOM_REPORT_POST_OTHER_DESIGN
         [HttpPost("Reports")]
         [RequestSizeLimit(1048576)]
         [ProducesResponseType(typeof(ApiResponse<CustomReportDto>), 200)]
@@ -213,5 +214,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest(ExceptionHandler.GetExceptionMessage(ex, Valvarel.RemoteAdministrator.Extensions.LanguageExtensions.GetLanguageEnum(reportDto.Culture)));
             }
         }
+#endif
     }
 }

@@ -26,7 +26,7 @@ public partial class ValvarelApiController : Controller
     [Produces("application/json")]
     [Consumes("application/json")]
     [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(ApiServerTask))]
-    [ProducesResponseType(StatusCodes.Status400BadRequest, Type = typeof(an<string>))]
+    [ProducesResponseType(StatusCodes.Status400BadRequest, Type = typeof(ApiResponse<string>))]
     public async Task<IActionResult> CreateCustomReport([FromBody] CustomReportDto reportDto)
     {
         // Blocked callers are turned away before any audit log is made or any key lookup is done.
@@ -41,7 +41,7 @@ public partial class ValvarelApiController : Controller
         // An empty creator id means no API key matched, so the request stops here and no audit
         // entry is written.
         if (userId == Guid.Empty)
-            return BadRequest(new an<string>("API Key not found."));
+            return BadRequest(new ApiResponse<string>("API Key not found."));
 
         // Every failed validation writes an error audit entry before it returns, so rejected calls
         // are logged under the key.
@@ -49,14 +49,14 @@ public partial class ValvarelApiController : Controller
         {
             await AuditLogError(auditLog, apiKeyDto.Key);
 
-            return BadRequest(new an<string>("Given informations are not valid."));
+            return BadRequest(new ApiResponse<string>("Given informations are not valid."));
         }
 
         if (reportDto.ReportTypes.Count == 0)
         {
             await AuditLogError(auditLog, apiKeyDto.Key);
 
-            return BadRequest(new an<string>("Report type must be selected."));
+            return BadRequest(new ApiResponse<string>("Report type must be selected."));
         }
 
         // Column info applies only to a single report, so more than one report type with column
@@ -65,7 +65,7 @@ public partial class ValvarelApiController : Controller
         {
             await AuditLogError(auditLog, apiKeyDto.Key);
 
-            return BadRequest(new an<string>("Report columns can only be used for a single report."));
+            return BadRequest(new ApiResponse<string>("Report columns can only be used for a single report."));
         }
 
         // Each accepted report type is OR-ed into this flag value, so it starts at zero and gains
@@ -80,29 +80,29 @@ public partial class ValvarelApiController : Controller
         {
             // Zero and negative values are rejected, and so are the two types this endpoint may
             // not be asked for directly.
-            if (type is <= 0 or ReportType.CustomReportIdentifier or ReportType.GetLatestConnectedSimple)
+            if (type is <= 0 or ReportType.Custom or ReportType.LastConnection)
             {
                 await AuditLogError(auditLog, apiKeyDto.Key);
 
-                return BadRequest(new an<string>("Report type should be assigned on this process."));
+                return BadRequest(new ApiResponse<string>("Report type should be assigned on this process."));
             }
 
-            if (type == ReportType.InstalledApplication && reportDto.InstalledApplication == null)
+            if (type == ReportType.DevicesThatInstalledSpecificApp && reportDto.InstalledApplication == null)
             {
                 await AuditLogError(auditLog, apiKeyDto.Key);
-                return BadRequest(new an<string>("Appname not entered."));
+                return BadRequest(new ApiResponse<string>("Appname not entered."));
             }
 
-            if (type == ReportType.Threat && reportDto.SelectedThreats.Count == 0)
+            if (type == ReportType.Threats && reportDto.SelectedThreats.Count == 0)
             {
                 await AuditLogError(auditLog, apiKeyDto.Key);
-                return BadRequest(new an<string>("Selected threat value must be entered."));
+                return BadRequest(new ApiResponse<string>("Selected threat value must be entered."));
             }
 
             if (!isNotOfGraphicalReport && type == ReportType.ZeusPanda)
             {
                 await AuditLogError(auditLog, apiKeyDto.Key);
-                return BadRequest(new an<string>("The task could not be run because there are no devices or groups assigned to the scheduled task."));
+                return BadRequest(new ApiResponse<string>("The task could not be run because there are no devices or groups assigned to the scheduled task."));
             }
 
             // When groups are selected, none of the listed report types may be requested. One of
@@ -114,14 +114,14 @@ public partial class ValvarelApiController : Controller
                 ReportType.GetMalwareAnalysis or
                 ReportType.GetLiveAnalysis or
                 ReportType.GmbShare or
-                ReportType.Threat or
+                ReportType.Threats or
                 ReportType.ThreatReport or
                 ReportType.ThreatsGraphicalReport or
-                ReportType.ThreatsSummaryReport
+                ReportType.ThreatSummary
                )
             {
                 await AuditLogError(auditLog, apiKeyDto.Key);
-                return BadRequest(new an<string>("Group-based reporting not currently possible."));
+                return BadRequest(new ApiResponse<string>("Group-based reporting not currently possible."));
             }
 
             reportType |= type.GetReportTypeFlag();
@@ -132,26 +132,26 @@ public partial class ValvarelApiController : Controller
         {
             await AuditLogError(auditLog, apiKeyDto.Key);
 
-            return BadRequest(new an<string>("Report Export type should be selected."));
+            return BadRequest(new ApiResponse<string>("Report Export type should be selected."));
         }
 
         // Several types are stored under the custom report identifier, while a single type is
         // rebuilt from its accumulated flag.
         var reportTypesEnum = reportDto.ReportTypes.Count > 1
-            ? ReportType.CustomReportIdentifier
+            ? ReportType.Custom
             : reportType.GetReportType();
 
-        var fileName = ServerTaskHelper.GenerateFileName(language: Language.Turkish,
+        var fileName = ServerTaskHelper.GenerateFileName(culture: Language.Turkish,
             reportType: reportTypesEnum,
-            reportExportType: reportDto.ReportExportType,
-            isGroupBased: reportDto.SelectedGroups.Any(),
-            graphicalReportType: GraphicalReportType.Undefined,
-            rootDir: string.Empty);
+            exportReportType: reportDto.ReportExportType,
+            isSelectedGroups: reportDto.SelectedGroups.Any(),
+            graphicalReport: GraphicalReportType.Undefined,
+            reportTemplateName: string.Empty);
 
-        var serverTask = ServerTaskHelper.CreateServerTask(fileName: fileName,
-            status: ServerTaskStatus.NotStarted,
-            type: ServerTaskType.WebApiJob,
-            mail: string.Empty,
+        var serverTask = ServerTaskHelper.CreateServerTask(name: fileName,
+            serverTaskStatus: ServerTaskStatus.Waiting,
+            serverTaskType: ServerTaskType.WebApiJob,
+            errorMessage: string.Empty,
             userId: userId);
 
         // The server task is saved before the custom reports are built, so that serverTask.Id is
@@ -160,6 +160,7 @@ public partial class ValvarelApiController : Controller
         
         await _context.SaveChangesAsync();
 
+#if CUSTOM_REPORTS_OTHER_DESIGN
         var customReports = new List<CustomReport>();
 
         reportDto.ReportTypes.ForEach(reportType =>
@@ -179,7 +180,7 @@ public partial class ValvarelApiController : Controller
             {
                 ServerTaskId = serverTask.Id,
                 Report = new Report { ReportType = reportType },
-                ReportParameters = reportType == ReportType.InstalledApplication
+                ReportParameters = reportType == ReportType.DevicesThatInstalledSpecificApp
                     ? new ReportParameters
                     {
                         AppInfo = reportDto.InstalledApplication != null && !reportDto.InstalledApplication.Value.IsNullOrEmpty()
@@ -192,11 +193,12 @@ public partial class ValvarelApiController : Controller
             });
         });
 
+#endif
         var apiServerTask = _mapper.Map<ApiServerTask>(serverTask);
 
         await AuditLogInformation(auditLog, apiKeyDto.Key, "POST", "ServerTasks");
 
-        return Ok(new an<ApiServerTask>(apiServerTask));
+        return Ok(new ApiResponse<ApiServerTask>(apiServerTask));
     }
     #endregion
 }

@@ -65,17 +65,17 @@ public partial class ValvarelApiController : Controller
 		OperatingSystemDetailWithGroup? operatingSystemDetailWithGroup = null;
 		switch (group?.Type)
 		{
-			case GroupType.ByDeviceInfoPC:
+			case GroupType.WindowsMachines:
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Windows);
 				break;
 			// This enum member selects Linux devices, whatever its name says.
-			case GroupType.ByDeviceInfoPC_Mac:
+			case GroupType.MacOSMachines:
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Linux);
 				break;
-			case GroupType.ByDeviceInfoAndroid:
+			case GroupType.AndroidDevices:
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Android);
 				break;
-			case GroupType.ByDeviceInfoIos:
+			case GroupType.IOSDevices:
 				agentsQuery = agentsQuery.Where(x => x.Device.PlatformType == DevicePlatform.Ios);
 				break;
 			case GroupType.ByDeviceInfoMobile:
@@ -91,11 +91,11 @@ public partial class ValvarelApiController : Controller
 					x.Device.HostAddress >= group.IpFrom && x.Device.HostAddress <= group.IpTo &&
 					(string.IsNullOrEmpty(group.Subnet) || x.Device.NetworkAdapters.Any(a => a.IPv4SubnetMask == group.Subnet)));
 				break;
-			case GroupType.NotPatched:
+			case GroupType.NeedWindowsUpdate:
 				agentsQuery = agentsQuery.Where(x =>
-					x.Device.WindowsUpdates is not null && x.Device.WindowsUpdates.Any(d => d.DeviceId == x.Device.Id));
+					x.Device.WindowsUpdates != null && x.Device.WindowsUpdates.Any(d => d.DeviceId == x.Device.Id));
 				break;
-			case GroupType.ByOperatingSystem:
+			case GroupType.OperatingSystem:
 				// A null deserialisation result adds no filter, so the group matches every agent
 				// that passed the application filter.
 				operatingSystemDetailWithGroup = JsonConvert.DeserializeObject<OperatingSystemDetailWithGroup>(group.Parameters);
@@ -127,7 +127,7 @@ public partial class ValvarelApiController : Controller
 				}
 
 				break;
-			case GroupType.ByHostName:
+			case GroupType.Hostname:
 				operatingSystemDetailWithGroup = JsonConvert.DeserializeObject<OperatingSystemDetailWithGroup>(group.Parameters);
 
 				if (operatingSystemDetailWithGroup is not null)
@@ -136,7 +136,7 @@ public partial class ValvarelApiController : Controller
 						.Any(t => t.Type == DeviceIdentifierType.MachineName && t.Value.Contains(operatingSystemDetailWithGroup.Hostname)));
 				}
 				break;
-			case GroupType.ByAgentVersion:
+			case GroupType.AgentVersion:
 				// The AgentVersion value is compared with AntivirusEngineVersion, and any agent on
 				// the device can satisfy it.
 				var agentVersionForGroup = JsonConvert.DeserializeObject<AgentVersionForGroup>(group.Parameters);
@@ -146,7 +146,7 @@ public partial class ValvarelApiController : Controller
 						t.AntivirusEngineVersion == agentVersionForGroup.AgentVersion));
 				}
 				break;
-			case GroupType.ByLinuxVersion:
+			case GroupType.LinuxVersion:
 				var linuxVersionForGroup = JsonConvert.DeserializeObject<LinuxVersionForGroup>(group.Parameters);
 				if (linuxVersionForGroup.LinuxVersion != null)
 				{
@@ -171,7 +171,7 @@ public partial class ValvarelApiController : Controller
 		var rootNode = graphBuilder.Build(groups);
 		var node = groupId == Guid.Empty
 			? rootNode
-			: rootNode.FindRecursive(groupId);
+			: rootNode.FindRecursive(groupId.Value);
 
 		// Agents are gathered from devices whose GroupId is this node or any node below it.
 		var nodeArray = node.DescendantsAndSelf().Select(x => x.Id).ToArray();

@@ -140,7 +140,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             using ZipArchive zip = ZipFile.Open(Path.Combine(_webHostEnvironment.ContentRootPath, "wwwroot", "Zip", accessableFileName), ZipArchiveMode.Read);
 
-            Installer installer = new();
+            Models.Installer installer = new();
 
             foreach (ZipArchiveEntry entry in zip.Entries)
             {
@@ -181,7 +181,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // An existing record with the same version is reused, so re-uploading a version
             // updates its package and URL instead of adding a second row.
-            Installer tempInstaller = await _context.Installers.Where(x => x.Version.Equals(instVersion.ToString())).FirstOrDefaultAsync();
+            Models.Installer tempInstaller = await _context.Installers.Where(x => x.Version.Equals(instVersion.ToString())).FirstOrDefaultAsync();
             using (var transaction = await _context.Database.BeginTransactionAsync())
             {
                 if (tempInstaller != null)

@@ -97,7 +97,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (!Directory.Exists(_abPath))
                         Directory.CreateDirectory(_abPath);
 
-                    Installer installer = null;
+                    Models.Installer installer = null;
                     string destinationPath = Path.GetFullPath(Path.Combine(_abPath, zipEntry.FullName));
                     // If the resolved path falls outside the GUID folder, nothing is extracted,
                     // installer stays null, and the request fails as corrupted below.
@@ -107,7 +107,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         using (StreamReader r = new StreamReader(destinationPath))
                         {
                             string json = r.ReadToEnd();
-                            installer = JsonConvert.DeserializeObject<Installer>(json);
+                            installer = JsonConvert.DeserializeObject<Models.Installer>(json);
                         }
                     }
 
@@ -123,7 +123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     // The operating system match is by flag. A record matches when the uploaded
                     // config's flags include the record's flags, so one package can serve a record
                     // with a narrower OS value.
-                    Installer dbInstaller = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == installer.AgentType && x.Architecture == installer.Architecture && installer.ValvarelOperatingSystem.HasFlag(x.ValvarelOperatingSystem) && x.Language == installer.Language);
+                    Models.Installer dbInstaller = await _context.Installers.FirstOrDefaultAsync(x => x.AgentType == installer.AgentType && x.Architecture == installer.Architecture && installer.ValvarelOperatingSystem.HasFlag(x.ValvarelOperatingSystem) && x.Language == installer.Language);
 
                     if (dbInstaller == null)
                     {
@@ -175,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // invalid JSON, is logged as an error and returned as a generic 400. Temp files
                 // left by that point stay on disk.
                 await AuditLogError(auditLog, apiKey);
-                ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
 
                 return BadRequest(new { Message = "File corrupted." });
             }

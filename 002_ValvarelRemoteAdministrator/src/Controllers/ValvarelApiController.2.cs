@@ -41,7 +41,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // audit entry is written.
             if (userIdOfApiKeyCreator == Guid.Empty)
             {
-                return BadRequest(new ApiGeneralReturn<string>("API Key not found."));
+                return BadRequest(new ApiResponse<string>("API Key not found."));
             }
 
             if (taskSubmissionDto == null)
@@ -49,29 +49,29 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // Every rejection writes an audit error with the key before returning, and
                 // successful paths log information instead.
                 await AuditLogError(auditLog, apiKey.Key);
-                return BadRequest(new ApiGeneralReturn<string>("Given informations are not valid."));
+                return BadRequest(new ApiResponse<string>("Given informations are not valid."));
             }
 
             // Only task types with numeric values 1 to 38 are accepted. None and any larger value
             // are rejected before any database lookup.
-            if (taskSubmissionDto.Type == AgentTaskType.None || (int)taskSubmissionDto.Type > 38)
+            if (taskSubmissionDto.Type == AgentTaskType.Undefined || (int)taskSubmissionDto.Type > 38)
             {
                 await AuditLogError(auditLog, apiKey.Key);
-                return BadRequest(new ApiGeneralReturn<string>("Bad task type."));
+                return BadRequest(new ApiResponse<string>("Bad task type."));
             }
 
-            if (taskSubmissionDto.Type == AgentTaskType.OnDemandScanWith)
+            if (taskSubmissionDto.Type == AgentTaskType.CustomScan)
             {
                 if (taskSubmissionDto.Parameters.Filepaths == null || (taskSubmissionDto.Parameters.Filepaths != null && taskSubmissionDto.Parameters.Filepaths.Count == 1 && taskSubmissionDto.Parameters.Filepaths[0] == string.Empty))
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("The file or folder path to be scanned must be entered."));
+                    return BadRequest(new ApiResponse<string>("The file or folder path to be scanned must be entered."));
                 }
             }
 
             if (taskSubmissionDto.Type == AgentTaskType.TurnOffAgent ||
-                taskSubmissionDto.Type == AgentTaskType.DeleteAgent ||
-                taskSubmissionDto.Type == AgentTaskType.SystemRestart)
+                taskSubmissionDto.Type == AgentTaskType.Uninstallation ||
+                taskSubmissionDto.Type == AgentTaskType.RestartComputer)
             {
                 // This matches on either the agent id or the device id and only checks that a row
                 // exists. The agent found is not used again, since the branches below choose the
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (agent == null)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("Agent not found."));
+                    return BadRequest(new ApiResponse<string>("Agent not found."));
                 }
             }
 
@@ -92,7 +92,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (taskSubmissionDto.QuarantineId == null || taskSubmissionDto.QuarantineId == Guid.Empty)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("QuarantineId not defined."));
+                    return BadRequest(new ApiResponse<string>("QuarantineId not defined."));
                 }
 
                 // The quarantine id is only checked to exist as a file scan log entry. It is not
@@ -102,13 +102,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (quarantineFile == null)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("Quarantine not found."));
+                    return BadRequest(new ApiResponse<string>("Quarantine not found."));
                 }
 
                 if (taskSubmissionDto.AgentId == null || taskSubmissionDto.AgentId == Guid.Empty)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("Agent not found."));
+                    return BadRequest(new ApiResponse<string>("Agent not found."));
                 }
 
                 var agent = await _context.Agents.Include(x => x.Device)
@@ -117,7 +117,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (agent?.Device == null)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("Agent device not found."));
+                    return BadRequest(new ApiResponse<string>("Agent device not found."));
                 }
 
                 // InsertTaskInternal takes an array of targets, so the single agent is wrapped in
@@ -138,7 +138,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (device == null)
                     {
                         await AuditLogError(auditLog, apiKey.Key);
-                        return BadRequest(new ApiGeneralReturn<string>($"{taskSubmissionDto.DeviceId.Value} device not found."));
+                        return BadRequest(new ApiResponse<string>($"{taskSubmissionDto.DeviceId.Value} device not found."));
                     }
 
                     var agents = device.Agents.Select(x => x.Id).ToArray();
@@ -146,12 +146,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (agents.Length == 0)
                     {
                         await AuditLogError(auditLog, apiKey.Key);
-                        return BadRequest(new ApiGeneralReturn<string>($"Agents not found for the {device.Id} device."));
+                        return BadRequest(new ApiResponse<string>($"Agents not found for the {device.Id} device."));
                     }
 
-                    if (taskSubmissionDto.Type == AgentTaskType.OnDemandScanWith ||
-                        taskSubmissionDto.Type == AgentTaskType.UpdateDatabasesV2 ||
-                        taskSubmissionDto.Type == AgentTaskType.OnDemandScanFullWith)
+                    if (taskSubmissionDto.Type == AgentTaskType.CustomScan ||
+                        taskSubmissionDto.Type == AgentTaskType.Update ||
+                        taskSubmissionDto.Type == AgentTaskType.FullScan)
                     {
                         foreach (var agentId in agents)
                         {
@@ -164,7 +164,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                                 if (agent.AntivirusEngineVersion != null)
                                 {
-                                    agentVersion = agent.GetAgentVersion();
+                                    agentVersion = DevicesModelHelper.GetAgentVersion(agent);
                                 }
 
                                 // An agent with no engine version counts as version 0 and so fails
@@ -173,7 +173,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 if (agentVersion < 550)
                                 {
                                     await AuditLogError(auditLog, apiKey.Key);
-                                    return BadRequest(new ApiGeneralReturn<string>($"Unsupported task for {device.Id} device."));
+                                    return BadRequest(new ApiResponse<string>($"Unsupported task for {device.Id} device."));
                                 }
                             }
                         }
@@ -188,12 +188,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (agent?.Device == null)
                     {
                         await AuditLogError(auditLog, apiKey.Key);
-                        return BadRequest(new ApiGeneralReturn<string>("Agent not found."));
+                        return BadRequest(new ApiResponse<string>("Agent not found."));
                     }
 
-                    if (taskSubmissionDto.Type == AgentTaskType.OnDemandScanWith ||
-                        taskSubmissionDto.Type == AgentTaskType.UpdateDatabasesV2 ||
-                        taskSubmissionDto.Type == AgentTaskType.OnDemandScanFullWith)
+                    if (taskSubmissionDto.Type == AgentTaskType.CustomScan ||
+                        taskSubmissionDto.Type == AgentTaskType.Update ||
+                        taskSubmissionDto.Type == AgentTaskType.FullScan)
                     {
                         var selectedAgent = await _context.Agents.FirstOrDefaultAsync(x => x.Id == agent.Id);
                         if (selectedAgent != null)
@@ -202,13 +202,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                             if (selectedAgent.AntivirusEngineVersion != null)
                             {
-                                agentVersion = selectedAgent.GetAgentVersion();
+                                agentVersion = DevicesModelHelper.GetAgentVersion(selectedAgent);
                             }
 
                             if (agentVersion < 550)
                             {
                                 await AuditLogError(auditLog, apiKey.Key);
-                                return BadRequest(new ApiGeneralReturn<string>($"Unsupported task for {agent.Id} agent."));
+                                return BadRequest(new ApiResponse<string>($"Unsupported task for {agent.Id} agent."));
                             }
                         }
                     }
@@ -230,7 +230,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         if (device == null)
                         {
                             await AuditLogError(auditLog, apiKey.Key);
-                            return BadRequest(new ApiGeneralReturn<string>($"{selectedDevice} device not found."));
+                            return BadRequest(new ApiResponse<string>($"{selectedDevice} device not found."));
                         }
 
                         var agents = device.Agents.Select(x => x.Id).ToArray();
@@ -238,12 +238,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         if (agents.Length == 0)
                         {
                             await AuditLogError(auditLog, apiKey.Key);
-                            return BadRequest(new ApiGeneralReturn<string>($"Agents not found for the {selectedDevice} device."));
+                            return BadRequest(new ApiResponse<string>($"Agents not found for the {selectedDevice} device."));
                         }
 
-                        if (taskSubmissionDto.Type == AgentTaskType.OnDemandScanWith ||
-                            taskSubmissionDto.Type == AgentTaskType.UpdateDatabasesV2 ||
-                            taskSubmissionDto.Type == AgentTaskType.OnDemandScanFullWith)
+                        if (taskSubmissionDto.Type == AgentTaskType.CustomScan ||
+                            taskSubmissionDto.Type == AgentTaskType.Update ||
+                            taskSubmissionDto.Type == AgentTaskType.FullScan)
                         {
                             foreach (var agentId in agents)
                             {
@@ -254,13 +254,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                                     if (selectedAgent.AntivirusEngineVersion != null)
                                     {
-                                        agentVersion = selectedAgent.GetAgentVersion();
+                                        agentVersion = DevicesModelHelper.GetAgentVersion(selectedAgent);
                                     }
 
                                     if (agentVersion < 550)
                                     {
                                         await AuditLogError(auditLog, apiKey.Key);
-                                        return BadRequest(new ApiGeneralReturn<string>($"Unsupported task for {selectedDevice} device."));
+                                        return BadRequest(new ApiResponse<string>($"Unsupported task for {selectedDevice} device."));
                                     }
                                 }
                             }
@@ -281,7 +281,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (agentIds.Length == 0)
                     {
                         await AuditLogError(auditLog, apiKey.Key);
-                        return BadRequest(new ApiGeneralReturn<string>("Agents not found for the group."));
+                        return BadRequest(new ApiResponse<string>("Agents not found for the group."));
                     }
 
                     await TaskHelper.InsertTaskInternal(_context, Request, taskSubmissionDto, agentIds, userIdOfApiKeyCreator);
@@ -308,14 +308,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (agentIds.Count == 0)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new ApiGeneralReturn<string>("Agents not found for the selected groups."));
+                    return BadRequest(new ApiResponse<string>("Agents not found for the selected groups."));
                 }
 
                 await TaskHelper.InsertTaskInternal(_context, Request, taskSubmissionDto, agentIds.ToArray(), userIdOfApiKeyCreator);
             }
 
             await AuditLogInformation(auditLog, apiKey.Key, "POST", "ClientTask");
-            return Ok(new ApiGeneralReturn<string>("Created a client task successfully."));
+            return Ok(new ApiResponse<string>("Created a client task successfully."));
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out string message))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralReturn<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
             var model = _context.ServerTasks.AsQueryable();
 
@@ -393,14 +393,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (serverTask == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiGeneralReturn<string>("No server task found."));
+                return NotFound(new ApiResponse<string>("No server task found."));
             }
 
             var serverTaskDto = _mapper.Map<ApiServerTask>(serverTask);
 
             await AuditLogInformation(auditLog, apiKey, "GET", "ServerTasks");
 
-            return Ok(new ApiGeneralReturn<ApiServerTask>(serverTaskDto));
+            return Ok(new ApiResponse<ApiServerTask>(serverTaskDto));
         }
 
         /// <summary>
@@ -423,13 +423,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (serverTask == null)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return NotFound(new ApiGeneralReturn<string>("Given Id is not match any of Reports Ids."));
+                    return NotFound(new ApiResponse<string>("Given Id is not match any of Reports Ids."));
                 }
 
                 if (serverTask.Type != ServerTaskType.Report)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralReturn<string>("The type of server task is not an Report."));
+                    return BadRequest(new ApiResponse<string>("The type of server task is not an Report."));
                 }
 
                 // The task Name is used as the file name under the reports folder. The same name
@@ -439,7 +439,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (!System.IO.File.Exists(filePath))
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralReturn<string>("The file has been damaged or deleted."));
+                    return BadRequest(new ApiResponse<string>("The file has been damaged or deleted."));
                 }
 
                 // Get /Content-Type/
@@ -475,7 +475,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await AuditLogError(auditLog, apiKey);
                 // Any exception, including a failure to open the file, becomes a 400 response with
                 // the message rendered in Turkish.
-                return BadRequest(new ApiGeneralReturn<string>(ExceptionHandler.GetExceptionMessage(ex, Language.Turkish)));
+                return BadRequest(new ApiResponse<string>(ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish)));
             }
         }
         #endregion

@@ -43,7 +43,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             string databaseName = ValvarelWebHost.GetDatabaseName();
 
             ServerTask? serverTask = ServerTaskHelper.CreateServerTask(serverTaskEntryValue, ServerTaskStatus.Waiting,
-                ServerTaskType.Backup, string.Empty, userIdOfApiKeyCreator);
+                ServerTaskType.DatabaseBackup, string.Empty, userIdOfApiKeyCreator);
 
             if (serverTask == null)
             {
@@ -130,8 +130,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 string databaseName = ValvarelWebHost.GetDatabaseName();
 
                 // Restore tasks start in the Working state, while backup tasks start as Waiting.
-                Models.ServerTask? serverTask = ServerTaskHelper.CreateServerTask("Restore Database From Backup", ServerTaskStatus.Working,
-                        ServerTaskType.Restore, string.Empty, userIdOfApiKeyCreator);
+                Models.ServerTask? serverTask = ServerTaskHelper.CreateServerTask("Restore Database From Backup", ServerTaskStatus.Started,
+                        ServerTaskType.DatabaseRestore, string.Empty, userIdOfApiKeyCreator);
 
                 if (serverTask == null)
                 {
@@ -208,18 +208,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             switch (serverTaskType)
             {
-                case ServerTaskType.StartReport:
+                case ServerTaskType.Report:
                     if (values.Count() == 4)
                         return values.Keys.All(x => x == "name" || x == "properties" || x == "selectedDevices" || x == "selectedGroups");
                     else
                         return false;
-                case ServerTaskType.ClearDeviceLogs:
-                case ServerTaskType.Backup:
+                case ServerTaskType.CleanDeviceLogs:
+                case ServerTaskType.DatabaseBackup:
                     if (values.Count() == 2)
                         return values.Keys.All(x => x == "name" || x == "properties");
                     else
                         return false;
-                case ServerTaskType.EmailReport:
+                case ServerTaskType.Mail:
                     if (values.Count() == 9)
                         return values.Keys.All(x => x == "name" || x == "properties" || x == "mailTo" || x == "mailSubject" ||
                             x == "mailContent" || x == "bccList" || x == "ccList" || x == "selectedDevices" || x == "selectedGroups");
@@ -258,7 +258,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var scheduledTaskAgent = scheduledTaskAgentDtoJObject.ToObject<Dictionary<string, object>>();
             // Agent requests are checked against the StartReport key set, so the body must have
             // exactly name, properties, selectedDevices and selectedGroups.
-            if (!CheckValuesByType(ServerTaskType.StartReport, scheduledTaskAgent))
+            if (!CheckValuesByType(ServerTaskType.Report, scheduledTaskAgent))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Not a valid request!");
@@ -328,7 +328,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest("Report type should not be assigned on this process.");
             }
 
-            if (prop.ServerTaskType != ServerTaskType.StartReport)
+            if (prop.ServerTaskType != ServerTaskType.Report)
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Server task type should not be assigned for agent scheduled tasks.");
@@ -338,20 +338,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // it. The value must also be a defined enum member, so an undefined number inside the
             // range is still refused.
             if ((prop.TaskType < AgentTaskType.FullScan || prop.TaskType > AgentTaskType.Isolate) && 
-                (prop.TaskType != AgentTaskType.PasswordChangeForProtectPanel && prop.TaskType != AgentTaskType.Restart 
+                (prop.TaskType != AgentTaskType.SetPassword && prop.TaskType != AgentTaskType.RestartComputer 
                 && prop.TaskType != AgentTaskType.CustomScan) || !Enum.IsDefined(prop.TaskType.GetType(), prop.TaskType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Task type should be selected.");
             }
                 
-            if ((prop.TimeType == TimeType.None) || !Enum.IsDefined(prop.TimeType.GetType(), prop.TimeType))
+            if ((prop.TimeType == TimeType.Undefined) || !Enum.IsDefined(prop.TimeType.GetType(), prop.TimeType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Time type should be selected.");
             }
 
-            if ((prop.TimeType == TimeType.Weekly) && !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
+            if ((prop.TimeType == TimeType.Week) && !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Week type should be selected.");

@@ -122,7 +122,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 prop.StartDate = timeUtc;
             }
 
-            if (prop.TimeType == TimeType.Daily)
+            if (prop.TimeType == TimeType.Day)
             {
                 // prop.Hour is treated as a UTC hour: a fixed date is built with it and converted
                 // to server local time, so it can be compared with the local clock. For example,
@@ -141,7 +141,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            if (prop.TimeType == TimeType.OneTimeOnly)
+            if (prop.TimeType == TimeType.OneTime)
             {
                 // For one-time tasks, Hour and Minute act as an offset from now rather than a
                 // clock time. For example, Hour 2 and Minute 15 requested at 10:00 UTC gives a
@@ -265,7 +265,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // This check runs on the value derived from the flags above, not on raw input. An
             // empty or unparsable list gives 0 and is refused here.
             if (prop.ReportType <= 0 ||
-                prop.ReportType == ReportType.CustomReport ||
+                prop.ReportType == ReportType.Custom ||
                 !Enum.IsDefined(prop.ReportType.GetType(), prop.ReportType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
@@ -275,7 +275,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 });
             }
 
-            if (prop.TimeType == TimeType.NotSelected ||
+            if (prop.TimeType == TimeType.Undefined ||
                 !Enum.IsDefined(prop.TimeType.GetType(), prop.TimeType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
@@ -285,7 +285,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 });
             }
 
-            if (prop.TimeType == TimeType.Weekly && !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
+            if (prop.TimeType == TimeType.Week && !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest(new
@@ -307,7 +307,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 });
             }
 
-            scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.MailNotification;
+            scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.MailType;
             // The receivers are read from the original request dictionary and stored as JSON on
             // the property row.
             scheduledTaskProperty.ServerTaskPropertyJson =
@@ -451,14 +451,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest("Report type should be assigned on this process.");
             }
 
-            if (prop.TimeType == TimeType.NotSelected ||
+            if (prop.TimeType == TimeType.Undefined ||
                 !Enum.IsDefined(prop.TimeType.GetType(), prop.TimeType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Time type should be selected.");
             }
 
-            if (prop.TimeType == TimeType.Weekly &&
+            if (prop.TimeType == TimeType.Week &&
                 !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
@@ -489,7 +489,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (prop.ServerTaskType == ServerTaskType.DatabaseBackup)
             {
-                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.DatabaseBackupValue;
+                scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.DatabaseBackup;
             }
 
             // The task is saved before its property row, which references the task Id.
@@ -555,7 +555,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             Dictionary<string, object> scheduledUpdateDeploymentTaskInfo = jObject.ToObject<Dictionary<string, object>>()!;
             
             if (!CheckValuesByType(
-                    ServerTaskType.UpdateDeployment,
+                    ServerTaskType.Deployment,
                     scheduledUpdateDeploymentTaskInfo))
             {
                 await AuditLogError(auditLog, apiKey.Key);
@@ -627,14 +627,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest("Report type should be assigned on this process.");
             }
 
-            if (prop.TimeType == TimeType.NotSelected ||
+            if (prop.TimeType == TimeType.Undefined ||
                 !Enum.IsDefined(prop.TimeType.GetType(), prop.TimeType))
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Time type should be selected.");
             }
 
-            if (prop.TimeType == TimeType.Weekly &&
+            if (prop.TimeType == TimeType.Week &&
                 !Enum.IsDefined(prop.WeekType.GetType(), prop.WeekType))
             {
                 await AuditLogError(auditLog, apiKey.Key);

@@ -44,7 +44,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (scheduledTask == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiResult<string>("Scheduled Task not found."));
+                return NotFound(new ApiResponse<string>("Scheduled Task not found."));
             }
 
             // Starting only sets IsActive; the task runs at its own schedule and nothing is
@@ -55,7 +55,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "PUT", "ScheduledTasks");
 
-            return Ok(new ApiResult<string>("Task successfully started."));
+            return Ok(new ApiResponse<string>("Task successfully started."));
         }
 
         [HttpPut("scheduledTasks/{scheduledTaskId}/runImmediately")]
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (scheduledTask?.ScheduledTaskProperties == null)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiResult<string>("No properties found."));
+                    return BadRequest(new ApiResponse<string>("No properties found."));
                 }
 
                 if (scheduledTask.ScheduledTaskProperties.Any())
@@ -93,7 +93,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (prop == null)
                     {
                         await AuditLogError(auditLog, apiKey);
-                        return BadRequest(new ApiResult<string>("Properties can not be empty."));
+                        return BadRequest(new ApiResponse<string>("Properties can not be empty."));
                     }
 
                     if (prop.ServerTaskPropertyType == ServerTaskPropertyType.UpdateApplication ||
@@ -121,13 +121,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 await AuditLogInformation(auditLog, apiKey, "PUT", "ScheduledTasks");
 
-                return Ok(new ApiResult<string>("Scheduled task ran successfully."));
+                return Ok(new ApiResponse<string>("Scheduled task ran successfully."));
             }
             catch (Exception exception)
             {
                 await AuditLogError(auditLog, apiKey);
 
-                return BadRequest(exception.GetExceptionMessage(Language.English));
+                return BadRequest(exception.GetExceptionMessage(weltaRel.ExceptionHandler.Models.Language.English));
             }
         }
 
@@ -149,7 +149,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (scheduledTask == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiResult<string>("Scheduled Task not found."));
+                return NotFound(new ApiResponse<string>("Scheduled Task not found."));
             }
 
             // Removing the task relies on the database or model configuration for what happens to
@@ -160,7 +160,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "DELETE", "ScheduledTasks");
 
-            return Ok(new ApiResult<string>("Task successfully deleted."));
+            return Ok(new ApiResponse<string>("Task successfully deleted."));
         }
 
         #endregion
@@ -189,7 +189,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 await AuditLogError(auditLog, apiKey);
 
-                return BadRequest(new ApiResult<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
 
             var installers = _context.Installers.OrderByDescending(x => x.CreationTime).AsQueryable();
@@ -233,7 +233,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installer == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiResult<string>("Installer not found."));
+                return NotFound(new ApiResponse<string>("Installer not found."));
             }
 
             // Installer files on disk are named by the installer Id, with no extension.
@@ -243,7 +243,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 await AuditLogError(auditLog, apiKey);
 
-                return NotFound(new ApiResult<string>("Path is not exist."));
+                return NotFound(new ApiResponse<string>("Path is not exist."));
             }
 
             string fileName;
@@ -251,11 +251,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Debian-based kinds all request the Zorin-style file name, Mac requests the Mac name,
             // and every other kind gets the default name.
             if (installer.ValvarelOperatingSystem is
-                OperatingSystemKind.LinuxDeb or OperatingSystemKind.Zorin or OperatingSystemKind.KaliLinux)
-                fileName = InstallerModelHelper.GetInstallerFileName(installer, isDebian: false, isZorin: true);
-            else if (installer.ValvarelOperatingSystem is OperatingSystemKind.Mac)
-                fileName = InstallerModelHelper.GetInstallerFileName(installer, isDebian: false, isZorin: false,
-                    isMac: true);
+                ValvarelOperatingSystemFlag.Debian or ValvarelOperatingSystemFlag.Ubuntu or ValvarelOperatingSystemFlag.Linux)
+                fileName = InstallerModelHelper.GetInstallerFileName(installer, addMsiExtension: false, addDebExtesion: true);
+            else if (installer.ValvarelOperatingSystem is ValvarelOperatingSystemFlag.MacOS)
+                fileName = InstallerModelHelper.GetInstallerFileName(installer, addMsiExtension: false,
+                    addPkgExtension: true);
             else fileName = InstallerModelHelper.GetInstallerFileName(installer);
 
             // The content type is chosen from the file-name extension, and anything that is not
@@ -293,7 +293,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installer == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiResult<string>("Installer not found."));
+                return NotFound(new ApiResponse<string>("Installer not found."));
             }
 
             // A non-empty Version means the installer has already been downloaded, so a second
@@ -301,17 +301,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!string.IsNullOrEmpty(installer.Version))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>("The installer already downloaded."));
+                return BadRequest(new ApiResponse<string>("The installer already downloaded."));
             }
 
             // The download is only queued to start about a second later, so a 200 response means
             // the task was scheduled, not that the download succeeded.
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installerId));
+                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installerId, Guid.Empty));
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Installers");
 
-            return Ok(new ApiResult<string>("Task started successfully."));
+            return Ok(new ApiResponse<string>("Task started successfully."));
         }
 
         [HttpPost("installers/deploy")]
@@ -331,7 +331,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 await AuditLogError(auditLog, apiKey);
 
-                return BadRequest(new ApiResult<string>("Given information is not valid."));
+                return BadRequest(new ApiResponse<string>("Given information is not valid."));
             }
 
             // All four fields must match. If several rows match, the first one returned is used,
@@ -347,21 +347,21 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installer == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>("Installer not found."));
+                return BadRequest(new ApiResponse<string>("Installer not found."));
             }
 
             if (!string.IsNullOrEmpty(installer.Version))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>("The installer already downloaded."));
+                return BadRequest(new ApiResponse<string>("The installer already downloaded."));
             }
 
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id));
+                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty));
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Installers");
 
-            return Ok(new ApiResult<string>("Task started successfully."));
+            return Ok(new ApiResponse<string>("Task started successfully."));
         }
 
         [HttpGet("installers/{installerId}/checkUpdate")]
@@ -382,7 +382,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installer == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiResult<string>("Installer not found."));
+                return NotFound(new ApiResponse<string>("Installer not found."));
             }
 
             // An update can only be checked for an installer that has been downloaded, which is
@@ -390,7 +390,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (string.IsNullOrEmpty(installer.Version))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>(
+                return BadRequest(new ApiResponse<string>(
                     "Cannot check update, because of there is no installed installer."));
             }
 
@@ -402,12 +402,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 await AuditLogInformation(auditLog, apiKey, "GET", "Installers");
 
-                return Ok(new ApiResult<string>("No update found for this installer."));
+                return Ok(new ApiResponse<string>("No update found for this installer."));
             }
 
             await AuditLogInformation(auditLog, apiKey, "GET", "Installers");
 
-            return Ok(new ApiResult<string>("There is an update for this installer."));
+            return Ok(new ApiResponse<string>("There is an update for this installer."));
         }
 
         [HttpPut("installers/{installerId}/update")]
@@ -430,13 +430,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (installer == null)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return NotFound(new ApiResult<string>("Installer not found."));
+                    return NotFound(new ApiResponse<string>("Installer not found."));
                 }
 
                 if (string.IsNullOrEmpty(installer.Version))
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiResult<string>(
+                    return BadRequest(new ApiResponse<string>(
                         "Cannot check update, because of there is no installed installer."));
                 }
 
@@ -448,7 +448,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     await AuditLogInformation(auditLog, apiKey, "PUT", "Installers");
 
-                    return Ok(new ApiResult<string>("No update found for this installer."));
+                    return Ok(new ApiResponse<string>("No update found for this installer."));
                 }
 
                 // The order here matters: delete the file, clear Version, save, then schedule.
@@ -466,21 +466,22 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.SaveChangesAsync();
 
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                    async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id));
+                    async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty));
 
                 await AuditLogInformation(auditLog, apiKey, "PUT", "Installers");
 
-                return Ok(new ApiResult<string>("Task started successfully."));
+                return Ok(new ApiResponse<string>("Task started successfully."));
             }
             catch (Exception e)
             {
                 await AuditLogError(auditLog, apiKey);
 
-                return BadRequest(new ApiResult<string>(e.GetExceptionMessage(Language.English)));
+                return BadRequest(new ApiResponse<string>(e.GetExceptionMessage(weltaRel.ExceptionHandler.Models.Language.English)));
             }
         }
 
 
+#if OFFLINE_INSTALLER_UPLOAD_OTHER_DESIGN
         [RequestSizeLimit(2147483648)] // 2 GB
         [RequestFormLimits(MultipartBodyLengthLimit = 2147483648)]
         [HttpPost]
@@ -500,7 +501,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (installerFile == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>(Messages.EnterToPath));
+                return BadRequest(new ApiResponse<string>(Messages.EnterToPath));
             }
 
             // Strips the last four characters, so "X.msi" becomes "X"; the remainder must parse as
@@ -511,7 +512,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!Enum.TryParse(fileName, out OfflineInstallerTypes fileType))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiResult<string>(Messages.InstallerNotFound));
+                return BadRequest(new ApiResponse<string>(Messages.InstallerNotFound));
             }
 
             // The stored file is named after the parsed enum value, not the uploaded name, so each
@@ -535,9 +536,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "POST", "UploadInstaller");
 
-            return Ok(new ApiResult<string>(Messages.SuccessfullyDone));
+            return Ok(new ApiResponse<string>(Messages.SuccessfullyDone));
         }
 
+#endif
         #endregion Installers
     }
 }

@@ -212,7 +212,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var apiKey = GetApiKey();
 
-            apiCreateInstallerDto.Edition = AgentType.LansaRaAgent;
+            apiCreateInstallerDto.Edition = AgentType.Agent;
 
             try
             {
@@ -277,7 +277,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 var createInstallerDto = _mapper.Map<CreateInstallerDto>(apiCreateInstallerDto);
-                createInstallerDto.Platforms = new List<int>() { apiCreateInstallerDto.is32Bit ? (int)Platform.x86 : (int)Platform.x64 };
+                createInstallerDto.Platforms = new List<int>() { apiCreateInstallerDto.is32Bit ? 4 : 3 /* PlatformHelper codes: 4 = X86, 3 = Amd64 */ };
 
                 foreach (var platformId in createInstallerDto.Platforms)
                 {

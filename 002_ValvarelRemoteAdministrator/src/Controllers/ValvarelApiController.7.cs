@@ -40,7 +40,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out string validationMessage))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>(validationMessage));
+                return BadRequest(new ApiResponse<string>(validationMessage));
             }
 
             IQueryable<ApiThreats> queryable = null;
@@ -76,7 +76,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);
                     break;
 
-                case ThreatType.UrlThreat:
+                case ThreatType.Url:
                     queryable = _context.UrlScanLogEntries
                         .Include(x => x.Agent.Device)
                         .Where(x => x.AgentId == agentId)
@@ -132,7 +132,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out string validationMessage))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>(validationMessage));
+                return BadRequest(new ApiResponse<string>(validationMessage));
             }
 
             IQueryable<ApiThreats> queryable = null;
@@ -165,7 +165,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);
                     break;
 
-                case ThreatType.UrlThreat:
+                case ThreatType.Url:
                     queryable = _context.UrlScanLogEntries
                         .Include(x => x.Agent.Device)
                         .Where(x => x.Agent.DeviceId == deviceId)
@@ -215,7 +215,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out string validationMessage))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>(validationMessage));
+                return BadRequest(new ApiResponse<string>(validationMessage));
             }
 
             // Agents are included so that the count check and the per-agent filter below see all
@@ -229,7 +229,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (device == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>($"Device not found."));
+                return BadRequest(new ApiResponse<string>($"Device not found."));
             }
 
             // A device with no agents would leave the scan-log query below unfiltered and return
@@ -237,7 +237,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (device.Agents.Count == 0)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>($"Agent not found for device."));
+                return BadRequest(new ApiResponse<string>($"Agent not found for device."));
             }
 
             // Query from database.
@@ -294,7 +294,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out string validationMessage))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiErrorMessage<string>(validationMessage));
+                return BadRequest(new ApiResponse<string>(validationMessage));
             }
 
             // Query from database.

@@ -35,7 +35,7 @@ public partial class ValvarelApiController : Controller
         if (!CheckLimitAndSkip(skip, limit, out var message))
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new an<string>(message));
+            return BadRequest(new ApiResponse<string>(message));
         }
 
         var query = _context.PFRules.AsNoTracking();
@@ -80,13 +80,13 @@ public partial class ValvarelApiController : Controller
         if (rule is null)
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new an<string>("Firewall rule not found"));
+            return BadRequest(new ApiResponse<string>("Firewall rule not found"));
         }
 
         var result = _mapper.Map<PFRuleDto>(rule);
 
         await AuditLogInformation(auditLog, apiKey, "GET", "FirewallRules");
-        return Ok(new an<PFRuleDto>(result));
+        return Ok(new ApiResponse<PFRuleDto>(result));
     }
     
     [HttpPost("firewallRules/new")]
@@ -104,12 +104,12 @@ public partial class ValvarelApiController : Controller
         // An empty creator id means the key could not be resolved. This branch returns without
         // writing an audit error entry.
         if (apiCreatedByUserId == Guid.Empty)
-            return BadRequest(new an<string>("API Key not found."));
+            return BadRequest(new ApiResponse<string>("API Key not found."));
 
         if (pFRuleDto is null)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Value not found"));
+            return BadRequest(new ApiResponse<string>("Value not found"));
         }
 
         // Only an exact empty string is rejected here. A null or whitespace-only name passes this
@@ -117,43 +117,43 @@ public partial class ValvarelApiController : Controller
         if (pFRuleDto.Name == string.Empty)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Name can not be empty."));
+            return BadRequest(new ApiResponse<string>("Name can not be empty."));
         }
 
         if (pFRuleDto.PFRuleActionType == PFRuleActionType.Undefined)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Action should be defined."));
+            return BadRequest(new ApiResponse<string>("Action should be defined."));
         }
         else if (pFRuleDto.PFRuleActionType != PFRuleActionType.Allow && pFRuleDto.PFRuleActionType != PFRuleActionType.Block)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Action value must be entered correctly."));
+            return BadRequest(new ApiResponse<string>("Action value must be entered correctly."));
         }
 
         if (pFRuleDto.PFRuleDirectionType == PFRuleDirectionType.Undefined)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Direction should be defined."));
+            return BadRequest(new ApiResponse<string>("Direction should be defined."));
         }
-        else if (pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.In && pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.Out
-            && pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.Both)
+        else if (pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.Inbound && pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.Outbound
+            && pFRuleDto.PFRuleDirectionType != PFRuleDirectionType.InboundAndOutbound)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Direction value must be entered correctly."));
+            return BadRequest(new ApiResponse<string>("Direction value must be entered correctly."));
         }
 
         if (pFRuleDto.PFRuleProtocolType == PFRuleProtocolType.Undefined)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Protocol should be defined."));
+            return BadRequest(new ApiResponse<string>("Protocol should be defined."));
         }
-        else if (pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.TCP && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.UDP
-            && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.ICMPv4 && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.ICMPv6
-            && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.Any)
+        else if (pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.Tcp && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.Udp
+            && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.Icmp && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.Icmpv6
+            && pFRuleDto.PFRuleProtocolType != PFRuleProtocolType.All)
         {
             await AuditLogError(auditLog, apiKey.Key);
-            return BadRequest(new an<string>("Protocol value must be entered correctly."));
+            return BadRequest(new ApiResponse<string>("Protocol value must be entered correctly."));
         }
 
         if(pFRuleDto.LocalPorts != null && pFRuleDto.LocalPorts.Count > 0)
@@ -164,7 +164,7 @@ public partial class ValvarelApiController : Controller
                 if (port == 0 || port < 0 || port > 65535)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new an<string>("Local port value must be entered correctly."));
+                    return BadRequest(new ApiResponse<string>("Local port value must be entered correctly."));
                 }    
             }
         }
@@ -176,7 +176,7 @@ public partial class ValvarelApiController : Controller
                 if (port == 0 || port < 0 || port > 65535)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new an<string>("Remote port value must be entered correctly."));
+                    return BadRequest(new ApiResponse<string>("Remote port value must be entered correctly."));
                 }
             }
         }
@@ -233,7 +233,7 @@ public partial class ValvarelApiController : Controller
                 if (agent == null)
                 {
                     await AuditLogError(auditLog, apiKey.Key);
-                    return BadRequest(new an<string>($"A task cannot be assigned because the agent is not installed on the {deviceId} device."));
+                    return BadRequest(new ApiResponse<string>($"A task cannot be assigned because the agent is not installed on the {deviceId} device."));
                 }
             }
 
@@ -263,7 +263,7 @@ public partial class ValvarelApiController : Controller
         await _context.SaveChangesAsync();
 
         await AuditLogInformation(auditLog, apiKey.Key, "POST", "FirewallRules");
-        return Ok(new an<string>($"Created new firewall rule succesfully."));
+        return Ok(new ApiResponse<string>($"Created new firewall rule succesfully."));
     }
     #endregion
 
@@ -280,7 +280,7 @@ public partial class ValvarelApiController : Controller
         if (!CheckLimitAndSkip(skip, limit, out var message))
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new an<string>(message));
+            return BadRequest(new ApiResponse<string>(message));
         }
 
         var dbQuery = _context.FileScanLogEntries
@@ -316,7 +316,7 @@ public partial class ValvarelApiController : Controller
         if (fileScanLogEntry is null || quarantineAction == QuarantineAction.Undefined)
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new an<string>("Quarantine not found"));
+            return BadRequest(new ApiResponse<string>("Quarantine not found"));
         }
 
         // MarkSafe is mapped to NoAction. Any QuarantineAction without a case here stays Undefined
@@ -333,7 +333,7 @@ public partial class ValvarelApiController : Controller
                 suggestedAction = ScanAction.Delete;
                 break;
 
-            case QuarantineAction.MarkSafe:
+            case QuarantineAction.AddToWhiteList:
                 suggestedAction = ScanAction.NoAction;
                 break;
         }
@@ -341,7 +341,7 @@ public partial class ValvarelApiController : Controller
         if (suggestedAction == ScanAction.Undefined)
         {
             await AuditLogError(auditLog, apiKey);
-            return BadRequest(new an<string>("Bad QuarantineAction type"));
+            return BadRequest(new ApiResponse<string>("Bad QuarantineAction type"));
         }
 
         var quarantineTaskParameter = new QuarantineActionDto
@@ -360,14 +360,14 @@ public partial class ValvarelApiController : Controller
         {
             AgentId = fileScanLogEntry.AgentId,
             QuarantineId = id,
-            Type = AgentTaskType.QuarantineAction,
+            Type = AgentTaskType.Quarantine,
             Parameters = quarantinejSonString
         };
 
         await TaskHelper.InsertTaskInternal(_context, Request, quarantineActionTask, quarantineActionTaskSendList);
 
         await AuditLogInformation(auditLog, apiKey, "POST", "QuarantinedFiles");
-        return Ok(new an<string>("Quarantine task sent succesfully."));
+        return Ok(new ApiResponse<string>("Quarantine task sent succesfully."));
     }
     #endregion
 
@@ -386,22 +386,22 @@ public partial class ValvarelApiController : Controller
         url = url?.Trim() ?? string.Empty;
 
         if (string.IsNullOrEmpty(url))
-            return BadRequest(new an<string>("Url can not be empty."));
+            return BadRequest(new ApiResponse<string>("Url can not be empty."));
 
         // A URL already present in the IoC list cannot be allow-listed as well.
         var existsInIocList = await _context.IoCList.AnyAsync(x => x.Url == url);
         if (existsInIocList)
-            return BadRequest(new an<string>("Url already in the IoClist."));
+            return BadRequest(new ApiResponse<string>("Url already in the IoClist."));
 
         var existsInExistingList = await _context.UrlWhitelist.AnyAsync(x => x.Url == url);
         if (existsInExistingList)
-            return BadRequest(new an<string>("Url already in the list."));
+            return BadRequest(new ApiResponse<string>("Url already in the list."));
 
         // The key lookup is checked only after the URL checks, so a request with an unresolved key
         // and a bad URL gets the URL error.
         var apiCreatedByUserId = apiKey.CreatedByUserId;
         if (apiCreatedByUserId == Guid.Empty)
-            return BadRequest(new an<string>("API Key not found."));
+            return BadRequest(new ApiResponse<string>("API Key not found."));
 
         var entry = new UrlWhitelistEntry
         {
@@ -414,7 +414,7 @@ public partial class ValvarelApiController : Controller
         await _context.SaveChangesAsync();
 
         await AuditLogInformation(auditLog, apiKey.Key, "POST", "WhitelistUrl");
-        return Ok(new an<string>($"Whitelist url added successfully."));
+        return Ok(new ApiResponse<string>($"Whitelist url added successfully."));
     }
 
     [HttpDelete("shared/whitelist/url/{sharedId}")]
@@ -431,7 +431,7 @@ public partial class ValvarelApiController : Controller
         if (item is null)
         {
             await AuditLogError(auditLog, apiKey);
-            return NotFound(new an<string>("Whitelist url not found."));
+            return NotFound(new ApiResponse<string>("Whitelist url not found."));
         }
 
         // Device and group links to the entry are removed and saved first, so the entry itself is
@@ -446,7 +446,7 @@ public partial class ValvarelApiController : Controller
         await _context.SaveChangesAsync();
 
         await AuditLogInformation(auditLog, apiKey, "DELETE", "WhitelistUrl");
-        return Ok(new an<string>("Whitelist url deleted successfully."));
+        return Ok(new ApiResponse<string>("Whitelist url deleted successfully."));
     }
     #endregion
 }

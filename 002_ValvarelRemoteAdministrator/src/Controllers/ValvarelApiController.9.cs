@@ -50,7 +50,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out message))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new AppMessage<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
 
             // The query is read-only, so tracking is off. ProjectTo builds the ApiSharedUrl shape
@@ -99,18 +99,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (string.IsNullOrEmpty(url))
             {
-                return BadRequest(new AppMessage<string>("Url can not be empty."));
+                return BadRequest(new ApiResponse<string>("Url can not be empty."));
             }
 
             // A URL may sit in only one of the two lists. Both lookups are exact matches on the
             // trimmed value.
             if (await _context.IoCList.AnyAsync(x => x.Url == url))
             {
-                return BadRequest(new AppMessage<string>("Url already in the list."));
+                return BadRequest(new ApiResponse<string>("Url already in the list."));
             }
             if (await _context.UrlWhitelist.AnyAsync(x => x.Url == url))
             {
-                return BadRequest(new AppMessage<string>("Url already in the whitelist."));
+                return BadRequest(new ApiResponse<string>("Url already in the whitelist."));
             }
 
             var userId = apiKey.CreatedByUserId;
@@ -118,7 +118,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // A creator id of Guid.Empty is treated as an unknown key, and nothing is written.
             if (userId == Guid.Empty)
             {
-                return BadRequest(new AppMessage<string>("API Key not found."));
+                return BadRequest(new ApiResponse<string>("API Key not found."));
             }
 
             var urlEntity = new IoCListItem
@@ -135,7 +135,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey.Key, "POST", "IoClistUrl");
 
-            return Ok(new AppMessage<string>("Blacklist url added successfully."));
+            return Ok(new ApiResponse<string>("Blacklist url added successfully."));
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (entry == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new AppMessage<string>("IoCList url not found."));
+                return NotFound(new ApiResponse<string>("IoCList url not found."));
             }
 
             // The device and group rows that point at this entry are removed and saved first. This
@@ -175,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey, "DELETE", "BlacklistUrl");
 
-            return Ok(new AppMessage<string>("IoCList url deleted successfully."));
+            return Ok(new ApiResponse<string>("IoCList url deleted successfully."));
         }
 
         [HttpGet("shared/blacklist/url")]
@@ -193,7 +193,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out message))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new AppMessage<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
 
             // This uses the same paging and counting rules as the allowed URL list, but reads
@@ -234,30 +234,30 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (string.IsNullOrEmpty(fingerprint) || fingerprint.Length != 32)
             {
-                return BadRequest(new AppMessage<string>("Fingerprint not valid."));
+                return BadRequest(new ApiResponse<string>("Fingerprint not valid."));
             }
             // The size must be at least 1. Zero and negative sizes are rejected.
             if (size <= 0)
             {
-                return BadRequest(new AppMessage<string>("Size should higher than 0."));
+                return BadRequest(new ApiResponse<string>("Size should higher than 0."));
             }
 
             // Duplicates are judged on the fingerprint and size pair, so the same fingerprint with
             // a different size is accepted. The pair may appear in only one of the two lists.
             if (await _context.FileWhitelist.AnyAsync(x => x.Fingerprint == fingerprint && x.Size == size))
             {
-                return BadRequest(new AppMessage<string>("Entry already in the list."));
+                return BadRequest(new ApiResponse<string>("Entry already in the list."));
             }
             if (await _context.IoCList.AnyAsync(x => x.Fingerprint == fingerprint && x.Size == size))
             {
-                return BadRequest(new AppMessage<string>("Entry already in the IoClist."));
+                return BadRequest(new ApiResponse<string>("Entry already in the IoClist."));
             }
 
             var userId = apiKey.CreatedByUserId;
 
             if (userId == Guid.Empty)
             {
-                return BadRequest(new AppMessage<string>("API Key not found."));
+                return BadRequest(new ApiResponse<string>("API Key not found."));
             }
             var entry = new FileWhitelistEntry
             {
@@ -272,7 +272,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey.Key, "POST", "WhitelistFile");
 
-            return Ok(new AppMessage<string>("Whitelist file added successfully."));
+            return Ok(new ApiResponse<string>("Whitelist file added successfully."));
         }
 
         [HttpDelete("shared/whitelist/file/{sharedId}")]
@@ -292,7 +292,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (entry == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new AppMessage<string>("Whitelist file not found."));
+                return NotFound(new ApiResponse<string>("Whitelist file not found."));
             }
 
             // Assignments are linked through FileWhitelistEntryId for allowed files, not
@@ -307,7 +307,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey, "DELETE", "WhitelistFile");
 
-            return Ok(new AppMessage<string>("Whitelist file deleted successfully."));
+            return Ok(new ApiResponse<string>("Whitelist file deleted successfully."));
         }
 
         [HttpGet("shared/whitelist/file")]
@@ -325,7 +325,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out message))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new AppMessage<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
 
             // Allowed files are projected to ApiSharedFile and paged with the same count rules as
@@ -370,25 +370,25 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (string.IsNullOrEmpty(fingerprint) || fingerprint.Length != 32)
             {
-                return BadRequest(new AppMessage<string>("Fingerprint not valid."));
+                return BadRequest(new ApiResponse<string>("Fingerprint not valid."));
             }
             if (size <= 0)
             {
-                return BadRequest(new AppMessage<string>("Size should higher than 0."));
+                return BadRequest(new ApiResponse<string>("Size should higher than 0."));
             }
 
             if (await _context.FileWhitelist.AnyAsync(x => x.Fingerprint == fingerprint && x.Size == size))
             {
-                return BadRequest(new AppMessage<string>("Entry already in the whitelist."));
+                return BadRequest(new ApiResponse<string>("Entry already in the whitelist."));
             }
             if (await _context.IoCList.AnyAsync(x => x.Fingerprint == fingerprint && x.Size == size))
             {
-                return BadRequest(new AppMessage<string>("Entry already in the list."));
+                return BadRequest(new ApiResponse<string>("Entry already in the list."));
             }
 
             if (userIdOfApiKeyCreator == Guid.Empty)
             {
-                return BadRequest(new AppMessage<string>("API Key not found."));
+                return BadRequest(new ApiResponse<string>("API Key not found."));
             }
 
             var entry = new IoCListItem
@@ -404,7 +404,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey.Key, "POST", "IoClistFile");
 
-            return Ok(new AppMessage<string>("Blacklist file added successfully."));
+            return Ok(new ApiResponse<string>("Blacklist file added successfully."));
         }
 
         [HttpDelete("shared/blacklist/file/{sharedId}")]
@@ -425,7 +425,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (entry == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new AppMessage<string>("IoCList file not found."));
+                return NotFound(new ApiResponse<string>("IoCList file not found."));
             }
 
             // The references are removed through IoCListItemId and saved before the entry goes, in
@@ -440,7 +440,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await AuditLogInformation(auditLog, apiKey, "DELETE", "BlacklistFile");
 
-            return Ok(new AppMessage<string>("IoCList file deleted successfully."));
+            return Ok(new ApiResponse<string>("IoCList file deleted successfully."));
         }
 
         [HttpGet("shared/blacklist/file")]
@@ -458,7 +458,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!CheckLimitAndSkip(skip, limit, out message))
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new AppMessage<string>(message));
+                return BadRequest(new ApiResponse<string>(message));
             }
 
             // Blocked files are read from IoCList, which holds URL entries as well. Every row is

@@ -1,4 +1,5 @@
 using static Valvarel.RemoteAdministrator.Models.DataContracts.ValvarelApiDto;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Valvarel.RemoteAdministrator.Models;
 using AutoMapper;
 using Valvarel.RemoteAdministrator.Helpers;
@@ -38,7 +39,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 value.Name.Length > GeneralVariables.NameLength)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
+                return BadRequest(new ApiResponse<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
             }
 
             var group = await _context.Groups
@@ -47,25 +48,25 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (group is null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiGeneralDataReturn<string>("Group not found."));
+                return NotFound(new ApiResponse<string>("Group not found."));
             }
 
-            if (group.Type != GroupType.Static && value.Type != group.Type)
+            if (group.Type != GroupType.Normal && value.Type != group.Type)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>("The group type cannot be changed after the group is created."));
+                return BadRequest(new ApiResponse<string>("The group type cannot be changed after the group is created."));
             }
 
-            if (group.Type == GroupType.Static && value.Type != GroupType.Static)
+            if (group.Type == GroupType.Normal && value.Type != GroupType.Normal)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>("Static group cannot be edited as dynamic group."));
+                return BadRequest(new ApiResponse<string>("Static group cannot be edited as dynamic group."));
             }
 
-            if (group.Type != GroupType.Static && value.Type == GroupType.Static)
+            if (group.Type != GroupType.Normal && value.Type == GroupType.Normal)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>("Dynamic group cannot be edited as static group."));
+                return BadRequest(new ApiResponse<string>("Dynamic group cannot be edited as static group."));
             }
 
             var parentGroup = await _context.Groups
@@ -75,20 +76,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 // A non-static parent passes this check only when both the parent and the
                 // requested type are IpRange. A static group always needs a static parent.
-                if (group.Type == GroupType.Static && parentGroup.Type != GroupType.Static ||
-                    parentGroup.Type != GroupType.Static &&
-                    (parentGroup.Type == GroupType.IpRange && value.Type != GroupType.IpRange || parentGroup.Type != GroupType.IpRange))
+                if (group.Type == GroupType.Normal && parentGroup.Type != GroupType.Normal ||
+                    parentGroup.Type != GroupType.Normal &&
+                    (parentGroup.Type == GroupType.IPRange && value.Type != GroupType.IPRange || parentGroup.Type != GroupType.IPRange))
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("Dynamic group cannot be selected as parent group."));
+                    return BadRequest(new ApiResponse<string>("Dynamic group cannot be selected as parent group."));
                 }
 
                 // Any dynamic group is rejected under a dynamic parent, so the
                 // IpRange-under-IpRange case allowed above is stopped here.
-                if (group.Type != GroupType.Static && parentGroup.Type != GroupType.Static)
+                if (group.Type != GroupType.Normal && parentGroup.Type != GroupType.Normal)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("Dynamic group cannot be moved under another dynamic group."));
+                    return BadRequest(new ApiResponse<string>("Dynamic group cannot be moved under another dynamic group."));
                 }
             }
 
@@ -96,7 +97,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // entry.
             if (value.ParentId is not null && value.ParentId == id)
             {
-                return BadRequest(new ApiGeneralDataReturn<string>("The group cannot be the parent group itself."));
+                return BadRequest(new ApiResponse<string>("The group cannot be the parent group itself."));
             }
             else if (value.ParentId == Guid.Empty)
             {
@@ -114,7 +115,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("The parent group cannot be moved under the child group."));
+                    return BadRequest(new ApiResponse<string>("The parent group cannot be moved under the child group."));
                 }
                 // Both the foreign key and the parent's Children collection are set, so the
                 // tracked graph agrees before saving.
@@ -134,7 +135,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // assignment never changes the kind of group.
             group.Type = value.Type;
 
-            if (value.Type == GroupType.IpRange)
+            if (value.Type == GroupType.IPRange)
             {
                 // The DTO is mapped to reuse the mapper's handling of the IP strings, and only the
                 // two range fields are copied. Every other type clears the range.
@@ -152,7 +153,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "PUT", "Groups");
 
-            return Ok(new ApiGeneralDataReturn<string>("Changed successfully."));
+            return Ok(new ApiResponse<string>("Changed successfully."));
         }
 
         /// <summary>
@@ -183,7 +184,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (entry == null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiGeneralDataReturn<string>("Group not found."));
+                return NotFound(new ApiResponse<string>("Group not found."));
             }
 
             try
@@ -215,7 +216,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "DELETE", "Groups");
 
-            return Ok(new ApiGeneralDataReturn<string>("Group deleted successfully."));
+            return Ok(new ApiResponse<string>("Group deleted successfully."));
         }
 
         /// <summary>
@@ -241,21 +242,21 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 group.Name.Length > GeneralVariables.NameLength)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
+                return BadRequest(new ApiResponse<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
             }
 
             group.Id = Guid.NewGuid();
 
-            group.Type = GroupType.Static;
+            group.Type = GroupType.Normal;
 
             // A null ParentId matches no row, so a missing parent passes this check. Any
             // non-static parent is refused for a static group.
-            var check = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Static);
+            var check = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Normal);
 
             if (check is not null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>("Dynamic group cannot be selected as parent group."));
+                return BadRequest(new ApiResponse<string>("Dynamic group cannot be selected as parent group."));
             }
 
             // Guid.Empty is normalised to null so the group is stored as a root group instead of
@@ -271,7 +272,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Groups");
 
-            return Ok(new ApiGeneralDataReturn<string>($"Created static group successfully. The new GroupID: {group.Id}"));
+            return Ok(new ApiResponse<string>($"Created static group successfully. The new GroupID: {group.Id}"));
         }
 
         /// <summary>
@@ -291,13 +292,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var apiKey = GetApiKey();
 
-            if (value.Type == GroupType.IpRange)
+            if (value.Type == GroupType.IPRange)
             {
                 // IpRange groups need both ends of the range.
                 if (value.IpFrom == null || value.IpTo == null)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("IP range is mandatory."));
+                    return BadRequest(new ApiResponse<string>("IP range is mandatory."));
                 }
                 value.IpFrom = CheckIpAddress(value.IpFrom).ToString();
                 value.IpTo = CheckIpAddress(value.IpTo).ToString();
@@ -309,16 +310,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 group.Name.Length > GeneralVariables.NameLength)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
+                return BadRequest(new ApiResponse<string>($"Group name should have a maximum length of {GeneralVariables.NameLength}"));
             }
 
             group.Id = Guid.NewGuid();
 
             // The type comes from the request, so this endpoint has to reject Static itself.
-            if (group.Type == GroupType.Static)
+            if (group.Type == GroupType.Normal)
             {
                 await AuditLogError(auditLog, apiKey);
-                return BadRequest(new ApiGeneralDataReturn<string>("Group type should be dynamic."));
+                return BadRequest(new ApiResponse<string>("Group type should be dynamic."));
             }
 
             var isGroupTypeUnique = false;
@@ -345,21 +346,21 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (doesItExist is not null)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("This dynamic group type exists."));
+                    return BadRequest(new ApiResponse<string>("This dynamic group type exists."));
                 }
             }
 
-            var check2 = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Static);
+            var check2 = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Normal);
 
             if (check2 is not null)
             {
                 // Only an IpRange parent with an IpRange child is accepted. Any other dynamic
                 // parent is rejected.
-                if (check2.Type == GroupType.IpRange && value.Type != GroupType.IpRange ||
-                    check2.Type != GroupType.IpRange)
+                if (check2.Type == GroupType.IPRange && value.Type != GroupType.IPRange ||
+                    check2.Type != GroupType.IPRange)
                 {
                     await AuditLogError(auditLog, apiKey);
-                    return BadRequest(new ApiGeneralDataReturn<string>("Dynamic group cannot be selected as parent group."));
+                    return BadRequest(new ApiResponse<string>("Dynamic group cannot be selected as parent group."));
                 }
             }
 
@@ -374,7 +375,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Groups");
 
-            return Ok(new ApiGeneralDataReturn<string>("Group created successfully"));
+            return Ok(new ApiResponse<string>("Group created successfully"));
         }
 
         /// <summary>
@@ -502,8 +503,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // The range filter applies only when ipFrom, or a single ip, parsed successfully.
                 if (!ipFromAsAddress.Equals(IPAddress.None))
                 {
-                    agentIpList = agentIpList.FindAll(x => x.HostAddress >= ipFromAsAddress.GetIntFromIpAddress() &&
-                                                            x.HostAddress <= ipToAsAddress.GetIntFromIpAddress());
+                    agentIpList = agentIpList.FindAll(x => x.HostAddress >= IPHelper.GetIntFromIpAddress(ipFromAsAddress) &&
+                                                            x.HostAddress <= IPHelper.GetIntFromIpAddress(ipToAsAddress));
                 }
 
                 if (state != AgentState.Undefined)
@@ -565,7 +566,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (agent is null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiGeneralDataReturn<string>("Agent not found."));
+                return NotFound(new ApiResponse<string>("Agent not found."));
             }
 
             var agentDto = _mapper.Map<ApiAgent>(agent);
@@ -575,10 +576,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (agentDto != null)
             {
                 await AuditLogInformation(auditLog, apiKey, "GET", "Agents");
-                return Ok(new ApiGeneralDataReturn<ApiAgent>(agentDto));
+                return Ok(new ApiResponse<ApiAgent>(agentDto));
             }
             await AuditLogError(auditLog, apiKey);
-            return NotFound(new ApiGeneralDataReturn<string>("Agent not found."));
+            return NotFound(new ApiResponse<string>("Agent not found."));
         }
 
         /// <summary>
@@ -609,14 +610,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (device is null)
             {
                 await AuditLogError(auditLog, apiKey);
-                return NotFound(new ApiGeneralDataReturn<string>("No device found."));
+                return NotFound(new ApiResponse<string>("No device found."));
             }
 
             // A device with no agents returns Ok with an empty list, not NotFound.
             var agentsDto = device.Agents.Select(x => _mapper.Map<ApiAgentDto>(x));
 
             await AuditLogInformation(auditLog, apiKey, "GET", "Agents");
-            return Ok(new ApiParameterReturn<IEnumerable<ApiAgentDto>>(agentsDto));
+            return Ok(new ApiResponse<IEnumerable<ApiAgentDto>>(agentsDto));
         }
 
         internal static IPAddress CheckIpAddress(string ip)

@@ -150,7 +150,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 // Only static groups accept devices by hand. Dynamic group membership is not set
                 // through GroupId.
-                if (group.Type != GroupType.StaticGroup)
+                if (group.Type != GroupType.Normal)
                 {
                     await AuditLogError(auditLog, apiKey);
                     return BadRequest(new { message = "Can not move to a dynamic group." });
@@ -188,7 +188,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 foreach (var agent in device.Agents)
                 {
-                    agent.State = AgentState.Uninstall;
+                    agent.State = AgentState.RemovePlanned;
                 }
                 await _context.SaveChangesAsync();
             }
@@ -220,7 +220,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 Id = x.Id,
                 ParentId = x.ParentId,
                 Name = x.Name,
-                IsDynamic = x.Type == GroupType.StaticGroup ? GroupEnumeration.False : GroupEnumeration.True
+                IsDynamic = x.Type == GroupType.Normal ? GroupEnumeration.Static : GroupEnumeration.Dynamic
             }).ToArrayAsync();
             // convert to a tree structure
             var root = new GroupSummaryDto { Name = "All", Children = new List<GroupSummaryDto>() };
@@ -260,12 +260,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = CreateAuditLog();
             var apiKey = GetApiKey();
             // Every row here is a non-static group, so IsDynamic is always True.
-            var groupArray = await _context.Groups.Where(x => x.Type != GroupType.StaticGroup).OrderBy(x => x.Ordinal).Select(x => new GroupNode
+            var groupArray = await _context.Groups.Where(x => x.Type != GroupType.Normal).OrderBy(x => x.Ordinal).Select(x => new GroupNode
             {
                 Id = x.Id,
                 ParentId = x.ParentId,
                 Name = x.Name,
-                IsDynamic = x.Type == GroupType.StaticGroup ? GroupEnumeration.False : GroupEnumeration.True
+                IsDynamic = x.Type == GroupType.Normal ? GroupEnumeration.Static : GroupEnumeration.Dynamic
             }).ToListAsync();
             await AuditLogInformation(auditLog, apiKey, "GET", "Groups");
             return Ok(new { message = groupArray });
@@ -279,12 +279,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = CreateAuditLog();
             var apiKey = GetApiKey();
             // Every row here is a static group, so IsDynamic is always False.
-            var groupArray = await _context.Groups.Where(x => x.Type == GroupType.StaticGroup).OrderBy(x => x.Ordinal).Select(x => new GroupNode
+            var groupArray = await _context.Groups.Where(x => x.Type == GroupType.Normal).OrderBy(x => x.Ordinal).Select(x => new GroupNode
             {
                 Id = x.Id,
                 ParentId = x.ParentId,
                 Name = x.Name,
-                IsDynamic = x.Type == GroupType.StaticGroup ? GroupEnumeration.False : GroupEnumeration.True
+                IsDynamic = x.Type == GroupType.Normal ? GroupEnumeration.Static : GroupEnumeration.Dynamic
             }).ToListAsync();
             await AuditLogInformation(auditLog, apiKey, "GET", "Groups");
             return Ok(new { message = groupArray });
@@ -305,7 +305,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
             // IpFrom and IpTo are cleared for any group other than an IpRange group, so the
             // response carries them only for that type.
-            if (group.Type != GroupType.IpRange)
+            if (group.Type != GroupType.IPRange)
             {
                 group.IpTo = group.IpFrom = null;
             }

@@ -116,4 +116,15 @@ public enum ReportType: long
     ActionTaken = 105,
     WebScan = 106,
     PolicyCompliance = 107,
+    ZeusPanda,
+    MalwareProtectionInformation,
+    EMailProtection,
+    PuaInformation,
+    GetMalwareAnalysis,
+    GetLiveAnalysis,
+    GmbShare,
+    ThreatReport,
+    ThreatsGraphicalReport,
+    DetailedComputerReport,
+    ServiceAccountInformation
 }

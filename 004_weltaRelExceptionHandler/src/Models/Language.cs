@@ -12,6 +12,7 @@ namespace weltaRel.ExceptionHandler.Models
         /// </summary>
         Undefined = 0,
         English = 1,
-        Turkish = 2
+        Turkish = 2,
+        Persian = 4
     }
 }
