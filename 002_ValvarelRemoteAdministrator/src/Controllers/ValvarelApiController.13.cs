@@ -21,7 +21,7 @@ public partial class ValvarelApiController : Controller
 	/// Returns agent ids for a group. Guid.Empty means every agent; an unknown id returns null
 	/// rather than an empty array, so callers can tell a missing group from an empty one.
 	/// </summary>
-	public async Task<Guid[]> GetGroupFilteredDeviceIds(Guid? groupId, InstalledApplicationInfo? installedApplicationInfo)
+	private async Task<Guid[]> GetGroupFilteredDeviceIds(Guid? groupId, InstalledApplicationInfo? installedApplicationInfo)
 	{
 		// A null groupId passes this check, because null is neither Guid.Empty nor any stored id,
 		// so it falls through to the subtree lookup below.

@@ -72,7 +72,8 @@ namespace Valvarel.RemoteAdministrator.Models.Extensions
                 .GetTypeInfo()
                 .GetProperties(BindingFlags.Instance | BindingFlags.Public);
             var tableName = context.Model.FindEntityType(typeof(TEntity)).GetTableName();
-            var sqlCommand = BuildBatchUpdate(tableName, partialProperties, predicateColumnName);
+            var sqlCommand = BuildBatchUpdate(tableName, partialProperties, predicateColumnName,
+                context.GetService<ISqlGenerationHelper>().DelimitIdentifier);
             parameters = GetQueryParameters(partialEntity, partialProperties, predicateColumnValue);
             return sqlCommand;
         }
@@ -98,18 +99,11 @@ namespace Valvarel.RemoteAdministrator.Models.Extensions
             return queryParameters.ToArray();
         }
 
-        private static string QuoteIdentifier(string identifier)
-        {
-            // Doubles "]" so a name stays inside its [ ] brackets; for example "a]b" becomes
-            // "a]]b".
-            return identifier?.Replace("]", "]]");
-        }
-
         private static string BuildBatchUpdate(string tableName, PropertyInfo[] partialProperties,
-            string predicateColumnName)
+            string predicateColumnName, Func<string, string> delimit)
         {
             var builder = new StringBuilder();
-            builder.Append($"UPDATE [{QuoteIdentifier(tableName)}] SET ");
+            builder.Append($"UPDATE {delimit(tableName)} SET ");
             var parameterIndex = 0;
 
             foreach (var property in partialProperties)
@@ -121,11 +115,11 @@ namespace Valvarel.RemoteAdministrator.Models.Extensions
                 }
 
                 var nextParameterName = GetNextParameterName(ref parameterIndex);
-                builder.Append($"[{QuoteIdentifier(columnName)}]={nextParameterName}");
+                builder.Append($"{delimit(columnName)}={nextParameterName}");
             }
 
             var predicateParameterName = GetNextParameterName(ref parameterIndex);
-            builder.Append($" WHERE [{QuoteIdentifier(predicateColumnName)}]={predicateParameterName}");
+            builder.Append($" WHERE {delimit(predicateColumnName)}={predicateParameterName}");
             return builder.ToString();
         }
     }

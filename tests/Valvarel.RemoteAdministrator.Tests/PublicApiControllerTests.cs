@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using static Valvarel.RemoteAdministrator.Tests.ConsoleServer;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The public API (api/lansara/v1), called with an API key that the console makes (api/ApiAccessTokens).
+/// </summary>
+[Collection("console")]
+public class PublicApiControllerTests
+{
+    private readonly ConsoleServer _server;
+
+    public PublicApiControllerTests(ConsoleServer server) => _server = server;
+
+    /// <summary>A client that sends a fresh key of the console's administrator as "ApiAuth &lt;key&gt;".</summary>
+    internal static async Task<HttpClient> KeyClientAsync(ConsoleServer server)
+    {
+        var admin = await server.SignInAsync();
+        var name = "api-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await admin.PostAsync("api/ApiAccessTokens", Json(new { name, expirationTime = DateTime.UtcNow.AddDays(1) })));
+        var keys = (JArray)(await ReadAsync(await admin.GetAsync("api/ApiAccessTokens")))["pagedRows"];
+        var client = server.Client();
+        client.DefaultRequestHeaders.Add("Authorization", "ApiAuth " + (string)keys.Single(k => (string)k["name"] == name)["token"]);
+        return client;
+    }
+
+    [Fact]
+    public async Task SwaggerListsThePublicApi()
+    {
+        using var client = _server.Client();
+        var paths = (JObject)(await ReadAsync(await client.GetAsync("chomarapi/v1/cmraapi.json")))["paths"];
+        Assert.Contains("/api/lansara/v1/devices", paths.Properties().Select(p => p.Name));
+        Assert.Contains("/api/lansara/v1/groups/new/static", paths.Properties().Select(p => p.Name));
+        Assert.Equal("Groups", (string)paths["/api/lansara/v1/groups"]["get"]["tags"][0]);
+    }
+
+    [Fact]
+    public async Task StaticGroupIsCreatedEditedAndDeleted()
+    {
+        using var api = await KeyClientAsync(_server);
+        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api static", description = "made by the API" })));
+        var id = Guid.Parse(created.Split(':').Last().Trim());
+
+        var group = await ReadAsync(await api.GetAsync($"api/lansara/v1/groups/{id}"));
+        Assert.Contains("Api static", group.ToString());
+        Assert.Contains(((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/groups/static")))["message"]).Select(g => (string)g["name"]), n => n == "Api static");
+
+        await ReadAsync(await api.PutAsync($"api/lansara/v1/groups/{id}", Json(new { name = "Api renamed", type = 0 })));
+        Assert.Contains("Api renamed", (await ReadAsync(await api.GetAsync($"api/lansara/v1/groups/{id}"))).ToString());
+
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/groups/{id}"));
+        Assert.False((await api.GetAsync($"api/lansara/v1/groups/{id}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task DevicesAndAgentsAreListed()
+    {
+        using var api = await KeyClientAsync(_server);
+        var devices = await ReadAsync(await api.GetAsync("api/lansara/v1/devices?skip=0&limit=10"));
+        Assert.NotNull(devices["results"]);
+        var agents = await ReadAsync(await api.GetAsync("api/lansara/v1/agents?skip=0&limit=10"));
+        Assert.NotNull(agents);
+    }
+
+    [Fact]
+    public async Task UnknownKeyIsRefused()
+    {
+        using var client = _server.Client();
+        client.DefaultRequestHeaders.Add("Authorization", "ApiAuth not-a-stored-key");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/lansara/v1/groups")).StatusCode);
+    }
+}
