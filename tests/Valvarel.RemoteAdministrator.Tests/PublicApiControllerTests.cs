@@ -76,4 +76,28 @@ public class PublicApiControllerTests
         client.DefaultRequestHeaders.Add("Authorization", "ApiAuth not-a-stored-key");
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/lansara/v1/groups")).StatusCode);
     }
+
+    [Theory]
+    [InlineData("shared/whitelist/url", "url=https://allowed.example/")]
+    [InlineData("shared/blacklist/url", "url=https://blocked.example/")]
+    [InlineData("shared/whitelist/file", "fingerprint=0123456789abcdef0123456789abcdef&size=10")]
+    [InlineData("shared/blacklist/file", "fingerprint=fedcba9876543210fedcba9876543210&size=20")]
+    [InlineData("shared/blacklist/windowsProcess", "windowsProcess=evil.exe")]
+    [InlineData("shared/blacklist/linuxProcess", "linuxProcess=evil")]
+    public async Task SharedListEntryIsAddedListedAndDeleted(string path, string value)
+    {
+        using var api = await KeyClientAsync(_server);
+        var description = "api-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await api.PostAsync($"api/lansara/v1/{path}?{value}&description={description}", null));
+
+        var entry = await FindAsync(api, path, description);
+        Assert.NotNull(entry);
+
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/{path}/{entry["id"]}"));
+        Assert.Null(await FindAsync(api, path, description));
+    }
+
+    private static async Task<JToken> FindAsync(HttpClient api, string path, string text) =>
+        ((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{path}?skip=0&limit=100")))["results"])
+            .FirstOrDefault(e => e.ToString().Contains(text));
 }
