@@ -106,6 +106,16 @@ public class Startup
                 opts.PermitLimit = ValvarelWebHost.GetApiRequestLimit();
                 opts.Window = TimeSpan.FromSeconds(ValvarelWebHost.GetApiRequestLimitSeconds());
             });
+            // The controllers run through UseMvc, where the limiter sees no endpoint and so no
+            // [EnableRateLimiting] policy: the public API's limit is applied by its route prefix.
+            options.GlobalLimiter = PartitionedRateLimiter.Create<HttpContext, string>(context =>
+                context.Request.Path.StartsWithSegments("/api/lansara/v1")
+                    ? RateLimitPartition.GetFixedWindowLimiter("api", _ => new FixedWindowRateLimiterOptions
+                    {
+                        PermitLimit = ValvarelWebHost.GetApiRequestLimit(),
+                        Window = TimeSpan.FromSeconds(ValvarelWebHost.GetApiRequestLimitSeconds())
+                    })
+                    : RateLimitPartition.GetNoLimiter(string.Empty));
             options.RejectionStatusCode = 429;
         });
 

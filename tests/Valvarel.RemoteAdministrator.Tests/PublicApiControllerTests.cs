@@ -100,4 +100,48 @@ public class PublicApiControllerTests
     private static async Task<JToken> FindAsync(HttpClient api, string path, string text) =>
         ((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{path}?skip=0&limit=100")))["results"])
             .FirstOrDefault(e => e.ToString().Contains(text));
+
+    [Fact]
+    public async Task FirewallRuleIsCreatedAndReadBackBesideThreatScanAndQuarantineLists()
+    {
+        using var api = await KeyClientAsync(_server);
+        var name = "api-rule-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await api.PostAsync("api/lansara/v1/firewallRules/new", Json(new
+        {
+            name, isActive = true, pfRuleActionType = 1, pfRuleDirectionType = 1, pfRuleProtocolType = 1,
+            localPorts = new[] { 8080 }, remotePorts = new int[0], ordinal = 0
+        })));
+        var rule = ((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/firewallRules?skip=0&limit=100")))["results"])
+            .Single(r => (string)r["name"] == name);
+        Assert.Equal(name, (string)(await ReadAsync(await api.GetAsync($"api/lansara/v1/firewallRules/{rule["id"]}")))["data"]["name"]);
+
+        foreach (var list in new[] { "threats", "scanlogs", "quarantinedFiles" })
+            Assert.Empty((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{list}?skip=0&limit=10")))["results"]);
+        Assert.False((await api.PostAsync($"api/lansara/v1/quarantinedFiles/{Guid.NewGuid()}/Delete", null)).IsSuccessStatusCode);
+    }
+}
+
+/// <summary>The "api" rate limiter, on a server of its own so that its window is not shared.</summary>
+[CollectionDefinition("publicapi-limit")]
+public class PublicApiLimitCollection : ICollectionFixture<ConsoleServer>
+{
+}
+
+[Collection("publicapi-limit")]
+public class PublicApiRateLimitTests
+{
+    private readonly ConsoleServer _server;
+
+    public PublicApiRateLimitTests(ConsoleServer server) => _server = server;
+
+    [Fact]
+    public async Task RequestsPastTheLimitAreAnswered429()
+    {
+        using var api = await PublicApiControllerTests.KeyClientAsync(_server);
+        var codes = new System.Collections.Generic.List<HttpStatusCode>();
+        for (var i = 0; i < 101; i++) // appsettings.json: ApiRequestLimit 100 a minute
+            codes.Add((await api.GetAsync("api/lansara/v1/groups")).StatusCode);
+        Assert.All(codes.Take(100), c => Assert.Equal(HttpStatusCode.OK, c));
+        Assert.Equal((HttpStatusCode)429, codes.Last());
+    }
 }
