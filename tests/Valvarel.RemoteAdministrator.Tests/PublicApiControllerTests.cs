@@ -119,6 +119,44 @@ public class PublicApiControllerTests
             Assert.Empty((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{list}?skip=0&limit=10")))["results"]);
         Assert.False((await api.PostAsync($"api/lansara/v1/quarantinedFiles/{Guid.NewGuid()}/Delete", null)).IsSuccessStatusCode);
     }
+
+    [Fact]
+    public async Task ScheduledTaskIsCreatedStoppedStartedRunAndDeleted()
+    {
+        using var api = await KeyClientAsync(_server);
+        var name = "api-backup-" + Guid.NewGuid().ToString("N")[..8];
+        await ReadAsync(await api.PostAsync("api/lansara/v1/scheduledTasks/new/databasebackup", Json(new
+        {
+            name,
+            properties = new { timeType = 2, hour = 3, minute = 0, startDate = DateTime.UtcNow.AddDays(1).Ticks }
+        })));
+        var task = await FindAsync(api, "scheduledTasks", name);
+        Assert.NotNull(task);
+
+        foreach (var action in new[] { "stop", "start", "runImmediately" })
+            await ReadAsync(await api.PutAsync($"api/lansara/v1/scheduledTasks/{task["id"]}/{action}", null));
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/scheduledTasks/{task["id"]}"));
+        Assert.Null(await FindAsync(api, "scheduledTasks", name));
+    }
+
+    /// <summary>
+    /// The backup runs SQL Server's BACKUP DATABASE through SqlClient, which reaches no SQL Server
+    /// here: its server task, listed and read back through the API, ends Failed.
+    /// </summary>
+    [Fact]
+    public async Task DatabaseBackupRunsAsAServerTask()
+    {
+        using var api = await KeyClientAsync(_server);
+        var id = (string)(await ReadAsync(await api.PostAsync("api/lansara/v1/serverTasks/databaseBackup", null)))["result"]["id"];
+        Assert.Contains(((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/serverTasks?skip=0&limit=100")))["results"]), t => (string)t["id"] == id);
+
+        JToken task = null;
+        for (var i = 0; i < 60 && (int?)task?["status"] is null or 1; i++, await Task.Delay(500))
+            task = (await ReadAsync(await api.GetAsync($"api/lansara/v1/serverTasks/{id}")))["data"];
+        Assert.Equal(4, (int)task["status"]);
+
+        Assert.False((await api.PostAsync("api/lansara/v1/serverTasks/databaseRestore", null)).IsSuccessStatusCode);
+    }
 }
 
 /// <summary>The "api" rate limiter, on a server of its own so that its window is not shared.</summary>
