@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Models;
 using Xunit;
 using static Valvarel.RemoteAdministrator.Tests.ConsoleServer;
 
@@ -156,6 +157,33 @@ public class PublicApiControllerTests
         Assert.Equal(4, (int)task["status"]);
 
         Assert.False((await api.PostAsync("api/lansara/v1/serverTasks/databaseRestore", null)).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task DeviceIsMovedAndClientTasksAreSubmittedToItAndItsGroup()
+    {
+        using var api = await KeyClientAsync(_server);
+        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api tasks", description = "tasks" })));
+        var groupId = Guid.Parse(created.Split(':').Last().Trim());
+        var device = new Device { Id = Guid.NewGuid(), Name = "api-device", PlatformType = DevicePlatform.Linux, LastSeenTime = DateTime.UtcNow };
+        var agentId = Guid.NewGuid();
+        device.Agents = new[] { new Agent { Id = agentId, Type = AgentType.Agent, AntivirusEngineVersion = "1.0.600" } };
+        using (var db = _server.Database.Context())
+        {
+            db.Devices.Add(device);
+            await db.SaveChangesAsync();
+        }
+
+        await ReadAsync(await api.PutAsync($"api/lansara/v1/devices/{device.Id}/{groupId}/move", null));
+        Assert.Equal(groupId.ToString(), (string)(await ReadAsync(await api.GetAsync($"api/lansara/v1/devices/{device.Id}")))["message"]["groupId"]);
+
+        await ReadAsync(await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = (int)AgentTaskType.QuickScan, deviceId = device.Id })));
+        await ReadAsync(await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = (int)AgentTaskType.FullScan, groupId })));
+        using (var db = _server.Database.Context())
+            Assert.Equal(new[] { AgentTaskType.QuickScan, AgentTaskType.FullScan }.OrderBy(t => t),
+                db.AgentTasks.Where(t => t.Subtasks.Any(s => s.AgentId == agentId)).Select(t => t.Type).AsEnumerable().OrderBy(t => t));
+
+        Assert.Contains("Bad task type", await (await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = 0, deviceId = device.Id }))).Content.ReadAsStringAsync());
     }
 }
 
