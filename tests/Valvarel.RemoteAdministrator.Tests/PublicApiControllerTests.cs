@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
 using Xunit;
 using static Valvarel.RemoteAdministrator.Tests.ConsoleServer;
 
@@ -184,6 +185,18 @@ public class PublicApiControllerTests
                 db.AgentTasks.Where(t => t.Subtasks.Any(s => s.AgentId == agentId)).Select(t => t.Type).AsEnumerable().OrderBy(t => t));
 
         Assert.Contains("Bad task type", await (await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = 0, deviceId = device.Id }))).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task CustomReportIsCreatedAsAServerTask()
+    {
+        using var api = await KeyClientAsync(_server);
+        var task = (await ReadAsync(await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportTypes = new[] { (long)ReportType.Devices }, reportExportType = (int)ReportExportType.JSON }))))["data"];
+        var stored = (await ReadAsync(await api.GetAsync($"api/lansara/v1/serverTasks/{task["id"]}")))["data"];
+        Assert.Equal((int)ServerTaskType.WebApiJob, (int)stored["type"]);
+        Assert.False((await api.GetAsync($"api/lansara/v1/serverTasks/{task["id"]}/downloadReport")).IsSuccessStatusCode);
+
+        Assert.Contains("Report type must be selected", await (await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportExportType = (int)ReportExportType.JSON }))).Content.ReadAsStringAsync());
     }
 }
 
