@@ -198,6 +198,27 @@ public class PublicApiControllerTests
 
         Assert.Contains("Report type must be selected", await (await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportExportType = (int)ReportExportType.JSON }))).Content.ReadAsStringAsync());
     }
+
+    /// <summary>No installer is downloaded on a fresh server: the lists are empty and a deployment finds none.</summary>
+    [Fact]
+    public async Task InstallersDeploymentsAndUploads()
+    {
+        using var api = await KeyClientAsync(_server);
+        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/installers?isDownloaded=true&skip=0&limit=100")))["results"]);
+        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/deployments?skip=0&limit=100")))["results"]);
+
+        async Task<string> Refused(HttpResponseMessage response)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"];
+        }
+        Assert.Equal("No installer found with the entered property", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
+            Json(new { edition = (int)AgentType.Agent, language = (int)Language.English, apiOperatingSystem = 1 }))));
+        Assert.Equal("Language should be defined.", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
+            Json(new { edition = (int)AgentType.Agent, language = 0, apiOperatingSystem = 1 }))));
+        Assert.Equal("File is not valid", await Refused(await api.PostAsync("api/lansara/v1/updates/upload",
+            new MultipartFormDataContent { { new StringContent("not a zip"), "updateFile", "update.txt" } })));
+    }
 }
 
 /// <summary>The "api" rate limiter, on a server of its own so that its window is not shared.</summary>
