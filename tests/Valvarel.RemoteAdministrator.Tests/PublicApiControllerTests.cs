@@ -185,6 +185,16 @@ public class PublicApiControllerTests
                 db.AgentTasks.Where(t => t.Subtasks.Any(s => s.AgentId == agentId)).Select(t => t.Type).AsEnumerable().OrderBy(t => t));
 
         Assert.Contains("Bad task type", await (await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = 0, deviceId = device.Id }))).Content.ReadAsStringAsync());
+
+        // The collection shares one database, whose dashboard counts are read by other tests.
+        using (var db = _server.Database.Context())
+        {
+            db.AgentTasks.RemoveRange(db.AgentTasks.Where(t => t.Subtasks.Any(s => s.AgentId == agentId)));
+            db.RemoveRange(db.Set<AgentSubtask>().Where(s => s.AgentId == agentId));
+            db.Agents.RemoveRange(db.Agents.Where(a => a.Id == agentId));
+            db.Devices.RemoveRange(db.Devices.Where(d => d.Id == device.Id));
+            await db.SaveChangesAsync();
+        }
     }
 
     [Fact]
