@@ -127,7 +127,7 @@ public class LogsAndDashboardControllerTests
         Assert.InRange((int)memory["dataProperties"][0]["data"].Last(), 1, 100);
 
         var stats = await GetAsync(client, "api/Dashboard/agentStats");
-        Assert.Contains("1", stats.ToString());
+        Assert.True(((JArray)stats["dataProperties"]).Sum(x => (int)x) >= 1, stats.ToString());
         await GetAsync(client, "api/Dashboard/protectionStatus");
         await GetAsync(client, "api/Dashboard/licensesDetails");
         await GetAsync(client, "api/Dashboard/lasttenthreats");
