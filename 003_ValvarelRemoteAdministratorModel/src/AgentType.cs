@@ -32,5 +32,6 @@ public enum AgentType
     UpdateServer = 23,
     Windows = 24,
     MacAgent = 25,
-    ServerAgentTool = 26
+    ServerAgentTool = 26,
+    ValvarelProtectIcap
 }

@@ -93,5 +93,6 @@ public enum AuditLogActionType
     ResetPasswordLinkUsedFailed       =      82,
     ResetPassword                     =      83,
     UnacceptableInputFormat = 84,
-    UpdateUserVerification = 85
+    UpdateUserVerification = 85,
+    Restore
 }

@@ -14,4 +14,5 @@ public enum NotificationSettingsFlag
     IsNetworkAdapterChangeActive = 8,
     IsMemoryChange = 16,
     IsStorageDiskChange = 32,
+    OneTimeInformationNotification = 64,
 }

@@ -27,5 +27,7 @@ public enum ValvarelOperatingSystemFlag
     Windows = Windows7 | Windows8 | Windows81 | Windows10 | WindowsXP | WindowsVista | Windows11,
     WindowsServer = 1 << 13,
     Pardus = 1 << 14,
-    Chromebook = 1 << 15
+    Chromebook = 1 << 15,
+    WindowsX64 = 1 << 16,
+    WindowsX86 = 1 << 17
 }

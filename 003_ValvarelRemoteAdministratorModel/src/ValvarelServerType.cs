@@ -11,5 +11,6 @@ public enum ValvarelServerType
     LDAPServer = 3,
     SyslogServer = 4,
     DatabaseServer = 5,
-    LogServer = 6
+    LogServer = 6,
+    CloudDatabaseServer
 }

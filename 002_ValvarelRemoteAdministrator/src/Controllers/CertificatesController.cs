@@ -43,7 +43,7 @@ public class CertificatesController : Controller
     public async Task<IActionResult> GetCertificates()
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.SystemCertificates);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Certificates);
 
         var query = _mapper.ProjectTo<CertificateDto>(_context.Certificates);
         var result = await DataTableQuery.ExecuteAsync(this, query, x => x);
@@ -55,7 +55,7 @@ public class CertificatesController : Controller
     public async Task<IActionResult> AddCertificate([FromBody] CertificateDto certificateDto)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.CreateCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Create, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
 
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog);
 
@@ -65,7 +65,7 @@ public class CertificatesController : Controller
         if (userExist)
         {
             user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
         }
 
         if (!userExist && await _context.Certificates.AnyAsync())
@@ -108,11 +108,11 @@ public class CertificatesController : Controller
     public async Task<IActionResult> EditCertificate(Guid id, [FromBody] CertificateDto info)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.EditCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Modify, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-        UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
 
         var certificate = await _context.Certificates.FirstOrDefaultAsync(x => x.Id == id);
         if (certificate == null)
@@ -136,9 +136,9 @@ public class CertificatesController : Controller
     public async Task<IActionResult> Delete(Guid id)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.DeleteCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Delete, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
 
         var certificate = await _context.Certificates.FirstOrDefaultAsync(x => x.Id == id);
         if (certificate == null)
@@ -176,11 +176,11 @@ public class CertificatesController : Controller
     public async Task<IActionResult> DownloadCertificate(Guid id)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.DownloadCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Download, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var user = await this.FindAuthenticatedUserAsync(_context);
         var userExist = await _context.Users.AnyAsync(x => x.Name != GeneralVariables.DefaultRemoteAdmin);
         if (userExist)
-            UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
 
         var certificate = await _context.Certificates.FirstOrDefaultAsync(x => x.Id == id);
         if (certificate == null)
@@ -218,9 +218,9 @@ public class CertificatesController : Controller
     public async Task<IActionResult> ActivateCertificate(Guid id)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.ActiveCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Active, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
 
         var certificate = await _context.Certificates.FirstOrDefaultAsync(x => x.Id == id);
         var filePath = System.IO.Path.Combine(ValvarelWebHost.GetCertificatesPath(),
@@ -263,9 +263,9 @@ public class CertificatesController : Controller
     public async Task<IActionResult> RevokeCertificate(Guid id)
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.RevokeCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Deactivate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
 
         var certificate = await _context.Certificates.FirstOrDefaultAsync(x => x.Id == id);
 
@@ -301,14 +301,14 @@ public class CertificatesController : Controller
     public async Task<IActionResult> Upload()
     {
         var auditLog = new AuditLog
-            { AuditLogActionType = AuditLogActionType.UploadCertificate, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
+            { AuditLogActionType = AuditLogActionType.Upload, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Certificate };
         var userExist = await _context.Users.AnyAsync(x => x.Name != GeneralVariables.DefaultRemoteAdmin);
         User user = null;
 
         if (userExist)
         {
             user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.SystemCertificates, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Certificates, PageId.Undefined, auditLog);
         }
 
         if (!userExist && await _context.Certificates.AnyAsync())
@@ -323,7 +323,7 @@ public class CertificatesController : Controller
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
             await _context.CreateAuditLogAsync(auditLog, user);
-            return BadRequest(UploadErrorType.FileIsNotSelected);
+            return BadRequest(UploadErrorType.Empty);
         }
 
         bool.TryParse(Request.Form["isActive"], out var isActive);
@@ -351,14 +351,14 @@ public class CertificatesController : Controller
             await _context.Certificates.AddAsync(certificate);
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogActionType = AuditLogActionType.UploadCertificate;
+            auditLog.AuditLogActionType = AuditLogActionType.Upload;
             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = certificate.Host;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             if (isActive & userExist)
             {
-                auditLog.AuditLogActionType = AuditLogActionType.ActiveCertificate;
+                auditLog.AuditLogActionType = AuditLogActionType.Active;
                 auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = certificate.Host;
                 await _context.CreateAuditLogAsync(auditLog, user);
@@ -375,7 +375,7 @@ public class CertificatesController : Controller
         if (System.IO.File.Exists(filePath))
             System.IO.File.Delete(filePath);
 
-        return BadRequest(UploadErrorType.FileTypeNotAccepted);
+        return BadRequest(UploadErrorType.Incompatible);
     }
 
     #endregion

@@ -44,7 +44,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetAll()
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, pageId: PageId.None, pageId2: PageId.CyberSecurityNetwork);
+            UserHelper.CheckUserPermission(_context, currentUser, writePermissionId: PageId.Undefined, sumOfPageId: PageId.Csn);
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
@@ -68,7 +68,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
                 {
-                    if (currentUser.Role == UserRole.CanalYoneticisi)
+                    if (currentUser.Role == UserRole.Partner)
                     {
                         var permittedUsers = _context.PermittedUsers
                             .Where(x => x.UserId == currentUser.Id)
@@ -104,7 +104,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetInfoById(Guid id)
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, pageId: PageId.CyberSecurityNetwork, pageId2: PageId.None);
+            UserHelper.CheckUserPermission(_context, currentUser, writePermissionId: PageId.Csn, sumOfPageId: PageId.Undefined);
 
             var data = await _context.CsnProperties
                 .Where(x => x.Id == id)
@@ -130,10 +130,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [Route("upload")]
         public async Task<IActionResult> UploadFile()
         {
-            var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.CsnUploadFile, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.CyberSecurityNetwork };
+            var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Upload, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Csn };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.CyberSecurityNetwork, pageId2: PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Csn, sumOfPageId: PageId.Undefined, auditLog);
 
             var fullPath = string.Empty;
 
@@ -153,9 +153,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 csnProperty.ApplicationGoal = Request.Form["applicationGoal"];
                 csnProperty.CreationTime = DateTime.UtcNow;
                 csnProperty.LastChangeTime = DateTime.UtcNow;
-                csnProperty.Status = FileStatus.Idle;
+                csnProperty.Status = FileStatus.Undefined;
 
-                bool fileType = csnProperty.AnalysisType == AnalysisItemType.File || csnProperty.AnalysisType == AnalysisItemType.ScanPath;
+                bool fileType = csnProperty.AnalysisType == AnalysisItemType.SuspiciousFile || csnProperty.AnalysisType == AnalysisItemType.FalseSuspiciousFile;
 
                 if (fileType)
                 {
@@ -163,10 +163,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     if (formFile == null || formFile.Length <= 0)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
-                        return BadRequest(UploadErrorType.UploadEmptyFile);
+                        return BadRequest(UploadErrorType.Empty);
                     }
 
                     csnProperty.FileName = formFile.FileName;
@@ -212,10 +212,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                             if (!responseResult)
                             {
-                                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
-                                return BadRequest(UploadErrorType.UploadError);
+                                return BadRequest(UploadErrorType.UploadFailed);
                             }
 
                             System.IO.File.Delete(fullPath);
@@ -223,10 +223,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
 
-                        return BadRequest(UploadErrorType.UploadError);
+                        return BadRequest(UploadErrorType.UploadFailed);
                     }
                 }
                 catch (Exception)
@@ -235,15 +235,15 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     auditLog.Details = auditLog.Details = string.IsNullOrEmpty(csnProperty.SiteAddress) ? csnProperty.FileName : csnProperty.SiteAddress;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
 
-                    if (csnProperty.AnalysisType == AnalysisItemType.File ||
-                        csnProperty.AnalysisType == AnalysisItemType.ScanPath)
+                    if (csnProperty.AnalysisType == AnalysisItemType.SuspiciousFile ||
+                        csnProperty.AnalysisType == AnalysisItemType.FalseSuspiciousFile)
                     {
-                        return BadRequest(UploadErrorType.UploadError);
+                        return BadRequest(UploadErrorType.UploadFailed);
                     }
-                    if (csnProperty.AnalysisType == AnalysisItemType.Url ||
-                        csnProperty.AnalysisType == AnalysisItemType.AitfeIp)
+                    if (csnProperty.AnalysisType == AnalysisItemType.SuspiciousSite ||
+                        csnProperty.AnalysisType == AnalysisItemType.FalseSuspiciousSite)
                     {
-                        return BadRequest(UploadErrorType.UploadErrorWithOutAnalaysFile);
+                        return BadRequest(UploadErrorType.UploadWebsiteFailed);
                     }
                 }
 
@@ -253,13 +253,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             catch (Exception ex)
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Error;
-                auditLog.Details = ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                auditLog.Details = ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.English);
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
-                return BadRequest(UploadErrorType.UploadError);
+                return BadRequest(UploadErrorType.UploadFailed);
             }
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Successful;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = string.IsNullOrEmpty(csnProperty.SiteAddress) ? csnProperty.FileName : csnProperty.SiteAddress;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -269,17 +269,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [HttpDelete("{id}")]
         public async Task<IActionResult> Delete(Guid id)
         {
-            var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.CsnDeleteFile, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.CyberSecurityNetwork };
+            var auditLog = new AuditLog { AuditLogActionType = AuditLogActionType.Delete, HostAddress = this.GetRemoteIpAddressInt(), AuditLogDomain = AuditLogDomain.Csn };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.CyberSecurityNetwork, pageId2: PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Csn, sumOfPageId: PageId.Undefined, auditLog);
 
             var item = await _context.CsnProperties
                          .FirstOrDefaultAsync(x => x.Id == id);
 
             if (null == item)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
 
                 return BadRequest();
@@ -290,7 +290,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
 
             auditLog.Details = string.IsNullOrEmpty(item.SiteAddress) ? item.FileName : item.SiteAddress;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Successful;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
             return Ok();

@@ -39,14 +39,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Database
+                AuditLogDomain = AuditLogDomain.Databases
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             // Download passes AccessReports as the second page argument, while create, upload and
             // restore pass ServerTask as the first. Keep the argument positions when editing these
             // calls.
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessReports, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Reports, auditLog);
 
             // Only the entry keyed "DatabaseBackupId" for this task is used. Its Value is the file
             // name inside the database backup folder.
@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (serverTaskEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -63,7 +63,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!System.IO.File.Exists(fileFullPath))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -71,12 +71,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // A null user or any culture other than "en" falls back to Turkish.
             var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.Undefined, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
             var contentType = "application/octet-stream";
             // The stream is not disposed here. The FileResult returned below disposes it once the
             // response has been written.
             var fsSource = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = fileName;
             // The success audit is written before the file is streamed, so it is recorded even if
             // the client aborts the download.
@@ -92,19 +92,19 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Database
+                AuditLogDomain = AuditLogDomain.Databases
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTasks, PageId.Undefined, auditLog);
             var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.Undefined, ReportExportType.Bak, false, GraphicalReportType.Undefined, string.Empty);
             var databaseName = ValvarelWebHost.GetDatabaseName();
             // A null task ends the request with a failure audit before anything is saved.
-            var serverTask = ServerTaskHelper.CreateServerTask(fileName, ServerTaskStatus.Running, ServerTaskType.DatabaseBackup, string.Empty);
+            var serverTask = ServerTaskHelper.CreateServerTask(fileName, ServerTaskStatus.Started, ServerTaskType.DatabaseBackup, string.Empty);
             if (serverTask == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -113,7 +113,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // database backup folder.
             string fileId = Guid.NewGuid().ToString();
 
-            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("DatabaseBackupId", fileId, ServerTaskEntryType.Internal, serverTask.Id);
+            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("DatabaseBackupId", fileId, ServerTaskEntryType.StringType, serverTask.Id);
 
             serverTask.ServerTaskEntries.Add(serverTaskEntry);
 
@@ -123,7 +123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await DatabaseHelper.Backup(databaseName, serverTask.Id, currentUser?.Culture);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             // Details is a fixed name here, unlike the other actions, which record a file or task
             // name.
             auditLog.Details = "LansaRaSecurityCenter";
@@ -143,26 +143,26 @@ namespace Valvarel.RemoteAdministrator.Controllers
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTasks, PageId.Undefined, auditLog);
 
             var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.Undefined, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
 
             // The archive name depends on culture. A null user or any culture other than "en" gets
             // the Turkish name.
             var backupName = currentUser?.Culture == "en" ? "SystemBackup.zip" : "SistemYedegi.zip";
 
-            var serverTask = ServerTaskHelper.CreateServerTask(fileName, ServerTaskStatus.Running, ServerTaskType.SystemBackup, string.Empty);
+            var serverTask = ServerTaskHelper.CreateServerTask(fileName, ServerTaskStatus.Started, ServerTaskType.SystemBackup, string.Empty);
             if (serverTask == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
 
             string fileId = Guid.NewGuid().ToString();
-            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("SystemBackupId", fileId, ServerTaskEntryType.Internal, serverTask.Id);
+            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("SystemBackupId", fileId, ServerTaskEntryType.StringType, serverTask.Id);
 
             serverTask.ServerTaskEntries.Add(serverTaskEntry);
 
@@ -170,7 +170,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await _context.SaveChangesAsync();
             await DatabaseHelper.SystemBackup(backupName, serverTask.Id, currentUser?.Culture);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = backupName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -189,13 +189,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.None, PageId.AccessReports, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Reports, auditLog);
 
             var serverTaskEntry = await _context.ServerTaskEntries.FirstOrDefaultAsync(x => x.ServerTaskId == id && x.Key == "SystemBackupId");
 
             if (serverTaskEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -206,17 +206,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!System.IO.File.Exists(fileFullPath))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
 
             var language = currentUser?.Culture == "en" ? Language.English : Language.Turkish;
 
-            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.NormalReport, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
+            var fileName = ServerTaskHelper.GenerateFileName(language, ReportType.Undefined, ReportExportType.Zip, false, GraphicalReportType.Undefined, string.Empty);
             var contentType = "application/octet-stream";
             var fsSource = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = fileName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -234,30 +234,30 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.DatabaseUpload,
+                AuditLogActionType = AuditLogActionType.Upload,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Database
+                AuditLogDomain = AuditLogDomain.Databases
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTasks, PageId.Undefined, auditLog);
             // Only the first form file is used; any others in the request are ignored.
             var file = Request.Form.Files.Any() ? Request.Form.Files[0] : null;
             // A missing file and a zero-length file are both rejected as NoFileSelected.
             if (file == null || file.Length <= 0)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
-                return BadRequest(UploadErrorType.NoFileSelected);
+                return BadRequest(UploadErrorType.Empty);
             }
 
             // string.EndsWith(string) is case-sensitive, so "backup.BAK" is rejected as
             // InvalidFile.
             if (!file.FileName.EndsWith(".bak"))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
-                return BadRequest(UploadErrorType.InvalidFile);
+                return BadRequest(UploadErrorType.CorruptedFile);
             }
 
             // Uploaded backups are stored under a bare GUID with no extension. This GUID is
@@ -271,7 +271,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             using (var st = new FileStream(fullPath, FileMode.Create))
                 file.CopyTo(st);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = file.FileName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -286,12 +286,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Restore,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Database
+                AuditLogDomain = AuditLogDomain.Databases
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTask, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ServerTasks, PageId.Undefined, auditLog);
 
             // Reloads the user with UserTokens so CheckUser can inspect them. currentUser now
             // points at this reloaded entity, so the audit entries below use it.
@@ -305,7 +305,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!System.IO.File.Exists(fullPath))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("fileNotFound");
             }
@@ -315,10 +315,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // other than "en" gets Turkish.
             var user = await this.FindAuthenticatedUserAsync(_context);
             var serverTaskName = user?.Culture == "en" ? "Restore Database From Backup" : "Veritabanını Yedekten Geri Yükleme";
-            var serverTask = ServerTaskHelper.CreateServerTask(serverTaskName, ServerTaskStatus.Paused, ServerTaskType.DatabaseRestore, string.Empty);
+            var serverTask = ServerTaskHelper.CreateServerTask(serverTaskName, ServerTaskStatus.Waiting, ServerTaskType.DatabaseRestore, string.Empty);
             if (serverTask == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -328,7 +328,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // backup folder.
             string fileFullPath = Guid.NewGuid().ToString();
 
-            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("DatabaseRestoreId", fileFullPath, ServerTaskEntryType.Internal, serverTask.Id);
+            var serverTaskEntry = ServerTaskHelper.CreateServerTaskEntry("DatabaseRestoreId", fileFullPath, ServerTaskEntryType.StringType, serverTask.Id);
 
             serverTask.ServerTaskEntries.Add(serverTaskEntry);
 
@@ -339,10 +339,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // saved again below.
             DatabaseHelper.Restore(databaseName, fullPath, serverTask, currentUser, currentUser?.Culture);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = databaseName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
-            serverTask.Status = ServerTaskStatus.Completed;
+            serverTask.Status = ServerTaskStatus.Finished;
             await _context.ServerTasks.AddAsync(serverTask);
             await _context.SaveChangesAsync();
 
@@ -356,14 +356,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Database
+                AuditLogDomain = AuditLogDomain.Databases
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
             // Delete passes AccessReports in the first page argument, unlike the downloads, which
             // pass it in the second.
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.AccessReports, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Reports, PageId.Undefined, auditLog);
 
             // Matches both backup and restore entries, so tasks of either kind can be removed
             // through this endpoint.
@@ -371,7 +371,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (serverTaskEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -382,7 +382,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (serverTask == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -401,7 +401,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // The name is read after SaveChanges; the removed entity still holds its values in
             // memory.
             auditLog.Details = serverTask.Name;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
             return Ok();
@@ -420,14 +420,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.AccessReports, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Reports, PageId.Undefined, auditLog);
 
             // Matches both system backup and system restore entries for this task id.
             var serverTaskEntry = await _context.ServerTaskEntries.FirstOrDefaultAsync(x => x.ServerTaskId == id && (x.Key == "SystemBackupId" || x.Key == "SystemRestoreId"));
 
             if (serverTaskEntry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -436,7 +436,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (serverTask == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failure;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest();
             }
@@ -454,7 +454,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.ServerTasks.Remove(serverTask);
             await _context.SaveChangesAsync();
             auditLog.Details = serverTask.Name;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
             return Ok();

@@ -39,9 +39,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             try
             {
                 User user = await this.FindAuthenticatedUserAsync(_context);
-                UserHelper.CheckUserPermission(_context, user, PageId.LicenseSettings);
+                UserHelper.CheckUserPermission(_context, user, PageId.Licenses);
 
-                if (user.Role != UserRole.AdminAccess && user.Role != UserRole.AdminOrPartnerAccess)
+                if (user.Role != UserRole.Administrator && user.Role != UserRole.Partner)
                 {
                     return BadRequest();
                 }
@@ -65,7 +65,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     licenses = licenses.Where(x => partnerPermittedUserIds.Contains(x.CreatedByUserId));
                 }
-                else if (user.Role != UserRole.AdminAccess)
+                else if (user.Role != UserRole.Administrator)
                 {
                     var permittedUsers = _context.PermittedUsers
                         .Where(x => x.UserId == user.Id)
@@ -93,12 +93,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.Add,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdminLicense
+                AuditLogDomain = AuditLogDomain.License
             };
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.LicenseSettings, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Licenses, auditLog: auditLog);
 
             var currentLicense = new License();
             var groupList = new List<string>();
@@ -155,7 +155,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         if ((isUpdate && except.Any(x => x.LicenseKey != currentLicenseKey) || !isUpdate))
                         {
                             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
-                            auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Edit : AuditLogActionType.Add;
+                            auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Modify : AuditLogActionType.Create;
                             auditLog.Details = licenseKey;
                             await _context.CreateAuditLogAsync(auditLog, currentUser);
                             return BadRequest("cannotBeAssignedToAll");
@@ -177,7 +177,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return BadRequest(UploadErrorType.InvalidLicense);
                 }
 
-                if (!licenseResponse.AppType.HasAny(AppTypeFlag.RemoteAdmin))
+                if (!licenseResponse.AppType.HasAny(AppTypeFlag.RemoteAdministrator))
                 {
                     return BadRequest(UploadErrorType.InvalidLicense);
                 }
@@ -193,28 +193,28 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         _context.Licenses.Add(currentLicense);
 
                         var remoteAdminInstaller = _context.Installers
-                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX64);
+                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX64);
                         if (remoteAdminInstaller == null)
                         {
-                            _context.Installers.Add(new Installer()
+                            _context.Installers.Add(new Models.Installer()
                             {
-                                AgentType = AgentType.RemoteAdmin,
-                                Architecture = DeviceArchitecture.x64,
+                                AgentType = AgentType.RemoteAdministrator,
+                                Architecture = DeviceArchitecture.Amd64,
                                 ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX86,
-                                Language = Language.TryingToUseFileProperty
+                                Language = Language.Undefined
                             });
                         }
 
                         var remoteAdminInstaller32 = _context.Installers
-                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX86);
+                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX86);
                         if (remoteAdminInstaller32 == null)
                         {
-                            _context.Installers.Add(new Installer()
+                            _context.Installers.Add(new Models.Installer()
                             {
-                                AgentType = AgentType.RemoteAdmin,
-                                Architecture = DeviceArchitecture.x64,
+                                AgentType = AgentType.RemoteAdministrator,
+                                Architecture = DeviceArchitecture.Amd64,
                                 ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX64,
-                                Language = Language.TryingToUseFileProperty
+                                Language = Language.Undefined
                             });
                         }
                     }
@@ -226,7 +226,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var findLicense = await _context.Licenses.FirstOrDefaultAsync(x => x.Id == licenseId);
                     if ((isUpdate && licenseKey != findLicense.LicenseKey) || !isUpdate)
                     {
-                        return BadRequest(UploadErrorType.LicenseExist);
+                        return BadRequest(UploadErrorType.PreviouslyEnteredLicense);
                     }
                 }
 
@@ -259,7 +259,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             await LicenseHelper.LicenseGroupChecks(_context, groupList, licenseId);
 
                             await _context.SaveChangesAsync();
-                            auditLog.AuditLogActionType = AuditLogActionType.Edit;
+                            auditLog.AuditLogActionType = AuditLogActionType.Modify;
                             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                             auditLog.Details = currentLicense.LicenseKey;
                             await _context.CreateAuditLogAsync(auditLog, currentUser);
@@ -275,7 +275,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        return BadRequest(UploadErrorType.LicenseFileNotFound);
+                        return BadRequest(UploadErrorType.NotFound);
                     }
                 }
                 else
@@ -289,7 +289,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     if (string.IsNullOrEmpty(licenseFile))
                     {
-                        return BadRequest(UploadErrorType.LicenseDataXmlNotFound);
+                        return BadRequest(UploadErrorType.NotFound);
                     }
 
                     try
@@ -301,7 +301,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     if (string.IsNullOrEmpty(jsonContent))
                     {
-                        return BadRequest(UploadErrorType.LicenseDataXmlNotFound);
+                        return BadRequest(UploadErrorType.NotFound);
                     }
 
                     var licenseResponse = JsonConvert.DeserializeObject<RemoteAdminLicenseResponse>(jsonContent);
@@ -317,14 +317,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         return BadRequest(UploadErrorType.InvalidLicense);
                     }
 
-                    if (!licenseResponse.AppType.HasAny(AppTypeFlag.RemoteAdmin))
+                    if (!licenseResponse.AppType.HasAny(AppTypeFlag.RemoteAdministrator))
                     {
                         return BadRequest(UploadErrorType.InvalidLicense);
                     }
 
-                    if (licenseResponse.AppType.HasFlag(AppTypeFlag.RemoteAdmin) && !listOfFlags.Contains(AgentType.RemoteMonitoring))
+                    if (licenseResponse.AppType.HasFlag(AppTypeFlag.RemoteAdministrator) && !listOfFlags.Contains(AgentType.RemoteAdministrator))
                     {
-                        listOfFlags.Add(AgentType.RemoteMonitoring);
+                        listOfFlags.Add(AgentType.RemoteAdministrator);
                     }
                     listOfFlags.Add(AgentType.ValvarelProtectIcap);
 
@@ -341,31 +341,31 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             _context.SaveChanges();
 
                             var remoteAdminInstaller = _context.Installers
-                                .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin
+                                .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator
                                     && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX64);
                             if (remoteAdminInstaller == null)
                             {
-                                _context.Installers.Add(new Installer()
+                                _context.Installers.Add(new Models.Installer()
                                 {
-                                    AgentType = AgentType.RemoteAdmin,
-                                    Architecture = DeviceArchitecture.x64,
+                                    AgentType = AgentType.RemoteAdministrator,
+                                    Architecture = DeviceArchitecture.Amd64,
                                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX86,
-                                    Language = Language.TryingToUseFileProperty,
+                                    Language = Language.Undefined,
                                     LicenseId = currentLicense.Id
                                 });
                             }
 
                             var remoteAdminInstaller32 = _context.Installers
-                                .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin
+                                .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator
                                     && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX86);
                             if (remoteAdminInstaller32 == null)
                             {
-                                _context.Installers.Add(new Installer()
+                                _context.Installers.Add(new Models.Installer()
                                 {
-                                    AgentType = AgentType.RemoteAdmin,
-                                    Architecture = DeviceArchitecture.x64,
+                                    AgentType = AgentType.RemoteAdministrator,
+                                    Architecture = DeviceArchitecture.Amd64,
                                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX64,
-                                    Language = Language.TryingToUseFileProperty,
+                                    Language = Language.Undefined,
                                     LicenseId = currentLicense.Id
                                 });
                             }
@@ -376,7 +376,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         var findLicense = await _context.Licenses.FirstOrDefaultAsync(x => x.Id == licenseId);
                         if ((isUpdate && licenseKey != findLicense.LicenseKey) || !isUpdate)
                         {
-                            return BadRequest(UploadErrorType.LicenseExist);
+                            return BadRequest(UploadErrorType.PreviouslyEnteredLicense);
                         }
                     }
 
@@ -402,7 +402,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                     currentLicense.Name = licenseName;
                     currentLicense.OfflineLicense = true;
-                    currentLicense.Status = LicenseStatus.Valid;
+                    currentLicense.Status = LicenseStatus.Approved;
                     licenseId = currentLicense.Id;
                 }
 
@@ -410,7 +410,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await settingsHelper.ManageInstallers(_context, listOfFlags, licenseId);
 
                 auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Edit : AuditLogActionType.Add;
+                auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Modify : AuditLogActionType.Create;
                 auditLog.Details = currentLicense.LicenseKey;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
             }
@@ -419,7 +419,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             await LicenseHelper.LicenseGroupChecks(_context, groupList, licenseId);
 
             await _context.SaveChangesAsync();
-            auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Edit : AuditLogActionType.Add;
+            auditLog.AuditLogActionType = isUpdate ? AuditLogActionType.Modify : AuditLogActionType.Create;
             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = currentLicense.LicenseKey;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
@@ -442,28 +442,28 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var allInstallers = _context.Installers.ToList();
 
             var remoteAdminInstaller = allInstallers
-                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX64);
+                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX64);
             if (remoteAdminInstaller == null)
             {
-                _context.Installers.Add(new Installer()
+                _context.Installers.Add(new Models.Installer()
                 {
-                    AgentType = AgentType.RemoteAdmin,
-                    Architecture = DeviceArchitecture.x64,
+                    AgentType = AgentType.RemoteAdministrator,
+                    Architecture = DeviceArchitecture.Amd64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX86,
-                    Language = Language.TryingToUseFileProperty
+                    Language = Language.Undefined
                 });
             }
 
             var remoteAdminInstaller32 = allInstallers
-                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdmin && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX86);
+                            .FirstOrDefault(x => x.AgentType == AgentType.RemoteAdministrator && x.ValvarelOperatingSystem == ValvarelOperatingSystemFlag.WindowsX86);
             if (remoteAdminInstaller32 == null)
             {
-                _context.Installers.Add(new Installer()
+                _context.Installers.Add(new Models.Installer()
                 {
-                    AgentType = AgentType.RemoteAdmin,
-                    Architecture = DeviceArchitecture.x64,
+                    AgentType = AgentType.RemoteAdministrator,
+                    Architecture = DeviceArchitecture.Amd64,
                     ValvarelOperatingSystem = ValvarelOperatingSystemFlag.WindowsX64,
-                    Language = Language.TryingToUseFileProperty
+                    Language = Language.Undefined
                 });
             }
 
@@ -479,10 +479,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdminLicense
+                AuditLogDomain = AuditLogDomain.License
             };
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.LicenseSettings, auditLog: auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Licenses, auditLog: auditLog);
 
             var currentUser = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -511,9 +511,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            if (license.AppType.HasFlag(AppTypeFlag.RemoteAdmin))
+            if (license.AppType.HasFlag(AppTypeFlag.RemoteAdministrator))
             {
-                agentType = AgentType.RemoteMonitoring;
+                agentType = AgentType.RemoteAdministrator;
             }
 
             _context.Licenses.Remove(license);

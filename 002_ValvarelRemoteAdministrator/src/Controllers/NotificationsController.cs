@@ -42,7 +42,7 @@ public class NotificationsController : Controller
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.SettingsMenu, PageId.NotificationPage);
+        UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Notifications);
 
         var userAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -101,7 +101,7 @@ public class NotificationsController : Controller
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.SettingsMenu, PageId.NotificationPage);
+        UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Notifications);
 
         var userAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
@@ -155,7 +155,7 @@ public class NotificationsController : Controller
         if (!userAdminResponse.IsAdmin && !userAdminResponse.IsPermitted)
         {
             var notifications = fetchUserNotificationsResult
-                .Where(x => x.Type == NotificationType.MoveDeviceToGroup)
+                .Where(x => x.Type == NotificationType.GroupChangeWarning)
                 .ToList();
 
             if (notifications != null && notifications.Any())
@@ -256,9 +256,9 @@ public class NotificationsController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.CreateNotificationType,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.NotificationPage
+            AuditLogDomain = AuditLogDomain.Notification
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -268,7 +268,7 @@ public class NotificationsController : Controller
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.NotificationPage, PageId.SettingsMenu, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Notifications, PageId.Settings, auditLog);
 
         if (notificationDto == null)
         {
@@ -312,14 +312,14 @@ public class NotificationsController : Controller
 
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest(checkUserAdminResponse.Message);
         }
 
         if (!checkUserAdminResponse.IsAdmin && user.Role != UserRole.Partner)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest();
         }
@@ -340,7 +340,7 @@ public class NotificationsController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = notification.Type.ToString("D");
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -355,9 +355,9 @@ public class NotificationsController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.UpdateNotificationType,
+            AuditLogActionType = AuditLogActionType.Modify,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.NotificationPage
+            AuditLogDomain = AuditLogDomain.Notification
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -367,7 +367,7 @@ public class NotificationsController : Controller
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.NotificationPage, PageId.SettingsMenu, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Notifications, PageId.Settings, auditLog);
 
         if (notificationDto == null)
         {
@@ -396,14 +396,14 @@ public class NotificationsController : Controller
 
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest(checkUserAdminResponse.Message);
         }
 
         if (!checkUserAdminResponse.IsAdmin)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest();
         }
@@ -457,7 +457,7 @@ public class NotificationsController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = notificationSetting.Type.ToString("D");
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -469,27 +469,27 @@ public class NotificationsController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.DeleteNotificationType,
+            AuditLogActionType = AuditLogActionType.Delete,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.NotificationPage
+            AuditLogDomain = AuditLogDomain.Notification
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.NotificationPage, PageId.SettingsMenu, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Notifications, PageId.Settings, auditLog);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest(checkUserAdminResponse.Message);
         }
 
         if (!checkUserAdminResponse.IsAdmin && user.Role != UserRole.Partner)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest();
         }
@@ -530,7 +530,7 @@ public class NotificationsController : Controller
         await _context.SaveChangesAsync();
 
         auditLog.Details = notificationSetting.Type.ToString("D");
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();
@@ -542,26 +542,26 @@ public class NotificationsController : Controller
         var auditLog = new AuditLog
         {
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.NotificationPage,
-            AuditLogActionType = isActive ? AuditLogActionType.EnableNotificationType : AuditLogActionType.DisableNotificationType
+            AuditLogDomain = AuditLogDomain.Notification,
+            AuditLogActionType = isActive ? AuditLogActionType.Active : AuditLogActionType.Deactivate
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.NotificationPage, PageId.SettingsMenu, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Notifications, PageId.Settings, auditLog);
 
         var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest(checkUserAdminResponse.Message);
         }
 
         if (!checkUserAdminResponse.IsAdmin)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Error;
             await _context.CreateAuditLogAsync(auditLog, user);
             return BadRequest();
         }
@@ -581,7 +581,7 @@ public class NotificationsController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         auditLog.Details = notification.Type.ToString("D");
         await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -736,7 +736,7 @@ public class NotificationsController : Controller
     [HttpGet("checkSyslogServerExist")]
     public async Task<IActionResult> CheckSyslogServerExist()
     {
-        var result = await _context.ValvarelServers.AnyAsync(x => x.Type == ServerType.Syslog);
+        var result = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.SyslogServer);
 
         return Ok(result);
     }
@@ -746,16 +746,16 @@ public class NotificationsController : Controller
     {
         var user = await this.FindAuthenticatedUserAsync(_context);
 
-        UserHelper.CheckUserPermission(_context, user, PageId.SettingsMenu, PageId.MediaPage);
+        UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Undefined);
 
         var notification = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
-            x.Type == NotificationType.MediaUploadPart && x.CreatedByUserId == user.Id
+            x.Type == NotificationType.MediaPermissionWarning && x.CreatedByUserId == user.Id
         );
 
         if (user.Role == UserRole.Administrator)
         {
             notification = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
-                x.Type == NotificationType.MediaUploadPart
+                x.Type == NotificationType.MediaPermissionWarning
             );
         }
 
@@ -779,9 +779,9 @@ public class NotificationsController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.CreateNotificationType,
+            AuditLogActionType = AuditLogActionType.Create,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.NotificationPage
+            AuditLogDomain = AuditLogDomain.Notification
         };
 
         var user = await this.FindAuthenticatedUserAsync(_context);
@@ -791,7 +791,7 @@ public class NotificationsController : Controller
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
 
-        UserHelper.CheckUserPermission(_context, user, PageId.MediaPage, PageId.SettingsMenu, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Settings, auditLog);
 
         if (notificationDto == null)
         {
@@ -801,14 +801,14 @@ public class NotificationsController : Controller
         }
 
         var notificationMedia = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
-            x.Type == NotificationType.MediaUploadPart
+            x.Type == NotificationType.MediaPermissionWarning
         );
 
         if (user.Role != UserRole.Administrator)
         {
             notificationMedia = await _context.NotificationSettings.FirstOrDefaultAsync(x =>
                 x.CreatedByUserId == user.Id
-                && x.Type == NotificationType.MediaUploadPart
+                && x.Type == NotificationType.MediaPermissionWarning
             );
         }
 
@@ -876,14 +876,14 @@ public class NotificationsController : Controller
 
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest(checkUserAdminResponse.Message);
             }
 
             if (!checkUserAdminResponse.IsAdmin && user.Role != UserRole.Partner)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Danger;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
@@ -907,7 +907,7 @@ public class NotificationsController : Controller
 
         await _context.SaveChangesAsync();
 
-        auditLog.AuditLogSeverity = AuditLogSeverity.Info;
+        auditLog.AuditLogSeverity = AuditLogSeverity.Information;
         await _context.CreateAuditLogAsync(auditLog, user);
 
         return Ok();

@@ -90,7 +90,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetBlockedIpListSettings()
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.Settings, PageId.SettingsIpAddressRestrictions);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Settings, PageId.BlockedIpAddresses);
 
             var queryableBlockedIpAddresses =
                 _mapper.ProjectTo<BlockedIpAddressesDto>(_context.BlockedIpAddresses);
@@ -108,7 +108,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.Settings, PageId.SettingsIpAddressRestrictions);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Settings, PageId.BlockedIpAddresses);
 
             // Listed users must have a login restriction and a creator, must not be deleted, and
             // must not be the caller.
@@ -196,14 +196,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog
             {
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
             // The permission check receives the audit log, so a denied attempt can be recorded
             // against this request's address.
-            UserHelper.CheckUserPermission(_context, user, PageId.SettingsIpAddressRestrictions, PageId.Settings, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.BlockedIpAddresses, PageId.Settings, auditLog);
 
             // The minimum length must be between 8 and 256 inclusive. A null body is rejected here
             // before anything is stored.
@@ -243,7 +243,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 $"{user.Name}|{passwordPolicy.MinLength}|{passwordPolicy.PasswordExpiryDays / 30}|{passwordPolicy.RequireUpperCase}|{passwordPolicy.RequireLowerCase}|{passwordPolicy.RequireNumber}|{passwordPolicy.RequireSpecialChar}";
 
             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-            auditLog.AuditLogActionType = AuditLogActionType.PasswordPolicyChange;
+            auditLog.AuditLogActionType = AuditLogActionType.PasswordPolicyModify;
             auditLog.Details = detail;
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -285,12 +285,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog
             {
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.SettingsIpAddressRestrictions, PageId.Settings, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.BlockedIpAddresses, PageId.Settings, auditLog);
 
             if (loginRestrictionSettings == null)
             {
@@ -363,7 +363,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 $"{user.Name}|{loginRestrictionSettings.IsLoginRestrictionEnable}|{settingsAllowedDays}|{loginRestrictionSettings.IsAllDay}|{loginRestrictionSettings.InvolveAdmins}|{dateTimeTime}";
 
             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-            auditLog.AuditLogActionType = AuditLogActionType.LoginRestrictionChange;
+            auditLog.AuditLogActionType = AuditLogActionType.LoginRestrictionSettingsModify;
             auditLog.Details = detail;
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -379,7 +379,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 AuditLogActionType = AuditLogActionType.Delete,
                 AuditLogSeverity = AuditLogSeverity.Information,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings
+                AuditLogDomain = AuditLogDomain.Setting
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -387,7 +387,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = currentUser;
 
             // This permission check receives no audit log.
-            UserHelper.CheckUserPermission(_context, user, PageId.SettingsIpAddressRestrictions, PageId.Settings);
+            UserHelper.CheckUserPermission(_context, user, PageId.BlockedIpAddresses, PageId.Settings);
 
             // Only the culture "en" gets the English task name. Any other culture, or a null user,
             // gets the Turkish name. The UTC timestamp has millisecond precision, for example
@@ -397,13 +397,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 : "HataRaporları_" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
 
             var serverTask = ServerTaskHelper.CreateServerTask(serverTaskName,
-                ServerTaskStatus.Initializing, ServerTaskType.SettingsExceptionReport, "");
+                ServerTaskStatus.Waiting, ServerTaskType.ExceptionLogs, "");
 
             var reportId = Guid.NewGuid().ToString();
 
             var reportIdEntry = ServerTaskHelper.CreateServerTaskEntry("ReportId",
                 reportId,
-                ServerTaskEntryType.PlainText, serverTask.Id);
+                ServerTaskEntryType.StringType, serverTask.Id);
 
             serverTask.ServerTaskEntries.Add(reportIdEntry);
 
@@ -426,7 +426,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return NotFound("exceptionLogsNotFound");
             }
 
-            serverTask.Status = ServerTaskStatus.Initializing;
+            serverTask.Status = ServerTaskStatus.Waiting;
             await _context.SaveChangesAsync();
 
             // The report is built on a scheduler after a 5-second delay, outside this request.
@@ -466,7 +466,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return result;
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.SettingsIpAddressRestrictions, PageId.Settings);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.BlockedIpAddresses, PageId.Settings);
 
             if (mailInformation == null)
             {
@@ -523,7 +523,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return result;
             }
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.SettingsIpAddressRestrictions, PageId.Settings);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.BlockedIpAddresses, PageId.Settings);
 
             if (proxyInformation == null)
             {
@@ -550,7 +550,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.SettingsIpAddressRestrictions, PageId.Settings);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.BlockedIpAddresses, PageId.Settings);
 
             // The default remote admin, inactive users and users with login disabled are ignored.
             // When none remain, a 404 is returned before the caller's address is checked.

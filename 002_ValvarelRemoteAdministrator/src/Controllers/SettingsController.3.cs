@@ -18,7 +18,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
             // The permission check runs before anything is read, so a user without GeneralSettings
             // access never reaches the settings queries.
-            UserHelper.CheckUserPermission(_context, user, PageId.GeneralSettings);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings);
 
             // A missing "key" parameter yields a null string and falls through to the full
             // listing. A key given more than once arrives comma-joined and will match none of the

@@ -23,7 +23,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var auditLog = new AuditLog()
             {
-                HostAddress = GetRemoteIpAddressInt(),
+                HostAddress = this.GetRemoteIpAddressInt(),
                 AuditLogDomain = AuditLogDomain.Setting
             };
 
@@ -34,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var isOk = false;
             var userAdminHelper = await Helpers.UserHelper.CheckUserAdmin(_context, user.Id);
-            UserHelper.CheckUserPermission(_context, user, PageId.Setting, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
 
             if (entries == null)
             {
@@ -121,7 +121,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.ClientUninstallPasswordSet;
+                    auditLog.AuditLogActionType = AuditLogActionType.ClientUninstallPassword;
                     auditLog.Details = null;
                     await _context.CreateAuditLogAsync(auditLog, user);
                 }
@@ -177,7 +177,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.MaximumLocationHistorySet;
+                    auditLog.AuditLogActionType = AuditLogActionType.MaximumLocationHistory;
                     auditLog.Details = entry.Value;
                     await _context.CreateAuditLogAsync(auditLog, user);
                 }
@@ -196,7 +196,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = AuditLogActionType.MaxDeviceRegistrationRightSet;
+                        auditLog.AuditLogActionType = AuditLogActionType.MaxDeviceRegistrationRight;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -215,7 +215,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.OnlyUserRegisterDeviceEnable : AuditLogActionType.OnlyUserRegisterDeviceDisable;
+                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.DeviceRegistrationWithLDAPUserOpen : AuditLogActionType.DeviceRegistrationWithLDAPUserClose;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
 
@@ -272,7 +272,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.MaxDayForNotConnectedDevicesToDeleteSet;
+                    auditLog.AuditLogActionType = AuditLogActionType.MaxDayForNotConnectedDevicesToDelete;
                     auditLog.Details = entry.Value;
                     await _context.CreateAuditLogAsync(auditLog, user);
                 }
@@ -304,7 +304,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.MaxInactivityDaysSet;
+                    auditLog.AuditLogActionType = AuditLogActionType.MaxInactivityDays;
                     auditLog.Details = entry.Value;
                     await _context.CreateAuditLogAsync(auditLog, user);
                 }
@@ -319,7 +319,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var isExist = res;
                     if (isExist)
                     {
-                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.IpBasedAuthEnabled : AuditLogActionType.IpBasedAuthDisabled;
+                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.PanelAccessRestrictionEnabled : AuditLogActionType.PanelAccessRestrictionDisabled;
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -337,7 +337,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnableSet : AuditLogActionType.MaxFailedLoginAttemptsDisableSet;
+                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnabled : AuditLogActionType.MaxFailedLoginAttemptsDisabled;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
                 }
@@ -354,7 +354,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnableCaptchaSet : AuditLogActionType.MaxFailedLoginAttemptsDisableCaptchaSet;
+                        auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnableCaptcha : AuditLogActionType.MaxFailedLoginAttemptsDisableCaptcha;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -372,7 +372,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttemptsSet;
+                        auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttempts;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -390,7 +390,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttemptsCaptchaSet;
+                        auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttemptsCaptcha;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -409,7 +409,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = AuditLogActionType.MinDevicesForAutoSuperAgentSet;
+                        auditLog.AuditLogActionType = AuditLogActionType.MinDevicesForAutoSuperAgent;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -428,7 +428,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isExist)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                        auditLog.AuditLogActionType = AuditLogActionType.MaxAutoSuperAgentsSet;
+                        auditLog.AuditLogActionType = AuditLogActionType.MaxAutoSuperAgents;
                         auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
@@ -465,15 +465,15 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         if (enabledFlagNames.Count == 0)
                         {
-                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupDisabled;
+                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupAllClose;
                         }
                         else if (disabledFlagNames.Count == 0)
                         {
-                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupEnabled;
+                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupAllOpen;
                         }
                         else
                         {
-                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupSet;
+                            auditLog.AuditLogActionType = AuditLogActionType.DatabaseCleanupDetail;
                             auditLog.Details = $"{string.Join(",", enabledFlagNames)}" + "|" + $"{string.Join(",", disabledFlagNames)}";
                         }
 
@@ -563,7 +563,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.RequestSyncTimeIntervalSet;
+                    auditLog.AuditLogActionType = AuditLogActionType.RequestSyncTimeInterval;
                     auditLog.Details = entry.Value;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     isOk = true;
@@ -635,14 +635,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
-                    auditLog.AuditLogActionType = AuditLogActionType.RemoteCheckRequestTimeIntervalSet;
+                    auditLog.AuditLogActionType = AuditLogActionType.RemoteCheckRequestTimeInterval;
                     auditLog.Details = entry.Value;
                     await _context.CreateAuditLogAsync(auditLog, user);
                     isOk = true;
                 }
             }
 
-            if (isOk && user.Role == UserRole.MainAdmin)
+            if (isOk && user.Role == UserRole.Administrator)
             {
                 Helpers.ValvarelServiceHelper.RestartAgentService();
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(3), () => Helpers.ValvarelServiceHelper.RestartService(), true);

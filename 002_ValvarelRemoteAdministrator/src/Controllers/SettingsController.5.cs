@@ -23,16 +23,16 @@ public partial class SettingsController : Controller
     {
         var auditLog = new AuditLog
         {
-            AuditLogActionType = AuditLogActionType.MailSettingsReset,
+            AuditLogActionType = AuditLogActionType.Reset,
             HostAddress = this.GetRemoteIpAddressInt(),
-            AuditLogDomain = AuditLogDomain.MailSettings
+            AuditLogDomain = AuditLogDomain.ResetEmailSettings
         };
 
         var authenticatedUser = await this.FindAuthenticatedUserAsync(_context);
 
 
         UserHelper.CheckUserPermission(_context, authenticatedUser,
-            PageId.Settings, PageId.None, auditLog);
+            PageId.Settings, PageId.Undefined, auditLog);
 
         var userHelperResponse = await UserHelper.CheckUserAdmin(_context, authenticatedUser.Id);
 
@@ -40,7 +40,7 @@ public partial class SettingsController : Controller
         // changed yet.
         if (!userHelperResponse.IsAdmin)
         {
-            auditLog.AuditLogSeverity = AuditLogSeverity.High;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
             await _context.CreateAuditLogAsync(auditLog, authenticatedUser);
             return BadRequest();
         }
@@ -62,7 +62,7 @@ public partial class SettingsController : Controller
         // Include loads each property's ScheduledTask; its ScheduledDevices and ScheduledGroups
         // are read below and must be loaded for their rows to be removed.
         var scheduledTaskPropertiesQuery = _context.ScheduledTaskProperties
-            .Include(x => x.ScheduledTask).Where(x => x.ServerTaskType == ServerTaskType.ContactServerAboutNewUpdates);
+            .Include(x => x.ScheduledTask).Where(x => x.ServerTaskType == ServerTaskType.UpdateInstallers);
 
         if (scheduledTaskPropertiesQuery != null)
         {

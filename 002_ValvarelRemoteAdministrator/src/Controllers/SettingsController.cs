@@ -47,6 +47,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _inputControlHelper = inputControlHelper;
         }
 
+        // Left out of the build: Get, Put and Post of the settings written against another design (a
+        // HandleApiOperationAsync wrapper, SettingsHelper.InternalGet/InternalPut) that nothing here
+        // declares; GET api/Settings is served by SettingsController.3 and POST by SettingsController.4.
+#if SETTINGS_OTHER_DESIGN
         [HttpGet]
         public async Task<IActionResult> Get()
         {
@@ -97,6 +101,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             return Ok(result);
         }
+#endif
 
         [HttpPost]
         [Route("setMailSettings")]
@@ -106,9 +111,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.MailSettings,
+                AuditLogActionType = AuditLogActionType.EmailModify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -121,8 +126,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(
                 _context,
                 user,
-                PageId.SettingsPage,
-                PageId.None,
+                PageId.Settings,
+                PageId.Undefined,
                 auditLog
             );
 
@@ -163,7 +168,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok();
@@ -178,7 +183,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog
             {
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -191,8 +196,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(
                 _context,
                 user,
-                PageId.SettingsPage,
-                PageId.None,
+                PageId.Settings,
+                PageId.Undefined,
                 auditLog
             );
 
@@ -227,10 +232,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.AuditLogActionType = proxyInformation.UseProxy
-                ? AuditLogActionType.ProxyEnabled
-                : AuditLogActionType.ProxyDisabled;
+                ? AuditLogActionType.ProxyModify
+                : AuditLogActionType.ProxyClose;
 
             await _context.CreateAuditLogAsync(auditLog, user);
 
@@ -245,9 +250,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.BlockIpAddress,
+                AuditLogActionType = AuditLogActionType.IPBlockDetail,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -260,8 +265,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(
                 _context,
                 currentUser,
-                PageId.SettingsPage,
-                PageId.None,
+                PageId.Settings,
+                PageId.Undefined,
                 auditLog
             );
 
@@ -295,12 +300,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (usedIps.Count() <= 1 & isUsed)
             {
-                return BadRequest(BlockIpErrorType.OnlyAdminRemoteIp);
+                return BadRequest(BlockIpErrorType.CannotBlockIp);
             }
 
             if (isUsed && usedIps.Count() > 1)
             {
-                return Ok(BlockIpErrorType.UserIp);
+                return Ok(BlockIpErrorType.PermissionIpInfo);
             }
 
             if (
@@ -312,7 +317,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 )
             )
             {
-                return BadRequest(BlockIpErrorType.CurrentIpAddress);
+                return BadRequest(BlockIpErrorType.OwnIp);
             }
 
             if (
@@ -320,12 +325,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 && serverRemoteIPAddress == blockedIpAddressesDto.IpAddress
             )
             {
-                return BadRequest(BlockIpErrorType.ServerIpAddress);
+                return BadRequest(BlockIpErrorType.ServerIp);
             }
 
             if (existingIp.Any())
             {
-                return BadRequest(BlockIpErrorType.IPAlreadyBlocked);
+                return BadRequest(BlockIpErrorType.PreviouslyEntered);
             }
 
             var blockedIpAddress = new BlockedIpAddress
@@ -349,7 +354,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = blockedIpAddressesDto.IpAddress;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -378,9 +383,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.BlockIpAddress,
+                AuditLogActionType = AuditLogActionType.IPBlockDetail,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -416,7 +421,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = blockedIpAddressesDto.IpAddress;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
@@ -428,9 +433,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.ErrorLog,
+                AuditLogActionType = AuditLogActionType.IPUnbloking,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -438,8 +443,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(
                 _context,
                 user,
-                PageId.UsersPage,
-                PageId.None,
+                PageId.Users,
+                PageId.Undefined,
                 auditLog
             );
 
@@ -479,8 +484,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
-            auditLog.AuditLogActionType = AuditLogActionType.UnblockIpAddress;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+            auditLog.AuditLogActionType = AuditLogActionType.IPUnbloking;
             auditLog.Details = blockedIpAddress.IpAddress;
 
             await _context.CreateAuditLogAsync(auditLog, user);
@@ -495,7 +500,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog()
             {
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.UsersAndUserGroups,
+                AuditLogDomain = AuditLogDomain.User,
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -512,9 +517,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await SessionHelper.TerminateUserSessionsAsync(user.Id, _hub);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = user.Name ?? "";
-            auditLog.AuditLogActionType = AuditLogActionType.UserLoginRestrictionRemoved;
+            auditLog.AuditLogActionType = AuditLogActionType.LoginUserRestrictionSettingsRemoved;
 
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok(new { Message = "User restriction removed successfully" });
@@ -527,7 +532,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var auditLog = new AuditLog()
             {
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.UsersAndUserGroups,
+                AuditLogDomain = AuditLogDomain.User,
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
@@ -565,10 +570,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 loginRestriction.IsAllDay
             );
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details =
                 $"{user.Name}|{loginRestriction.IsLoginRestrictionEnable}|{days}|{loginRestriction.IsAllDay}|{hours}";
-            auditLog.AuditLogActionType = AuditLogActionType.UserLoginRestrictionStatusUpdated;
+            auditLog.AuditLogActionType = AuditLogActionType.LoginUserRestrictionSettingsModify;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
 
             return Ok(new { Message = "User restriction status updated successfully" });

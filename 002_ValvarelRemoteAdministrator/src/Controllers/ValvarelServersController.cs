@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetValvarelServer([FromRoute] Guid id)
         {
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.Server_List);
+            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.ValvarelServers);
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -86,9 +86,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.CreateRecord,
+                AuditLogActionType = AuditLogActionType.Create,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator
+                AuditLogDomain = AuditLogDomain.ValvarelServer
             };
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
             if (!ModelState.IsValid)
@@ -96,13 +96,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult response = await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
                 return response;
             }
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.Server_List, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
             if (!checkUserAdminResponse.IsAdmin)
             {
                 if (value.Type == ValvarelServerType.DatabaseServer || value.Type == ValvarelServerType.LogServer)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
                     return Unauthorized();
                 }
@@ -117,7 +117,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             };
             if (ValvarelServerExists(entry.Id, value))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("AlreadyExists");
             }
@@ -134,7 +134,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 case ValvarelServerType.UpdateServer:
                     entry.Host = value.Host;
                     break;
-                case ValvarelServerType.LdapServer:
+                case ValvarelServerType.LDAPServer:
                     entry.Host = value.Host;
                     entry.Password = StringEncryptor.Encrypt(value.Password, "ENCRYPTION_KEY_PLACEHOLDER");
                     entry.UseSsl = value.UseSsl;
@@ -145,7 +145,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     ValvarelServer? syslog = await _context.ValvarelServers.Where(x => x.Type == ValvarelServerType.LogServer).FirstOrDefaultAsync();
                     if (syslog != null)
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
                         return BadRequest("AlreadyExists");
                     }
@@ -162,7 +162,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     string? syslogValue = string.IsNullOrEmpty(entry.SyslogAuthenticationToken) ? string.Empty : SyslogConfigHelper.CreateDsmEditor(entry, syslogSourceIdentifller.Value, false);
                     if (!string.IsNullOrEmpty(syslogValue))
                     {
-                        auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                        auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, currentUser);
                         return BadRequest(syslogValue);
                     }
@@ -177,8 +177,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     entry.Host = value.Host;
                     entry.Port = value.Port;
                     break;
-                case ValvarelServerType.RemoteAdminServer:
-                case ValvarelServerType.DVSServer:
+                case ValvarelServerType.RemoteAdmin:
                 default:
                     break;
             }
@@ -188,7 +187,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 _ = await SendRemoteAdminAddressToUpdateServer(value.Host, currentUser?.Culture);
             }
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = entry.Name;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok();
@@ -199,9 +198,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UpdateRecord,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator
+                AuditLogDomain = AuditLogDomain.ValvarelServer
             };
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
             if (!ModelState.IsValid)
@@ -209,12 +208,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.Server_List, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
             var entry = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Id == id);
             if (entry == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -222,14 +221,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (value.Type == ValvarelServerType.DatabaseServer || value.Type == ValvarelServerType.LogServer || value.Type == ValvarelServerType.CloudDatabaseServer || entry.CreatedByUserId != currentUser.Id)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
                     return Unauthorized();
                 }
             }
             if (ValvarelServerExists(id, value))
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Unsuccessful;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest("AlreadyExists");
             }
@@ -267,12 +266,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
                 if (!string.IsNullOrEmpty(syslogValue))
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Unsuccessful;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
                     return BadRequest(syslogValue);
                 }
             }
-            if (value.Type == ValvarelServerType.LdapServer)
+            if (value.Type == ValvarelServerType.LDAPServer)
             {
                 entry.IsAutoIntegration = value.IsAutoIntegration;
                 entry.IsInstallAppsOnNewDevices = value.IsInstallAppsOnNewDevices;
@@ -285,7 +284,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 _ = await SendRemoteAdminAddressToUpdateServer(value.Host, currentUser?.Culture);
             }
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details += oldName + "|" + entry.Name;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return NoContent();
@@ -296,22 +295,22 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.DeleteRecord,
+                AuditLogActionType = AuditLogActionType.Delete,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator
+                AuditLogDomain = AuditLogDomain.ValvarelServer
             };
             User? currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.Server_List, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
             if (!ModelState.IsValid)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return BadRequest(ModelState);
             }
             ValvarelServer? valvarelServer = await _context.ValvarelServers.SingleOrDefaultAsync(m => m.Id == id);
             if (valvarelServer == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, currentUser);
                 return NotFound();
             }
@@ -320,7 +319,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (valvarelServer.CreatedByUserId != currentUser.Id)
                 {
-                    auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                     await _context.CreateAuditLogAsync(auditLog, currentUser);
                     return Unauthorized();
                 }
@@ -329,7 +328,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return NotFound();
             }
-            if (valvarelServer.Type == ValvarelServerType.LdapServer)
+            if (valvarelServer.Type == ValvarelServerType.LDAPServer)
             {
                 List<Group> groups = _context.Groups.Include(x => x.Children).ThenInclude(x => x.Devices).Where(x => x.ValvarelServerId == valvarelServer.Id).ToList();
                 IQueryable<Device> devices = _context.Devices.AsNoTracking();
@@ -362,7 +361,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
                 
                 bool scheduledTaskFound = false;
-                List<ScheduledTaskProperty>? scheduledTaskProperties = await _context.ScheduledTaskProperties.Include(x => x.ScheduledTask).Where(x => x.ServerTaskType == ScheduledTaskServerTaskTypeEnum.LdapSyncTask).ToListAsync();
+                List<ScheduledTaskProperty>? scheduledTaskProperties = await _context.ScheduledTaskProperties.Include(x => x.ScheduledTask).Where(x => x.ServerTaskType == ServerTaskType.LDAPUserSync).ToListAsync();
                 foreach (ScheduledTaskProperty? scheduledTaskProperty in scheduledTaskProperties)
                 {
                     if (string.IsNullOrEmpty(scheduledTaskProperty.ServerTaskPropertyJson))
@@ -383,7 +382,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.GetExceptionMessage(ex, Language.Turkish);
+                        ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish);
                     }
                 }
                 if (scheduledTaskFound)
@@ -419,7 +418,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.ValvarelServers.Remove(valvarelServer);
             await _context.SaveChangesAsync();
             auditLog.Details = valvarelServer.Name;
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             return Ok(true);
         }
@@ -438,7 +437,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult response = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return response;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Server_List, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
 
             try
             {
@@ -465,7 +464,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Server_List, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
             if (value == null)
             {
                 return Ok(new { IsSuceeded = false, Message = user.Culture == "en" ? "The entered information is missing or incorrect" : "Girilen bilgiler eksik veya hatalı" });
@@ -476,9 +475,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 string connectionString;
                 switch (value.AuthenticationType)
                 {
-                    case DatabaseAuthenticationType.WindowsAuthentication:
+                    case DatabaseAuthenticationType.Windows:
                         return Ok(new { IsSuceeded = true, Message = "" });
-                    case DatabaseAuthenticationType.WindowsAuthenticationAccount:
+                    case DatabaseAuthenticationType.CustomAuthentication:
                         connectionString = new SqlConnectionStringBuilder
                         {
                             DataSource = value.DatabaseServerName ?? string.Empty,
@@ -487,7 +486,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             MultipleActiveResultSets = true
                         }.ConnectionString;
                         break;
-                    case DatabaseAuthenticationType.SqlServerAuthenticationAccount:
+                    case DatabaseAuthenticationType.SQL:
                         string? password = value.Password;
                         if (value.Id != Guid.Empty && string.IsNullOrEmpty(password))
                         {
@@ -556,14 +555,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Server_List, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             if (value == null)
             {
                 return Ok(new { IsSuceeded = false, Message = user.Culture == "en" ? "The entered information is missing or incorrect" : "Girilen bilgiler eksik veya hatalı" });
             }
             value.SyslogAuthenticationToken = string.Empty;
-            if (value.AuthenticationType != DatabaseAuthenticationType.SqlServerAuthenticationAccount)
+            if (value.AuthenticationType != DatabaseAuthenticationType.SQL)
             {
                 value.UserName = string.Empty;
                 value.Password = string.Empty;
@@ -615,7 +614,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Server_List, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -652,7 +651,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.System_Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -695,7 +694,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.System_Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -707,18 +706,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (result.IsSuccessStatusCode == false)
                     {
                         httpClientHandler.Dispose();
-                        remoteAdmin.Status = ServerStatus.UnConnected;
+                        remoteAdmin.Status = ServerStatus.Offline;
                         _context.SaveChanges();
                         return Ok(new { IsSuceeded = false, Message = result.ReasonPhrase });
                     }
                     httpClientHandler.Dispose();
-                    remoteAdmin.Status = ServerStatus.Connected;
+                    remoteAdmin.Status = ServerStatus.Online;
                     _context.SaveChanges();
                     return Ok(new { IsSuceeded = true, Message = "" });
                 }
                 catch (Exception ex)
                 {
-                    remoteAdmin.Status = ServerStatus.UnConnected;
+                    remoteAdmin.Status = ServerStatus.Offline;
                     _context.SaveChanges();
                     httpClientHandler.Dispose();
                     return Ok(new { IsSuceeded = false, Message = ExceptionHandler.GetExceptionMessage(ex, user.Culture.GetLanguageEnum()) });
@@ -740,7 +739,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.System_Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -773,7 +772,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetDatatable(ValvarelServerType serverType)
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.Server_List);
+            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
             IQueryable<ValvarelServer> query = _context.ValvarelServers.Where(x => x.Type == serverType).Include(x => x.CreatedByUser).AsNoTracking();
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             List<Guid?> partnerPermittedUserIds = new List<Guid?>();
@@ -790,7 +789,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (!checkUserAdminResponse.IsAdmin)
                 {
                     string hostAndPort = ValvarelWebHost.GetAgentServiceHostAndPort();
-                    if (user.Role == UserRole.Support)
+                    if (user.Role == UserRole.Partner)
                     {
                         List<Guid?> permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         query = query.Where(x => permittedUsers.Contains(x.CreatedByUserId) || x.Host == ValvarelWebHost.GetUpdateUrl() || x.Host == hostAndPort);
@@ -870,12 +869,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetRemoteAdminData()
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.Server_List);
+            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
             IQueryable<RemoteAdmin> query = _context.RemoteAdmins.AsNoTracking();
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!checkUserAdminResponse.IsAdmin)
             {
-                if (user.Role == UserRole.Support)
+                if (user.Role == UserRole.Partner)
                 {
                     List<Guid?> permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                     query = query.Where(x => permittedUsers.Contains(x.CreatedByUserId));
@@ -894,7 +893,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetRemoteAdminById([FromRoute] Guid id)
         {
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.Server_List);
+            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.ValvarelServers);
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -921,9 +920,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.UpdateRecord,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.RemoteAdministrator
+                AuditLogDomain = AuditLogDomain.ValvarelServer
             };
 
             User user = await this.FindAuthenticatedUserAsync(_context);
@@ -932,18 +931,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.CustomSandboxUrl_Edit, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0, auditLog);
             var remoteAdmin = await _context.RemoteAdmins.FirstOrDefaultAsync(x => x.Id == id);
             if (remoteAdmin == null)
             {
-                auditLog.AuditLogSeverity = AuditLogSeverity.Failed;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
             remoteAdmin.Name = value.Name;
             remoteAdmin.Description = value.Description;
             await _context.SaveChangesAsync();
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details += "|" + value.Name;
             await _context.CreateAuditLogAsync(auditLog, user);
             return NoContent();
@@ -997,7 +996,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 case ValvarelServerType.UpdateServer:
                     hubQuery = _context.ValvarelServers.Where(x => x.Type == value.Type && x.Host == value.Host);
                     break;
-                case ValvarelServerType.LdapServer:
+                case ValvarelServerType.LDAPServer:
                     hubQuery = _context.ValvarelServers.Where(x => x.Type == value.Type && x.Host == value.Host && x.UserName == value.UserName);
                     break;
                 case ValvarelServerType.LogServer:
@@ -1033,7 +1032,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetUpdateServers()
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.Server_List);
+            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
             IQueryable<ValvarelServer> query = _context.ValvarelServers.Where(x => x.Type == ValvarelServerType.UpdateServer && x.Host != ValvarelWebHost.GetUpdateUrl() && x.Host != "https://update.provider.example").AsNoTracking().Include(x => x.CreatedByUser);
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             List<Guid?> partnerPermittedUserIds = new List<Guid?>();
@@ -1050,7 +1049,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (!checkUserAdminResponse.IsAdmin)
                 {
                     string hostAndPort = ValvarelWebHost.GetAgentServiceHostAndPort();
-                    if (user.Role == UserRole.Support)
+                    if (user.Role == UserRole.Partner)
                     {
                         List<Guid?> permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
                         query = query.Where(x => permittedUsers.Contains(x.CreatedByUserId) || x.Host == ValvarelWebHost.GetUpdateUrl() || x.Host == hostAndPort);

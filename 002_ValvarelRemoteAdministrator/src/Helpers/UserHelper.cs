@@ -333,7 +333,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
         }
 
-        public static void CheckUserPermission(ValvarelDbContext dbContext, User user, PageId writePermissionId, PageId sumOfPageId, AuditLog? auditLog = null)
+        public static void CheckUserPermission(ValvarelDbContext dbContext, User user, PageId writePermissionId, PageId sumOfPageId = PageId.Undefined, AuditLog? auditLog = null)
         {
             CheckUser(dbContext, user, auditLog);
             if (sumOfPageId != PageId.Undefined && !user.SumOfPageId.HasAll(sumOfPageId))
