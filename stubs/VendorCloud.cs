@@ -6,6 +6,9 @@
 //   POST /api/Updates/V1/checkInstallerUpdate          installer update check: no update
 //   GET  /api/Settings/v1/GetCurrentTimeInTicks        this machine's UTC time in DateTime ticks
 //   POST /api/cveInfos                                 patch management: no patch needed
+//   POST /api/AnalysisFiles/V1/AnalizeFromClient       a CSN submission (file or URL to analyse):
+//                                                      taken, answered with a new AnalysisUniqueId
+//   POST /api/AnalysisFiles/V1/AnalizeFromClient/{id}  the submitted file itself: taken ("true")
 // Any other route answers 404, so the calling code runs its own error path.
 using System;
 using System.Net;
@@ -20,6 +23,8 @@ namespace Valvarel.RemoteAdministrator.Stubs
     public sealed class VendorCloud : IDisposable
     {
         private static readonly Regex LicenseRoute = new("^/api/Licenses/v1/([^/]+)/checkLicenseForRemote/?$", RegexOptions.IgnoreCase);
+
+        private static readonly Regex AnalysisRoute = new("^/api/AnalysisFiles/V1/AnalizeFromClient/?([^/]+)?/?$", RegexOptions.IgnoreCase);
 
         private readonly HttpListener _listener = new();
 
@@ -100,6 +105,14 @@ namespace Valvarel.RemoteAdministrator.Stubs
             {
                 // No CVE data is held here, so no application needs a patch.
                 Write(context, "false");
+            }
+            else if (method == "POST" && AnalysisRoute.Match(path) is { Success: true } analysis)
+            {
+                // Submissions are read and dropped; no analysis is done here.
+                context.Request.InputStream.CopyTo(System.IO.Stream.Null);
+                Write(context, analysis.Groups[1].Success
+                    ? "true"
+                    : JsonSerializer.Serialize(new { AnalysisUniqueId = Guid.NewGuid().ToString() }));
             }
             else
             {

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Stubs;
 using Xunit;
 
 namespace Valvarel.RemoteAdministrator.Tests;
@@ -33,6 +34,7 @@ public class ConsoleServer : IDisposable
     private readonly Process _server;
     private readonly string _folder;
     private readonly SemaphoreSlim _registration = new(1, 1);
+    private readonly VendorCloud _cloud;
     private bool _registered;
 
     public string Url { get; }
@@ -47,10 +49,14 @@ public class ConsoleServer : IDisposable
         _folder = Directory.CreateTempSubdirectory("console-server-").FullName;
         ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput(), _folder);
         Url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
+        // The vendor's cloud (licence checks, CSN submissions) is its stand-in on a free port.
+        var cloudPort = TestDatabase.FreePort();
+        _cloud = VendorCloud.Start(cloudPort);
         ConsoleServerStartTests.Edit(_folder, "appsettings.json", s =>
         {
             s["ConnectionStrings"]["DefaultConnection"] = Database.Connection;
             s["Valvarel"]["UserAuthentication"]["Audience"] = Url;
+            s["Valvarel"]["UpdateUrl"] = $"http://127.0.0.1:{cloudPort}";
         });
         ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
 
@@ -151,5 +157,6 @@ public class ConsoleServer : IDisposable
         _server.WaitForExit();
         Directory.Delete(_folder, true);
         Database.Dispose();
+        _cloud.Dispose();
     }
 }

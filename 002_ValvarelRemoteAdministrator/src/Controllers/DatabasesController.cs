@@ -343,7 +343,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
             auditLog.Details = databaseName;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
             serverTask.Status = ServerTaskStatus.Finished;
-            await _context.ServerTasks.AddAsync(serverTask);
             await _context.SaveChangesAsync();
 
             return Ok();

@@ -108,9 +108,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             return Ok(setting);
                         }
                     }
-                    // The lowercased key is used here, and when no row matches, oneSetting is null
-                    // and is still passed to Ok.
-                    var oneSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == key);
+                    // The stored key is compared lowercased too (PostgreSQL compares text case by
+                    // case), and when no row matches, oneSetting is null and is still passed to Ok.
+                    var oneSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key.ToLower() == key);
                     return Ok(oneSetting);
                 }
             }
