@@ -141,7 +141,12 @@ public class AdministrationControllerTests
         Assert.Equal("noc@example.test", (string)(await Read(client, $"api/Notifications/{id}"))["mailTo"]);
         Assert.False((bool)Rows(await Read(client, "api/Notifications")).Single(x => (string)x["id"] == id)["status"]);
 
+        await ConsoleServer.ReadAsync(await client.PutAsync("api/Notifications/setMediaNotification", ConsoleServer.Json(new
+        { type = 16, notificationSettingsFlag = 1, mailTo = "media@example.test", selectedUsers = new[] { adminId } })));
+        Assert.Equal("media@example.test", (string)(await Read(client, "api/Notifications/getMediaNotification"))["mailTo"]);
+
         Assert.Empty((JArray)await Read(client, "api/Notifications/getUserNotifications"));
+        await Fails(await client.GetAsync($"api/Notifications/{Guid.NewGuid()}/deviceDetailForNotification"), HttpStatusCode.NotFound);
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Notifications/readAllUserNotifications", null));
         Assert.Equal("false", await client.GetStringAsync("api/Notifications/checkSyslogServerExist"));
 
@@ -188,7 +193,14 @@ public class AdministrationControllerTests
 
         var pfx = await client.GetAsync($"api/Certificates/{id}/download");
         Assert.True(pfx.IsSuccessStatusCode, await pfx.Content.ReadAsStringAsync());
-        Assert.NotEmpty(await pfx.Content.ReadAsByteArrayAsync());
+        var bytes = await pfx.Content.ReadAsByteArrayAsync();
+
+        // The downloaded file uploads back as a certificate; a file that is none is refused.
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Certificates/upload",
+            new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "console.pfx" } }));
+        Assert.Contains(Rows(await Read(client, "api/Certificates")), x => (string)x["description"] == "console.pfx");
+        await Fails(await client.PostAsync("api/Certificates/upload",
+            new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("none")), "file", "none.pfx" } }), HttpStatusCode.BadRequest);
 
         await ConsoleServer.ReadAsync(await client.GetAsync($"api/Certificates/{id}/revoke"));
         Assert.False((bool)Rows(await Read(client, "api/Certificates")).Single(x => (string)x["id"] == id)["isActive"]);
@@ -207,6 +219,15 @@ public class AdministrationControllerTests
         Assert.Equal(4, task.status);
         await Fails(await client.GetAsync($"api/Databases/{task.id}/downloadBackup"), HttpStatusCode.NotFound);
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Databases/{task.id}/RemoveBackup"));
+
+        // A system backup (files and settings, zipped) runs here.
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Databases/SystemBackup", null));
+        var system = await ServerTask(9);
+        Assert.Equal(3, system.status);
+        var zip = await client.GetAsync($"api/Databases/{system.id}/DownloadSystemBackup");
+        Assert.True(zip.IsSuccessStatusCode, await zip.Content.ReadAsStringAsync());
+        await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Databases/{system.id}/RemoveSystemBackup"));
+        await Fails(await client.GetAsync($"api/Databases/{system.id}/DownloadSystemBackup"), HttpStatusCode.NotFound);
 
         var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("backup")), "file", "valvarel.bak" } };
         var fileId = (string)await ConsoleServer.ReadAsync(await client.PostAsync("api/Databases/Upload", upload));

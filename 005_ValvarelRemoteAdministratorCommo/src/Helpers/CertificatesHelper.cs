@@ -513,8 +513,9 @@ namespace Valvarel.RemoteAdministrator.Common.Helpers
                 // values set above when it succeeds.
                 X509Certificate2 cert = new X509Certificate2(filePath, certPassword);
                 certificate.Subject = cert.Subject;
-                certificate.ValidTo = cert.NotAfter;
-                certificate.ValidFrom = cert.NotBefore;
+                // NotAfter and NotBefore are local times; the database stores UTC.
+                certificate.ValidTo = cert.NotAfter.ToUniversalTime();
+                certificate.ValidFrom = cert.NotBefore.ToUniversalTime();
                 certificate.Host = "*";
                 isFileValidWithPrivateKey = true;
             }
