@@ -39,5 +39,6 @@ public enum AgentType
     ValvarelComplete,
     AutonomousModified,
     App,
-    WindowsTde
+    WindowsTde,
+    ValvarelProtectIcap
 }

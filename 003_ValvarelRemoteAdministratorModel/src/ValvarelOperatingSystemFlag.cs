@@ -31,5 +31,7 @@ public enum ValvarelOperatingSystemFlag
     FreeBSD = 1 << 16,
     NetBSD = 1 << 17,
     OpenBSD = 1 << 18,
-    Arm64 = 1 << 19
+    Arm64 = 1 << 19,
+    WindowsX64 = 1 << 20,
+    WindowsX86 = 1 << 21
 }

@@ -18,6 +18,7 @@ using Newtonsoft.Json;
 using Valvarel.RemoteAdministrator.Common.Security;
 using Valvarel.RemoteAdministrator.Models;
 using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Stubs;
 using Xunit;
 
 namespace Valvarel.RemoteAdministrator.Tests;
@@ -55,6 +56,7 @@ public class ConsoleServer : IDisposable
     private readonly Process _server;
     private readonly string _folder;
     private readonly SemaphoreSlim _registration = new(1, 1);
+    private readonly VendorCloud _cloud;
     private bool _registered;
 
     public string Url { get; }
@@ -91,10 +93,14 @@ public class ConsoleServer : IDisposable
         _folder = Directory.CreateTempSubdirectory("console-server-").FullName;
         ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput(), _folder);
         Url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
+        // The vendor's cloud (licence checks, CSN submissions) is its stand-in on a free port.
+        var cloudPort = TestDatabase.FreePort();
+        _cloud = VendorCloud.Start(cloudPort);
         ConsoleServerStartTests.Edit(_folder, "appsettings.json", s =>
         {
             s["ConnectionStrings"]["DefaultConnection"] = Database.Connection;
             s["Valvarel"]["UserAuthentication"]["Audience"] = Url;
+            s["Valvarel"]["UpdateUrl"] = $"http://127.0.0.1:{cloudPort}";
         });
         ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
 
@@ -210,6 +216,7 @@ public class ConsoleServer : IDisposable
         _server.WaitForExit();
         Directory.Delete(_folder, true);
         Database.Dispose();
+        _cloud.Dispose();
     }
 }
 
