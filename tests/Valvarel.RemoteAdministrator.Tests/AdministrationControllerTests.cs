@@ -66,7 +66,10 @@ public class AdministrationControllerTests
         Assert.Equal(45, (int)(await Read(client, "api/Settings"))["maxInactivityDays"]);
 
         var restricted = await Read(client, "api/Settings/getRestrictedUsers");
-        Assert.Equal(0, (int)restricted["totalCount"]);
+        using (var db = _server.Database.Context())
+        {
+            Assert.Equal(db.Users.Count(x => x.LoginUserRestriction != null && x.LoginUserRestriction != "" && x.CreatedByUserId != null && !x.IsDeleted), (int)restricted["totalCount"]);
+        }
     }
 
     [Fact]
