@@ -78,6 +78,17 @@ public class SignInAndUsersControllerTests
     }
 
     [Fact]
+    public async Task UserIsEditedAsTheConsoleSendsIt()
+    {
+        var admin = await _server.SignInAsync();
+        var (id, _) = await CreateUserAsync(admin, "editor1");
+        var user = (JObject)await ReadAsync(await admin.GetAsync($"api/Users/{id}"));
+        user["fullName"] = "Edited Name";
+        await ReadAsync(await admin.PostAsync($"api/Users/{id}", Json(user)));
+        Assert.Equal("Edited Name", (string)((JObject)await ReadAsync(await admin.GetAsync($"api/Users/{id}")))["fullName"]);
+    }
+
+    [Fact]
     public async Task LoginTimeRestrictionRefusesSignIn()
     {
         var admin = await _server.SignInAsync();

@@ -282,7 +282,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             user.ExpireTime = userNewValues.ExpireTime;
             
             //remove the blocked ip address which is just added to user
-            var ipList = user.PermittedIpAddresses.Split(";");
+            var ipList = user.PermittedIpAddresses?.Split(";") ?? Array.Empty<string>();
 
             foreach (var address in ipList)
             {
