@@ -158,6 +158,31 @@ public class DevicesControllerTests
     }
 
     [Fact]
+    public async Task GroupPoliciesAreAddedOrderedAndRemoved()
+    {
+        var client = await _server.SignInAsync();
+        await Send(client, HttpMethod.Post, "api/Groups", new { name = "policy-g", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
+        var group = _server.Database.Context().Groups.Single(x => x.Name == "policy-g").Id;
+        var policies = new List<Guid>();
+        foreach (var name in new[] { "gp-first", "gp-second" })
+            policies.Add((Guid)(await Send(client, HttpMethod.Post, "api/Policies", new { name, product = "91967d6d-de01-41c3-8135-74f4a27624f9", properties = new { scanArchives = new { state = 1, value = "true" } }, selectedDevices = "", selectedGroups = "", selectedUsers = "" }))["id"]);
+        Guid[] Order() => _server.Database.Context().GroupPolicies.Where(x => x.GroupId == group).OrderBy(x => x.Ordinal).Select(x => x.PolicyId).ToArray();
+        await Send(client, HttpMethod.Post, $"api/Groups/{group}/policies", policies);
+        Assert.DoesNotContain("gp-first", Names(await Send(client, HttpMethod.Get, $"api/Policies/getFilteredPoliciesForGroup?groupId={group}")));
+        Assert.Equal(policies, Order());
+
+        Assert.True((bool)await Send(client, HttpMethod.Post, $"api/Groups/{group}/moveDown", new { policyId = policies[0] }));
+        Assert.Equal(new[] { policies[1], policies[0] }, Order());
+        Assert.True((bool)await Send(client, HttpMethod.Post, $"api/Groups/{group}/moveUp", new { policyId = policies[0] }));
+        Assert.False((bool)await Send(client, HttpMethod.Post, $"api/Groups/{group}/moveUp", new { policyId = policies[0] }));
+        Assert.Equal(policies, Order());
+
+        await Send(client, HttpMethod.Delete, $"api/Groups/{group}/policies/{policies[0]}");
+        Assert.Equal(new[] { policies[1] }, Order());
+        Assert.Contains("gp-first", Names(await Send(client, HttpMethod.Get, $"api/Policies/getFilteredPoliciesForGroup?groupId={group}")));
+    }
+
+    [Fact]
     public async Task MobileLinksAndTheUninstallKeyAreChecked()
     {
         var client = await _server.SignInAsync();
@@ -191,6 +216,7 @@ public class DevicesControllerTests
     [InlineData("DELETE", "api/Devices/{0}/removeDevice", HttpStatusCode.BadRequest)]
     [InlineData("POST", "api/Devices/{0}/policies", HttpStatusCode.NotFound)]
     [InlineData("GET", "api/Groups/{0}", HttpStatusCode.NotFound)]
+    [InlineData("POST", "api/Groups/{0}/policies", HttpStatusCode.NotFound)]
     public async Task MissingRecordsAreRefused(string method, string path, HttpStatusCode expected)
     {
         var client = await _server.SignInAsync();
