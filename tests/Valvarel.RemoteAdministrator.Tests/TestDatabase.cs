@@ -7,6 +7,9 @@ using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Common.Core;
 using Valvarel.RemoteAdministrator.Models;
 
+// Several classes set ValvarelWebHost's process-wide settings (InitWebHost); run one class at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
