@@ -11,6 +11,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
         // The check itself stands in 005 (UserRoleHelper), where the agent service reaches it too.
         public static Task<UserHelperResponse> CheckUserAdmin(ValvarelDbContext dbContext, Guid? userId) => UserRoleHelper.CheckUserAdmin(dbContext, userId);
 
+        /// <summary>
+        /// A user who is no administrator and reaches only the groups given to them.
+        /// </summary>
+        public static bool IsNetworkManager(User user) =>
+            user.Role != UserRole.Administrator && user.PermittedGroups != null && user.PermittedGroups.Any();
+
         public static async Task<UserHelperResponse> IsUserHasPermissionOnGroup(ValvarelDbContext dbContext, User user, Guid? groupId, Guid? parentId = null, GroupPermissionType grupPermissionType = GroupPermissionType.Undefined)
         {
             if (user == null)
