@@ -32,10 +32,30 @@ public class TasksControllerTests
 
     private static StringContent Json(object body) => ConsoleServer.Json(body);
 
+    private static readonly Guid TaskGroupId = Guid.NewGuid();
+
+    /// <summary>
+    /// One of three agents on devices of a static group of their own, as an agent's registration
+    /// leaves them, written with the program's entities the first time it is asked for.
+    /// </summary>
     private Agent SeededAgent(int skip = 0)
     {
         using var db = _server.Database.Context();
-        return db.Agents.Include(x => x.Device).OrderBy(x => x.Id).Skip(skip).First();
+        lock (typeof(TasksControllerTests))
+        {
+            if (!db.Groups.Any(x => x.Id == TaskGroupId))
+            {
+                var now = DateTime.UtcNow;
+                db.Groups.Add(new Group { Id = TaskGroupId, Name = "tasks-group", Type = GroupType.Normal, CreationTime = now, ModificationTime = now });
+                for (var i = 0; i < 3; i++)
+                {
+                    var device = new Device { Id = Guid.NewGuid(), GroupId = TaskGroupId, Name = $"TASK-PC-{i}", UniqueId = Guid.NewGuid().ToString(), LastSeenTime = now, CreationTime = now, ModificationTime = now };
+                    db.AddRange(device, new Agent { Id = Guid.NewGuid(), DeviceId = device.Id, Type = AgentType.EndpointSecurity, State = AgentState.Running, LastSeenTime = now, CreationTime = now, ModificationTime = now });
+                }
+                db.SaveChanges();
+            }
+        }
+        return db.Agents.Include(x => x.Device).Where(x => x.Device.GroupId == TaskGroupId).OrderBy(x => x.Id).Skip(skip).First();
     }
 
     private static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
@@ -194,13 +214,12 @@ public class TasksControllerTests
     }
 
     [Fact]
-    public async Task ReportAndMobileLinkMailNeedTheMailSettingAndExceptionLogsGoToTheAnalysisService()
+    public async Task MobileLinkIsMailedThroughTheStoredMailSettingAndExceptionLogsGoToTheAnalysisService()
     {
         var client = await _server.SignInAsync();
-        var mailReport = await client.PostAsync("api/Tasks/Devices/sendMailWithReport", Json(new { reportExportType = ReportExportType.Csv }));
-        Assert.Equal(HttpStatusCode.NotFound, mailReport.StatusCode);
-        Assert.Contains("missingMailInformation", await mailReport.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("api/Tasks/sendMobileLinkViaMail", Json(new { mailTo = "a@example.test" }))).StatusCode);
+        var mailed = await client.PostAsync("api/Tasks/sendMobileLinkViaMail", Json(new { mailTo = "mobile-user@example.test" }));
+        Assert.True(mailed.IsSuccessStatusCode, await mailed.Content.ReadAsStringAsync());
+        Assert.NotNull(await WaitFor(() => Task.FromResult(Record.Exception(() => _server.LastMailTo("mobile-user@example.test")) == null ? "mail" : null), x => x != null));
 
         var start = DateTime.UtcNow.AddSeconds(-1);
         await client.PostAsync("api/Tasks/Devices/createReport", Json(new { reportExportType = ReportExportType.Csv }));
