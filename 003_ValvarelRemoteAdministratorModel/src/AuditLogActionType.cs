@@ -95,5 +95,6 @@ public enum AuditLogActionType
     UnacceptableInputFormat = 84,
     UpdateUserVerification = 85,
     AgentRedeploy,
-    Restore
+    Restore,
+    ApiKeyUsed
 }

@@ -33,5 +33,9 @@ public enum ValvarelOperatingSystemFlag
     OpenBSD = 1 << 18,
     Arm64 = 1 << 19,
     WindowsX64 = 1 << 20,
-    WindowsX86 = 1 << 21
+    WindowsX86 = 1 << 21,
+    Windows6x = 1 << 22,
+    Windows62AndHigher = 1 << 23,
+    Other = 1 << 24,
+    ForIsolated = 1 << 25
 }

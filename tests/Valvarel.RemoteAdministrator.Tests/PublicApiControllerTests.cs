@@ -1,0 +1,247 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Valvarel.RemoteAdministrator.Models;
+using Valvarel.RemoteAdministrator.Models.DataContracts;
+using Xunit;
+using static Valvarel.RemoteAdministrator.Tests.ConsoleServer;
+
+namespace Valvarel.RemoteAdministrator.Tests;
+
+/// <summary>
+/// The public API (api/lansara/v1), called with an API key that the console makes (api/ApiAccessTokens).
+/// </summary>
+[Collection("console")]
+public class PublicApiControllerTests
+{
+    private readonly ConsoleServer _server;
+
+    public PublicApiControllerTests(ConsoleServer server) => _server = server;
+
+    /// <summary>A client that sends a fresh key of the console's administrator as "ApiAuth &lt;key&gt;".</summary>
+    internal static async Task<HttpClient> KeyClientAsync(ConsoleServer server)
+    {
+        var admin = await server.SignInAsync();
+        var name = "api-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await admin.PostAsync("api/ApiAccessTokens", Json(new { name, expirationTime = DateTime.UtcNow.AddDays(1) })));
+        var keys = (JArray)(await ReadAsync(await admin.GetAsync("api/ApiAccessTokens")))["pagedRows"];
+        var client = server.Client();
+        client.DefaultRequestHeaders.Add("Authorization", "ApiAuth " + (string)keys.Single(k => (string)k["name"] == name)["token"]);
+        return client;
+    }
+
+    [Fact]
+    public async Task SwaggerListsThePublicApi()
+    {
+        using var client = _server.Client();
+        var paths = (JObject)(await ReadAsync(await client.GetAsync("chomarapi/v1/cmraapi.json")))["paths"];
+        Assert.Contains("/api/lansara/v1/devices", paths.Properties().Select(p => p.Name));
+        Assert.Contains("/api/lansara/v1/groups/new/static", paths.Properties().Select(p => p.Name));
+        Assert.Equal("Groups", (string)paths["/api/lansara/v1/groups"]["get"]["tags"][0]);
+    }
+
+    [Fact]
+    public async Task StaticGroupIsCreatedEditedAndDeleted()
+    {
+        using var api = await KeyClientAsync(_server);
+        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api static", description = "made by the API" })));
+        var id = Guid.Parse(created.Split(':').Last().Trim());
+
+        var group = await ReadAsync(await api.GetAsync($"api/lansara/v1/groups/{id}"));
+        Assert.Contains("Api static", group.ToString());
+        Assert.Contains(((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/groups/static")))["message"]).Select(g => (string)g["name"]), n => n == "Api static");
+
+        await ReadAsync(await api.PutAsync($"api/lansara/v1/groups/{id}", Json(new { name = "Api renamed", type = 0 })));
+        Assert.Contains("Api renamed", (await ReadAsync(await api.GetAsync($"api/lansara/v1/groups/{id}"))).ToString());
+
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/groups/{id}"));
+        Assert.False((await api.GetAsync($"api/lansara/v1/groups/{id}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task DevicesAndAgentsAreListed()
+    {
+        using var api = await KeyClientAsync(_server);
+        var devices = await ReadAsync(await api.GetAsync("api/lansara/v1/devices?skip=0&limit=10"));
+        Assert.NotNull(devices["results"]);
+        var agents = await ReadAsync(await api.GetAsync("api/lansara/v1/agents?skip=0&limit=10"));
+        Assert.NotNull(agents);
+    }
+
+    [Fact]
+    public async Task UnknownKeyIsRefused()
+    {
+        using var client = _server.Client();
+        client.DefaultRequestHeaders.Add("Authorization", "ApiAuth not-a-stored-key");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/lansara/v1/groups")).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("shared/whitelist/url", "url=https://allowed.example/")]
+    [InlineData("shared/blacklist/url", "url=https://blocked.example/")]
+    [InlineData("shared/whitelist/file", "fingerprint=0123456789abcdef0123456789abcdef&size=10")]
+    [InlineData("shared/blacklist/file", "fingerprint=fedcba9876543210fedcba9876543210&size=20")]
+    [InlineData("shared/blacklist/windowsProcess", "windowsProcess=evil.exe")]
+    [InlineData("shared/blacklist/linuxProcess", "linuxProcess=evil")]
+    public async Task SharedListEntryIsAddedListedAndDeleted(string path, string value)
+    {
+        using var api = await KeyClientAsync(_server);
+        var description = "api-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await api.PostAsync($"api/lansara/v1/{path}?{value}&description={description}", null));
+
+        var entry = await FindAsync(api, path, description);
+        Assert.NotNull(entry);
+
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/{path}/{entry["id"]}"));
+        Assert.Null(await FindAsync(api, path, description));
+    }
+
+    private static async Task<JToken> FindAsync(HttpClient api, string path, string text) =>
+        ((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{path}?skip=0&limit=100")))["results"])
+            .FirstOrDefault(e => e.ToString().Contains(text));
+
+    [Fact]
+    public async Task FirewallRuleIsCreatedAndReadBackBesideThreatScanAndQuarantineLists()
+    {
+        using var api = await KeyClientAsync(_server);
+        var name = "api-rule-" + Guid.NewGuid().ToString("N");
+        await ReadAsync(await api.PostAsync("api/lansara/v1/firewallRules/new", Json(new
+        {
+            name, isActive = true, pfRuleActionType = 1, pfRuleDirectionType = 1, pfRuleProtocolType = 1,
+            localPorts = new[] { 8080 }, remotePorts = new int[0], ordinal = 0
+        })));
+        var rule = ((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/firewallRules?skip=0&limit=100")))["results"])
+            .Single(r => (string)r["name"] == name);
+        Assert.Equal(name, (string)(await ReadAsync(await api.GetAsync($"api/lansara/v1/firewallRules/{rule["id"]}")))["data"]["name"]);
+
+        foreach (var list in new[] { "threats", "scanlogs", "quarantinedFiles" })
+            Assert.Empty((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{list}?skip=0&limit=10")))["results"]);
+        Assert.False((await api.PostAsync($"api/lansara/v1/quarantinedFiles/{Guid.NewGuid()}/Delete", null)).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task ScheduledTaskIsCreatedStoppedStartedRunAndDeleted()
+    {
+        using var api = await KeyClientAsync(_server);
+        var name = "api-backup-" + Guid.NewGuid().ToString("N")[..8];
+        await ReadAsync(await api.PostAsync("api/lansara/v1/scheduledTasks/new/databasebackup", Json(new
+        {
+            name,
+            properties = new { timeType = 2, hour = 3, minute = 0, startDate = DateTime.UtcNow.AddDays(1).Ticks }
+        })));
+        var task = await FindAsync(api, "scheduledTasks", name);
+        Assert.NotNull(task);
+
+        foreach (var action in new[] { "stop", "start", "runImmediately" })
+            await ReadAsync(await api.PutAsync($"api/lansara/v1/scheduledTasks/{task["id"]}/{action}", null));
+        await ReadAsync(await api.DeleteAsync($"api/lansara/v1/scheduledTasks/{task["id"]}"));
+        Assert.Null(await FindAsync(api, "scheduledTasks", name));
+    }
+
+    /// <summary>
+    /// The backup runs SQL Server's BACKUP DATABASE through SqlClient, which reaches no SQL Server
+    /// here: its server task, listed and read back through the API, ends Failed.
+    /// </summary>
+    [Fact]
+    public async Task DatabaseBackupRunsAsAServerTask()
+    {
+        using var api = await KeyClientAsync(_server);
+        var id = (string)(await ReadAsync(await api.PostAsync("api/lansara/v1/serverTasks/databaseBackup", null)))["result"]["id"];
+        Assert.Contains(((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/serverTasks?skip=0&limit=100")))["results"]), t => (string)t["id"] == id);
+
+        JToken task = null;
+        for (var i = 0; i < 60 && (int?)task?["status"] is null or 1; i++, await Task.Delay(500))
+            task = (await ReadAsync(await api.GetAsync($"api/lansara/v1/serverTasks/{id}")))["data"];
+        Assert.Equal(4, (int)task["status"]);
+
+        Assert.False((await api.PostAsync("api/lansara/v1/serverTasks/databaseRestore", null)).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task DeviceIsMovedAndClientTasksAreSubmittedToItAndItsGroup()
+    {
+        using var api = await KeyClientAsync(_server);
+        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api tasks", description = "tasks" })));
+        var groupId = Guid.Parse(created.Split(':').Last().Trim());
+        var device = new Device { Id = Guid.NewGuid(), Name = "api-device", PlatformType = DevicePlatform.Linux, LastSeenTime = DateTime.UtcNow };
+        var agentId = Guid.NewGuid();
+        device.Agents = new[] { new Agent { Id = agentId, Type = AgentType.Agent, AntivirusEngineVersion = "1.0.600" } };
+        using (var db = _server.Database.Context())
+        {
+            db.Devices.Add(device);
+            await db.SaveChangesAsync();
+        }
+
+        await ReadAsync(await api.PutAsync($"api/lansara/v1/devices/{device.Id}/{groupId}/move", null));
+        Assert.Equal(groupId.ToString(), (string)(await ReadAsync(await api.GetAsync($"api/lansara/v1/devices/{device.Id}")))["message"]["groupId"]);
+
+        await ReadAsync(await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = (int)AgentTaskType.QuickScan, deviceId = device.Id })));
+        await ReadAsync(await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = (int)AgentTaskType.FullScan, groupId })));
+        using (var db = _server.Database.Context())
+            Assert.Equal(new[] { AgentTaskType.QuickScan, AgentTaskType.FullScan }.OrderBy(t => t),
+                db.AgentTasks.Where(t => t.Subtasks.Any(s => s.AgentId == agentId)).Select(t => t.Type).AsEnumerable().OrderBy(t => t));
+
+        Assert.Contains("Bad task type", await (await api.PostAsync("api/lansara/v1/clientTasks/submit", Json(new { type = 0, deviceId = device.Id }))).Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task CustomReportIsCreatedAsAServerTask()
+    {
+        using var api = await KeyClientAsync(_server);
+        var task = (await ReadAsync(await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportTypes = new[] { (long)ReportType.Devices }, reportExportType = (int)ReportExportType.JSON }))))["data"];
+        var stored = (await ReadAsync(await api.GetAsync($"api/lansara/v1/serverTasks/{task["id"]}")))["data"];
+        Assert.Equal((int)ServerTaskType.WebApiJob, (int)stored["type"]);
+        Assert.False((await api.GetAsync($"api/lansara/v1/serverTasks/{task["id"]}/downloadReport")).IsSuccessStatusCode);
+
+        Assert.Contains("Report type must be selected", await (await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportExportType = (int)ReportExportType.JSON }))).Content.ReadAsStringAsync());
+    }
+
+    /// <summary>No installer is downloaded on a fresh server: the lists are empty and a deployment finds none.</summary>
+    [Fact]
+    public async Task InstallersDeploymentsAndUploads()
+    {
+        using var api = await KeyClientAsync(_server);
+        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/installers?isDownloaded=true&skip=0&limit=100")))["results"]);
+        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/deployments?skip=0&limit=100")))["results"]);
+
+        async Task<string> Refused(HttpResponseMessage response)
+        {
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+            return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"];
+        }
+        Assert.Equal("No installer found with the entered property", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
+            Json(new { edition = (int)AgentType.Agent, language = (int)Language.English, apiOperatingSystem = 1 }))));
+        Assert.Equal("Language should be defined.", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
+            Json(new { edition = (int)AgentType.Agent, language = 0, apiOperatingSystem = 1 }))));
+        Assert.Equal("File is not valid", await Refused(await api.PostAsync("api/lansara/v1/updates/upload",
+            new MultipartFormDataContent { { new StringContent("not a zip"), "updateFile", "update.txt" } })));
+    }
+}
+
+/// <summary>The "api" rate limiter, on a server of its own so that its window is not shared.</summary>
+[CollectionDefinition("publicapi-limit")]
+public class PublicApiLimitCollection : ICollectionFixture<ConsoleServer>
+{
+}
+
+[Collection("publicapi-limit")]
+public class PublicApiRateLimitTests
+{
+    private readonly ConsoleServer _server;
+
+    public PublicApiRateLimitTests(ConsoleServer server) => _server = server;
+
+    [Fact]
+    public async Task RequestsPastTheLimitAreAnswered429()
+    {
+        using var api = await PublicApiControllerTests.KeyClientAsync(_server);
+        var codes = new System.Collections.Generic.List<HttpStatusCode>();
+        for (var i = 0; i < 101; i++) // appsettings.json: ApiRequestLimit 100 a minute
+            codes.Add((await api.GetAsync("api/lansara/v1/groups")).StatusCode);
+        Assert.All(codes.Take(100), c => Assert.Equal(HttpStatusCode.OK, c));
+        Assert.Equal((HttpStatusCode)429, codes.Last());
+    }
+}
