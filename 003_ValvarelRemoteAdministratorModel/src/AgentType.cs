@@ -40,5 +40,6 @@ public enum AgentType
     AutonomousModified,
     App,
     WindowsTde,
+    ValvarelProtectIcap,
     HeartBeat
 }

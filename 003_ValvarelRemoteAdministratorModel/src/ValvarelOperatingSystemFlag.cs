@@ -32,8 +32,10 @@ public enum ValvarelOperatingSystemFlag
     NetBSD = 1 << 17,
     OpenBSD = 1 << 18,
     Arm64 = 1 << 19,
-    Windows6x = 1 << 20,
-    Windows62AndHigher = 1 << 21,
-    Other = 1 << 22,
-    ForIsolated = 1 << 23
+    WindowsX64 = 1 << 20,
+    WindowsX86 = 1 << 21,
+    Windows6x = 1 << 22,
+    Windows62AndHigher = 1 << 23,
+    Other = 1 << 24,
+    ForIsolated = 1 << 25
 }

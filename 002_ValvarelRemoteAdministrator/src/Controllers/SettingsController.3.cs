@@ -18,7 +18,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
             // The permission check runs before anything is read, so a user without GeneralSettings
             // access never reaches the settings queries.
-            UserHelper.CheckUserPermission(_context, user, PageId.GeneralSettings);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings);
 
             // A missing "key" parameter yields a null string and falls through to the full
             // listing. A key given more than once arrives comma-joined and will match none of the
@@ -108,9 +108,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             return Ok(setting);
                         }
                     }
-                    // The lowercased key is used here, and when no row matches, oneSetting is null
-                    // and is still passed to Ok.
-                    var oneSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == key);
+                    // The stored key is compared lowercased too (PostgreSQL compares text case by
+                    // case), and when no row matches, oneSetting is null and is still passed to Ok.
+                    var oneSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key.ToLower() == key);
                     return Ok(oneSetting);
                 }
             }
