@@ -38,17 +38,12 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
         public Service() : base("agent_test")
         {
             folder = Directory.CreateTempSubdirectory("agent-service-").FullName;
-            var build = BuildOutput();
-            foreach (var file in Directory.GetFiles(build, "*", SearchOption.AllDirectories))
-            {
-                var target = Path.Combine(folder, Path.GetRelativePath(build, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
+            ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput("006_ValvarelRemoteAdministratorAgent",
+                "Valvarel.RemoteAdministrator.AgentService.dll"), folder);
             var url = $"http://127.0.0.1:{FreePort()}";
-            var settings = Edit("appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = Connection);
+            var settings = ConsoleServerStartTests.Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = Connection);
             SecretKey = (string)settings["Valvarel"]["SecretKey"];
-            Edit("appsettingsAgent.json", s => s["Valvarel"]["AgentUrls"] = new JArray(url));
+            ConsoleServerStartTests.Edit(folder, "appsettingsAgent.json", s => s["Valvarel"]["AgentUrls"] = new JArray(url));
 
             process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Valvarel.RemoteAdministrator.AgentService.dll")}\"")
             {
@@ -60,43 +55,13 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
             process.BeginErrorReadLine();
             Client = new HttpClient { BaseAddress = new Uri(url) };
 
-            var deadline = DateTime.UtcNow.AddSeconds(120);
-            while (!Reachable().Result)
-            {
-                if (DateTime.UtcNow > deadline || process.HasExited)
-                    throw new InvalidOperationException("The agent service did not answer:\n" + Output);
-                Task.Delay(500).Wait();
-            }
+            ConsoleServerStartTests.WaitUntilReachable(Client, process, output, "/api/Reachability/V1/check/agent-service").GetAwaiter().GetResult();
 
             // The console's side (TaskHelper) on the same database and Redis.
             InitWebHost(Connection, new JObject { ["RedisHostAndPort"] = "127.0.0.1:6379" });
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
-
-        private async Task<bool> Reachable()
-        {
-            try { return (await Client.GetAsync("/api/Reachability/V1/check/agent-service")).StatusCode == HttpStatusCode.OK; }
-            catch (HttpRequestException) { return false; }
-        }
-
-        private JObject Edit(string file, Action<JObject> change)
-        {
-            var path = Path.Combine(folder, file);
-            var json = JObject.Parse(File.ReadAllText(path));
-            change(json);
-            File.WriteAllText(path, json.ToString());
-            return json;
-        }
-
-        private static string BuildOutput()
-        {
-            var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var root = testOutput;
-            while (!File.Exists(Path.Combine(root.FullName, "Valvarel.RemoteAdministrator.slnx")))
-                root = root.Parent;
-            return Path.Combine(root.FullName, "006_ValvarelRemoteAdministratorAgent", "bin", testOutput.Parent.Name, testOutput.Name);
-        }
 
         public override void Dispose()
         {

@@ -70,14 +70,15 @@ public class ConsoleServerStartTests
         }
     }
 
-    internal static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output)
+    internal static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output,
+        string path = "/api/Reachability/V1/check")
     {
         var deadline = DateTime.UtcNow.AddSeconds(120);
         while (DateTime.UtcNow < deadline && !server.HasExited)
         {
             try
             {
-                using var response = await client.GetAsync("/api/Reachability/V1/check");
+                using var response = await client.GetAsync(path);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     return await response.Content.ReadAsStringAsync();
@@ -91,16 +92,16 @@ public class ConsoleServerStartTests
 
         lock (output)
         {
-            Assert.Fail("The console server did not answer:\n" + output);
+            Assert.Fail($"The server did not answer {path}:\n" + output);
         }
         return null;
     }
 
     /// <summary>
-    /// The console server's own build output, of the configuration and framework these tests are
-    /// built for.
+    /// A program's own build output (the console server's unless told), of the configuration and
+    /// framework these tests are built for.
     /// </summary>
-    internal static string BuildOutput()
+    internal static string BuildOutput(string project = "002_ValvarelRemoteAdministrator", string assembly = "Valvarel.RemoteAdministrator.dll")
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = testOutput;
@@ -109,8 +110,8 @@ public class ConsoleServerStartTests
             root = root.Parent;
         }
 
-        var path = Path.Combine(root.FullName, "002_ValvarelRemoteAdministrator", "bin", testOutput.Parent.Name, testOutput.Name);
-        Assert.True(File.Exists(Path.Combine(path, "Valvarel.RemoteAdministrator.dll")), path);
+        var path = Path.Combine(root.FullName, project, "bin", testOutput.Parent.Name, testOutput.Name);
+        Assert.True(File.Exists(Path.Combine(path, assembly)), path);
         return path;
     }
 

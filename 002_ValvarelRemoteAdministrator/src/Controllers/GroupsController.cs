@@ -97,7 +97,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 .FirstOrDefaultAsync(x => x.Id == id);
             if (group == null) return NotFound();
 
-            return Ok(new Maybe<string>(group.Name));
+            return Ok(new ValueObject<string>(group.Name));
         }
 
         private async Task FindGroupAsync(List<Group> groups, Guid? id, List<Group> permittedGroupList)

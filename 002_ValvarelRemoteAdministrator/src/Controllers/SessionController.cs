@@ -32,13 +32,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public IActionResult GetActiveSessions(Guid userId)
         {
             if(!SessionManagementHub.UserSessions.TryGetValue(userId, out var sessions))
-                return Ok(new Response<string>(EncryptionHelper.EncryptResponse(new
+                return Ok(new ApiResponse<string>(EncryptionHelper.EncryptResponse(new
                 {
                     UserId = userId,
                     Sessions = new List<SessionInfo>()
                 })));
 
-            return Ok(new Response<string>(EncryptionHelper.EncryptResponse(new
+            return Ok(new ApiResponse<string>(EncryptionHelper.EncryptResponse(new
             {
                 UserId = userId,
                 Sessions = sessions
@@ -64,7 +64,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (sessions.Count == 0)
                 SessionManagementHub.UserSessions.Remove(request.UserId);
 
-            return Ok(new Response<string>("Session terminated successfully."));
+            return Ok(new ApiResponse<string>("Session terminated successfully."));
         }
 
         [AllowAnonymous]
@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             SessionManagementHub.UserSessions.Remove(request.UserId);
 
-            return Ok(new Response<string>("All sessions terminated successfully."));
+            return Ok(new ApiResponse<string>("All sessions terminated successfully."));
         }
     }
 }

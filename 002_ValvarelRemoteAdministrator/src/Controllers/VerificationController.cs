@@ -60,7 +60,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
 			if (request == null || string.IsNullOrWhiteSpace(request.Email))
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiBadRequest
@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var isSent = await MailSender.SendAsync(request.Email, subject, htmlContent, request.Culture);
 			if (isSent)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult200
@@ -91,7 +91,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			}
 			else
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiInternalServerError
@@ -107,7 +107,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var user = await this.FindAuthenticatedUserAsync(_context);
 			if (request == null)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiBadRequest
@@ -128,7 +128,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var attempts = RedisHelper.GetAttemptCount(attemptKey);
 			if (attempts >= 6)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult429
@@ -139,7 +139,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			var cachedCode = RedisHelper.GetVerificationCode(request.Email);
 			if (cachedCode == null)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult410
@@ -167,7 +167,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				}
 				catch (Exception)
 				{
-					return Ok(new Response<string>(
+					return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiInternalServerError
@@ -175,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				));
 				}
 
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult200
@@ -185,7 +185,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
 			RedisHelper.IncrementAttempt(attemptKey, TimeSpan.FromMinutes(10));
 
-			return Ok(new Response<string>(
+			return Ok(new ApiResponse<string>(
 				EncryptionHelper.EncryptResponse(new
 				{
 					code = (int)ApiResultCode.HttpReqResult401
@@ -199,7 +199,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 		{
 			if (request == null || string.IsNullOrWhiteSpace(request.Email) || string.IsNullOrWhiteSpace(request.Code))
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiBadRequest
@@ -218,7 +218,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
 			if (attempts >= 6)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult429
@@ -229,7 +229,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				.FirstOrDefaultAsync();
 			if (user == null)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult401
@@ -239,7 +239,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
 			if (user.Email != request.Email)
 			{
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiForbidden
@@ -251,7 +251,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			if (cachedCode == null || cachedCode != request.Code)
 			{
 				RedisHelper.IncrementAttempt(attemptKey, TimeSpan.FromMinutes(10));
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.HttpReqResult410
@@ -325,7 +325,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				HttpOnly = true,
 			});
 
-			return Ok(new Response<string>(
+			return Ok(new ApiResponse<string>(
 				EncryptionHelper.EncryptResponse(new
 				{
 					code = (int)ApiResultCode.HttpReqResult200,
@@ -365,7 +365,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			{
 				await _context.CreateAuditLogAsync(auditLog);
 
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiNotFound
@@ -376,7 +376,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			{
 				await _context.CreateAuditLogAsync(auditLog, user);
 
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiForbidden
@@ -393,7 +393,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			{
 				await _context.CreateAuditLogAsync(auditLog, user);
 
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiTooManyRequests
@@ -421,7 +421,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				auditLog.AuditLogSeverity = AuditLogSeverity.Critical;
 				await _context.CreateAuditLogAsync(auditLog, user);
 
-				return Ok(new Response<string>(
+				return Ok(new ApiResponse<string>(
 					EncryptionHelper.EncryptResponse(new
 					{
 						code = (int)ApiResultCode.ApiInternalServerError
@@ -433,7 +433,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 			auditLog.AuditLogActionType = AuditLogActionType.ResetPassword;
 			await _context.CreateAuditLogAsync(auditLog, user);
 
-			return Ok(new Response<string>(
+			return Ok(new ApiResponse<string>(
 				EncryptionHelper.EncryptResponse(new
 				{
 					code = (int)ApiResultCode.HttpReqResult200
