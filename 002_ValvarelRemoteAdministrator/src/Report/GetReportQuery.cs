@@ -261,19 +261,16 @@ INNER JOIN ""Threats"" T ON T.""Id"" = C.""ThreatId""";
         /// </summary>
         private static IQueryable<Device> FilterDevices(ReportCreation reportCreation, ValvarelDbContext dbContext, IQueryable<Device> devices)
         {
-            var groupIds = reportCreation.GroupIds?.Where(x => x != Guid.Empty).ToList();
+            var groupIds = SelectedGroupIds(reportCreation, dbContext);
             var deviceIds = reportCreation.DeviceIds?.Where(x => x != Guid.Empty).ToList();
-            var hasGroups = groupIds != null && groupIds.Any();
             var hasDevices = deviceIds != null && deviceIds.Any();
-            if (hasGroups && hasDevices)
+            if (groupIds != null && hasDevices)
             {
-                var groupFilter = ExpressionHelper.DevicesCreateWhereExpressionForGroupId(dbContext, groupIds);
-                var inGroups = dbContext.Devices.Where(groupFilter).Select(x => x.Id);
-                return devices.Where(x => deviceIds.Contains(x.Id) || inGroups.Contains(x.Id));
+                return devices.Where(x => deviceIds.Contains(x.Id) || groupIds.Contains(x.GroupId));
             }
-            if (hasGroups)
+            if (groupIds != null)
             {
-                return devices.Where(ExpressionHelper.DevicesCreateWhereExpressionForGroupId(dbContext, groupIds));
+                return devices.Where(x => groupIds.Contains(x.GroupId));
             }
             if (hasDevices)
             {
