@@ -145,18 +145,16 @@ public static class LdapHelper
     public static async Task<bool> DeleteUsersWithLdapServerId(ValvarelDbContext context, Guid serverId, User currentUser)
     {
         var users = await context.Users.Where(x => x.LdapServerId == serverId && !x.IsDeleted).ToListAsync();
-        foreach (var user in users)
-            user.ModifedByUserId = currentUser?.Id;
         return await MarkDeleted(context, users);
     }
 
+    /// <summary>
+    /// The context's save stamps the modification time and the modifying user.
+    /// </summary>
     private static async Task<bool> MarkDeleted(ValvarelDbContext context, List<User> users)
     {
         foreach (var user in users)
-        {
             user.IsDeleted = true;
-            user.ModificationTime = DateTime.UtcNow;
-        }
         await context.SaveChangesAsync();
         return true;
     }
