@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
-using Newtonsoft.Json;
 using Valvarel.RemoteAdministrator.Extensions;
 
 namespace Valvarel.RemoteAdministrator.Models
@@ -19,12 +18,6 @@ namespace Valvarel.RemoteAdministrator.Models
     /// </summary>
     public class DataTableQueryResult<T>
     {
-        /// <summary>A page whose counts are the number of rows given.</summary>
-        public DataTableQueryResult(IEnumerable<T> pagedRows)
-            : this(pagedRows, pagedRows?.Count() ?? 0, pagedRows?.Count() ?? 0)
-        {
-        }
-
         /// <summary>A page with the row count after the search and the row count before it.</summary>
         public DataTableQueryResult(IEnumerable<T> pagedRows, int filteredRowCount, int totalRowCount)
         {
@@ -47,10 +40,6 @@ namespace Valvarel.RemoteAdministrator.Models
 
         /// <summary>FilteredRowCount under the name the console's table reads.</summary>
         public int iTotalDisplayRecords { get => FilteredRowCount; set => FilteredRowCount = value; }
-
-        /// <summary>The rows as they were given (PagedRows).</summary>
-        [JsonIgnore]
-        public IEnumerable<T> Values => PagedRows;
     }
 
     /// <summary>
