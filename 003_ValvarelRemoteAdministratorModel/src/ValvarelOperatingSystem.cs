@@ -23,5 +23,7 @@ public enum ValvarelOperatingSystem
     WindowsRT,
     WindowsCE,
     WindowsServer,
-    FreeBSD
+    FreeBSD,
+    OracleLinux,
+    RedHatEnterprise
 }

@@ -55,9 +55,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType   = AuditLogActionType.DeployCreate,
+                AuditLogActionType   = AuditLogActionType.Create,
                 HostAddress          = this.GetRemoteIpAddressInt(),
-                AuditLogDomain       = AuditLogDomain.AgentInstallation,
+                AuditLogDomain       = AuditLogDomain.Deploy,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -67,9 +67,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.DownloadDasboard, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined, auditLog);
 
-            createInstallerDto.Edition = AgentType.AiPV4Server;
+            createInstallerDto.Edition = AgentType.EndpointSecurity;
 
             var deployments = new List<Guid>();
             var auditLogValues = new List<string>();
@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (createInstallerDto.GroupId != Guid.Empty)
                 {
-                    var userPermission = await UserHelper.IsUserHasPermissionOnGroup(_context, user, createInstallerDto.GroupId,null, GroupPermissionType.Write);
+                    var userPermission = await UserHelper.IsUserHasPermissionOnGroup(_context, user, createInstallerDto.GroupId,null, GroupPermissionType.GroupProcess);
 
                     if (!String.IsNullOrEmpty(userPermission.Message))
                     {
@@ -110,8 +110,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     var architecture = PlatformHelper.GetArchitectureFromPlatform(platform);
                     var operatingSystem = PlatformHelper.GetOperatingSystemFromPlatform(platform);
-                    if (architecture == DeviceArchitecture.X64 && platform != 1)
-                        operatingSystem |= ValvarelOperatingSystemFlag.GeneralArm64;         
+                    if (architecture == DeviceArchitecture.Amd64 && platform != 1)
+                        operatingSystem |= ValvarelOperatingSystemFlag.Arm64;         
 
                     var deployment = new Deployment()
                     {
@@ -120,7 +120,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         ValvarelOperatingSystem = operatingSystem,
                         Host = createInstallerDto.Host,
                         Language = createInstallerDto.Language,
-                        Status = DeploymentStatus.Created,
+                        Status = DeploymentStatus.Waiting,
                         GroupId = createInstallerDto.GroupId == Guid.Empty ? (Guid?) null : createInstallerDto.GroupId
                     };
                     _context.Deployments.Add(deployment);
@@ -136,7 +136,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await new LansaRaInstaller().CreateInstallerPackage(deployments, createInstallerDto, user?.Culture);
             }, true);
 
-            auditLog.AuditLogSeverity       = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity       = AuditLogSeverity.Information;
             auditLog.Details                = String.Join(",", auditLogValues);
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -159,7 +159,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> CreateOnlineInstaller()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.DownloadDasboard, PageId.None);
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined);
 
             string executableLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
             string InstallerPath = Directory.CreateDirectory(_hostingEnvironment.WebRootPath + "\\OnlineInstaller").FullName;
@@ -170,7 +170,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return BadRequest();
             }
-            var edition = AgentType.AiPV4Server;
+            var edition = AgentType.EndpointSecurity;
             var secretKey = ValvarelWebHost.GetSecretKey();
             var configCfgFileName = "config.cfg";
             var configTxtFileName = "config.txt";
@@ -248,7 +248,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> CreateConfigurationFile()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.DownloadDasboard, PageId.None);
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined);
 
             var groupIdStr = Request.Query["groupId"].ToString();
             var isGuidValid = Guid.TryParse(groupIdStr, out Guid groupId);
@@ -334,7 +334,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetProperties()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DownloadDasboard);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy);
             var appsettings = AppSettingsHelper.GetAppSettingsObject();
             var proxyUrl = appsettings.Valvarel.AgentServiceProxyUrl;
             if (String.IsNullOrEmpty(proxyUrl))
@@ -363,13 +363,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetExtendedProperties()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DownloadDasboard);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy);
 
             List<AppTypeFlag> apptypeList = await _context.Licenses.Select(x => x.AppType).Distinct().ToListAsync();
 
             var availableEditions = new List<int>();
-            if (apptypeList.Any(x => x.HasFlag(AppTypeFlag.CidrTProtectServer)))
-                availableEditions.Add((int) AgentType.AiPV4Server);
+            if (apptypeList.Any(x => x.HasFlag(AppTypeFlag.EndpointSecurity)))
+                availableEditions.Add((int) AgentType.EndpointSecurity);
 
             var installersCheck = await _context.Installers.Where(x => x.Version != null && x.Version != string.Empty).ToListAsync();
             var InstallerPath = ValvarelWebHost.OfflineInstallersPath();
@@ -426,9 +426,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType      = AuditLogActionType.DeployRemoteInstallationByIp,
+                AuditLogActionType      = AuditLogActionType.Remote,
                 HostAddress             = this.GetRemoteIpAddressInt(),
-                AuditLogDomain          = AuditLogDomain.AgentInstallation,
+                AuditLogDomain          = AuditLogDomain.Deploy,
             };
 
 
@@ -438,13 +438,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.DownloadDasboard, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined, auditLog);
 
-            ipInstallationProperty.Edition = AgentType.AiPV4Server;
+            ipInstallationProperty.Edition = AgentType.EndpointSecurity;
 
             if (ipInstallationProperty.GroupId != Guid.Empty)
             {
-                var userPermission = await UserHelper.IsUserHasPermissionOnGroup(_context, user, ipInstallationProperty.GroupId, null, GroupPermissionType.Write);
+                var userPermission = await UserHelper.IsUserHasPermissionOnGroup(_context, user, ipInstallationProperty.GroupId, null, GroupPermissionType.GroupProcess);
 
                 if (!String.IsNullOrEmpty(userPermission.Message))
                 {
@@ -461,7 +461,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Scheduled, ServerTaskType.IpInstallationDeployment);
+            var serverTask = ServerTaskHelper.CreateServerTask("Remote Installation", ServerTaskStatus.Waiting, ServerTaskType.Deployment);
             ipInstallationProperty.TaskIdOfProperty = serverTask.Id;
             _context.ServerTasks.Add(serverTask);
 
@@ -469,7 +469,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             RemoteInstallerWithIp.Enqueue(ipInstallationProperty);
 
-            auditLog.AuditLogSeverity       = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity       = AuditLogSeverity.Information;
             auditLog.Details                = ipInstallationProperty.RemoteIpAddress;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok(true);
@@ -509,30 +509,28 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType      = AuditLogActionType.DeployDownloadDeployment,
+                AuditLogActionType      = AuditLogActionType.Download,
                 HostAddress             = this.GetRemoteIpAddressInt(),
-                AuditLogDomain          = AuditLogDomain.AgentInstallation,
+                AuditLogDomain          = AuditLogDomain.Deploy,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Win10)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.Win11)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.Win2016)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralArm64)
+            if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows10)
+                || osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows11)
+                || osFlag.HasFlag(ValvarelOperatingSystemFlag.WindowsServer)
+                || osFlag.HasFlag(ValvarelOperatingSystemFlag.Arm64)
             )
             {
                 osFlag = PlatformHelper.GetOperatingSystemFromPlatform(3);
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.General))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows7))
             {
                 osFlag = PlatformHelper.GetOperatingSystemFromPlatform(1);
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinux)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinuxArm)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinuxArm32))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux))
             {
-                osFlag = ValvarelOperatingSystemFlag.GeneralLinux;
+                osFlag = ValvarelOperatingSystemFlag.Linux;
                 Models.Installer? installer1 = await _context.Installers.FirstOrDefaultAsync(x => x.Architecture == architecture && x.Language == language && osFlag.HasFlag(x.ValvarelOperatingSystem) && x.AgentType == agentType);
 
                 if (installer1 is not null)
@@ -556,9 +554,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOsIntel))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOS))
             {
-                osFlag = ValvarelOperatingSystemFlag.MacOsIntel;
+                osFlag = ValvarelOperatingSystemFlag.MacOS;
                 Models.Installer? installer2 = await _context.Installers.FirstOrDefaultAsync(x => x.Architecture == architecture && x.Language == language && osFlag.HasFlag(x.ValvarelOperatingSystem) && x.AgentType == agentType);
 
                 if (installer2 is not null)
@@ -632,7 +630,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = PlatformHelper.GetOperatingSystemFromPlatformStr(installer.ValvarelOperatingSystem, installer.AgentType, installer.Architecture);
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return File(stream, "application/octet-stream", fileName);
@@ -655,31 +653,29 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType = AuditLogActionType.DeployDownloadDeployment,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.AgentInstallation,
+                AuditLogDomain = AuditLogDomain.Deploy,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Win10)
-                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.Win11)
-                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.Win2016)
-                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralArm64)
+            if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows10)
+                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows11)
+                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.WindowsServer)
+                    || osFlag.HasFlag(ValvarelOperatingSystemFlag.Arm64)
             )
             {
                 osFlag = PlatformHelper.GetOperatingSystemFromPlatform(3);
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.General))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Windows7))
             {
                 osFlag = PlatformHelper.GetOperatingSystemFromPlatform(1);
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinux)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinuxArm)
-                || osFlag.HasFlag(ValvarelOperatingSystemFlag.GeneralLinuxArm32))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.Linux))
             {
-                osFlag = ValvarelOperatingSystemFlag.GeneralLinux;
-                if (agentType == AgentType.AiPV4Agent)
+                osFlag = ValvarelOperatingSystemFlag.Linux;
+                if (agentType == AgentType.Agent)
                 {
                     language = Language.English;
                 }
@@ -706,10 +702,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return NotFound();
             }
-            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOsIntel))
+            else if (osFlag.HasFlag(ValvarelOperatingSystemFlag.MacOS))
             {
-                osFlag = ValvarelOperatingSystemFlag.MacOsIntel;
-                if (agentType == AgentType.AiPV4Agent)
+                osFlag = ValvarelOperatingSystemFlag.MacOS;
+                if (agentType == AgentType.Agent)
                 {
                     language = Language.English;
                 }
@@ -810,7 +806,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 auditLog.Details = PlatformHelper.GetOperatingSystemFromPlatformStr(deployment.ValvarelOperatingSystem, deployment.AgentType, deployment.Architecture);
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return File(stream, "application/octet-stream", fileName);
@@ -828,14 +824,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.DownloadInstallerScript,
+                AuditLogActionType = AuditLogActionType.Download,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.AgentInstallation,
+                AuditLogDomain = AuditLogDomain.Deploy,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DownloadDasboard, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy, auditLog);
 
             string groupId = Request.Query["groupId"].ToString();
             string host = Request.Query["host"].ToString();
@@ -858,10 +854,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 fileType = "sh";
                 newFileName = $"LansaRa_Linux_Installer.{fileType}";
             }
-            else if (operatingSystem == ValvarelOperatingSystem.Win10 ||
-                     operatingSystem == ValvarelOperatingSystem.Win11 ||
-                     operatingSystem == ValvarelOperatingSystem.Win2016 ||
-                     operatingSystem == ValvarelOperatingSystem.General)            
+            else if (operatingSystem == ValvarelOperatingSystem.Windows10 ||
+                     operatingSystem == ValvarelOperatingSystem.Windows11 ||
+                     operatingSystem == ValvarelOperatingSystem.WindowsServer ||
+                     operatingSystem == ValvarelOperatingSystem.Windows)            
             {
                 fileType = "bat";
                 newFileName = $"LansaRa_Windows_Installer.{fileType}";
@@ -889,7 +885,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 string fileText = scriptStream.ReadToEnd();
                 
                 fileText = FieldPattern.Replace(fileText, m => ReplaceFieldValues(m.Groups[1].Value,
-                    AgentType.AiPV4Server,
+                    AgentType.EndpointSecurity,
                     groupId,
                     language,
                     host));
@@ -900,7 +896,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var bytes = new UTF8Encoding(true).GetBytes(fileText);
 
                 fileStream.Write(bytes, 0, bytes.Length);
-                auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+                auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return File(fileStream.ToArray(), $"application/x-{fileType}", newFileName);
             }
@@ -954,7 +950,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DownloadDasboard);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy);
 
             IQueryable<MobileRegisterLink> mobileRegisterLinks = _context.MobileRegisterLinks.AsQueryable();
 
@@ -996,7 +992,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     link.UserName = null;
                 }
 
-                if (user.Role == UserRole.Limited)
+                if (user.Role == UserRole.User)
                 {
                     var createdUserIds = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
 
@@ -1024,9 +1020,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType  = AuditLogActionType.UpdateMobileRegisterLink,
+                AuditLogActionType  = AuditLogActionType.MobileRegisterLinkModify,
                 HostAddress        = this.GetRemoteIpAddressInt(),
-                AuditLogDomain      = AuditLogDomain.AgentInstallation
+                AuditLogDomain      = AuditLogDomain.Deploy
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -1036,7 +1032,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.DownloadDasboard, PageId.None, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined, auditLog);
 
             var mobileRegisterLink = await _context.MobileRegisterLinks.FirstOrDefaultAsync(x => x.Id == id);
 
@@ -1067,7 +1063,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await _context.SaveChangesAsync();
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
             return Ok();
         }
@@ -1077,9 +1073,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType  = AuditLogActionType.NewMobileRegisterLink,
+                AuditLogActionType  = AuditLogActionType.MobileRegisterLinkCreate,
                 HostAddress        = this.GetRemoteIpAddressInt(),
-                AuditLogDomain      = AuditLogDomain.AgentInstallation
+                AuditLogDomain      = AuditLogDomain.Deploy
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -1127,7 +1123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             auditLog.Details = group.Name ?? "";
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok();
@@ -1138,14 +1134,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
         {
             AuditLog auditLog = new AuditLog()
             {
-                AuditLogActionType  = AuditLogActionType.DeleteMobileRegisterLink,
+                AuditLogActionType  = AuditLogActionType.MobileRegisterLinkDelete,
                 HostAddress        = this.GetRemoteIpAddressInt(),
-                AuditLogDomain      = AuditLogDomain.AgentInstallation
+                AuditLogDomain      = AuditLogDomain.Deploy
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
 
-            UserHelper.CheckUserPermission(_context, user, PageId.None, PageId.DownloadDasboard, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Deploy, auditLog);
 
             var mobileRegisterLink = await _context.MobileRegisterLinks.Include(x=>x.AssignedGroup).FirstOrDefaultAsync(x => x.Id == id);
 
@@ -1161,7 +1157,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             auditLog.Details = mobileRegisterLink.AssignedGroup.Name ?? "";
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok();

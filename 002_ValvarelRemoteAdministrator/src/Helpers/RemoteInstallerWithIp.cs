@@ -28,12 +28,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 if(_queueOfInstallationProperties.Count() > 0){
                     var iip = _queueOfInstallationProperties.Dequeue();
-                    // The job is scheduled as repeating every 5 seconds with the dequeued item
-                    // captured, so the same installation call recurs rather than running once.
+                    // The dequeued installation runs once, 5 seconds from now.
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(5), () =>
                     {
                             LansaRaInstaller.BeginInstallationWithIp(iip);
-                    }, scheduleOnce: false);
+                    }, scheduleOnce: true);
                     // Marking a process active here is what blocks further dequeues until
                     // SetProcess(false).
                     SetProcess(processValue: true);
@@ -41,9 +40,16 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 }
             }
         }
+        /// <summary>
+        /// SetProcess(false) ends the running installation and starts the next queued one.
+        /// </summary>
         public static void SetProcess(bool processValue)
         {
             _isAnyProcess = processValue;
+            if (!processValue)
+            {
+                RemoteInstallationOneByOne();
+            }
         }
         public static void Enqueue(IpInstallationProperty ipInstallationProperty)
         {
@@ -52,6 +58,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 _queueOfInstallationProperties = new Queue<IpInstallationProperty>();
             }
             _queueOfInstallationProperties.Enqueue(ipInstallationProperty);
+            RemoteInstallationOneByOne();
         }
         private static bool _isFirstTime = true;
         private static bool _isAnyProcess = false;
