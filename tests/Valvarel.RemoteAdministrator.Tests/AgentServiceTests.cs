@@ -45,14 +45,7 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
             SecretKey = (string)settings["Valvarel"]["SecretKey"];
             ConsoleServerStartTests.Edit(folder, "appsettingsAgent.json", s => s["Valvarel"]["AgentUrls"] = new JArray(url));
 
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Valvarel.RemoteAdministrator.AgentService.dll")}\"")
-            {
-                WorkingDirectory = Path.GetTempPath(), RedirectStandardOutput = true, RedirectStandardError = true
-            });
-            process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            process = ConsoleServerStartTests.StartProgram(folder, output, "Valvarel.RemoteAdministrator.AgentService.dll");
             Client = new HttpClient { BaseAddress = new Uri(url) };
 
             ConsoleServerStartTests.WaitUntilReachable(Client, process, output, "/api/Reachability/V1/check/agent-service").GetAwaiter().GetResult();

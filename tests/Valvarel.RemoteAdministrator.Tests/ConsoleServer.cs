@@ -104,16 +104,7 @@ public class ConsoleServer : IDisposable
         });
         ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
 
-        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(_folder, "Valvarel.RemoteAdministrator.dll")}\"")
-        {
-            WorkingDirectory = Path.GetTempPath(),
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        });
-        _server.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _server.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
+        _server = ConsoleServerStartTests.StartProgram(_folder, _output);
 
         using var client = new HttpClient { BaseAddress = new Uri(Url) };
         ConsoleServerStartTests.WaitUntilReachable(client, _server, _output).GetAwaiter().GetResult();

@@ -32,16 +32,7 @@ public class ConsoleServerStartTests
             var settings = Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = connection);
             Edit(folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(url));
 
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, "Valvarel.RemoteAdministrator.dll")}\"")
-            {
-                WorkingDirectory = Path.GetTempPath(),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            server.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
+            server = StartProgram(folder, output);
 
             using var client = new HttpClient { BaseAddress = new Uri(url) };
             Assert.Equal("true", await WaitUntilReachable(client, server, output));
@@ -68,6 +59,25 @@ public class ConsoleServerStartTests
             }
             Directory.Delete(folder, true);
         }
+    }
+
+    /// <summary>
+    /// Starts a program's copied build output as `dotnet ASSEMBLY` from outside its folder, its
+    /// output and errors collected in output.
+    /// </summary>
+    internal static Process StartProgram(string folder, StringBuilder output, string assembly = "Valvarel.RemoteAdministrator.dll")
+    {
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, assembly)}\"")
+        {
+            WorkingDirectory = Path.GetTempPath(),
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        });
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
     }
 
     internal static async Task<string> WaitUntilReachable(HttpClient client, Process server, StringBuilder output,
