@@ -26,8 +26,6 @@ public class AdministrationControllerTests
 
     private static async Task<JToken> Read(HttpClient client, string url) => await ConsoleServer.ReadAsync(await client.GetAsync(url));
 
-    private static JArray Rows(JToken table) => (JArray)table["pagedRows"];
-
     private static async Task<string> Fails(HttpResponseMessage response, HttpStatusCode status)
     {
         var text = await response.Content.ReadAsStringAsync();
@@ -79,7 +77,7 @@ public class AdministrationControllerTests
         var block = new { ipAddress = "203.0.113.7", description = "scanner" };
 
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings/setBlockedIpListSettings", ConsoleServer.Json(block)));
-        var row = Rows(await Read(client, "api/Settings/getBlockedIpListSettings")).Single(x => (string)x["ipAddress"] == block.ipAddress);
+        var row = (await ConsoleServer.RowsAsync(client, "api/Settings/getBlockedIpListSettings")).Single(x => (string)x["ipAddress"] == block.ipAddress);
         Assert.Equal("true", await client.GetStringAsync($"api/Settings/{block.ipAddress}/checkBlockedIpAddress"));
 
         // The same address twice, and the caller's own (local) address, are refused.
@@ -88,7 +86,7 @@ public class AdministrationControllerTests
             ConsoleServer.Json(new { ipAddress = "127.0.0.1", description = "self" })), HttpStatusCode.BadRequest));
 
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Settings/{row["id"]}/removeBlockIpAddress"));
-        Assert.DoesNotContain(Rows(await Read(client, "api/Settings/getBlockedIpListSettings")), x => (string)x["ipAddress"] == block.ipAddress);
+        Assert.DoesNotContain(await ConsoleServer.RowsAsync(client, "api/Settings/getBlockedIpListSettings"), x => (string)x["ipAddress"] == block.ipAddress);
         await Fails(await client.DeleteAsync($"api/Settings/{row["id"]}/removeBlockIpAddress"), HttpStatusCode.NotFound);
     }
 
@@ -137,12 +135,12 @@ public class AdministrationControllerTests
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Notifications", ConsoleServer.Json(rule)));
         Assert.Equal("NotificationTypeAlreadyExist", await Fails(await client.PostAsync("api/Notifications", ConsoleServer.Json(rule)), HttpStatusCode.BadRequest));
 
-        var id = (string)Rows(await Read(client, "api/Notifications")).Single(x => (int)x["type"] == 12)["id"];
+        var id = (string)(await ConsoleServer.RowsAsync(client, "api/Notifications")).Single(x => (int)x["type"] == 12)["id"];
         await ConsoleServer.ReadAsync(await client.PutAsync($"api/Notifications/{id}", ConsoleServer.Json(new
         { id, type = 12, notificationSettingsFlag = 1, mailTo = "noc@example.test", selectedUsers = new[] { adminId } })));
         await ConsoleServer.ReadAsync(await client.PutAsync($"api/Notifications/{id}/false/changeNotificationStatus", null));
         Assert.Equal("noc@example.test", (string)(await Read(client, $"api/Notifications/{id}"))["mailTo"]);
-        Assert.False((bool)Rows(await Read(client, "api/Notifications")).Single(x => (string)x["id"] == id)["status"]);
+        Assert.False((bool)(await ConsoleServer.RowsAsync(client, "api/Notifications")).Single(x => (string)x["id"] == id)["status"]);
 
         await ConsoleServer.ReadAsync(await client.PutAsync("api/Notifications/setMediaNotification", ConsoleServer.Json(new
         { type = 16, notificationSettingsFlag = 1, mailTo = "media@example.test", selectedUsers = new[] { adminId } })));
@@ -154,7 +152,7 @@ public class AdministrationControllerTests
         Assert.Equal("false", await client.GetStringAsync("api/Notifications/checkSyslogServerExist"));
 
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Notifications/{id}"));
-        Assert.DoesNotContain(Rows(await Read(client, "api/Notifications")), x => (string)x["id"] == id);
+        Assert.DoesNotContain(await ConsoleServer.RowsAsync(client, "api/Notifications"), x => (string)x["id"] == id);
     }
 
     [Fact]
@@ -175,7 +173,7 @@ public class AdministrationControllerTests
             Assert.Equal("7", await Fails(await client.PostAsync("api/Licenses/uploadLicense", offline), HttpStatusCode.BadRequest));
         }
 
-        Assert.Empty(Rows(await Read(client, "api/Licenses/getLicenses")));
+        Assert.Empty(await ConsoleServer.RowsAsync(client, "api/Licenses/getLicenses"));
         await Fails(await client.DeleteAsync($"api/Licenses/{Guid.NewGuid()}/RemoveLicense"), HttpStatusCode.NotFound);
     }
 
@@ -187,10 +185,10 @@ public class AdministrationControllerTests
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Certificates", ConsoleServer.Json(new
         { host = "console.example.test", subject = "CN=console.example.test", description = "console", validFrom = now, validTo = now.AddYears(1) })));
 
-        var id = (string)Rows(await Read(client, "api/Certificates")).Single(x => (string)x["host"] == "console.example.test")["id"];
+        var id = (string)(await ConsoleServer.RowsAsync(client, "api/Certificates")).Single(x => (string)x["host"] == "console.example.test")["id"];
         await ConsoleServer.ReadAsync(await client.PutAsync($"api/Certificates/{id}/edit", ConsoleServer.Json(new { description = "edited" })));
         await ConsoleServer.ReadAsync(await client.GetAsync($"api/Certificates/{id}/active"));
-        var row = Rows(await Read(client, "api/Certificates")).Single(x => (string)x["id"] == id);
+        var row = (await ConsoleServer.RowsAsync(client, "api/Certificates")).Single(x => (string)x["id"] == id);
         Assert.Equal("edited", (string)row["description"]);
         Assert.True((bool)row["isActive"]);
 
@@ -201,14 +199,14 @@ public class AdministrationControllerTests
         // The downloaded file uploads back as a certificate; a file that is none is refused.
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Certificates/upload",
             new MultipartFormDataContent { { new ByteArrayContent(bytes), "file", "console.pfx" } }));
-        Assert.Contains(Rows(await Read(client, "api/Certificates")), x => (string)x["description"] == "console.pfx");
+        Assert.Contains(await ConsoleServer.RowsAsync(client, "api/Certificates"), x => (string)x["description"] == "console.pfx");
         await Fails(await client.PostAsync("api/Certificates/upload",
             new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("none")), "file", "none.pfx" } }), HttpStatusCode.BadRequest);
 
         await ConsoleServer.ReadAsync(await client.GetAsync($"api/Certificates/{id}/revoke"));
-        Assert.False((bool)Rows(await Read(client, "api/Certificates")).Single(x => (string)x["id"] == id)["isActive"]);
+        Assert.False((bool)(await ConsoleServer.RowsAsync(client, "api/Certificates")).Single(x => (string)x["id"] == id)["isActive"]);
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Certificates/{id}"));
-        Assert.Empty(Rows(await Read(client, "api/Certificates")).Where(x => (string)x["id"] == id));
+        Assert.Empty((await ConsoleServer.RowsAsync(client, "api/Certificates")).Where(x => (string)x["id"] == id));
     }
 
     [Fact]
@@ -267,7 +265,7 @@ public class AdministrationControllerTests
         };
         Assert.Equal("true", await (await client.PostAsync("api/Csn/upload", form)).Content.ReadAsStringAsync());
 
-        var id = (string)Rows(await Read(client, "api/Csn")).Single(x => (string)x["siteAddress"] == "http://phish.example.test/")["id"];
+        var id = (string)(await ConsoleServer.RowsAsync(client, "api/Csn")).Single(x => (string)x["siteAddress"] == "http://phish.example.test/")["id"];
         Assert.Equal("soc@example.test", (string)(await Read(client, $"api/Csn/{id}"))["email"]);
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Csn/{id}"));
         await Fails(await client.DeleteAsync($"api/Csn/{id}"), HttpStatusCode.BadRequest);
@@ -280,7 +278,7 @@ public class AdministrationControllerTests
         await ConsoleServer.ReadAsync(await client.PostAsync("api/ValvarelServers", ConsoleServer.Json(new
         { name = "update-1", description = "first", type = 2, host = $"http://127.0.0.1:{TestDatabase.FreePort()}" })));
 
-        var row = Rows(await Read(client, "api/ValvarelServers/2/datatable")).Single(x => (string)x["name"] == "update-1");
+        var row = (await ConsoleServer.RowsAsync(client, "api/ValvarelServers/2/datatable")).Single(x => (string)x["name"] == "update-1");
         var id = (string)row["id"];
         await ConsoleServer.ReadAsync(await client.PutAsync($"api/ValvarelServers/{id}", ConsoleServer.Json(new
         { id, name = "update-1", description = "edited", type = 2, host = (string)row["host"] })));
@@ -294,6 +292,6 @@ public class AdministrationControllerTests
         Assert.False(string.IsNullOrEmpty(await _server.Client().GetStringAsync("api/ValvarelServers/getAgentUrl")));
 
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/ValvarelServers/{id}"));
-        Assert.Empty(Rows(await Read(client, "api/ValvarelServers/2/datatable")).Where(x => (string)x["id"] == id));
+        Assert.Empty((await ConsoleServer.RowsAsync(client, "api/ValvarelServers/2/datatable")).Where(x => (string)x["id"] == id));
     }
 }

@@ -159,6 +159,9 @@ public class ConsoleServer : IDisposable
         return (JObject)await ReadAsync(response);
     }
 
+    /// <summary>The rows of a list answer (DataTables paging: pagedRows).</summary>
+    public static async Task<JArray> RowsAsync(HttpClient client, string url) => (JArray)(await ReadAsync(await client.GetAsync(url)))["pagedRows"];
+
     public static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     /// <summary>

@@ -27,10 +27,6 @@ public class ListsControllerTests
 
     private static async Task<JToken> Read(Task<HttpResponseMessage> request) => await ConsoleServer.ReadAsync(await request);
 
-    /// <summary>The rows of a DataTables answer.</summary>
-    private static async Task<JArray> Rows(HttpClient client, string url) =>
-        (JArray)((JObject)await Read(client.GetAsync(url))).GetValue("pagedRows", StringComparison.OrdinalIgnoreCase);
-
     private static string Hex(int length) => string.Concat(Enumerable.Range(0, length).Select(_ => "0123456789abcdef"[Random.Shared.Next(16)]));
 
     /// <summary>A group, a device in it with an agent, and a quarantined file and a URL found on it.</summary>
@@ -65,7 +61,7 @@ public class ListsControllerTests
         // add, force-add, list, get, device and group selection
         await Read(client.PostAsync("api/files/whitelist", Json(new { fingerprint = added, size = 10, description = "added", selectedDevices = new[] { seed.Device } })));
         await Read(client.PostAsync("api/files/whitelist/force", Json(new { fingerprint = forced, size = 20, description = "forced" })));
-        var rows = await Rows(client, list);
+        var rows = await ConsoleServer.RowsAsync(client, list);
         var id = (string)rows.Single(r => (string)r["fingerprint"] == added)["id"];
         Assert.Contains(rows, r => (string)r["fingerprint"] == forced);
         Assert.Equal(added, (string)(await Read(client.GetAsync($"api/files/whitelist/{id}")))["fingerprint"]);
@@ -79,10 +75,10 @@ public class ListsControllerTests
 
         // add from a scan log on one device, then on all devices out of quarantine
         await Read(client.PostAsync("api/files/whitelist/addWhiteListOnDevice", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device } })));
-        var fromLog = (await Rows(client, list)).Single(r => (string)r["fingerprint"] == seed.File.Fingerprint);
+        var fromLog = (await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["fingerprint"] == seed.File.Fingerprint);
         Assert.Equal(1, (int)fromLog["assignedDevices"]);
         await Read(client.PostAsync("api/files/whitelist/addWhiteListOnAllDevices", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device }, isOutOfQuarantine = true })));
-        Assert.Equal(0, (int)(await Rows(client, list)).Single(r => (string)r["fingerprint"] == seed.File.Fingerprint)["assignedDevices"]);
+        Assert.Equal(0, (int)(await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["fingerprint"] == seed.File.Fingerprint)["assignedDevices"]);
         using (var db = _server.Database.Context())
         {
             Assert.Equal(ScanAction.Delete, db.FileScanLogEntries.Single(x => x.Id == seed.File.Id).Action);
@@ -99,13 +95,13 @@ public class ListsControllerTests
             fileName = "files.txt",
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", Fingerprint = imported, Size = 5 } })
         })));
-        Assert.Contains(await Rows(client, list), r => (string)r["fingerprint"] == imported);
+        Assert.Contains(await ConsoleServer.RowsAsync(client, list), r => (string)r["fingerprint"] == imported);
 
         // delete one, then all
         await Read(client.DeleteAsync($"api/files/whitelist/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/files/whitelist/{id}")).StatusCode);
         await Read(client.DeleteAsync("api/files/whitelist/deleteAll/false"));
-        Assert.Empty(await Rows(client, list));
+        Assert.Empty(await ConsoleServer.RowsAsync(client, list));
     }
 
     [Fact]
@@ -118,7 +114,7 @@ public class ListsControllerTests
 
         await Read(client.PostAsync("api/urls/whitelist", Json(new { url = added, description = "added", selectedDevices = new[] { seed.Device } })));
         await Read(client.PostAsync("api/urls/whitelist/force", Json(new { url = forced })));
-        var rows = await Rows(client, list);
+        var rows = await ConsoleServer.RowsAsync(client, list);
         var id = (string)rows.Single(r => (string)r["url"] == added)["id"];
         Assert.Contains(rows, r => (string)r["url"] == forced);
         Assert.Equal(added, (string)(await Read(client.GetAsync($"api/urls/whitelist/{id}")))["url"]);
@@ -134,9 +130,9 @@ public class ListsControllerTests
 
         // add from a scan log, on one device and on all devices
         await Read(client.PostAsync("api/urls/whitelist/addWhiteListOnDevice", Json(new { id = seed.UrlLog, selectedDevices = new[] { seed.Device } })));
-        Assert.Equal(1, (int)(await Rows(client, list)).Single(r => (string)r["url"] == seed.Url)["assignedDevices"]);
+        Assert.Equal(1, (int)(await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["url"] == seed.Url)["assignedDevices"]);
         await Read(client.PostAsync("api/urls/whitelist/addWhiteListOnAllDevices", Json(new { id = seed.UrlLog, selectedDevices = new[] { seed.Device } })));
-        Assert.Equal(0, (int)(await Rows(client, list)).Single(r => (string)r["url"] == seed.Url)["assignedDevices"]);
+        Assert.Equal(0, (int)(await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["url"] == seed.Url)["assignedDevices"]);
 
         // export, download, import (CSV)
         var fileName = (string)(await Read(client.PostAsync($"api/urls/whitelist/export/{id}", null)))["jsonFile"];
@@ -144,14 +140,14 @@ public class ListsControllerTests
         var imported = $"https://{Hex(8)}.example/a b";
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/urls/whitelist/import",
             Json(new { fileName = "urls.csv", fileText = $"Url;Description\n{imported};Tom & Jerry" }))).StatusCode);
-        var importedRow = (await Rows(client, list)).Single(r => ((string)r["url"]).StartsWith(imported[..20]));
+        var importedRow = (await ConsoleServer.RowsAsync(client, list)).Single(r => ((string)r["url"]).StartsWith(imported[..20]));
         Assert.Equal(imported.Replace(" ", "%20"), (string)importedRow["url"]);
         Assert.Equal("Tom &amp; Jerry", (string)importedRow["description"]);
 
         await Read(client.DeleteAsync($"api/urls/whitelist/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/urls/whitelist/{id}")).StatusCode);
         await Read(client.DeleteAsync("api/urls/whitelist/deleteAll/false"));
-        Assert.Empty(await Rows(client, list));
+        Assert.Empty(await ConsoleServer.RowsAsync(client, list));
     }
 
     private static readonly object AllDay = new { isAuthorizationPeriodEnable = false, isAllDay = true, startHour = 0, endHour = 23 };
@@ -166,7 +162,7 @@ public class ListsControllerTests
         var serial = "SN-" + Hex(8);
         await Read(client.PostAsync("api/usbs", Json(new { description = "stick", controlType = 1, serialNumber = serial, isAllDay = true, startHour = 0, endHour = 23 })));
         const string whitelist = "api/usbs?isDialog=false&isJustAddedItems=false&start=0&length=500";
-        var id = (string)(await Rows(client, whitelist)).Single(r => (string)r["serialNumber"] == serial)["id"];
+        var id = (string)(await ConsoleServer.RowsAsync(client, whitelist)).Single(r => (string)r["serialNumber"] == serial)["id"];
         Assert.Equal("stick", (string)(await Read(client.GetAsync($"api/usbs/{id}")))["description"]);
         await Read(client.PutAsync($"api/usbs/{id}", Json(new { id, description = "renamed", controlType = 1, serialNumber = serial, isAllDay = true, startHour = 0, endHour = 23 })));
         Assert.Equal("renamed", (string)(await Read(client.GetAsync($"api/usbs/{id}")))["description"]);
@@ -179,14 +175,14 @@ public class ListsControllerTests
             authPeriod = AllDay,
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", ControlType = 1, SerialNumber = importedSerial, IsAllDay = true } })
         })));
-        Assert.Contains(await Rows(client, whitelist), r => (string)r["serialNumber"] == importedSerial);
+        Assert.Contains(await ConsoleServer.RowsAsync(client, whitelist), r => (string)r["serialNumber"] == importedSerial);
         await Read(client.DeleteAsync($"api/usbs/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/usbs/{id}")).StatusCode);
 
         // blacklist: add, list, get, edit, export, download, import, delete
         await Read(client.PostAsync("api/usbs/blacklist", Json(new { description = "bad", controlType = 2, vendor = "V" + Hex(4), model = "M1" })));
         const string blacklist = "api/usbs/blacklist?isDialog=false&isJustAddedItems=false&start=0&length=500";
-        var black = (await Rows(client, blacklist)).Single(r => (string)r["description"] == "bad");
+        var black = (await ConsoleServer.RowsAsync(client, blacklist)).Single(r => (string)r["description"] == "bad");
         var blackId = (string)black["id"];
         Assert.Equal("M1", (string)(await Read(client.GetAsync($"api/usbs/blacklist/{blackId}")))["model"]);
         await Read(client.PutAsync($"api/usbs/blacklist/{blackId}", Json(new { id = blackId, description = "bad", controlType = 2, vendor = (string)black["vendor"], model = "M2" })));
@@ -200,22 +196,22 @@ public class ListsControllerTests
             authPeriod = AllDay,
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", ControlType = 2, Vendor = importedVendor, Model = "M3" } })
         })));
-        Assert.Contains(await Rows(client, blacklist), r => (string)r["vendor"] == importedVendor);
+        Assert.Contains(await ConsoleServer.RowsAsync(client, blacklist), r => (string)r["vendor"] == importedVendor);
         await Read(client.DeleteAsync($"api/usbs/blacklist/{blackId}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/usbs/blacklist/{blackId}")).StatusCode);
 
         // MIME types and media types: add, list, edit, delete
         var mime = "application/x-" + Hex(6);
         await Read(client.PostAsync("api/usbs/newMimeTypes", Json(new { mimeType = mime })));
-        var mimeId = (string)(await Rows(client, "api/usbs/getMimeTypes?start=0&length=500")).Single(r => (string)r["mimeType"] == mime)["id"];
+        var mimeId = (string)(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500")).Single(r => (string)r["mimeType"] == mime)["id"];
         await Read(client.PutAsync($"api/usbs/{mimeId}/updateMimeType", Json(new { id = mimeId, mimeType = mime + "-2" })));
-        Assert.Contains(await Rows(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["mimeType"] == mime + "-2");
+        Assert.Contains(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["mimeType"] == mime + "-2");
         await Read(client.DeleteAsync($"api/usbs/{mimeId}/deleteMimeType"));
-        Assert.DoesNotContain(await Rows(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["id"] == mimeId);
+        Assert.DoesNotContain(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["id"] == mimeId);
 
         var media = "Media-" + Hex(6);
         await Read(client.PostAsync("api/usbs/newMediaType", Json(new { classId = "{" + Guid.NewGuid() + "}", mediaName = media })));
-        var mediaId = (string)(await Rows(client, "api/usbs/getMediaTypes?start=0&length=500")).Single(r => (string)r["mediaName"] == media)["id"];
+        var mediaId = (string)(await ConsoleServer.RowsAsync(client, "api/usbs/getMediaTypes?start=0&length=500")).Single(r => (string)r["mediaName"] == media)["id"];
         await Read(client.PutAsync($"api/usbs/{mediaId}/updateMediaType", Json(new { id = mediaId, classId = "{" + Guid.NewGuid() + "}", mediaName = media + "-2" })));
         Assert.Equal(media + "-2", (string)(await Read(client.GetAsync($"api/usbs/{mediaId}/getMediaType")))["mediaName"]);
         await Read(client.DeleteAsync($"api/usbs/{mediaId}/deleteMediaType"));
@@ -229,9 +225,9 @@ public class ListsControllerTests
             db.SaveChanges();
         }
         await Read(client.PutAsync($"api/usbs/{permissionId}/updateMediaPermission", Json(new { status = MediaStatusType.ReadWrite, adminMessage = "ok", authorizationPeriod = 2 })));
-        var permission = (await Rows(client, "api/usbs/getPermissions?start=0&length=500")).Single(r => (string)r["id"] == permissionId.ToString());
+        var permission = (await ConsoleServer.RowsAsync(client, "api/usbs/getPermissions?start=0&length=500")).Single(r => (string)r["id"] == permissionId.ToString());
         Assert.Equal("ok", (string)permission["adminMessage"]);
-        Assert.Contains(await Rows(client, "api/usbs/getLogs?start=0&length=500"), r => (string)r["driveSerialNumber"] == "D1");
+        Assert.Contains(await ConsoleServer.RowsAsync(client, "api/usbs/getLogs?start=0&length=500"), r => (string)r["driveSerialNumber"] == "D1");
 
         // the USB finder is served without sign-in; this server holds no finder build
         using var anonymous = _server.Client();
@@ -252,7 +248,7 @@ public class ListsControllerTests
             ["IoCType"] = ((int)IoCType.Sha256).ToString(), ["Fingerprint"] = added, ["Size"] = "100", ["Description"] = "ioc",
             ["SelectedDevices"] = seed.Device.ToString()
         })));
-        var id = (string)(await Rows(client, list)).Single(r => (string)r["fingerprint"] == added)["id"];
+        var id = (string)(await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["fingerprint"] == added)["id"];
         Assert.Equal(added, (string)(await Read(client.GetAsync($"api/ioc/{id}")))["fingerprint"]);
         Assert.Equal(seed.Device.ToString(), (string)(await Read(client.GetAsync($"api/ioc/getSelectedDevices/{id}"))).Single());
 
@@ -276,12 +272,12 @@ public class ListsControllerTests
             ["FileName"] = "ioc.json",
             ["FileText"] = JsonConvert.SerializeObject(new[] { new { IoCType = IoCType.Sha256, Fingerprint = imported, Size = 7, Description = "imported", Url = (string)null, Process = (string)null, FilePath = (string)null } })
         })));
-        Assert.Contains(await Rows(client, list), r => (string)r["fingerprint"] == imported);
+        Assert.Contains(await ConsoleServer.RowsAsync(client, list), r => (string)r["fingerprint"] == imported);
 
         await Read(client.DeleteAsync($"api/ioc/{id}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/ioc/{id}")).StatusCode);
         await Read(client.DeleteAsync("api/ioc/deleteAll/false"));
-        Assert.Empty(await Rows(client, list));
+        Assert.Empty(await ConsoleServer.RowsAsync(client, list));
         await Read(client.DeleteAsync("api/files/whitelist/deleteAll/false"));
     }
 

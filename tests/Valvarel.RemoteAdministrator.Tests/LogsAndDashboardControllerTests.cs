@@ -56,19 +56,16 @@ public class LogsAndDashboardControllerTests
     private static async Task<JToken> GetAsync(HttpClient client, string path) =>
         await ConsoleServer.ReadAsync(await client.GetAsync(path));
 
-    private static JArray PagedRows(JToken table) =>
-        (JArray)((JObject)table).GetValue("pagedRows", StringComparison.OrdinalIgnoreCase);
-
     [Fact]
     public async Task AuditLogListsTheSignInsAndFiltersByDomain()
     {
         using var client = await _server.SignInAsync();
 
-        var logins = PagedRows(await GetAsync(client, "api/AuditLogs/Undefined/Login/Undefined/Undefined"));
+        var logins = await ConsoleServer.RowsAsync(client, "api/AuditLogs/Undefined/Login/Undefined/Undefined");
         Assert.NotEmpty(logins);
         Assert.All(logins, x => Assert.Equal((int)AuditLogDomain.Login, (int)x["auditLogDomain"]));
 
-        Assert.Empty(PagedRows(await GetAsync(client, "api/AuditLogs/Undefined/Csn/Undefined/Undefined")));
+        Assert.Empty(await ConsoleServer.RowsAsync(client, "api/AuditLogs/Undefined/Csn/Undefined/Undefined"));
     }
 
     [Fact]
@@ -89,16 +86,16 @@ public class LogsAndDashboardControllerTests
         var rows = await SeedAsync();
         using var client = await _server.SignInAsync();
 
-        var deviceLogs = PagedRows(await GetAsync(client, $"api/ThreatLogs?deviceId={rows.DeviceId}&order=-detectedAt&threatType=File"));
+        var deviceLogs = await ConsoleServer.RowsAsync(client, $"api/ThreatLogs?deviceId={rows.DeviceId}&order=-detectedAt&threatType=File");
         Assert.Equal(2, deviceLogs.Count);
 
         var scanLogs = await GetAsync(client, $"api/ScanLogs?deviceId={rows.DeviceId}");
         Assert.Contains("1200", scanLogs.ToString());
 
-        var firewallLogs = PagedRows(await GetAsync(client, "api/FirewallLogs"));
+        var firewallLogs = await ConsoleServer.RowsAsync(client, "api/FirewallLogs");
         Assert.Contains(firewallLogs, x => (string)x["pfRuleName"] == "block-telnet" || x.ToString().Contains("block-telnet"));
 
-        var iocLogs = PagedRows(await GetAsync(client, "api/IoCLogs"));
+        var iocLogs = await ConsoleServer.RowsAsync(client, "api/IoCLogs");
         Assert.Contains(iocLogs, x => x.ToString().Contains("/tmp/ioc.bin"));
     }
 
@@ -108,8 +105,8 @@ public class LogsAndDashboardControllerTests
         await SeedAsync();
         using var client = await _server.SignInAsync();
 
-        Assert.Contains(PagedRows(await GetAsync(client, "api/Quarantine")), x => x.ToString().Contains("/tmp/eicar.com"));
-        Assert.Contains(PagedRows(await GetAsync(client, "api/Quarantine/last30Days")), x => x.ToString().Contains("/tmp/eicar.com"));
+        Assert.Contains(await ConsoleServer.RowsAsync(client, "api/Quarantine"), x => x.ToString().Contains("/tmp/eicar.com"));
+        Assert.Contains(await ConsoleServer.RowsAsync(client, "api/Quarantine/last30Days"), x => x.ToString().Contains("/tmp/eicar.com"));
 
         var export = await client.GetAsync("api/Quarantine/exportExcel");
         Assert.True(export.IsSuccessStatusCode, await export.Content.ReadAsStringAsync());

@@ -31,8 +31,6 @@ public class PoliciesControllerTests(ConsoleServer server)
         selectedUsers = users
     };
 
-    private static async Task<JArray> Rows(HttpClient client, string url) => (JArray)(await ReadAsync(await client.GetAsync(url)))["pagedRows"];
-
     [Fact]
     public async Task PolicyIsCreatedListedUpdatedWithHistoryAndDeleted()
     {
@@ -46,7 +44,7 @@ public class PoliciesControllerTests(ConsoleServer server)
         var policy = await ReadAsync(await client.GetAsync($"api/Policies/{id}"));
         Assert.Equal(name, (string)policy["name"]);
         Assert.Equal("true", (string)policy["properties"].Single(p => (string)p["name"] == "ScanArchives")["value"]);
-        Assert.Contains(await Rows(client, "api/Policies"), p => (string)p["id"] == id);
+        Assert.Contains(await RowsAsync(client, "api/Policies"), p => (string)p["id"] == id);
 
         var updated = await client.PutAsync($"api/Policies/{id}", Json(PolicyBody(name + "-2", "false")));
         Assert.Equal(HttpStatusCode.Created, updated.StatusCode);
@@ -54,9 +52,9 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Equal(name + "-2", (string)policy["name"]);
         Assert.Equal("false", (string)policy["properties"].Single(p => (string)p["name"] == "ScanArchives")["value"]);
 
-        var history = await Rows(client, $"api/Policies/{id}/getPolicyHistory");
+        var history = await RowsAsync(client, $"api/Policies/{id}/getPolicyHistory");
         Assert.Equal(new[] { "ChangePolicy", "CreatePolicy" }, history.Select(h => (string)h["name"]));
-        var detail = await Rows(client, $"api/Policies/{history[0]["id"]}/getPolicyHistoryDetail");
+        var detail = await RowsAsync(client, $"api/Policies/{history[0]["id"]}/getPolicyHistoryDetail");
         Assert.Contains(detail, d => (string)d["name"] == "PolicyName" && (string)d["newValue"]["value"] == name + "-2");
 
         Assert.Equal(HttpStatusCode.Created, (await client.DeleteAsync($"api/Policies/{id}")).StatusCode);
@@ -84,11 +82,11 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Equal(new[] { group.Id.ToString() }, (await ReadAsync(await client.GetAsync($"api/Policies/getSelectedGroups/{first}"))).Values<string>());
         Assert.Equal(new[] { device.Id.ToString() }, (await ReadAsync(await client.GetAsync($"api/Policies/getSelectedDevices/{first}"))).Values<string>());
         Assert.Equal(new[] { adminId.ToString() }, (await ReadAsync(await client.GetAsync($"api/Policies/getSelectedUsers/{first}"))).Values<string>());
-        Assert.Equal(new[] { first }, (await Rows(client, $"api/Policies?groupId={group.Id}")).Select(p => (string)p["id"]));
-        Assert.Equal(new[] { first }, (await Rows(client, $"api/Policies?deviceId={device.Id}")).Select(p => (string)p["id"]));
+        Assert.Equal(new[] { first }, (await RowsAsync(client, $"api/Policies?groupId={group.Id}")).Select(p => (string)p["id"]));
+        Assert.Equal(new[] { first }, (await RowsAsync(client, $"api/Policies?deviceId={device.Id}")).Select(p => (string)p["id"]));
 
         // The device has not been seen since the policy changed, so the policy is still on its way.
-        var devices = await Rows(client, $"api/Policies/{first}/getDevicesPolicyDetail");
+        var devices = await RowsAsync(client, $"api/Policies/{first}/getDevicesPolicyDetail");
         Assert.Equal((int)DevicePolicyStatus.Assigned, (int)devices.Single()["devicePolicyStatus"]);
 
         // A second policy for the same group reports the setting the first one already sets there.
@@ -163,11 +161,11 @@ public class PoliciesControllerTests(ConsoleServer server)
         string Entry(string name) => JsonConvert.SerializeObject(new { excludeName = name, selectedDevices = Array.Empty<Guid>(), selectedGroups = Array.Empty<Guid>() });
 
         Assert.True((bool)await ReadAsync(await client.PostAsync("api/ExcludedItems", Json(new { key, value = Entry(value) }))));
-        var id = (string)(await Rows(client, url)).Single(r => (string)r["value"] == value)["id"];
+        var id = (string)(await RowsAsync(client, url)).Single(r => (string)r["value"] == value)["id"];
 
         var edited = value.Replace("p1", "p2");
         Assert.True((bool)await ReadAsync(await client.PutAsync("api/ExcludedItems", Json(new { id, key, value = Entry(edited) }))));
-        Assert.Contains(await Rows(client, url), r => (string)r["id"] == id && (string)r["value"] == edited);
+        Assert.Contains(await RowsAsync(client, url), r => (string)r["id"] == id && (string)r["value"] == edited);
 
         var export = await ReadAsync(await client.PostAsync("api/ExcludedItems/export", Json(new { selectedValues = new[] { id }, exportType = type })));
         var file = await client.GetStringAsync($"api/ExcludedItems/downloadExportedFile?ExcludedItemType={type}&FileName={export["fileName"]}");
@@ -175,12 +173,12 @@ public class PoliciesControllerTests(ConsoleServer server)
 
         var imported = value.Replace("p1", "p3");
         Assert.True((bool)await ReadAsync(await client.PostAsync("api/ExcludedItems/import", Json(new { fileName = "i.txt", fileText = prefix + imported, itemType = type }))));
-        Assert.Contains(await Rows(client, url), r => (string)r["value"] == imported);
+        Assert.Contains(await RowsAsync(client, url), r => (string)r["value"] == imported);
 
         (await client.DeleteAsync($"api/ExcludedItems/{id}/{key}")).EnsureSuccessStatusCode();
-        Assert.DoesNotContain(await Rows(client, url), r => (string)r["id"] == id);
+        Assert.DoesNotContain(await RowsAsync(client, url), r => (string)r["id"] == id);
         (await client.DeleteAsync($"api/ExcludedItems/deleteAll/{key}/false")).EnsureSuccessStatusCode();
-        Assert.Empty(await Rows(client, url));
+        Assert.Empty(await RowsAsync(client, url));
     }
 
     [Fact]
@@ -189,7 +187,7 @@ public class PoliciesControllerTests(ConsoleServer server)
         using var client = await server.SignInAsync();
         var tag = Guid.NewGuid().ToString("N")[..8];
         object Rule(string name, JToken id = null) => new { id = (Guid?)id ?? Guid.Empty, name, pfRuleActionType = 1, pfRuleDirectionType = 1, pfRuleProtocolType = 1, localPorts = "8080", remotePorts = "", localAddresses = "", remoteAddresses = "", typesAndCodes = "", applicationName = "" };
-        async Task<JToken> Find(string name) => (await Rows(client, "api/Firewalls")).Single(r => (string)r["name"] == name);
+        async Task<JToken> Find(string name) => (await RowsAsync(client, "api/Firewalls")).Single(r => (string)r["name"] == name);
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/Firewalls", Json(Rule("a-" + tag)))).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/Firewalls", Json(Rule("b-" + tag)))).StatusCode);

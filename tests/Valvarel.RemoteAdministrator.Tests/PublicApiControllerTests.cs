@@ -27,7 +27,7 @@ public class PublicApiControllerTests
         var admin = await server.SignInAsync();
         var name = "api-" + Guid.NewGuid().ToString("N");
         await ReadAsync(await admin.PostAsync("api/ApiAccessTokens", Json(new { name, expirationTime = DateTime.UtcNow.AddDays(1) })));
-        var keys = (JArray)(await ReadAsync(await admin.GetAsync("api/ApiAccessTokens")))["pagedRows"];
+        var keys = await RowsAsync(admin, "api/ApiAccessTokens");
         var client = server.Client();
         client.DefaultRequestHeaders.Add("Authorization", "ApiAuth " + (string)keys.Single(k => (string)k["name"] == name)["token"]);
         return client;

@@ -195,7 +195,7 @@ public class SignInAndUsersControllerTests
         var admin = await _server.SignInAsync();
         await ReadAsync(await admin.PostAsync("api/ApiAccessTokens", Json(new { name = "build", expirationTime = DateTime.UtcNow.AddDays(1) })));
         await ReadAsync(await admin.PostAsync("api/ApiAccessTokens", Json(new { name = "old", expirationTime = DateTime.UtcNow.AddDays(-1) })));
-        var keys = (JArray)(await ReadAsync(await admin.GetAsync("api/ApiAccessTokens")))["pagedRows"];
+        var keys = await RowsAsync(admin, "api/ApiAccessTokens");
 
         Assert.Equal(HttpStatusCode.OK, await CallWithKeyAsync((string)keys.Single(k => (string)k["name"] == "build")["token"]));
         Assert.Equal(HttpStatusCode.Unauthorized, await CallWithKeyAsync((string)keys.Single(k => (string)k["name"] == "old")["token"]));
@@ -213,7 +213,7 @@ public class SignInAndUsersControllerTests
     }
 
     private static async Task<string[]> UserNamesAsync(HttpClient admin) =>
-        ((JArray)(await ReadAsync(await admin.GetAsync("api/Users")))["pagedRows"]).Select(u => (string)u["name"]).ToArray();
+        (await RowsAsync(admin, "api/Users")).Select(u => (string)u["name"]).ToArray();
 
     /// <summary>
     /// A user made as the console makes one (CreateUser), then given a password through the reset
@@ -229,7 +229,7 @@ public class SignInAndUsersControllerTests
         };
         user.Merge(fields);
         await ReadAsync(await admin.PostAsync("api/Users/CreateUser", Json(user)));
-        var id = (await ReadAsync(await admin.GetAsync("api/Users")))["pagedRows"].Single(u => (string)u["name"] == name)["id"].ToObject<Guid>();
+        var id = (await RowsAsync(admin, "api/Users")).Single(u => (string)u["name"] == name)["id"].ToObject<Guid>();
 
         var link = (string)(await ReadAsync(await admin.PostAsync($"api/Users/generateResetLink?userId={id}", null)))["resetLink"];
         var token = (string)(await ReadAsync(await admin.GetAsync($"api/Users/resetPassword?userId={id}&token={Regex.Match(link, "token=(.+)$").Groups[1].Value}")))["token"];

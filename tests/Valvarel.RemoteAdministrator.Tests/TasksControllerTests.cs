@@ -71,8 +71,8 @@ public class TasksControllerTests
     }
 
     /// <summary>The report server tasks as the console lists them (DataTables paging).</summary>
-    private static async Task<JArray> ServerTasks(HttpClient client) =>
-        (JArray)(await ConsoleServer.ReadAsync(await client.GetAsync("api/Tasks/Report/servertasks?draw=1&start=0&length=500")))["pagedRows"];
+    private static Task<JArray> ServerTasks(HttpClient client) =>
+        ConsoleServer.RowsAsync(client, "api/Tasks/Report/servertasks?draw=1&start=0&length=500");
 
     /// <summary>The newest report server task once it no longer waits or runs.</summary>
     private static Task<JToken> NewestReport(HttpClient client, DateTime after, string extension) => WaitFor(
@@ -247,7 +247,7 @@ public class TasksControllerTests
         var end = DateTime.UtcNow.AddYears(1);
         await ConsoleServer.ReadAsync(await client.PostAsync("api/ScheduledTasks", Json(ScheduledTask("Nightly scan", (int)AgentTaskType.FullScan, true, agent.DeviceId, end))));
 
-        var list = (JArray)(await ConsoleServer.ReadAsync(await client.GetAsync("api/ScheduledTasks?draw=1&start=0&length=100")))["pagedRows"];
+        var list = await ConsoleServer.RowsAsync(client, "api/ScheduledTasks?draw=1&start=0&length=100");
         var id = (string)list.Single(x => (string)x["name"] == "Nightly scan")["id"];
         // Started at once, one time only: the agent's full scan is queued once.
         Func<int> fullScans = () => { using var db = _server.Database.Context(); return db.AgentSubtasks.Count(x => x.AgentId == agent.Id && x.Type == AgentTaskType.FullScan); };
@@ -278,7 +278,7 @@ public class TasksControllerTests
     {
         var client = await _server.SignInAsync();
         await ConsoleServer.ReadAsync(await client.PostAsync("api/ScheduledTasks", Json(ScheduledTask("Ended scan", (int)AgentTaskType.QuickScan, false, SeededAgent().DeviceId, DateTime.UtcNow.AddDays(-1)))));
-        var list = (JArray)(await ConsoleServer.ReadAsync(await client.GetAsync("api/ScheduledTasks?draw=1&start=0&length=100")))["pagedRows"];
+        var list = await ConsoleServer.RowsAsync(client, "api/ScheduledTasks?draw=1&start=0&length=100");
         var id = (string)list.Single(x => (string)x["name"] == "Ended scan")["id"];
 
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsync($"api/ScheduledTasks/{id}/false/setTaskState", Json(new { }))).StatusCode);
@@ -314,7 +314,7 @@ public class TasksControllerTests
             reportTemplateInfo = new { name = "Connections", description = "d", sumOfReportTypeId = (long)ReportTypeFlag.LastConnection },
             reportExportType = ReportExportType.Html
         })));
-        Func<Task<JToken>> listed = async () => ((JArray)(await ConsoleServer.ReadAsync(await client.GetAsync("api/ReportTemplates?draw=1&start=0&length=100")))["pagedRows"])
+        Func<Task<JToken>> listed = async () => (await ConsoleServer.RowsAsync(client, "api/ReportTemplates?draw=1&start=0&length=100"))
             .SingleOrDefault(x => ((string)x["name"]).StartsWith("Connections"));
         var id = (string)(await listed())["id"];
 
