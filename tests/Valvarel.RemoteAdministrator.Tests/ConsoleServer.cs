@@ -28,12 +28,6 @@ public class ConsoleCollection : ICollectionFixture<ConsoleServer>
 {
 }
 
-/// <summary>
-/// The console server, started once for the "console" collection as ConsoleServerStartTests
-/// starts it (a copy of its build output on a fresh database and a free port), and its first
-/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
-/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
-/// </summary>
 /// <summary>An HttpClient that keeps the server's cookies in Cookies (for a SignalR connection too).</summary>
 public class ConsoleClient : HttpClient
 {
@@ -47,6 +41,12 @@ public class ConsoleClient : HttpClient
     }
 }
 
+/// <summary>
+/// The console server, started once for the "console" collection as ConsoleServerStartTests
+/// starts it (a copy of its build output on a fresh database and a free port), and its first
+/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
+/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
+/// </summary>
 public class ConsoleServer : IDisposable
 {
     public const string AdminName = "admin";
