@@ -28,12 +28,6 @@ public class ConsoleCollection : ICollectionFixture<ConsoleServer>
 {
 }
 
-/// <summary>
-/// The console server, started once for the "console" collection as ConsoleServerStartTests
-/// starts it (a copy of its build output on a fresh database and a free port), and its first
-/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
-/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
-/// </summary>
 /// <summary>An HttpClient that keeps the server's cookies in Cookies (for a SignalR connection too).</summary>
 public class ConsoleClient : HttpClient
 {
@@ -47,6 +41,12 @@ public class ConsoleClient : HttpClient
     }
 }
 
+/// <summary>
+/// The console server, started once for the "console" collection as ConsoleServerStartTests
+/// starts it (a copy of its build output on a fresh database and a free port), and its first
+/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
+/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
+/// </summary>
 public class ConsoleServer : IDisposable
 {
     public const string AdminName = "admin";
@@ -104,16 +104,7 @@ public class ConsoleServer : IDisposable
         });
         ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
 
-        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(_folder, "Valvarel.RemoteAdministrator.dll")}\"")
-        {
-            WorkingDirectory = Path.GetTempPath(),
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        });
-        _server.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _server.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _server.BeginOutputReadLine();
-        _server.BeginErrorReadLine();
+        _server = ConsoleServerStartTests.StartProgram(_folder, _output);
 
         using var client = new HttpClient { BaseAddress = new Uri(Url) };
         ConsoleServerStartTests.WaitUntilReachable(client, _server, _output).GetAwaiter().GetResult();
@@ -167,6 +158,9 @@ public class ConsoleServer : IDisposable
         var response = await client.PostAsync("api/Authorization", Json(new { userName, password }));
         return (JObject)await ReadAsync(response);
     }
+
+    /// <summary>The rows of a list answer (DataTables paging: pagedRows).</summary>
+    public static async Task<JArray> RowsAsync(HttpClient client, string url) => (JArray)(await ReadAsync(await client.GetAsync(url)))["pagedRows"];
 
     public static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
