@@ -1,7 +1,11 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
@@ -22,9 +26,9 @@ public class DevicesControllerTests
 
     public DevicesControllerTests(ConsoleServer server) => _server = server;
 
-    private async Task<(Guid Device, Guid Agent)> AddDeviceAsync(string name, int daysAgo = 0, bool withAgent = true)
+    private async Task<(Guid Device, Guid Agent)> AddDeviceAsync(string name, int daysAgo = 0, bool withAgent = true, Guid? group = null)
     {
-        var device = new Device { Id = Guid.NewGuid(), Name = name, PlatformName = name + "-os", PlatformType = DevicePlatform.Linux, LastSeenTime = DateTime.UtcNow.AddDays(-daysAgo) };
+        var device = new Device { Id = Guid.NewGuid(), Name = name, GroupId = group, PlatformName = name + "-os", PlatformType = DevicePlatform.Linux, LastSeenTime = DateTime.UtcNow.AddDays(-daysAgo) };
         var agentId = Guid.NewGuid();
         if (withAgent)
             device.Agents = new[] { new Agent { Id = agentId, Type = AgentType.Agent, State = AgentState.UpdateNeeded, AntivirusEngineVersion = "9.9." + name } };
@@ -41,6 +45,12 @@ public class DevicesControllerTests
     }
 
     private static string[] Names(JToken table, string field = "name") => table["pagedRows"].Select(x => (string)x[field]).ToArray();
+
+    private async Task<Guid> AddGroupAsync(HttpClient client, string name, Guid parent)
+    {
+        await Send(client, HttpMethod.Post, "api/Groups", new { name, description = "", type = 0, parentId = parent, subnet = "", distinguishedName = "", parameters = "" });
+        return _server.Database.Context().Groups.Single(x => x.Name == name).Id;
+    }
 
     [Fact]
     public async Task DevicesAreListedSearchedShownAndNicknamed()
@@ -126,16 +136,41 @@ public class DevicesControllerTests
         var (id, agent) = await AddDeviceAsync("inventory-pc");
         using (var db = _server.Database.Context())
         {
-            db.InstalledApplications.Add(new InstalledApplication { Id = Guid.NewGuid(), DeviceId = id, Name = "nano", Publisher = "GNU", Version = "7" });
+            db.InstalledApplications.Add(new InstalledApplication { Id = Guid.NewGuid(), DeviceId = id, Name = "nano", Publisher = "GNU", Version = "7", IsPatchNeeded = true });
+            db.NetworkAdapters.Add(new NetworkAdapter { Id = Guid.NewGuid(), DeviceId = id, Name = "eth0", Mac = "00:11:22:33:44:55" });
+            db.StorageDisks.Add(new StorageDisk { Id = Guid.NewGuid(), DeviceId = id, Name = "/dev/sda", TotalSize = 100, FreeSize = 40 });
+            db.WindowsUpdates.Add(new WindowsUpdate { Id = Guid.NewGuid(), DeviceId = id, Name = "KB5001", Time = DateTime.UtcNow });
+            db.WhiteListData.Add(new WhiteListDatum { Id = Guid.NewGuid(), AgentId = agent, ClientId = 7, FileName = "tool.exe", CreationTime = DateTime.UtcNow });
+            var threat = new Threat { Id = Guid.NewGuid(), Name = "inventory-threat", ThreatType = ThreatType.File };
+            db.Threats.Add(threat);
+            db.FileScanLogEntries.Add(new FileScanLogEntry { Id = Guid.NewGuid(), AgentId = agent, ThreatId = threat.Id, DetectedAt = DateTime.UtcNow, Location = "/tmp/x" });
             await db.SaveChangesAsync();
         }
 
         Assert.Equal(new[] { "nano" }, Names(await Send(client, HttpMethod.Get, $"api/Agents/installedApplications?deviceId={id}")));
         Assert.Contains("inventory-pc", Names(await Send(client, HttpMethod.Get, "api/Agents"), "deviceName"));
+        Assert.Equal(new[] { "eth0" }, Names(await Send(client, HttpMethod.Get, $"api/Agents/networkAdapters?deviceId={id}")));
+        Assert.Equal(new[] { "/dev/sda" }, Names(await Send(client, HttpMethod.Get, $"api/Agents/storagedisks?deviceId={id}")));
+        Assert.Equal(new[] { "KB5001" }, Names(await Send(client, HttpMethod.Get, $"api/Agents/windowsUpdates?deviceId={id}")));
+        Assert.Equal(new[] { "KB5001" }, (await Send(client, HttpMethod.Get, $"api/Agents/windowsUpdates?deviceId={id}&isJustBringName=true")).Values<string>());
+        Assert.Contains("9.9.inventory-pc", (await Send(client, HttpMethod.Get, "api/Agents/getVersion")).Values<string>());
+        // The Endpoint Agent product's id.
+        Assert.Contains("9.9.inventory-pc", (await Send(client, HttpMethod.Get, "api/Agents/getProductVersion/e2970c9f-45d8-450b-b156-7893009c2f59")).Values<string>());
+
+        // Installed-application report (by name, and patch-needed ones of chosen devices) and infected devices.
+        Assert.Contains("inventory-pc", Names(await Send(client, HttpMethod.Get, "api/Devices/Undefined/installedApplication?installedApplication=nan")));
+        Assert.Equal(new[] { "nano" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/PatchNeededApplications/installedApplication?selectedDevices={id}"), "appName"));
+        Assert.Contains("inventory-pc", (await Send(client, HttpMethod.Get, "api/Devices/getInfectedDevices")).Select(x => (string)x["name"]));
+
+        // Whitelist data: shown, and its removal is an agent task naming the agent's own ids.
+        var whiteListed = Assert.Single((await Send(client, HttpMethod.Get, $"api/Agents/{id}/whiteListData"))["pagedRows"]);
+        Assert.Equal("tool.exe", (string)whiteListed["fileName"]);
+        await Send(client, HttpMethod.Post, "api/Agents/removeWhiteListData", new { ids = new[] { (Guid)whiteListed["id"] } });
 
         await Send(client, HttpMethod.Post, $"api/Agents/{agent}/tasks", new { type = (int)AgentTaskType.QuickScan });
         using var check = _server.Database.Context();
-        Assert.Equal(AgentTaskType.QuickScan, check.AgentSubtasks.Include(x => x.Task).Single(x => x.AgentId == agent).Task.Type);
+        Assert.Equal(AgentTaskType.QuickScan, check.AgentSubtasks.Include(x => x.Task).Single(x => x.AgentId == agent && x.Type != AgentTaskType.DeleteFromWhiteList).Task.Type);
+        Assert.Equal("{\"Ids\":[7]}", check.AgentSubtasks.Single(x => x.AgentId == agent && x.Type == AgentTaskType.DeleteFromWhiteList).Arguments);
     }
 
     [Fact]
@@ -155,6 +190,107 @@ public class DevicesControllerTests
         await Send(client, HttpMethod.Post, $"api/Groups/{child}/{parent}/move");
         Assert.Equal(parent, (Guid)(await Send(client, HttpMethod.Get, $"api/Groups/{child}"))["parentId"]);
         Assert.Contains("parent-g", (await Send(client, HttpMethod.Get, "api/Groups")).ToString());
+
+        // The deployment page's flat list, the Windows installer's tree (no Linux, Mac or mobile
+        // groups) and the partners' groups.
+        Assert.Contains("All > parent-g > child-renamed", (await Send(client, HttpMethod.Get, "api/Groups/groupsByDeployments?flatten=true&type=static")).Select(x => (string)x["name"]));
+        var windowsTree = (await Send(client, HttpMethod.Get, "api/Groups/groupsForWindowsDevice"))["children"].Select(x => (string)x["name"]).ToArray();
+        Assert.Contains("Windows Computers", windowsTree);
+        Assert.DoesNotContain("Linux Computers", windowsTree);
+        var partner = new User { Id = Guid.NewGuid(), Name = "partner@example.test", Role = UserRole.Partner, ResellerType = ResellerType.Distributor };
+        db.Users.Add(partner);
+        db.Groups.Add(new Group { Id = Guid.NewGuid(), Name = "partner-g", UserId = partner.Id, ResellerType = ResellerType.Distributor });
+        await db.SaveChangesAsync();
+        Assert.Contains("partner-g", (await Send(client, HttpMethod.Get, "api/Groups/getPartnerGroups")).Select(x => (string)x["name"]));
+    }
+
+    [Fact]
+    public async Task GroupIsDeletedWithItsSubgroups()
+    {
+        var client = await _server.SignInAsync();
+        var parent = await AddGroupAsync(client, "kept-g", Guid.Empty);
+        var deleted = await AddGroupAsync(client, "deleted-g", parent);
+        var subgroup = await AddGroupAsync(client, "deleted-sub-g", deleted);
+        var (device, _) = await AddDeviceAsync("sub-g-pc", group: subgroup);
+
+        Assert.True((bool)await Send(client, HttpMethod.Delete, $"api/Groups/{deleted}"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Groups/{deleted}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Groups/{subgroup}")).StatusCode);
+        Assert.Equal(parent, (Guid)(await Send(client, HttpMethod.Get, $"api/Groups/{parent}"))["id"]);
+        // The subgroup's devices are not loaded with it: the closing update leaves them in no group.
+        Assert.Equal(Guid.Empty, (Guid)(await Send(client, HttpMethod.Get, $"api/Devices/{device}"))["groupId"]);
+    }
+
+    /// <summary>
+    /// The LDAP OU sync binds to the group's directory server on LDAP's port 389 (as the code
+    /// connects), here a local slapd. Its device search sorts on cn, which Active Directory orders
+    /// but slapd's built-in cn has no ordering rule for: slapd refuses the sort, and the sync ends
+    /// on its error path.
+    /// </summary>
+    [Fact]
+    public async Task GroupsAreSyncedWithAnLdapOuAndAssignedToLdapUsers()
+    {
+        var client = await _server.SignInAsync();
+        var group = await AddGroupAsync(client, "ldap-g", Guid.Empty);
+        await Send(client, HttpMethod.Post, "api/ValvarelServers", new { name = "ldap-1", type = (int)ValvarelServerType.LDAPServer, host = "127.0.0.1", userName = "cn=admin,dc=valvarel,dc=test", password = "secret" });
+        var server = _server.Database.Context().ValvarelServers.Single(x => x.Name == "ldap-1").Id;
+        var sync = ConsoleServer.Json(new { id = group, name = "ldap-g", description = "", type = 0, parentId = Guid.Empty, valvarelServerId = server, distinguishedName = "ou=pcs,dc=valvarel,dc=test", subnet = "", parameters = "" });
+
+        var unreachable = await client.PutAsync($"api/Groups/{group}?isSync=true", sync);
+        Assert.Equal((HttpStatusCode.BadRequest, "LdapConnectionError"), (unreachable.StatusCode, await unreachable.Content.ReadAsStringAsync()));
+        Assert.Equal(ServerTaskStatus.Failed, _server.Database.Context().ServerTasks.Single(x => x.Type == ServerTaskType.LDAPGroupSync).Status);
+
+        var dir = Directory.CreateTempSubdirectory("slapd-sync-").FullName;
+        using var slapd = LdapAndSyslogTests.StartSlapd(dir, 389, "", "dn: ou=pcs,dc=valvarel,dc=test\nobjectClass: organizationalUnit\nou: pcs\n\n");
+        try
+        {
+            for (var i = 0; i < 100 && Record.Exception(() => new TcpClient("127.0.0.1", 389).Dispose()) != null; i++)
+                await Task.Delay(100);
+            var refused = await client.PutAsync($"api/Groups/{group}?isSync=true", sync);
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("serverSort control: No ordering rule", _server.Output);
+        }
+        finally
+        {
+            slapd.Kill(true);
+            slapd.WaitForExit();
+            Directory.Delete(dir, true);
+        }
+
+        await Send(client, HttpMethod.Post, "api/Groups/assignGrouptoLDAPUser", new { idList = new[] { group } });
+        Assert.Equal(new[] { group }, (await Send(client, HttpMethod.Get, "api/Groups/getAssignedGroups")).Select(x => (Guid)x));
+    }
+
+    [Fact]
+    public async Task MovingDevicesToAGroupIsNotifiedByMailAndSyslog()
+    {
+        var client = await _server.SignInAsync();
+        using var syslog = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await Send(client, HttpMethod.Post, "api/ValvarelServers", new
+        {
+            name = "syslog-1", type = (int)ValvarelServerType.LogServer, host = "127.0.0.1", port = ((IPEndPoint)syslog.Client.LocalEndPoint).Port,
+            syslogTransportType = (int)SyslogTransportType.UDP, exportLogsToSyslog = true, logsFormatType = (int)ExportedLogsFormat.JSON
+        });
+        Assert.True((bool)await Send(client, HttpMethod.Get, "api/Notifications/checkSyslogServerExist"));
+        using var db = _server.Database.Context();
+        var adminId = db.Users.Single(x => x.Name == ConsoleServer.AdminName).Id;
+        await Send(client, HttpMethod.Post, "api/Notifications", new
+        {
+            type = (int)NotificationType.GroupChangeWarning, notificationSettingsFlag = (int)(NotificationSettingsFlag.IsEmail | NotificationSettingsFlag.IsSyslog),
+            message = "Devices moved", mailTo = "moves@example.test", selectedUsers = new[] { adminId }
+        });
+        var (device, _) = await AddDeviceAsync("notified-pc");
+        var group = await AddGroupAsync(client, "notified-g", Guid.Empty);
+
+        await Send(client, HttpMethod.Put, "api/Devices/moveDevicesToGroup", new { groupId = group, selectedDevices = new[] { device } });
+        Assert.Contains("Devices moved", _server.LastMailTo("moves@example.test"));
+        var datagram = await syslog.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.EndsWith("{\"Notification\":\"Devices moved\"}", Encoding.UTF8.GetString(datagram.Buffer));
+        Assert.Contains((await Send(client, HttpMethod.Get, "api/Notifications/getUserNotifications")), x => (int)x["type"] == (int)NotificationType.GroupChangeWarning);
+
+        // The rule (with the administrator's notifications) and the syslog server go, as the other tests expect none.
+        await Send(client, HttpMethod.Delete, $"api/Notifications/{db.NotificationSettings.Single(x => x.Type == NotificationType.GroupChangeWarning).Id}");
+        await Send(client, HttpMethod.Delete, $"api/ValvarelServers/{db.ValvarelServers.Single(x => x.Name == "syslog-1").Id}");
     }
 
     [Fact]
@@ -217,6 +353,7 @@ public class DevicesControllerTests
     [InlineData("POST", "api/Devices/{0}/policies", HttpStatusCode.NotFound)]
     [InlineData("GET", "api/Groups/{0}", HttpStatusCode.NotFound)]
     [InlineData("POST", "api/Groups/{0}/policies", HttpStatusCode.NotFound)]
+    [InlineData("POST", "api/Agents/removeWhiteListData", HttpStatusCode.BadRequest)]
     public async Task MissingRecordsAreRefused(string method, string path, HttpStatusCode expected)
     {
         var client = await _server.SignInAsync();

@@ -72,32 +72,12 @@ public class LdapAndSyslogTests
         Process slapd = null;
         try
         {
-            Directory.CreateDirectory(Path.Combine(dir, "db"));
-            var config = Path.Combine(dir, "slapd.conf");
-            File.WriteAllText(config, $"""
-                include /etc/ldap/schema/core.schema
-                pidfile {dir}/slapd.pid
-                modulepath /usr/lib/ldap
-                moduleload back_mdb
-                moduleload sssvlv
-                database mdb
-                suffix "dc=valvarel,dc=test"
-                rootdn "cn=admin,dc=valvarel,dc=test"
-                rootpw secret
-                directory {dir}/db
-                overlay sssvlv
-                """);
-            var ldif = Path.Combine(dir, "data.ldif");
-            var data = new StringBuilder("dn: dc=valvarel,dc=test\nobjectClass: dcObject\nobjectClass: organization\ndc: valvarel\no: valvarel\n\n" +
-                "dn: ou=pcs,dc=valvarel,dc=test\nobjectClass: organizationalUnit\nou: pcs\n\n");
+            var data = new StringBuilder("dn: ou=pcs,dc=valvarel,dc=test\nobjectClass: organizationalUnit\nou: pcs\n\n");
             foreach (var cn in new[] { "pc3", "pc1", "pc2" })
             {
                 data.Append($"dn: cn={cn},ou=pcs,dc=valvarel,dc=test\nobjectClass: device\ncn: {cn}\n\n");
             }
-            File.WriteAllText(ldif, data.ToString());
-            Process.Start("/usr/sbin/slapadd", new[] { "-f", config, "-l", ldif }).WaitForExit();
-
-            slapd = Process.Start("/usr/sbin/slapd", new[] { "-f", config, "-h", $"ldap://127.0.0.1:{port}/", "-d", "0" });
+            slapd = StartSlapd(dir, port, "", data.ToString());
             var connection = new LdapConnection { SecureSocketLayer = false };
             for (var i = 0; !connection.Connected; i++)
             {
@@ -134,5 +114,34 @@ public class LdapAndSyslogTests
             slapd?.WaitForExit();
             Directory.Delete(dir, true);
         }
+    }
+
+    /// <summary>
+    /// Debian's slapd on a throwaway configuration in dir, listening on 127.0.0.1:port: the core
+    /// schema and the given schema lines, sorting and virtual list views on, and a database under
+    /// dc=valvarel,dc=test (cn=admin, password "secret") holding its root and the ldif's entries.
+    /// </summary>
+    public static Process StartSlapd(string dir, int port, string schema, string ldif)
+    {
+        Directory.CreateDirectory(Path.Combine(dir, "db"));
+        var config = Path.Combine(dir, "slapd.conf");
+        File.WriteAllText(config, $"""
+            include /etc/ldap/schema/core.schema
+            {schema}
+            pidfile {dir}/slapd.pid
+            modulepath /usr/lib/ldap
+            moduleload back_mdb
+            moduleload sssvlv
+            database mdb
+            suffix "dc=valvarel,dc=test"
+            rootdn "cn=admin,dc=valvarel,dc=test"
+            rootpw secret
+            directory {dir}/db
+            overlay sssvlv
+            """);
+        var data = Path.Combine(dir, "data.ldif");
+        File.WriteAllText(data, "dn: dc=valvarel,dc=test\nobjectClass: dcObject\nobjectClass: organization\ndc: valvarel\no: valvarel\n\n" + ldif);
+        Process.Start("/usr/sbin/slapadd", new[] { "-f", config, "-l", data }).WaitForExit();
+        return Process.Start("/usr/sbin/slapd", new[] { "-f", config, "-h", $"ldap://127.0.0.1:{port}/", "-d", "0" });
     }
 }

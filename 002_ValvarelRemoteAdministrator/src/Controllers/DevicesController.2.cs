@@ -84,7 +84,7 @@ public partial class DevicesController : Controller
 
         if (notificationSetting != null && deviceInfos.Any())
         {
-            var userNotifies = _context.UserNotifications.Where(x => x.NotificationSettingId == notificationSetting.Id);
+            var userNotifies = _context.UserNotifications.Where(x => x.NotificationSettingId == notificationSetting.Id).ToList();
             foreach (var userNotification in userNotifies)
             {
                 var userForNotification = await _context.Users.Include(x => x.PermittedGroups).FirstOrDefaultAsync(x => x.Id == userNotification.UserId);

@@ -736,7 +736,7 @@ public class NotificationsController : Controller
     [HttpGet("checkSyslogServerExist")]
     public async Task<IActionResult> CheckSyslogServerExist()
     {
-        var result = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.SyslogServer);
+        var result = await _context.ValvarelServers.AnyAsync(x => x.Type == ValvarelServerType.LogServer);
 
         return Ok(result);
     }

@@ -253,10 +253,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsSyslog))
             {
-                var chomarserver = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.SyslogServer);
+                var chomarserver = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.LogServer);
                 var settingslog = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
-                // Syslog forwarding also needs the server row of type UserNotificationSetting with
-                // ExportLogsToSyslog enabled; the flag on the setting alone is not enough.
+                // Syslog forwarding also needs the server row of type LogServer (the syslog server
+                // that ValvarelServersController stores) with ExportLogsToSyslog enabled; the flag
+                // on the setting alone is not enough.
                 if (chomarserver != null && chomarserver.ExportLogsToSyslog)
                 {
                     SyslogHelper.sendNotification(notificationSetting, chomarserver, settingslog);
