@@ -34,9 +34,10 @@ public class SyslogHelper
             builder.UseCustomContextOptionBuilder(connection);
             using var dbContext = new ValvarelDbContext(builder.Options, null);
 
-            var valvarelServer = dbContext.ValvarelServers.FirstOrDefault(x => x.Type == ValvarelServerType.SyslogServer);
+            var valvarelServer = dbContext.ValvarelServers.FirstOrDefault(x => x.Type == ValvarelServerType.LogServer);
 
-            // Nothing is exported unless a Syslog-type server row exists with export switched on.
+            // Nothing is exported unless a syslog server row (LogServer, as the console stores it)
+            // exists with export switched on.
             // Only the first matching row is used.
             if (valvarelServer != null && valvarelServer.ExportLogsToSyslog == true)
             {

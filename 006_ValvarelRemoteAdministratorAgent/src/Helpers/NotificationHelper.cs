@@ -30,7 +30,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsSyslog))
             {
                 var configuration = await dbContext.ValvarelServers
-                    .FirstOrDefaultAsync(x => x.Type == ValvarelServerType.SyslogServer);
+                    .FirstOrDefaultAsync(x => x.Type == ValvarelServerType.LogServer);
 
                 var sysLogLogSourceIdentifler = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
 
