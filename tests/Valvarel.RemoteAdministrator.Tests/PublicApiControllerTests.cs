@@ -1,8 +1,12 @@
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Models;
 using Valvarel.RemoteAdministrator.Models.DataContracts;
@@ -209,13 +213,58 @@ public class PublicApiControllerTests
         Assert.Contains("Report type must be selected", await (await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportExportType = (int)ReportExportType.JSON }))).Content.ReadAsStringAsync());
     }
 
-    /// <summary>No installer is downloaded on a fresh server: the lists are empty and a deployment finds none.</summary>
+    /// <summary>An upload: a zip whose root config.cfg holds the JSON, beside the package entry.</summary>
+    private static MultipartFormDataContent Package(string field, object config, string entry)
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            using (var writer = new StreamWriter(archive.CreateEntry("config.cfg").Open()))
+                writer.Write(JsonConvert.SerializeObject(config));
+            using (var writer = new StreamWriter(archive.CreateEntry(entry).Open()))
+                writer.Write("package bytes");
+        }
+        var file = new ByteArrayContent(zip.ToArray());
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+        return new MultipartFormDataContent { { file, field, "package.zip" } };
+    }
+
+    /// <summary>
+    /// An offline installer for the row a licence makes is uploaded, listed and downloaded, and a
+    /// deployment finds it; the deployment's SFX step runs a .bat (cmd, 7z), which this machine cannot
+    /// start, so it ends Failed. An update package is stored as a reset-database row.
+    /// </summary>
     [Fact]
     public async Task InstallersDeploymentsAndUploads()
     {
         using var api = await KeyClientAsync(_server);
-        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/installers?isDownloaded=true&skip=0&limit=100")))["results"]);
-        Assert.Empty((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/deployments?skip=0&limit=100")))["results"]);
+        var installer = new Models.Installer { AgentType = AgentType.Agent, Language = Language.English, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows62AndHigher };
+        using (var db = _server.Database.Context())
+        {
+            db.Installers.Add(installer);
+            await db.SaveChangesAsync();
+        }
+
+        var config = new { installer.AgentType, installer.Language, installer.Architecture, installer.ValvarelOperatingSystem, Version = "2.0.1" };
+        Assert.Equal("Installer installed successfully.", (string)(await ReadAsync(await api.PostAsync("api/lansara/v1/Installer", Package("installerFile", config, "agent.msi"))))["message"]);
+        var listed = ((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/installers?isDownloaded=true&skip=0&limit=100")))["results"]).Single(i => (Guid)i["id"] == installer.Id);
+        Assert.Equal("2.0.1", (string)listed["version"]);
+        var download = await api.PostAsync($"api/lansara/v1/installers/{installer.Id}/download", null);
+        Assert.Equal("package bytes", await download.Content.ReadAsStringAsync());
+
+        var groupId = ((string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api deployment", description = "deployment" })))).Split(':').Last().Trim();
+        await ReadAsync(await api.PostAsync("api/lansara/v1/deployments/new", Json(new { language = (int)Language.English, apiOperatingSystem = 2, groupId })));
+        JToken deployment = null;
+        for (var i = 0; i < 60 && (int?)deployment?["status"] != (int)DeploymentStatus.Failed; i++, await Task.Delay(500))
+            deployment = ((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/deployments?skip=0&limit=100")))["results"]).Single(d => (string)d["groupId"] == groupId);
+        Assert.Equal((int)DeploymentStatus.Failed, (int)deployment["status"]);
+        Assert.Equal(_server.Url.Replace("7501", "7500"), (string)deployment["host"]);
+
+        var attachmentId = Guid.NewGuid();
+        var update = new { Id = Guid.NewGuid(), AttachmentId = attachmentId, Attachment = new { Id = attachmentId, FileName = "update.7z", Version = 7 }, Version = 7, Language = "English" };
+        Assert.Equal("Update installed successfully.", (string)(await ReadAsync(await api.PostAsync("api/lansara/v1/updates/upload", Package("updateFile", update, "update.7z"))))["message"]);
+        using (var db = _server.Database.Context())
+            Assert.Equal(7, db.ResetDatabases.Single(r => r.AttachmentId == attachmentId).Version);
 
         async Task<string> Refused(HttpResponseMessage response)
         {
@@ -223,9 +272,9 @@ public class PublicApiControllerTests
             return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["message"];
         }
         Assert.Equal("No installer found with the entered property", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
-            Json(new { edition = (int)AgentType.Agent, language = (int)Language.English, apiOperatingSystem = 1 }))));
+            Json(new { language = (int)Language.English, apiOperatingSystem = 1, is32Bit = true }))));
         Assert.Equal("Language should be defined.", await Refused(await api.PostAsync("api/lansara/v1/deployments/new",
-            Json(new { edition = (int)AgentType.Agent, language = 0, apiOperatingSystem = 1 }))));
+            Json(new { language = 0, apiOperatingSystem = 1 }))));
         Assert.Equal("File is not valid", await Refused(await api.PostAsync("api/lansara/v1/updates/upload",
             new MultipartFormDataContent { { new StringContent("not a zip"), "updateFile", "update.txt" } })));
     }
