@@ -232,16 +232,18 @@ public class PublicApiControllerTests
     /// <summary>
     /// An offline installer for the row a licence makes is uploaded, listed and downloaded, and a
     /// deployment finds it; the deployment's SFX step runs a .bat (cmd, 7z), which this machine cannot
-    /// start, so it ends Failed. An update package is stored as a reset-database row.
+    /// start, so it ends Failed. One not downloaded is fetched once from the vendor. An update package
+    /// is stored as a reset-database row.
     /// </summary>
     [Fact]
     public async Task InstallersDeploymentsAndUploads()
     {
         using var api = await KeyClientAsync(_server);
         var installer = new Models.Installer { AgentType = AgentType.Agent, Language = Language.English, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows62AndHigher };
+        var cloud = new Models.Installer { AgentType = AgentType.Agent, Language = Language.Turkish, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows62AndHigher };
         using (var db = _server.Database.Context())
         {
-            db.Installers.Add(installer);
+            db.Installers.AddRange(installer, cloud);
             await db.SaveChangesAsync();
         }
 
@@ -259,6 +261,12 @@ public class PublicApiControllerTests
             deployment = ((JArray)(await ReadAsync(await api.GetAsync("api/lansara/v1/deployments?skip=0&limit=100")))["results"]).Single(d => (string)d["groupId"] == groupId);
         Assert.Equal((int)DeploymentStatus.Failed, (int)deployment["status"]);
         Assert.Equal(_server.Url.Replace("7501", "7500"), (string)deployment["host"]);
+
+        // One download from the vendor's host (downloads.example, which does not resolve here): one server task, Failed.
+        Assert.Equal("Task started successfully.", (string)await ReadAsync(await api.PostAsync($"api/lansara/v1/installers/{cloud.Id}/deploy", null)));
+        await Task.Delay(4000);
+        using (var db = _server.Database.Context())
+            Assert.Equal(new[] { ServerTaskStatus.Failed }, db.ServerTasks.Where(t => t.ServerTaskEntries.Any(e => e.Value == cloud.Id.ToString())).Select(t => t.Status).ToArray());
 
         var attachmentId = Guid.NewGuid();
         var update = new { Id = Guid.NewGuid(), AttachmentId = attachmentId, Attachment = new { Id = attachmentId, FileName = "update.7z", Version = 7 }, Version = 7, Language = "English" };
