@@ -67,7 +67,15 @@ public class ConsoleServer : IDisposable
     /// <summary>What the server has written so far, for failure messages.</summary>
     public string Output { get { lock (_output) return _output.ToString(); } }
 
-    public ConsoleServer()
+    /// <summary>
+    /// A server whose public API takes 10000 calls a minute, since all the public API tests of
+    /// the collection share it; <see cref="RateLimitedConsoleServer"/> keeps appsettings' limit.
+    /// </summary>
+    public ConsoleServer() : this("10000")
+    {
+    }
+
+    protected ConsoleServer(string apiRequestLimit)
     {
         Database = new TestDatabase("console_test");
         var smtpPort = TestDatabase.FreePort();
@@ -101,6 +109,7 @@ public class ConsoleServer : IDisposable
             s["ConnectionStrings"]["DefaultConnection"] = Database.Connection;
             s["Valvarel"]["UserAuthentication"]["Audience"] = Url;
             s["Valvarel"]["UpdateUrl"] = $"http://127.0.0.1:{cloudPort}";
+            s["Valvarel"]["ApiRequestLimit"] = apiRequestLimit ?? s["Valvarel"]["ApiRequestLimit"];
         });
         ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
 

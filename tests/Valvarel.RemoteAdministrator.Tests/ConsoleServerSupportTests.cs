@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Valvarel.RemoteAdministrator.Core;
@@ -52,5 +53,18 @@ public class ConsoleServerSupportTests
         Assert.Equal(AppTypeFlag.Agent, AgentType.Agent.GetAppTypeFlag());
         Assert.Equal(ValvarelOperatingSystemFlag.MacOS, ValvarelOperatingSystem.MacOS.GetValvarelOperatingSystemFlag());
         Assert.Throws<System.ArgumentOutOfRangeException>(() => AgentType.UpdateServer.GetAppTypeFlag());
+    }
+
+    [Fact]
+    public async Task ScheduledJobRunsOnceUnlessToldToRepeat()
+    {
+        // A backup, an export or a service restart is scheduled as one delayed run; the hourly
+        // and per-minute runners pass false to repeat.
+        int once = 0, repeated = 0;
+        Workflow.WorkflowTaskScheduler.Schedule(System.TimeSpan.FromMilliseconds(20), () => Interlocked.Increment(ref once));
+        Workflow.WorkflowTaskScheduler.Schedule(System.TimeSpan.FromMilliseconds(20), () => Interlocked.Increment(ref repeated), false);
+        await Task.Delay(500);
+        Assert.Equal(1, once);
+        Assert.True(repeated > 1);
     }
 }

@@ -290,8 +290,16 @@ public class PublicApiControllerTests
 
 /// <summary>The "api" rate limiter, on a server of its own so that its window is not shared.</summary>
 [CollectionDefinition("publicapi-limit")]
-public class PublicApiLimitCollection : ICollectionFixture<ConsoleServer>
+public class PublicApiLimitCollection : ICollectionFixture<RateLimitedConsoleServer>
 {
+}
+
+/// <summary>The console server with the public API limit of appsettings.json.</summary>
+public class RateLimitedConsoleServer : ConsoleServer
+{
+    public RateLimitedConsoleServer() : base(null)
+    {
+    }
 }
 
 [Collection("publicapi-limit")]
@@ -299,7 +307,7 @@ public class PublicApiRateLimitTests
 {
     private readonly ConsoleServer _server;
 
-    public PublicApiRateLimitTests(ConsoleServer server) => _server = server;
+    public PublicApiRateLimitTests(RateLimitedConsoleServer server) => _server = server;
 
     [Fact]
     public async Task RequestsPastTheLimitAreAnswered429()

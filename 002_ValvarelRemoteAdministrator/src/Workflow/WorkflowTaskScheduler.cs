@@ -15,8 +15,8 @@ namespace Valvarel.RemoteAdministrator.Workflow
         /// </summary>
         /// <param name="interval">The interval at which to execute the task.</param>
         /// <param name="action">The action to execute.</param>
-        /// <param name="scheduleOnce">Indicates whether to schedule the task to run just once.</param>
-        public static void Schedule(TimeSpan interval, Action action, bool scheduleOnce = false)
+        /// <param name="scheduleOnce">Indicates whether to schedule the task to run just once (the default); false repeats it at the interval.</param>
+        public static void Schedule(TimeSpan interval, Action action, bool scheduleOnce = true)
         {
             var executor = new WorkflowTaskExecutor(interval, action, scheduleOnce);
             if (!scheduleOnce)
