@@ -202,7 +202,7 @@ public class PublicApiControllerTests
     }
 
     [Fact]
-    public async Task CustomReportIsCreatedAsAServerTask()
+    public async Task CustomReportIsStoredAsAServerTaskAndABuiltReportIsDownloaded()
     {
         using var api = await KeyClientAsync(_server);
         var task = (await ReadAsync(await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportTypes = new[] { (long)ReportType.Devices }, reportExportType = (int)ReportExportType.JSON }))))["data"];
@@ -211,6 +211,18 @@ public class PublicApiControllerTests
         Assert.False((await api.GetAsync($"api/lansara/v1/serverTasks/{task["id"]}/downloadReport")).IsSuccessStatusCode);
 
         Assert.Contains("Report type must be selected", await (await api.PostAsync("api/lansara/v1/server-tasks", Json(new { reportExportType = (int)ReportExportType.JSON }))).Content.ReadAsStringAsync());
+
+        // A report the console builds is downloaded through the API.
+        var start = DateTime.UtcNow.AddSeconds(-1);
+        await ReadAsync(await (await _server.SignInAsync()).PostAsync("api/Tasks/Devices/createReport", Json(new { reportExportType = ReportExportType.Csv })));
+        ServerTask report = null;
+        for (var i = 0; i < 60 && report?.Status != ServerTaskStatus.Finished; i++)
+        {
+            await Task.Delay(500);
+            using var db = _server.Database.Context();
+            report = db.ServerTasks.Where(x => x.Type == ServerTaskType.Report && x.CreationTime >= start).OrderByDescending(x => x.CreationTime).FirstOrDefault();
+        }
+        Assert.Contains("Device Name", await (await api.GetAsync($"api/lansara/v1/serverTasks/{report.Id}/downloadReport")).Content.ReadAsStringAsync());
     }
 
     /// <summary>An upload: a zip whose root config.cfg holds the JSON, beside the package entry.</summary>
