@@ -307,7 +307,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // The download is only queued to start about a second later, so a 200 response means
             // the task was scheduled, not that the download succeeded.
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installerId, Guid.Empty), true);
+                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installerId, Guid.Empty));
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Installers");
 
@@ -357,7 +357,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty), true);
+                async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty));
 
             await AuditLogInformation(auditLog, apiKey, "POST", "Installers");
 
@@ -466,7 +466,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.SaveChangesAsync();
 
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                    async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty), true);
+                    async () => await new LansaRaInstaller().DownloadInstallerAndCreateDeployment(installer.Id, Guid.Empty));
 
                 await AuditLogInformation(auditLog, apiKey, "PUT", "Installers");
 
