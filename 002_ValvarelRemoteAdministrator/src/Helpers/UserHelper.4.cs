@@ -44,7 +44,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             if (sumOfPageId.HasAny(PageId.SyslogServer))
             {
-                var syslogServerTasks = dbContext.ValvarelServers.Where(x => x.Type == ValvarelServerType.SyslogServer && x.CreatedByUserId == id);
+                var syslogServerTasks = dbContext.ValvarelServers.Where(x => x.Type == ValvarelServerType.LogServer && x.CreatedByUserId == id);
                 foreach (var item in syslogServerTasks)
                 {
                     dbContext.ValvarelServers.Remove(item);
