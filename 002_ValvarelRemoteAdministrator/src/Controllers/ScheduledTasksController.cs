@@ -286,11 +286,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (scheduledTask.ScheduledDevices.Any() || scheduledTask.ScheduledGroups.Any())
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
                 else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
             }
 
@@ -518,11 +518,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (scheduledTask.ScheduledDevices.Any() || scheduledTask.ScheduledGroups.Any())
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateAgentTasks(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
                 else if (prop.ServerTaskType != ServerTaskType.Undefined)
                 {
-                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately), true);
+                    WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1), async () => await ScheduledTaskStarter.CreateServerTask(scheduledTask.ScheduledTaskProperties.FirstOrDefault(), prop.StartImmediately));
                 }
             }
 
@@ -732,12 +732,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                            || prop.ServerTaskPropertyType == ServerTaskPropertyType.ExecuteScript)
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                        async () => await ScheduledTaskStarter.CreateServerTask(prop, prop.StartImmediately, user.Id), true);
+                        async () => await ScheduledTaskStarter.CreateServerTask(prop, prop.StartImmediately, user.Id));
                 }
                 else
                 {
                     WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(1),
-                        async () => await ScheduledTaskStarter.CreateAgentTasks(prop, prop.StartImmediately), true);
+                        async () => await ScheduledTaskStarter.CreateAgentTasks(prop, prop.StartImmediately));
                 }
             }
 
