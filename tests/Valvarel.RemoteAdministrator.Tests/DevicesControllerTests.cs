@@ -77,12 +77,10 @@ public class DevicesControllerTests
     {
         var client = await _server.SignInAsync();
         var (id, agent) = await AddDeviceAsync("moved-pc");
-        await Send(client, HttpMethod.Post, "api/Groups", new { name = "moved-to", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
-        using var db = _server.Database.Context();
-        var group = await db.Groups.SingleAsync(x => x.Name == "moved-to");
+        var group = await AddGroupAsync(client, "moved-to", Guid.Empty);
 
-        await Send(client, HttpMethod.Put, "api/Devices/moveDevicesToGroup", new { groupId = group.Id, selectedDevices = new[] { id } });
-        Assert.Equal(group.Id, (Guid)(await Send(client, HttpMethod.Get, $"api/Devices/{id}"))["groupId"]);
+        await Send(client, HttpMethod.Put, "api/Devices/moveDevicesToGroup", new { groupId = group, selectedDevices = new[] { id } });
+        Assert.Equal(group, (Guid)(await Send(client, HttpMethod.Get, $"api/Devices/{id}"))["groupId"]);
 
         // The vendor portal's host does not resolve here: the licence-seat release runs its error path.
         await Send(client, HttpMethod.Delete, $"api/Devices/{id}/removeDevice");
@@ -177,12 +175,8 @@ public class DevicesControllerTests
     public async Task GroupsAreCreatedEditedAndMoved()
     {
         var client = await _server.SignInAsync();
-        object Body(string name, Guid parent) => new { name, description = "", type = 0, parentId = parent, subnet = "", distinguishedName = "", parameters = "" };
-        await Send(client, HttpMethod.Post, "api/Groups", Body("parent-g", Guid.Empty));
-        await Send(client, HttpMethod.Post, "api/Groups", Body("child-g", Guid.Empty));
-        using var db = _server.Database.Context();
-        var parent = db.Groups.Single(x => x.Name == "parent-g").Id;
-        var child = db.Groups.Single(x => x.Name == "child-g").Id;
+        var parent = await AddGroupAsync(client, "parent-g", Guid.Empty);
+        var child = await AddGroupAsync(client, "child-g", Guid.Empty);
 
         await Send(client, HttpMethod.Put, $"api/Groups/{child}?isSync=false", new { id = child, name = "child-renamed", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
         Assert.Equal("child-renamed", (string)(await Send(client, HttpMethod.Get, $"api/Groups/getGroupNameById/{child}"))["value"]);
@@ -197,6 +191,7 @@ public class DevicesControllerTests
         var windowsTree = (await Send(client, HttpMethod.Get, "api/Groups/groupsForWindowsDevice"))["children"].Select(x => (string)x["name"]).ToArray();
         Assert.Contains("Windows Computers", windowsTree);
         Assert.DoesNotContain("Linux Computers", windowsTree);
+        using var db = _server.Database.Context();
         var partner = new User { Id = Guid.NewGuid(), Name = "partner@example.test", Role = UserRole.Partner, ResellerType = ResellerType.Distributor };
         db.Users.Add(partner);
         db.Groups.Add(new Group { Id = Guid.NewGuid(), Name = "partner-g", UserId = partner.Id, ResellerType = ResellerType.Distributor });
@@ -297,8 +292,7 @@ public class DevicesControllerTests
     public async Task GroupPoliciesAreAddedOrderedAndRemoved()
     {
         var client = await _server.SignInAsync();
-        await Send(client, HttpMethod.Post, "api/Groups", new { name = "policy-g", description = "", type = 0, parentId = Guid.Empty, subnet = "", distinguishedName = "", parameters = "" });
-        var group = _server.Database.Context().Groups.Single(x => x.Name == "policy-g").Id;
+        var group = await AddGroupAsync(client, "policy-g", Guid.Empty);
         var policies = new List<Guid>();
         foreach (var name in new[] { "gp-first", "gp-second" })
             policies.Add((Guid)(await Send(client, HttpMethod.Post, "api/Policies", new { name, product = "91967d6d-de01-41c3-8135-74f4a27624f9", properties = new { scanArchives = new { state = 1, value = "true" } }, selectedDevices = "", selectedGroups = "", selectedUsers = "" }))["id"]);

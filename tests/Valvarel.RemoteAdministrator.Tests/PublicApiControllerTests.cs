@@ -214,15 +214,11 @@ public class PublicApiControllerTests
 
         // A report the console builds is downloaded through the API.
         var start = DateTime.UtcNow.AddSeconds(-1);
-        await ReadAsync(await (await _server.SignInAsync()).PostAsync("api/Tasks/Devices/createReport", Json(new { reportExportType = ReportExportType.Csv })));
-        ServerTask report = null;
-        for (var i = 0; i < 60 && report?.Status != ServerTaskStatus.Finished; i++)
-        {
-            await Task.Delay(500);
-            using var db = _server.Database.Context();
-            report = db.ServerTasks.Where(x => x.Type == ServerTaskType.Report && x.CreationTime >= start).OrderByDescending(x => x.CreationTime).FirstOrDefault();
-        }
-        Assert.Contains("Device Name", await (await api.GetAsync($"api/lansara/v1/serverTasks/{report.Id}/downloadReport")).Content.ReadAsStringAsync());
+        var admin = await _server.SignInAsync();
+        await ReadAsync(await admin.PostAsync("api/Tasks/Devices/createReport", Json(new { reportExportType = ReportExportType.Csv })));
+        var report = await TasksControllerTests.NewestReport(admin, start, ".csv");
+        Assert.Equal((int)ServerTaskStatus.Finished, (int)report["status"]);
+        Assert.Contains("Device Name", await (await api.GetAsync($"api/lansara/v1/serverTasks/{report["id"]}/downloadReport")).Content.ReadAsStringAsync());
     }
 
     /// <summary>An upload: a zip whose root config.cfg holds the JSON, beside the package entry.</summary>

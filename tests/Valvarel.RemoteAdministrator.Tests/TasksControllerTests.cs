@@ -75,7 +75,7 @@ public class TasksControllerTests
         ConsoleServer.RowsAsync(client, "api/Tasks/Report/servertasks?draw=1&start=0&length=500");
 
     /// <summary>The newest report server task once it no longer waits or runs.</summary>
-    private static Task<JToken> NewestReport(HttpClient client, DateTime after, string extension) => WaitFor(
+    internal static Task<JToken> NewestReport(HttpClient client, DateTime after, string extension) => WaitFor(
         async () => (await ServerTasks(client)).FirstOrDefault(x => (DateTime)x["creationTime"] >= after && ((string)x["name"]).EndsWith(extension)),
         x => x != null && (int)x["status"] >= (int)ServerTaskStatus.Finished);
 
