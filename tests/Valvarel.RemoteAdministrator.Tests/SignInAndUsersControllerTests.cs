@@ -216,8 +216,8 @@ public class SignInAndUsersControllerTests
         (await RowsAsync(admin, "api/Users")).Select(u => (string)u["name"]).ToArray();
 
     /// <summary>
-    /// A user made as the console makes one (CreateUser), then given a password through the reset
-    /// link that an administrator generates (resetPassword with the link's token).
+    /// A user made as the console makes one (CreateUser, whose answer's reset link is followed), then
+    /// given a password through the reset link that an administrator generates (resetPassword with the link's token).
     /// </summary>
     private static async Task<(Guid, string)> CreateUserAsync(HttpClient admin, string name, JObject fields = null)
     {
@@ -228,7 +228,9 @@ public class SignInAndUsersControllerTests
             ["isLoginEnable"] = true, ["permittedGroupIds"] = new JArray(), ["password"] = "Initial-Pass-1"
         };
         user.Merge(fields);
-        await ReadAsync(await admin.PostAsync("api/Users/CreateUser", Json(user)));
+        // The reset link that the create answers is valid as given.
+        var created = (string)(await ReadAsync(await admin.PostAsync("api/Users/CreateUser", Json(user))))["token"];
+        await ReadAsync(await admin.GetAsync(created));
         var id = (await RowsAsync(admin, "api/Users")).Single(u => (string)u["name"] == name)["id"].ToObject<Guid>();
 
         var link = (string)(await ReadAsync(await admin.PostAsync($"api/Users/generateResetLink?userId={id}", null)))["resetLink"];

@@ -144,7 +144,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.SaveChangesAsync();
 
                 var tokenForResetPassword = await _tokenHelper.GenerateResetTokenAsync(user.Id);
-                var resetPasswordUrl = Url.Action("ResetPassword", "Users", new { id = user.Id, token = tokenForResetPassword }, Request.Scheme);
+                var resetPasswordUrl = Url.Action("ResetPassword", "Users", new { userId = user.Id, token = tokenForResetPassword }, Request.Scheme);
 
 
                 #region Create Audit Log
