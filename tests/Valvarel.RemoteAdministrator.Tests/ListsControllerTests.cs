@@ -85,10 +85,11 @@ public class ListsControllerTests
             Assert.True(db.AgentTasks.Any(x => x.Type == AgentTaskType.Quarantine && x.Subtasks.Any(s => s.Agent.DeviceId == seed.Device)));
         }
 
-        // export, download, import
-        var fileName = (string)(await Read(client.PostAsync($"api/files/whitelist/downloadAll?selectedValues={id}", null)))["text"];
+        // export of two selected entries, download, import
+        var fileName = (string)(await Read(client.PostAsync($"api/files/whitelist/downloadAll?selectedValues={id}&selectedValues={fromLog["id"]}", null)))["text"];
         var exported = await client.GetStringAsync($"api/files/whitelist/download/{fileName}");
         Assert.Contains(edited, exported);
+        Assert.Contains(seed.File.Fingerprint, exported);
         var imported = Hex(32);
         await Read(client.PostAsync("api/files/whitelist/import", Json(new
         {

@@ -168,7 +168,7 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Contains(await RowsAsync(client, url), r => (string)r["id"] == id && (string)r["value"] == edited);
 
         var export = await ReadAsync(await client.PostAsync("api/ExcludedItems/export", Json(new { selectedValues = new[] { id }, exportType = type })));
-        var file = await client.GetStringAsync($"api/ExcludedItems/downloadExportedFile?ExcludedItemType={type}&FileName={export["fileName"]}");
+        var file = await client.GetStringAsync($"api/ExcludedItems/downloadExportedFile?excludedItemType={type}&fileName={export["fileName"]}");
         Assert.Equal(prefix + edited, file);
 
         var imported = value.Replace("p1", "p3");

@@ -25,12 +25,11 @@ namespace Valvarel.RemoteAdministrator.Core
         public async Task InvokeAsync(HttpContext context)
         {
             // Sanitize query parameters
-            var sanitizedQuery = new System.Collections.Generic.Dictionary<string, Microsoft.Extensions.Primitives.StringValues>();
+            var sanitizedQuery = new System.Collections.Generic.Dictionary<string, Microsoft.Extensions.Primitives.StringValues>(StringComparer.OrdinalIgnoreCase);
             foreach (var key in context.Request.Query.Keys)
             {
-                // Multiple values for one key are passed to Sanitize as a single joined string, so
-                // after sanitizing they come back as one value.
-                sanitizedQuery[key] = Sanitize(context.Request.Query[key]);
+                // Each value of a key is sanitized on its own.
+                sanitizedQuery[key] = context.Request.Query[key].Select(Sanitize).ToArray();
             }
             context.Request.Query = new QueryCollection(sanitizedQuery);
 
