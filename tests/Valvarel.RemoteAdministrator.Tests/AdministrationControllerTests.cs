@@ -228,6 +228,7 @@ public class AdministrationControllerTests
         var zip = await client.GetAsync($"api/Databases/{system.id}/DownloadSystemBackup");
         Assert.True(zip.IsSuccessStatusCode, await zip.Content.ReadAsStringAsync());
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Databases/{system.id}/RemoveSystemBackup"));
+        Assert.False(File.Exists(Path.Combine(_server.Folder, "wwwroot", "SystemBackup", $"{system.id}.zip")));
         await Fails(await client.GetAsync($"api/Databases/{system.id}/DownloadSystemBackup"), HttpStatusCode.NotFound);
 
         var upload = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("backup")), "file", "valvarel.bak" } };

@@ -440,10 +440,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest();
             }
 
-            // Removal builds the path from the entry's Value in the system backup folder, while
-            // DownloadSystemBackup builds it from the task id. Both must resolve to the same file
-            // for delete and download to touch the same backup.
-            var fileFullPath = Path.Combine(ValvarelWebHost.GetSystemBackupPath(), serverTaskEntry.Value);
+            // The file DownloadSystemBackup serves: "<task id>.zip" in the system backup folder.
+            var fileFullPath = Path.Combine(ValvarelWebHost.GetSystemBackupPath(), serverTaskEntry.ServerTaskId + ".zip");
 
             if (System.IO.File.Exists(fileFullPath))
             {
