@@ -360,7 +360,8 @@ public class ValvarelApiDto
             // IPHelper. The reverse map above has no matching conversion.
             CreateMap<ApiGroupDto, Group>()
                 .ForMember(x => x.IpFrom, prop => prop.MapFrom(o => IPHelper.GetIntFromIpAddress(o.IpFrom)))
-                .ForMember(x => x.IpTo, prop => prop.MapFrom(o => IPHelper.GetIntFromIpAddress(o.IpTo)));
+                .ForMember(x => x.IpTo, prop => prop.MapFrom(o => IPHelper.GetIntFromIpAddress(o.IpTo)))
+                .ForMember(x => x.Description, prop => prop.Condition(o => o.Description != null));
         }
     }
 
@@ -378,7 +379,9 @@ public class ValvarelApiDto
         {
             CreateMap<Group, ApiGroupMiniDto>();
 
-            CreateMap<ApiGroupMiniDto, Group>();
+            // A group sent without a description keeps the model's empty one.
+            CreateMap<ApiGroupMiniDto, Group>()
+                .ForMember(x => x.Description, prop => prop.Condition(o => o.Description != null));
         }
     }
     public class ApiCreateInstallerDto
