@@ -434,10 +434,10 @@ public class Startup
                     inactivityChecker.CheckInactiveUsersAsync().GetAwaiter().GetResult();
                 }
                 LicenseHelper.RegularLicenseChecks();
-                NotificationHelper.CheckNotification();
-                SuperAgentHelper.CheckSuperAgent();
-                new DevicesHelper().DevicesExpirationDate();
-                MobilePushChecker.CheckThereIsQueuedTaskToSend();
+                NotificationHelper.CheckNotification().GetAwaiter().GetResult();
+                SuperAgentHelper.CheckSuperAgent().GetAwaiter().GetResult();
+                new DevicesHelper().DevicesExpirationDate().GetAwaiter().GetResult();
+                MobilePushChecker.CheckThereIsQueuedTaskToSend().GetAwaiter().GetResult();
                 SaveDashboardDaily.CheckSaveTimeForAll();
             }, false);
             // Scheduled tasks are started at their time by a check once a minute.

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Valvarel.RemoteAdministrator.Helpers;
@@ -32,20 +30,6 @@ public class BackgroundChecksTests : IDisposable
         _database.Dispose();
     }
 
-    // The checks run as async void from the timer: wait until the database shows their work.
-    private async Task<T> WaitFor<T>(Func<ValvarelDbContext, Task<T>> read, Func<T, bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        while (true)
-        {
-            using var db = _database.Context();
-            var value = await read(db);
-            if (done(value) || watch.Elapsed > TimeSpan.FromSeconds(30))
-                return value;
-            Thread.Sleep(200);
-        }
-    }
-
     [Fact]
     public async Task ActiveLicenceExpiryRuleRaisesItsNotificationForTheLicenceNearItsEnd()
     {
@@ -58,10 +42,11 @@ public class BackgroundChecksTests : IDisposable
         await _db.SaveChangesAsync();
 
         NotificationHelper.Init(_database.Connection, null);
-        NotificationHelper.CheckNotification();
+        // The hourly pass awaits each check to its end.
+        await NotificationHelper.CheckNotification();
 
-        var notification = await WaitFor(db => db.Notifications.SingleOrDefaultAsync(), x => x != null);
-        Assert.NotNull(notification);
+        using var db = _database.Context();
+        var notification = await db.Notifications.SingleAsync();
         Assert.Equal(("NEAR-END", false), (notification.LicenseKey, notification.IsRead));
     }
 
@@ -79,9 +64,10 @@ public class BackgroundChecksTests : IDisposable
         // SaveChanges stamps the creation time: set it back past the minute in the database.
         await _db.AgentSubtasks.Where(x => x.Id == old.Id).ExecuteUpdateAsync(s => s.SetProperty(x => x.CreationTime, DateTime.UtcNow.AddMinutes(-2)));
 
-        MobilePushChecker.CheckThereIsQueuedTaskToSend();
+        await MobilePushChecker.CheckThereIsQueuedTaskToSend();
 
-        var states = await WaitFor(db => db.AgentSubtasks.ToDictionaryAsync(x => x.Id, x => x.State), x => x[old.Id] == AgentTaskState.Cancelled);
+        using var db = _database.Context();
+        var states = await db.AgentSubtasks.ToDictionaryAsync(x => x.Id, x => x.State);
         Assert.Equal(AgentTaskState.Cancelled, states[old.Id]);
         Assert.Equal(AgentTaskState.Queued, states[recent.Id]);
     }

@@ -71,11 +71,16 @@ public class DevicesHelperTests : IDisposable
         var group = AddGroup("office");
         var old = AddDevice("old", group.Id, DateTime.UtcNow.AddDays(-40));
         var recent = AddDevice("recent", group.Id, DateTime.UtcNow.AddDays(-1));
-        _db.Agents.Add(new Agent { Id = Guid.NewGuid(), DeviceId = old.Id });
+        var oldAgent = new Agent { Id = Guid.NewGuid(), DeviceId = old.Id };
+        _db.Agents.Add(oldAgent);
         _db.Settings.Add(new Setting { Key = "MaxDayForNotConnectedDevicesToDelete", Value = "30" });
+        // The old agent's task goes with it; a task whose subtasks are not saved yet is another agent's and stays.
+        var oldTask = new AgentTask { Id = Guid.NewGuid(), Type = AgentTaskType.QuickScan };
+        var newTask = new AgentTask { Id = Guid.NewGuid(), Type = AgentTaskType.QuickScan };
+        _db.AddRange(oldTask, newTask, new AgentSubtask { Id = Guid.NewGuid(), AgentId = oldAgent.Id, TaskId = oldTask.Id, Type = oldTask.Type });
         await _db.SaveChangesAsync();
 
-        new DevicesHelper().DevicesExpirationDate();
+        await new DevicesHelper().DevicesExpirationDate();
 
         // The removal runs on the background queue: wait for it.
         var watch = Stopwatch.StartNew();
@@ -91,5 +96,7 @@ public class DevicesHelperTests : IDisposable
         Assert.False(await db.Devices.AnyAsync(x => x.Id == old.Id));
         Assert.False(await db.Agents.AnyAsync(x => x.DeviceId == old.Id));
         Assert.True(await db.Devices.AnyAsync(x => x.Id == recent.Id));
+        Assert.False(await db.AgentTasks.AnyAsync(x => x.Id == oldTask.Id));
+        Assert.True(await db.AgentTasks.AnyAsync(x => x.Id == newTask.Id));
     }
 }

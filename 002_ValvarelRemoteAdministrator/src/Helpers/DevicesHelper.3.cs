@@ -11,7 +11,7 @@ namespace Valvarel.RemoteAdministrator.Helpers;
 
 public partial class DevicesHelper
 {
-    public async void DevicesExpirationDate()
+    public async Task DevicesExpirationDate()
     {
         try
         {

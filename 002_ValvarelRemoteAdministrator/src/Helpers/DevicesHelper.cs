@@ -132,7 +132,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         dbContext.ScanLogs.RemoveRange(dbContext.ScanLogs.Where(x => x.AgentId == agent.Id));
 
                         // Agent tasks
-                        var tasks = dbContext.AgentTasks.Include(x => x.Subtasks).Where(x => x.Subtasks.All(y => y.AgentId == agent.Id));
+                        var tasks = dbContext.AgentTasks.Include(x => x.Subtasks).Where(x => x.Subtasks.Any() && x.Subtasks.All(y => y.AgentId == agent.Id));
                         dbContext.AgentTasks.RemoveRange(tasks);
 
                         var query = @"DELETE FROM Threats WHERE Id IN 

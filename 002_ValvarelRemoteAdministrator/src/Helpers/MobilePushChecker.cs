@@ -12,10 +12,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
     public class MobilePushChecker
     {
         /// <summary>
-        /// Async void so it can run from a timer; every exception is caught inside because none can
-        /// reach a caller.
+        /// The hourly pass awaits it to its end; every exception is caught inside.
         /// </summary>
-        public static async void CheckThereIsQueuedTaskToSend()
+        public static async Task CheckThereIsQueuedTaskToSend()
         {
             try
             {

@@ -26,16 +26,15 @@ namespace Valvarel.RemoteAdministrator.Helpers
             _mapper = mapper;
         }
         /// <summary>
-        /// This is async void, so callers cannot await it and exceptions are not returned to them;
-        /// the license check catches and logs its own errors.
+        /// The hourly pass awaits it to its end; the license check catches and logs its own errors.
         /// </summary>
-        public async static void CheckNotification()
+        public async static Task CheckNotification()
         {
-            CheckLicenseNotification();
+            await CheckLicenseNotification();
         }
 
 
-        public async static void CheckLicenseNotification()
+        public async static Task CheckLicenseNotification()
         {
             if (string.IsNullOrEmpty(_connectionString))
             {

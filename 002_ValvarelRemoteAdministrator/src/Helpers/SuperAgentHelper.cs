@@ -30,10 +30,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
         }
 
         /// <summary>
-        /// async void, so callers cannot await it and an exception thrown after the first await
-        /// does not reach the caller.
+        /// The hourly pass awaits it to its end, so an exception reaches the pass.
         /// </summary>
-        public static async void CheckSuperAgent()
+        public static async Task CheckSuperAgent()
         {
             if (string.IsNullOrEmpty(_connectionString))
             {

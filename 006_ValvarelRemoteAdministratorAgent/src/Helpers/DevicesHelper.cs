@@ -62,10 +62,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
 
                             dbContext.ScanLogs.RemoveRange(dbContext.ScanLogs.Where(x => x.AgentId == agent.Id));
 
-                            // A task qualifies only when every one of its subtasks belongs to this
-                            // agent; a task with no subtasks also passes All and is deleted.
+                            // A task qualifies only when it has subtasks and every one of them belongs
+                            // to this agent.
                             var tasksToDelete = dbContext.AgentTasks.Include(x => x.Subtasks)
-                                .Where(x => x.Subtasks.All(y => y.AgentId == agent.Id && x.Type != AgentTaskType.Uninstallation));
+                                .Where(x => x.Subtasks.Any() && x.Subtasks.All(y => y.AgentId == agent.Id && x.Type != AgentTaskType.Uninstallation));
 
                             dbContext.AgentTasks.RemoveRange(tasksToDelete);
 
