@@ -19,9 +19,9 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The agent service started as `dotnet run` starts it, from a copy of its build output whose
-/// shipped settings point at a fresh database and a free port; called as an agent calls it, with
-/// CST-signed requests. Tasks are created the way the console creates them (TaskHelper).
+/// The agent service started from the program folder that it shares with the console (the README's
+/// start), whose shipped settings point at a fresh database and a free port; called as an agent calls
+/// it, with CST-signed requests. Tasks are created the way the console creates them (TaskHelper).
 /// </summary>
 [Collection("ValvarelWebHost")]
 public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
@@ -30,23 +30,21 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
     {
         public readonly string SecretKey;
         public string WebRoot => Path.Combine(folder, "wwwroot");
-        public readonly HttpClient Client;
+        public readonly AgentClient Client;
         private readonly Process process;
         private readonly string folder;
         private readonly StringBuilder output = new();
 
         public Service() : base("agent_test")
         {
-            folder = Directory.CreateTempSubdirectory("agent-service-").FullName;
-            ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput("006_ValvarelRemoteAdministratorAgent",
-                "Valvarel.RemoteAdministrator.AgentService.dll"), folder);
+            folder = ConsoleServerStartTests.ProgramFolder("agent-service-");
             var url = $"http://127.0.0.1:{FreePort()}";
             var settings = ConsoleServerStartTests.Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = Connection);
             SecretKey = (string)settings["Valvarel"]["SecretKey"];
             ConsoleServerStartTests.Edit(folder, "appsettingsAgent.json", s => s["Valvarel"]["AgentUrls"] = new JArray(url));
 
             process = ConsoleServerStartTests.StartProgram(folder, output, "Valvarel.RemoteAdministrator.AgentService.dll");
-            Client = new HttpClient { BaseAddress = new Uri(url) };
+            Client = new AgentClient(url, SecretKey);
 
             ConsoleServerStartTests.WaitUntilReachable(Client, process, output, "/api/Reachability/V1/check/agent-service").GetAwaiter().GetResult();
 
@@ -70,32 +68,8 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
 
     public AgentServiceTests(Service service) => this.service = service;
 
-    /// <summary>
-    /// Sends a request signed as an agent signs it (shared/notes/agent-service.md): HMAC-SHA256 under
-    /// the hex secret key of method, Content-MD5, Content-Type, date, X-Valvarel-* headers, lower-cased
-    /// path and query.
-    /// </summary>
-    private async Task<HttpResponseMessage> Send(HttpMethod method, string path, object body = null, DateTime? date = null, bool sign = true)
-    {
-        var request = new HttpRequestMessage(method, new Uri(service.Client.BaseAddress, path));
-        if (body != null)
-            request.Content = new StringContent(body is string s ? s : JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
-        if (sign)
-        {
-            var dateText = (date ?? DateTime.UtcNow).ToString("R");
-            request.Headers.TryAddWithoutValidation("X-Valvarel-Date", dateText);
-            var canonical = new StringBuilder(method.Method).Append('\n')
-                .Append('\n').Append(request.Content?.Headers.ContentType?.ToString() ?? "")
-                .Append('\n').Append(dateText)
-                .Append('\n').Append("x-valvarel-date:").Append(dateText)
-                .Append('\n').Append(Uri.UnescapeDataString(request.RequestUri.AbsolutePath).ToLowerInvariant());
-            foreach (var q in QueryHelpers.ParseQuery(request.RequestUri.Query).OrderBy(q => q.Key))
-                canonical.Append('\n').Append(q.Key.ToLowerInvariant()).Append(':').Append(q.Value.ToString().ToLowerInvariant());
-            var token = Base64UrlEncoder.Encode(HMACSHA256.HashData(Convert.FromHexString(service.SecretKey), Encoding.UTF8.GetBytes(canonical.ToString())));
-            request.Headers.TryAddWithoutValidation("Authorization", $"CST agent:{token}");
-        }
-        return await service.Client.SendAsync(request);
-    }
+    private Task<HttpResponseMessage> Send(HttpMethod method, string path, object body = null, DateTime? date = null, bool sign = true) =>
+        service.Client.Send(method, path, body, date, sign);
 
     private async Task<JToken> Read(HttpResponseMessage response, HttpStatusCode expected = HttpStatusCode.OK)
     {
@@ -104,15 +78,7 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
         return text.Length == 0 ? null : JToken.Parse(text);
     }
 
-    private async Task<Guid> Register(string name)
-    {
-        var registered = await Read(await Send(HttpMethod.Post, "/api/Agents", new
-        {
-            type = (int)AgentType.Agent,
-            deviceIdentifiers = new[] { new { type = (int)DeviceIdentifierType.HardwareSerialNumber, value = "SN-" + name }, new { type = (int)DeviceIdentifierType.ComputerName, value = name } }
-        }));
-        return (Guid)registered["agentId"];
-    }
+    private Task<Guid> Register(string name) => service.Client.Register(name);
 
     [Fact]
     public async Task AgentRegistersUploadsItsStateAndCompletesATaskTheConsoleQueued()
@@ -267,5 +233,57 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
     {
         var response = await Send(HttpMethod.Get, $"/api/Agents/{Guid.NewGuid()}/tasks", sign: sign, date: DateTime.UtcNow.AddMinutes(minutes));
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+    }
+}
+
+/// <summary>An agent's calls to the agent service.</summary>
+public class AgentClient : HttpClient
+{
+    private readonly string secretKey;
+
+    public AgentClient(string url, string secretKey)
+    {
+        BaseAddress = new Uri(url);
+        this.secretKey = secretKey;
+    }
+
+    /// <summary>
+    /// Sends a request signed as an agent signs it (shared/notes/agent-service.md): HMAC-SHA256 under
+    /// the hex secret key of method, Content-MD5, Content-Type, date, X-Valvarel-* headers, lower-cased
+    /// path and query. A body that is not HttpContent is sent as JSON.
+    /// </summary>
+    public async Task<HttpResponseMessage> Send(HttpMethod method, string path, object body = null, DateTime? date = null, bool sign = true)
+    {
+        var request = new HttpRequestMessage(method, new Uri(BaseAddress, path));
+        if (body != null)
+            request.Content = body as HttpContent ?? new StringContent(body is string s ? s : JObject.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+        if (sign)
+        {
+            var dateText = (date ?? DateTime.UtcNow).ToString("R");
+            request.Headers.TryAddWithoutValidation("X-Valvarel-Date", dateText);
+            var canonical = new StringBuilder(method.Method).Append('\n')
+                .Append('\n').Append(request.Content?.Headers.ContentType?.ToString() ?? "")
+                .Append('\n').Append(dateText)
+                .Append('\n').Append("x-valvarel-date:").Append(dateText)
+                .Append('\n').Append(Uri.UnescapeDataString(request.RequestUri.AbsolutePath).ToLowerInvariant());
+            foreach (var q in QueryHelpers.ParseQuery(request.RequestUri.Query).OrderBy(q => q.Key))
+                canonical.Append('\n').Append(q.Key.ToLowerInvariant()).Append(':').Append(q.Value.ToString().ToLowerInvariant());
+            var token = Base64UrlEncoder.Encode(HMACSHA256.HashData(Convert.FromHexString(secretKey), Encoding.UTF8.GetBytes(canonical.ToString())));
+            request.Headers.TryAddWithoutValidation("Authorization", $"CST agent:{token}");
+        }
+        return await SendAsync(request);
+    }
+
+    /// <summary>Registers an agent (its serial number SN-name and computer name) and returns its id.</summary>
+    public async Task<Guid> Register(string name)
+    {
+        var response = await Send(HttpMethod.Post, "/api/Agents", new
+        {
+            type = (int)AgentType.Agent,
+            deviceIdentifiers = new[] { new { type = (int)DeviceIdentifierType.HardwareSerialNumber, value = "SN-" + name }, new { type = (int)DeviceIdentifierType.ComputerName, value = name } }
+        });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode && text.Length > 0, $"{(int)response.StatusCode} {text}");
+        return (Guid)JToken.Parse(text)["agentId"];
     }
 }

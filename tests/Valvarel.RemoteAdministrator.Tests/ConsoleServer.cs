@@ -43,8 +43,9 @@ public class ConsoleClient : HttpClient
 
 /// <summary>
 /// The console server, started once for the "console" collection as ConsoleServerStartTests
-/// starts it (a copy of its build output on a fresh database and a free port), and its first
-/// administrator, registered and signed in as the console does. Its mail goes to an SMTP server on
+/// starts it (the program folder on a fresh database and a free port), the agent service started
+/// beside it from the same folder, and the console's first administrator, registered and signed in
+/// as the console does. Its mail goes to an SMTP server on
 /// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
 /// </summary>
 public class ConsoleServer : IDisposable
@@ -54,12 +55,16 @@ public class ConsoleServer : IDisposable
 
     private readonly StringBuilder _output = new();
     private readonly Process _server;
-    private readonly string _folder;
+    private readonly Process _agentService;
     private readonly SemaphoreSlim _registration = new(1, 1);
     private readonly VendorCloud _cloud;
     private bool _registered;
 
     public string Url { get; }
+    /// <summary>The program folder that both programs run from.</summary>
+    public string Folder { get; }
+    /// <summary>An agent's client of the agent service.</summary>
+    public AgentClient Agent { get; }
     public TestDatabase Database { get; }
     private readonly CancellationTokenSource _smtpStop = new();
     private readonly MailStore _mail = new();
@@ -98,25 +103,30 @@ public class ConsoleServer : IDisposable
             });
             db.SaveChanges();
         }
-        _folder = Directory.CreateTempSubdirectory("console-server-").FullName;
-        ConsoleServerStartTests.CopyFolder(ConsoleServerStartTests.BuildOutput(), _folder);
+        Folder = ConsoleServerStartTests.ProgramFolder("console-server-");
         Url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
         // The vendor's cloud (licence checks, CSN submissions) is its stand-in on a free port.
         var cloudPort = TestDatabase.FreePort();
         _cloud = VendorCloud.Start(cloudPort);
-        ConsoleServerStartTests.Edit(_folder, "appsettings.json", s =>
+        var settings = ConsoleServerStartTests.Edit(Folder, "appsettings.json", s =>
         {
             s["ConnectionStrings"]["DefaultConnection"] = Database.Connection;
             s["Valvarel"]["UserAuthentication"]["Audience"] = Url;
             s["Valvarel"]["UpdateUrl"] = $"http://127.0.0.1:{cloudPort}";
             s["Valvarel"]["ApiRequestLimit"] = apiRequestLimit ?? s["Valvarel"]["ApiRequestLimit"];
         });
-        ConsoleServerStartTests.Edit(_folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
+        ConsoleServerStartTests.Edit(Folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
+        var agentUrl = $"http://127.0.0.1:{TestDatabase.FreePort()}";
+        ConsoleServerStartTests.Edit(Folder, "appsettingsAgent.json", s => s["Valvarel"]["AgentUrls"] = new JArray(agentUrl));
 
-        _server = ConsoleServerStartTests.StartProgram(_folder, _output);
+        _server = ConsoleServerStartTests.StartProgram(Folder, _output);
 
         using var client = new HttpClient { BaseAddress = new Uri(Url) };
         ConsoleServerStartTests.WaitUntilReachable(client, _server, _output).GetAwaiter().GetResult();
+
+        _agentService = ConsoleServerStartTests.StartProgram(Folder, _output, "Valvarel.RemoteAdministrator.AgentService.dll");
+        Agent = new AgentClient(agentUrl, (string)settings["Valvarel"]["SecretKey"]);
+        ConsoleServerStartTests.WaitUntilReachable(Agent, _agentService, _output, "/api/Reachability/V1/check/agent-service").GetAwaiter().GetResult();
     }
 
     /// <summary>A client with no credentials, keeping the cookies the server sets.</summary>
@@ -215,9 +225,13 @@ public class ConsoleServer : IDisposable
     public void Dispose()
     {
         _smtpStop.Cancel();
-        _server.Kill(entireProcessTree: true);
-        _server.WaitForExit();
-        Directory.Delete(_folder, true);
+        foreach (var program in new[] { _server, _agentService })
+        {
+            program.Kill(entireProcessTree: true);
+            program.WaitForExit();
+        }
+        Agent.Dispose();
+        Directory.Delete(Folder, true);
         Database.Dispose();
         _cloud.Dispose();
     }

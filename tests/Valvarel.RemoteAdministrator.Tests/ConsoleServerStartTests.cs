@@ -12,8 +12,9 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The console server started as `dotnet run` starts it (Program with no flag), from a copy of
-/// its build output whose shipped settings point at a fresh database of its own and a free port.
+/// The console server started as the README starts it (Program with no flag), from the program
+/// folder it shares with the agent service, whose shipped settings point at a fresh database of its
+/// own and a free port.
 /// </summary>
 public class ConsoleServerStartTests
 {
@@ -22,12 +23,11 @@ public class ConsoleServerStartTests
     {
         using var database = new TestDatabase("start_test");
         var connection = database.Connection;
-        var folder = Directory.CreateTempSubdirectory("console-server-").FullName;
+        var folder = ProgramFolder("console-server-");
         var output = new StringBuilder();
         Process server = null;
         try
         {
-            CopyFolder(BuildOutput(), folder);
             var url = $"http://127.0.0.1:{TestDatabase.FreePort()}";
             var settings = Edit(folder, "appsettings.json", s => s["ConnectionStrings"]["DefaultConnection"] = connection);
             Edit(folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(url));
@@ -125,6 +125,19 @@ public class ConsoleServerStartTests
         return path;
     }
 
+    /// <summary>
+    /// A new program folder holding both programs, as the README's two publishes into one folder
+    /// make it: the agent service's build output and the console server's, with one set of settings
+    /// files and one wwwroot.
+    /// </summary>
+    internal static string ProgramFolder(string prefix)
+    {
+        var folder = Directory.CreateTempSubdirectory(prefix).FullName;
+        CopyFolder(BuildOutput("006_ValvarelRemoteAdministratorAgent", "Valvarel.RemoteAdministrator.AgentService.dll"), folder);
+        CopyFolder(BuildOutput(), folder);
+        return folder;
+    }
+
     internal static void CopyFolder(string from, string to)
     {
         foreach (var directory in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
@@ -133,7 +146,7 @@ public class ConsoleServerStartTests
         }
         foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
         {
-            File.Copy(file, Path.Combine(to, Path.GetRelativePath(from, file)));
+            File.Copy(file, Path.Combine(to, Path.GetRelativePath(from, file)), true);
         }
     }
 

@@ -23,12 +23,8 @@ public class DeploysControllerTests
 
     public DeploysControllerTests(ConsoleServer server) => _server = server;
 
-    /// <summary>The started server's program folder (a copy of the build output).</summary>
-    private string ProgramFolder() => Directory.GetDirectories(Path.GetTempPath(), "console-server-*")
-        .Single(x => File.Exists(Path.Combine(x, "appsettingsRemote.json")) && File.ReadAllText(Path.Combine(x, "appsettingsRemote.json")).Contains(_server.Url));
-
     /// <summary>Its offline-installers folder, wwwroot/OfflineInstaller beside the program.</summary>
-    private string OfflineFolder() => Directory.CreateDirectory(Path.Combine(ProgramFolder(), "wwwroot", "OfflineInstaller")).FullName;
+    private string OfflineFolder() => Directory.CreateDirectory(Path.Combine(_server.Folder, "wwwroot", "OfflineInstaller")).FullName;
 
     private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> done)
     {
@@ -165,7 +161,7 @@ public class DeploysControllerTests
         // The program starts "<program folder>\RemoteInstallation.exe" (a Windows path); here a script
         // under that name records the arguments it is started with.
         var arguments = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-        var helper = ProgramFolder() + "\\RemoteInstallation.exe";
+        var helper = _server.Folder + "\\RemoteInstallation.exe";
         File.WriteAllText(helper, $"#!/bin/sh\necho \"$@\" > {arguments}\n");
         File.SetUnixFileMode(helper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 

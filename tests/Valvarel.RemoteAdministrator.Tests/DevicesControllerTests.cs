@@ -138,7 +138,6 @@ public class DevicesControllerTests
             db.NetworkAdapters.Add(new NetworkAdapter { Id = Guid.NewGuid(), DeviceId = id, Name = "eth0", Mac = "00:11:22:33:44:55" });
             db.StorageDisks.Add(new StorageDisk { Id = Guid.NewGuid(), DeviceId = id, Name = "/dev/sda", TotalSize = 100, FreeSize = 40 });
             db.WindowsUpdates.Add(new WindowsUpdate { Id = Guid.NewGuid(), DeviceId = id, Name = "KB5001", Time = DateTime.UtcNow });
-            db.WhiteListData.Add(new WhiteListDatum { Id = Guid.NewGuid(), AgentId = agent, ClientId = 7, FileName = "tool.exe", CreationTime = DateTime.UtcNow });
             var threat = new Threat { Id = Guid.NewGuid(), Name = "inventory-threat", ThreatType = ThreatType.File };
             db.Threats.Add(threat);
             db.FileScanLogEntries.Add(new FileScanLogEntry { Id = Guid.NewGuid(), AgentId = agent, ThreatId = threat.Id, DetectedAt = DateTime.UtcNow, Location = "/tmp/x" });
@@ -160,7 +159,12 @@ public class DevicesControllerTests
         Assert.Equal(new[] { "nano" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/PatchNeededApplications/installedApplication?selectedDevices={id}"), "appName"));
         Assert.Contains("inventory-pc", (await Send(client, HttpMethod.Get, "api/Devices/getInfectedDevices")).Select(x => (string)x["name"]));
 
-        // Whitelist data: shown, and its removal is an agent task naming the agent's own ids.
+        // Whitelist data as the agent uploads it to the agent service (an entry it removes is deleted): shown,
+        // and its removal is an agent task naming the agent's own ids.
+        async Task WhiteList(params object[] entries) => Assert.Equal(HttpStatusCode.OK,
+            (await _server.Agent.Send(HttpMethod.Post, $"api/Agents/{agent}/logs/whitelist", new { entries })).StatusCode);
+        await WhiteList(new { id = 7, fileName = "tool.exe", size = 1, creationTime = DateTime.UtcNow }, new { id = 8, fileName = "old.exe", size = 1, creationTime = DateTime.UtcNow });
+        await WhiteList(new { id = 8, isRemoved = true });
         var whiteListed = Assert.Single((await Send(client, HttpMethod.Get, $"api/Agents/{id}/whiteListData"))["pagedRows"]);
         Assert.Equal("tool.exe", (string)whiteListed["fileName"]);
         await Send(client, HttpMethod.Post, "api/Agents/removeWhiteListData", new { ids = new[] { (Guid)whiteListed["id"] } });
@@ -243,7 +247,8 @@ public class DevicesControllerTests
                 await Task.Delay(100);
             var refused = await client.PutAsync($"api/Groups/{group}?isSync=true", sync);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
-            Assert.Contains("serverSort control: No ordering rule", _server.Output);
+            const string sortRefused = "serverSort control: No ordering rule";
+            Assert.Contains(sortRefused, await TasksControllerTests.WaitFor(() => Task.FromResult(_server.Output), o => o.Contains(sortRefused)));
         }
         finally
         {

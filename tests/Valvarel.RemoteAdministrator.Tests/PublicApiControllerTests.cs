@@ -51,8 +51,10 @@ public class PublicApiControllerTests
     public async Task StaticGroupIsCreatedEditedAndDeleted()
     {
         using var api = await KeyClientAsync(_server);
-        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api static", description = "made by the API" })));
+        // Sent without a description, a group keeps the model's empty one.
+        var created = (string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api static" })));
         var id = Guid.Parse(created.Split(':').Last().Trim());
+        Assert.Equal(HttpStatusCode.OK, (await api.PostAsync("api/lansara/v1/groups/new/dynamic", Json(new { name = "Api range", type = (int)GroupType.IPRange, ipFrom = "10.1.0.1", ipTo = "10.1.0.9" }))).StatusCode);
 
         var group = await ReadAsync(await api.GetAsync($"api/lansara/v1/groups/{id}"));
         Assert.Contains("Api static", group.ToString());
@@ -249,9 +251,10 @@ public class PublicApiControllerTests
         using var api = await KeyClientAsync(_server);
         var installer = new Models.Installer { AgentType = AgentType.Agent, Language = Language.English, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows62AndHigher };
         var cloud = new Models.Installer { AgentType = AgentType.Agent, Language = Language.Turkish, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows62AndHigher };
+        var windows10 = new Models.Installer { AgentType = AgentType.Agent, Language = Language.English, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows10 };
         using (var db = _server.Database.Context())
         {
-            db.Installers.AddRange(installer, cloud);
+            db.Installers.AddRange(installer, cloud, windows10);
             await db.SaveChangesAsync();
         }
 
@@ -261,6 +264,10 @@ public class PublicApiControllerTests
         Assert.Equal("2.0.1", (string)listed["version"]);
         var download = await api.PostAsync($"api/lansara/v1/installers/{installer.Id}/download", null);
         Assert.Equal("package bytes", await download.Content.ReadAsStringAsync());
+        // An agent downloads an uploaded one through the agent service, which runs from the console's program folder.
+        config = config with { ValvarelOperatingSystem = windows10.ValvarelOperatingSystem };
+        await ReadAsync(await api.PostAsync("api/lansara/v1/Installer", Package("installerFile", config, "agent.msi")));
+        Assert.Equal("package bytes", await _server.Agent.GetStringAsync("api/Deploys/Amd64/English/Windows/Agent/downloadMsi"));
 
         var groupId = ((string)await ReadAsync(await api.PostAsync("api/lansara/v1/groups/new/static", Json(new { name = "Api deployment", description = "deployment" })))).Split(':').Last().Trim();
         await ReadAsync(await api.PostAsync("api/lansara/v1/deployments/new", Json(new { language = (int)Language.English, apiOperatingSystem = 2, groupId })));

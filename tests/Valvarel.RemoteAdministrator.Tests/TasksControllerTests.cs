@@ -58,7 +58,7 @@ public class TasksControllerTests
         return db.Agents.Include(x => x.Device).Where(x => x.Device.GroupId == TaskGroupId).OrderBy(x => x.Id).Skip(skip).First();
     }
 
-    private static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
+    internal static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
     {
         var watch = Stopwatch.StartNew();
         var value = await read();
@@ -203,11 +203,9 @@ public class TasksControllerTests
         // A desktop device has no mobile agent, so it has no SSN-lock status.
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Tasks/{agent.DeviceId}/getSsnStatus/{(int)AgentTaskType.EnableSsnLock}")).StatusCode);
 
-        // The quarantined file the agent uploaded sits under the web root's ClientQuarantineFiles.
-        var webRoot = Directory.GetDirectories(Path.GetTempPath(), "console-server-*")
-            .Single(x => File.Exists(Path.Combine(x, "appsettingsRemote.json")) && File.ReadAllText(Path.Combine(x, "appsettingsRemote.json")).Contains(_server.Url));
-        var folder = Directory.CreateDirectory(Path.Combine(webRoot, "wwwroot", "ClientQuarantineFiles", $"{agent.Device.Name}.{agent.Id}")).FullName;
-        File.WriteAllText(Path.Combine(folder, "q1"), "zipped file");
+        // The quarantined file the agent uploads to the agent service is served by the console (one program folder).
+        var upload = new MultipartFormDataContent { { new StringContent("zipped file"), "file", "q1.zip" } };
+        Assert.Equal("true", await (await _server.Agent.Send(HttpMethod.Post, $"api/Agents/{agent.Id}/uploadQuarantineFiles", upload)).Content.ReadAsStringAsync());
         var query = $"deviceName={agent.Device.Name}&agentId={agent.Id}&uniqueId=";
         Assert.Equal("zipped file", await client.GetStringAsync($"api/Tasks/downloadQuarantineFile?{query}q1"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Tasks/downloadQuarantineFile?{query}..%2F..%2F..%2Fappsettings.json")).StatusCode);

@@ -11,6 +11,7 @@ public class WhiteListDtoProfile : Profile
     public WhiteListDtoProfile()
     {
         CreateMap<WhiteListDatum, WhiteListDatumDto>();
-        CreateMap<WhiteListDatumDto, WhiteListDatum>();
+        // The agent's integer id is the entry's ClientId; the stored Guid id is the service's own.
+        CreateMap<WhiteListDatumDto, WhiteListDatum>().ForMember(x => x.Id, o => o.Ignore());
     }
 }
