@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -59,7 +60,9 @@ public class AdministrationControllerTests
         { isLoginRestrictionEnable = true, sumOfDayIds = 31, isAllDay = true })));
         Assert.Equal(31, (int)(await Read(client, "api/Settings/getLoginRestrictionSettings"))["sumOfDayIds"]);
 
-        await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "45" } })));
+        // LogInformation is a key Post does not name: it is stored as given, as the agent service reads it for log uploads.
+        var logInformation = JsonConvert.SerializeObject(new { SaveLog = true, FilePath = Path.Combine(Path.GetTempPath(), "agent-logs"), DayCount = 7 });
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "45" }, new { key = "LogInformation", value = logInformation } })));
         Assert.Equal("45", (string)(await Read(client, "api/Settings?key=MaxInactivityDays"))["value"]);
         Assert.Equal(45, (int)(await Read(client, "api/Settings"))["maxInactivityDays"]);
 
@@ -67,6 +70,7 @@ public class AdministrationControllerTests
         using (var db = _server.Database.Context())
         {
             Assert.Equal(db.Users.Count(x => x.LoginUserRestriction != null && x.LoginUserRestriction != "" && x.CreatedByUserId != null && !x.IsDeleted), (int)restricted["totalCount"]);
+            Assert.Equal(logInformation, db.Settings.Single(x => x.Key == "LogInformation").Value);
         }
     }
 

@@ -640,6 +640,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await _context.CreateAuditLogAsync(auditLog, user);
                     isOk = true;
                 }
+                else
+                {
+                    await Post(new SettingEntryDto { Key = entry.Key, Value = entry.Value });
+                }
             }
 
             if (isOk && user.Role == UserRole.Administrator)

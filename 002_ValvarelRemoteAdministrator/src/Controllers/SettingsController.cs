@@ -47,9 +47,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _inputControlHelper = inputControlHelper;
         }
 
-        // Left out of the build: Get, Put and Post of the settings written against another design (a
+        // Left out of the build: Get and Put of the settings written against another design (a
         // HandleApiOperationAsync wrapper, SettingsHelper.InternalGet/InternalPut) that nothing here
-        // declares; GET api/Settings is served by SettingsController.3 and POST by SettingsController.4.
+        // declares; GET api/Settings is served by SettingsController.3. POST api/Settings is
+        // SettingsController.4's Post, which hands each entry whose key it does not name to Post below.
 #if SETTINGS_OTHER_DESIGN
         [HttpGet]
         public async Task<IActionResult> Get()
@@ -69,15 +70,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await new SettingsHelper().InternalPut(_context, entries);
             });
         }
+#endif
 
-        [HttpPost]
+        [NonAction]
         public async Task<IActionResult> Post([FromBody] SettingEntryDto entry)
         {
             var auditLog = new AuditLog
             {
-                AuditLogActionType = AuditLogActionType.ErrorLog,
+                AuditLogActionType = AuditLogActionType.Modify,
                 HostAddress = this.GetRemoteIpAddressInt(),
-                AuditLogDomain = AuditLogDomain.Settings,
+                AuditLogDomain = AuditLogDomain.Setting,
             };
 
             var user = await this.FindAuthenticatedUserAsync(_context);
@@ -90,18 +92,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(
                 _context,
                 user,
-                PageId.SettingsPage,
-                PageId.None,
+                PageId.Settings,
+                PageId.Undefined,
                 auditLog
             );
             var result = await new SettingsHelper().InternalPost(_context, entry);
 
-            auditLog.AuditLogSeverity = AuditLogSeverity.Success;
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok(result);
         }
-#endif
 
         [HttpPost]
         [Route("setMailSettings")]
