@@ -60,11 +60,16 @@ public class AdministrationControllerTests
         { isLoginRestrictionEnable = true, sumOfDayIds = 31, isAllDay = true })));
         Assert.Equal(31, (int)(await Read(client, "api/Settings/getLoginRestrictionSettings"))["sumOfDayIds"]);
 
-        // LogInformation is a key Post does not name: it is stored as given, as the agent service reads it for log uploads.
-        var logInformation = JsonConvert.SerializeObject(new { SaveLog = true, FilePath = Path.Combine(Path.GetTempPath(), "agent-logs"), DayCount = 7 });
+        // LogInformation is a key Post does not name: it is stored as given, and the agent service then takes an agent's log file there.
+        var logFolder = Path.Combine(_server.Folder, "agent-logs");
+        var logInformation = JsonConvert.SerializeObject(new { SaveLog = true, FilePath = logFolder, DayCount = 7 });
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "45" }, new { key = "LogInformation", value = logInformation } })));
         Assert.Equal("45", (string)(await Read(client, "api/Settings?key=MaxInactivityDays"))["value"]);
         Assert.Equal(45, (int)(await Read(client, "api/Settings"))["maxInactivityDays"]);
+        var agentId = await _server.Agent.Register("PC-LOG");
+        var log = new MultipartFormDataContent { { new StringContent("agent log"), "file", "agent.log" } };
+        Assert.Equal("true", await (await _server.Agent.Send(HttpMethod.Post, $"api/Agents/{agentId}/uploadLogFiles", log)).Content.ReadAsStringAsync());
+        Assert.Equal("agent log", File.ReadAllText(Path.Combine(logFolder, $"SN-PC-LOG-{agentId}", "agent.log")));
 
         var restricted = await Read(client, "api/Settings/getRestrictedUsers");
         using (var db = _server.Database.Context())
