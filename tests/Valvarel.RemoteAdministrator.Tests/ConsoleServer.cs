@@ -45,8 +45,8 @@ public class ConsoleClient : HttpClient
 /// The console server, started once for the "console" collection as ConsoleServerStartTests
 /// starts it (the program folder on a fresh database and a free port), the agent service started
 /// beside it from the same folder, and the console's first administrator, registered and signed in
-/// as the console does. Its mail goes to an SMTP server on
-/// 127.0.0.1 (the SmtpServer package) through the mail setting the console stores, in place before the start.
+/// as the console does. Its mail goes to an SMTP server on 127.0.0.1 (the SmtpServer package)
+/// through the mail setting the console stores, in place before the start.
 /// </summary>
 public class ConsoleServer : IDisposable
 {
