@@ -178,6 +178,19 @@ public class ConsoleServer : IDisposable
         return (JObject)await ReadAsync(response);
     }
 
+    /// <summary>What read gives once done holds of it, or after 60 seconds its last value.</summary>
+    public static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        var value = await read();
+        while (!done(value) && watch.Elapsed < TimeSpan.FromSeconds(60))
+        {
+            await Task.Delay(500);
+            value = await read();
+        }
+        return value;
+    }
+
     /// <summary>The rows of a list answer (DataTables paging: pagedRows).</summary>
     public static async Task<JArray> RowsAsync(HttpClient client, string url) => (JArray)(await ReadAsync(await client.GetAsync(url)))["pagedRows"];
 

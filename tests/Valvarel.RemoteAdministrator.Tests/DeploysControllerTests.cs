@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -25,18 +24,6 @@ public class DeploysControllerTests
 
     /// <summary>Its offline-installers folder, wwwroot/OfflineInstaller beside the program.</summary>
     private string OfflineFolder() => Directory.CreateDirectory(Path.Combine(_server.Folder, "wwwroot", "OfflineInstaller")).FullName;
-
-    private static async Task<T> WaitFor<T>(Func<T> read, Func<T, bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        var value = read();
-        while (!done(value) && watch.Elapsed < TimeSpan.FromSeconds(60))
-        {
-            await Task.Delay(500);
-            value = read();
-        }
-        return value;
-    }
 
     private Group NewGroup(string name)
     {
@@ -103,10 +90,10 @@ public class DeploysControllerTests
             host = "127.0.0.1:7500", platforms = new[] { 1 }, language = Language.English, groupId = group.Id
         }));
         Assert.True((bool)await ConsoleServer.ReadAsync(created));
-        var deployment = await WaitFor(() =>
+        var deployment = await ConsoleServer.WaitFor(() =>
         {
             using var db = _server.Database.Context();
-            return db.Deployments.AsNoTracking().Single(x => x.GroupId == group.Id);
+            return Task.FromResult(db.Deployments.AsNoTracking().Single(x => x.GroupId == group.Id));
         }, x => x.Status == DeploymentStatus.Failed);
         Assert.Equal(DeploymentStatus.Failed, deployment.Status);
         Assert.Equal("http://127.0.0.1:7500", deployment.Host);
@@ -172,7 +159,7 @@ public class DeploysControllerTests
         }));
         Assert.True((bool)await ConsoleServer.ReadAsync(started));
 
-        var line = await WaitFor(() => File.Exists(arguments) ? File.ReadAllText(arguments) : null, x => !string.IsNullOrEmpty(x));
+        var line = await ConsoleServer.WaitFor(() => Task.FromResult(File.Exists(arguments) ? File.ReadAllText(arguments) : null), x => !string.IsNullOrEmpty(x));
         File.Delete(helper);
         File.Delete(arguments);
         var tasks = (JArray)(await ConsoleServer.ReadAsync(await client.GetAsync($"api/Tasks/{ServerTaskType.Deployment}/servertasks?draw=1&start=0&length=500")))["pagedRows"];

@@ -248,7 +248,7 @@ public class DevicesControllerTests
             var refused = await client.PutAsync($"api/Groups/{group}?isSync=true", sync);
             Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
             const string sortRefused = "serverSort control: No ordering rule";
-            Assert.Contains(sortRefused, await TasksControllerTests.WaitFor(() => Task.FromResult(_server.Output), o => o.Contains(sortRefused)));
+            Assert.Contains(sortRefused, await ConsoleServer.WaitFor(() => Task.FromResult(_server.Output), o => o.Contains(sortRefused)));
         }
         finally
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -58,24 +57,12 @@ public class TasksControllerTests
         return db.Agents.Include(x => x.Device).Where(x => x.Device.GroupId == TaskGroupId).OrderBy(x => x.Id).Skip(skip).First();
     }
 
-    internal static async Task<T> WaitFor<T>(Func<Task<T>> read, Func<T, bool> done)
-    {
-        var watch = Stopwatch.StartNew();
-        var value = await read();
-        while (!done(value) && watch.Elapsed < TimeSpan.FromSeconds(60))
-        {
-            await Task.Delay(500);
-            value = await read();
-        }
-        return value;
-    }
-
     /// <summary>The report server tasks as the console lists them (DataTables paging).</summary>
     private static Task<JArray> ServerTasks(HttpClient client) =>
         ConsoleServer.RowsAsync(client, "api/Tasks/Report/servertasks?draw=1&start=0&length=500");
 
     /// <summary>The newest report server task once it no longer waits or runs.</summary>
-    internal static Task<JToken> NewestReport(HttpClient client, DateTime after, string extension) => WaitFor(
+    internal static Task<JToken> NewestReport(HttpClient client, DateTime after, string extension) => ConsoleServer.WaitFor(
         async () => (await ServerTasks(client)).FirstOrDefault(x => (DateTime)x["creationTime"] >= after && ((string)x["name"]).EndsWith(extension)),
         x => x != null && (int)x["status"] >= (int)ServerTaskStatus.Finished);
 
@@ -217,7 +204,7 @@ public class TasksControllerTests
         var client = await _server.SignInAsync();
         var mailed = await client.PostAsync("api/Tasks/sendMobileLinkViaMail", Json(new { mailTo = "mobile-user@example.test" }));
         Assert.True(mailed.IsSuccessStatusCode, await mailed.Content.ReadAsStringAsync());
-        Assert.NotNull(await WaitFor(() => Task.FromResult(Record.Exception(() => _server.LastMailTo("mobile-user@example.test")) == null ? "mail" : null), x => x != null));
+        Assert.NotNull(await ConsoleServer.WaitFor(() => Task.FromResult(Record.Exception(() => _server.LastMailTo("mobile-user@example.test")) == null ? "mail" : null), x => x != null));
 
         var start = DateTime.UtcNow.AddSeconds(-1);
         await client.PostAsync("api/Tasks/Devices/createReport", Json(new { reportExportType = ReportExportType.Csv }));
@@ -249,7 +236,7 @@ public class TasksControllerTests
         var id = (string)list.Single(x => (string)x["name"] == "Nightly scan")["id"];
         // Started at once, one time only: the agent's full scan is queued once.
         Func<int> fullScans = () => { using var db = _server.Database.Context(); return db.AgentSubtasks.Count(x => x.AgentId == agent.Id && x.Type == AgentTaskType.FullScan); };
-        Assert.Equal(1, await WaitFor(() => Task.FromResult(fullScans()), n => n > 0));
+        Assert.Equal(1, await ConsoleServer.WaitFor(() => Task.FromResult(fullScans()), n => n > 0));
         await Task.Delay(2000);
         Assert.Equal(1, fullScans());
 
@@ -265,7 +252,7 @@ public class TasksControllerTests
 
         await ConsoleServer.ReadAsync(await client.PostAsync($"api/ScheduledTasks/{id}/runImmediately", Json(new { })));
         using (var db = _server.Database.Context())
-            Assert.Equal(1, await WaitFor(() => Task.FromResult(db.AgentSubtasks.Count(x => x.AgentId == agent.Id && x.Type == AgentTaskType.QuickScan)), n => n > 0));
+            Assert.Equal(1, await ConsoleServer.WaitFor(() => Task.FromResult(db.AgentSubtasks.Count(x => x.AgentId == agent.Id && x.Type == AgentTaskType.QuickScan)), n => n > 0));
 
         await client.DeleteAsync($"api/ScheduledTasks/{id}");
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/ScheduledTasks/{id}")).StatusCode);
