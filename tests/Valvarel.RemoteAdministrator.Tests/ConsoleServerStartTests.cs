@@ -62,7 +62,7 @@ public class ConsoleServerStartTests
     }
 
     /// <summary>
-    /// Starts a program's copied build output as `dotnet ASSEMBLY` from outside its folder, its
+    /// Starts a program of a program folder as `dotnet ASSEMBLY` from outside its folder, its
     /// output and errors collected in output.
     /// </summary>
     internal static Process StartProgram(string folder, StringBuilder output, string assembly = "Valvarel.RemoteAdministrator.dll")
@@ -108,10 +108,19 @@ public class ConsoleServerStartTests
     }
 
     /// <summary>
-    /// A program's own build output (the console server's unless told), of the configuration and
-    /// framework these tests are built for.
+    /// A new program folder holding both programs, made as the README makes it: the console server
+    /// and then the agent service published into one folder (one set of settings files, one
+    /// wwwroot), from the build of the configuration and framework these tests are built for.
     /// </summary>
-    internal static string BuildOutput(string project = "002_ValvarelRemoteAdministrator", string assembly = "Valvarel.RemoteAdministrator.dll")
+    internal static string ProgramFolder(string prefix)
+    {
+        var folder = Directory.CreateTempSubdirectory(prefix).FullName;
+        Publish("002_ValvarelRemoteAdministrator", folder);
+        Publish("006_ValvarelRemoteAdministratorAgent", folder);
+        return folder;
+    }
+
+    static void Publish(string project, string folder)
     {
         var testOutput = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var root = testOutput;
@@ -120,34 +129,16 @@ public class ConsoleServerStartTests
             root = root.Parent;
         }
 
-        var path = Path.Combine(root.FullName, project, "bin", testOutput.Parent.Name, testOutput.Name);
-        Assert.True(File.Exists(Path.Combine(path, assembly)), path);
-        return path;
-    }
-
-    /// <summary>
-    /// A new program folder holding both programs, as the README's two publishes into one folder
-    /// make it: the agent service's build output and the console server's, with one set of settings
-    /// files and one wwwroot.
-    /// </summary>
-    internal static string ProgramFolder(string prefix)
-    {
-        var folder = Directory.CreateTempSubdirectory(prefix).FullName;
-        CopyFolder(BuildOutput("006_ValvarelRemoteAdministratorAgent", "Valvarel.RemoteAdministrator.AgentService.dll"), folder);
-        CopyFolder(BuildOutput(), folder);
-        return folder;
-    }
-
-    internal static void CopyFolder(string from, string to)
-    {
-        foreach (var directory in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+        using var publish = Process.Start(new ProcessStartInfo("dotnet",
+            $"publish \"{Path.Combine(root.FullName, project)}\" --no-build -c {testOutput.Parent.Name} -f {testOutput.Name} -o \"{folder}\"")
         {
-            Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, directory)));
-        }
-        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-        {
-            File.Copy(file, Path.Combine(to, Path.GetRelativePath(from, file)), true);
-        }
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        });
+        var output = publish.StandardOutput.ReadToEndAsync();
+        var errors = publish.StandardError.ReadToEnd();
+        publish.WaitForExit();
+        Assert.True(publish.ExitCode == 0, output.Result + errors);
     }
 
     internal static JObject Edit(string folder, string file, Action<JObject> change)
