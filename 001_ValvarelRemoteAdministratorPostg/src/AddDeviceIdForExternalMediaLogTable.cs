@@ -33,6 +33,11 @@ namespace Valvarel.RemoteAdministrator.PostgreSqlMigrations.Migrations
                 table: "ExternalMediaLogs",
                 column: "DeviceId");
 
+            // Existing entries cannot be linked to any device once their computer names are gone,
+            // so entries whose DeviceId matches no device are removed before the constraint is added.
+            migrationBuilder.Sql(
+                "DELETE FROM \"ExternalMediaLogs\" WHERE \"DeviceId\" NOT IN (SELECT \"Id\" FROM \"Devices\");");
+
             // Deleting a device also deletes all of its log entries. The constraint is added only
             // after the column exists and is filled, because it needs the column to refer to.
             migrationBuilder.AddForeignKey(
