@@ -836,16 +836,16 @@ ORDER BY [t2].[value2]");
                 temporaryCatchingFilesList = catchThirtyDays.ToList();
             }
 
-            // The URL rows are not filled by date. SetDataToRightIndex aligns them to the end of
-            // the array, so they line up only when the missing URL days come first.
+            // The URL rows are matched to the label dates, giving 30 values in label order with
+            // zero for days that have no URL entries.
             var AffectedDeviceCount = new int[30];
             Array.Clear(AffectedDeviceCount, 0, AffectedDeviceCount.Length);
             SetDataToRightIndex(AffectedDeviceCount, temporaryCatchingFilesList.Select(x => x.AffectedDeviceCount).ToArray());
-            SetDataToRightIndex(AffectedDeviceCount, temporaryCatchingUrlList.Select(x => x.AffectedDeviceCount).ToArray());
+            SetDataToRightIndex(AffectedDeviceCount, dateLabelArray.Select(d => temporaryCatchingUrlList.FirstOrDefault(x => x.Time.Date == d.Date)?.AffectedDeviceCount ?? 0).ToArray());
             var ReportCount = new int[30];
             Array.Clear(ReportCount, 0, ReportCount.Length);
             SetDataToRightIndex(ReportCount, temporaryCatchingFilesList.Select(x => x.ReportCount).ToArray());
-            SetDataToRightIndex(ReportCount, temporaryCatchingUrlList.Select(x => x.ReportCount).ToArray());
+            SetDataToRightIndex(ReportCount, dateLabelArray.Select(d => temporaryCatchingUrlList.FirstOrDefault(x => x.Time.Date == d.Date)?.ReportCount ?? 0).ToArray());
 
             var items = new
             {
@@ -903,7 +903,8 @@ ORDER BY [t2].[value2]");
             if (user != null)
             {
                 // An entry is kept if its device's group is permitted, or if the device is matched
-                // by the device group expression. GroupId.Value throws for a device with no group.
+                // by the device group expression. A device with no group is kept only through the
+                // device group expression.
                 var list = user.PermittedGroups.Select(x => x.GroupId).ToList();
                 var device = _context.Devices
                     .Where(ExpressionHelper.DevicesCreateWhereExpressionForGroupId(_context, list, user?.Culture))
@@ -911,13 +912,13 @@ ORDER BY [t2].[value2]");
                     .ToList();
                 if (device.Any())
                 {
-                    files = files.Where(x => list.Contains(x.Agent.Device.GroupId.Value) || device.Contains(x.Agent.DeviceId)).ToList();
-                    urls = urls.Where(x => list.Contains(x.Agent.Device.GroupId.Value) || device.Contains(x.Agent.DeviceId)).ToList();
+                    files = files.Where(x => (x.Agent.Device.GroupId.HasValue && list.Contains(x.Agent.Device.GroupId.Value)) || device.Contains(x.Agent.DeviceId)).ToList();
+                    urls = urls.Where(x => (x.Agent.Device.GroupId.HasValue && list.Contains(x.Agent.Device.GroupId.Value)) || device.Contains(x.Agent.DeviceId)).ToList();
                 }
                 else
                 {
-                    files = files.Where(x => list.Contains(x.Agent.Device.GroupId.Value)).ToList();
-                    urls = urls.Where(x => list.Contains(x.Agent.Device.GroupId.Value)).ToList();
+                    files = files.Where(x => x.Agent.Device.GroupId.HasValue && list.Contains(x.Agent.Device.GroupId.Value)).ToList();
+                    urls = urls.Where(x => x.Agent.Device.GroupId.HasValue && list.Contains(x.Agent.Device.GroupId.Value)).ToList();
                 }
             }
 
