@@ -192,7 +192,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 client.DownloadFile(new Uri($"https://downloads.example/{downloadFileUrl}"), Path.Combine(InstallerPath, downloadFileUrl));
             }
 
-            using (FileStream fs = new FileStream(Path.Combine(InstallerPath, configCfgFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (FileStream fs = new FileStream(Path.Combine(InstallerPath, configCfgFileName), FileMode.Create, FileAccess.ReadWrite))
             {
                 using (StreamWriter writer = new StreamWriter(fs))
                 {
@@ -201,7 +201,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            using (FileStream fs = new FileStream(Path.Combine(InstallerPath, configTxtFileName), FileMode.OpenOrCreate))
+            using (FileStream fs = new FileStream(Path.Combine(InstallerPath, configTxtFileName), FileMode.Create))
             {
                 using (StreamWriter writer = new StreamWriter(fs))
                 {
@@ -212,7 +212,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            using (FileStream fs = new FileStream(batFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (FileStream fs = new FileStream(batFilePath, FileMode.Create, FileAccess.ReadWrite))
             {
                 using (StreamWriter writer = new StreamWriter(fs))
                 {
@@ -622,10 +622,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     foreach (var ranges in value)
                     {
-                        var vals = ranges.Split(',');
-                        var from = long.Parse(vals[0]);
-                        var to = long.Parse(vals[1]);
-                        var rangeB = new System.Net.Http.Headers.RangeHeaderValue(from, to);
+                        if (!System.Net.Http.Headers.RangeHeaderValue.TryParse(ranges, out var rangeB))
+                        {
+                            var vals = ranges.Split(',');
+                            var from = long.Parse(vals[0]);
+                            var to = long.Parse(vals[1]);
+                            rangeB = new System.Net.Http.Headers.RangeHeaderValue(from, to);
+                        }
                         return File(await new ByteRangeStreamContent(stream!, rangeB, "application/octet-stream").ReadAsStreamAsync(), "application/octet-stream", fileName);
                     }
                 }
@@ -636,6 +639,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return File(stream, "application/octet-stream", fileName);
             }
             catch (InvalidByteRangeException)
+            {
+                return BadRequest();
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
             {
                 return BadRequest();
             }
@@ -798,10 +805,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     foreach (var ranges in value)
                     {
-                        var vals = ranges.Split(',');
-                        var from = long.Parse(vals[0]);
-                        var to = long.Parse(vals[1]);
-                        var rangeB = new System.Net.Http.Headers.RangeHeaderValue(from, to);
+                        if (!System.Net.Http.Headers.RangeHeaderValue.TryParse(ranges, out var rangeB))
+                        {
+                            var vals = ranges.Split(',');
+                            var from = long.Parse(vals[0]);
+                            var to = long.Parse(vals[1]);
+                            rangeB = new System.Net.Http.Headers.RangeHeaderValue(from, to);
+                        }
                         return File(await new ByteRangeStreamContent(stream!, rangeB, "application/octet-stream").ReadAsStreamAsync(), "application/octet-stream", fileName);
                     }
                 }
@@ -812,6 +822,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return File(stream, "application/octet-stream", fileName);
             }
             catch (InvalidByteRangeException)
+            {
+                return BadRequest();
+            }
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
             {
                 return BadRequest();
             }
@@ -1085,6 +1099,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
+            UserHelper.CheckUserPermission(_context, user, PageId.Deploy, PageId.Undefined, auditLog);
+
             string url = "";
 
             var appsettings = AppSettingsHelper.GetAppSettingsObject();
@@ -1114,6 +1130,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest("groupNotFound");
             }
+
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, new List<Guid> { group.Id });
 
             registerMobileLink.Link = url + GenerateRandomString.Generate(6);
 
