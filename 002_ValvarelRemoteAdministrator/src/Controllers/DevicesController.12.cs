@@ -237,7 +237,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             case RiskLevel.DfsHighRisk:
                                 // Agents that are push-notification receivers are never considered
                                 // in the risk checks below.
-                                return await _context.Devices.Where(x => !x.Agents.Any(a => a.Type != AgentType.PushNotificationReceiver && a.RiskLevel == RiskLevel.DfsHighRisk))
+                                return await _context.Devices.Where(x => x.Agents.Any(a => a.Type != AgentType.PushNotificationReceiver && a.RiskLevel == RiskLevel.DfsHighRisk))
                                                                 .Select(x => x.Id)
                                                                 .ToListAsync();
 
