@@ -91,8 +91,11 @@ public partial class DevicesController : Controller
                 var userPermittedUsers = await _context.PermittedUsers.Where(x => x.UserId == userNotification.UserId).Select(x => (Guid)x.PermittedUserId).ToListAsync();
                 var newGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == value.GroupId);
                 var isPermittedNewGroup = newGroup == null ? false : userForNotification.PermittedGroups.Select(x => x.GroupId).Contains(newGroup.Id);
-                var userDeviceInfos = deviceInfos;
-                foreach (var deviceInfo in deviceInfos)
+                var userDeviceInfos = deviceInfos.Select(x => new DevicesInfo
+                {
+                    DeviceName = x.DeviceName, UserName = x.UserName, OldGroup = x.OldGroup, NewGroup = x.NewGroup, OldGroupId = x.OldGroupId, ChangeTime = x.ChangeTime
+                }).ToList();
+                foreach (var deviceInfo in userDeviceInfos.ToList())
                 {
                     if (userForNotification.Role == UserRole.User)
                     {
@@ -116,7 +119,7 @@ public partial class DevicesController : Controller
                     }
                 }
 
-                await NotificationHelper.SendNotificationAsync(_context, notificationSetting, userNotification, userForNotification.Role == UserRole.User ? deviceInfos : userDeviceInfos);
+                await NotificationHelper.SendNotificationAsync(_context, notificationSetting, userNotification, userDeviceInfos);
             }
 
             await NotificationHelper.SendEmailAndSyslog(_context, notificationSetting);
@@ -169,6 +172,28 @@ public partial class DevicesController : Controller
             syslog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(syslog, currentUser);
             return NotFound();
+        }
+
+        var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
+        if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
+            return BadRequest(checkUserAdminResponse.Message);
+
+        if (checkUserAdminResponse.IsPermitted == false)
+        {
+            var isUserHasPermissionOnGroupRes = await UserHelper.IsUserHasPermissionOnGroup(_context, currentUser, device.GroupId, null, GroupPermissionType.GroupProcess);
+            if (!string.IsNullOrEmpty(isUserHasPermissionOnGroupRes.Message))
+            {
+                syslog.AuditLogSeverity = AuditLogSeverity.Error;
+                await _context.CreateAuditLogAsync(syslog, currentUser);
+                return BadRequest(isUserHasPermissionOnGroupRes.Message);
+            }
+
+            if (!isUserHasPermissionOnGroupRes.IsAdmin)
+            {
+                syslog.AuditLogSeverity = AuditLogSeverity.Error;
+                await _context.CreateAuditLogAsync(syslog, currentUser);
+                return BadRequest("PermissionError");
+            }
         }
 
         if (policyIds == null)
