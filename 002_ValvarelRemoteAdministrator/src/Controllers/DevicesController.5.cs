@@ -200,6 +200,13 @@ public partial class DevicesController : Controller
     [HttpGet("getInfectedDevices")]
     public async Task<IActionResult> GetInfectedDevices()
     {
+        var currentUser = await this.FindAuthenticatedUserAsync(_context);
+        UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.Devices);
+
+        var userHelperResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
+        if (!string.IsNullOrEmpty(userHelperResponse.Message))
+            return BadRequest(userHelperResponse.Message);
+
         var deviceList = await GeneralVariables.GetInfectedDevices(_context);
 
         var result = _mapper.Map<List<DeviceDto>>(deviceList);
