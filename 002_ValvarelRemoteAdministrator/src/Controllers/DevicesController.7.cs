@@ -24,9 +24,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
         [Authorize(Policy = ApplicationConstants.SecurityPolicies.View)]
         public async Task<IActionResult> ExportBulk([FromBody] DeviceFilterInputModel data)
         {
-            // A DisplayLength of 0 goes to Get as the page size, so the export is built from
-            // whatever page the filter and paging in Get return for that size.
-            data.DisplayLength = 0;
+            // The largest page size and the first page go to Get, so the export is built from
+            // every row the filter in Get returns.
+            data.DisplayLength = int.MaxValue;
+            data.DisplayStart = 0;
 
             var result = await Get(data);
 
@@ -167,7 +168,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }).ToArray();
             }
 
-            return rootNode;
+            return allNode;
         }
 
         [HttpPost]
