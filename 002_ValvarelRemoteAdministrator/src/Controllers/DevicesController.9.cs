@@ -376,7 +376,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Export DevicesController");
-                return null!;
+                throw;
             }
         }
 
