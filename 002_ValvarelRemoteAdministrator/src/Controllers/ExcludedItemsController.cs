@@ -803,8 +803,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest();
             }
+            var exportType = item.ExportType.ToString();
             var excludeNameFromDatabase = await _context.ExcludePathAndExtensions
-                .Where(x => values.Contains(x.Id)).Select(x => x.ExcludeName).Distinct().ToListAsync();
+                .Where(x => values.Contains(x.Id) && x.ExcludeType == exportType).Select(x => x.ExcludeName).Distinct().ToListAsync();
 
             if (!excludeNameFromDatabase.Any())
             {
