@@ -100,9 +100,47 @@ public class ExternalBlacklistController(
         var user = await this.FindAuthenticatedUserAsync(_context);
         UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
 
-        var usbEntry = await _context.UsbBlacklistEntries
-            .ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider)
-            .FirstOrDefaultAsync(x => x.Id == id);
+        var query = _context.UsbBlacklistEntries.ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider);
+
+        var partnerPermittedUserIds = new List<Guid?>();
+        try
+        {
+            partnerPermittedUserIds = (List<Guid?>)await UserHelper.GetPartnerPermittedUserIds(_context, Request);
+        }
+        catch (Exception e)
+        {
+            return BadRequest(e.Message);
+        }
+
+        if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
+        {
+            if (user.Role != UserRole.Administrator)
+            {
+                if (user.Role == UserRole.Partner)
+                {
+                    var permittedUsers = _context.PermittedUsers
+                        .Where(x => x.UserId == user.Id)
+                        .Select(x => x.PermittedUserId)
+                        .ToList();
+                    query = query.Where(x => permittedUsers.Contains(x.UserId));
+                }
+                else
+                {
+                    query = query.Where(x => x.UserId == user.Id);
+                }
+            }
+
+            if (!user.Name.Equals(GeneralVariables.DefaultRemoteAdmin))
+            {
+                query = query.Where(x => !x.UserName.Equals(GeneralVariables.DefaultRemoteAdmin));
+            }
+        }
+        else
+        {
+            query = query.Where(x => partnerPermittedUserIds.Contains(x.UserId));
+        }
+
+        var usbEntry = await query.FirstOrDefaultAsync(x => x.Id == id);
 
         if (usbEntry == null) return NotFound();
 
