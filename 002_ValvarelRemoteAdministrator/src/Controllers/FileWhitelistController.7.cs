@@ -80,9 +80,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 Guid deviceUniqueId = await context.Devices.Where(d => d.FilelistEntries.Any(f => f.UniqueId.Equals(valueParam.UniqueId))).Select(d => d.UniqueId).FirstOrDefaultAsync();
                 // The audit log is bound to the first of the administrator's devices whose id
                 // equals the device owning this entry; if no device owns it, the lookup yields an
-                // empty Guid, and if the administrator has no matching device, First throws before
-                // any validation runs.
-                auditLog.SetValues(administrator.Devices.First(d => d.UniqueId.Equals(deviceUniqueId)), $"modified file descriptor {valueParam.UniqueId}", false);
+                // empty Guid, and if the administrator has no matching device, no device is bound
+                // to the audit log.
+                auditLog.SetValues(administrator.Devices.FirstOrDefault(d => d.UniqueId.Equals(deviceUniqueId)), $"modified file descriptor {valueParam.UniqueId}", false);
                 //Validation
                 if (valueParam.RuleType == RuleType.FilenameAndSignature && string.IsNullOrEmpty(valueParam.FileHash))
                 {
@@ -194,8 +194,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 Guid deviceUniqueId = await context.Devices.Where(d => d.FilelistEntries.Any(f => f.UniqueId.Equals(valueParam.UniqueId))).Select(d => d.UniqueId).FirstOrDefaultAsync();
                 // Runs before the entry is created, so the device lookup can only match if an
                 // entry with this id is already attached to a device; otherwise it yields an empty
-                // Guid and First throws unless the administrator has a device with that id.
-                auditLog.SetValues(administrator.Devices.First(d => d.UniqueId.Equals(deviceUniqueId)), $"created file descriptor {valueParam.UniqueId}", false);
+                // Guid and no device is bound unless the administrator has a device with that id.
+                auditLog.SetValues(administrator.Devices.FirstOrDefault(d => d.UniqueId.Equals(deviceUniqueId)), $"created file descriptor {valueParam.UniqueId}", false);
                 //Validation
                 if (valueParam.RuleType == RuleType.FilenameAndSignature && string.IsNullOrEmpty(valueParam.FileHash))
                 {
