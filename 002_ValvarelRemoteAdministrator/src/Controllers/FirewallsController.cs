@@ -547,6 +547,16 @@ public class FirewallsController(ValvarelDbContext context, IMapper mapper, Hand
             return NotFound();
         }
 
+        var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+        if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted && pfRule.CreatedByUserId != user.Id)
+        {
+            auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+
+            await _context.CreateAuditLogAsync(auditLog, user);
+
+            return BadRequest("PermissionError");
+        }
+
         var pfRules = _context.PFRules.Where(x => x.Ordinal > pfRule.Ordinal);
         foreach (var p in pfRules)
         {
