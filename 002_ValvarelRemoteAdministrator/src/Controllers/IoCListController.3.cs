@@ -26,7 +26,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
     [ApiExplorerSettings(IgnoreApi = true)]
     [Route("api/ioc")]
     [EnableRateLimiting("default")]
-    public class IoCListController : Controller
+    public partial class IoCListController : Controller
     {
         /// <summary>
         /// Each list entry's text is split on commas and newlines, every piece is looked up for the
