@@ -71,6 +71,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedDevices, null, true, userHelperResponse);
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedGroups, null, false, userHelperResponse);
+
                 var entries = new List<IoCListItem>();
                 await _context.IoCList.ToListAsync();
 
