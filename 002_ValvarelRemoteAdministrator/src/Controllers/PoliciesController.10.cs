@@ -282,6 +282,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                             exists.State = property.State;
                                             exists.Value = property.Value.ToString();
                                         }
+
+                                        exists.State = property.State;
+                                        exists.Value = property.Value.ToString();
                                     }
                                     #endregion EnableDeviceControl
                                     else
@@ -706,7 +709,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 polVersion = new PolicyVersion
                 {
-                    Id = Guid.NewGuid(),
+                    Id = id,
                     Value = jObject.ToString(),
                     Version = 1
                 };
