@@ -50,9 +50,17 @@ public partial class PoliciesController : Controller
             return BadRequest();
         }
         
-        // Malformed JSON throws here rather than returning null, so no audit entry is written for
-        // it.
-        var importedPolicy = JsonConvert.DeserializeObject<ExportImportPolicyDto>(file.FileText);
+        // Malformed JSON throws here rather than returning null; it is treated as null so an audit
+        // entry is written for it.
+        ExportImportPolicyDto? importedPolicy;
+        try
+        {
+            importedPolicy = JsonConvert.DeserializeObject<ExportImportPolicyDto>(file.FileText);
+        }
+        catch (JsonException)
+        {
+            importedPolicy = null;
+        }
         if (importedPolicy == null)
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
