@@ -143,7 +143,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         LinuxVersionForGroup linuxVersionForGroup = JsonConvert.DeserializeObject<LinuxVersionForGroup>(selectedGroup.Parameters);
                         if (linuxVersionForGroup.LinuxVersion != null)
                         {
-                            devices = devices.Where(x => x.PlatformType == DevicePlatform.Windows && x.PlatformVersion.Contains(linuxVersionForGroup.LinuxVersion));
+                            devices = devices.Where(x => x.PlatformType == DevicePlatform.Linux && x.PlatformVersion.Contains(linuxVersionForGroup.LinuxVersion));
                         }
                         break;
                     case GroupType.SystemComponents:
