@@ -135,7 +135,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                         // each removal so the stored JSON keeps the casing the
                                         // client sent.
                                         temp.Value = JsonConvert.SerializeObject(deviceControl, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
-                                        await _context.SaveChangesAsync();
                                     }
                                 }
                             }
