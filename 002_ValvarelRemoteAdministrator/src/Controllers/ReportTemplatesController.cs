@@ -89,6 +89,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
                 ReportColumnsInfo = settingReportEntryDto.ReportColumnsInfo
             };
 
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, logAuditLog, customReportDto.SelectedGroups);
             await CreateReport(customReportDto, newReportTemplate, user);
         }
 
@@ -199,6 +200,7 @@ public class ReportTemplatesController(ValvarelDbContext context, IMapper mapper
                 ReportExportType = settingReportEntryDto.ReportExportType!.Value,
                 ReportColumnsInfo = settingReportEntryDto.ReportColumnsInfo
             };
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, logAuditLog, customReportDto.SelectedGroups);
             await CreateReport(customReportDto, reportTemplate, user);
         }
 
