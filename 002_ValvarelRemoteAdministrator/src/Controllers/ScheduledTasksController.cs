@@ -395,6 +395,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await UserHelper.IsTheUserChangingTheirOwnCreation(_context, user, scheduledTask.CreatedByUserId, userResponse, auditLog);
 
+            using var transaction = await _context.Database.BeginTransactionAsync();
             _context.ScheduledDevices.RemoveRange(scheduledTask.ScheduledDevices);
             await _context.SaveChangesAsync();
 
@@ -513,6 +514,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.ScheduledTaskProperties.Add(prop);
             _context.ScheduledTasks.Update(scheduledTask);
             await _context.SaveChangesAsync();
+            await transaction.CommitAsync();
 
             if (scheduledTask is not null)
             {
