@@ -27,7 +27,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _hubContext = hubContext;
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [HttpGet("activeSessions/{userId}")]
         public IActionResult GetActiveSessions(Guid userId)
         {
@@ -46,7 +46,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [HttpPost("terminateSession")]
         public async Task<IActionResult> TerminateSpecificSession([FromBody] TerminateSessionRequest request)
         {
@@ -67,7 +67,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             return Ok(new ApiResponse<string>("Session terminated successfully."));
         }
 
-        [AllowAnonymous]
+        [Authorize]
         [HttpPost("terminateAllSessions")]
         public async Task<IActionResult> TerminateAllSessions([FromBody] TerminateAllSessionsRequest request)
         {
