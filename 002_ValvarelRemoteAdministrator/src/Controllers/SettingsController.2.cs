@@ -568,10 +568,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 .Where(x => !string.IsNullOrEmpty(x.PermittedIpAddresses) && !string.Equals(x.Name, GeneralVariables.DefaultRemoteAdmin) && x.IsActive && x.IsLoginEnable)
                 .Select(x => x.PermittedIpAddresses).ToListAsync();
 
-            // The remote address must equal one user's stored value exactly as a whole string. A
-            // stored value holding several addresses matches only when it is identical to this
-            // address.
-            if (!permittedIpAddressList.Contains(remoteIP.ToString()))
+            // The remote address must equal one of the addresses in a user's stored value. A
+            // stored value holding several addresses is split into its single addresses first.
+            var remoteIpText = remoteIP.ToString();
+            if (!permittedIpAddressList.Any(addresses => addresses
+                    .Split(new[] { ',', ';', ' ', '\t', '\r', '\n' },
+                        StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                    .Contains(remoteIpText)))
             {
                 return NotFound("IpNotPermittedIpAddress");
             }
