@@ -527,12 +527,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             if (appSettingsObject != null)
                             {
                                 appSettingsObject.Valvarel.RemoteSyncTimeInterval = entry.Value;
-                            }
 
-                            using (StreamWriter outputFile = new StreamWriter(appSettingsPath, false))
-                            {
-                                string json = JsonConvert.SerializeObject(appSettingsObject);
-                                outputFile.Write(json);
+                                using (StreamWriter outputFile = new StreamWriter(appSettingsPath, false))
+                                {
+                                    string json = JsonConvert.SerializeObject(appSettingsObject);
+                                    outputFile.Write(json);
+                                }
                             }
 
                             var res = await settingsHelper.InternalPost(_context, pair);
@@ -599,12 +599,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             if (appSettingsObject != null)
                             {
                                 appSettingsObject.Valvarel.RemoteCheckRequestTimeInterval = entry.Value;
-                            }
 
-                            using (StreamWriter outputFile = new StreamWriter(appSettingsPath, false))
-                            {
-                                string json = JsonConvert.SerializeObject(appSettingsObject);
-                                outputFile.Write(json);
+                                using (StreamWriter outputFile = new StreamWriter(appSettingsPath, false))
+                                {
+                                    string json = JsonConvert.SerializeObject(appSettingsObject);
+                                    outputFile.Write(json);
+                                }
                             }
 
                             var res = await settingsHelper.InternalPost(_context, pair);
