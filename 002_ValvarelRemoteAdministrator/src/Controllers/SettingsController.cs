@@ -396,6 +396,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
 
+            UserHelper.CheckUserPermission(
+                _context,
+                currentUser,
+                PageId.Settings,
+                PageId.Undefined,
+                auditLog
+            );
+
             var users = _context.Users.Where(x =>
                 !string.IsNullOrEmpty(x.PermittedIpAddresses)
                 && !string.Equals(x.Name, GeneralVariables.DefaultRemoteAdmin)
@@ -506,6 +514,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
 
+            UserHelper.CheckUserPermission(
+                _context,
+                currentUser,
+                PageId.Users,
+                PageId.Undefined,
+                auditLog
+            );
+
             var user = await _context.Users.FindAsync(id);
             if (user == null)
             {
@@ -537,6 +553,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             };
 
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
+
+            UserHelper.CheckUserPermission(
+                _context,
+                currentUser,
+                PageId.Users,
+                PageId.Undefined,
+                auditLog
+            );
 
             var user = await _context.Users.FindAsync(userId);
             if (user == null)
