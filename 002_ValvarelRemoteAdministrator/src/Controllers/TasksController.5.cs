@@ -208,6 +208,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         var client1 = new WebClient();
                         var response1 = client1.UploadFile(destination, filePathWithFilename);
                         var ss = bool.Parse(Encoding.ASCII.GetString(response1));
+                        if (!ss)
+                        {
+                            return Ok(false);
+                        }
                     }
                     else
                     {
