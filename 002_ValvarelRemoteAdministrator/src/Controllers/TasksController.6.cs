@@ -171,10 +171,11 @@ public partial class TasksController : Controller
                             var collections = agents.Where(x => x.Device.Agents.Any()
                                 && !x.Device.Agents.All(y => y.Type == AgentType.Mobile || y.Type == AgentType.MobileEnterprise)
                                 && x.Device.Agents.Any(y => y.IsPersonalFirewallActive == false))
+                                .Select(x => new { x.Id, x.Device.Agents })
                                 .ToList();
 
                             return collections
-                                .Where(x => x.Device.Agents.Any(y => y.GetAgentVersion() >= GeneralVariables.MinAppVersionForFirewallActive))
+                                .Where(x => x.Agents.Any(y => y.GetAgentVersion() >= GeneralVariables.MinAppVersionForFirewallActive))
                                 .Select(x => x.Id)
                                 .ToArray();
                         case SystemComponentsType.RealtimeState:
@@ -213,8 +214,15 @@ public partial class TasksController : Controller
 
         if (installedApplicationInfo != null)
         {
+            var checkPermissions = isOptionChecked && !UserHelper.CheckUserAdmin(_context, user.Id).Result.IsAdmin;
+            var permittedGroups = checkPermissions
+                ? user.PermittedGroups.Select(x => x.GroupId.ToString()).ToArray()
+                : Array.Empty<string>();
+
             return await _context.Devices
-                .Where(x => groupId == x.GroupId)
+                .Where(x => (!isOptionChecked && groupId == x.GroupId)
+                    || (isOptionChecked && nodeArray.Contains(x.GroupId)))
+                .Where(x => !checkPermissions || permittedGroups.Contains(x.GroupId.ToString()))
                 .Where(i => i.InstalledApplications.Any(x =>
                     x.Name == installedApplicationInfo.Name
                     && x.Publisher == installedApplicationInfo.Publisher
