@@ -53,10 +53,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var order = Request.Query["order"].ToString();
             var totalCount = 0;
             var filter = Request.Query["filter"].ToString();
-            var threatType = (ThreatType)Enum.Parse(typeof(ThreatType), Request.Query["threatType"].ToString(), true);
-            var orderDescending = order[0] == '-';
+            var threatType = string.IsNullOrEmpty(Request.Query["threatType"].ToString()) ? ThreatType.All : (ThreatType)Enum.Parse(typeof(ThreatType), Request.Query["threatType"].ToString(), true);
+            var orderDescending = order.Length > 0 && order[0] == '-';
             order = orderDescending ? order.Substring(1) : order;
-            order = order.FirstCharToUpper();
+            order = order.Length > 0 ? order.FirstCharToUpper() : order;
             if (!Regex.IsMatch(order, "^[A-Za-z0-9_]+$"))
                 order = "DetectedAt";
 
@@ -316,7 +316,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             });
                      
                             var mappingResult = await DataTableQuery.ExecuteAsync(this, queryFile, x => x,
-                                queryFile.Count());
+                                totalCount, true);
+                            mappingResult.TotalRowCount = totalCount;
+                            mappingResult.FilteredRowCount = totalCount;
                             
                             return Ok(mappingResult);
                         }
@@ -737,6 +739,28 @@ OFFSET {skip} ROWS FETCH NEXT {limit} ROWS ONLY;";
                 scanLogentriesQuery = scanLogentriesQuery.Where(x => x.ThreatId == threatId.Value);
             }
 
+
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
+                return BadRequest(checkUserAdminResponse.Message);
+
+            if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
+            {
+                var groupIds = user.PermittedGroups.Select(x => x.GroupId).ToList();
+                var groupDevices = _context
+                    .Devices
+                    .AsNoTracking()
+                    .Where(x => x.GroupId != null && groupIds.Contains(x.GroupId.Value))
+                    .Select(x => x.Id);
+                var devices = _context
+                    .Devices
+                    .AsNoTracking()
+                    .Where(ExpressionHelper.DevicesCreateWhereExpressionForGroupId(_context, groupIds, user?.Culture))
+                    .Select(x => x.Id);
+                scanLogentriesQuery = scanLogentriesQuery.Where(x =>
+                    groupDevices.Any(d => d == x.DeviceId) ||
+                    devices.Any(d => d == x.DeviceId));
+            }
 
             var result = await DataTableQuery.ExecuteAsync(this, scanLogentriesQuery, x => x);
             return Ok(result);
