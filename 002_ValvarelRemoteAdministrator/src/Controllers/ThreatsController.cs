@@ -151,9 +151,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
-            // True only when the user has at least one permitted group. It is passed in the same
+            // True only when the user is neither admin nor otherwise permitted. It is passed in the same
             // argument position that Get uses for the restriction flag.
-            var canRead = user.PermittedGroups?.Select(x => x.GroupId) != null && user.PermittedGroups.Select(x => x.GroupId).Any();
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // File Threats
             var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.ThreatsLast30Days);
@@ -181,7 +182,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
-            var canRead = user.PermittedGroups?.Select(x => x.GroupId) != null && user.PermittedGroups.Select(x => x.GroupId).Any();
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // File Threats
             var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FileThreatsLast30Days);
@@ -201,7 +203,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var user = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
             
-            var canRead = user.PermittedGroups != null && user.PermittedGroups.Any();
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // Url Threats
             var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
@@ -222,7 +225,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
-            var canRead = user.PermittedGroups?.Select(x => x.GroupId) != null && user.PermittedGroups.Select(x => x.GroupId).Any();
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // Url Threats
             var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
