@@ -266,7 +266,8 @@ public partial class UrlWhitelistController : Controller
             {
                 foreach (var prop in value.Value.Where(prop => prop.Url.Length > 0))
                 {
-                    if (await _context.UrlWhitelist.AnyAsync(x => x.Url == prop.Url))
+                    var encodedUrl = stringEncode.UrlParamEncode(prop.Url);
+                    if (await _context.UrlWhitelist.AnyAsync(x => x.Url == encodedUrl))
                         continue;
 
                     await _context.UrlWhitelist.AddAsync(new UrlWhitelistEntry
