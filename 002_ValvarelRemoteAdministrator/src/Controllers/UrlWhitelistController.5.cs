@@ -99,6 +99,7 @@ public partial class UrlWhitelistController : Controller
         };
 
         DataStore.UrlWhitelistEntries.AddRange(urlWhitelists);
+        DataStore.Add(auditLog);
         await DataStore.SaveChangesAsync();
 
         return Ok();
@@ -169,5 +170,7 @@ public partial class UrlWhitelistController : Controller
             DateCreated = DateTime.UtcNow,
             RateLimitTimespan = DateTime.Now.TimeOfDay
         };
+        DataStore.Add(auditLog);
+        await DataStore.SaveChangesAsync();
     }
 }
