@@ -749,11 +749,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             {
                                 if (mimeTypes.Types.Count == 1)
                                 {
-                                    dcObj.MimeTypes = dcObj.MimeTypes.Where(x => x.Action != mimeTypes.Action).ToList();
+                                    mimeTypes.Types = mimeTypes.Types.Select(x => x == oldMimeType.MimeType ? item.MimeType : x).ToList();
                                 }
                                 else
                                 {
-                                    mimeTypes.Types = mimeTypes.Types.Where(x => x != oldMimeType.MimeType).ToList();
+                                    mimeTypes.Types = mimeTypes.Types.Select(x => x == oldMimeType.MimeType ? item.MimeType : x).ToList();
                                 }
                                 enableDeviceControl.Value = JsonConvert.SerializeObject(dcObj, new JsonSerializerSettings
                                 {
@@ -1019,7 +1019,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
                                 });
                                 await _context.SaveChangesAsync();
-                                break;
                             }
 
                         }
