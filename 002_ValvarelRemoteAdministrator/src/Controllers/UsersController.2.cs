@@ -134,6 +134,19 @@ public partial class UsersController : Controller
 
         if (user is null) return NotFound();
 
+        if (currentUser.Role == UserRole.Partner)
+        {
+            var permittedUsers = _context.PermittedUsers
+                .Where(x => x.UserId == currentUser.Id)
+                .Select(x => x.PermittedUserId)
+                .ToList();
+
+            if (user.Role == UserRole.User || !permittedUsers.Contains(id))
+            {
+                return NotFound();
+            }
+        }
+
         var userDevices = user.Devices.Select(x => new
         {
             x.Id,
@@ -280,6 +293,8 @@ public partial class UsersController : Controller
         }
 
         var entity = _mapper.Map<User>(userDto);
+        entity.TokenGeneratorKey = user.TokenGeneratorKey;
+        entity.SecurityStamp = user.SecurityStamp;
 
         var checkUser = await _context.Users
             .FirstOrDefaultAsync(x => x.Name == entity.Name && !x.IsDeleted && (!entity.Id.HasValue || x.Id != entity.Id));
@@ -446,6 +461,16 @@ public partial class UsersController : Controller
         if (model.NewPassword != model.ConfirmPassword)
         {
             return BadRequest(user.Culture == "tr" ? "Yeni şifre ve onay şifresi eşleşmiyor." : "New password and confirmation password do not match.");
+        }
+
+        var passwordPolicy = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "PasswordPolicySettings");
+        if (passwordPolicy != null)
+        {
+            var policyError = ValidatePassword(model.NewPassword, JsonConvert.DeserializeObject<PasswordPolicyDto>(passwordPolicy.Value), user.Culture);
+            if (!string.IsNullOrEmpty(policyError))
+            {
+                return BadRequest(policyError);
+            }
         }
 
         var hashedPassword = PasswordHasher.HashPassword(model.NewPassword);
