@@ -77,6 +77,13 @@ public partial class UsersController : Controller
             return BadRequest(culture == "tr" ? "Şifre politikası yapılandırılmamış." : "Password policy not configured.");
         }
 
+        var policy = JsonConvert.DeserializeObject<PasswordPolicyDto>(setting.Value);
+        var policyError = ValidatePassword(model.NewPassword, policy, culture);
+        if (!string.IsNullOrEmpty(policyError))
+        {
+            return BadRequest(policyError);
+        }
+
         user.Password = PasswordHasher.HashPassword(model.NewPassword);
         user.LastPasswordChange = DateTime.UtcNow;
         _context.Users.Update(user);
@@ -394,7 +401,7 @@ public partial class UsersController : Controller
         }
         catch (Exception ex)
         {
-            weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish);
+            return BadRequest(weltaRel.ExceptionHandler.ExceptionHandler.GetExceptionMessage(ex, weltaRel.ExceptionHandler.Models.Language.Turkish));
         }
 
         var deletedPageList = "";
