@@ -59,7 +59,7 @@ public partial class UsersController : Controller
         
         var checkIpBasedAuthSetting = _context.Settings.Any(x => x.Key == "IpBasedAuthEnabled" && x.Value == "true");
         if (checkIpBasedAuthSetting && currentUser.PermittedIpAddresses != null && currentUser.PermittedIpAddresses != string.Empty &&
-            !currentUser.PermittedIpAddresses.Contains(this.GetRemoteIPAddress()))
+            !IPHelper.IsIpAddressPermitted(new List<string> { currentUser.PermittedIpAddresses }, this.GetRemoteIPAddress()))
         {
             return BadRequest("NoAccessDenied");
         }
