@@ -38,6 +38,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
             }
+            else if (userDto.Role == UserRole.Administrator && currentUser.Role != UserRole.Administrator)
+            {
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
+                await _context.CreateAuditLogAsync(auditLog, currentUser);
+                return StatusCode(StatusCodes.Status403Forbidden);
+            }
             var user = _mapper.Map<User>(userDto);
             var sameLocalUser = _context.Users.FirstOrDefault(x => x.Name == user.Name);
             var sameUser = _context.Users.FirstOrDefault(x => x.Name == user.Name && x.IsLocalUser == false);
