@@ -131,8 +131,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         user.Password = PasswordHasher.HashPassword(userDto.Password);
 
                         // Invalidate all active sessions for the user except the current one
+                        var currentTokenId = Guid.TryParse(Request.Cookies["refresh_id"], out var refreshId) ? refreshId : Guid.Empty;
                         var activeSessions = _context.UserTokens
-                            .Where(x => x.UserId == user.Id && x.UserId != currentUser.Id && x.ExpireTime > DateTime.UtcNow);
+                            .Where(x => x.UserId == user.Id && x.Id != currentTokenId && x.ExpireTime > DateTime.UtcNow);
 
                         if (activeSessions is not null)
                         {
@@ -216,8 +217,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 user.Password = PasswordHasher.HashPassword(userDto.Password);
 
                 // Invalidate all active sessions for the user except the current one
+                var currentTokenId = Guid.TryParse(Request.Cookies["refresh_id"], out var refreshId) ? refreshId : Guid.Empty;
                 var activeSessions = _context.UserTokens
-                    .Where(x => x.UserId == user.Id && x.UserId != currentUser.Id && x.ExpireTime > DateTime.UtcNow );
+                    .Where(x => x.UserId == user.Id && x.Id != currentTokenId && x.ExpireTime > DateTime.UtcNow );
 
                 if (activeSessions is not null)
                 {
