@@ -526,6 +526,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Passing RequestAborted stops the copy when the client disconnects. The file then
             // stays truncated or partly written, because nothing removes it.
             await installerFile.CopyToAsync(fileStream, HttpContext.RequestAborted);
+            await fileStream.FlushAsync();
 
             // Agents are told only after the copy has finished, so they never see a half-written
             // file on disk.
