@@ -198,7 +198,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // This uses the same paging and counting rules as the allowed URL list, but reads
             // IoCList.
-            var query = _context.IoCList.AsNoTracking().ProjectTo<ApiSharedUrl>(_mapper.ConfigurationProvider);
+            var query = _context.IoCList.AsNoTracking().Where(x => !string.IsNullOrEmpty(x.Url)).ProjectTo<ApiSharedUrl>(_mapper.ConfigurationProvider);
 
             var data = await DataTableQuery.ExecuteApiAsync(this, query, x => x, skip, limit);
 
@@ -461,9 +461,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest(new ApiResponse<string>(message));
             }
 
-            // Blocked files are read from IoCList, which holds URL entries as well. Every row is
-            // projected to the file shape here.
-            var query = _context.IoCList.AsNoTracking().ProjectTo<ApiSharedFile>(_mapper.ConfigurationProvider);
+            // Blocked files are read from IoCList, which holds URL entries as well.
+            // Only rows with a fingerprint are projected to the file shape here.
+            var query = _context.IoCList.AsNoTracking().Where(x => !string.IsNullOrEmpty(x.Fingerprint)).ProjectTo<ApiSharedFile>(_mapper.ConfigurationProvider);
 
             var data = await DataTableQuery.ExecuteApiAsync(this, query, x => x, skip, limit);
 
