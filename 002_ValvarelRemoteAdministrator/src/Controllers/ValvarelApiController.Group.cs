@@ -109,6 +109,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // A non-null result is treated as the new parent lying under this group. Moving
                 // there would create a cycle in the tree, so the request is rejected and logged as
                 // Critical.
+                if (parentGroup is null)
+                {
+                    await AuditLogError(auditLog, apiKey);
+                    return BadRequest(new ApiResponse<string>("Parent group not found."));
+                }
+
                 var isChild = await CheckIfItsParent(parentGroup, group.Id);
 
                 if (isChild is not null)
@@ -191,6 +197,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 // Every descendant is checked for deployments before it is removed. Any exception
                 // skips SaveChangesAsync, so no group removal is committed.
+                if (await HasDeploymentInTree(entry, list))
+                {
+                    throw new Exception("DeploymentFound");
+                }
                 await DeleteGroupRecursive(entry, list);
             }
             catch (Exception ex)
@@ -299,6 +309,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     await AuditLogError(auditLog, apiKey);
                     return BadRequest(new ApiResponse<string>("IP range is mandatory."));
+                }
+                if (!IPAddress.TryParse(value.IpFrom, out _) || !IPAddress.TryParse(value.IpTo, out _))
+                {
+                    await AuditLogError(auditLog, apiKey);
+                    return BadRequest(new ApiResponse<string>("IP range is not valid."));
                 }
                 value.IpFrom = CheckIpAddress(value.IpFrom).ToString();
                 value.IpTo = CheckIpAddress(value.IpTo).ToString();
@@ -427,6 +442,21 @@ namespace Valvarel.RemoteAdministrator.Controllers
             _context.Groups.Remove(group);
 
             return await Task.FromResult(true);
+        }
+
+        private async Task<bool> HasDeploymentInTree(Group group, IReadOnlyCollection<Group> list)
+        {
+            if (await _context.Deployments.AnyAsync(x => x.GroupId == group.Id))
+                return true;
+
+            foreach (var child in group.Children)
+            {
+                var subGroup = list.FirstOrDefault(x => x.Id == child.Id);
+                if (subGroup != null && await HasDeploymentInTree(subGroup, list))
+                    return true;
+            }
+
+            return false;
         }
 
         /// <summary>
