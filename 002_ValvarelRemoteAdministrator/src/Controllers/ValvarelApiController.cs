@@ -175,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return Forbid();
             var auditLog = CreateAuditLog();
             var apiKey = GetApiKey();
-            var device = await _context.Devices.FirstOrDefaultAsync(x => x.Id == deviceId);
+            var device = await _context.Devices.Include(x => x.Agents).FirstOrDefaultAsync(x => x.Id == deviceId);
             if (device == null)
             {
                 await AuditLogError(auditLog, apiKey);
