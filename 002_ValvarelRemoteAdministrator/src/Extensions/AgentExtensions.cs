@@ -256,9 +256,8 @@ public static class AgentExtensions
         if (agent != null)
         {
             int agentVersion = DevicesModelHelper.GetAgentVersion(agent);
-            // Uses a strict greater-than, so an agent exactly at the threshold counts as old here,
-            // while GetDeviceRiskStatus treats it as new.
-            isAgentVersionOk = agentVersion > GeneralVariables.MinAppVersionForFirewallActive;
+            // An agent exactly at the threshold counts as new, matching GetDeviceRiskStatus.
+            isAgentVersionOk = agentVersion >= GeneralVariables.MinAppVersionForFirewallActive;
         }
         // Android and Kiosk devices are scored only on needing an update.
         if (isAndroidAntivirus || isKiosk)
