@@ -112,10 +112,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     LansaRaInstaller.BeginInstallation(lansaraInstallerDtos, serverTask.Id, lang);
                 });
 
-                return true;
+                if (distPointInstallers.Count == 0)
+                    return true;
             }
 
-            // Reached only when no device qualified for a direct install.
+            // Distribution point installs are scheduled whether or not direct installs were.
             if(distPointInstallers.Count > 0)
             {
                 WorkflowTaskScheduler.Schedule(TimeSpan.FromSeconds(5), async () =>
