@@ -41,7 +41,7 @@ public partial class DevicesHelper
                     var dayBeforeMaxDay = now.AddDays(-1 * maxDay);
                     // Devices whose LastSeenTime is DateTime.MinValue are skipped. With maxDay 30,
                     // a device last seen 31 days ago is selected and one seen 29 days ago is not.
-                    var notConnectedDevices = await dbContext.Devices.Include(x => x.Agents).Where(x => x.LastSeenTime != DateTime.MinValue && x.LastSeenTime < dayBeforeMaxDay).ToListAsync();
+                    var notConnectedDevices = await dbContext.Devices.Include(x => x.Agents).Where(x => x.Group.UserId == null && x.LastSeenTime != DateTime.MinValue && x.LastSeenTime < dayBeforeMaxDay).ToListAsync();
                     bool isSaveChanges = false;
                     foreach (var device in notConnectedDevices)
                     {
