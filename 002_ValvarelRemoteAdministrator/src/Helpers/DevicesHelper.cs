@@ -34,6 +34,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
         public static async void CheckAndDeleteMaxDaysForNotConnectedDevices()
         {
+            try
+            {
             var builder = new DbContextOptionsBuilder<ValvarelDbContext>();
             builder.UseCustomContextOptionBuilder(ValvarelWebHost.ConnectionString());
 
@@ -80,6 +82,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     await RemoveDevice(groupId);
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                ex.GetExceptionMessage();
             }
         }
 
