@@ -52,6 +52,7 @@ public class ExceptionLogsHelper {
             while (true) {
                 var exceptionLogs = await dbContext.ExceptionLogs
                     .AsNoTracking()
+                    .OrderBy(x => x.Id)
                     .Skip(skip)
                     .Take(take)
                     .ToListAsync();
