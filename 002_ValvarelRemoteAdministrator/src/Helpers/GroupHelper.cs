@@ -382,10 +382,10 @@ public class GroupHelper
                             var devicesFound = _context.DeviceIdentifiers.Where(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value == fullyQualifiedDomainName && x.Device != null).Select(x => x.Device);
                             
                             // When several devices share this FQDN, the ones with no agents are
-                            // removed as duplicates. The matched device can be one of them.
+                            // removed as duplicates. The matched device is kept.
                             if (devicesFound.Count() > 1)
                             {
-                                devicesFound = devicesFound.Where(x => !x.Agents.Any());
+                                devicesFound = devicesFound.Where(x => !x.Agents.Any() && x.Id != currentDevice.Id);
                                 
                                 _context.Devices.RemoveRange(devicesFound);
                                 _context.SaveChanges();
@@ -410,12 +410,16 @@ public class GroupHelper
                     catch (LdapException ex)
                     {
                         errorCount = errorCount + 1;
-                        ExceptionHandler.GetExceptionMessage(ex, user.Culture.GetLanguageEnum());
+                        if (user != null)
+                        {
+                            ExceptionHandler.GetExceptionMessage(ex, user.Culture.GetLanguageEnum());
+                        }
                         Console.WriteLine("Error: " + ex.LdapErrorMessage);
                     }
                 }
 
                 var responseControls = ouDevices.ResponseControls;
+                var vlvResponseFound = false;
                 if (responseControls != null)
                 {
                     foreach (LdapControl ctrl in responseControls)
@@ -424,6 +428,7 @@ public class GroupHelper
                         // server's total number of entries and drives the loop condition.
                         if (ctrl.Id == "2.16.840.1.113730.3.4.10")
                         {
+                            vlvResponseFound = true;
                             var vlvResponceControl = new LdapVirtualListResponse(ctrl.Id, ctrl.Critical, ctrl.GetValue());
                             pageNumber = pageNumber + (pageSize + 1);
                             totalResults = vlvResponceControl.ContentCount;
@@ -432,8 +437,13 @@ public class GroupHelper
 
                     }
                     // If no response controls are returned, ouDevices is kept and totalTracked
-                    // does not grow. With a zero totalResults, the loop then runs again.
+                    // does not grow. Without a virtual list view response, paging stops after this page.
                     ouDevices = null;
+                }
+
+                if (!vlvResponseFound)
+                {
+                    break;
                 }
 
             } while (totalTracked <= totalResults);
@@ -475,7 +485,7 @@ public class GroupHelper
     /// each component. For example "OU=pcs,DC=corp,DC=local" becomes "pcs.corp.local". Agentless
     /// devices whose FQDN ends with that suffix and was not seen in this sync are removed.
     /// </summary>
-    private static async void RemoveDeviceNotInLdap(ValvarelDbContext _context, IEnumerable<ICollection<DeviceIdentifier>> ldapDevices, List<string> qualifiedDomainNames, string distinguishedName)
+    private static void RemoveDeviceNotInLdap(ValvarelDbContext _context, IEnumerable<ICollection<DeviceIdentifier>> ldapDevices, List<string> qualifiedDomainNames, string distinguishedName)
     {
         var path = distinguishedName.Split(",", StringSplitOptions.None);
         var removeDevices = string.Empty;
@@ -503,7 +513,7 @@ public class GroupHelper
                 _context.Devices.RemoveRange(_context.Devices.Where(x => x.Id == qualifiedDomainName.DeviceId));
             }
         }
-        _context.SaveChangesAsync();
+        _context.SaveChanges();
     }
 
     private static string GetPlatformversion(string version)
