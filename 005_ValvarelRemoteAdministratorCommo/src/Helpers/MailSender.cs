@@ -144,9 +144,11 @@ public static class MailSender
             try
             {
                 emailClient.EnableSsl = _defaultSsl;
-                // Unlike the synchronous Send, the port is set even when not positive; the
-                // default-using overload guards this by requiring a port above zero.
-                emailClient.Port = _defaultPort;
+                // As in the synchronous Send, a port of zero or less keeps SmtpClient's default port.
+                if (_defaultPort > 0)
+                {
+                    emailClient.Port = _defaultPort;
+                }
                 await emailClient.SendMailAsync(mail);
 
                 succeeded = true;
