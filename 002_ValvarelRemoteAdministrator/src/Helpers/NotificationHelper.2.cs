@@ -48,9 +48,10 @@ public partial class NotificationHelper
             if (notificationSettings.Any())
             {
                 var settingsHelper = new SettingsHelper();
-                // These two results are declared outside the rule loop and are never reset. A rule
-                // or user that does not fire keeps the value left by an earlier rule or user, and
-                // the group and task checks further down read that carried value.
+                // These two results are declared outside the rule loop. The group result is reset
+                // for each user; the task result is never reset, so a rule or user that does not
+                // fire keeps the value left by an earlier rule or user, and the task check further
+                // down reads that carried value.
                 IQueryable<Guid> groupIdsPermittedTasksBelongTo = null;
                 IQueryable<Guid> faultyTaskUserIds = null;
                 // CPU and memory usage also live across rules and users, so every notification in
@@ -80,6 +81,7 @@ public partial class NotificationHelper
                             .FirstOrDefaultAsync(x => x.Id == userNotification.UserId);
 
                         var sendEmail = false;
+                        groupIdsPermittedTasksBelongTo = null;
 
                         //Check if the user is a supervisor, it must also check for permitted users and groups.
                         List<Guid?> permittedUserIds;
