@@ -445,8 +445,11 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
             // CPU change is judged on brand, vendor and processor count together; any one of the
             // three differing builds a DeviceCpu holding both the old and the new values.
-            deviceMemory.isCpuChange = agentDevice.CpuBrand != deviceSnapshot.CpuBrand || agentDevice.CpuVendor != deviceSnapshot.CpuVendor || agentDevice.ProcessorCount != deviceSnapshot.ProcessorCount;
-            if (deviceMemory.isCpuChange)
+            if (deviceMemory != null)
+            {
+                deviceMemory.isCpuChange = agentDevice.CpuBrand != deviceSnapshot.CpuBrand || agentDevice.CpuVendor != deviceSnapshot.CpuVendor || agentDevice.ProcessorCount != deviceSnapshot.ProcessorCount;
+            }
+            if (deviceMemory?.isCpuChange == true)
             {
                 DeviceCpu deviceCpu = new DeviceCpu();
                 deviceCpu.NewData = new CpuData
