@@ -30,6 +30,7 @@ public static class PasswordHelper
 			return new BadRequestObjectResult((user.Culture == "tr") ? "Yeni şifre, eski şifreyle aynı olamaz." : "New password cannot be the same as the old password.");
 		}
 		// Comparison ignores case, so for a name such as "Ali" the password "xALIx" is rejected.
+		userDto.Password ??= string.Empty;
 		if (userDto.Password.Contains(user.Name, StringComparison.OrdinalIgnoreCase))
 		{
 			return new BadRequestObjectResult((user.Culture == "tr") ? "Şifre kullanıcı adını içeremez." : "Password cannot contain the username.");
