@@ -235,9 +235,11 @@ public class SaveDashboardDaily
                         if (today.Date != creationDateTime.Date)
                         {
                             settingValues.DashboardLastThirtyDays = UpdateAllForUser(thirtyDaysData, timeSeries, _dbContext, partner.User);
-                            // This return leaves the whole partner loop, so later partners are not
-                            // processed in this run and this partner's rebuilt value is not saved.
-                            return;
+                            // The rebuilt value is saved for this partner and the loop moves on to
+                            // the next partner.
+                            partner.Value = JsonConvert.SerializeObject(settingValues);
+                            _dbContext.SaveChanges();
+                            continue;
                         }
 
                         model.AffectedDeviceCount.RemoveAt(0);
