@@ -215,7 +215,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         foreach (var propertyValue in props)
                             SetPropertyVal(prop, propertyValue);
 
-                        if (!props.Select(x => x.Key == "endDate").Any())
+                        if (!props.Any(x => x.Key == "endDate"))
                             prop.IsEnd = true;
                         break;
                     }
@@ -296,7 +296,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         foreach (var propertyValue in props)
                             SetPropertyVal(prop, propertyValue, true);
 
-                        if (!props.Select(x => x.Key == "endDate").Any())
+                        if (!props.Any(x => x.Key == "endDate"))
                             prop.IsEnd = true;
                         break;
                     }
