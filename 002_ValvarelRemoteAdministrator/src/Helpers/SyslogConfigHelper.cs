@@ -147,7 +147,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 }
                             }
 
-                            if (dsmEditorId != 0)
+                            if (dsmEditorId != 0 && !(isFoundLogSource && foundLogSourceId == 0))
                             {
                                 uri = new Uri($"https://{valvarelServer.Host}{SyslogApiPath.CreateDsmEditorPath}/{dsmEditorId}");
                                 request = new HttpRequestMessage
