@@ -138,7 +138,7 @@ namespace SyslogNet.Client.Transport
 {
     using SyslogNet.Client.Serialization;
 
-    public interface ISyslogMessageSender
+    public interface ISyslogMessageSender : IDisposable
     {
         void Send(SyslogMessage message, ISyslogMessageSerializer serializer);
     }
@@ -150,6 +150,7 @@ namespace SyslogNet.Client.Transport
     {
         private readonly string _hostname;
         private readonly int _port;
+        private readonly UdpClient _udpClient = new UdpClient();
 
         public SyslogUdpSender(string hostname, int port)
         {
@@ -160,9 +161,10 @@ namespace SyslogNet.Client.Transport
         public void Send(SyslogMessage message, ISyslogMessageSerializer serializer)
         {
             var datagram = serializer.Serialize(message);
-            using var udpClient = new UdpClient();
-            udpClient.Send(datagram, datagram.Length, _hostname, _port);
+            _udpClient.Send(datagram, datagram.Length, _hostname, _port);
         }
+
+        public void Dispose() => _udpClient.Dispose();
     }
 
     /// <summary>
@@ -205,6 +207,10 @@ namespace SyslogNet.Client.Transport
         }
 
         protected virtual Stream OpenStream(NetworkStream networkStream, string hostname) => networkStream;
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -244,6 +250,10 @@ namespace SyslogNet.Client.Transport
             using var socket = new Socket(AddressFamily.Unix, SocketType.Dgram, System.Net.Sockets.ProtocolType.Unspecified);
             socket.Connect(new UnixDomainSocketEndPoint("/dev/log"));
             socket.Send(datagram);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

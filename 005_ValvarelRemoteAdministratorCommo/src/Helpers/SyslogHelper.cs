@@ -221,7 +221,7 @@ public class SyslogHelper
     {
         if (valvarelServer.LogsFormatType == ExportedLogsFormat.LEEF)
         {
-            var message = $"{notificationSetting.SeverityType} {DateTime.UtcNow} LansaRaSecurityCenter - - {(char)65279}LEEF:1.0|LansaRa|LansaRa Security Center|{System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString()}|cat=LansaRa Notifications";
+            var message = $"{notificationSetting.SeverityType} {DateTime.UtcNow} LansaRaSecurityCenter - - {(char)65279}LEEF:1.0|LansaRa|LansaRa Security Center|{System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString()}|{notificationSetting.Type.GetNotificationNameString("en")}|cat=LansaRa Notifications";
 
             message += $"\tNotification={notificationSetting.Message}";
 
@@ -297,7 +297,7 @@ public class SyslogHelper
                     _ => new SyslogLocalMessageSerializer()
                 };
 
-                ISyslogMessageSender SyslogSender = syslogOptions.NetworkProtocol switch
+                using ISyslogMessageSender SyslogSender = syslogOptions.NetworkProtocol switch
                 {
                     "tcp" => new SyslogEncryptedTcpSender(syslogOptions.SyslogServerHostname, syslogOptions.SyslogServerPort,-1,false),
                     "udp" => new SyslogUdpSender(syslogOptions.SyslogServerHostname, syslogOptions.SyslogServerPort),
