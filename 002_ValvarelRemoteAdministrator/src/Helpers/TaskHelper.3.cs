@@ -57,10 +57,13 @@ namespace Valvarel.RemoteAdministrator.Helpers
             T value = await task.ConfigureAwait(continueOnCapturedContext: false);
             // WaitOne(0) tests the handle without blocking, so the first handle still unsignaled
             // is the slot that gets replaced.
-            int num = Array.FindIndex(array, (T @event) => !@event.WaitOne(0));
-            // If every handle is already signaled, FindIndex returns -1 and this assignment throws
-            // IndexOutOfRangeException.
-            array[num] = value;
+            lock (array)
+            {
+                int num = Array.FindIndex(array, (T @event) => !@event.WaitOne(0));
+                // If every handle is already signaled, FindIndex returns -1 and this assignment throws
+                // IndexOutOfRangeException.
+                array[num] = value;
+            }
         }
     }
 }
