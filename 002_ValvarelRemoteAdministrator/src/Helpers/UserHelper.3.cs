@@ -124,9 +124,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 dbContext.PFRules.RemoveRange(pfRules);
                 dbContext.SaveChanges();
 
-                // Each try block below passes its exception to ExceptionHandler and does not
-                // rethrow it. A failure in one section does not stop the later sections or the
-                // user deletion.
+                // Each cleanup try block below passes its exception to ExceptionHandler and does
+                // not rethrow it. A failure in one section does not stop the later sections or the
+                // user deletion. A failed user removal is rethrown.
                 try
                 {
                     var notificationSettings = dbContext.NotificationSettings.Where(x => x.CreatedByUserId == user.Id);
@@ -144,6 +144,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 catch (Exception ex)
                 {
                     ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                    DetachPendingChanges(dbContext);
                 }
 
                 try
@@ -171,6 +172,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 catch (Exception ex)
                 {
                     ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                    DetachPendingChanges(dbContext);
                 }
 
                 try
@@ -194,6 +196,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 catch (Exception ex)
                 {
                     ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                    DetachPendingChanges(dbContext);
                 }
 
                 try
@@ -205,7 +208,20 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 catch (Exception ex)
                 {
                     ExceptionHandler.GetExceptionMessage(ex, Language.English);
+                    throw;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Detaches the pending changes left by a failed save.
+        /// </summary>
+        /// <param name="dbContext">The database context.</param>
+        private static void DetachPendingChanges(ValvarelDbContext dbContext)
+        {
+            foreach (var entry in dbContext.ChangeTracker.Entries().Where(x => x.State != EntityState.Unchanged).ToList())
+            {
+                entry.State = EntityState.Detached;
             }
         }
 
