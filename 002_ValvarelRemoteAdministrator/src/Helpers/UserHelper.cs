@@ -219,7 +219,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         var isInPermittedDevices = dbContext.Devices.AsNoTracking().Where(expressionGetAllDevices).Select(x => x.Id).ToList().Contains(id);
                         if (expressionGetAllDevices != null && isInPermittedDevices && isDynamicCheck)
                         {
-                            return;
+                            continue;
                         }
                         groupId = device.GroupId;
                     }
@@ -250,7 +250,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             var isInPermittedDevices = dbContext.Devices.AsNoTracking().Where(expressionGetAllDevices).Select(x => x.Id).ToList().Contains(id);
                             if (expressionGetAllDevices != null && isInPermittedDevices && isDynamicCheck)
                             {
-                                return;
+                                continue;
                             }
                             groupId = device.GroupId;
                         }
