@@ -31,6 +31,9 @@ namespace Valvarel.RemoteAdministrator.Migrations
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
 
+            // Rows that cannot be linked to a device are removed.
+            migrationBuilder.Sql("DELETE FROM [ExternalMediaLogs] WHERE [DeviceId] NOT IN (SELECT [Id] FROM [Devices])");
+
             migrationBuilder.CreateIndex(
                 name: "IX_ExternalMediaLogs_DeviceId",
                 table: "ExternalMediaLogs",
