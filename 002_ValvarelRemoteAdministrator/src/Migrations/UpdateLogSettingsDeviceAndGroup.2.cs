@@ -142,17 +142,41 @@ namespace Valvarel.RemoteAdministrator.Migrations
                 name: "EnableLogging",
                 table: "DeviceGroups");
 
+            migrationBuilder.AddColumn<int>(
+                name: "LogEventType",
+                table: "Devices",
+                type: "int",
+                nullable: true);
+
             migrationBuilder.DropColumn(
                 name: "LogEventType",
                 table: "Devices");
+
+            migrationBuilder.AddColumn<int>(
+                name: "LogEventType",
+                table: "DeviceGroups",
+                type: "int",
+                nullable: true);
 
             migrationBuilder.DropColumn(
                 name: "LogEventType",
                 table: "DeviceGroups");
 
+            migrationBuilder.AddColumn<int>(
+                name: "ActionType",
+                table: "Devices",
+                type: "int",
+                nullable: true);
+
             migrationBuilder.DropColumn(
                 name: "ActionType",
                 table: "Devices");
+
+            migrationBuilder.AddColumn<int>(
+                name: "ActionType",
+                table: "DeviceGroups",
+                type: "int",
+                nullable: true);
 
             migrationBuilder.DropColumn(
                 name: "ActionType",
