@@ -42,11 +42,11 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts;
         public DeviceNotConnectedMoreThan10DaysDtoProfile()
         {
             // Each flag uses All over the agents, so a device with no agents reports true for
-            // every flag. IsExternalDriveManagementAllowed reads the agents' IsSystemTrayDisabled
-            // values, so it always equals IsSystemTrayDisabled.
+            // every flag. IsExternalDriveManagementAllowed reads the agents'
+            // IsExternalDriveManagementAllowed values.
             CreateMap<Device, DeviceNotConnectedMoreThan10DaysDto>()
                 .ForMember(x => x.IsNotificated, prop => prop.MapFrom(x => x.Agents.All(a => a.NotificationState)))
-                .ForMember(x => x.IsExternalDriveManagementAllowed, prop => prop.MapFrom(x => x.Agents.All(a => a.IsSystemTrayDisabled)))
+                .ForMember(x => x.IsExternalDriveManagementAllowed, prop => prop.MapFrom(x => x.Agents.All(a => a.IsExternalDriveManagementAllowed)))
                 .ForMember(x => x.IsSystemTrayDisabled, prop => prop.MapFrom(x => x.Agents.All(a => a.IsSystemTrayDisabled)))
                 .ForMember(x => x.HostAddress, prop => prop.MapFrom(o=>o.OldHostAddress))
                 .ForMember(x => x.Status, prop => prop.MapFrom(x => DevicesModelHelper.GetStatus(x.Agents)));
