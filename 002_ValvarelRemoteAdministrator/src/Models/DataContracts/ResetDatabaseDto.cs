@@ -68,11 +68,12 @@ public class ResetDatabaseDto
         resetDatabase.ApiVersionMax = ApiVersionMax;
         resetDatabase.ApiVersionMin = ApiVersionMin;
         // Language falls back to English unless the string parses as a Language enum name or
-        // number. Enum.TryParse is case-sensitive in this overload, so a culture string produced
-        // by the constructor only comes back when it happens to match an enum name exactly.
+        // number, or is the Turkish culture string as the constructor writes it.
         resetDatabase.Language = Models.Language.English;
         if (Enum.TryParse<Language>(Language, out Language result))
             resetDatabase.Language = result;
+        else if (Language == Models.Language.Turkish.GetCulture())
+            resetDatabase.Language = Models.Language.Turkish;
         resetDatabase.OperatingSystem = OperatingSystem;
         resetDatabase.PesVersionMax = PesVersionMax;
         resetDatabase.PesVersionMin = PesVersionMin;
