@@ -29,13 +29,14 @@ namespace Valvarel.RemoteAdministrator.Models.DataContracts
     {
         /// <summary>
         /// A server with no CreatedByUser maps CreatedUserName to an empty string rather than null,
-        /// so the column always has text. Password has no explicit rule here, so it is still filled
-        /// by name from the entity.
+        /// so the column always has text. Password is ignored, so it is never filled
+        /// from the entity.
         /// </summary>
         public ValvarelServerDataTableDtoProfile()
         {
             CreateMap<ValvarelServer, ValvarelServerDataTableDto>()
-                .ForMember(x => x.CreatedUserName, prop => prop.MapFrom(o => o.CreatedByUser != null ? o.CreatedByUser.Name : string.Empty));
+                .ForMember(x => x.CreatedUserName, prop => prop.MapFrom(o => o.CreatedByUser != null ? o.CreatedByUser.Name : string.Empty))
+                .ForMember(x => x.Password, prop => prop.Ignore());
         }
     }
 }
