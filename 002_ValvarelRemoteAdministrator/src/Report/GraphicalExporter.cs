@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -337,10 +338,9 @@ public class GraphicalExporter
 
                 var devicesOsInformation = devicesOsQuery.Select(x => x.PlatformName).GroupBy(x => x).Select(x => new { Name = x.Key, Count = x.Count() }).AsNoTracking();
 
-                var arrayEnumerable = devicesOsInformation.ToArray();
+                var arrayEnumerable = devicesOsInformation.OrderByDescending(x => x.Count).ToArray();
 
-                // Unlike the other top-ten cases, this group result is not ordered by count, so
-                // the ten kept are the first ten the database returns, not the largest ones.
+                // The group result is ordered by count, so the ten kept are the largest ones.
                 var listDevicesOsInformation = arrayEnumerable.Take(10).ToArray();
                 var results = devicesOsQuery.Count();
                 var data_osTopTen = listDevicesOsInformation.Sum(x => x.Count);
@@ -549,7 +549,7 @@ public class GraphicalExporter
 
         if (values2.Any())
             foreach (var data in values2)
-                datas += data + ",";
+                datas += data.ToString(CultureInfo.InvariantCulture) + ",";
 
         var rows = string.Empty;
         // Uses values when it has any entries, otherwise values2. This assumes values has at least
