@@ -174,11 +174,11 @@ namespace Valvarel.RemoteAdministrator.Report
                                     sb.Append($"<tr>\n<td>{Encode(device.Name)}</td>\n<td>{Encode(locationVal)}</td>\n<td>{Encode(device.HostAddressIpAddress)}</td>\n" +
                                               $"<td>{reportCountVal}</td>\n</tr>\n");
                                 }
+
+                                // Each threat table is closed before the next one opens.
+                                sb.Append("</table>");
                             }
 
-                            // Only one closing tag is written after all the threat tables, even
-                            // though a table is opened for each threat.
-                            sb.Append("</table>");
                             break;
                         }
 
@@ -584,8 +584,8 @@ namespace Valvarel.RemoteAdministrator.Report
                             if (thirdPartyAction)
                             {
                                 // Uses the requesting user's culture; if no user matched userId,
-                                // user is null and this line throws.
-                                sb.Append($"<td>{TaskHelper.GetActionType(threatLogDto.Action, user.Culture.GetLanguageFromCulture())}</td>\n");
+                                // "tr" is used as in the audit log report.
+                                sb.Append($"<td>{TaskHelper.GetActionType(threatLogDto.Action, (user?.Culture ?? "tr").GetLanguageFromCulture())}</td>\n");
                             }
 
                             sb.Append($"</tr>");
