@@ -507,11 +507,11 @@ namespace Valvarel.RemoteAdministrator.Report
                     if (!Convert.IsDBNull(dataRow[i]))
                     {
                         var cellValue = dataRow[i].ToString();
-                        // Values containing a comma are wrapped in double quotes so they stay in
-                        // one field.
-                        if (cellValue.Contains(','))
+                        // Values containing a comma, a double quote or a line break are wrapped in
+                        // double quotes, with inner quotes doubled, so they stay in one field.
+                        if (cellValue.Contains(',') || cellValue.Contains('"') || cellValue.Contains('\n') || cellValue.Contains('\r'))
                         {
-                            cellValue = string.Format("\"{0}\"", cellValue);
+                            cellValue = string.Format("\"{0}\"", cellValue.Replace("\"", "\"\""));
                             streamWriter.Write(cellValue);
                         }
                         else
@@ -572,7 +572,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 do
                 {
-                    PrintItAsPdf(folderPath, counter, reportCreation, dbContext);
+                    PrintItAsPdf(folderPath, counter, reportCreation, dbContext, id);
                     counter++;
                 } while (totalCount - ReportCounter.TenThousandByCounter(counter) > 0);
             }
