@@ -56,7 +56,6 @@ namespace Valvarel.RemoteAdministrator.Routes
 
             if (!await IsUserPermitted(context))
             {
-                await _next(context);
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
@@ -72,7 +71,6 @@ namespace Valvarel.RemoteAdministrator.Routes
 
                 else
                 {
-                    await _next(context);
                     context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 }
             }
