@@ -30,7 +30,7 @@ namespace Valvarel.RemoteAdministrator.Services
             var cutoffDate = DateTime.UtcNow.AddDays(-maxInactivityDays);
 
             var inactiveUsers = await _context.Users
-                .Where(u => u.IsActive && (u.LastLoginTime <= cutoffDate || u.ModificationTime <= cutoffDate))
+                .Where(u => u.IsActive && (u.LastLoginTime <= cutoffDate && u.ModificationTime <= cutoffDate))
                 .ToListAsync();
 
             foreach (var user in inactiveUsers)
