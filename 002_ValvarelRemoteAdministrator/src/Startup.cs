@@ -357,7 +357,7 @@ public class Startup
        {
            o.Cookie.Name = valvarelOptions.UserAuthentication.CookieName; 
            o.Cookie.HttpOnly = true;
-           o.Cookie.SecurePolicy = CookieSecurePolicy.None; 
+           o.Cookie.SecurePolicy = CookieSecurePolicy.SameAsRequest; 
            o.Cookie.SameSite = SameSiteMode.Lax;
 
            // Cookie tickets are written and read as JWTs under the same validation parameters as
