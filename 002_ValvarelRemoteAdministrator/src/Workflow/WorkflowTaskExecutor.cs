@@ -61,7 +61,7 @@ namespace Valvarel.RemoteAdministrator.Workflow
                 if (elapsed < _interval)
                 {
                     var remaining = _interval - elapsed;
-                    Task.Delay(remaining, token).Wait(token);
+                    token.WaitHandle.WaitOne(remaining);
                 }
             }
             _isRunning = false;
@@ -75,7 +75,10 @@ namespace Valvarel.RemoteAdministrator.Workflow
                 return;
             }
 
-            Task.Delay(_interval, token).Wait(token);
+            if (token.WaitHandle.WaitOne(_interval))
+            {
+                return;
+            }
 
             try
             {
