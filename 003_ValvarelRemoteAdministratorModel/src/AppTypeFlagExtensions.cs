@@ -21,6 +21,7 @@ public static class AppTypeFlagExtensions
         {
             AppTypeFlag.Undefined => AgentType.Undefined,
             AppTypeFlag.Antivirus => AgentType.Antivirus,
+            AppTypeFlag.EndpointAntivirus => AgentType.EndpointAntivirus,
             AppTypeFlag.InternetSecurity => AgentType.InternetSecurity,
             AppTypeFlag.EndpointSecurity => AgentType.EndpointSecurity,
             AppTypeFlag.MobileSecurity => AgentType.AndroidAntivirus,
@@ -39,6 +40,7 @@ public static class AppTypeFlagExtensions
             AppTypeFlag.ThreatIntelligencePortal => AgentType.ThreatIntelligencePortal,
             AppTypeFlag.WindowsFileShredder => AgentType.WindowsFileShredder,
             AppTypeFlag.AndroidSmartTvSecurity => AgentType.AndroidSmartTvSecurity,
+            AppTypeFlag.Agent => AgentType.Agent,
             _ => AgentType.Undefined
         };
     }
