@@ -63,10 +63,10 @@ namespace weltaRel.ExceptionHandler
         {
             return new ExceptionLog
             {
-                AppType = _appType,
+                AppType = exceptionLog.AppType,
                 ExceptionMessage = StringEncryptor.Decrypt(exceptionLog.ExceptionMessage),
                 StackTrace = StringEncryptor.Decrypt(exceptionLog.StackTrace),
-                Version = _version
+                Version = exceptionLog.Version
             };
         }
 
@@ -155,7 +155,7 @@ namespace weltaRel.ExceptionHandler
             var cmd = $@"
                     IF EXISTS(SELECT * FROM ExceptionLogs WHERE AppType = {log.AppType.GetHashCode()} AND ExceptionMessage = @ExceptionMessage AND StackTrace = @StackTrace AND Version = @Version)
                     BEGIN
-                        UPDATE ExceptionLogs SET ModificationTime = {log.ModificationTime}, RepeatCount = RepeatCount + {log.RepeatCount} WHERE AppType = {log.AppType.GetHashCode()} AND ExceptionMessage = @ExceptionMessage AND StackTrace = @StackTrace AND Version = @Version AND RepeatCount = (SELECT MAX(RepeatCount) FROM ExceptionLogs)
+                        UPDATE ExceptionLogs SET ModificationTime = {log.ModificationTime}, RepeatCount = RepeatCount + {log.RepeatCount} WHERE AppType = {log.AppType.GetHashCode()} AND ExceptionMessage = @ExceptionMessage AND StackTrace = @StackTrace AND Version = @Version AND RepeatCount = (SELECT MAX(RepeatCount) FROM ExceptionLogs WHERE AppType = {log.AppType.GetHashCode()} AND ExceptionMessage = @ExceptionMessage AND StackTrace = @StackTrace AND Version = @Version)
                     END
                     ELSE
                     BEGIN
