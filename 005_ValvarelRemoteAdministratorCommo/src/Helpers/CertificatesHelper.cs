@@ -472,6 +472,7 @@ namespace Valvarel.RemoteAdministrator.Common.Helpers
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
