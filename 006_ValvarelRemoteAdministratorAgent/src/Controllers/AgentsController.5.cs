@@ -31,7 +31,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 {
     public partial class AgentsController : Controller
     {
-        [AllowAnonymous]
+        [Authorize(Policy = "Agent")]
         [HttpPost("{agentId}/uploadLogFiles")]
         public async Task<IActionResult> UploadLogFiles(Guid agentId)
         {
@@ -140,7 +140,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             return Ok(true);
         }
 
-        [AllowAnonymous]
+        [Authorize(Policy = "Agent")]
         [HttpPost("{agentId}/uploadQuarantineFiles")]
         public async Task<IActionResult> UploadQuarantineFiles(Guid agentId)
         {
@@ -313,11 +313,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             }
         }
 
-        private async void DeleteUnwantedDevicePolicy(IEnumerable<DevicePolicy> devicePolicies)
+        private void DeleteUnwantedDevicePolicy(IEnumerable<DevicePolicy> devicePolicies)
         {
             _context.DevicePolicies.RemoveRange(devicePolicies);
 
-            await _context.SaveChangesAsync();
+            _context.SaveChanges();
         }
 
         private async Task<List<T>> AdminPreference<T>(List<T> policies, ValvarelDbContext _context )
