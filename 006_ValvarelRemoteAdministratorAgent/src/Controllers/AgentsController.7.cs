@@ -196,7 +196,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             User parentUser = await _userService.GetUserByIdAsync(agent.DeviceParentId);
 
             SettingsForPartnerUser licences = await _policyService.GetPartnerRequiredSettingsAsync(agent.Id);
-            DateTime forceTime = DateTime.Parse(snapshot.CreatedAt?.ToUniversalTime().ToString(CommonConstants.AdministratorDotNetUtcDateTimeFormat));
+            DateTime forceTime = snapshot.CreatedAt == null ? DateTime.UtcNow : DateTime.Parse(snapshot.CreatedAt?.ToUniversalTime().ToString(CommonConstants.AdministratorDotNetUtcDateTimeFormat));
             var installedApplicationLoader =
                 snapshot
                     .InstalledApplications
