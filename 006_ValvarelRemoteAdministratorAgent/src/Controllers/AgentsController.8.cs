@@ -256,15 +256,14 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
             agent.GbsDatabaseVersion = snapshot.Antivirus?.GbsDatabaseVersion;
             agent.PesDatabaseVersion = snapshot.Antivirus?.PesDatabaseVersion;
             agent.UasDatabaseVersion = snapshot.Antivirus?.UasDatabaseVersion;
-            // Memory is read without a null check on Memory itself, so a device block that has no
-            // memory data would throw here.
-            agent.Device.MemoryLoad = snapshot.Device?.Memory.MemoryLoad ?? 0;
-            agent.Device.TotalPhysical = snapshot.Device?.Memory.TotalPhysical ?? 0;
-            agent.Device.AvailablePhysical = snapshot.Device?.Memory.AvailablePhysical ?? 0;
-            agent.Device.TotalPageFile = snapshot.Device?.Memory.TotalPageFile ?? 0;
-            agent.Device.AvailablePageFile = snapshot.Device?.Memory.AvailablePageFile ?? 0;
-            agent.Device.TotalVirtual = snapshot.Device?.Memory.TotalVirtual ?? 0;
-            agent.Device.AvailableVirtual = snapshot.Device?.Memory.AvailableVirtual ?? 0;
+            // Memory values fall back to 0 when the device block or its memory data is missing.
+            agent.Device.MemoryLoad = snapshot.Device?.Memory?.MemoryLoad ?? 0;
+            agent.Device.TotalPhysical = snapshot.Device?.Memory?.TotalPhysical ?? 0;
+            agent.Device.AvailablePhysical = snapshot.Device?.Memory?.AvailablePhysical ?? 0;
+            agent.Device.TotalPageFile = snapshot.Device?.Memory?.TotalPageFile ?? 0;
+            agent.Device.AvailablePageFile = snapshot.Device?.Memory?.AvailablePageFile ?? 0;
+            agent.Device.TotalVirtual = snapshot.Device?.Memory?.TotalVirtual ?? 0;
+            agent.Device.AvailableVirtual = snapshot.Device?.Memory?.AvailableVirtual ?? 0;
 
             var ip = this.GetRemoteIpAddressInt();
 
@@ -389,8 +388,8 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             Guid? installLocation = agent.Device.GroupId;
             // A device without a group is placed in the group named by its install location. This
-            // only happens when the location parses as a Guid and that group exists. This runs
-            // after the cache refresh, so the cached copy does not yet carry the new GroupId.
+            // only happens when the location parses as a Guid and that group exists. An existing
+            // cache entry is refreshed again once the new GroupId is saved.
             if (installLocation == null && !string.IsNullOrEmpty(snapshot.Device?.InstallLocation))
             {
                 if (Guid.TryParse(snapshot.Device.InstallLocation, out Guid installLocationGuid))
@@ -400,6 +399,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     {
                         agent.Device.GroupId = group.Id;
                         await _context.SaveChangesAsync();
+                        if (ValvarelWebHost.IsRedisInUse() && RedisHelper.GetInfoWithAgentId(agentId) != null)
+                        {
+                            RedisHelper.SetInfoWithAgentId(agentId, agent);
+                        }
                     }
                 }
             }
