@@ -217,10 +217,13 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
             {
                 try
                 {
-                    var ranges = value[0].Split(',');
-                    var start = long.Parse(ranges[0]);
-                    var end = long.Parse(ranges[1]);
-                    var range = new RangeHeaderValue(start, end);
+                    if (!RangeHeaderValue.TryParse(value[0], out var range))
+                    {
+                        var ranges = value[0].Split(',');
+                        var start = long.Parse(ranges[0]);
+                        var end = long.Parse(ranges[1]);
+                        range = new RangeHeaderValue(start, end);
+                    }
                     var content = new ByteRangeStreamContent(fileStream, range, "application/x-7z-compressed");
                     var downStream = await content.ReadAsStreamAsync();
 
@@ -230,6 +233,10 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
                     };
                 }
                 catch (InvalidByteRangeException)
+                {
+                    return BadRequest();
+                }
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
                 {
                     return BadRequest();
                 }
@@ -437,23 +444,21 @@ private FileStreamResult CreateConfig(string groupId)
         hostAndPort = $"{protocol}://{hostAndPort}";
     }
 
-    using (var fs = new FileStream(Path.Combine(staticFilePath, fileName), FileMode.Create, FileAccess.Write))
+    var stream = new MemoryStream();
+    using (var writer = new StreamWriter(stream, leaveOpen: true))
     {
-        using (var writer = new StreamWriter(fs))
+        writer.WriteLine($"RemoteHostAddresses={hostAndPort}");
+        writer.WriteLine($"RemoteSecretKey={secretKey}");
+        if (!string.IsNullOrEmpty(groupId))
         {
-            writer.WriteLine($"RemoteHostAddresses={hostAndPort}");
-            writer.WriteLine($"RemoteSecretKey={secretKey}");
-            if (!string.IsNullOrEmpty(groupId))
-            {
-                writer.WriteLine($"InstallLocation={groupId}");
-            }
+            writer.WriteLine($"InstallLocation={groupId}");
         }
     }
 
     HttpContext.Response.ContentType = "text/plain";
     HttpContext.Response.Headers.Add("Access-Control-Expose-Headers", "Content-Disposition");
 
-    var stream = new FileStream(Path.Combine(staticFilePath, fileName), FileMode.Open, FileAccess.Read, FileShare.Read);
+    stream.Position = 0;
     return new FileStreamResult(stream, "text/plain")
     {
         FileDownloadName = fileName
