@@ -123,17 +123,20 @@ public static class PolicyHelper
             foreach (var policyEntry in pm.PolicyEntries)
             {
                 // The lookup ignores case, but the switch below compares settingEntry.Key exactly.
-                // A base key that differs only in case from these names is removed and not
-                // re-added.
+                // A base key that differs only in case from these names takes the policy value
+                // without combining.
                 var settingEntry = pm.SettingEntries.FirstOrDefault(x => x.Key.ToLowerInvariant() == policyEntry.Key.ToLowerInvariant());
                 if (settingEntry != null)
                 {
-                    // The matched base entry is removed first. Only the three keys handled below
-                    // are written back, so any other base key matched by a policy entry drops out
-                    // of the result.
+                    // The matched base entry is removed first. The three keys handled below are
+                    // combined with the policy value; any other base key matched by a policy entry
+                    // takes the policy value.
                     pm.SettingEntries.Remove(settingEntry);
                     switch (settingEntry.Key)
                     {
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
+                            break;
                         case "ExcludedExtensions":
                             // Exclusions are combined, not replaced. For example, base "exe|dll"
                             // with policy "tmp" gives "exe|dll|tmp".
@@ -433,6 +436,9 @@ public static class PolicyHelper
                             valuesList.Add(policyEntry.Value);
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
                             break;
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
+                            break;
                     }
                 }
                 else
@@ -572,6 +578,9 @@ public static class PolicyHelper
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            break;
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
                             break;
                     }
                 }
