@@ -101,7 +101,7 @@ namespace Microsoft.EntityFrameworkCore
                         // Enums are built from the raw underlying value. Other values go through
                         // Convert.ChangeType, which throws when the value can't convert or doesn't
                         // fit.
-                        val = prop.PropertyType.IsEnum ? Enum.ToObject(prop.PropertyType, val) : Convert.ChangeType(val, convertType);
+                        val = convertType.IsEnum ? Enum.ToObject(convertType, val) : Convert.ChangeType(val, convertType);
                         prop.SetValue(t, val);
                     }
                     if (bValid)
