@@ -48,7 +48,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
             if (settings == null)
                 return;
 
-            // Every public instance property is a target, including lists and read-only ones, so
+            // Every public instance property is checked, including lists and read-only ones, so
             // adding a property adds a settings key.
             var props = GetType().GetTypeInfo().GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
@@ -84,7 +84,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
                             long.TryParse(setting.Value, out result);
                             propInfo.SetValue(this, result);
                         }
-                        else
+                        else if (propInfo.PropertyType == typeof(string))
                             propInfo.SetValue(this, setting.Value);
                     }
                 }
@@ -98,7 +98,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Models.DataContracts
         }
 
         /// <summary>
-        /// This is a List, so a matching settings key makes the fallback SetValue throw.
+        /// This is a List, so the string fallback does not copy a matching settings key into it.
         /// </summary>
         public List<string> PolicyVersion { get; set; }
 
