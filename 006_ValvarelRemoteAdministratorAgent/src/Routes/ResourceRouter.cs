@@ -27,8 +27,8 @@ namespace Valvarel.RemoteAdministrator.AgentService.Routes
 
         public async Task InvokeAsync(HttpContext context)
         {
-            // Any exception here or further down the pipeline is swallowed, leaving whatever
-            // response was already written.
+            // Any exception here or further down the pipeline is passed on to the outer
+            // exception handling.
             try
             {
                 var path = context.Request.Path.Value;
@@ -45,6 +45,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Routes
             }
             catch(Exception)
             {
+                throw;
 
             }
         }
