@@ -123,6 +123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if(agent.Type == AgentType.AutonomousModified)
             {
+                await _context.SaveChangesAsync();
                 return Ok(true);
             }
 
