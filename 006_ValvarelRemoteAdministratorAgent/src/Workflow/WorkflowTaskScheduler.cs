@@ -28,6 +28,7 @@ public class WorkflowTaskExecutor : IDisposable
         else
             _thread = new Thread(ThreadMain);
 
+        _thread.IsBackground = true;
         _thread.Start();
     }
 
@@ -70,9 +71,9 @@ public class WorkflowTaskExecutor : IDisposable
                 continue;
 
             var delay = _interval - elapsed;
-            // Cancellation during the wait throws out of the thread instead of leaving through the
-            // loop condition.
-            Task.Delay(delay, cancellationToken).Wait(cancellationToken);
+            // Cancellation during the wait ends the wait early and the loop exits through the
+            // cancellation check.
+            cancellationToken.WaitHandle.WaitOne(delay);
         }
 
         _isRunning = false;
@@ -85,8 +86,9 @@ public class WorkflowTaskExecutor : IDisposable
             return;
 
         // The one-shot action runs after waiting a full interval; cancellation during the wait
-        // throws rather than skipping quietly.
-        Task.Delay(_interval, cancellationToken).Wait(cancellationToken);
+        // skips the action quietly.
+        if (cancellationToken.WaitHandle.WaitOne(_interval))
+            return;
 
         try
         {
