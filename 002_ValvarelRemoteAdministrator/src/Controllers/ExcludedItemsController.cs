@@ -959,6 +959,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedDevices, null, true, checkUserAdminResponse);
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedGroups, null, false, checkUserAdminResponse);
+
                 var actionResult = new List<string>();
                 bool hasItem = false;
                 switch (importValue.ItemType)

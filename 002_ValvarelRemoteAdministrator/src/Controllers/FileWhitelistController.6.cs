@@ -71,6 +71,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
 						importValue.SelectedGroups = user.PermittedGroups.Select(x => x.GroupId).ToList();
 				}
 
+				await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedDevices, null, true, userPermissionResult);
+				await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, importValue.SelectedGroups, null, false, userPermissionResult);
+
 				//Save Data.
 				var fileWhitelistList = new List<FileWhitelistEntry>();
 				var ioCListItems = await _context.IoCList.ToListAsync();
