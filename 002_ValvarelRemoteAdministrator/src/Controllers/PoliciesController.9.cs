@@ -331,7 +331,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // skipped or rewritten above.
             PolicyVersion policyVersion = new PolicyVersion
             {
-                Id = Guid.NewGuid(),
+                Id = policy.Id,
                 Value = policyJson.ToString(),
                 Version = 1
             };
