@@ -45,6 +45,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (existingUser == null)
                 return NotFound();
 
+            if (userDto.Role == UserRole.Administrator && existingUser.Role != UserRole.Administrator && currentUser.Role != UserRole.Administrator)
+            {
+                auditLog.AuditLogSeverity = AuditLogSeverity.Error;
+                await _context.CreateAuditLogAsync(auditLog, currentUser);
+                return StatusCode(StatusCodes.Status403Forbidden);
+            }
+
             var identityControl = !string.Equals(existingUser.Name, userDto.Name, StringComparison.OrdinalIgnoreCase);
 
             var passwordChanged = !string.IsNullOrEmpty(userDto.Password) && !string.Equals(existingUser.Password, PasswordHasher.HashPassword(userDto.Password));
