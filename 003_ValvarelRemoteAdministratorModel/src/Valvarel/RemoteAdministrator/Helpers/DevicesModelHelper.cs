@@ -82,7 +82,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
             if (agent != null)
             {
-                isNewModuleEnabled = GetAgentVersion(agent) > GeneralVariables.MinAppVersionForFirewallActive;
+                isNewModuleEnabled = GetAgentVersion(agent) >= GeneralVariables.MinAppVersionForFirewallActive;
             }
 
 
