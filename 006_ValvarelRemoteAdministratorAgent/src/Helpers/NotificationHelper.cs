@@ -384,9 +384,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 }
             }
 
-            // CPU comparison runs only for agent versions above 535. A version of 0 means none was
-            // read.
-            if (version != 0 && version > 535)
+            // CPU comparison runs only for agent versions above 535, and only when a memory, disk
+            // or adapter change made the record. A version of 0 means none was read.
+            if (deviceMemory != null && version != 0 && version > 535)
             {
                 deviceMemory.isCpuChange = !(agentDevice.CpuBrand == deviceSnapshot.CpuBrand &&
                                              agentDevice.CpuVendor == deviceSnapshot.CpuVendor &&
