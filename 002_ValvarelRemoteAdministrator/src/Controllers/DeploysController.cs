@@ -296,22 +296,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 hostAndPort = $"{protocol}://{hostAndPort}";
             }
 
-            using (FileStream fs = new FileStream(Path.Combine(InstallerPath, configCfgFileName), FileMode.Create, FileAccess.Write))
+            var stream = new MemoryStream();
+            using (StreamWriter writer = new StreamWriter(stream, leaveOpen: true))
             {
-                using (StreamWriter writer = new StreamWriter(fs))
+                writer.WriteLine("RemoteHostAddresses=" + hostAndPort);
+                writer.WriteLine("RemoteSecretKey=" + secretKey);
+                if (!string.IsNullOrEmpty(groupId))
                 {
-                    writer.WriteLine("RemoteHostAddresses=" + hostAndPort);
-                    writer.WriteLine("RemoteSecretKey=" + secretKey);
-                    if (!string.IsNullOrEmpty(groupId))
-                    {
-                        writer.WriteLine("InstallLocation=" + groupId);
-                    }
+                    writer.WriteLine("InstallLocation=" + groupId);
                 }
             }
 
             HttpContext.Response.ContentType = "text/plain";
             HttpContext.Response.Headers.Add("Access-Control-Expose-Headers", "Content-Disposition");
-            var stream = new FileStream(Path.Combine(InstallerPath, configCfgFileName), FileMode.Open, FileAccess.Read, FileShare.Read);
+            stream.Position = 0;
             var result = new FileStreamResult(stream, "text/plain")
             {
                 FileDownloadName = configCfgFileName
