@@ -279,6 +279,9 @@ public static class PolicyHelper
                             valuesList.Add(policyEntry.Value);
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
                             break;
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
+                            break;
                     }
                 }
                 else
@@ -745,6 +748,9 @@ public static class PolicyHelper
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            break;
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
                             break;
                     }
                 }
