@@ -89,13 +89,13 @@ public partial class AgentsV2Controller : Controller
         agent.Subnet = agent.Device?.NetworkAdapters?.FirstOrDefault(x => x.IPv4SubnetMask != null)?.IPv4SubnetMask ?? "";
         agent.Device.Name = DeviceInfo.GetDeviceName(agent.Device.DeviceIdentifiers);
         agent.Device.UniqueId = snapshot?.DeviceUniqueId;
-        agent.Device.MemoryLoad = snapshot?.Memory.MemoryLoad ?? 0;
-        agent.Device.TotalPhysical = snapshot?.Memory.TotalPhysical ?? 0;
-        agent.Device.AvailablePhysical = snapshot?.Memory.AvailablePhysical ?? 0;
-        agent.Device.TotalPageFile = snapshot?.Memory.TotalPageFile ?? 0;
-        agent.Device.AvailablePageFile = snapshot?.Memory.AvailablePageFile ?? 0;
-        agent.Device.TotalVirtual = snapshot?.Memory.TotalVirtual ?? 0;
-        agent.Device.AvailableVirtual = snapshot?.Memory.AvailableVirtual ?? 0;
+        agent.Device.MemoryLoad = snapshot?.Memory?.MemoryLoad ?? 0;
+        agent.Device.TotalPhysical = snapshot?.Memory?.TotalPhysical ?? 0;
+        agent.Device.AvailablePhysical = snapshot?.Memory?.AvailablePhysical ?? 0;
+        agent.Device.TotalPageFile = snapshot?.Memory?.TotalPageFile ?? 0;
+        agent.Device.AvailablePageFile = snapshot?.Memory?.AvailablePageFile ?? 0;
+        agent.Device.TotalVirtual = snapshot?.Memory?.TotalVirtual ?? 0;
+        agent.Device.AvailableVirtual = snapshot?.Memory?.AvailableVirtual ?? 0;
 
         // Link with an remote management group specified at deployment
         if (!agent.Device.GroupId.HasValue && !string.IsNullOrEmpty(snapshot?.InstallLocation))
