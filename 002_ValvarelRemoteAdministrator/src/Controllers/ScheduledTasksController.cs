@@ -395,10 +395,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             await UserHelper.IsTheUserChangingTheirOwnCreation(_context, user, scheduledTask.CreatedByUserId, userResponse, auditLog);
 
-            using var transaction = await _context.Database.BeginTransactionAsync();
-            _context.ScheduledDevices.RemoveRange(scheduledTask.ScheduledDevices);
-            await _context.SaveChangesAsync();
-
             var prop = new ScheduledTaskProperty();
             if (!isPermitted)
             {
@@ -416,6 +412,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
             }
+
+            // The old device assignments are removed in a transaction that only a completed update
+            // commits; a rejected update rolls it back before its audit entry is written.
+            using var transaction = await _context.Database.BeginTransactionAsync();
+            _context.ScheduledDevices.RemoveRange(scheduledTask.ScheduledDevices);
+            await _context.SaveChangesAsync();
 
             DateTime now = DateTime.UtcNow;
             DateTime localTime = DateTime.Now;
@@ -435,6 +437,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (!isPermitted && !scheduledTask.ScheduledGroups.All(x => user.PermittedGroups.Any(g => g.GroupId == x.GroupId)))
             {
+                await transaction.RollbackAsync();
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
                 await _context.CreateAuditLogAsync(auditLog, user);
                 return BadRequest("PermissionError");
@@ -449,6 +452,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     var mailSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MailInformation");
                     if (mailSetting is null)
                     {
+                        await transaction.RollbackAsync();
                         auditLog.AuditLogSeverity = AuditLogSeverity.Error;
                         await _context.CreateAuditLogAsync(auditLog, user);
                         return BadRequest("mailError");
