@@ -747,14 +747,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             var mime = mimeTypes.Types.FirstOrDefault(x => x == oldMimeType.MimeType);
                             if (mime != null)
                             {
-                                if (mimeTypes.Types.Count == 1)
-                                {
-                                    mimeTypes.Types = mimeTypes.Types.Select(x => x == oldMimeType.MimeType ? item.MimeType : x).ToList();
-                                }
-                                else
-                                {
-                                    mimeTypes.Types = mimeTypes.Types.Select(x => x == oldMimeType.MimeType ? item.MimeType : x).ToList();
-                                }
+                                mimeTypes.Types = mimeTypes.Types.Select(x => x == oldMimeType.MimeType ? item.MimeType : x).ToList();
                                 enableDeviceControl.Value = JsonConvert.SerializeObject(dcObj, new JsonSerializerSettings
                                 {
                                     ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver()
