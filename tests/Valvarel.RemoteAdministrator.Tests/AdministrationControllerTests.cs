@@ -301,6 +301,12 @@ public class AdministrationControllerTests
         Assert.False((bool)(await Read(client, $"api/ValvarelServers/{id}/checkLdapServerSynced")));
         Assert.False(string.IsNullOrEmpty(await _server.Client().GetStringAsync("api/ValvarelServers/getAgentUrl")));
 
+        // A directory server's stored password does not reach its list.
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/ValvarelServers", ConsoleServer.Json(new
+        { name = "ldap-listed", type = 3, host = "127.0.0.1", userName = "cn=admin", password = "server-secret" })));
+        var ldapRow = (await ConsoleServer.RowsAsync(client, "api/ValvarelServers/3/datatable")).Single(x => (string)x["name"] == "ldap-listed");
+        Assert.True(string.IsNullOrEmpty((string)ldapRow["password"]));
+
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/ValvarelServers/{id}"));
         Assert.Empty((await ConsoleServer.RowsAsync(client, "api/ValvarelServers/2/datatable")).Where(x => (string)x["id"] == id));
     }

@@ -90,6 +90,12 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
             device = new { platform = new { type = (int)DevicePlatform.Windows, version = "10.0.19045" }, architecture = (int)DeviceArchitecture.Amd64, memory = new { memoryLoad = 10 } }
         }));
         Assert.NotNull(settings);
+        // A later report whose device block has no memory data is taken as well.
+        Assert.NotNull(await Read(await Send(HttpMethod.Patch, $"/api/Agents/{agentId}/state", new
+        {
+            state = (int)AgentState.Running,
+            device = new { platform = new { type = (int)DevicePlatform.Windows, version = "10.0.19045" }, architecture = (int)DeviceArchitecture.Amd64 }
+        })));
 
         using (var db = service.Context())
         {
@@ -134,6 +140,15 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
         Assert.Equal("10.0.0.5", device.NetworkAdapters.Single().IPv4Address);
         Assert.Equal("C:", device.StorageDisks.Single().Name);
         Assert.Equal("Editor", device.InstalledApplications.Single().Name);
+
+        // An agent of the autonomous modified type has its applications stored too.
+        var autonomousId = await Register("PC-V2-AUTONOMOUS");
+        await db.Agents.Where(x => x.Id == autonomousId).ExecuteUpdateAsync(x => x.SetProperty(a => a.Type, AgentType.AutonomousModified));
+        await Read(await Send(HttpMethod.Post, $"/api/Agents/V2/{autonomousId}/applications/state", new
+        {
+            installedApplications = new[] { new { productId = "{APP-2}", name = "Viewer", publisher = "Fabrikam", version = "2.0" } }
+        }));
+        Assert.Equal("Viewer", (await db.Devices.Include(x => x.InstalledApplications).AsNoTracking().SingleAsync(x => x.Agents.Any(a => a.Id == autonomousId))).InstalledApplications.Single().Name);
     }
 
     [Fact]

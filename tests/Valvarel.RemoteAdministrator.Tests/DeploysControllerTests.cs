@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
@@ -103,6 +104,10 @@ public class DeploysControllerTests
         Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync(path)).StatusCode);
         File.WriteAllText(Path.Combine(offline, deployment.Id.ToString()), "package bytes");
         Assert.Equal("package bytes", await anonymous.GetStringAsync(path));
+        // A standard byte range asks for a part of it.
+        using var part = new HttpRequestMessage(HttpMethod.Get, path);
+        part.Headers.Range = new RangeHeaderValue(0, 6);
+        Assert.Equal("package", await (await anonymous.SendAsync(part)).Content.ReadAsStringAsync());
     }
 
     [Fact]

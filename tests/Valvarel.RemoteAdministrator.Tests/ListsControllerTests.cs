@@ -205,8 +205,17 @@ public class ListsControllerTests
         var mime = "application/x-" + Hex(6);
         await Read(client.PostAsync("api/usbs/newMimeTypes", Json(new { mimeType = mime })));
         var mimeId = (string)(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500")).Single(r => (string)r["mimeType"] == mime)["id"];
+        // A policy's device control rule that names the MIME type follows its rename.
+        var policy = new Policy { Name = "mime-policy-" + Hex(6), PolicyProperties = new List<PolicyProperty> { new() { Name = "EnableDeviceControl", Type = "System.String", Value = JsonConvert.SerializeObject(new { mimeTypes = new[] { new { types = new[] { mime } } } }) } } };
+        using (var db = _server.Database.Context())
+        {
+            db.Policies.Add(policy);
+            await db.SaveChangesAsync();
+        }
         await Read(client.PutAsync($"api/usbs/{mimeId}/updateMimeType", Json(new { id = mimeId, mimeType = mime + "-2" })));
         Assert.Contains(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["mimeType"] == mime + "-2");
+        using (var db = _server.Database.Context())
+            Assert.Contains(mime + "-2", db.PolicyProperties.Single(x => x.PolicyId == policy.Id).Value);
         await Read(client.DeleteAsync($"api/usbs/{mimeId}/deleteMimeType"));
         Assert.DoesNotContain(await ConsoleServer.RowsAsync(client, "api/usbs/getMimeTypes?start=0&length=500"), r => (string)r["id"] == mimeId);
 

@@ -33,6 +33,19 @@ public class MigrationTests
         Assert.Empty(Columns(db));
     }
 
+    [Fact]
+    public void ExternalMediaLogsStoredBeforeTheirDeviceIdDoNotStopTheMigration()
+    {
+        using var database = new TestDatabase("media_log_test", migrate: false);
+        using var db = database.Context();
+        db.GetService<IMigrator>().Migrate("20231219071351_UpdateExternalMediaLogTable");
+        db.Database.ExecuteSqlRaw("INSERT INTO \"ExternalMediaLogs\" (\"Id\", \"VendorID\", \"CreateDate\", \"DevicePlugCreateTime\", \"FileOperationDate\", \"FileOperationType\", \"ComputerName\") " +
+            "VALUES ({0}, {1}, now(), now(), now(), 1, 'PC-1')", Guid.NewGuid(), Guid.NewGuid());
+
+        db.Database.Migrate();
+        Assert.Empty(db.Database.GetPendingMigrations());
+    }
+
     private static string[] Columns(ValvarelDbContext db) => db.Database.SqlQueryRaw<string>(
             "SELECT table_name || '.' || column_name || ' ' || data_type || CASE WHEN is_nullable = 'YES' THEN ' null' ELSE '' END AS \"Value\" " +
             "FROM information_schema.columns WHERE table_schema = 'public' AND table_name <> '__EFMigrationsHistory'")

@@ -246,6 +246,10 @@ public class TasksControllerTests
         Assert.Equal((int)AgentTaskType.QuickScan, (int)task["properties"][0]["taskType"]);
         Assert.Equal(agent.DeviceId.ToString(), (string)(await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/getSelectedDevices/{id}")))[0]);
         Assert.Empty((JArray)await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/getSelectedGroups/{id}")));
+        // An update refused for want of devices keeps the devices the task had.
+        var refused = await client.PutAsync($"api/ScheduledTasks/{id}", Json(new { name = "Weekly scan", properties = new { taskType = (int)AgentTaskType.QuickScan, timeType = (int)TimeType.Day, startDate = DateTime.UtcNow, endDate = end, hour = 3, minute = 0, startImmediately = true }, selectedDevices = "", selectedGroups = "" }));
+        Assert.Equal("NoDeviceOrGroupExist", await refused.Content.ReadAsStringAsync());
+        Assert.Equal(agent.DeviceId.ToString(), (string)(await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/getSelectedDevices/{id}")))[0]);
 
         await ConsoleServer.ReadAsync(await client.PutAsync($"api/ScheduledTasks/{id}/false/setTaskState", Json(new { })));
         Assert.False((bool)(await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/{id}")))["isActive"]);
