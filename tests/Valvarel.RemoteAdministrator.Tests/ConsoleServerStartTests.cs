@@ -115,8 +115,8 @@ public class ConsoleServerStartTests
     internal static string ProgramFolder(string prefix)
     {
         var folder = Directory.CreateTempSubdirectory(prefix).FullName;
-        Publish("002_ValvarelRemoteAdministrator", folder);
-        Publish("006_ValvarelRemoteAdministratorAgent", folder);
+        Publish("Valvarel.RemoteAdministrator", folder);
+        Publish("Valvarel.RemoteAdministrator.AgentService", folder);
         return folder;
     }
 
