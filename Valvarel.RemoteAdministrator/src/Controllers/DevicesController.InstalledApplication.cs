@@ -17,7 +17,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 
 namespace Valvarel.RemoteAdministrator.Controllers;
-// getDeviceByInstalledApplication, moved line for line out of DevicesController.5.cs: written against another
+// getDeviceByInstalledApplication, moved line for line out of DevicesController.RemoveDevices.cs: written against another
 // model of installed applications (AppName, ProductCode, PolicyList, IntegrationId, a USB agent type); not compiled.
 public partial class DevicesController : Controller
 {

@@ -1,9 +1,0 @@
-using Microsoft.AspNetCore.Mvc;
-
-
-namespace Valvarel.RemoteAdministrator.Controllers
-{
-    public partial class DevicesController : Controller
-    {
-    }
-}
