@@ -49,8 +49,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
         // Left out of the build: Get and Put of the settings written against another design (a
         // HandleApiOperationAsync wrapper, SettingsHelper.InternalGet/InternalPut) that nothing here
-        // declares; GET api/Settings is served by SettingsController.3. POST api/Settings is
-        // SettingsController.4's Post, which hands each entry whose key it does not name to Post below.
+        // declares; GET api/Settings is served by SettingsController.Read.cs. POST api/Settings is
+        // SettingsController.Save.cs's Post, which hands each entry whose key it does not name to Post below.
 #if SETTINGS_OTHER_DESIGN
         [HttpGet]
         public async Task<IActionResult> Get()

@@ -242,7 +242,7 @@ public partial class UsersController : Controller
 
     // Left out of the build: a create written against another design (a TokenGeneratorKey and
     // SecurityStamp on User, ConfigurationHelper settings, a nullable user Id) that nothing here
-    // declares; the console creates users through CreateUser (UsersController.6).
+    // declares; the console creates users through CreateUser (UsersController.Create.cs).
 #if USERS_POST_OTHER_DESIGN
     [HttpPost]
     public async Task<IActionResult> Post([FromBody] UserDto userDto)
