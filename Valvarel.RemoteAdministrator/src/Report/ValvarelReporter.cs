@@ -1066,14 +1066,14 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     agents = agents.LoopIt(counter, isThereLoop);
 
-                    bool ifContainsColumnNameАgentStates1 = columns.Any(x => x == ReportColumnName.State);
-                    bool ifContainsColumnNameАgentTypes1 = columns.Any(x => x == ReportColumnName.Type);
+                    bool hasStateColumn = columns.Any(x => x == ReportColumnName.State);
+                    bool hasTypeColumn = columns.Any(x => x == ReportColumnName.Type);
 
-                    if (ifContainsColumnNameАgentStates1)
+                    if (hasStateColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.State).ToList();
                     }
-                    if (ifContainsColumnNameАgentTypes1)
+                    if (hasTypeColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.Type).ToList();
                     }
@@ -1081,19 +1081,19 @@ namespace Valvarel.RemoteAdministrator.Report
                     // The agent type takes column 0, so the reflected columns start at 1 when it
                     // is present. The state always goes last, after the reflected columns plus
                     // that offset.
-                    int iconter = ifContainsColumnNameАgentTypes1 ? 1 : 0;
+                    int iconter = hasTypeColumn ? 1 : 0;
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
                         int csvCounter = 0;
                         foreach (var item in agents)
                         {
                             workRow = dataTableForCvs.NewRow();
-                            if (ifContainsColumnNameАgentTypes1)
+                            if (hasTypeColumn)
                             {
                                 workRow[csvCounter] = item.Type.GetNameString();
                             }
                             GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType, startValue: csvCounter + iconter);
-                            if (ifContainsColumnNameАgentStates1)
+                            if (hasStateColumn)
                             {
                                 workRow[columns.Count() + iconter] = item.State.GetName(reportCreation.Culture);
                             }
@@ -1106,12 +1106,12 @@ namespace Valvarel.RemoteAdministrator.Report
                         foreach (var item in agents)
                         {
                             excelRow = sheet.CreateRow(icounter);
-                            if (ifContainsColumnNameАgentTypes1)
+                            if (hasTypeColumn)
                             {
                                 excelRow.CreateCell(counteero).SetCellValue(item.Type.GetNameString());
                             }
                             GetStringByColumnNameExcel(columns, item, excelRow, cellValue: counteero + iconter);
-                            if (ifContainsColumnNameАgentStates1)
+                            if (hasStateColumn)
                             {
                                 excelRow.CreateCell(columns.Count() + iconter).SetCellValue(item.State.GetName(reportCreation.Culture));
                             }
@@ -1127,32 +1127,32 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     serverTasks = serverTasks.LoopIt(counter, isThereLoop);
 
-                    bool ifContainsColumnNameAtаskStates = columns.Any(x => x == ReportColumnName.Status);
-                    bool ifContainsColumnNameAtаskType = columns.Any(x => x == ReportColumnName.Type);
+                    bool hasStatusColumn = columns.Any(x => x == ReportColumnName.Status);
+                    bool hasTaskTypeColumn = columns.Any(x => x == ReportColumnName.Type);
 
-                    if (ifContainsColumnNameAtаskStates)
+                    if (hasStatusColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                     }
-                    if (ifContainsColumnNameAtаskType)
+                    if (hasTaskTypeColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.Type).ToList();
                     }
 
                     // The status goes right after the reflected columns. The type follows it, one
                     // column further along when the status is present.
-                    int taskCounter = ifContainsColumnNameAtаskStates ? 1 : 0;
+                    int taskCounter = hasStatusColumn ? 1 : 0;
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
                         foreach (var item in serverTasks)
                         {
                             workRow = dataTableForCvs.NewRow();
                             GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            if (ifContainsColumnNameAtаskStates)
+                            if (hasStatusColumn)
                             {
                                 workRow[columns.Count()] = item.Status.GetName(reportCreation.Culture);
                             }
-                            if (ifContainsColumnNameAtаskType)
+                            if (hasTaskTypeColumn)
                             {
                                 workRow[columns.Count() + taskCounter] = item.Type.GetName(reportCreation.Culture);
                             }
@@ -1165,11 +1165,11 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             excelRow = sheet.CreateRow(icounter);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            if (ifContainsColumnNameAtаskStates)
+                            if (hasStatusColumn)
                             {
                                 excelRow.CreateCell(columns.Count()).SetCellValue(item.Status.GetName(reportCreation.Culture));
                             }
-                            if (ifContainsColumnNameAtаskType)
+                            if (hasTaskTypeColumn)
                             {
                                 excelRow.CreateCell(columns.Count() + taskCounter).SetCellValue(item.Type.GetName(reportCreation.Culture));
                             }
