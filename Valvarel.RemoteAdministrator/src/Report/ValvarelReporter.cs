@@ -220,14 +220,14 @@ namespace Valvarel.RemoteAdministrator.Report
                     // When every custom report is complete, the attachment is the zip named by the
                     // task. Otherwise it is the single file produced above.
                     fileName = CheckCustomReport(reportCreation.CustomReports, reportCreation.ReportType) ? Path.Combine(_reportSaveDirectory, serverTask.Name) : Path.Combine(_reportSaveDirectory, fileName);
-                    var settingval = dbContext.Settings.FirstOrDefault(x => x.Key == "MailInformation");
+                    var mailInformationSetting = dbContext.Settings.FirstOrDefault(x => x.Key == "MailInformation");
                     //bir kere gonderelim
                     bool loop = true;
                     if (reportCreation.CustomReports != null)
                     {
                         loop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished));
                     }
-                    if (settingval != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && loop)
+                    if (mailInformationSetting != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && loop)
                     {
                         // The attachment opens the file from disk, so the file or archive must
                         // already exist at this point.
@@ -358,13 +358,13 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                     }
                     folderName = CheckCustomReport(reportCreation.CustomReports, reportCreation.ReportType) ? Path.Combine(_reportSaveDirectory, serverTask.Name) : Path.Combine(_reportSaveDirectory, folderName);
-                    var settingval = dbContext.Settings.FirstOrDefault(x => x.Key == "MailInformation");
+                    var mailInformationSetting = dbContext.Settings.FirstOrDefault(x => x.Key == "MailInformation");
                     bool equalityForLoop = true;
                     if (reportCreation.CustomReports != null)
                     {
                         equalityForLoop = !reportCreation.CustomReports.Any() || (reportCreation.CustomReports.All(x => x.Status == ServerTaskStatus.Finished));
                     }
-                    if (settingval != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && equalityForLoop)
+                    if (mailInformationSetting != null && !string.IsNullOrEmpty(reportCreation.ReceiverInformation?.MailTo) && equalityForLoop)
                     {
                         Attachment attachment = new Attachment(folderName);
                         bool sendMailResult = await MailSender.SendAsync(reportCreation.ReceiverInformation.MailTo, reportCreation.ReceiverInformation.MailSubject, reportCreation.ReceiverInformation.MailContent, reportCreation.ReceiverInformation.CcList, reportCreation.ReceiverInformation.BccList, culture: culture, attachment);
@@ -612,16 +612,16 @@ namespace Valvarel.RemoteAdministrator.Report
             ISheet sheet = workbook.CreateSheet(ServerTaskHelper.GenerateReportTypeName(reportCreation.Culture, reportCreation.ReportType, false, GraphicalReportType.Undefined));
             IRow excelRow = sheet.CreateRow(0);
             DataRow workRow;
-            // icounter is the next sheet row to write. It starts at 1 after the header row, or at
+            // rowIndex is the next sheet row to write. It starts at 1 after the header row, or at
             // 2 when a filtered-groups line takes row 0 and the headers move to row 1.
-            int icounter = 1;
+            int rowIndex = 1;
 
             string filteredGroupsName = ReportDescriptionHelper.GetFilteredGroupsName(reportCreation, ReportExportType.Excel);
             if (!string.IsNullOrEmpty(filteredGroupsName))
             {
                 excelRow.CreateCell(0).SetCellValue(filteredGroupsName);
                 excelRow = sheet.CreateRow(1);
-                icounter = 2;
+                rowIndex = 2;
             }
             var reportColumsInfo = reportCreation.ReportColumnsInfo != null ? reportCreation.ReportColumnsInfo.FirstOrDefault(x => x.ReportType.GetReportType() == reportCreation.ReportType) : null;
             List<ReportColumnName> columns = reportColumsInfo?.Columns;
@@ -662,10 +662,10 @@ namespace Valvarel.RemoteAdministrator.Report
                     // Raw SQL reports page by appending the clause that ExpressionHelper builds
                     // from the given ordering column and the part index.
                     query += ExpressionHelper.LoopIt("ReportCount", counter, isThereLoop);
-                    var modelForCong = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
+                    var continuingThreats = dbContext.Database.GetModelFromQuery<ThreatDto>(query);
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
-                        foreach (var item in modelForCong)
+                        foreach (var item in continuingThreats)
                         {
                             workRow = dataTableForCvs.NewRow();
                             GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
@@ -674,11 +674,11 @@ namespace Valvarel.RemoteAdministrator.Report
                     }
                     else
                     {
-                        foreach (var item in modelForCong)
+                        foreach (var item in continuingThreats)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -700,9 +700,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForLastSeenTimeTwo4Hours)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -724,9 +724,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForLastSeenTimeSeven)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -770,9 +770,9 @@ namespace Valvarel.RemoteAdministrator.Report
                                 string iDeviceName = reportCreation.Culture == Models.Language.Turkish ? "Cihaz Adı" : "DeviceName";
                                 string iLocation = reportCreation.Culture == Models.Language.Turkish ? "Konum" : "Location";
                                 string iIp = reportCreation.Culture == Models.Language.Turkish ? "IP Adresi" : "IP Address";
-                                string iRC = reportCreation.Culture == Models.Language.Turkish ? "Raporlanma Sayısı" : "Report Count";
-                                string ioc = reportCreation.Culture == Models.Language.Turkish ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
-                                string iic = reportCreation.Culture == Models.Language.Turkish ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
+                                string reportCountHeader = reportCreation.Culture == Models.Language.Turkish ? "Raporlanma Sayısı" : "Report Count";
+                                string firstSeenHeader = reportCreation.Culture == Models.Language.Turkish ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
+                                string lastSeenHeader = reportCreation.Culture == Models.Language.Turkish ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
                                 if (reportCreation.ReportExportType == ReportExportType.Csv)
                                 {
                                     // The header columns may be fewer than four, so four extra
@@ -800,22 +800,22 @@ namespace Valvarel.RemoteAdministrator.Report
                                         workRowDevice[0] = iDeviceName;
                                         workRowDevice[1] = iLocation;
                                         workRowDevice[2] = iIp;
-                                        workRowDevice[3] = iRC;
+                                        workRowDevice[3] = reportCountHeader;
                                         dataTableForCvs.Rows.Add(workRowDevice);
                                     }
                                     else
                                     {
-                                        excelRow = sheet.CreateRow(icounter);
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(0).SetCellValue($"{threat.Name}");
                                         excelRow.CreateCell(1).SetCellValue($"{threat.FirstSeenTime}");
                                         excelRow.CreateCell(2).SetCellValue($"{threat.LastSeenTime}");
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(0).SetCellValue($"{iDeviceName}");
                                         excelRow.CreateCell(1).SetCellValue($"{iLocation}");
                                         excelRow.CreateCell(2).SetCellValue($"{iIp}");
-                                        excelRow.CreateCell(3).SetCellValue($"{iRC}");
-                                        icounter++;
+                                        excelRow.CreateCell(3).SetCellValue($"{reportCountHeader}");
+                                        rowIndex++;
                                     }
                                     foreach (var item in agentId)
                                     {
@@ -846,12 +846,12 @@ namespace Valvarel.RemoteAdministrator.Report
                                         }
                                         else
                                         {
-                                            excelRow = sheet.CreateRow(icounter);
+                                            excelRow = sheet.CreateRow(rowIndex);
                                             excelRow.CreateCell(0).SetCellValue($"{name}");
                                             excelRow.CreateCell(1).SetCellValue($"{location}");
                                             excelRow.CreateCell(2).SetCellValue($"{deviceName.HostAddressIpAddress}");
                                             excelRow.CreateCell(3).SetCellValue(reportCount);
-                                            icounter++;
+                                            rowIndex++;
                                         }
                                     }
                                 }
@@ -875,9 +875,9 @@ namespace Valvarel.RemoteAdministrator.Report
                                 {
                                     foreach (var item in dtoModel)
                                     {
-                                        excelRow = sheet.CreateRow(icounter);
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         GetStringByColumnNameExcel(columns, item, excelRow);
-                                        icounter++;
+                                        rowIndex++;
                                     }
                                 }
                             }
@@ -922,9 +922,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 foreach (var item in allThreats)
                                 {
-                                    excelRow = sheet.CreateRow(icounter);
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     GetStringByColumnNameExcel(columns, item, excelRow);
-                                    icounter++;
+                                    rowIndex++;
                                 }
                             }
                         }
@@ -936,8 +936,8 @@ namespace Valvarel.RemoteAdministrator.Report
                     var ThreatsBehaviourLogsInDetail = ExpressionHelper.LoopIt(GetReportQuery.Get<IQueryable<ThreatLog>>(reportCreation, dbContext).OrderByDescending(x => x.DetectedAt), counter, isThereLoop);
                     // Columns that need formatting are taken out of the reflected list and written
                     // after it, at index columns.Count.
-                    bool loginType2 = columns.Any(x => x == ReportColumnName.AgentType);
-                    if (loginType2)
+                    bool hasAgentTypeColumn = columns.Any(x => x == ReportColumnName.AgentType);
+                    if (hasAgentTypeColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.AgentType).ToList();
                     }
@@ -947,7 +947,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             workRow = dataTableForCvs.NewRow();
                             GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            if (loginType2)
+                            if (hasAgentTypeColumn)
                             {
                                 // Example: with three remaining reflected columns, the agent type
                                 // lands at index 3.
@@ -960,13 +960,13 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in ThreatsBehaviourLogsInDetail)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            if (loginType2)
+                            if (hasAgentTypeColumn)
                             {
                                 excelRow.CreateCell(columns.Count()).SetCellValue(item.AgentType.GetNameString());
                             }
-                            icounter++;
+                            rowIndex++;
                         }
                         break;
                     }
@@ -1010,9 +1010,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 foreach (var item in allThreats)
                                 {
-                                    excelRow = sheet.CreateRow(icounter);
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     GetStringByColumnNameExcel(columns, item, excelRow);
-                                    icounter++;
+                                    rowIndex++;
                                 }
                             }
                         }
@@ -1021,8 +1021,8 @@ namespace Valvarel.RemoteAdministrator.Report
 
                 case ReportType.NeedUpdate:
                     {
-                        var devicesInMostThreatenedDevices = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).OrderByDescending(x => x.LastSeenTime);
-                        var m = ExpressionHelper.LoopIt(devicesInMostThreatenedDevices, counter, isThereLoop);
+                        var devicesNeedingUpdate = GetReportQuery.Get<IQueryable<Device>>(reportCreation, dbContext).Include(x => x.Agents).OrderByDescending(x => x.LastSeenTime);
+                        var pagedDevices = ExpressionHelper.LoopIt(devicesNeedingUpdate, counter, isThereLoop);
                         bool ifContainsColumnNameDatabaseVersion = columns.Any(x => x == ReportColumnName.DatabaseVersion);
                         if (ifContainsColumnNameDatabaseVersion)
                         {
@@ -1030,32 +1030,32 @@ namespace Valvarel.RemoteAdministrator.Report
                         }
                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                         {
-                            foreach (var item in m)
+                            foreach (var item in pagedDevices)
                             {
                                 // The value falls back to "0" when the device has no agent with a
                                 // matching DeviceId.
-                                string aadDatabaseVersion = item.Agents.FirstOrDefault(x => x.DeviceId == item.Id)?.AntivirusDatabaseVersion ?? "0";
+                                string antivirusDatabaseVersion = item.Agents.FirstOrDefault(x => x.DeviceId == item.Id)?.AntivirusDatabaseVersion ?? "0";
                                 workRow = dataTableForCvs.NewRow();
                                 GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
                                 if (ifContainsColumnNameDatabaseVersion)
                                 {
-                                    workRow[columns.Count()] = aadDatabaseVersion;
+                                    workRow[columns.Count()] = antivirusDatabaseVersion;
                                 }
                                 dataTableForCvs.Rows.Add(workRow);
                             }
                         }
                         else
                         {
-                            foreach (var item in m)
+                            foreach (var item in pagedDevices)
                             {
-                                excelRow = sheet.CreateRow(icounter);
-                                string aadDatabaseVersion = item.Agents.FirstOrDefault(x => x.DeviceId == item.Id)?.AntivirusDatabaseVersion ?? "0";
+                                excelRow = sheet.CreateRow(rowIndex);
+                                string antivirusDatabaseVersion = item.Agents.FirstOrDefault(x => x.DeviceId == item.Id)?.AntivirusDatabaseVersion ?? "0";
                                 GetStringByColumnNameExcel(columns, item, excelRow);
                                 if (ifContainsColumnNameDatabaseVersion)
                                 {
-                                    excelRow.CreateCell(columns.Count()).SetCellValue(aadDatabaseVersion);
+                                    excelRow.CreateCell(columns.Count()).SetCellValue(antivirusDatabaseVersion);
                                 }
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1081,41 +1081,41 @@ namespace Valvarel.RemoteAdministrator.Report
                     // The agent type takes column 0, so the reflected columns start at 1 when it
                     // is present. The state always goes last, after the reflected columns plus
                     // that offset.
-                    int iconter = hasTypeColumn ? 1 : 0;
+                    int typeColumnOffset = hasTypeColumn ? 1 : 0;
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
-                        int csvCounter = 0;
+                        int agentTypeColumn = 0;
                         foreach (var item in agents)
                         {
                             workRow = dataTableForCvs.NewRow();
                             if (hasTypeColumn)
                             {
-                                workRow[csvCounter] = item.Type.GetNameString();
+                                workRow[agentTypeColumn] = item.Type.GetNameString();
                             }
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType, startValue: csvCounter + iconter);
+                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType, startValue: agentTypeColumn + typeColumnOffset);
                             if (hasStateColumn)
                             {
-                                workRow[columns.Count() + iconter] = item.State.GetName(reportCreation.Culture);
+                                workRow[columns.Count() + typeColumnOffset] = item.State.GetName(reportCreation.Culture);
                             }
                             dataTableForCvs.Rows.Add(workRow);
                         }
                     }
                     else
                     {
-                        int counteero = 0;
+                        int agentTypeColumn = 0;
                         foreach (var item in agents)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             if (hasTypeColumn)
                             {
-                                excelRow.CreateCell(counteero).SetCellValue(item.Type.GetNameString());
+                                excelRow.CreateCell(agentTypeColumn).SetCellValue(item.Type.GetNameString());
                             }
-                            GetStringByColumnNameExcel(columns, item, excelRow, cellValue: counteero + iconter);
+                            GetStringByColumnNameExcel(columns, item, excelRow, cellValue: agentTypeColumn + typeColumnOffset);
                             if (hasStateColumn)
                             {
-                                excelRow.CreateCell(columns.Count() + iconter).SetCellValue(item.State.GetName(reportCreation.Culture));
+                                excelRow.CreateCell(columns.Count() + typeColumnOffset).SetCellValue(item.State.GetName(reportCreation.Culture));
                             }
-                            icounter++;
+                            rowIndex++;
                         }
                         break;
                     }
@@ -1141,7 +1141,7 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     // The status goes right after the reflected columns. The type follows it, one
                     // column further along when the status is present.
-                    int taskCounter = hasStatusColumn ? 1 : 0;
+                    int statusColumnOffset = hasStatusColumn ? 1 : 0;
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
                         foreach (var item in serverTasks)
@@ -1154,7 +1154,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             }
                             if (hasTaskTypeColumn)
                             {
-                                workRow[columns.Count() + taskCounter] = item.Type.GetName(reportCreation.Culture);
+                                workRow[columns.Count() + statusColumnOffset] = item.Type.GetName(reportCreation.Culture);
                             }
                             dataTableForCvs.Rows.Add(workRow);
                         }
@@ -1163,7 +1163,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in serverTasks)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
                             if (hasStatusColumn)
                             {
@@ -1171,9 +1171,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             }
                             if (hasTaskTypeColumn)
                             {
-                                excelRow.CreateCell(columns.Count() + taskCounter).SetCellValue(item.Type.GetName(reportCreation.Culture));
+                                excelRow.CreateCell(columns.Count() + statusColumnOffset).SetCellValue(item.Type.GetName(reportCreation.Culture));
                             }
-                            icounter++;
+                            rowIndex++;
                         }
                         break;
                     }
@@ -1220,7 +1220,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in serverTasksInGroup)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
                             if (loginStates)
                             {
@@ -1230,7 +1230,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 excelRow.CreateCell(columns.Count() + tasksConter).SetCellValue(item.Type.GetName(reportCreation.Culture));
                             }
-                            icounter++;
+                            rowIndex++;
                         }
                         break;
                     }
@@ -1256,9 +1256,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForNotAgentsComputer)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -1307,7 +1307,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in devices)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             deviceCounter = 0;
                             if (type && columns.Contains(ReportColumnName.Type))
                             {
@@ -1318,7 +1318,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 excelRow.CreateCell(deviceCounter).SetCellValue(item.Count);
                             }
-                            icounter++;
+                            rowIndex++;
                         }
                         break;
                     }
@@ -1344,9 +1344,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in groupModel)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1371,9 +1371,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in deviceThreats)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1396,9 +1396,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in emailThreats)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -1428,9 +1428,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in query5)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
@@ -1475,7 +1475,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in fileScanLogs)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
                                 int runningProcessesNum = columns.Count();
                                 if (ifContainsColumnNameAgentTypes)
@@ -1487,7 +1487,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 {
                                     excelRow.CreateCell(runningProcessesNum).SetCellValue(TaskHelper.GetActionType(item.Action, culture.GetLanguageFromCulture()));
                                 }
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1521,13 +1521,13 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in devicesWithGroup)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
                                 if (ifContainsColumnNameGroupName)
                                 {
                                     excelRow.CreateCell(columns.Count()).SetCellValue(item.Group?.Name);
                                 }
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1551,9 +1551,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in agentsInMostThreatenedDevices)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1587,13 +1587,13 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in infectedDevices)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 GetStringByColumnNameExcel(columns, item, excelRow);
                                 if (ifContainsColumnNameOperatingSystem)
                                 {
                                     excelRow.CreateCell(columns.Count()).SetCellValue(item.PlatformName + item.Architecture.GetName());
                                 }
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1712,132 +1712,132 @@ namespace Valvarel.RemoteAdministrator.Report
                                     noProductText = reportCreation.Culture == Models.Language.English ? "Could not find a LansaRa product installed on the system" : "Sistemde kurulu bir LansaRa ürünü bulunamadı";
                                 }
                                 string deviceName = string.IsNullOrEmpty(item.Nickname) ? item.Name : item.Name + " (" + item.Nickname + ")";
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(0).SetCellValue(deviceName);
                                 excelRow.CreateCell(1).SetCellValue(noProductText);
-                                icounter++;
+                                rowIndex++;
                                 if (!string.IsNullOrEmpty(item.Manufacturer) || !string.IsNullOrEmpty(item.Model))
                                 {
-                                    excelRow = sheet.CreateRow(icounter);
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(0).SetCellValue(deviceText);
-                                    icounter++;
-                                    excelRow = sheet.CreateRow(icounter);
+                                    rowIndex++;
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(1).SetCellValue(systemManufacturerText);
                                     excelRow.CreateCell(2).SetCellValue(item.Manufacturer);
-                                    icounter++;
-                                    excelRow = sheet.CreateRow(icounter);
+                                    rowIndex++;
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(1).SetCellValue(systemModelText);
                                     excelRow.CreateCell(2).SetCellValue(item.Model);
-                                    icounter++;
+                                    rowIndex++;
                                 }
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(0).SetCellValue("Platform");
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(platformNameText);
                                 excelRow.CreateCell(2).SetCellValue(item.PlatformName);
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(platformVersionText);
                                 excelRow.CreateCell(2).SetCellValue(item.PlatformVersion);
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(architectureText);
                                 excelRow.CreateCell(2).SetCellValue(item.Architecture.GetName());
-                                icounter++;
+                                rowIndex++;
                                 if (!string.IsNullOrEmpty(item.CpuBrand) || !string.IsNullOrEmpty(item.CpuVendor) || item.ProcessorCount != 0)
                                 {
-                                    excelRow = sheet.CreateRow(icounter);
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(0).SetCellValue(cpuInformationText);
-                                    icounter++;
-                                    excelRow = sheet.CreateRow(icounter);
+                                    rowIndex++;
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(1).SetCellValue(manufacturerText);
                                     excelRow.CreateCell(2).SetCellValue(item.CpuVendor);
-                                    icounter++;
-                                    excelRow = sheet.CreateRow(icounter);
+                                    rowIndex++;
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(1).SetCellValue(modelText);
                                     excelRow.CreateCell(2).SetCellValue(item.CpuBrand);
-                                    icounter++;
-                                    excelRow = sheet.CreateRow(icounter);
+                                    rowIndex++;
+                                    excelRow = sheet.CreateRow(rowIndex);
                                     excelRow.CreateCell(1).SetCellValue(numberOfCoresText);
                                     excelRow.CreateCell(2).SetCellValue((double)item.ProcessorCount);
-                                    icounter++;
+                                    rowIndex++;
                                 }
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(0).SetCellValue(memoryInformationText);
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(totalPhysicalText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.TotalPhysical));
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(availablePhysicalText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.AvailablePhysical));
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(totalVirtualText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.TotalVirtual));
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(availableVirtualText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.AvailableVirtual));
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(totalPageFileText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.TotalPageFile));
-                                icounter++;
-                                excelRow = sheet.CreateRow(icounter);
+                                rowIndex++;
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(1).SetCellValue(availablePageFileText);
                                 excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(item.AvailablePageFile));
-                                icounter++;
+                                rowIndex++;
                                 if (item.NetworkAdapters.Any())
                                 {
                                     foreach (var networkAdapter in item.NetworkAdapters)
                                     {
-                                        excelRow = sheet.CreateRow(icounter);
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(0).SetCellValue(networkAdaptersText);
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(networkAdapterNameText);
                                         excelRow.CreateCell(2).SetCellValue(networkAdapter.Name);
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(ipv4AddressText);
                                         excelRow.CreateCell(2).SetCellValue(networkAdapter.IPv4Address);
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(ipv4SubnetMaskText);
                                         excelRow.CreateCell(2).SetCellValue(networkAdapter.IPv4SubnetMask);
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue("MAC");
                                         excelRow.CreateCell(2).SetCellValue(networkAdapter.Mac);
-                                        icounter++;
+                                        rowIndex++;
                                     }
                                 }
                                 if (item.StorageDisks.Any())
                                 {
                                     foreach (var storageDisk in item.StorageDisks)
                                     {
-                                        excelRow = sheet.CreateRow(icounter);
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(0).SetCellValue("Disk");
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(diskNameText);
                                         excelRow.CreateCell(2).SetCellValue(storageDisk.Name);
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(totalSizeText);
                                         excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(storageDisk.TotalSize));
-                                        icounter++;
-                                        excelRow = sheet.CreateRow(icounter);
+                                        rowIndex++;
+                                        excelRow = sheet.CreateRow(rowIndex);
                                         excelRow.CreateCell(1).SetCellValue(freeSpaceText);
                                         excelRow.CreateCell(2).SetCellValue(ByteConverter.FormatBytes(storageDisk.FreeSize));
-                                        icounter++;
+                                        rowIndex++;
                                     }
                                 }
                                 // Two blank rows separate devices in the sheet.
-                                icounter += 2;
+                                rowIndex += 2;
                             }
                         }
                         break;
@@ -1867,7 +1867,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in auditLogDtos)
                             {
-                                excelRow = sheet.CreateRow(icounter);
+                                excelRow = sheet.CreateRow(rowIndex);
                                 excelRow.CreateCell(0).SetCellValue(item.CreationTime.ToShortDateString() + " \t " + item.CreationTime.ToShortTimeString());
                                 excelRow.CreateCell(1).SetCellValue(item.AuditLogDomain.GetName(culture));
                                 excelRow.CreateCell(2).SetCellValue(item.AuditLogSeverity.GetName(culture));
@@ -1876,7 +1876,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 excelRow.CreateCell(5).SetCellValue(item.UserName);
                                 excelRow.CreateCell(6).SetCellValue(item.Role.GetLocalizedName(language));
                                 excelRow.CreateCell(7).SetCellValue(item.HostAddressIpAddress);
-                                icounter++;
+                                rowIndex++;
                             }
                         }
                         break;
@@ -1899,9 +1899,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in InternetActivityLogs)
                         {
-                            excelRow = sheet.CreateRow(icounter);
+                            excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            icounter++;
+                            rowIndex++;
                         }
                     }
                     break;
