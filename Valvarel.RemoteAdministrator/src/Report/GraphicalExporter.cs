@@ -26,8 +26,8 @@ public class GraphicalExporter
 
     /// <summary>
     /// Builds the chart script plus a two-column HTML table for one report. Each report type fills
-    /// buyers (labels) and either values (ints) or values2 (doubles), kept index-aligned, so
-    /// buyers[i] pairs with values[i] in both the chart and the table. Report types not listed
+    /// chartLabels and either values (ints) or doubleValues (doubles), kept index-aligned, so
+    /// chartLabels[i] pairs with values[i] in both the chart and the table. Report types not listed
     /// leave both lists empty and produce an empty chart and table body.
     /// </summary>
     internal static StringBuilder GetValues(ReportCreation reportCreation, ValvarelDbContext dbContext, Guid? userId = null)
@@ -43,9 +43,9 @@ public class GraphicalExporter
         var datas = string.Empty;
         var colors = string.Empty;
         var graph = string.Empty;
-        var buyers = new List<string>();
+        var chartLabels = new List<string>();
         var values = new List<int>();
-        var values2 = new List<double>();
+        var doubleValues = new List<double>();
         switch (reportCreation.ReportType)
         {
             case DataContracts.ReportType.ApplicationBlocks:
@@ -61,7 +61,7 @@ public class GraphicalExporter
                     // counts 50, 40, ... with total 500 and top ten summing to 420 gives an Other
                     // value of 80. With ten or fewer entries, Other is 0 but is still shown.
                     var tempList = threats.OrderByDescending(x => x.ReportCount).Take(10).ToArray();
-                    buyers = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                    chartLabels = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                     var blockedCountTemp = tempList.Sum(x => x.ReportCount);
                     values = new List<int>(tempList.Select(x => x.ReportCount));
                     var total = blockedCount - blockedCountTemp;
@@ -79,7 +79,7 @@ public class GraphicalExporter
                     var threats = dbContext.Database.GetModelFromQuery<DataContracts.ThreatDto>(mostAppliedThreats1_query);
                     // All rows are charted with no top-ten cut and no Other bucket, so the query
                     // result size sets the chart size.
-                    buyers = new List<string>(threats.Select(x => x.Name));
+                    chartLabels = new List<string>(threats.Select(x => x.Name));
                     values = new List<int>(threats.Select(x => x.ReportCount));
                 }
 
@@ -93,7 +93,7 @@ public class GraphicalExporter
                     var threats = dbContext.Database.GetModelFromQuery<DataContracts.ThreatDto>(mostBlockedThreats24_query);
                     var blockedCount = threats.Sum(x => x.ReportCount);
                     var tempList = threats.OrderByDescending(x => x.ReportCount).Take(10).ToArray();
-                    buyers = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                    chartLabels = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                     var blockedCountTemp = tempList.Sum(x => x.ReportCount);
                     values = new List<int>(tempList.Select(x => x.ReportCount));
                     var total = blockedCount - blockedCountTemp;
@@ -109,7 +109,7 @@ public class GraphicalExporter
                     var threats = dbContext.Database.GetModelFromQuery<DataContracts.ThreatDto>(mostBlockedThreats_query);
                     var blockedCount = threats.Sum(x => x.ReportCount);
                     var tempList = threats.OrderByDescending(x => x.ReportCount).Take(10).ToArray();
-                    buyers = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                    chartLabels = new List<string>(tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                     var blockedCountTemp = tempList.Sum(x => x.ReportCount);
                     values = new List<int>(tempList.Select(x => x.ReportCount));
                     var total = blockedCount - blockedCountTemp;
@@ -150,7 +150,7 @@ public class GraphicalExporter
 
                 var mostUsedApplication1Count = mostUsedApplications1.Sum(x => x.ReportCount);
                 var mostUsedApplications1_tempList = mostUsedApplications1.OrderByDescending(x => x.ReportCount).Take(10).ToArray();
-                buyers = new List<string>(mostUsedApplications1_tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(mostUsedApplications1_tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 var mostUsedApplications1_tempCount = mostUsedApplications1_tempList.Sum(x => x.ReportCount);
                 values = new List<int>(mostUsedApplications1_tempList.Select(x => x.ReportCount));
                 var mostUsedApplications1_total = mostUsedApplication1Count - mostUsedApplications1_tempCount;
@@ -181,7 +181,7 @@ public class GraphicalExporter
                 var mostUsedProcesses_count = mostUsedProcesses.Sum(x => x.ReportCount);
 
                 var mostUsedProcesses_tempList = mostUsedProcesses.OrderByDescending(x => x.ReportCount).Take(10).ToArray();
-                buyers = new List<string>(mostUsedProcesses_tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(mostUsedProcesses_tempList.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 var mostUsedProcesses_blockedCountTemp = mostUsedProcesses_tempList.Sum(x => x.ReportCount);
                 values = new List<int>(mostUsedProcesses_tempList.Select(x => x.ReportCount));
                 var mostUsedProcesses_total = mostUsedProcesses_count - mostUsedProcesses_blockedCountTemp;
@@ -201,8 +201,8 @@ public class GraphicalExporter
                 var agentCount = mostUsedAgentProcessesQuery.Count();
                 var agentTotalCount = agents.Sum(x => x.Count);
 
-                foreach (var agent in agents.Select(x => x.Key)) buyers.Add(agent.GetNameString());
-                buyers.Add(reportCreation.Culture == Language.English ? "Other" : "Diğer");
+                foreach (var agent in agents.Select(x => x.Key)) chartLabels.Add(agent.GetNameString());
+                chartLabels.Add(reportCreation.Culture == Language.English ? "Other" : "Diğer");
                 values = new List<int>(agents.Select(x => x.Count));
                 var agentTotal = agentCount - agentTotalCount;
                 values.Add(agentTotal);
@@ -218,9 +218,9 @@ public class GraphicalExporter
                     .GroupBy(x => x).Select(x => new { x.Key, Count = x.Count() }).AsNoTracking()
                     .ToArray();
 
-                foreach (var result in scanResults.Select(x => x.Key)) buyers.Add(result.GetName(reportCreation.Culture));
+                foreach (var result in scanResults.Select(x => x.Key)) chartLabels.Add(result.GetName(reportCreation.Culture));
                 // The trailing 0 has no matching label; it only widens the data array. The table
-                // loop walks buyers, so this extra value is never shown as a row.
+                // loop walks chartLabels, so this extra value is never shown as a row.
                 values = new List<int>(scanResults.Select(x => x.Count)) { 0 };
                 break;
 
@@ -234,7 +234,7 @@ public class GraphicalExporter
                     .GroupBy(x => x)
                     .Select(x => new { x.Key, Count = x.Count() }).AsNoTracking().ToArray();
 
-                foreach (var result in scanNoResults.Select(x => x.Key)) buyers.Add(result.GetName(reportCreation.Culture));
+                foreach (var result in scanNoResults.Select(x => x.Key)) chartLabels.Add(result.GetName(reportCreation.Culture));
                 values = new List<int>(scanNoResults.Select(x => x.Count)) { 0 };
                 break;
 
@@ -250,19 +250,19 @@ public class GraphicalExporter
 
                 // Devices seen between 30 and 10 days ago. Devices seen within the last 10 days
                 // are in neither bucket, so the two counts need not add up to the device total.
-                var lastConnectionDataForComputer_10Gun = connectionLastCheckResult.Count(x => x.LastSeenTime >= thirtyDaysAgo && x.LastSeenTime < tenDaysAgo);
+                var seen10To30DaysAgoCount = connectionLastCheckResult.Count(x => x.LastSeenTime >= thirtyDaysAgo && x.LastSeenTime < tenDaysAgo);
 
                 lastConnectionDataForComputersList.Add(new DataContracts.ComputersNotConnectedMoreThan10DaysDto()
                 {
                     Type = DataContracts.ComputersNotConnectedMoreThan10DaysType.MoreThanTenDays,
-                    Count = lastConnectionDataForComputer_10Gun,
+                    Count = seen10To30DaysAgoCount,
                 });
-                var lastConnectionDataForComputer_30Gun = connectionLastCheckResult.Count(x => x.LastSeenTime < thirtyDaysAgo);
+                var notSeenFor30DaysCount = connectionLastCheckResult.Count(x => x.LastSeenTime < thirtyDaysAgo);
 
                 lastConnectionDataForComputersList.Add(new DataContracts.ComputersNotConnectedMoreThan10DaysDto()
                 {
                     Type = DataContracts.ComputersNotConnectedMoreThan10DaysType.MoreThanThirtyDays,
-                    Count = lastConnectionDataForComputer_30Gun,
+                    Count = notSeenFor30DaysCount,
                 });
                 // Sorted so the larger bucket comes first and takes the first color; labels and
                 // values are appended together to stay aligned.
@@ -272,10 +272,10 @@ public class GraphicalExporter
                     switch (item.Type)
                     {
                         case DataContracts.ComputersNotConnectedMoreThan10DaysType.MoreThanTenDays:
-                            buyers.Add(reportCreation.Culture == Language.English ? "More Than 10 Days" : "10 Günden Fazla");
+                            chartLabels.Add(reportCreation.Culture == Language.English ? "More Than 10 Days" : "10 Günden Fazla");
                             break;
                         case DataContracts.ComputersNotConnectedMoreThan10DaysType.MoreThanThirtyDays:
-                            buyers.Add(reportCreation.Culture == Language.English ? "More Than 30 Days" : "30 Günden Fazla");
+                            chartLabels.Add(reportCreation.Culture == Language.English ? "More Than 30 Days" : "30 Günden Fazla");
                             break;
                     }
 
@@ -322,7 +322,7 @@ public class GraphicalExporter
                 var orderedList2 = lastConnectionDataForComputers.OrderByDescending(x => x.Count);
                 foreach (var item in orderedList2)
                 {
-                    buyers.Add(item.Type.GetName(reportCreation.Culture));
+                    chartLabels.Add(item.Type.GetName(reportCreation.Culture));
                     values.Add((int)item.Count);
                 }
 
@@ -344,7 +344,7 @@ public class GraphicalExporter
                 var listDevicesOsInformation = arrayEnumerable.Take(10).ToArray();
                 var results = devicesOsQuery.Count();
                 var data_osTopTen = listDevicesOsInformation.Sum(x => x.Count);
-                buyers = new List<string>(listDevicesOsInformation.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(listDevicesOsInformation.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
 
 
                 values = new List<int>(listDevicesOsInformation.Select(x => x.Count));
@@ -369,7 +369,7 @@ public class GraphicalExporter
                 var topTen = applicationsBlockApp.Take(10).ToArray();
                 var topTenCount = topTen.Sum(x => x.ReportCount);
 
-                buyers = new List<string>(topTen.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(topTen.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 values = new List<int>(topTen.Select(x => x.ReportCount));
                 var values2_data2 = allDataCount - topTenCount;
                 values.Add(values2_data2);
@@ -393,10 +393,10 @@ public class GraphicalExporter
                 // calls.
                 var applicationsNetworkSystem = installedAppsGroupData.OrderByDescending(x => x.Count).Take(10);
                 var applicationsNetworkSystemCount = applicationsNetworkSystem.Sum(x => x.Count);
-                var buyersList = applicationsNetworkSystem.Select(x => x.Name);
+                var topApplicationNames = applicationsNetworkSystem.Select(x => x.Name);
 
-                foreach (var data_bussinessInternetActivities in buyersList) buyers.Add(data_bussinessInternetActivities);
-                buyers.Add(reportCreation.Culture == Language.English ? "Other" : "Diğer");
+                foreach (var name in topApplicationNames) chartLabels.Add(name);
+                chartLabels.Add(reportCreation.Culture == Language.English ? "Other" : "Diğer");
                 values = new List<int>(applicationsNetworkSystem.Select(x => x.Count));
                 var values2_data3 = applicationsNetworkSystemData - applicationsNetworkSystemCount;
                 values.Add(values2_data3);
@@ -412,9 +412,9 @@ public class GraphicalExporter
                 // Other is computed from the grouped counts, so rows with a null ThreatName fall
                 // into their own group instead of being lost.
                 var allData_blockLogList = threatLogsGroupData.Sum(x => x.Count);
-                var critCTopTen = criticalBlocks.Sum(x => x.Count);
-                buyers = new List<string>(criticalBlocks.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
-                values = new List<int>(criticalBlocks.Select(x => x.Count)) { allData_blockLogList - critCTopTen };
+                var topTenBlockCount = criticalBlocks.Sum(x => x.Count);
+                chartLabels = new List<string>(criticalBlocks.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                values = new List<int>(criticalBlocks.Select(x => x.Count)) { allData_blockLogList - topTenBlockCount };
 
                 break;
 
@@ -430,7 +430,7 @@ public class GraphicalExporter
                 var deviceListAllData = deviceListQuery.Count();
                 var deviceListTopTen = deviceListDatas.Sum(x => x.Count);
 
-                buyers = new List<string>(deviceListDatas.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(deviceListDatas.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 values = new List<int>(deviceListDatas.Select(x => x.Count));
                 var deviceListTotal = deviceListAllData - deviceListTopTen;
                 values.Add(deviceListTotal);
@@ -451,7 +451,7 @@ public class GraphicalExporter
                 var threatListTopTen = threatListDatas.Take(10).ToArray();
                 var threatListAllData = threatListDatas.Sum(x => x.ReportCount);
                 var threatListTopTenCount = threatListTopTen.Sum(x => x.ReportCount);
-                buyers = new List<string>(threatListTopTen.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
+                chartLabels = new List<string>(threatListTopTen.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 values = new List<int>(threatListTopTen.Select(x => x.ReportCount));
                 var threatListOtherSum = threatListAllData - threatListTopTenCount;
                 values.Add(threatListOtherSum);
@@ -468,7 +468,7 @@ public class GraphicalExporter
                 var mostBlockedThreats24NewDatas = mostBlockedThreats24NewListQuery.ProjectTo<DataContracts.ThreatDto>(_mapper.ConfigurationProvider).OrderByDescending(x => x.ReportCount).Take(10);
 
                 var mostBlockedThreatsArray = mostBlockedThreats24NewDatas.ToArray();
-                buyers = new List<string>(mostBlockedThreatsArray.Select(x => x.Name));
+                chartLabels = new List<string>(mostBlockedThreatsArray.Select(x => x.Name));
                 values = new List<int>(mostBlockedThreatsArray.Select(x => x.ReportCount)) { 0 };
 
                 break;
@@ -482,7 +482,7 @@ public class GraphicalExporter
                 var reportNewTemp = mostBlockedThreatsNewQuery.ProjectTo<DataContracts.ThreatDto>(_mapper.ConfigurationProvider).OrderByDescending(x => x.ReportCount).Take(10);
                 var mostBlockedThreatsNew = reportNewTemp.ToArray();
 
-                buyers = new List<string>(mostBlockedThreatsNew.Select(x => x.Name));
+                chartLabels = new List<string>(mostBlockedThreatsNew.Select(x => x.Name));
                 values = new List<int>(mostBlockedThreatsNew.Select(x => x.ReportCount)) { 0 };
                 break;
             case DataContracts.ReportType.NetworkSystemInfectionAlertsList:
@@ -491,14 +491,14 @@ public class GraphicalExporter
                 var networkSystemInfectionAlertListQuery = GetReportQuery.Get<IQueryable<DataContracts.AlertType>>(reportCreation, dbContext);
                 if (!networkSystemInfectionAlertListQuery.Any()) break;
 
-                var networkSystemInfectionAlerType = networkSystemInfectionAlertListQuery.Select(x => x.Name)
+                var alertTypeCounts = networkSystemInfectionAlertListQuery.Select(x => x.Name)
                     .GroupBy(x => x)
                     .Select(x => new { x.Key, Count = x.Count() })
                     .AsNoTracking();
                 // Lists every alert-type group with no top-ten cut or Other bucket. Keys and
                 // counts come from two separate enumerations of the same query.
-                foreach (var buyers_infectionAlertsList in networkSystemInfectionAlerType.Select(x => x.Key)) buyers.Add(buyers_infectionAlertsList);
-                values = new List<int>(networkSystemInfectionAlerType.Select(x => x.Count));
+                foreach (var alertTypeName in alertTypeCounts.Select(x => x.Key)) chartLabels.Add(alertTypeName);
+                values = new List<int>(alertTypeCounts.Select(x => x.Count));
 
                 break;
 
@@ -507,16 +507,16 @@ public class GraphicalExporter
                 var allInternetActivitiesQuery = GetReportQuery.Get<IQueryable<InternetActivityLog>>(reportCreation, dbContext);
                 if (!allInternetActivitiesQuery.Any()) break;
 
-                // Upload and download totals go into values2 (doubles). values stays empty, so the
-                // table uses values2 for its rows.
+                // Upload and download totals go into doubleValues. values stays empty, so the table
+                // uses doubleValues for its rows.
                 var uploadSum = allInternetActivitiesQuery.Sum(x => x.Upload);
                 var downloadSum = allInternetActivitiesQuery.Sum(x => x.Download);
-                buyers = new List<string>()
+                chartLabels = new List<string>()
                 {
                     reportCreation.Culture == Language.English ? "Upload" : "Yükleme",
                     reportCreation.Culture == Language.English ? "Download" : "İndirme"
                 };
-                values2 = new List<double>()
+                doubleValues = new List<double>()
                 {
                     uploadSum,
                     downloadSum
@@ -524,14 +524,14 @@ public class GraphicalExporter
                 break;
         }
 
-        if (buyers.Any())
+        if (chartLabels.Any())
         {
             var buyerColorsCount = 0;
             // There are eleven colors, one for each of the ten top entries plus Other. Past eleven
             // labels, colors repeat by modulo.
             var buyerColors = new[]
                 { "hsl(0, 100%, 50%)", "hsl(147, 50%, 47%)", "hsl(39, 100%, 50%)", "hsl(240, 100%, 50%)", "hsl(300, 76%, 72%)", "hsl(62, 100%, 50%)", "hsl(183, 100%, 50%)", "hsl(74, 100%, 50%)", "hsl(307, 100%, 50%)", "hsl(192, 100%, 50%)", "hsl(119, 100%, 50%)" };
-            foreach (var buyer in buyers)
+            foreach (var buyer in chartLabels)
             {
                 // Labels are JavaScript-string encoded because they are placed in the inline
                 // script, and HTML-encoded separately in the table below.
@@ -547,22 +547,22 @@ public class GraphicalExporter
             foreach (var data in values)
                 datas += data + ",";
 
-        if (values2.Any())
-            foreach (var data in values2)
+        if (doubleValues.Any())
+            foreach (var data in doubleValues)
                 datas += data.ToString(CultureInfo.InvariantCulture) + ",";
 
         var rows = string.Empty;
-        // Uses values when it has any entries, otherwise values2. This assumes values has at least
-        // as many entries as buyers; every case that fills buyers keeps that true, and some pad
-        // values with extra zeros.
-        for (var i = 0; i < buyers.Count; i++)
+        // Uses values when it has any entries, otherwise doubleValues. This assumes values has at
+        // least as many entries as chartLabels; every case that fills chartLabels keeps that true,
+        // and some pad values with extra zeros.
+        for (var i = 0; i < chartLabels.Count; i++)
             if (values.Any())
             {
-                rows += $"<tr><td style=\"border: 1px solid; padding: 5px; font-weight: bold; \">{WebUtility.HtmlEncode(buyers[i])}</td><td style=\"border: 1px solid; padding: 5px; \">{values[i]}</td></tr>";
+                rows += $"<tr><td style=\"border: 1px solid; padding: 5px; font-weight: bold; \">{WebUtility.HtmlEncode(chartLabels[i])}</td><td style=\"border: 1px solid; padding: 5px; \">{values[i]}</td></tr>";
             }
-            else if (values2.Any())
+            else if (doubleValues.Any())
             {
-                rows += $"<tr><td style=\"border: 1px solid; padding: 5px; font-weight: bold; \">{WebUtility.HtmlEncode(buyers[i])}</td><td style=\"border: 1px solid; padding: 5px; \">{values2[i]}</td></tr>";
+                rows += $"<tr><td style=\"border: 1px solid; padding: 5px; font-weight: bold; \">{WebUtility.HtmlEncode(chartLabels[i])}</td><td style=\"border: 1px solid; padding: 5px; \">{doubleValues[i]}</td></tr>";
             }
 
         // Headers stay empty for report types not listed, which suppresses the thead below.
