@@ -133,7 +133,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             var deviceNameValue = reportCreation.Culture == Language.Turkish ? "Cihaz Adı" : "DeviceName";
                             var locationValue = reportCreation.Culture == Language.Turkish ? "Konum" : "Location";
 
-                            var ipAdressValue = reportCreation.Culture == Language.Turkish ? "IP Adresi" : "IP Address";
+                            var ipAddressValue = reportCreation.Culture == Language.Turkish ? "IP Adresi" : "IP Address";
                             var reportCountValue = reportCreation.Culture == Language.Turkish ? "Raporlanma Sayısı" : "Report Count";
                             var firstSeenTimeValue = reportCreation.Culture == Language.Turkish ? "İlk Görülme Zamanı (UTC)" : "First Seen Time (UTC)";
                             var lastSeenTimeValue = reportCreation.Culture == Language.Turkish ? "Son Görülme Zamanı (UTC)" : "Last Seen Time (UTC)";
@@ -150,7 +150,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 sb.Append($"<table style =\"page-break-after: always;\"  class=\"table table-bordered\">\n" +
                                        $"<thead style=\"background-color: #efefef\"><tr><th  colspan=\"4\" style=\"font-size: 20px\">{Encode(threat.Name)}</th></tr>\n" +
                                                  $"<tr><th  colspan=\"2\" style=\"font-size: 14px\">{firstSeenTimeValue}-{threat.FirstSeenTime} </th> <th colspan=\"2\" style=\"font-size: 14px\"> {lastSeenTimeValue}-{threat.LastSeenTime}</th></tr>\n</thead>" +
-                                                 $"<tr>\n<th>{deviceNameValue}</th>\n<th>{locationValue}</th>\n<th>{ipAdressValue}</th>\n<th>{reportCountValue}</th>\n</tr>\n");
+                                                 $"<tr>\n<th>{deviceNameValue}</th>\n<th>{locationValue}</th>\n<th>{ipAddressValue}</th>\n<th>{reportCountValue}</th>\n</tr>\n");
                                 foreach (var agentId in agentsIds)
                                 {
                                     // Assumes every agent id found in the scan logs still has an

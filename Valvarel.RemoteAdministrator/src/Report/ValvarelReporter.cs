@@ -631,7 +631,7 @@ namespace Valvarel.RemoteAdministrator.Report
             {
                 columns = ReportsTitleTemplate.ColumnNamesEn.Where(x => x.ReportType == reportCreation.ReportType).Select(x => x.ReportColumnName).ToList();
             }
-            DataTable dataTableForCvs = new DataTable();
+            DataTable dataTableForCsv = new DataTable();
             if (reportCreation.ReportType != ReportType.HardwaresOnDevices || reportCreation.ReportType != ReportType.ThreatDetails)
             {
                 List<string> onlyHeaders = ReportsTitleTemplate.GetOnlyHeaders<List<string>>(reportCreation.ReportType, ReportExportType.Excel, reportColumsInfo, reportCreation.Culture);
@@ -642,7 +642,7 @@ namespace Valvarel.RemoteAdministrator.Report
                 {
                     foreach (var item in onlyHeaders)
                     {
-                        dataTableForCvs.Columns.Add(item, typeof(string));
+                        dataTableForCsv.Columns.Add(item, typeof(string));
                     }
                 }
                 else
@@ -667,9 +667,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in continuingThreats)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -691,9 +691,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForLastSeenTimeTwo4Hours)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -715,9 +715,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForLastSeenTimeSeven)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -777,10 +777,10 @@ namespace Valvarel.RemoteAdministrator.Report
                                 {
                                     // The header columns may be fewer than four, so four extra
                                     // columns are added to make indexes 0 to 3 writable.
-                                    dataTableForCvs.Columns.Add(string.Empty, typeof(string));
-                                    dataTableForCvs.Columns.Add(string.Empty, typeof(string));
-                                    dataTableForCvs.Columns.Add(string.Empty, typeof(string));
-                                    dataTableForCvs.Columns.Add(string.Empty, typeof(string));
+                                    dataTableForCsv.Columns.Add(string.Empty, typeof(string));
+                                    dataTableForCsv.Columns.Add(string.Empty, typeof(string));
+                                    dataTableForCsv.Columns.Add(string.Empty, typeof(string));
+                                    dataTableForCsv.Columns.Add(string.Empty, typeof(string));
                                 }
                                 foreach (var threat in dtoModel)
                                 {
@@ -790,18 +790,18 @@ namespace Valvarel.RemoteAdministrator.Report
                                     agentId = agentId.Union(dbContext.FileScanLogEntries.Where(x => threat.Id == x.ThreatId).Select(x => x.AgentId));
                                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                                     {
-                                        var workRowThreat = dataTableForCvs.NewRow();
+                                        var workRowThreat = dataTableForCsv.NewRow();
                                         workRowThreat[0] = threat.Name;
                                         workRowThreat[1] = threat.FirstSeenTime;
                                         workRowThreat[2] = threat.LastSeenTime;
                                         workRowThreat[3] = string.Empty;
-                                        dataTableForCvs.Rows.Add(workRowThreat);
-                                        var workRowDevice = dataTableForCvs.NewRow();
+                                        dataTableForCsv.Rows.Add(workRowThreat);
+                                        var workRowDevice = dataTableForCsv.NewRow();
                                         workRowDevice[0] = iDeviceName;
                                         workRowDevice[1] = iLocation;
                                         workRowDevice[2] = iIp;
                                         workRowDevice[3] = reportCountHeader;
-                                        dataTableForCvs.Rows.Add(workRowDevice);
+                                        dataTableForCsv.Rows.Add(workRowDevice);
                                     }
                                     else
                                     {
@@ -837,12 +837,12 @@ namespace Valvarel.RemoteAdministrator.Report
 
                                         if (reportCreation.ReportExportType == ReportExportType.Csv)
                                         {
-                                            var workRowThreat = dataTableForCvs.NewRow();
+                                            var workRowThreat = dataTableForCsv.NewRow();
                                             workRowThreat[0] = name;
                                             workRowThreat[1] = location;
                                             workRowThreat[2] = deviceName.HostAddressIpAddress;
                                             workRowThreat[3] = reportCount;
-                                            dataTableForCvs.Rows.Add(workRowThreat);
+                                            dataTableForCsv.Rows.Add(workRowThreat);
                                         }
                                         else
                                         {
@@ -866,9 +866,9 @@ namespace Valvarel.RemoteAdministrator.Report
                                 {
                                     foreach (var item in dtoModel)
                                     {
-                                        workRow = dataTableForCvs.NewRow();
-                                        GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                        dataTableForCvs.Rows.Add(workRow);
+                                        workRow = dataTableForCsv.NewRow();
+                                        GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                        dataTableForCsv.Rows.Add(workRow);
                                     }
                                 }
                                 else
@@ -913,9 +913,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 foreach (var item in allThreats)
                                 {
-                                    workRow = dataTableForCvs.NewRow();
-                                    GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                    dataTableForCvs.Rows.Add(workRow);
+                                    workRow = dataTableForCsv.NewRow();
+                                    GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                    dataTableForCsv.Rows.Add(workRow);
                                 }
                             }
                             else
@@ -945,15 +945,15 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in ThreatsBehaviourLogsInDetail)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                             if (hasAgentTypeColumn)
                             {
                                 // Example: with three remaining reflected columns, the agent type
                                 // lands at index 3.
                                 workRow[columns.Count()] = item.AgentType.GetNameString();
                             }
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1001,9 +1001,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 foreach (var item in allThreats)
                                 {
-                                    workRow = dataTableForCvs.NewRow();
-                                    GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                    dataTableForCvs.Rows.Add(workRow);
+                                    workRow = dataTableForCsv.NewRow();
+                                    GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                    dataTableForCsv.Rows.Add(workRow);
                                 }
                             }
                             else
@@ -1035,13 +1035,13 @@ namespace Valvarel.RemoteAdministrator.Report
                                 // The value falls back to "0" when the device has no agent with a
                                 // matching DeviceId.
                                 string antivirusDatabaseVersion = item.Agents.FirstOrDefault(x => x.DeviceId == item.Id)?.AntivirusDatabaseVersion ?? "0";
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                                 if (ifContainsColumnNameDatabaseVersion)
                                 {
                                     workRow[columns.Count()] = antivirusDatabaseVersion;
                                 }
-                                dataTableForCvs.Rows.Add(workRow);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1087,17 +1087,17 @@ namespace Valvarel.RemoteAdministrator.Report
                         int agentTypeColumn = 0;
                         foreach (var item in agents)
                         {
-                            workRow = dataTableForCvs.NewRow();
+                            workRow = dataTableForCsv.NewRow();
                             if (hasTypeColumn)
                             {
                                 workRow[agentTypeColumn] = item.Type.GetNameString();
                             }
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType, startValue: agentTypeColumn + typeColumnOffset);
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType, startValue: agentTypeColumn + typeColumnOffset);
                             if (hasStateColumn)
                             {
                                 workRow[columns.Count() + typeColumnOffset] = item.State.GetName(reportCreation.Culture);
                             }
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1146,8 +1146,8 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in serverTasks)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                             if (hasStatusColumn)
                             {
                                 workRow[columns.Count()] = item.Status.GetName(reportCreation.Culture);
@@ -1156,7 +1156,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 workRow[columns.Count() + statusColumnOffset] = item.Type.GetName(reportCreation.Culture);
                             }
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1203,8 +1203,8 @@ namespace Valvarel.RemoteAdministrator.Report
                         int csvCounter = 0;
                         foreach (var item in serverTasksInGroup)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                             if (loginStates)
                             {
                                 workRow[columns.Count() + csvCounter] = item.Status.GetName(reportCreation.Culture);
@@ -1213,7 +1213,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 workRow[columns.Count() + csvCounter + tasksConter] = item.Type.GetName(reportCreation.Culture);
                             }
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1247,9 +1247,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in modelForNotAgentsComputer)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1287,7 +1287,7 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in devices)
                         {
-                            workRow = dataTableForCvs.NewRow();
+                            workRow = dataTableForCsv.NewRow();
                             deviceCounter = 0;
                             // The type goes in column 0 when selected. The count then shifts to
                             // column 1.
@@ -1300,7 +1300,7 @@ namespace Valvarel.RemoteAdministrator.Report
                             {
                                 workRow[deviceCounter] = item.Count;
                             }
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1335,9 +1335,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in groupModel)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                dataTableForCvs.Rows.Add(workRow);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1362,9 +1362,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in deviceThreats)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                dataTableForCvs.Rows.Add(workRow);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1387,9 +1387,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in emailThreats)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1419,9 +1419,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in query5)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1453,8 +1453,8 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in fileScanLogs)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                                 // The agent type and the action type are appended in that order
                                 // after the reflected columns. The action type moves one column
                                 // right when the agent type is present.
@@ -1468,7 +1468,7 @@ namespace Valvarel.RemoteAdministrator.Report
                                 {
                                     workRow[runningProcessesNum] = TaskHelper.GetActionType(item.Action, culture.GetLanguageFromCulture());
                                 }
-                                dataTableForCvs.Rows.Add(workRow);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1506,15 +1506,15 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in devicesWithGroup)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                                 if (ifContainsColumnNameGroupName)
                                 {
                                     // Devices with no group get a null value, which CreateCsv
                                     // writes as an empty field.
                                     workRow[columns.Count()] = item.Group?.Name;
                                 }
-                                dataTableForCvs.Rows.Add(workRow);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1542,9 +1542,9 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in agentsInMostThreatenedDevices)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                                dataTableForCvs.Rows.Add(workRow);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1572,15 +1572,15 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in infectedDevices)
                             {
-                                workRow = dataTableForCvs.NewRow();
-                                GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
+                                workRow = dataTableForCsv.NewRow();
+                                GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
                                 if (ifContainsColumnNameOperatingSystem)
                                 {
                                     // The operating system column is the platform name joined
                                     // directly to the architecture name.
                                     workRow[columns.Count()] = item.PlatformName + item.Architecture.GetName();
                                 }
-                                dataTableForCvs.Rows.Add(workRow);
+                                dataTableForCsv.Rows.Add(workRow);
                             }
                         }
                         else
@@ -1632,9 +1632,9 @@ namespace Valvarel.RemoteAdministrator.Report
                             // Device information uses a layout of up to three columns: section
                             // label, field label, and value. These columns make indexes 0 to 2
                             // writable.
-                            dataTableForCvs.Columns.Add(string.Empty, typeof(string));
-                            dataTableForCvs.Columns.Add(string.Empty, typeof(string));
-                            dataTableForCvs.Columns.Add(string.Empty, typeof(string));
+                            dataTableForCsv.Columns.Add(string.Empty, typeof(string));
+                            dataTableForCsv.Columns.Add(string.Empty, typeof(string));
+                            dataTableForCsv.Columns.Add(string.Empty, typeof(string));
                             foreach (var item in deviceInformations)
                             {
                                 string noProductText = string.Empty;
@@ -1649,57 +1649,57 @@ namespace Valvarel.RemoteAdministrator.Report
                                 }
                                 // Each device starts with its name, plus the nickname in
                                 // parentheses, and a notice when it has no agents.
-                                dataTableForCvs.Rows.Add(deviceName, noProductText);
+                                dataTableForCsv.Rows.Add(deviceName, noProductText);
                                 if (!string.IsNullOrEmpty(item.Manufacturer) || !string.IsNullOrEmpty(item.Model))
                                 {
-                                    dataTableForCvs.Rows.Add(deviceText);
-                                    dataTableForCvs.Rows.Add(systemManufacturerText, item.Manufacturer);
-                                    dataTableForCvs.Rows.Add(systemModelText, item.Model);
+                                    dataTableForCsv.Rows.Add(deviceText);
+                                    dataTableForCsv.Rows.Add(systemManufacturerText, item.Manufacturer);
+                                    dataTableForCsv.Rows.Add(systemModelText, item.Model);
                                 }
-                                dataTableForCvs.Rows.Add("Platform");
+                                dataTableForCsv.Rows.Add("Platform");
                                 // Leading nulls keep the section label column empty, so field rows
                                 // are indented under their section.
-                                dataTableForCvs.Rows.Add(null, platformNameText, item.PlatformName);
-                                dataTableForCvs.Rows.Add(null, platformVersionText, item.PlatformVersion);
-                                dataTableForCvs.Rows.Add(null, architectureText, item.Architecture.GetName());
+                                dataTableForCsv.Rows.Add(null, platformNameText, item.PlatformName);
+                                dataTableForCsv.Rows.Add(null, platformVersionText, item.PlatformVersion);
+                                dataTableForCsv.Rows.Add(null, architectureText, item.Architecture.GetName());
                                 if (!string.IsNullOrEmpty(item.CpuBrand) || !string.IsNullOrEmpty(item.CpuVendor) || item.ProcessorCount != 0)
                                 {
-                                    dataTableForCvs.Rows.Add(cpuInformationText);
-                                    dataTableForCvs.Rows.Add(null, manufacturerText, item.CpuVendor);
-                                    dataTableForCvs.Rows.Add(null, modelText, item.CpuBrand);
-                                    dataTableForCvs.Rows.Add(null, numberOfCoresText, item.ProcessorCount);
+                                    dataTableForCsv.Rows.Add(cpuInformationText);
+                                    dataTableForCsv.Rows.Add(null, manufacturerText, item.CpuVendor);
+                                    dataTableForCsv.Rows.Add(null, modelText, item.CpuBrand);
+                                    dataTableForCsv.Rows.Add(null, numberOfCoresText, item.ProcessorCount);
                                 }
-                                dataTableForCvs.Rows.Add(memoryInformationText);
-                                dataTableForCvs.Rows.Add(null, totalPhysicalText, ByteConverter.FormatBytes(item.TotalPhysical));
-                                dataTableForCvs.Rows.Add(null, availablePhysicalText, ByteConverter.FormatBytes(item.AvailablePhysical));
-                                dataTableForCvs.Rows.Add(null, totalVirtualText, ByteConverter.FormatBytes(item.TotalVirtual));
-                                dataTableForCvs.Rows.Add(null, availableVirtualText, ByteConverter.FormatBytes(item.AvailableVirtual));
-                                dataTableForCvs.Rows.Add(null, totalPageFileText, ByteConverter.FormatBytes(item.TotalPageFile));
-                                dataTableForCvs.Rows.Add(null, availablePageFileText, ByteConverter.FormatBytes(item.AvailablePageFile));
+                                dataTableForCsv.Rows.Add(memoryInformationText);
+                                dataTableForCsv.Rows.Add(null, totalPhysicalText, ByteConverter.FormatBytes(item.TotalPhysical));
+                                dataTableForCsv.Rows.Add(null, availablePhysicalText, ByteConverter.FormatBytes(item.AvailablePhysical));
+                                dataTableForCsv.Rows.Add(null, totalVirtualText, ByteConverter.FormatBytes(item.TotalVirtual));
+                                dataTableForCsv.Rows.Add(null, availableVirtualText, ByteConverter.FormatBytes(item.AvailableVirtual));
+                                dataTableForCsv.Rows.Add(null, totalPageFileText, ByteConverter.FormatBytes(item.TotalPageFile));
+                                dataTableForCsv.Rows.Add(null, availablePageFileText, ByteConverter.FormatBytes(item.AvailablePageFile));
                                 if (item.NetworkAdapters.Any())
                                 {
                                     foreach (var networkAdapter in item.NetworkAdapters)
                                     {
-                                        dataTableForCvs.Rows.Add(networkAdaptersText);
-                                        dataTableForCvs.Rows.Add(null, networkAdapterNameText, networkAdapter.Name);
-                                        dataTableForCvs.Rows.Add(null, ipv4AddressText, networkAdapter.IPv4Address);
-                                        dataTableForCvs.Rows.Add(null, ipv4SubnetMaskText, networkAdapter.IPv4SubnetMask);
-                                        dataTableForCvs.Rows.Add(null, "MAC", networkAdapter.Mac);
+                                        dataTableForCsv.Rows.Add(networkAdaptersText);
+                                        dataTableForCsv.Rows.Add(null, networkAdapterNameText, networkAdapter.Name);
+                                        dataTableForCsv.Rows.Add(null, ipv4AddressText, networkAdapter.IPv4Address);
+                                        dataTableForCsv.Rows.Add(null, ipv4SubnetMaskText, networkAdapter.IPv4SubnetMask);
+                                        dataTableForCsv.Rows.Add(null, "MAC", networkAdapter.Mac);
                                     }
                                 }
                                 if (item.StorageDisks.Any())
                                 {
                                     foreach (var storageDisk in item.StorageDisks)
                                     {
-                                        dataTableForCvs.Rows.Add("Disk");
-                                        dataTableForCvs.Rows.Add(null, diskNameText, storageDisk.Name);
-                                        dataTableForCvs.Rows.Add(null, totalSizeText, ByteConverter.FormatBytes(storageDisk.TotalSize));
-                                        dataTableForCvs.Rows.Add(null, freeSpaceText, ByteConverter.FormatBytes(storageDisk.FreeSize));
+                                        dataTableForCsv.Rows.Add("Disk");
+                                        dataTableForCsv.Rows.Add(null, diskNameText, storageDisk.Name);
+                                        dataTableForCsv.Rows.Add(null, totalSizeText, ByteConverter.FormatBytes(storageDisk.TotalSize));
+                                        dataTableForCsv.Rows.Add(null, freeSpaceText, ByteConverter.FormatBytes(storageDisk.FreeSize));
                                     }
                                 }
                                 // A row holding a newline separates one device block from the
                                 // next.
-                                dataTableForCvs.Rows.Add("\n");
+                                dataTableForCsv.Rows.Add("\n");
                             }
                         }
                         else
@@ -1860,7 +1860,7 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             foreach (var item in auditLogDtos)
                             {
-                                dataTableForCvs.Rows.Add(item.CreationTime.ToShortDateString() + "-" + item.CreationTime.ToShortTimeString(), item.AuditLogDomain.GetName(culture), item.AuditLogSeverity.GetName(culture), item.AuditLogActionType.GetName(culture), item.Details, item.UserName, item.Role.GetLocalizedName(language), item.HostAddressIpAddress);
+                                dataTableForCsv.Rows.Add(item.CreationTime.ToShortDateString() + "-" + item.CreationTime.ToShortTimeString(), item.AuditLogDomain.GetName(culture), item.AuditLogSeverity.GetName(culture), item.AuditLogActionType.GetName(culture), item.Details, item.UserName, item.Role.GetLocalizedName(language), item.HostAddressIpAddress);
                             }
                         }
                         else
@@ -1890,9 +1890,9 @@ namespace Valvarel.RemoteAdministrator.Report
                     {
                         foreach (var item in InternetActivityLogs)
                         {
-                            workRow = dataTableForCvs.NewRow();
-                            GetStringByColumnNameCsv(columns, item, dataTableForCvs, workRow, reportCreation.ReportType);
-                            dataTableForCvs.Rows.Add(workRow);
+                            workRow = dataTableForCsv.NewRow();
+                            GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1915,18 +1915,18 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
-                        dataTableForCvs.Columns.Add(deactivatedUsersText, typeof(string));
-                        dataTableForCvs.Columns.Add(username, typeof(string));
-                        dataTableForCvs.Columns.Add(lastLoginTime, typeof(string));
-                        dataTableForCvs.Columns.Add(modificationTime, typeof(string));
+                        dataTableForCsv.Columns.Add(deactivatedUsersText, typeof(string));
+                        dataTableForCsv.Columns.Add(username, typeof(string));
+                        dataTableForCsv.Columns.Add(lastLoginTime, typeof(string));
+                        dataTableForCsv.Columns.Add(modificationTime, typeof(string));
                         foreach (var item in thirtyDaysModel)
                         {
-                            workRow = dataTableForCvs.NewRow();
+                            workRow = dataTableForCsv.NewRow();
                             workRow[deactivatedUsersText] = item.DeactivatedTime.ToString("yyyy-MM-dd HH:mm:ss");
                             workRow[username] = item.Username;
                             workRow[lastLoginTime] = item.LastLoginTime;
                             workRow[modificationTime] = item.ModificationTime;
-                            dataTableForCvs.Rows.Add(workRow);
+                            dataTableForCsv.Rows.Add(workRow);
                         }
                     }
                     else
@@ -1956,7 +1956,7 @@ namespace Valvarel.RemoteAdministrator.Report
             // workbook serves Excel.
             if (reportCreation.ReportExportType == ReportExportType.Csv)
             {
-                CreateCsv(dataTableForCvs, xlsxFileStream);
+                CreateCsv(dataTableForCsv, xlsxFileStream);
             }
             else
             {
