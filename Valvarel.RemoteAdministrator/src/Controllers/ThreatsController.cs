@@ -154,13 +154,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // True only when the user is neither admin nor otherwise permitted. It is passed in the same
             // argument position that Get uses for the restriction flag.
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
-            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
+            var isRestricted = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // File Threats
-            var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.ThreatsLast30Days);
+            var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.ThreatsLast30Days);
 
             // Url Threats
-            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
+            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
 
             // The cutoff from GetThirtyDaysAgo is passed as a query parameter. The helper is asked
             // for a 30-day report type so that the SQL expects it.
@@ -183,10 +183,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
-            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
+            var isRestricted = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // File Threats
-            var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FileThreatsLast30Days);
+            var fileThreatsSQLCommand = ThreatSQLCommandsHelper.GetFileThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FileThreatsLast30Days);
 
             var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(fileThreatsSQLCommand, string.Empty, ThreatType.File, dateTime);
 
@@ -204,10 +204,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
             
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
-            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
+            var isRestricted = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // Url Threats
-            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
+            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.Undefined);
 
             var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url);
 
@@ -226,10 +226,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var dateTime = GeneralVariables.GetThirtyDaysAgo();
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
-            var canRead = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
+            var isRestricted = !checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted;
 
             // Url Threats
-            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, canRead, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
+            var urlThreatsSQLCommand = ThreatSQLCommandsHelper.GetUrlThreatsSQLCommands(_context, isRestricted, user.PermittedGroups.Select(x => x.GroupId).ToList(), ReportType.FirewallThreatsLast30Days);
 
             var queryResult = _context.Database.GetModelFromQuery<ThreatDto>(urlThreatsSQLCommand, string.Empty, ThreatType.Url, dateTime);
 
