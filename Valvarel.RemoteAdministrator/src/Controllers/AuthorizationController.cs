@@ -128,9 +128,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .Take(maxFailedLoginAttempts)
                         .ToListAsync();
 
-                    var isSameIpAddress = userSessions.All(x => x.SessionResult == UserSessionResult.Failed);
+                    var allRecentSessionsFailed = userSessions.All(x => x.SessionResult == UserSessionResult.Failed);
 
-                    if (userSessions.Count() == maxFailedLoginAttempts && isSameIpAddress && user.UserName != RemoteAdministrator.Helpers.GeneralVariables.DefaultRemoteAdmin && !isLocalIp)
+                    if (userSessions.Count() == maxFailedLoginAttempts && allRecentSessionsFailed && user.UserName != RemoteAdministrator.Helpers.GeneralVariables.DefaultRemoteAdmin && !isLocalIp)
                     {
                         var blockedIpAddress = new BlockedIpAddress
                         {
@@ -154,8 +154,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (isCaptchaEnable?.ToLower() == "true")
                 {
-                    var captchaSetting2 = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MaxFailedLoginAttemptsCaptcha");
-                    var maxFailedLoginAttemptsCaptcha = captchaSetting2 != null ? int.Parse(captchaSetting2.Value) : GeneralVariables.MaxFailedLoginAttemptsRestoreCaptcha;
+                    var maxFailedLoginAttemptsCaptchaSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MaxFailedLoginAttemptsCaptcha");
+                    var maxFailedLoginAttemptsCaptcha = maxFailedLoginAttemptsCaptchaSetting != null ? int.Parse(maxFailedLoginAttemptsCaptchaSetting.Value) : GeneralVariables.MaxFailedLoginAttemptsRestoreCaptcha;
 
                     var localIp = IPHelper.GetLocalIpAddress();
 
@@ -164,7 +164,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         .OrderByDescending(x => x.CreationTime)
                         .ToListAsync();
 
-                    var isSameIpAddress = sessions.All(x => x.SessionResult == UserSessionResult.Failed);
+                    var allRecentSessionsFailed = sessions.All(x => x.SessionResult == UserSessionResult.Failed);
 
                     var isAllRecentNotPermitted = await _context.UserSessions
                         .Where(x => x.HostAddress == this.GetRemoteIpAddressInt())
@@ -189,7 +189,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         return Ok(new { Data = EncryptionHelper.EncryptResponse(new { resultCode = 403 }) });
                     }
 
-                    if (sessions.Count() >= maxFailedLoginAttemptsCaptcha && isSameIpAddress)
+                    if (sessions.Count() >= maxFailedLoginAttemptsCaptcha && allRecentSessionsFailed)
                     {
                         return Ok(new { Data = EncryptionHelper.EncryptResponse(new { resultCode = 422, isBlocked = true }) });
                     }
@@ -756,16 +756,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (isCaptchaEnable == "true")
             {
-                var captchaSetting2 = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MaxFailedLoginAttempts");
-                var maxFailedLoginAttemptsRestore = captchaSetting2 != null ? int.Parse(captchaSetting2.Value) : GeneralVariables.MaxFailedLoginAttemptsRestore;
+                var maxFailedLoginAttemptsSetting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "MaxFailedLoginAttempts");
+                var maxFailedLoginAttemptsRestore = maxFailedLoginAttemptsSetting != null ? int.Parse(maxFailedLoginAttemptsSetting.Value) : GeneralVariables.MaxFailedLoginAttemptsRestore;
 
-                var isamen = await _context.UserSessions
+                var allRecentSessionsFailed = await _context.UserSessions
                     .Where(x => x.HostAddress == this.GetRemoteIpAddressInt())
                     .OrderByDescending(x => x.CreationTime)
                     .Take(maxFailedLoginAttemptsRestore)
                     .AllAsync(x => x.SessionResult == UserSessionResult.Failed);
 
-                return Ok(isamen);
+                return Ok(allRecentSessionsFailed);
             }
             return Ok(false);
         }
@@ -866,7 +866,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 }
                             }
 
-                            var isFistLogin = user.LastLoginTime == DateTime.MinValue;
+                            var isFirstLogin = user.LastLoginTime == DateTime.MinValue;
                             user.LastLoginTime = DateTime.UtcNow;
                             user.LastLoginHostAddress = this.GetRemoteIpAddressInt();
                             await _context.SaveChangesAsync();
@@ -875,7 +875,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             {
                                 ClaimsIdentity = AuthenticationHelper.GetClaimsIdentity(user.Id, user.Name, AuthenticationHelper.UserRole),
                                 User = user,
-                                IsFistLogin = isFistLogin
+                                IsFistLogin = isFirstLogin
                             };
 
                             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
