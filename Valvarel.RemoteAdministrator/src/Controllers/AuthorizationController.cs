@@ -81,7 +81,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var isCaptchaEnable = captchaSetting?.Value;
             var isMaxFailedLoginEnable = maxFailedLoginSetting?.Value;
-            var isBlocked = false;
+            var isMailConfigured = false;
             var userSession = new UserSession
             {
                 UserName = user.UserName,
@@ -94,16 +94,17 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 _logger.LogInformation($"Invalid username ({user.UserName}) or password");
 
                 var savedIpAddress = new List<string>();
+                var isPermittedIp = false;
                 var permittedUsers = _context.Users.Where(x => !string.IsNullOrEmpty(x.PermittedIpAddresses)).ToList();
 
                 if (permittedUsers.Any())
                 {
                     savedIpAddress = permittedUsers.SelectMany(user => user.PermittedIpAddresses.Split(';')).Distinct().ToList();
-                    isBlocked = savedIpAddress.Contains(userIp);
+                    isPermittedIp = savedIpAddress.Contains(userIp);
                 }
-                var specificUserIp = isBlocked && permittedUsers.Any(eachUser => eachUser.PermittedIpAddresses.Contains(userIp) && eachUser.Name == user.UserName);
+                var isPermittedIpOfThisUser = isPermittedIp && permittedUsers.Any(eachUser => eachUser.PermittedIpAddresses.Contains(userIp) && eachUser.Name == user.UserName);
 
-                if (isBlocked && specificUserIp)
+                if (isPermittedIp && isPermittedIpOfThisUser)
                 {
                     return Ok(new { Data = EncryptionHelper.EncryptResponse(new { resultCode = 422 }) });
                 }
@@ -206,7 +207,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 if (mailInfo?.MailServer.Length > 0 && mailInfo?.MailAddress.Length > 0 && mailInfo?.MailPassword.Length > 0)
                 {
-                    isBlocked = true;
+                    isMailConfigured = true;
                 }
 
                 var passwordPolicyJson = passwordPolicySetting?.Value;
@@ -319,7 +320,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
 
-                if (isBlocked && identity.User.IsVerified && identity.User.Is2FAEnabled)
+                if (isMailConfigured && identity.User.IsVerified && identity.User.Is2FAEnabled)
                 {
                     string verificationCode = VerificationCodeGenerator.GenerateCode();
                     RedisHelper.SetVerificationCode(identity.User.Email, verificationCode, TimeSpan.FromMinutes(10));
