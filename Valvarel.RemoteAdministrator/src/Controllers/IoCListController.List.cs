@@ -21,9 +21,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!string.IsNullOrEmpty(response.Message))
                 return BadRequest(response.Message);
 
-            // A partner here is an admin who is also permitted; both flags have to be true, and a
-            // null flag counts as false.
-            bool userIsPartner = (response.IsAdmin == true && response.IsPermitted == true);
+            // True only for a caller who is both admin and permitted.
+            bool isAdminAndPermitted = response.IsAdmin && response.IsPermitted;
 
             // Entries listed on these group types stay visible in the restricted views below,
             // whatever groups the caller is permitted to see.
@@ -105,7 +104,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // groups, or on authorship.
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (!userIsPartner && user.PermittedGroups.Count() > 0)
+                if (!isAdminAndPermitted && user.PermittedGroups.Count() > 0)
                 {
                     var devices = _context.Devices
                         .AsNoTracking()
