@@ -69,9 +69,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (user == null)
                 return BadRequest();
 
-            var isAdmin = await UserHelper.CheckUserAdmin(_context, user.Id);
-            if (!string.IsNullOrEmpty(isAdmin.Message))
-                return BadRequest(isAdmin.Message);
+            var adminCheck = await UserHelper.CheckUserAdmin(_context, user.Id);
+            if (!string.IsNullOrEmpty(adminCheck.Message))
+                return BadRequest(adminCheck.Message);
 
             UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
 
@@ -85,7 +85,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Group filtering applies only to users who are neither admins nor otherwise
             // permitted. Those users see every device.
-            if ((isAdmin != null || user != null) && (!isAdmin.IsAdmin && !isAdmin.IsPermitted))
+            if ((adminCheck != null || user != null) && (!adminCheck.IsAdmin && !adminCheck.IsPermitted))
             {
                 var expression =
                     ExpressionHelper.DevicesCreateWhereExpressionForGroupId(_context, user.PermittedGroups.Select(x => x.GroupId), user?.Culture);

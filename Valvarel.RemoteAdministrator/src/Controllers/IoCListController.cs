@@ -141,8 +141,8 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
 
         List<IoCListItem> entries;
 
-        var isAdmin = await UserHelper.CheckUserAdmin(_context, user.Id);
-        if (!isAdmin.IsAdmin || isAdmin.IsAdmin & isJustAddedItems)
+        var adminCheck = await UserHelper.CheckUserAdmin(_context, user.Id);
+        if (!adminCheck.IsAdmin || adminCheck.IsAdmin & isJustAddedItems)
         {
             entries = await _context.IoCList.Where(x => x.CreatedByUserId == user.Id).ToListAsync();
         }

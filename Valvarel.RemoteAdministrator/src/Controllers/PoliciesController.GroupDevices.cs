@@ -29,14 +29,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
             //Validate user permissions
             UserHelper.CheckUserPermission(this._context, user, PageId.Policies, PageId.Policies);
 
-            //Indicates if user is superior admin
-            UserHelperResponse isSuperiorAdmin = await UserHelper.CheckUserAdmin(this._context, user.Id);
+            //Admin check for the user
+            UserHelperResponse adminCheck = await UserHelper.CheckUserAdmin(this._context, user.Id);
 
             // A non-empty Message means the admin check failed, and that text is returned to the
             // caller.
-            if (!string.IsNullOrEmpty(isSuperiorAdmin.Message))
+            if (!string.IsNullOrEmpty(adminCheck.Message))
             {
-                return BadRequest(isSuperiorAdmin.Message);
+                return BadRequest(adminCheck.Message);
             }
 
             Policy policy = this._context.Policies
