@@ -544,18 +544,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var topOsStats = deviceQuery.GroupBy(g => g.PlatformName).Select(x => new { Count = x.Count(), Name = x.Key })
                 .OrderByDescending(x => x.Count).Take(10);
 
-            var tt = await topOsStats.ToArrayAsync();
+            var topPlatforms = await topOsStats.ToArrayAsync();
             // "Other" is appended last so labels and counts stay aligned by index. Its value is
             // the remaining devices: a total of 50 with top-ten counts summing to 45 gives 5, and
             // it is 0 when there are ten platforms or fewer.
-            var labels = new List<string>(tt.Select(x => x.Name))
+            var labels = new List<string>(topPlatforms.Select(x => x.Name))
             {
                 "Other"
             };
 
-            var dataProperties = new List<int>(tt.Select(x => x.Count))
+            var dataProperties = new List<int>(topPlatforms.Select(x => x.Count))
             {
-                total - tt.Sum(x => x.Count),
+                total - topPlatforms.Sum(x => x.Count),
             };
 
             var items = new

@@ -395,11 +395,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var proxyUrl = appsettings.Valvarel.AgentServiceProxyUrl;
             if (String.IsNullOrEmpty(proxyUrl))
             {
-                var cIDrTProtectHostAndPort = ValvarelWebHost.GetAgentServiceHostAndPort();
+                var agentServiceHostAndPort = ValvarelWebHost.GetAgentServiceHostAndPort();
                 var valvarelPropertiesNoProxy = new
                 {
-                    ValvarelHost = ValvarelWebHost.GetValvarelHost(cIDrTProtectHostAndPort),
-                    ValvarelPort = ValvarelWebHost.GetValvarelPort(cIDrTProtectHostAndPort),
+                    ValvarelHost = ValvarelWebHost.GetValvarelHost(agentServiceHostAndPort),
+                    ValvarelPort = ValvarelWebHost.GetValvarelPort(agentServiceHostAndPort),
                     Availableditions = availableEditions,
                     Installers = installers
                 };

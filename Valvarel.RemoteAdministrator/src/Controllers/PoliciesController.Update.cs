@@ -84,8 +84,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (item.Key == "properties")
                 {
-                    var properia = (JObject)item.Value;
-                    var objects = properia.ToObject<Dictionary<string, object>>();
+                    var propertiesObject = (JObject)item.Value;
+                    var objects = propertiesObject.ToObject<Dictionary<string, object>>();
                     foreach (var obj in objects)
                     {
                         var property = GetPolicyProperty(obj.Value);

@@ -67,7 +67,7 @@ public partial class SettingsController : Controller
         if (scheduledTaskPropertiesQuery != null)
         {
             var scheduledTaskProperties = new List<ScheduledTaskProperty>();
-            var scheduledSzzDevices = new List<ScheduledDevice>();
+            var scheduledDevices = new List<ScheduledDevice>();
             var scheduledGroups = new List<ScheduledGroup>();
             var scheduledTasks = new List<ScheduledTask>();
 
@@ -76,7 +76,7 @@ public partial class SettingsController : Controller
             foreach (var task in scheduledTaskPropertiesQuery)
             {
                 scheduledTaskProperties.Add(task);
-                scheduledSzzDevices.AddRange(task.ScheduledTask.ScheduledDevices);
+                scheduledDevices.AddRange(task.ScheduledTask.ScheduledDevices);
                 scheduledGroups.AddRange(task.ScheduledTask.ScheduledGroups);
                 scheduledTasks.Add(task.ScheduledTask);
             }
@@ -84,7 +84,7 @@ public partial class SettingsController : Controller
             // Removed rows are gathered first because the query is being enumerated while they are
             // collected.
             _context.ScheduledTaskProperties.RemoveRange(scheduledTaskProperties);
-            _context.ScheduledDevices.RemoveRange(scheduledSzzDevices);
+            _context.ScheduledDevices.RemoveRange(scheduledDevices);
             _context.ScheduledGroups.RemoveRange(scheduledGroups);
             _context.ScheduledTasks.RemoveRange(scheduledTasks);
 

@@ -205,10 +205,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         var destination = new Uri(System.IO.Path.Combine(uriString, uniqueId));
 
-                        var client1 = new WebClient();
-                        var response1 = client1.UploadFile(destination, filePathWithFilename);
-                        var ss = bool.Parse(Encoding.ASCII.GetString(response1));
-                        if (!ss)
+                        var uploadClient = new WebClient();
+                        var uploadResponse = uploadClient.UploadFile(destination, filePathWithFilename);
+                        var isUploaded = bool.Parse(Encoding.ASCII.GetString(uploadResponse));
+                        if (!isUploaded)
                         {
                             return Ok(false);
                         }

@@ -59,8 +59,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 var agentsAndApplications = new List<object>();
                 foreach (var app in applicationsOnAllDevices)
                 {
-                    var isAgent = _context.Agents.Where(x => x.DeviceId == app.DeviceId).Select(x => x.Id).FirstOrDefault();
-                    agentsAndApplications.Add(new { productId = app.ProductId, agentId = isAgent });
+                    var agentId = _context.Agents.Where(x => x.DeviceId == app.DeviceId).Select(x => x.Id).FirstOrDefault();
+                    agentsAndApplications.Add(new { productId = app.ProductId, agentId = agentId });
                 }
                 if (agentsAndApplications != null)
                     value.Parameters = JsonConvert.SerializeObject(agentsAndApplications);
