@@ -86,14 +86,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var isExist = false;
+                        var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
                             var devices = await _context.Devices.Where(x => (int)x.PlatformType == 1 || (int)x.PlatformType == 2).ToListAsync();
                             SendMobilePush.PushInstantChanges(pair, devices);
 
-                            var res = await settingsHelper.InternalPost(_context, pair);
-                            isExist = res;
+                            isSaved = await settingsHelper.InternalPost(_context, pair);
                         }
                         else if (user.Role == UserRole.Partner)
                         {
@@ -114,10 +113,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                             await _context.SettingsForPartnerUser.AddAsync(jsonToCreate);
                             await _context.SaveChangesAsync();
-                            isExist = true;
+                            isSaved = true;
                         }
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -146,11 +145,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var isExist = false;
+                        var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
-                            var res = await settingsHelper.InternalPost(_context, pair);
-                            isExist = res;
+                            isSaved = await settingsHelper.InternalPost(_context, pair);
                         }
                         else if (user.Role == UserRole.Partner)
                         {
@@ -170,10 +168,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             };
                             await _context.SettingsForPartnerUser.AddAsync(jsonToCreate);
                             await _context.SaveChangesAsync();
-                            isExist = true;
+                            isSaved = true;
                         }
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -191,9 +189,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = AuditLogActionType.MaxDeviceRegistrationRight;
@@ -210,9 +207,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.DeviceRegistrationWithLDAPUserOpen : AuditLogActionType.DeviceRegistrationWithLDAPUserClose;
@@ -241,11 +237,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var isExist = false;
+                        var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
-                            var res = await settingsHelper.InternalPost(_context, pair);
-                            isExist = res;
+                            isSaved = await settingsHelper.InternalPost(_context, pair);
                         }
                         else if (user.Role == UserRole.Partner)
                         {
@@ -265,10 +260,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             };
                             await _context.SettingsForPartnerUser.AddAsync(jsonToCreate);
                             await _context.SaveChangesAsync();
-                            isExist = true;
+                            isSaved = true;
                         }
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -297,10 +292,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var res = await settingsHelper.InternalPost(_context, pair);
-                        var isExist = res;
+                        var isSaved = await settingsHelper.InternalPost(_context, pair);
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -315,9 +309,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "IpBasedAuthEnabled",
                         Value = entry.Value
                     };
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.PanelAccessRestrictionEnabled : AuditLogActionType.PanelAccessRestrictionDisabled;
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -332,9 +325,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsEnable",
                         Value = entry.Value
                     };
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnabled : AuditLogActionType.MaxFailedLoginAttemptsDisabled;
@@ -349,9 +341,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsEnableCaptcha",
                         Value = entry.Value
                     };
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.MaxFailedLoginAttemptsEnableCaptcha : AuditLogActionType.MaxFailedLoginAttemptsDisableCaptcha;
@@ -367,9 +358,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttempts",
                         Value = entry.Value
                     };
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttempts;
@@ -385,9 +375,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsCaptcha",
                         Value = entry.Value
                     };
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = AuditLogActionType.MaxFailedLoginAttemptsCaptcha;
@@ -404,9 +393,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = AuditLogActionType.MinDevicesForAutoSuperAgent;
@@ -423,9 +411,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         auditLog.AuditLogActionType = AuditLogActionType.MaxAutoSuperAgents;
@@ -441,9 +428,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         var dbCleanUpSettingsValue = JsonConvert.DeserializeObject<List<DatabaseCleanup>>(entry.Value?.Trim());
                         var enabledFlagNames = new List<string>();
@@ -488,9 +474,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var res = await settingsHelper.InternalPost(_context, pair);
-                    var isExist = res;
-                    if (isExist)
+                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
                         await _context.CreateAuditLogAsync(auditLog, user);
@@ -517,7 +502,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var isExist = false;
+                        var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
                             var appSettingsObject = AppSettingsHelper.GetAppSettingsObject();
@@ -535,8 +520,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 }
                             }
 
-                            var res = await settingsHelper.InternalPost(_context, pair);
-                            isExist = res;
+                            isSaved = await settingsHelper.InternalPost(_context, pair);
                         }
                         else if (user.Role == UserRole.Partner)
                         {
@@ -556,10 +540,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             };
                             await _context.SettingsForPartnerUser.AddAsync(jsonToCreate);
                             await _context.SaveChangesAsync();
-                            isExist = true;
+                            isSaved = true;
                         }
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -589,7 +573,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                     else
                     {
-                        var isExist = false;
+                        var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
                             var appSettingsObject = AppSettingsHelper.GetAppSettingsObject();
@@ -607,8 +591,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                 }
                             }
 
-                            var res = await settingsHelper.InternalPost(_context, pair);
-                            isExist = res;
+                            isSaved = await settingsHelper.InternalPost(_context, pair);
                         }
                         else if (user.Role == UserRole.Partner)
                         {
@@ -628,10 +611,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             };
                             await _context.SettingsForPartnerUser.AddAsync(jsonToCreate);
                             await _context.SaveChangesAsync();
-                            isExist = true;
+                            isSaved = true;
                         }
 
-                        if (!isExist) continue;
+                        if (!isSaved) continue;
                     }
 
                     auditLog.AuditLogSeverity = AuditLogSeverity.Information;
