@@ -45,8 +45,7 @@ public class AuditLogsController : Controller
             return Forbid();
         }
 
-        var tupleResult = await UserHelper.CheckUserAdmin(_context, user.Id);
-        var checkUserAdminResponse = tupleResult;
+        var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
         if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
         {

@@ -717,13 +717,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     // otherwise the cached value is returned unchanged.
                     if (settingsForPartnerUser == null)
                     {
-                        var dayByDayThreatLog = await GetDayByDay(todaysDate, threatLogsDayByDay, user: null);
-                        threatLogsDayByDay = dayByDayThreatLog;
+                        threatLogsDayByDay = await GetDayByDay(todaysDate, threatLogsDayByDay, user: null);
                     }
                     else if (settingsForPartnerUser.User.PermittedGroups.Any())
                     {
-                        var dayByDayThreatLog = await GetDayByDay(todaysDate, threatLogsDayByDay, user: settingsForPartnerUser.User);
-                        threatLogsDayByDay = dayByDayThreatLog;
+                        threatLogsDayByDay = await GetDayByDay(todaysDate, threatLogsDayByDay, user: settingsForPartnerUser.User);
                     }
 
                     var items2 = new

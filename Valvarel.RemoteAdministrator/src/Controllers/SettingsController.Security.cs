@@ -382,9 +382,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 AuditLogDomain = AuditLogDomain.Setting
             };
 
-            var currentUser = await this.FindAuthenticatedUserAsync(_context);
-
-            var user = currentUser;
+            var user = await this.FindAuthenticatedUserAsync(_context);
 
             // This permission check receives no audit log.
             UserHelper.CheckUserPermission(_context, user, PageId.BlockedIpAddresses, PageId.Settings);
@@ -442,7 +440,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // The audit entry is written after scheduling. On the no-logs path it is never
             // written.
-            await _context.CreateAuditLogAsync(auditLog, currentUser);
+            await _context.CreateAuditLogAsync(auditLog, user);
 
             return Ok(true);
         }
