@@ -1008,14 +1008,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     var createdUserIds = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
 
-                    link.VisibilityOfCreatedByUser = createdUserIds.Contains(link.CreatedByUserId) ? true : false;
+                    link.VisibilityOfCreatedByUser = createdUserIds.Contains(link.CreatedByUserId);
 
                     links.Add(link);
                     continue;
                 }
                 else
                 {
-                    link.VisibilityOfCreatedByUser = user.Role == UserRole.Partner ? true : false;
+                    link.VisibilityOfCreatedByUser = user.Role == UserRole.Partner;
                     links.Add(link);
                 }
 

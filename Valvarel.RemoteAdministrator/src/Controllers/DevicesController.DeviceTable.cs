@@ -251,11 +251,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     Id = a.agent?.DeviceId ?? a.x.Id,
                     Name = a.x.Name,
                     HostAddress = a.x.HostAddress,
-                    IsAgentInstalled = a.agent != null ? true : false,
+                    IsAgentInstalled = a.agent != null,
                     NotificationState = a.agent != null ? !a.agent.NotificationState : false,
                     IsExternalDriveManagementAllowed = a.agent != null ? a.agent.IsExternalDriveManagementAllowed : false,
                     LastSeenTime = a.x.LastSeenTime,
-                    IsProtected = a.agent != null ? true : false
+                    IsProtected = a.agent != null
                 })
                 .ToArray();
 
