@@ -178,24 +178,24 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             deviceType = deviceType.Trim();
-            // An unknown deviceType falls back to All and adds no platform filter.
+            // An unknown deviceType falls back to Undefined and adds no platform filter.
             DeviceType deviceTypeTyped = deviceType.ParseEnum<DeviceType>(DeviceType.Undefined);
 
             switch (deviceTypeTyped)
             {
                 case DeviceType.OnlyWindows:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.Windows || (int)x.PlatformType == (int)DevicePlatform.Windows);
+                    query = query.Where(x => x.PlatformType == DevicePlatform.Windows);
                     break;
                 case DeviceType.OnlyLinux:
                     // The Linux filter matches every non-Windows platform, including Android and
                     // Mac.
-                    query = query.Where(x => (int)x.PlatformType != (int)DevicePlatform.Windows && (int)x.PlatformType != (int)DevicePlatform.Windows);
+                    query = query.Where(x => x.PlatformType != DevicePlatform.Windows);
                     break;
                 case DeviceType.Android:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.Android);
+                    query = query.Where(x => x.PlatformType == DevicePlatform.Android);
                     break;
                 case DeviceType.Apple:
-                    query = query.Where(x => (int)x.PlatformType == (int)DevicePlatform.MacOS);
+                    query = query.Where(x => x.PlatformType == DevicePlatform.MacOS);
                     break;
                 case DeviceType.Undefined:
                 default:
@@ -211,13 +211,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (agentType != AgentType.Undefined)
             {
                 // Only agents of the product's type qualify. Unknown product ids skip this filter.
-                query = query.Where(x => x.Agents.Any(type => ((int)type.Type == (int)agentType)));
+                query = query.Where(x => x.Agents.Any(type => type.Type == agentType));
             }
 
-            // These two products also require a device platform product type other than None.
+            // These two products also require a device platform product type other than Undefined.
             if (productId == ProductInfo.RemoteAdministrator.Id.ToString() || productId == ProductInfo.LogServer.Id.ToString())
             {
-                query = query.Where(x => (int)x.PlatformProductType != (int)DevicePlatformProductType.Undefined);
+                query = query.Where(x => x.PlatformProductType != DevicePlatformProductType.Undefined);
             }
 
             if (!string.IsNullOrEmpty(productVersion))
