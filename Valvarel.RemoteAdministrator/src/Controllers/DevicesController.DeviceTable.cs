@@ -49,10 +49,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             string agentHost = ValvarelWebHost.GetAgentServiceHostAndPort();
 
             var valvarelServerUrlList = new List<string>();
-            // Servers of type 2 whose host differs from this web host, the agent service host and
+            // Update servers whose host differs from this web host, the agent service host and
             // the update URL; their host names later mark rows as distribution points.
             var servers = await _context.ValvarelServers
-            .Where(x => (int)x.Type == 2 && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl())
+            .Where(x => x.Type == ValvarelServerType.UpdateServer && x.Host != valvarelHost && x.Host != agentHost && x.Host != ValvarelWebHost.GetUpdateUrl())
             .AsNoTracking()
             .ToListAsync();
 

@@ -36,7 +36,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             try
             {
                 if (!ModelState.IsValid) return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-                UserHelper.CheckUserPermission(_context, user, PageId.IoCList, 0, auditLog);
+                UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.Undefined, auditLog);
 
                 if (string.IsNullOrEmpty(importValue.FileText))
                 {

@@ -38,7 +38,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.Undefined, auditLog);
 
             var existingIoC = await _context.IoCList.FirstOrDefaultAsync(x => x.Id == id);
 

@@ -34,7 +34,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var isOk = false;
             var userAdminHelper = await Helpers.UserHelper.CheckUserAdmin(_context, user.Id);
-            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Undefined);
 
             if (entries == null)
             {
@@ -77,10 +77,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             await _context.SaveChangesAsync();
                         }
 
-                        var group = await _context.Groups.FirstOrDefaultAsync(x => x.UserId == user.Id && (user.Role == UserRole.Partner ? x.ResellerType != 0 : x.ResellerType == 0));
+                        var group = await _context.Groups.FirstOrDefaultAsync(x => x.UserId == user.Id && (user.Role == UserRole.Partner ? x.ResellerType != ResellerType.Undefined : x.ResellerType == ResellerType.Undefined));
                         if (group is not null)
                         {
-                            var devices = await _context.Devices.Where(x => ((int)x.PlatformType == 1 || (int)x.PlatformType == 2) && x.GroupId == group.Id).ToListAsync();
+                            var devices = await _context.Devices.Where(x => (x.PlatformType == DevicePlatform.Android || x.PlatformType == DevicePlatform.Ios) && x.GroupId == group.Id).ToListAsync();
                             SendMobilePush.PushInstantChanges(pair, devices);
                         }
                     }
@@ -89,7 +89,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         var isSaved = false;
                         if (userAdminHelper.IsAdmin)
                         {
-                            var devices = await _context.Devices.Where(x => (int)x.PlatformType == 1 || (int)x.PlatformType == 2).ToListAsync();
+                            var devices = await _context.Devices.Where(x => x.PlatformType == DevicePlatform.Android || x.PlatformType == DevicePlatform.Ios).ToListAsync();
                             SendMobilePush.PushInstantChanges(pair, devices);
 
                             isSaved = await settingsHelper.InternalPost(_context, pair);
