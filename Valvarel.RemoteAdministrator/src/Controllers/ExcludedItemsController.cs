@@ -1020,8 +1020,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             var allValuesOfItems = string.Join("|", items);
             
-            int objestCounter = 0;
-
             var excludeHelper = new ExcludedInfo() { ExcludeName = allValuesOfItems, SelectedDevices = importValue.SelectedDevices, SelectedGroups = importValue.SelectedGroups };
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, excludeHelper?.SelectedDevices);
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, excludeHelper?.SelectedGroups);
