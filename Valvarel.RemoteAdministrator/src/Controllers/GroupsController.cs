@@ -1061,11 +1061,11 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             var partners = allUsers.Where(x => x.Role == UserRole.Partner)
                                                     .Select(x => x.Id);
 
-                            var reviousArchitecture = _context.PermittedUsers.Where(x => x.PermittedUserId == parentGroup.UserId && partners.Contains(x.UserId))
+                            var partnerIdsPermittedOnParentOwner = _context.PermittedUsers.Where(x => x.PermittedUserId == parentGroup.UserId && partners.Contains(x.UserId))
                             .Select(x => x.UserId).ToList();
 
-                            if (reviousArchitecture is not null)
-                                foreach (var userId in reviousArchitecture)
+                            if (partnerIdsPermittedOnParentOwner is not null)
+                                foreach (var userId in partnerIdsPermittedOnParentOwner)
                                 {
                                     foreach (var permittedUserId in onlyUsers)
                                     {

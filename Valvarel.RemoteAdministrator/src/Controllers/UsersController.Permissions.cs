@@ -228,8 +228,8 @@ public partial class UsersController : Controller
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
         UserHelper.CheckUserPermission(_context, user, PageId.Users, 0, auditLog);
-        var isNullValuesExists = await LdapHelper.DeleteUsersEndsWithDistinguishedName(_context, ldapUserDto.DistinguishedName);
-        if (isNullValuesExists)
+        var areUsersDeleted = await LdapHelper.DeleteUsersEndsWithDistinguishedName(_context, ldapUserDto.DistinguishedName);
+        if (areUsersDeleted)
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Information;
             auditLog.Details = ldapUserDto.DistinguishedName;

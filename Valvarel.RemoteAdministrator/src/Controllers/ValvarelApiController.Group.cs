@@ -365,14 +365,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
             }
 
-            var check2 = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Normal);
+            var dynamicParentGroup = _context.Groups.FirstOrDefault(x => x.Id == value.ParentId && x.Type != GroupType.Normal);
 
-            if (check2 is not null)
+            if (dynamicParentGroup is not null)
             {
                 // Only an IpRange parent with an IpRange child is accepted. Any other dynamic
                 // parent is rejected.
-                if (check2.Type == GroupType.IPRange && value.Type != GroupType.IPRange ||
-                    check2.Type != GroupType.IPRange)
+                if (dynamicParentGroup.Type == GroupType.IPRange && value.Type != GroupType.IPRange ||
+                    dynamicParentGroup.Type != GroupType.IPRange)
                 {
                     await AuditLogError(auditLog, apiKey);
                     return BadRequest(new ApiResponse<string>("Dynamic group cannot be selected as parent group."));

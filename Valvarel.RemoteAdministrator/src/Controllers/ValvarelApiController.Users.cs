@@ -84,8 +84,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     foreach (Guid permittedGroupId in userDto.PermittedGroupIds)
                     {
-                        Group host = await _context.Groups.FirstOrDefaultAsync(x => x.Id == permittedGroupId && x.Type == 0);
-                        if (host == null)
+                        Group permittedGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == permittedGroupId && x.Type == 0);
+                        if (permittedGroup == null)
                         {
                             invalidPermittedGroupIds.Add($"Invalid Permitted Group Id: {permittedGroupId}");
                         }

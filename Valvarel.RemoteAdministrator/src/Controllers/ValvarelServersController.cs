@@ -354,8 +354,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     tempDevices.ForEach(eachDevice => RemoveDevicesHelper.Enqueue(eachDevice.Id));
                 }
-                bool isSucceded = await LdapHelper.DeleteUsersWithLdapServerId(_context, id, null);
-                if (!isSucceded)
+                bool isSucceeded = await LdapHelper.DeleteUsersWithLdapServerId(_context, id, null);
+                if (!isSucceeded)
                 {
                     return BadRequest();
                 }
