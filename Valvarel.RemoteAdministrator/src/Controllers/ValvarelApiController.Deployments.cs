@@ -123,8 +123,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     isAttachmentFound = true;
                                 }
 
-                                var dbSoftwareDatabase = await _context.ResetDatabases.FirstOrDefaultAsync(x => x.Id == resetDatabaseDto.Id);
-                                var resetDatabase = dbSoftwareDatabase;
+                                var resetDatabase = await _context.ResetDatabases.FirstOrDefaultAsync(x => x.Id == resetDatabaseDto.Id);
                                 if (resetDatabase == null)
                                 {
                                     resetDatabase = new ResetDatabase();

@@ -526,9 +526,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 // All agents are loaded and filtered in memory. The range compares the integer
                 // form of HostAddress.
-                var list = await _context.Agents.ToListAsync();
-
-                var agentIpList = list;
+                var agentIpList = await _context.Agents.ToListAsync();
 
                 // The range filter applies only when ipFrom, or a single ip, parsed successfully.
                 if (!ipFromAsAddress.Equals(IPAddress.None))

@@ -39,9 +39,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
                 // A name containing a space splits into more than one part and is rejected before
                 // any database lookup; only a single-word name goes on to the uniqueness check.
-                bool checkUserName = userDto.Name.Split(" ").Length > 1;
-                errorOccured = checkUserName;
-                if (!checkUserName)
+                errorOccured = userDto.Name.Split(" ").Length > 1;
+                if (!errorOccured)
                 {
                     // This check spans all users, so a name already held by a visible user is also
                     // refused, not only one held by a hidden user.
