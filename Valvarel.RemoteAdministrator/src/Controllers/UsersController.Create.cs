@@ -68,12 +68,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (userCount == 1 || user.Role == UserRole.Partner)
                 {
                     user.Password = PasswordHasher.HashPassword(userDto.Password);
-                    user.LastPasswordChange = (DateTime)DateTime.UtcNow;
+                    user.LastPasswordChange = DateTime.UtcNow;
                 }
                 else
                 {
                     user.Password = PasswordHasher.HashPassword(generatedPassword);
-                    user.LastPasswordChange = (DateTime)DateTime.UtcNow;
+                    user.LastPasswordChange = DateTime.UtcNow;
                 }
                 #endregion
                 user.IsVisible = true;

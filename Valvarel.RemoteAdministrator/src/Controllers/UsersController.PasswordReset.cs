@@ -89,12 +89,12 @@ public partial class UsersController : Controller
 
         if (filterRole != UserRole.Undefined) 
         {
-            query = query.Where(x => (int)x.UserRole == (int)filterRole);
+            query = query.Where(x => x.UserRole == filterRole);
         }
 
             if (filterResellerType != ResellerType.Undefined) 
         {
-            query = query.Where(x => (int)x.ResellerType == (int)filterResellerType);
+            query = query.Where(x => x.ResellerType == filterResellerType);
         }
 
         List<Guid?> partnerPermittedUserIds = new List<Guid?>();
