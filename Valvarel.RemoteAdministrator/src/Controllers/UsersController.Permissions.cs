@@ -64,17 +64,17 @@ public partial class UsersController : Controller
             return BadRequest("NoAccessDenied");
         }
         
-        if (currentUser.Role == UserRole.System && (long)currentUser.SumOfPageId != 35182342045695)
+        if (currentUser.Role == UserRole.System && currentUser.SumOfPageId != PageId.Full)
         {
             var user = _context.Users.FirstOrDefault(x => x.Id == currentUser.Id);
             if (user != null)
             {
-                user.SumOfPageId = (PageId)35182342045695;
-                user.WritePermissionId = (PageId)35182342045695;
+                user.SumOfPageId = PageId.Full;
+                user.WritePermissionId = PageId.Full;
             }
             await _context.SaveChangesAsync();
-            currentUser.SumOfPageId = (PageId)35182342045695;
-            currentUser.WritePermissionId = (PageId)35182342045695;
+            currentUser.SumOfPageId = PageId.Full;
+            currentUser.WritePermissionId = PageId.Full;
         }
         
         UserColumnInfoDto? userColumnInfoDto = null;

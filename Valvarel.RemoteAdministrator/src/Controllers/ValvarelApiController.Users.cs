@@ -111,7 +111,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 // non-admin default.
                 if (isAdmin)
                 {
-                    user.SumOfPageId = (PageId)35182342045695L;
+                    user.SumOfPageId = PageId.Full;
                     user.Role = UserRole.Administrator;
                 }
                 else

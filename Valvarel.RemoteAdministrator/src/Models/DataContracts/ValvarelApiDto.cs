@@ -160,7 +160,7 @@ public class ValvarelApiDto
             // and "en-US". The incoming value is never rejected.
             CreateMap<ApiUser, User>()
                 .ForMember(x => x.Culture, prop => prop.MapFrom(o => o.Culture == "en" ? "en" : "tr"))
-                .ForMember(x => x.SumOfPageId, prop => prop.MapFrom(o => (PageId)35182342045695));
+                .ForMember(x => x.SumOfPageId, prop => prop.MapFrom(o => PageId.Full));
         }
     }
 
@@ -183,7 +183,7 @@ public class ValvarelApiDto
             // becomes "tr".
             CreateMap<ApiAdmin, User>()
                 .ForMember(x => x.Culture, prop => prop.MapFrom(o => o.Culture == "en" ? "en" : "tr"))
-                .ForMember(x => x.SumOfPageId, prop => prop.MapFrom(o => (PageId)35182342045695));
+                .ForMember(x => x.SumOfPageId, prop => prop.MapFrom(o => PageId.Full));
         }
     }
 
