@@ -29,7 +29,7 @@ public partial class FileWhitelistController : Controller
 		var user = await this.FindAuthenticatedUserAsync(this._context);
 		if (!ModelState.IsValid)
 			return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
-		UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, 0, auditLog);
+		UserHelper.CheckUserPermission(_context, user, PageId.FileWhitelist, PageId.Undefined, auditLog);
 		var record = await _context.FileWhitelist.FirstOrDefaultAsync(x => x.Id == fileWhitelistEntryId);
 		if (record == null)
 		{

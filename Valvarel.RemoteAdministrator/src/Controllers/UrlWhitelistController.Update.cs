@@ -41,7 +41,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
             }
 
-            UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.UrlWhitelist, PageId.Undefined, auditLog);
 
             // A null URL becomes empty, so a missing or whitespace-only URL is rejected by the
             // check below.

@@ -173,7 +173,7 @@ public partial class UsersController : Controller
         {
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
-        UserHelper.CheckUserPermission(_context, user, PageId.Users, 0, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Users, PageId.Undefined, auditLog);
         var actionResult = await LdapHelper.Load(_context, user, ldapUser);
         switch (actionResult)
         {
@@ -227,7 +227,7 @@ public partial class UsersController : Controller
         {
             return await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
         }
-        UserHelper.CheckUserPermission(_context, user, PageId.Users, 0, auditLog);
+        UserHelper.CheckUserPermission(_context, user, PageId.Users, PageId.Undefined, auditLog);
         var areUsersDeleted = await LdapHelper.DeleteUsersEndsWithDistinguishedName(_context, ldapUserDto.DistinguishedName);
         if (areUsersDeleted)
         {

@@ -59,7 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetValvarelServer([FromRoute] Guid id)
         {
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.ValvarelServers);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.ValvarelServers);
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -96,7 +96,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult response = await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
                 return response;
             }
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, PageId.Undefined, auditLog);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
             if (!checkUserAdminResponse.IsAdmin)
             {
@@ -208,7 +208,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, auditLog, currentUser);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, PageId.Undefined, auditLog);
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, currentUser.Id);
             var entry = await _context.ValvarelServers.FirstOrDefaultAsync(x => x.Id == id);
             if (entry == null)
@@ -300,7 +300,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 AuditLogDomain = AuditLogDomain.ValvarelServer
             };
             User? currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.ValvarelServers, PageId.Undefined, auditLog);
             if (!ModelState.IsValid)
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Error;
@@ -437,7 +437,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult response = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return response;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, PageId.Undefined);
 
             try
             {
@@ -464,7 +464,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, PageId.Undefined);
             if (value == null)
             {
                 return Ok(new { IsSuceeded = false, Message = user.Culture == "en" ? "The entered information is missing or incorrect" : "Girilen bilgiler eksik veya hatalı" });
@@ -555,7 +555,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, PageId.Undefined);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             if (value == null)
             {
@@ -614,7 +614,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, PageId.Undefined);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -651,7 +651,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Undefined);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -694,7 +694,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Undefined);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -739,7 +739,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, log, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.Settings, 0);
+            UserHelper.CheckUserPermission(_context, user, PageId.Settings, PageId.Undefined);
             HttpClientHandler httpClientHandler = new HttpClientHandler();
             using (HttpClient client = new HttpClient(httpClientHandler))
             {
@@ -772,7 +772,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetDatatable(ValvarelServerType serverType)
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ValvarelServers);
             IQueryable<ValvarelServer> query = _context.ValvarelServers.Where(x => x.Type == serverType).Include(x => x.CreatedByUser).AsNoTracking();
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             List<Guid?> partnerPermittedUserIds = new List<Guid?>();
@@ -869,7 +869,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetRemoteAdminData()
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ValvarelServers);
             IQueryable<RemoteAdmin> query = _context.RemoteAdmins.AsNoTracking();
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!checkUserAdminResponse.IsAdmin)
@@ -893,7 +893,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetRemoteAdminById([FromRoute] Guid id)
         {
             User currentUser = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, currentUser, 0, PageId.ValvarelServers);
+            UserHelper.CheckUserPermission(_context, currentUser, PageId.Undefined, PageId.ValvarelServers);
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
@@ -931,7 +931,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 IActionResult responseId = await _inputControlHelper.HandleAsync(ModelState, auditLog, user);
                 return responseId;
             }
-            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, 0, auditLog);
+            UserHelper.CheckUserPermission(_context, user, PageId.ValvarelServers, PageId.Undefined, auditLog);
             var remoteAdmin = await _context.RemoteAdmins.FirstOrDefaultAsync(x => x.Id == id);
             if (remoteAdmin == null)
             {
@@ -1032,7 +1032,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetUpdateServers()
         {
             User user = await this.FindAuthenticatedUserAsync(_context);
-            UserHelper.CheckUserPermission(_context, user, 0, PageId.ValvarelServers);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ValvarelServers);
             IQueryable<ValvarelServer> query = _context.ValvarelServers.Where(x => x.Type == ValvarelServerType.UpdateServer && x.Host != ValvarelWebHost.GetUpdateUrl() && x.Host != "https://update.provider.example").AsNoTracking().Include(x => x.CreatedByUser);
             UserHelperResponse checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             List<Guid?> partnerPermittedUserIds = new List<Guid?>();
