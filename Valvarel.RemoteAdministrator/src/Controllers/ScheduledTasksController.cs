@@ -227,7 +227,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 ArgumentsForWhenFailed = prop.ArgumentsForWhenFailed,
             };
 
-            if ((long)prop.ReportType > 0)
+            if (prop.ReportType > ReportType.Undefined)
             {
                 scheduledTaskProperty.ServerTaskPropertyType = ServerTaskPropertyType.MailType;
                 scheduledTaskProperty.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.ParseReceiverInformation(dictionary));
@@ -493,7 +493,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     break;
             }
 
-            if ((long)prop.ReportType > 0)
+            if (prop.ReportType > ReportType.Undefined)
             {
                 prop.ServerTaskPropertyType = ServerTaskPropertyType.MailType;
                 prop.ServerTaskPropertyJson = JsonConvert.SerializeObject(ScheduledTaskHelper.ParseReceiverInformation(dictionary));

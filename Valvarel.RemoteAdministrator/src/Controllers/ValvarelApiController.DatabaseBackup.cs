@@ -322,7 +322,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // These checks use prop, but scheduledTaskProperty was already copied from it above.
             // Any field changed after that copy would not reach the saved row.
-            if (prop.ReportType > 0)
+            if (prop.ReportType > ReportType.Undefined)
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest("Report type should not be assigned on this process.");

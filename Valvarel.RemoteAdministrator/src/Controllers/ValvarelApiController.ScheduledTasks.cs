@@ -264,7 +264,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // This check runs on the value derived from the flags above, not on raw input. An
             // empty or unparsable list gives 0 and is refused here.
-            if (prop.ReportType <= 0 ||
+            if (prop.ReportType <= ReportType.Undefined ||
                 prop.ReportType == ReportType.Custom ||
                 !Enum.IsDefined(prop.ReportType.GetType(), prop.ReportType))
             {
@@ -296,7 +296,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Only export types above zero are accepted, and the popup types are excluded, because
             // the output is emailed rather than shown on screen.
-            if ((int)prop.ReportExportType <= 0 ||
+            if (prop.ReportExportType <= ReportExportType.Undefined ||
                 prop.ReportExportType == ReportExportType.Popup ||
                 prop.ReportExportType == ReportExportType.DetailedPopup)
             {
@@ -444,7 +444,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             };
 
             // Backup tasks must carry no report type. Any positive value is refused.
-            if ((long)prop.ReportType > 0)
+            if (prop.ReportType > ReportType.Undefined)
             {
                 await AuditLogError(auditLog, apiKey.Key);
 
@@ -620,7 +620,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             };
 
             // Update deployment tasks must carry no report type.
-            if ((long)prop.ReportType > 0)
+            if (prop.ReportType > ReportType.Undefined)
             {
                 await AuditLogError(auditLog, apiKey.Key);
 

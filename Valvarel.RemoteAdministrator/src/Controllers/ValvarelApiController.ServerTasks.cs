@@ -54,7 +54,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Only task types with numeric values 1 to 38 are accepted. None and any larger value
             // are rejected before any database lookup.
-            if (taskSubmissionDto.Type == AgentTaskType.Undefined || (int)taskSubmissionDto.Type > 38)
+            if (taskSubmissionDto.Type == AgentTaskType.Undefined || taskSubmissionDto.Type > AgentTaskType.InstallEndpoint)
             {
                 await AuditLogError(auditLog, apiKey.Key);
                 return BadRequest(new ApiResponse<string>("Bad task type."));
