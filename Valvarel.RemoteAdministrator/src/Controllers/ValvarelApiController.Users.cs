@@ -77,13 +77,13 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 user.IsRegisterDeviceEnable = false;
 
                 List<string> invalidPermittedGroupIds = new List<string>();
-                // Every requested group must exist with Type 0. Each bad id is collected so the
+                // Every requested group must exist with type Normal. Each bad id is collected so the
                 // client gets the full list in one response instead of the first failure only.
                 if (userDto.PermittedGroupIds != null && userDto.PermittedGroupIds.Any())
                 {
                     foreach (Guid permittedGroupId in userDto.PermittedGroupIds)
                     {
-                        Group permittedGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == permittedGroupId && x.Type == 0);
+                        Group permittedGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == permittedGroupId && x.Type == GroupType.Normal);
                         if (permittedGroup == null)
                         {
                             invalidPermittedGroupIds.Add($"Invalid Permitted Group Id: {permittedGroupId}");
