@@ -918,7 +918,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                     var zipConfig = "config.txt";
 
                     var sfxHandler = "LansaRa.SfxHandler.exe";
-                    var archiveCreater = "LansaRa.ArchiveCreater.exe";
+                    var archiveCreator = "LansaRa.ArchiveCreater.exe";
                 
                     foreach (var deploymentId in deploymentIds)
                     {
@@ -1043,7 +1043,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                                     // and the BCJ2 filter.
                                     sw.WriteLine("del \"{0}.7z\"", Path.Combine(extractPath, deployment.Id.ToString()));
                                     sw.WriteLine("del \"{0}\"", Path.Combine(extractPath, deployment.Id.ToString()));
-                                    sw.WriteLine("\"{0}\" a \"{1}.7z\" \"{2}\" + \"{3}\" -mx=3 -mf=BCJ2", Path.Combine(workingDirectory, archiveCreater),
+                                    sw.WriteLine("\"{0}\" a \"{1}.7z\" \"{2}\" + \"{3}\" -mx=3 -mf=BCJ2", Path.Combine(workingDirectory, archiveCreator),
                                         Path.Combine(extractPath, deployment.Id.ToString()), Path.Combine(extractPath, msiPackageName), Path.Combine(extractPath, msiConfig));
                                     // Binary concatenation order matters: stub, then config, then
                                     // archive. This is the layout the SFX stub expects.
@@ -1257,8 +1257,8 @@ namespace Valvarel.RemoteAdministrator.Installer
                             // Removing the registry entry is how cancellation is requested. The
                             // next progress callback sees it missing and cancels the download
                             // token.
-                            var isCancelled = InstallerCancellationHelper.GetInstaller(Guid.Empty, id);
-                            if (isCancelled is null)
+                            var registeredInstaller = InstallerCancellationHelper.GetInstaller(Guid.Empty, id);
+                            if (registeredInstaller is null)
                             {
                                 cancelToken.Cancel();
                                 return;
@@ -1277,8 +1277,8 @@ namespace Valvarel.RemoteAdministrator.Installer
 
                     // After the download, a missing entry means it was cancelled. Nothing is
                     // extracted and Version stays null.
-                    var cancellInstaller = InstallerCancellationHelper.GetInstaller(serverTask.Id, id);
-                    if (cancellInstaller != null)
+                    var downloadInstaller = InstallerCancellationHelper.GetInstaller(serverTask.Id, id);
+                    if (downloadInstaller != null)
                     {
                         using (var archive = ZipFile.OpenRead(filePath))
                         {
@@ -1324,7 +1324,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                                     {
                                         entry.ExtractToFile(entryFullPath, true);
 
-                                        InstallerCancellationHelper.RemoveInstaller(serverTask.Id, id, cancellInstaller);
+                                        InstallerCancellationHelper.RemoveInstaller(serverTask.Id, id, downloadInstaller);
                                         savedInstaller.Version = installer.Version;
                                         // The .NET version is kept only for update-server bundles
                                         // and cleared for every other agent type.
