@@ -364,13 +364,13 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                     if (value.Platform == Models.DevicePlatform.Windows)
                                     {
                                         queryable = queryable
-                                            .Where(x => (int)x.Device.PlatformType == (int)value.Platform &&
+                                            .Where(x => x.Device.PlatformType == value.Platform &&
                                                         (string.IsNullOrEmpty(value.PlatformName) ? true : x.Device.PlatformVersion.ToLower().Contains(value.PlatformName.ToLower())));
                                     }
                                     else
                                     {
                                         queryable = queryable
-                                            .Where(x => (int)x.Device.PlatformType == (int)value.Platform &&
+                                            .Where(x => x.Device.PlatformType == value.Platform &&
                                                         (string.IsNullOrEmpty(value.PlatformName) ? true : x.Device.PlatformName.Equals(value.PlatformName)));
                                     }
 

@@ -212,10 +212,10 @@ namespace Valvarel.RemoteAdministrator.Installer
                             ? ValvarelOperatingSystemFlag.Linux
                             : ValvarelOperatingSystemFlag.Windows10;
 
-                        var savedInstaller = dbContext.Installers.FirstOrDefault(x => (int)x.AgentType == (int)lansaraInstallerDto.AgentType
-                                                   && x.ValvarelOperatingSystem.HasFlag((Enum)valvarelOperatingSystemFlag) &&
-                                                   (int)x.Architecture == (int)tempDeviceInfo.Architecture
-                                                   && (int)x.Language == (int)lansaraInstallerDto.Language
+                        var savedInstaller = dbContext.Installers.FirstOrDefault(x => x.AgentType == lansaraInstallerDto.AgentType
+                                                   && x.ValvarelOperatingSystem.HasFlag(valvarelOperatingSystemFlag) &&
+                                                   x.Architecture == tempDeviceInfo.Architecture
+                                                   && x.Language == lansaraInstallerDto.Language
                             );
                         var installerFileName = savedInstaller != null ? InstallerModelHelper.GetInstallerFileName(savedInstaller, false) : string.Empty;
                         // An installer row whose Version is empty counts as missing. Version is
@@ -601,10 +601,10 @@ namespace Valvarel.RemoteAdministrator.Installer
                             var valvarelOperatingSystemFlag = ipInstallationProperty.OperatingSystem.GetValvarelOperatingSystemFlag();
                             // Every architecture other than x86 maps to X64.
                             var architecture = ipInstallationProperty.Architecture == ArchitectureFlag.X86 ? DeviceArchitecture.X86 : DeviceArchitecture.Amd64;
-                            var savedInstaller = dbContext.Installers.FirstOrDefault(x => x.AgentType == (AgentType)ipInstallationProperty.Edition
-                                                      && x.ValvarelOperatingSystem.HasFlag((Enum)valvarelOperatingSystemFlag)
-                                                      && (int)x.Architecture == (int)architecture
-                                                      && (int)x.Language == (int)ipInstallationProperty.Language
+                            var savedInstaller = dbContext.Installers.FirstOrDefault(x => x.AgentType == ipInstallationProperty.Edition
+                                                      && x.ValvarelOperatingSystem.HasFlag(valvarelOperatingSystemFlag)
+                                                      && x.Architecture == architecture
+                                                      && x.Language == ipInstallationProperty.Language
                                );
                             var installerFileName = savedInstaller != null ? InstallerModelHelper.GetInstallerFileName(savedInstaller, false) : string.Empty;
 
@@ -931,10 +931,10 @@ namespace Valvarel.RemoteAdministrator.Installer
                             await dbContext.SaveChangesAsync();
 
                             var installer = await dbContext.Installers.FirstOrDefaultAsync(x => 
-                                (int)x.AgentType == (int)deployment.AgentType
-                                && (int)x.Architecture == (int)deployment.Architecture
-                                && (int)x.ValvarelOperatingSystem == (int)deployment.ValvarelOperatingSystem
-                                && (int)x.Language == (int)deployment.Language);
+                                x.AgentType == deployment.AgentType
+                                && x.Architecture == deployment.Architecture
+                                && x.ValvarelOperatingSystem == deployment.ValvarelOperatingSystem
+                                && x.Language == deployment.Language);
 
                             // An exact flag match is tried first. If it fails, the fallback tries
                             // the other of Windows10 alone and the combined
@@ -945,20 +945,20 @@ namespace Valvarel.RemoteAdministrator.Installer
                                 var operatingSystemFlag = ValvarelOperatingSystemFlag.Windows10
                                                           |  ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows7;
                                 installer = await dbContext.Installers.FirstOrDefaultAsync(x =>
-                                    (int)x.AgentType == (int)deployment.AgentType &&
-                                    (int)x.Architecture == (int)deployment.Architecture &&
-                                    (int)x.ValvarelOperatingSystem == (int)operatingSystemFlag &&
-                                    (int)x.Language == (int)deployment.Language);
+                                    x.AgentType == deployment.AgentType &&
+                                    x.Architecture == deployment.Architecture &&
+                                    x.ValvarelOperatingSystem == operatingSystemFlag &&
+                                    x.Language == deployment.Language);
                             }
                             else if(installer == null && deployment.ValvarelOperatingSystem == (ValvarelOperatingSystemFlag.Windows10
                                          |  ValvarelOperatingSystemFlag.Windows81 | ValvarelOperatingSystemFlag.Windows7))
                             {
                                 var operatingSystemFlag = ValvarelOperatingSystemFlag.Windows10;
                                 installer = await dbContext.Installers.FirstOrDefaultAsync(x =>
-                                    (int)x.AgentType == (int)deployment.AgentType &&
-                                    (int)x.Architecture == (int)deployment.Architecture &&
-                                    (int)x.ValvarelOperatingSystem == (int)operatingSystemFlag &&
-                                    (int)x.Language == (int)deployment.Language);
+                                    x.AgentType == deployment.AgentType &&
+                                    x.Architecture == deployment.Architecture &&
+                                    x.ValvarelOperatingSystem == operatingSystemFlag &&
+                                    x.Language == deployment.Language);
                             }
                             if (installer is null || string.IsNullOrEmpty(installer.Version))
                             {
