@@ -67,9 +67,9 @@ public class Group : ITrackableEntity
     public virtual User? User { get; set; }
 
     /// <summary>
-    /// Zero default means no value of the enum is assumed chosen.
+    /// The Undefined default means no value of the enum is assumed chosen.
     /// </summary>
-    public ResellerType ResellerType { get; set; } = 0;
+    public ResellerType ResellerType { get; set; } = ResellerType.Undefined;
 
     /// <summary>
     /// This is for Distrubuting License Availabiity (ComponentManager) and System Components Policy (SystemComponentsPolicy)

@@ -319,28 +319,28 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         switch (rootGroup.Type)
                         {
                             case GroupType.WindowsMachines:
-                                queryable = queryable.Where(x => (int)x.Device.PlatformType == 5);
+                                queryable = queryable.Where(x => x.Device.PlatformType == DevicePlatform.Windows);
                                 break;
 
                             case GroupType.LinuxMachines:
-                                queryable = queryable.Where(x => (int)x.Device.PlatformType == 3);
+                                queryable = queryable.Where(x => x.Device.PlatformType == DevicePlatform.Linux);
                                 break;
 
                             case GroupType.MacOSMachines:
-                                queryable = queryable.Where(x => (int)x.Device.PlatformType == 4);
+                                queryable = queryable.Where(x => x.Device.PlatformType == DevicePlatform.MacOS);
                                 break;
 
                             case GroupType.AndroidDevices:
-                                queryable = queryable.Where(x => (int)x.Device.PlatformType == 1);
+                                queryable = queryable.Where(x => x.Device.PlatformType == DevicePlatform.Android);
                                 break;
 
                             case GroupType.IOSDevices:
-                                queryable = queryable.Where(x => (int)x.Device.PlatformType == 2);
+                                queryable = queryable.Where(x => x.Device.PlatformType == DevicePlatform.Ios);
                                 break;
 
                             case GroupType.NotUpToData:
                                 // This case filters on agent state, not on the platform.
-                                queryable = queryable.Where(x => (int)x.State == 3);
+                                queryable = queryable.Where(x => x.State == AgentState.UpdateNeeded);
                                 break;
 
                             case GroupType.NeedWindowsUpdate:
@@ -390,9 +390,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                                 if (operatingSystemDetailWithGroup != null)
                                 {
-                                    // Matches device identifiers of type 4 whose value contains
-                                    // the group's Hostname as a substring.
-                                    queryable = queryable.Where(x => x.Device.DeviceIdentifiers.Any(x => (int)x.Type == 4 && x.Value.Contains(operatingSystemDetailWithGroup.Hostname)));
+                                    // Matches device identifiers of type FullyQualifiedDomainName whose
+                                    // value contains the group's Hostname as a substring.
+                                    queryable = queryable.Where(x => x.Device.DeviceIdentifiers.Any(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName && x.Value.Contains(operatingSystemDetailWithGroup.Hostname)));
                                 }
 
                                 break;
@@ -416,12 +416,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                                 var linuxVersionForGroup = JsonConvert.DeserializeObject<LinuxVersionForGroup>(rootGroup.Parameters);
 
-                                // Keeps only devices whose PlatformType is 3 and whose
+                                // Keeps only devices whose PlatformType is Linux and whose
                                 // PlatformVersion contains the given text.
                                 if (linuxVersionForGroup.LinuxVersion != null)
                                 {
                                     queryable = queryable
-                                        .Where(x => (int)x.Device.PlatformType == 3 && x.Device.PlatformVersion.Contains(linuxVersionForGroup.LinuxVersion));
+                                        .Where(x => x.Device.PlatformType == DevicePlatform.Linux && x.Device.PlatformVersion.Contains(linuxVersionForGroup.LinuxVersion));
                                 }
 
                                 break;
@@ -430,40 +430,40 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 {
 
                                     // The first three component cases share one rule. The device
-                                    // has at least one agent, not all of its agents are of type 21
-                                    // or 5, and some agent has the named flag false. An unmatched
-                                    // component type leaves the query unfiltered.
+                                    // has at least one agent, not all of its agents are of type Agent
+                                    // or AndroidAntivirus, and some agent has the named flag false.
+                                    // An unmatched component type leaves the query unfiltered.
                                     switch (rootGroup.SystemComponentsType)
                                     {
                                         case SystemComponentsType.InternetProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
-                                                            !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
+                                                            !x.Device.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.AndroidAntivirus) &&
                                                             x.Device.Agents.Any(y => y.IsWebProtectionEnabled == false));
                                             break;
 
                                         case SystemComponentsType.EmailProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
-                                                            !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
+                                                            !x.Device.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.AndroidAntivirus) &&
                                                             x.Device.Agents.Any(y => y.IsEmailProtectionEnabled == false));
                                             break;
 
                                         case SystemComponentsType.RealtimeProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
-                                                            !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
+                                                            !x.Device.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.AndroidAntivirus) &&
                                                             x.Device.Agents.Any(y => y.IsRealtimeProtectionEnabled == false));
                                             break;
 
                                         // Matches devices with no agents, devices whose agents are
-                                        // all of type 21, or devices where any agent is in state
-                                        // 2.
+                                        // all of type Agent, or devices where any agent is in state
+                                        // Suspended.
                                         case SystemComponentsType.DeviceProtectionDisabled:
                                             queryable = queryable
                                                 .Where(x => !x.Device.Agents.Any() ||
-                                                            x.Device.Agents.All(y => (int)y.Type == 21) ||
-                                                            x.Device.Agents.Any(y => (int)y.State == 2));
+                                                            x.Device.Agents.All(y => y.Type == AgentType.Agent) ||
+                                                            x.Device.Agents.Any(y => y.State == AgentState.Suspended));
                                             break;
 
                                         case SystemComponentsType.FirewallDisabled:
@@ -472,7 +472,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                                             queryable = queryable
                                                 .Where(x => x.Device.Agents.Any() &&
-                                                            !x.Device.Agents.All(y => (int)y.Type == 21 || (int)y.Type == 5) &&
+                                                            !x.Device.Agents.All(y => y.Type == AgentType.Agent || y.Type == AgentType.AndroidAntivirus) &&
                                                             x.Device.Agents.Any(y => y.IsPersonalFirewallActive == false &&
                                                                                      string.CompareOrdinal(y.AntivirusEngineVersion, versionNumber) >= 0));
                                             break;
@@ -485,21 +485,21 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                 switch (rootGroup.RiskLevel)
                                 {
                                     case RiskLevel.NoRisk:
-                                        // No risk also matches devices that have only type 21
+                                        // No risk also matches devices that have only type Agent
                                         // agents, or no agents at all.
                                         queryable = queryable
-                                            .Where(x => !x.Device.Agents.Any(a => (int)a.Type != 21) ||
+                                            .Where(x => !x.Device.Agents.Any(a => a.Type != AgentType.Agent) ||
                                                         x.Device.Agents.Any(a => a.RiskLevel == RiskLevel.NoRisk));
                                         break;
 
                                     case RiskLevel.Medium:
                                         queryable = queryable
-                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && a.RiskLevel == RiskLevel.Medium));
+                                            .Where(x => x.Device.Agents.Any(a => a.Type != AgentType.Agent && a.RiskLevel == RiskLevel.Medium));
                                         break;
 
                                     case RiskLevel.High:
                                         queryable = queryable
-                                            .Where(x => x.Device.Agents.Any(a => (int)a.Type != 21 && (int)a.State == 1 && a.RiskLevel == RiskLevel.High));
+                                            .Where(x => x.Device.Agents.Any(a => a.Type != AgentType.Agent && a.State == AgentState.Running && a.RiskLevel == RiskLevel.High));
                                         break;
 
                                     default:

@@ -387,19 +387,19 @@ namespace Valvarel.RemoteAdministrator.Helpers
             switch (taskType)
             {
                 case ServerTaskType.CleanDeviceLogs:
-                    CheckUserPermission(dbContext, user, PageId.Devices, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.Devices, PageId.Undefined, auditLog);
                     break;
 
                 case ServerTaskType.CleanRemovableDiskEventLogs:
-                    CheckUserPermission(dbContext, user, PageId.ExternalMediaLog, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.ExternalMediaLog, PageId.Undefined, auditLog);
                     break;
 
                 case ServerTaskType.UpdateScanPaths:
-                    CheckUserPermission(dbContext, user, PageId.ScanPaths, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.ScanPaths, PageId.Undefined, auditLog);
                     break;
 
                 case ServerTaskType.TransferResellerWindowsLogs:
-                    CheckUserPermission(dbContext, user, PageId.Tasks, 0, auditLog);
+                    CheckUserPermission(dbContext, user, PageId.Tasks, PageId.Undefined, auditLog);
                     break;
 
                 default:
