@@ -58,9 +58,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
             // The staging folder is named after the task id, e.g. "<id>-folder", so the zip name
             // can be derived from the same id and two runs cannot share a folder.
-            var uniqu = serverTaskId.ToString() + "-folder";
+            var stagingFolderName = serverTaskId.ToString() + "-folder";
 
-            DirectoryInfo uniquePathDir = Directory.CreateDirectory(Path.Combine(ValvarelWebHost.GetSystemBackupPath(), uniqu));
+            DirectoryInfo uniquePathDir = Directory.CreateDirectory(Path.Combine(ValvarelWebHost.GetSystemBackupPath(), stagingFolderName));
             var enumerableWorkingDirectory = Directory.EnumerateFileSystemEntries(workingDirectory);
 
             // Top-level files are copied as they are; of the subfolders only "runtimes" and
@@ -94,21 +94,21 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     if (workingDir.Equals("wwwroot"))
                     {
                         DirectoryInfo installerTableDir = Directory.CreateDirectory(Path.Combine(uniquePathDir.FullName, workingDir));
-                        var enumerableChomarolisDirectory = Directory.EnumerateFileSystemEntries(item);
+                        var wwwrootEntries = Directory.EnumerateFileSystemEntries(item);
 
                         // Only subdirectories of wwwroot are looked at; files directly under
                         // wwwroot are not copied.
-                        foreach (var chomarolisItem in enumerableChomarolisDirectory)
+                        foreach (var wwwrootEntry in wwwrootEntries)
                         {
-                            if (!File.Exists(chomarolisItem))
+                            if (!File.Exists(wwwrootEntry))
                             {
-                                workingDir = Path.GetFileName(chomarolisItem);
+                                workingDir = Path.GetFileName(wwwrootEntry);
                                 // Only these four wwwroot subfolders go into the backup; the
                                 // restore looks for the same four names.
                                 if (workingDir.Equals("chomarapi") || workingDir.Equals("Interface") || workingDir.Equals("RemoteIcon") || workingDir.Equals("reportTemplates"))
                                 {
                                     DirectoryInfo updaterDir = Directory.CreateDirectory(Path.Combine(installerTableDir.ToString(), workingDir));
-                                    CopyDirectory(chomarolisItem, updaterDir.FullName, true);
+                                    CopyDirectory(wwwrootEntry, updaterDir.FullName, true);
                                 }
                             }
                         }

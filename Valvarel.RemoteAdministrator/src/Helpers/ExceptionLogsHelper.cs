@@ -65,12 +65,12 @@ public class ExceptionLogsHelper {
 
                 skip += take;
 
-                var missionaryExceptionLogViaLicenseKey = new ExceptionLogViaLicenseKey {
+                var exceptionLogPayload = new ExceptionLogViaLicenseKey {
                     ExceptionLogs = exceptionLogs,
                     LicenseKey = license?.LicenseKey
                 };
 
-                var serializeObject = JsonConvert.SerializeObject(missionaryExceptionLogViaLicenseKey);
+                var serializeObject = JsonConvert.SerializeObject(exceptionLogPayload);
                 // Numbering starts at 1: the first batch goes to RemoteLogs1.CMR.
                 var filePath = Path.Combine(folderPath, $"RemoteLogs{++ordinal}.CMR");
 

@@ -46,9 +46,9 @@ public class ExludedItemHelper {
 
             if (!anyPath) {
                 var changeExcludedPathAndExtension = await dbContext.ExcludePathAndExtensions.FirstAsync(x => x.Id == groupExcludedItemEntry.ExcludePathAndExtensionId);
-                var anyConnectionInMissionary = await dbContext.DeviceExcludedItemList.AnyAsync(x => x.ExcludePathAndExtensionId == changeExcludedPathAndExtension.Id);
+                var isUsedByAnyDevice = await dbContext.DeviceExcludedItemList.AnyAsync(x => x.ExcludePathAndExtensionId == changeExcludedPathAndExtension.Id);
 				
-                if (anyConnectionInMissionary) {
+                if (isUsedByAnyDevice) {
                     continue;
                 }
 

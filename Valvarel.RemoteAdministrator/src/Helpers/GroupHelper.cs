@@ -224,12 +224,12 @@ public class GroupHelper
 
                 // Sorting by cn is required because the directory server accepts a virtual list
                 // view request only together with a sort control.
-                var vlvRequestConrol = new LdapVirtualListControl(pageNumber, 0, pageSize, totalResults);
+                var vlvRequestControl = new LdapVirtualListControl(pageNumber, 0, pageSize, totalResults);
                 LdapSortKey[] ldapSortKeys = new LdapSortKey[] { new LdapSortKey("cn") };
                 LdapSortControl ldapSortControl = new LdapSortControl(ldapSortKeys, true);
 
                 var constraint = ldapConnection.SearchConstraints;
-                constraint.SetControls(new LdapControl[] { vlvRequestConrol, ldapSortControl });
+                constraint.SetControls(new LdapControl[] { vlvRequestControl, ldapSortControl });
 
                 ldapConnection.Constraints = constraint;
 
@@ -429,9 +429,9 @@ public class GroupHelper
                         if (ctrl.Id == "2.16.840.1.113730.3.4.10")
                         {
                             vlvResponseFound = true;
-                            var vlvResponceControl = new LdapVirtualListResponse(ctrl.Id, ctrl.Critical, ctrl.GetValue());
+                            var vlvResponseControl = new LdapVirtualListResponse(ctrl.Id, ctrl.Critical, ctrl.GetValue());
                             pageNumber = pageNumber + (pageSize + 1);
-                            totalResults = vlvResponceControl.ContentCount;
+                            totalResults = vlvResponseControl.ContentCount;
                             totalTracked = totalTracked + pageSize;
                         }
 
@@ -504,9 +504,9 @@ public class GroupHelper
             }
         }
 
-        foreach (var deviceIdenfier in ldapDevices)
+        foreach (var deviceIdentifiers in ldapDevices)
         {
-            var qualifiedDomainName = deviceIdenfier.FirstOrDefault(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName);
+            var qualifiedDomainName = deviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.FullyQualifiedDomainName);
 
             if (qualifiedDomainName.Value != null && qualifiedDomainName.Value.EndsWith(removeDevices) && !qualifiedDomainNames.Any(x => x == qualifiedDomainName.Value))
             {

@@ -252,14 +252,14 @@ namespace Valvarel.RemoteAdministrator.Helpers
         {
             if (notificationSetting.NotificationSettingsFlag.HasFlag(NotificationSettingsFlag.IsSyslog))
             {
-                var chomarserver = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.LogServer);
-                var settingslog = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
+                var logServer = await dbContext.ValvarelServers.FirstOrDefaultAsync(x => x.Type == ValvarelServerType.LogServer);
+                var syslogSourceIdentifier = dbContext.Settings.FirstOrDefault(x => x.Key == "SyslogLogSourceIdentifler")?.Value;
                 // Syslog forwarding also needs the server row of type LogServer (the syslog server
                 // that ValvarelServersController stores) with ExportLogsToSyslog enabled; the flag
                 // on the setting alone is not enough.
-                if (chomarserver != null && chomarserver.ExportLogsToSyslog)
+                if (logServer != null && logServer.ExportLogsToSyslog)
                 {
-                    SyslogHelper.sendNotification(notificationSetting, chomarserver, settingslog);
+                    SyslogHelper.sendNotification(notificationSetting, logServer, syslogSourceIdentifier);
                 }
             }
 

@@ -41,13 +41,13 @@ public class PFRuleHelper
 	/// </summary>
 	public static async Task CheckGroupPFRuleEntryConnection(ValvarelDbContext dbContext, Guid groupId)
 	{
-		foreach (GroupPFRuleEntry grouPFRuleEntry in dbContext.GroupPFRuleEntries.Where((GroupPFRuleEntry x) => x.GroupId == groupId))
+		foreach (GroupPFRuleEntry groupPFRuleEntry in dbContext.GroupPFRuleEntries.Where((GroupPFRuleEntry x) => x.GroupId == groupId))
 		{
-			if (await dbContext.GroupPFRuleEntries.AnyAsync((GroupPFRuleEntry x) => x.GroupId != grouPFRuleEntry.GroupId && x.PFRuleId == grouPFRuleEntry.PFRuleId))
+			if (await dbContext.GroupPFRuleEntries.AnyAsync((GroupPFRuleEntry x) => x.GroupId != groupPFRuleEntry.GroupId && x.PFRuleId == groupPFRuleEntry.PFRuleId))
 			{
 				continue;
 			}
-			PFRule pFRule = await dbContext.PFRules.FirstOrDefaultAsync((PFRule x) => x.Id == grouPFRuleEntry.PFRuleId);
+			PFRule pFRule = await dbContext.PFRules.FirstOrDefaultAsync((PFRule x) => x.Id == groupPFRuleEntry.PFRuleId);
 			PFRule changePFRule = pFRule;
 			if (changePFRule != null)
 			{

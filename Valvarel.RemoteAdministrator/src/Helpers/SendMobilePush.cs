@@ -65,8 +65,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Only the oldest queued scheduled subtask is sent; an empty result still sends a push
             // with no subtasks.
             nextTaskQuery = nextTaskQuery.Take(1);
-            var dispatecherResult = nextTaskQuery.ProjectTo<AgentQueuedSubtaskDto>(_mapper.ConfigurationProvider).ToArray();
-            var result = new { Subtasks = dispatecherResult };
+            var dispatcherResult = nextTaskQuery.ProjectTo<AgentQueuedSubtaskDto>(_mapper.ConfigurationProvider).ToArray();
+            var result = new { Subtasks = dispatcherResult };
             _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS,
                 agent.Device.DeviceToken, AgentTaskType.Agent, result);
         }
@@ -83,7 +83,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 .OrderBy(t => t.QueuedTime).Where(x => !x.IsScheduledTask).AsQueryable();
             nextTaskQuery = nextTaskQuery.Take(1);
             var agentQueuedSubtaskDtos = nextTaskQuery.ProjectTo<AgentQueuedSubtaskDto>(_mapper.ConfigurationProvider).ToArray();
-            var dispatecherResult = new { Subtasks = agentQueuedSubtaskDtos };
+            var dispatcherResult = new { Subtasks = agentQueuedSubtaskDtos };
             var nextSubtaskToReturn = agentQueuedSubtaskDtos.FirstOrDefault();
             // No push is sent when nothing non-scheduled is queued.
             if (nextSubtaskToReturn == null)
@@ -94,7 +94,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             if (nextSubtaskToReturn.Type != AgentTaskType.Agent)
             {
                 _pushNotificationManager.SendCustomPush(agent.Device.PlatformType == DevicePlatform.Android ? ValvarelOperatingSystem.Android : ValvarelOperatingSystem.iOS,
-                    agent.Device.DeviceToken, nextSubtaskToReturn.Type, dispatecherResult);
+                    agent.Device.DeviceToken, nextSubtaskToReturn.Type, dispatcherResult);
             }
         }
 

@@ -17,23 +17,23 @@ namespace Valvarel.RemoteAdministrator.Helpers
         /// </summary>
         public static async Task<bool> CheckUtcTime()
         {
-            var ntpHour = DateTime.MinValue;
+            var referenceTime = DateTime.MinValue;
             try
             {
                 // NTP is tried first; any failure there falls back to the update server.
-                ntpHour = GetNetworkTimeFromNtpServer();
+                referenceTime = GetNetworkTimeFromNtpServer();
             }
             catch (Exception ex)
             {
                 ex.GetExceptionMessage(Language.English);
                 var updateHour = await GetNetworkTimeFromUpdateServer();
-                ntpHour = updateHour;
+                referenceTime = updateHour;
             }
             
-            // If both sources fail, ntpHour stays DateTime.MinValue, which lies outside the
+            // If both sources fail, referenceTime stays DateTime.MinValue, which lies outside the
             // window, so the check reports true.
             var now = DateTime.UtcNow;
-            if (now.AddMinutes(+5) > ntpHour && ntpHour > now.AddMinutes(-5))
+            if (now.AddMinutes(+5) > referenceTime && referenceTime > now.AddMinutes(-5))
             {
                 return false;
             }

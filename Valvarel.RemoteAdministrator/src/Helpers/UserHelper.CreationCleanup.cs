@@ -113,9 +113,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     // 2, 3 and 4.
                     var tempPfRules = dbContext.PFRules.Where(x => x.Ordinal > pfRule.Ordinal);
 
-                    foreach (var temPfRule in tempPfRules)
+                    foreach (var tempPfRule in tempPfRules)
                     {
-                        temPfRule.Ordinal--;
+                        tempPfRule.Ordinal--;
                     }
                 }
 
