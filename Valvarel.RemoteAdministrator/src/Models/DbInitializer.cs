@@ -1596,7 +1596,7 @@ namespace Valvarel.RemoteAdministrator.Models
 
             context.Policies.Add(r);
 
-            var s = new DataContracts.SettingEntryDto
+            var maxFailedLoginEnabledSetting = new DataContracts.SettingEntryDto
             {
                 Key = "MaxFailedLoginAttemptsEnable",
                 Value = false.ToString()
@@ -1604,40 +1604,40 @@ namespace Valvarel.RemoteAdministrator.Models
 
             // Settings go through SetSettingValue and are persisted by the SaveChanges at the end
             // of this method.
-            context.SetSettingValue(s.Key, s.Value.Trim());
+            context.SetSettingValue(maxFailedLoginEnabledSetting.Key, maxFailedLoginEnabledSetting.Value.Trim());
 
-            var qqq = new SettingEntryDto
+            var maxFailedLoginAttemptsSetting = new SettingEntryDto
             {
                 Key = "MaxFailedLoginAttempts",
                 Value = "5"
             };
 
-            context.SetSettingValue(qqq.Key, qqq.Value.Trim());
+            context.SetSettingValue(maxFailedLoginAttemptsSetting.Key, maxFailedLoginAttemptsSetting.Value.Trim());
 
-            var www = new SettingEntryDto
+            var captchaEnabledSetting = new SettingEntryDto
             {
                 Key = "MaxFailedLoginAttemptsEnableCaptcha",
                 Value = false.ToString()
             };
 
-            context.SetSettingValue(www.Key, www.Value.Trim());
+            context.SetSettingValue(captchaEnabledSetting.Key, captchaEnabledSetting.Value.Trim());
 
-            var aaa = new SettingEntryDto
+            var maxFailedCaptchaAttemptsSetting = new SettingEntryDto
             {
                 Key = "MaxFailedLoginAttemptsCaptcha",
                 Value = "5"
             };
 
             
-            var eee = new SettingEntryDto
+            var assignToUserSetting = new SettingEntryDto
             {
                 Key = "IsAssignToUserEnabled",
                 Value = false.ToString()
             };
 
-            context.SetSettingValue(eee.Key, eee.Value.Trim());
+            context.SetSettingValue(assignToUserSetting.Key, assignToUserSetting.Value.Trim());
 
-            context.SetSettingValue(aaa.Key, aaa.Value.Trim());
+            context.SetSettingValue(maxFailedCaptchaAttemptsSetting.Key, maxFailedCaptchaAttemptsSetting.Value.Trim());
 
             context.SaveChanges();
         }
