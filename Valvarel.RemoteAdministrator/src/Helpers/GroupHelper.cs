@@ -37,9 +37,7 @@ public class GroupHelper
 
         // Only users whose single permitted group is this one are selected. Users who can still
         // reach another group stay active.
-        var foundUsers = await dbContext.Users.Include(x => x.PermittedGroups).Where(x => x.PermittedGroups.Any(y => y.GroupId == @group.Id) && x.PermittedGroups.Count() == 1).ToListAsync();
-
-        var managedUsers = foundUsers;
+        var managedUsers = await dbContext.Users.Include(x => x.PermittedGroups).Where(x => x.PermittedGroups.Any(y => y.GroupId == @group.Id) && x.PermittedGroups.Count() == 1).ToListAsync();
 
         // The block and its audit entry are written only when at least one user was found, so an
         // empty group produces no audit log.
@@ -112,14 +110,12 @@ public class GroupHelper
 
         await dbContext.SaveChangesAsync();
 
-        Guid? nullvalue = null;
-
         // This sets GroupId to null on every Device row that still points at this group. It covers
         // rows the tracked Devices collection did not reach, so no device row keeps a reference to
         // the group before it is removed.
         await dbContext.BatchUpdateAsync<Device>(new
         {
-            GroupId = (Guid?)nullvalue
+            GroupId = (Guid?)null
         }, "GroupId", group.Id);
 
         // Linked exclusion, file list, rule, license and mobile link records are cleaned before

@@ -60,10 +60,8 @@ public class SettingsHelper
                     using var client = HttpClientFactory.Create();
                     var url = $"{ValvarelWebHost.GetUpdateUrl()}/api/Licenses/v1/{license.LicenseKey}/checkLicenseForRemote";
 
-                    var result = await client.GetAsync(url);
-                    var response = result;
-                    var responseContent = await response.Content.ReadAsStringAsync();
-                    var resultContent = responseContent;
+                    var response = await client.GetAsync(url);
+                    var resultContent = await response.Content.ReadAsStringAsync();
 
                     // A body that deserializes to null leaves the status unchanged and adds no
                     // agent types for this license.

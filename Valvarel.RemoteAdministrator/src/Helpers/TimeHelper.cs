@@ -26,8 +26,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             catch (Exception ex)
             {
                 ex.GetExceptionMessage(Language.English);
-                var updateHour = await GetNetworkTimeFromUpdateServer();
-                referenceTime = updateHour;
+                referenceTime = await GetNetworkTimeFromUpdateServer();
             }
             
             // If both sources fail, referenceTime stays DateTime.MinValue, which lies outside the

@@ -205,9 +205,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Use selectedGroupOrDeviceGuids if available
             if (selectedGroupOrDeviceGuids != null && selectedGroupOrDeviceGuids.Any())
             {
-                foreach (var groupOrDevice in selectedGroupOrDeviceGuids)
+                foreach (var id in selectedGroupOrDeviceGuids)
                 {
-                    Guid id = groupOrDevice;
                     groupId = id;
                     if (isDevice)
                     {
