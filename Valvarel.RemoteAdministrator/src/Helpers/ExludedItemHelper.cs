@@ -27,8 +27,7 @@ public class ExludedItemHelper {
                     continue;
                 }
 
-                // Convert.ToBoolean(1) is true.
-                changeExcludedPathAndExtension.IsDisabled = Convert.ToBoolean(1);
+                changeExcludedPathAndExtension.IsDisabled = true;
             }
         }
     }
@@ -52,7 +51,7 @@ public class ExludedItemHelper {
                     continue;
                 }
 
-                changeExcludedPathAndExtension.IsDisabled = Convert.ToBoolean(1);
+                changeExcludedPathAndExtension.IsDisabled = true;
             }
         }
     }

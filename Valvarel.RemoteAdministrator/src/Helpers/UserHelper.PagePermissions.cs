@@ -228,7 +228,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
         public static List<string> CheckSumOfPageIdValues(User user, PageId sumOfPageId)
         {
-            var isEnUser = user.Culture == "en" ? true : false;
+            var isEnUser = user.Culture == "en";
             var result = new List<string>();
             if (sumOfPageId.HasAny(PageId.Tasks))
             {
