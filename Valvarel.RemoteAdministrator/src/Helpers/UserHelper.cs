@@ -8,7 +8,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
 {
     public static partial class UserHelper
     {
-        // The check itself stands in 005 (UserRoleHelper), where the agent service reaches it too.
+        // The check itself stands in Valvarel.RemoteAdministrator.Common (UserRoleHelper), where the
+        // agent service reaches it too.
         public static Task<UserHelperResponse> CheckUserAdmin(ValvarelDbContext dbContext, Guid? userId) => UserRoleHelper.CheckUserAdmin(dbContext, userId);
 
         /// <summary>
