@@ -53,8 +53,8 @@ public static class PolicyHelper
                 // is skipped.
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
-                    if (b)
+                    var isOutOfOfficeForced = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
+                    if (isOutOfOfficeForced)
                     {
                         continue;
                     }
@@ -109,8 +109,8 @@ public static class PolicyHelper
                         }
                         // Keys seen for the first time are appended with their own state, so later
                         // policies can still act on them.
-                        var b = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
-                        if (!b)
+                        var hasPolicyEntry = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
+                        if (!hasPolicyEntry)
                         {
                             pm.PolicyEntries.Add(new PolicySettingEntry(policyProperty.Name, policyProperty.Value, policyProperty.State));
                         }
@@ -206,8 +206,8 @@ public static class PolicyHelper
 
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                  var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
-                  if (b)
+                  var isOutOfOfficeForced = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
+                  if (isOutOfOfficeForced)
                   {
                       continue;
                   }
@@ -246,8 +246,8 @@ public static class PolicyHelper
                                 }
                             }
                         }
-                        var b = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
-                        if (!b)
+                        var hasPolicyEntry = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
+                        if (!hasPolicyEntry)
                         {
                             pm.PolicyEntries.Add(new PolicySettingEntry(policyProperty.Name, policyProperty.Value, policyProperty.State));
                         }
@@ -338,17 +338,17 @@ public static class PolicyHelper
     /// </summary>
     internal static async Task<SettingAgentDto> GetSettingsOfPolicyForAgent(ValvarelDbContext context, Agent agent, PolicyManagement pm)
     {
-        var c = 0;
+        var engineBuildNumber = 0;
         if (agent.AntivirusEngineVersion != null)
         {
             var agentAppVersion = agent.AntivirusEngineVersion.Split(".");
-            int.TryParse(agentAppVersion[^1], out c);
+            int.TryParse(agentAppVersion[^1], out engineBuildNumber);
         }
         List<string> policyVersions = new List<string>();
 
-        // User policies apply only when c is strictly greater than the threshold. If they do
-        // apply, this branch returns, and device and group policies are never consulted.
-        if (pm.UserPolicies.Any() && c > GeneralVariables.MinAppVersionForDeviceControl)
+        // User policies apply only when engineBuildNumber is strictly greater than the threshold.
+        // If they do apply, this branch returns, and device and group policies are never consulted.
+        if (pm.UserPolicies.Any() && engineBuildNumber > GeneralVariables.MinAppVersionForDeviceControl)
         {
             // This flag is set before merging, so it reaches the agent even if every user policy
             // is skipped below.
@@ -357,8 +357,8 @@ public static class PolicyHelper
             {
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
-                    if (b)
+                    var isOutOfOfficeForced = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
+                    if (isOutOfOfficeForced)
                     {
                         continue;
                     }
@@ -400,8 +400,8 @@ public static class PolicyHelper
                                 }
                             }
                         }
-                        var b = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
-                        if (!b)
+                        var hasPolicyEntry = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
+                        if (!hasPolicyEntry)
                         {
                             pm.PolicyEntries.Add(new PolicySettingEntry(policyProperty.Name, policyProperty.Value, policyProperty.State));
                         }
@@ -503,8 +503,8 @@ public static class PolicyHelper
                     // Device policies are filtered by value, not by state. With out-of-office on,
                     // any policy whose IsOutOfOfficeEnabled is not "true" (case-insensitive) is
                     // skipped, whatever its state.
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.Value.ToLowerInvariant() != "true");
-                    if (b)
+                    var isOutOfOfficeOff = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.Value.ToLowerInvariant() != "true");
+                    if (isOutOfOfficeOff)
                     {
                         continue;
                     }
@@ -513,8 +513,8 @@ public static class PolicyHelper
                 {
                     // With out-of-office off, device policies whose IsOutOfOfficeEnabled is "true"
                     // are skipped.
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.Value.ToLowerInvariant() == "true");
-                    if (b)
+                    var isOutOfOfficeOn = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.Value.ToLowerInvariant() == "true");
+                    if (isOutOfOfficeOn)
                     {
                         continue;
                     }
@@ -545,8 +545,8 @@ public static class PolicyHelper
                                 }
                             }
                         }
-                        var b = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
-                        if (!b)
+                        var hasPolicyEntry = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
+                        if (!hasPolicyEntry)
                         {
                             pm.PolicyEntries.Add(new PolicySettingEntry(policyProperty.Name, policyProperty.Value, policyProperty.State));
                         }
@@ -663,8 +663,8 @@ public static class PolicyHelper
             {
                 if (pm.IsOutOfOfficeEnabled)
                 {
-                    var b = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
-                    if (b)
+                    var isOutOfOfficeForced = assignPolicy.Policy.PolicyProperties.Any(x => x.Name == "IsOutOfOfficeEnabled" && x.State == PolicyPropertyState.Forced);
+                    if (isOutOfOfficeForced)
                     {
                         continue;
                     }
@@ -703,8 +703,8 @@ public static class PolicyHelper
                                 }
                             }
                         }
-                        var b = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
-                        if (!b)
+                        var hasPolicyEntry = pm.PolicyEntries.Any(x => x.Key == policyProperty.Name);
+                        if (!hasPolicyEntry)
                         {
                             pm.PolicyEntries.Add(new PolicySettingEntry(policyProperty.Name, policyProperty.Value, policyProperty.State));
                         }
