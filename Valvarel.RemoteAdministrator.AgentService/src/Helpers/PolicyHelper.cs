@@ -155,10 +155,9 @@ public static class PolicyHelper
                             // the base and policy values are both passed for combination.
                             var trustedUsbList = await context.UsbEntries.ToListAsync();
                             var usbBlacklistEntries = await context.UsbBlacklistEntries.ToListAsync();
-                            var devicecontrolentries = usbBlacklistEntries;
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
                             break;
                     }
                 }
@@ -274,10 +273,9 @@ public static class PolicyHelper
                             var valuesList = new List<string>();
                             var trustedUsbList = await context.UsbEntries.ToListAsync();
                             var usbBlacklistEntries = await context.UsbBlacklistEntries.ToListAsync();
-                            var devicecontrolentries = usbBlacklistEntries;
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
                             break;
                         default:
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
@@ -434,10 +432,9 @@ public static class PolicyHelper
                             var valuesList = new List<string>();
                             var trustedUsbList = await context.UsbEntries.ToListAsync();
                             var usbBlacklistEntries = await context.UsbBlacklistEntries.ToListAsync();
-                            var devicecontrolentries = usbBlacklistEntries;
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
                             break;
                         default:
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
@@ -577,10 +574,9 @@ public static class PolicyHelper
                             var valuesList = new List<string>();
                             var trustedUsbList = await context.UsbEntries.ToListAsync();
                             var usbBlacklistEntries = await context.UsbBlacklistEntries.ToListAsync();
-                            var devicecontrolentries = usbBlacklistEntries;
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
                             break;
                         default:
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
@@ -744,10 +740,9 @@ public static class PolicyHelper
                             var valuesList = new List<string>();
                             var trustedUsbList = await context.UsbEntries.ToListAsync();
                             var usbBlacklistEntries = await context.UsbBlacklistEntries.ToListAsync();
-                            var devicecontrolentries = usbBlacklistEntries;
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, devicecontrolentries, valuesList)));
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
                             break;
                         default:
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
