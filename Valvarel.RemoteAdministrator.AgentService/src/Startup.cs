@@ -166,9 +166,9 @@ public class Startup
 
         // Redirects the client rather than rewriting internally, so the client issues a new
         // request to the registerMobile route.
-        var rewitte = new RewriteOptions().AddRedirect("mobileClient/(.*)", "api/devices/registerMobile/$1");
+        var rewriteOptions = new RewriteOptions().AddRedirect("mobileClient/(.*)", "api/devices/registerMobile/$1");
 
-        app.UseRewriter(rewitte);
+        app.UseRewriter(rewriteOptions);
 
         // Authentication must precede UseMvc so the authorization filters see the user.
         app.UseAuthentication();

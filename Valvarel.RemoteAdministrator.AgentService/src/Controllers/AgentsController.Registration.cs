@@ -72,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
 
             if (value.Type != AgentType.MeetingHost)
             {
-                var existsingDevices = _context.Groups.Where(x => x.IsAssignedLDAPUser == true);
+                var ldapAssignedGroups = _context.Groups.Where(x => x.IsAssignedLDAPUser == true);
 
                 Setting setting = await _context.Settings.FirstOrDefaultAsync(x => x.Key == "OnlyUserRegisterDevice");
 
@@ -80,9 +80,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 {
                     if (OnlyUserRegisterDevice && value.Type != AgentType.Viewer)
                     {
-                        if (existsingDevices.Any())
+                        if (ldapAssignedGroups.Any())
                         {
-                            if (value.InstallLocation != null && existsingDevices.Any(x => x.Id == value.InstallLocation))
+                            if (value.InstallLocation != null && ldapAssignedGroups.Any(x => x.Id == value.InstallLocation))
                             {
                             }
                             else

@@ -86,9 +86,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                 if (device != null)
                 {
                     if (string.IsNullOrEmpty(hardwareSerialNumber?.Value)) { return device; }
-                    var deviceIdentifierNps = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.HardwareSerialNumber);
-                    if (deviceIdentifierNps == null || string.IsNullOrEmpty(deviceIdentifierNps.Value)) { return device; }
-                    if (deviceIdentifierNps.Value == hardwareSerialNumber.Value) { return device; }
+                    var storedHardwareSerialNumber = device.DeviceIdentifiers.FirstOrDefault(x => x.Type == DeviceIdentifierType.HardwareSerialNumber);
+                    if (storedHardwareSerialNumber == null || string.IsNullOrEmpty(storedHardwareSerialNumber.Value)) { return device; }
+                    if (storedHardwareSerialNumber.Value == hardwareSerialNumber.Value) { return device; }
                 }
                 baseQuery = _context.Devices.Include(x => x.Agents).Include(x => x.DeviceIdentifiers).AsQueryable();
                 if (deviceDomainName != null && deviceDomainName.Value != deviceName?.Value)

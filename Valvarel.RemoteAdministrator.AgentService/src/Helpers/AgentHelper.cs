@@ -32,15 +32,15 @@ public class AgentHelper
         // to check that each row still exists.
         if (ValvarelWebHost.IsRedisInUse())
         {
-            var subteaks = RedisHelper.GetAgentSubTasksWithAgentId(agent.Id);
+            var subtasks = RedisHelper.GetAgentSubTasksWithAgentId(agent.Id);
             // A null or empty Redis list means there is nothing to update, so nothing is written
             // back.
-            if (subteaks == null || subteaks.Count == 0)
+            if (subtasks == null || subtasks.Count == 0)
                 return;
 
             // Only update subtasks still in progress are considered; finished or other task types
             // are left untouched in Redis.
-            var updateTasks = subteaks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started).ToList();
+            var updateTasks = subtasks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started).ToList();
             if (updateTasks == null || updateTasks.Count == 0)
                 return;
 
@@ -447,8 +447,8 @@ public class AgentHelper
     /// </summary>
     public static string GenerateDeviceControl(ValvarelDbContext context,List<MediaWhitelistEntry> externalList, List<MediaBlacklistEntry> externalBlackList, IEnumerable<string> deviceControl)
     {
-        var whitelThreeRowData = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MediaPermissionDto>();
-        var blacustThreeRowData = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MediaPermissionDto>();
+        var whitelistedMedia = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MediaPermissionDto>();
+        var blacklistedMedia = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MediaPermissionDto>();
         var mimeTypeListData = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MimeTypeDto>();
         var mediaTypeList = new List<Valvarel.RemoteAdministrator.Models.DataContracts.MediaTypeDto>();
         var samplepolicy = new DeviceControlDto();
@@ -463,10 +463,10 @@ public class AgentHelper
                 if (rowSum != null)
                 {
                     if (rowSum.SelectedWhitelistMedia != null)
-                        whitelThreeRowData = whitelThreeRowData.Union(rowSum.SelectedWhitelistMedia).ToList();
+                        whitelistedMedia = whitelistedMedia.Union(rowSum.SelectedWhitelistMedia).ToList();
 
                     if (rowSum.SelectedBlacklistMedia != null)
-                        blacustThreeRowData = blacustThreeRowData.Union(rowSum.SelectedBlacklistMedia).ToList();
+                        blacklistedMedia = blacklistedMedia.Union(rowSum.SelectedBlacklistMedia).ToList();
 
                     if (rowSum.MimeTypes != null)
                         mimeTypeListData = mimeTypeListData.Union(rowSum.MimeTypes).ToList();
@@ -504,7 +504,7 @@ public class AgentHelper
 
             samplepolicy.MediaTypeEntries = mediaTypeList;
             samplepolicy.MimeTypeEntries = mimeTypeListData;
-            foreach (var eachTrustedUsb in whitelThreeRowData)
+            foreach (var eachTrustedUsb in whitelistedMedia)
             {
                 // A selected media ID missing from externalList produces no entry.
                 var usbData = externalList.FirstOrDefault(t=> t.Id == eachTrustedUsb.Id);
@@ -570,7 +570,7 @@ public class AgentHelper
 
                 }
             }
-            foreach (var eachUsb in blacustThreeRowData)
+            foreach (var eachUsb in blacklistedMedia)
             {
                 var usbData = externalBlackList.FirstOrDefault(t => t.Id == eachUsb.Id);
                 if (usbData != null)
