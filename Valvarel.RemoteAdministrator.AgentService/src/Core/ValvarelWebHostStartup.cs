@@ -97,10 +97,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Core
                 Directory.CreateDirectory(_webRoot);
             }
 
-            var appSetingsPath = GetAppSettingsPath();
+            var appSettingsPath = GetAppSettingsPath();
             // The settings file is required here; a missing file throws before any options are
             // read. reloadOnChange keeps watching the file for edits.
-            var configuration = new ConfigurationBuilder().AddJsonFile(appSetingsPath, false, true).Build();
+            var configuration = new ConfigurationBuilder().AddJsonFile(appSettingsPath, false, true).Build();
             var valvarelConfiguration = configuration.GetSection("Valvarel");
             // GetSection returns an empty section rather than null when the key is absent, so this
             // branch does not catch a missing "Valvarel" section.
