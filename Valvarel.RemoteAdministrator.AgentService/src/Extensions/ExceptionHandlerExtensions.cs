@@ -23,19 +23,17 @@ namespace Valvarel.RemoteAdministrator.AgentService.Extensions
             {
                 context.Response.ContentType = "application/json";
 
-                var exceptionHandlerPathFeature = context.Features.Get<IExceptionHandlerFeature>();
-
-                var exception = exceptionHandlerPathFeature;
+                var exceptionFeature = context.Features.Get<IExceptionHandlerFeature>();
 
                 // An HttpResponseException keeps the status of its own response; any other
                 // exception, or one with no response, is reported as 400.
-                HttpStatusCode statusCode = exception.Error is HttpResponseException
-                    ? ((HttpResponseException)(exception.Error)).Response?.StatusCode ?? HttpStatusCode.BadRequest
+                HttpStatusCode statusCode = exceptionFeature.Error is HttpResponseException
+                    ? ((HttpResponseException)(exceptionFeature.Error)).Response?.StatusCode ?? HttpStatusCode.BadRequest
                     : HttpStatusCode.BadRequest;
 
                 context.Response.StatusCode = (int)statusCode;
 
-                await context.Response.WriteAsync(ExceptionHandler.GetExceptionMessage(exception.Error, Language.English));
+                await context.Response.WriteAsync(ExceptionHandler.GetExceptionMessage(exceptionFeature.Error, Language.English));
             });
         }
     }
