@@ -175,7 +175,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                         // role supplies the settings. Otherwise the group's own owner does.
                         if (group.ResellerType == ResellerType.AnotherUser)
                         {
-                            var partnerUser = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && (int)x.Role == (int)UserRole.Partner);
+                            var partnerUser = await _context.Users.FirstOrDefaultAsync(x => permitedGroupUsers.Contains(x.Id) && x.Role == UserRole.Partner);
                             if (partnerUser != null)
                             {
                                 userId = partnerUser.Id;

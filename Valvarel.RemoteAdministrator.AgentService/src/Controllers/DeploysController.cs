@@ -51,9 +51,9 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
     {
         osFlag = PlatformHelper.GetOperatingSystemFromPlatform(isLinuxFamily ? ValvarelPlatform.Linux : ValvarelPlatform.MacOsx);
 
-        installer = await _context.Installers.FirstOrDefaultAsync(x => (int) x.Architecture == (int) architecture
-            && (int) x.Language == (int) language && osFlag.HasFlag(x.ValvarelOperatingSystem)
-            && (int) x.AgentType == (int) agentType && !string.IsNullOrEmpty(x.Version)
+        installer = await _context.Installers.FirstOrDefaultAsync(x => x.Architecture == architecture
+            && x.Language == language && osFlag.HasFlag(x.ValvarelOperatingSystem)
+            && x.AgentType == agentType && !string.IsNullOrEmpty(x.Version)
         );
         if (installer is null)
         {
@@ -113,10 +113,10 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
     {
         osFlag = ValvarelOperatingSystemFlag.FreeBSD;       
         installer = await _context.Installers.FirstOrDefaultAsync(
-            x => (int)x.Architecture == (int)architecture &&
-                 (int)x.Language == (int)language &&
+            x => x.Architecture == architecture &&
+                 x.Language == language &&
                  osFlag.HasFlag(x.ValvarelOperatingSystem) &&
-                 (int)x.AgentType == (int)agentType);
+                 x.AgentType == agentType);
         if (installer is null)
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
@@ -141,10 +141,10 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
     {
         osFlag = ValvarelOperatingSystemFlag.Windows;
         installer = await _context.Installers.FirstOrDefaultAsync(
-            x => (int)x.Architecture == (int)architecture &&
-                 (int)x.Language == (int)language &&
+            x => x.Architecture == architecture &&
+                 x.Language == language &&
                  osFlag.HasFlag(x.ValvarelOperatingSystem) &&
-                 (int)x.AgentType == (int)agentType);
+                 x.AgentType == agentType);
         if (installer is null)
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
@@ -192,7 +192,7 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
 
             var installer = await _context.Installers.FirstOrDefaultAsync(
                 x => osFlag.HasFlag(x.ValvarelOperatingSystem) && !string.IsNullOrEmpty(x.Version)
-                     && (int)x.AgentType == (int)AgentType.UpdateServer);
+                     && x.AgentType == AgentType.UpdateServer);
             if (installer is null)
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
@@ -257,7 +257,7 @@ public async Task<IActionResult> DownloadMsi(DeviceArchitecture architecture, La
             osFlag = ValvarelOperatingSystemFlag.FreeBSD;
             
             var installer = await _context.Installers.FirstOrDefaultAsync(
-                x => osFlag.HasFlag(x.ValvarelOperatingSystem) && (int)x.AgentType == (int)AgentType.UpdateServer);
+                x => osFlag.HasFlag(x.ValvarelOperatingSystem) && x.AgentType == AgentType.UpdateServer);
             if (installer is null)
             {
                 auditLog.AuditLogSeverity = AuditLogSeverity.Warning;

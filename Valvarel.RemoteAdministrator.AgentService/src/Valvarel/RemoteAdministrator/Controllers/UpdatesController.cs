@@ -100,10 +100,10 @@ public class UpdatesController(ValvarelDbContext context, AutoMapper.IMapper map
 
         var allowedUpdate = await _context.Updates
             .FirstOrDefaultAsync(x =>
-                (int)x.UpdateType == (int)UpdateType.System &&
+                x.UpdateType == UpdateType.System &&
                 x.Version == version &&
                 x.OperatingSystem.HasFlag(operatingSystemFlag) &&
-                (int)x.Channel == (int)ValvarelWebHost.UpdateChannelType() &&
+                x.Channel == ValvarelWebHost.UpdateChannelType() &&
                 x.AgentType.HasFlag(agent.Type.GetAppTypeFlag()));
 
         if (allowedUpdate == null)
@@ -145,10 +145,10 @@ public class UpdatesController(ValvarelDbContext context, AutoMapper.IMapper map
         var appTypeFlag = agent.Type.GetAppTypeFlag();
 
         var allowedUpdate = await _context.Updates
-            .FirstOrDefaultAsync(x => (int)x.UpdateType == (int)updateType &&
+            .FirstOrDefaultAsync(x => x.UpdateType == updateType &&
                                       x.Version == version &&
                                       x.OperatingSystem.HasFlag(operatingSystemFlag) &&
-                                      (int)x.Channel == (int)ValvarelWebHost.UpdateChannelType() &&
+                                      x.Channel == ValvarelWebHost.UpdateChannelType() &&
                                       x.Architecture.HasFlag(architectureFlag) &&
                                       x.AgentType.HasFlag(appTypeFlag) &&
                                       x.Language.HasFlag(agent.Device.Language));
