@@ -121,9 +121,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 version = DevicesModelHelper.GetAgentVersion(agentDevice.Agents.FirstOrDefault());
             }
             
-            // Type 14 selects the active hardware-change notification settings.
+            // HardwareChangeWarning selects the active hardware-change notification settings.
             var notifications = await dbContext.NotificationSettings
-                .Where(x => x.IsActive && (int)x.Type == 14)
+                .Where(x => x.IsActive && x.Type == NotificationType.HardwareChangeWarning)
                 .ToListAsync();
 
             if (notifications == null || !notifications.Any()) return;
@@ -155,11 +155,11 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                     deviceMemory.isCpuChange = false;
                 }
                 // With no CPU change, the setting is skipped unless some adapter or disk entry has
-                // a non-zero status or a memory change is still present.
+                // a status other than Undefined or a memory change is still present.
                 if (!deviceMemory.isCpuChange)
                 {
-                    if ((deviceMemory.NetworkAdapters == null || !deviceMemory.NetworkAdapters.Any(x => x.HardwareDataStatus != 0)) &&
-                        (deviceMemory.Storages == null || !deviceMemory.Storages.Any(x => x.HardwareDataStatus != 0)) &&
+                    if ((deviceMemory.NetworkAdapters == null || !deviceMemory.NetworkAdapters.Any(x => x.HardwareDataStatus != HardwareDataStatus.Undefined)) &&
+                        (deviceMemory.Storages == null || !deviceMemory.Storages.Any(x => x.HardwareDataStatus != HardwareDataStatus.Undefined)) &&
                         deviceMemory.Memory == null
                        )
                     {
@@ -425,10 +425,10 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
         }
         public static async Task CheckExternalMediaForNotifications(ValvarelDbContext dbContext)
         {
-            // Type 16 selects the active external-media notification settings. The notifications
-            // created here carry no arguments.
+            // MediaPermissionWarning selects the active external-media notification settings. The
+            // notifications created here carry no arguments.
             var notifications = await dbContext.NotificationSettings
-                .Where(x => x.IsActive && (int)x.Type == 16)
+                .Where(x => x.IsActive && x.Type == NotificationType.MediaPermissionWarning)
                 .ToListAsync();
 
             if (notifications == null || !notifications.Any()) return;
