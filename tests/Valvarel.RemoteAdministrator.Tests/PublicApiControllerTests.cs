@@ -332,6 +332,6 @@ public class PublicApiRateLimitTests
         for (var i = 0; i < 101; i++) // appsettings.json: ApiRequestLimit 100 a minute
             codes.Add((await api.GetAsync("api/lansara/v1/groups")).StatusCode);
         Assert.All(codes.Take(100), c => Assert.Equal(HttpStatusCode.OK, c));
-        Assert.Equal((HttpStatusCode)429, codes.Last());
+        Assert.Equal(HttpStatusCode.TooManyRequests, codes.Last());
     }
 }
