@@ -12,8 +12,8 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The seeding at start (DbInitializer.Initialize) on a fresh PostgreSQL database made by the 001
-/// migrations, on 127.0.0.1.
+/// The seeding at start (DbInitializer.Initialize) on a fresh PostgreSQL database made by the
+/// Valvarel.RemoteAdministrator.PostgreSqlMigrations migrations, on 127.0.0.1.
 /// </summary>
 [Collection("ValvarelWebHost")]
 public class DbInitializerTests

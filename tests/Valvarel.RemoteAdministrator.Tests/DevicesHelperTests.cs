@@ -12,7 +12,7 @@ namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
 /// The device rules that the device list and the expiry of unconnected devices rest on, on a fresh
-/// PostgreSQL database migrated with 001.
+/// PostgreSQL database migrated with Valvarel.RemoteAdministrator.PostgreSqlMigrations.
 /// </summary>
 [Collection("ValvarelWebHost")]
 public class DevicesHelperTests : IDisposable

@@ -11,7 +11,8 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The shared libraries (004, 003, 005) as the two programs use them at start.
+/// The shared libraries (weltaRel.ExceptionHandler, Valvarel.RemoteAdministrator.Models,
+/// Valvarel.RemoteAdministrator.Common) as the two programs use them at start.
 /// </summary>
 [Collection("ValvarelWebHost")]
 public class LibraryTests

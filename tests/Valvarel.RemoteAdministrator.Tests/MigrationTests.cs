@@ -10,7 +10,8 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The PostgreSQL migrations (001) on a fresh database of their own, on 127.0.0.1.
+/// The PostgreSQL migrations (Valvarel.RemoteAdministrator.PostgreSqlMigrations) on a fresh
+/// database of their own, on 127.0.0.1.
 /// </summary>
 public class MigrationTests
 {

@@ -11,9 +11,9 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// A fresh PostgreSQL database migrated with the 001 migrations: a parent group with a child
-/// group, one more group, a device with an agent in the child and in the other group, and file
-/// threats reported by both agents.
+/// A fresh PostgreSQL database migrated with Valvarel.RemoteAdministrator.PostgreSqlMigrations: a
+/// parent group with a child group, one more group, a device with an agent in the child and in the
+/// other group, and file threats reported by both agents.
 /// </summary>
 public sealed class ReportDatabase : TestDatabase
 {

@@ -9,7 +9,8 @@ using Xunit;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// The SQL Server migrations (002/Migrations), scripted without a server: no SQL Server runs here.
+/// The SQL Server migrations (Valvarel.RemoteAdministrator/src/Migrations), scripted without a
+/// server: no SQL Server runs here.
 /// </summary>
 public class SqlServerMigrationTests
 {

@@ -13,8 +13,9 @@ using Valvarel.RemoteAdministrator.Models;
 namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
-/// A uniquely named PostgreSQL database on 127.0.0.1 (role valvarel), migrated with 001 unless told
-/// not to, and dropped on Dispose; plus the settings file and free port several tests start from.
+/// A uniquely named PostgreSQL database on 127.0.0.1 (role valvarel), migrated with
+/// Valvarel.RemoteAdministrator.PostgreSqlMigrations unless told not to, and dropped on Dispose;
+/// plus the settings file and free port several tests start from.
 /// </summary>
 public class TestDatabase : IDisposable
 {

@@ -14,7 +14,7 @@ namespace Valvarel.RemoteAdministrator.Tests;
 
 /// <summary>
 /// The user group-permission check and the task submission that the console's jobs rest on, on a
-/// fresh PostgreSQL database migrated with 001.
+/// fresh PostgreSQL database migrated with Valvarel.RemoteAdministrator.PostgreSqlMigrations.
 /// </summary>
 [Collection("ValvarelWebHost")]
 public class UserAndTaskHelperTests : IClassFixture<UserAndTaskHelperTests.Database>
