@@ -348,9 +348,9 @@ public class GraphicalExporter
 
 
                 values = new List<int>(listDevicesOsInformation.Select(x => x.Count));
-                var values2_temp = results - data_osTopTen;
+                var otherPlatformsCount = results - data_osTopTen;
 
-                values.Add(values2_temp);
+                values.Add(otherPlatformsCount);
                 break;
 
             case DataContracts.ReportType.DpiAppBlockApp24:
@@ -371,8 +371,8 @@ public class GraphicalExporter
 
                 chartLabels = new List<string>(topTen.Select(x => x.Name)) { reportCreation.Culture == Language.English ? "Other" : "Diğer" };
                 values = new List<int>(topTen.Select(x => x.ReportCount));
-                var values2_data2 = allDataCount - topTenCount;
-                values.Add(values2_data2);
+                var otherBlockedApplicationsCount = allDataCount - topTenCount;
+                values.Add(otherBlockedApplicationsCount);
                 break;
 
             case DataContracts.ReportType.NetworkSystemApplications:
@@ -398,8 +398,8 @@ public class GraphicalExporter
                 foreach (var name in topApplicationNames) chartLabels.Add(name);
                 chartLabels.Add(reportCreation.Culture == Language.English ? "Other" : "Diğer");
                 values = new List<int>(applicationsNetworkSystem.Select(x => x.Count));
-                var values2_data3 = applicationsNetworkSystemData - applicationsNetworkSystemCount;
-                values.Add(values2_data3);
+                var otherApplicationsCount = applicationsNetworkSystemData - applicationsNetworkSystemCount;
+                values.Add(otherApplicationsCount);
                 break;
 
             case DataContracts.ReportType.BlockLogList:
@@ -526,18 +526,18 @@ public class GraphicalExporter
 
         if (chartLabels.Any())
         {
-            var buyerColorsCount = 0;
+            var labelColorIndex = 0;
             // There are eleven colors, one for each of the ten top entries plus Other. Past eleven
             // labels, colors repeat by modulo.
-            var buyerColors = new[]
+            var labelColors = new[]
                 { "hsl(0, 100%, 50%)", "hsl(147, 50%, 47%)", "hsl(39, 100%, 50%)", "hsl(240, 100%, 50%)", "hsl(300, 76%, 72%)", "hsl(62, 100%, 50%)", "hsl(183, 100%, 50%)", "hsl(74, 100%, 50%)", "hsl(307, 100%, 50%)", "hsl(192, 100%, 50%)", "hsl(119, 100%, 50%)" };
-            foreach (var buyer in chartLabels)
+            foreach (var chartLabel in chartLabels)
             {
                 // Labels are JavaScript-string encoded because they are placed in the inline
                 // script, and HTML-encoded separately in the table below.
-                labels += "\"" + JavaScriptEncoder.Default.Encode(buyer ?? string.Empty) + "\",";
-                colors += "'" + buyerColors[buyerColorsCount % buyerColors.Length] + "',";
-                buyerColorsCount++;
+                labels += "\"" + JavaScriptEncoder.Default.Encode(chartLabel ?? string.Empty) + "\",";
+                colors += "'" + labelColors[labelColorIndex % labelColors.Length] + "',";
+                labelColorIndex++;
             }
         }
 

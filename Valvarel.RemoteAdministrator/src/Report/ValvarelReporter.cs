@@ -1185,33 +1185,33 @@ namespace Valvarel.RemoteAdministrator.Report
 
                     serverTasksInGroup = serverTasksInGroup.LoopIt(counter, isThereLoop);
 
-                    bool loginStates = columns.Any(x => x == ReportColumnName.Status);
-                    bool loginType = columns.Any(x => x == ReportColumnName.Type);
+                    bool hasServerTaskStatusColumn = columns.Any(x => x == ReportColumnName.Status);
+                    bool hasServerTaskTypeColumn = columns.Any(x => x == ReportColumnName.Type);
 
-                    if (loginStates)
+                    if (hasServerTaskStatusColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.Status).ToList();
                     }
-                    if (loginType)
+                    if (hasServerTaskTypeColumn)
                     {
                         columns = columns.Where(x => x != ReportColumnName.Type).ToList();
                     }
 
-                    int tasksConter = loginStates ? 1 : 0;
+                    int serverTaskStatusColumnOffset = hasServerTaskStatusColumn ? 1 : 0;
                     if (reportCreation.ReportExportType == ReportExportType.Csv)
                     {
-                        int csvCounter = 0;
+                        int serverTaskStatusColumn = 0;
                         foreach (var item in serverTasksInGroup)
                         {
                             workRow = dataTableForCsv.NewRow();
                             GetStringByColumnNameCsv(columns, item, dataTableForCsv, workRow, reportCreation.ReportType);
-                            if (loginStates)
+                            if (hasServerTaskStatusColumn)
                             {
-                                workRow[columns.Count() + csvCounter] = item.Status.GetName(reportCreation.Culture);
+                                workRow[columns.Count() + serverTaskStatusColumn] = item.Status.GetName(reportCreation.Culture);
                             }
-                            if (loginType)
+                            if (hasServerTaskTypeColumn)
                             {
-                                workRow[columns.Count() + csvCounter + tasksConter] = item.Type.GetName(reportCreation.Culture);
+                                workRow[columns.Count() + serverTaskStatusColumn + serverTaskStatusColumnOffset] = item.Type.GetName(reportCreation.Culture);
                             }
                             dataTableForCsv.Rows.Add(workRow);
                         }
@@ -1222,13 +1222,13 @@ namespace Valvarel.RemoteAdministrator.Report
                         {
                             excelRow = sheet.CreateRow(rowIndex);
                             GetStringByColumnNameExcel(columns, item, excelRow);
-                            if (loginStates)
+                            if (hasServerTaskStatusColumn)
                             {
                                 excelRow.CreateCell(columns.Count()).SetCellValue(item.Status.GetName(reportCreation.Culture));
                             }
-                            if (loginType)
+                            if (hasServerTaskTypeColumn)
                             {
-                                excelRow.CreateCell(columns.Count() + tasksConter).SetCellValue(item.Type.GetName(reportCreation.Culture));
+                                excelRow.CreateCell(columns.Count() + serverTaskStatusColumnOffset).SetCellValue(item.Type.GetName(reportCreation.Culture));
                             }
                             rowIndex++;
                         }
