@@ -74,7 +74,7 @@ public class Group : ITrackableEntity
     /// <summary>
     /// This is for Distrubuting License Availabiity (ComponentManager) and System Components Policy (SystemComponentsPolicy)
     /// </summary>
-    public SystemComponentsType SystemComponentsType { get; set; } = 0;
+    public SystemComponentsType SystemComponentsType { get; set; } = SystemComponentsType.Undefined;
 
     public RiskLevel RiskLevel { get; set; }
 

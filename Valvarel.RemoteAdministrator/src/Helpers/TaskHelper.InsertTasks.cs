@@ -305,9 +305,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     var rootGroup = await dbContext.Groups.FirstOrDefaultAsync(x => x.Id == taskSubmissionDto.GroupId);
 
-                    // A group whose type is not None is rule-based. Its members are computed from
+                    // A group whose type is not Normal is rule-based. Its members are computed from
                     // agent and device properties across all agents, not from group membership. A
-                    // None group falls to the tree walk in the else branch.
+                    // Normal group falls to the tree walk in the else branch.
                     if (rootGroup != null && rootGroup.Type != GroupType.Normal)
                     {
                         var queryable = dbContext.Agents
