@@ -263,7 +263,7 @@ public class AgentClient : HttpClient
     }
 
     /// <summary>
-    /// Sends a request signed as an agent signs it (shared/notes/agent-service.md): HMAC-SHA256 under
+    /// Sends a request signed as an agent signs it: HMAC-SHA256 under
     /// the hex secret key of method, Content-MD5, Content-Type, date, X-Valvarel-* headers, lower-cased
     /// path and query. A body that is not HttpContent is sent as JSON.
     /// </summary>
