@@ -27,26 +27,17 @@ namespace Valvarel.RemoteAdministrator.AgentService.Routes
 
         public async Task InvokeAsync(HttpContext context)
         {
-            // Any exception here or further down the pipeline is passed on to the outer
-            // exception handling.
-            try
+            // Any exception here or further down the pipeline reaches the outer exception handling.
+            var path = context.Request.Path.Value;
+            // Matching is case-sensitive and by prefix, so "/API/" is redirected and
+            // "/InstallerX" passes.
+            if(path.StartsWith("/api/") || path.StartsWith("/mobileClient") || path.StartsWith("/Installer") || path.StartsWith("/chomarapi"))
             {
-                var path = context.Request.Path.Value;
-                // Matching is case-sensitive and by prefix, so "/API/" is redirected and
-                // "/InstallerX" passes.
-                if(path.StartsWith("/api/") || path.StartsWith("/mobileClient") || path.StartsWith("/Installer") || path.StartsWith("/chomarapi"))
-                {
-                    await _next(context);
-                }
-                else
-                {
-                    context.Response.Redirect(ValvarelWebHost.GetHostAndPort());
-                }
+                await _next(context);
             }
-            catch(Exception)
+            else
             {
-                throw;
-
+                context.Response.Redirect(ValvarelWebHost.GetHostAndPort());
             }
         }
     }
