@@ -134,9 +134,6 @@ public static class PolicyHelper
                     pm.SettingEntries.Remove(settingEntry);
                     switch (settingEntry.Key)
                     {
-                        default:
-                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
-                            break;
                         case "ExcludedExtensions":
                             // Exclusions are combined, not replaced. For example, base "exe|dll"
                             // with policy "tmp" gives "exe|dll|tmp".
@@ -158,6 +155,9 @@ public static class PolicyHelper
                             valuesList.Add(settingEntry.Value);
                             valuesList.Add(policyEntry.Value);
                             pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, AgentHelper.GenerateDeviceControl(context, trustedUsbList, usbBlacklistEntries, valuesList)));
+                            break;
+                        default:
+                            pm.SettingEntries.Add(new SettingEntry(settingEntry.Key, policyEntry.Value));
                             break;
                     }
                 }
