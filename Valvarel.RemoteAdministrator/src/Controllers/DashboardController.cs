@@ -836,14 +836,15 @@ ORDER BY [t2].[value2]");
 
             // The URL rows are matched to the label dates, giving 30 values in label order with
             // zero for days that have no URL entries.
+            var urlRowsByLabel = dateLabelArray.Select(d => temporaryCatchingUrlList.FirstOrDefault(x => x.Time.Date == d.Date)).ToArray();
             var AffectedDeviceCount = new int[30];
             Array.Clear(AffectedDeviceCount, 0, AffectedDeviceCount.Length);
             SetDataToRightIndex(AffectedDeviceCount, temporaryCatchingFilesList.Select(x => x.AffectedDeviceCount).ToArray());
-            SetDataToRightIndex(AffectedDeviceCount, dateLabelArray.Select(d => temporaryCatchingUrlList.FirstOrDefault(x => x.Time.Date == d.Date)?.AffectedDeviceCount ?? 0).ToArray());
+            SetDataToRightIndex(AffectedDeviceCount, urlRowsByLabel.Select(x => x?.AffectedDeviceCount ?? 0).ToArray());
             var ReportCount = new int[30];
             Array.Clear(ReportCount, 0, ReportCount.Length);
             SetDataToRightIndex(ReportCount, temporaryCatchingFilesList.Select(x => x.ReportCount).ToArray());
-            SetDataToRightIndex(ReportCount, dateLabelArray.Select(d => temporaryCatchingUrlList.FirstOrDefault(x => x.Time.Date == d.Date)?.ReportCount ?? 0).ToArray());
+            SetDataToRightIndex(ReportCount, urlRowsByLabel.Select(x => x?.ReportCount ?? 0).ToArray());
 
             var items = new
             {
