@@ -95,7 +95,7 @@ public partial class DevicesController : Controller
                 {
                     DeviceName = x.DeviceName, UserName = x.UserName, OldGroup = x.OldGroup, NewGroup = x.NewGroup, OldGroupId = x.OldGroupId, ChangeTime = x.ChangeTime
                 }).ToList();
-                foreach (var deviceInfo in userDeviceInfos.ToList())
+                foreach (var deviceInfo in userDeviceInfos)
                 {
                     if (userForNotification.Role == UserRole.User)
                     {
