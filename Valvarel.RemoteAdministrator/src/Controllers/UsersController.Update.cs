@@ -26,6 +26,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> UpdateUser(Guid id, [FromBody] UserDto userDto)
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
+            // The request's own session, which a password change leaves open.
+            var currentTokenId = Guid.TryParse(Request.Cookies["refresh_id"], out var refreshId) ? refreshId : Guid.Empty;
 
             var auditLog = new AuditLog
             {
@@ -138,7 +140,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         user.Password = PasswordHasher.HashPassword(userDto.Password);
 
                         // Invalidate all active sessions for the user except the current one
-                        var currentTokenId = Guid.TryParse(Request.Cookies["refresh_id"], out var refreshId) ? refreshId : Guid.Empty;
                         var activeSessions = _context.UserTokens
                             .Where(x => x.UserId == user.Id && x.Id != currentTokenId && x.ExpireTime > DateTime.UtcNow);
 
@@ -224,7 +225,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 user.Password = PasswordHasher.HashPassword(userDto.Password);
 
                 // Invalidate all active sessions for the user except the current one
-                var currentTokenId = Guid.TryParse(Request.Cookies["refresh_id"], out var refreshId) ? refreshId : Guid.Empty;
                 var activeSessions = _context.UserTokens
                     .Where(x => x.UserId == user.Id && x.Id != currentTokenId && x.ExpireTime > DateTime.UtcNow );
 
