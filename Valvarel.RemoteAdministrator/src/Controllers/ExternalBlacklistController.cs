@@ -35,23 +35,14 @@ public class ExternalBlacklistController(
     private readonly IMapper _mapper = mapper;
     private readonly HandleExceededInputControlHelper _inputControlHelper = inputControlHelper;
 
-    [HttpGet]
-    public async Task<IActionResult> GetUsbBlacklistEntries()
+    /// <summary>
+    /// The entries the user may see: a partner's permitted users' entries when the request names
+    /// them, otherwise all for an administrator, the permitted users' for a partner and the user's
+    /// own for anyone else, without the built-in account's entries unless the user is that account.
+    /// </summary>
+    private IQueryable<UsbBlacklistDto> VisibleEntries(User user, List<Guid?> partnerPermittedUserIds)
     {
-        var user = await this.FindAuthenticatedUserAsync(_context);
-        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
-
         var query = _context.UsbBlacklistEntries.ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider);
-
-        var partnerPermittedUserIds = new List<Guid?>();
-        try
-        {
-            partnerPermittedUserIds = (List<Guid?>)await UserHelper.GetPartnerPermittedUserIds(_context, Request);
-        }
-        catch (Exception e)
-        {
-            return BadRequest(e.Message);
-        }
 
         if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
         {
@@ -80,6 +71,27 @@ public class ExternalBlacklistController(
         {
             query = query.Where(x => partnerPermittedUserIds.Contains(x.UserId));
         }
+
+        return query;
+    }
+
+    [HttpGet]
+    public async Task<IActionResult> GetUsbBlacklistEntries()
+    {
+        var user = await this.FindAuthenticatedUserAsync(_context);
+        UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
+
+        var partnerPermittedUserIds = new List<Guid?>();
+        try
+        {
+            partnerPermittedUserIds = (List<Guid?>)await UserHelper.GetPartnerPermittedUserIds(_context, Request);
+        }
+        catch (Exception e)
+        {
+            return BadRequest(e.Message);
+        }
+
+        var query = VisibleEntries(user, partnerPermittedUserIds);
 
         var isDialog = bool.Parse(Request.Query["isDialog"].ToString());
         var isJustAddedItems = bool.Parse(Request.Query["isJustAddedItems"].ToString());
@@ -100,8 +112,6 @@ public class ExternalBlacklistController(
         var user = await this.FindAuthenticatedUserAsync(_context);
         UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaBlackList);
 
-        var query = _context.UsbBlacklistEntries.ProjectTo<UsbBlacklistDto>(_mapper.ConfigurationProvider);
-
         var partnerPermittedUserIds = new List<Guid?>();
         try
         {
@@ -112,33 +122,7 @@ public class ExternalBlacklistController(
             return BadRequest(e.Message);
         }
 
-        if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
-        {
-            if (user.Role != UserRole.Administrator)
-            {
-                if (user.Role == UserRole.Partner)
-                {
-                    var permittedUsers = _context.PermittedUsers
-                        .Where(x => x.UserId == user.Id)
-                        .Select(x => x.PermittedUserId)
-                        .ToList();
-                    query = query.Where(x => permittedUsers.Contains(x.UserId));
-                }
-                else
-                {
-                    query = query.Where(x => x.UserId == user.Id);
-                }
-            }
-
-            if (!user.Name.Equals(GeneralVariables.DefaultRemoteAdmin))
-            {
-                query = query.Where(x => !x.UserName.Equals(GeneralVariables.DefaultRemoteAdmin));
-            }
-        }
-        else
-        {
-            query = query.Where(x => partnerPermittedUserIds.Contains(x.UserId));
-        }
+        var query = VisibleEntries(user, partnerPermittedUserIds);
 
         var usbEntry = await query.FirstOrDefaultAsync(x => x.Id == id);
 
