@@ -49,9 +49,9 @@ namespace Microsoft.EntityFrameworkCore
                     return await Task.FromResult<User>(null);
                 }
 
-                // PermittedGroups is loaded with the user so callers can check group permissions
-                // without another query.
-                var user = await dbContext.Users.Include(x => x.PermittedGroups).FirstOrDefaultAsync(x => x.Name == accountName);
+                // PermittedGroups is loaded with the user, each with its group, so callers can check
+                // group permissions without another query.
+                var user = await dbContext.Users.Include(x => x.PermittedGroups).ThenInclude(x => x.Group).FirstOrDefaultAsync(x => x.Name == accountName);
 
                 // An account that exists but is login-disabled, inactive or deleted is treated as
                 // not signed in, same as a missing one.
