@@ -323,7 +323,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (isMailConfigured && identity.User.IsVerified && identity.User.Is2FAEnabled)
                 {
                     string verificationCode = VerificationCodeGenerator.GenerateCode();
-                    RedisHelper.SetVerificationCode(identity.User.Email, verificationCode, TimeSpan.FromMinutes(10));
+                    // Kept apart from the codes that send-code mails: verify-2fa takes only a code that a sign-in with the password made.
+                    RedisHelper.SetVerificationCode("2FA:" + identity.User.Email, verificationCode, TimeSpan.FromMinutes(10));
 
                     string subject = identity.User.Culture == "tr" ? "İki Faktörlü Kimlik Doğrulama Kodu" : "Two-Factor Authentication Code";
                     string message = await EmailTemplateHelper.GetVerificationEmailTemplateAsync(identity.User.Culture, verificationCode);
@@ -580,7 +581,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var userTokenCreatedDate = AuthenticationHelper.RemoveMilliseconds(currentUserToken.CreationTime);
             var userTokenExpireDate = AuthenticationHelper.RemoveMilliseconds(currentUserToken.ExpireTime);
 
-            if (userTokenCreatedDate <= refreshValidationDate && userTokenExpireDate >= refreshValidationDate)
+            if (userTokenCreatedDate <= refreshValidationDate && userTokenExpireDate >= refreshValidationDate && userTokenExpireDate >= AuthenticationHelper.RemoveMilliseconds(DateTime.UtcNow))
             {
                 isValidUserToken = true;
             }

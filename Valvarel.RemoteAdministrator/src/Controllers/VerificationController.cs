@@ -247,7 +247,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				));
 			}
 
-			var cachedCode = RedisHelper.GetVerificationCode(request.Email);
+			var cachedCode = RedisHelper.GetVerificationCode("2FA:" + request.Email);
 			if (cachedCode == null || cachedCode != request.Code)
 			{
 				RedisHelper.IncrementAttempt(attemptKey, TimeSpan.FromMinutes(10));
@@ -259,7 +259,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 				));
 			}
 
-			RedisHelper.RemoveVerificationCode(request.Email);
+			RedisHelper.RemoveVerificationCode("2FA:" + request.Email);
 			RedisHelper.ResetAttemptCount(attemptKey);
 
 			var claimsIdentity = AuthenticationHelper.GetClaimsIdentity(user.Id, user.Name, AuthenticationHelper.UserRole);
