@@ -4,6 +4,7 @@ using Microsoft.IdentityModel.Tokens;
 using System;
 using System.Collections.Generic;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Valvarel.RemoteAdministrator.Authentication
@@ -49,7 +50,7 @@ namespace Valvarel.RemoteAdministrator.Authentication
 
             string signature = InternalSign(canonicalizedString);
 
-            if (signature != token)
+            if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(signature), Encoding.UTF8.GetBytes(token)))
                 throw new SecurityTokenInvalidSignatureException();
 
             DateTime requestTime;
@@ -57,7 +58,7 @@ namespace Valvarel.RemoteAdministrator.Authentication
                 throw new InvalidOperationException("Request does not have neither 'Date' nor 'X-Valvarel-Date' header.");
 
             var requestSkew = _options.SystemClock.UtcNow - requestTime;
-            if (requestSkew > _options.MaxClockSkew)
+            if (requestSkew.Duration() > _options.MaxClockSkew)
                 throw new InvalidOperationException("Request time is too skewed.");
 
             var claims = new List<Claim>()
