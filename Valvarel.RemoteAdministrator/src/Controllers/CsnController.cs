@@ -100,13 +100,29 @@ namespace Valvarel.RemoteAdministrator.Controllers
             return Ok(data);
         }
 
+        /// <summary>
+        /// The records the list shows the user outside a partner view: all of them to an administrator or a
+        /// user with no permitted groups, else those of the partner's permitted users or the user's own.
+        /// </summary>
+        private async Task<IQueryable<CsnProperty>> VisibleCsnPropertiesAsync(User user)
+        {
+            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
+            if (checkUserAdminResponse.IsAdmin || checkUserAdminResponse.IsPermitted)
+                return _context.CsnProperties;
+
+            var permittedUsers = _context.PermittedUsers.Where(x => x.UserId == user.Id).Select(x => x.PermittedUserId).ToList();
+            return user.Role == UserRole.Partner
+                ? _context.CsnProperties.Where(x => permittedUsers.Contains(x.CreatedByUserId))
+                : _context.CsnProperties.Where(x => x.CreatedByUserId == user.Id);
+        }
+
         [HttpGet("{id}")]
         public async Task<IActionResult> GetInfoById(Guid id)
         {
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, writePermissionId: PageId.Csn, sumOfPageId: PageId.Undefined);
 
-            var data = await _context.CsnProperties
+            var data = await (await VisibleCsnPropertiesAsync(currentUser))
                 .Where(x => x.Id == id)
                 .Select(x => new
                 {
@@ -274,7 +290,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, PageId.Csn, sumOfPageId: PageId.Undefined, auditLog);
 
-            var item = await _context.CsnProperties
+            var item = await (await VisibleCsnPropertiesAsync(currentUser))
                          .FirstOrDefaultAsync(x => x.Id == id);
 
             if (null == item)
