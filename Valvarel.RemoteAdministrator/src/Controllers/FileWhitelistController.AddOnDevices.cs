@@ -51,6 +51,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
 
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, checkUserAdminResponse);
+
             if (value.IsOutOfQuarantine)
             {
                 if (checkUserAdminResponse.IsAdmin)
@@ -101,8 +103,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
                 }
             }
-
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, checkUserAdminResponse);
 
             var fileWhiteItem =
                 await _context.FileWhitelist.FirstOrDefaultAsync(x =>
@@ -247,6 +247,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return NotFound();
             }
 
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, null);
+
             if (value.IsOutOfQuarantine)
             {
                 if (fileScanLogEntry.Action == ScanAction.Quarantine)
@@ -254,8 +256,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await GetInsertTaskInternalDataAsync(fileScanLogEntry, _context, Request);
                 }
             }
-
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, attemptLog, value.SelectedDevices, default, true, null);
 
             var fileWhiteItem =
                 await _context.FileWhitelist.FirstOrDefaultAsync(x =>
