@@ -76,7 +76,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Target checks run after the default groups are filled in, so those defaults are
             // checked too.
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, item?.SelectedDevices);
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, item?.SelectedDevices, isDevice: true);
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, item?.SelectedGroups, null, false);
 
             IoCListItem entry = ObjectMapper.Map<IoCListItem>(item);

@@ -104,7 +104,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // groups, or on authorship.
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (!isAdminAndPermitted && user.PermittedGroups.Count() > 0)
+                if (!isAdminAndPermitted)
                 {
                     var devices = _context.Devices
                         .AsNoTracking()

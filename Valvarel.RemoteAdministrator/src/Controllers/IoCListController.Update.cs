@@ -59,6 +59,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 return BadRequest(adminResponse.Message);
             }
 
+            // The groups and devices that the entry lists now must be the user's, as the new ones must.
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.DeviceId).ToListAsync(), isDevice: true, checkUserAdminResponse: adminResponse);
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.GroupBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.GroupId).ToListAsync(), checkUserAdminResponse: adminResponse);
+
             // A user who is neither admin nor permitted and selects nothing gets all of their
             // permitted groups, so the entry is never left unassigned by such a user.
             if (!adminResponse.IsAdmin && !adminResponse.IsPermitted && !ioc.SelectedGroups.Any() && !ioc.SelectedDevices.Any())
@@ -68,7 +72,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             // Both selections are checked after the defaulting above, so the filled-in groups go
             // through the same permission check.
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedDevices);
+            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedDevices, isDevice: true);
             await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, ioc?.SelectedGroups, isDevice: false);
 
             existingIoC.Url = ioc.Url;

@@ -82,6 +82,9 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.Undefined, auditLog);
+        // The groups and devices that the entry lists must be the user's.
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.DeviceId).ToListAsync(), isDevice: true);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.GroupBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.GroupId).ToListAsync());
 
         _context.DeviceBlackAndWhitelist.RemoveRange(
             _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id));
