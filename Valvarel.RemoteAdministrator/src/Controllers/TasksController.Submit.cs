@@ -94,12 +94,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     return UnprocessableEntity();
                 }
 
-                if (quarantine != null)
-                {
-                    quarantine.Action = quarantineActionDto.SuggestedAction;
-                    await _context.SaveChangesAsync();
-                }
-
                 if (!value.AgentId.HasValue || value.AgentId.Value == Guid.Empty)
                 {
                     auditLog.AuditLogSeverity = AuditLogSeverity.Error;
@@ -149,6 +143,12 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await _context.CreateAuditLogAsync(auditLog, user);
 
                     return UnprocessableEntity();
+                }
+
+                if (quarantine != null)
+                {
+                    quarantine.Action = quarantineActionDto.SuggestedAction;
+                    await _context.SaveChangesAsync();
                 }
 
                 await TaskHelper.InsertTaskInternal(_context, Request, value, agentIds);
