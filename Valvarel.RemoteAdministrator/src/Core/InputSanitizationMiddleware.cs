@@ -97,8 +97,7 @@ namespace Valvarel.RemoteAdministrator.Core
                     return input;
                 }
 
-                // Newtonsoft turns nested objects into JObject rather than Dictionary, so the
-                // nested branch below is only reached when the value really is that type.
+                // Newtonsoft turns nested objects into JObject, which the nested branch below sanitizes in turn.
                 var obj = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(input);
                 // Iterates over a copy of the keys because values are reassigned inside the loop.
                 foreach (var key in obj.Keys.ToList())
@@ -107,7 +106,7 @@ namespace Valvarel.RemoteAdministrator.Core
                     {
                         obj[key] = Sanitize(value);
                     }
-                    else if (obj[key] is System.Collections.Generic.Dictionary<string, object> nestedObj)
+                    else if (obj[key] is Newtonsoft.Json.Linq.JObject nestedObj)
                     {
                         obj[key] = JsonConvert.DeserializeObject(SanitizeJson(JsonConvert.SerializeObject(nestedObj)));
                     }
