@@ -133,6 +133,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
                 return BadRequest(checkUserAdminResponse.Message);
 
+            // A partner's tree is shown only to a user who may see the partner's group.
+            if (partnerId.HasValue)
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, null, new List<Guid> { partnerId.Value }, checkUserAdminResponse: checkUserAdminResponse);
+
             var groupArray = await GetGroupArray(checkUserAdminResponse, user, partnerId);
 
             var flatten = Request.Query["flatten"].ToString().ParseBoolean();
