@@ -189,7 +189,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -207,7 +207,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -309,7 +309,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "IpBasedAuthEnabled",
                         Value = entry.Value
                     };
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogActionType = entry.Value == "true" ? AuditLogActionType.PanelAccessRestrictionEnabled : AuditLogActionType.PanelAccessRestrictionDisabled;
@@ -325,7 +325,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsEnable",
                         Value = entry.Value
                     };
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -341,7 +341,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsEnableCaptcha",
                         Value = entry.Value
                     };
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -358,7 +358,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttempts",
                         Value = entry.Value
                     };
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -375,7 +375,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Key = "MaxFailedLoginAttemptsCaptcha",
                         Value = entry.Value
                     };
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -393,7 +393,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -411,7 +411,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
@@ -428,7 +428,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         var dbCleanUpSettingsValue = JsonConvert.DeserializeObject<List<DatabaseCleanup>>(entry.Value?.Trim());
@@ -474,7 +474,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         Value = entry.Value
                     };
 
-                    var isSaved = await settingsHelper.InternalPost(_context, pair);
+                    var isSaved = userAdminHelper.IsAdmin && await settingsHelper.InternalPost(_context, pair);
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
