@@ -1,4 +1,5 @@
 using Valvarel.RemoteAdministrator.Models;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
@@ -27,6 +28,7 @@ namespace Valvarel.RemoteAdministrator.Hubs
             await base.OnDisconnectedAsync(exception);
         }
 
+        [Authorize]
         public async Task NotifySessionTermination(string userId)
         {
             if (Guid.TryParse(userId, out Guid userGuid) && UserSessions.TryGetValue(userGuid, out var sessions))
