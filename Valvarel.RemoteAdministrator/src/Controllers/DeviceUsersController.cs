@@ -30,6 +30,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 User user = await this.FindAuthenticatedUserAsync(_context);
                 // The permission check runs before any device data is queried.
                 UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.Devices);
+                await UserHelper.CheckUserPermittedGroupAsync(_context, user, new AuditLog(), new List<Guid>() { id }, isDevice: true);
 
                 // AsNoTracking skips change tracking for this read-only list, and ProjectTo makes
                 // the database select only the DeviceUserDto columns. An unknown device id yields
