@@ -151,7 +151,7 @@ public class ExternalBlacklistController(
         UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var usbEntryInDb = await _context.UsbBlacklistEntries.FindAsync(usbEntry.Id);
-        if (usbEntryInDb == null)
+        if (usbEntryInDb == null || !await VisibleEntries(currentUser, null).AnyAsync(x => x.Id == usbEntry.Id))
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
@@ -646,7 +646,7 @@ public class ExternalBlacklistController(
         UserHelper.CheckUserPermission(_context, currentUser, PageId.ExternalMediaBlackList, PageId.Undefined, auditLog);
 
         var usbEntry = await _context.UsbBlacklistEntries.FindAsync(id);
-        if (usbEntry == null)
+        if (usbEntry == null || !await VisibleEntries(currentUser, null).AnyAsync(x => x.Id == id))
         {
             auditLog.AuditLogSeverity = AuditLogSeverity.Warning;
             await _context.CreateAuditLogAsync(auditLog, currentUser);
