@@ -394,9 +394,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> ExportExcell()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
-            // Export checks only the user, not the threats page permission that the other actions
-            // require.
-            UserHelper.CheckUser(_context, user);
+            UserHelper.CheckUserPermission(_context, user, PageId.Threats, PageId.Threats);
             var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (!string.IsNullOrEmpty(checkUserAdminResponse.Message))
             {
