@@ -1106,6 +1106,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
         public async Task<IActionResult> GetExternalMediaPermissions()
         {
             var user = await this.FindAuthenticatedUserAsync(_context);
+            UserHelper.CheckUserPermission(_context, user, PageId.Undefined, PageId.ExternalMediaPermission);
             var query = _context.ExternalMediaPermissions
             .Include(x => x.Device)
             .Include(x => x.User)
