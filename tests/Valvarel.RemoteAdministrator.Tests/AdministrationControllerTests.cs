@@ -71,6 +71,12 @@ public class AdministrationControllerTests
         Assert.Equal("true", await (await _server.Agent.Send(HttpMethod.Post, $"api/Agents/{agentId}/uploadLogFiles", log)).Content.ReadAsStringAsync());
         Assert.Equal("agent log", File.ReadAllText(Path.Combine(logFolder, $"SN-PC-LOG-{agentId}", "agent.log")));
 
+        // The console-wide settings are an administrator's: another user's save leaves them as they are.
+        var manager = await _server.SignInAsUserAsync("settings-manager", Models.UserRole.User, Models.PageId.Settings, _server.NewGroup());
+        await ConsoleServer.ReadAsync(await manager.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxDeviceRegistrationRight", value = "7" } })));
+        using (var db = _server.Database.Context())
+            Assert.DoesNotContain(db.Settings, x => x.Key == "MaxDeviceRegistrationRight" && x.Value == "7");
+
         var restricted = await Read(client, "api/Settings/getRestrictedUsers");
         using (var db = _server.Database.Context())
         {
@@ -277,6 +283,10 @@ public class AdministrationControllerTests
 
         var id = (string)(await ConsoleServer.RowsAsync(client, "api/Csn")).Single(x => (string)x["siteAddress"] == "http://phish.example.test/")["id"];
         Assert.Equal("soc@example.test", (string)(await Read(client, $"api/Csn/{id}"))["email"]);
+        // A user who manages a group sees and deletes only its own submissions.
+        var manager = await _server.SignInAsUserAsync("csn-manager", Models.UserRole.User, Models.PageId.Csn, _server.NewGroup());
+        Assert.Equal(HttpStatusCode.NoContent, (await manager.GetAsync($"api/Csn/{id}")).StatusCode);
+        await Fails(await manager.DeleteAsync($"api/Csn/{id}"), HttpStatusCode.BadRequest);
         await ConsoleServer.ReadAsync(await client.DeleteAsync($"api/Csn/{id}"));
         await Fails(await client.DeleteAsync($"api/Csn/{id}"), HttpStatusCode.BadRequest);
     }

@@ -244,6 +244,7 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
     [Theory]
     [InlineData(false, 0)]
     [InlineData(true, -20)]
+    [InlineData(true, 60)]
     public async Task UnsignedAndStaleRequestsAreRefused(bool sign, int minutes)
     {
         var response = await Send(HttpMethod.Get, $"/api/Agents/{Guid.NewGuid()}/tasks", sign: sign, date: DateTime.UtcNow.AddMinutes(minutes));

@@ -171,6 +171,37 @@ public class ConsoleServer : IDisposable
         return client;
     }
 
+    /// <summary>
+    /// Signs in as a console user who is no administrator, made in the database with the given role,
+    /// pages (read and write) and permitted groups.
+    /// </summary>
+    public async Task<HttpClient> SignInAsUserAsync(string name, UserRole role, PageId pages, params Guid[] permittedGroupIds)
+    {
+        await SignInAsync();
+        using (var db = Database.Context())
+        {
+            var user = new User { Id = Guid.NewGuid(), Name = name, Role = role, SumOfPageId = pages, WritePermissionId = pages, IsLoginEnable = true, Culture = "en", LastPasswordChange = DateTime.UtcNow, Password = Security.PasswordHasher.HashPassword(AdminPassword) };
+            foreach (var groupId in permittedGroupIds)
+                user.PermittedGroups.Add(new PermittedGroup(user.Id, user.Id, groupId));
+            db.Users.Add(user);
+            await db.SaveChangesAsync();
+        }
+        var client = Client();
+        var answer = await SignInAsync(client, name, AdminPassword);
+        Assert.True((int)answer["resultCode"] == 200, answer + "\n" + Output);
+        return client;
+    }
+
+    /// <summary>A new static group with no devices, made in the database.</summary>
+    public Guid NewGroup()
+    {
+        using var db = Database.Context();
+        var group = new Group { Id = Guid.NewGuid(), Name = "group-" + Guid.NewGuid().ToString("N")[..8] };
+        db.Groups.Add(group);
+        db.SaveChanges();
+        return group.Id;
+    }
+
     /// <summary>Posts the console's login body and returns the decrypted answer.</summary>
     public static async Task<JObject> SignInAsync(HttpClient client, string userName, string password)
     {

@@ -122,6 +122,8 @@ public class DevicesControllerTests
         Assert.Equal(new[] { "curl" }, Names(await Send(client, HttpMethod.Get, $"api/Devices/{id}/activities"), "appName"));
         Assert.Contains("curl", Names(await Send(client, HttpMethod.Get, "api/Devices/InternetActivitiesLast30Days/internetActivity"), "appName"));
         Assert.Empty(Names(await Send(client, HttpMethod.Get, $"api/DeviceUsers/{id}")));
+        using var manager = await _server.SignInAsUserAsync("device-users-manager", UserRole.User, PageId.Devices, _server.NewGroup());
+        Assert.Equal(HttpStatusCode.Forbidden, (await manager.GetAsync($"api/DeviceUsers/{id}")).StatusCode);
 
         await Send(client, HttpMethod.Delete, $"api/Devices/{commandId}/removeCommandLineLog");
         Assert.Empty(Names(await Send(client, HttpMethod.Get, $"api/Devices/getCommandLineLogs?deviceId={id}"), "command"));
@@ -198,9 +200,13 @@ public class DevicesControllerTests
         using var db = _server.Database.Context();
         var partner = new User { Id = Guid.NewGuid(), Name = "partner@example.test", Role = UserRole.Partner, ResellerType = ResellerType.Distributor };
         db.Users.Add(partner);
-        db.Groups.Add(new Group { Id = Guid.NewGuid(), Name = "partner-g", UserId = partner.Id, ResellerType = ResellerType.Distributor });
+        var partnerGroup = new Group { Id = Guid.NewGuid(), Name = "partner-g", UserId = partner.Id, ResellerType = ResellerType.Distributor };
+        db.Groups.Add(partnerGroup);
         await db.SaveChangesAsync();
         Assert.Contains("partner-g", (await Send(client, HttpMethod.Get, "api/Groups/getPartnerGroups")).Select(x => (string)x["name"]));
+        // A user who manages another group is not shown the partner's tree.
+        using var manager = await _server.SignInAsUserAsync("groups-manager", UserRole.User, PageId.Devices, _server.NewGroup());
+        Assert.Equal(HttpStatusCode.Forbidden, (await manager.GetAsync($"api/Groups?globalPartnerId={partnerGroup.Id}")).StatusCode);
     }
 
     [Fact]

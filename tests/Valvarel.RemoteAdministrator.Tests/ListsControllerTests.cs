@@ -73,6 +73,12 @@ public class ListsControllerTests
         Assert.Equal(seed.Group.ToString(), (string)(await Read(client.GetAsync($"api/files/whitelist/getSelectedGroups/{id}"))).Single());
         Assert.Empty(await Read(client.GetAsync($"api/files/whitelist/getSelectedDevices/{id}")));
 
+        // a user who manages another group may not release the file from quarantine on this device
+        var manager = await _server.SignInAsUserAsync("fw-" + Hex(6), UserRole.User, PageId.FileWhitelist, Seed().Group);
+        Assert.Equal(HttpStatusCode.Forbidden, (await manager.PostAsync("api/files/whitelist/addWhiteListOnDevice", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device }, isOutOfQuarantine = true }))).StatusCode);
+        using (var db = _server.Database.Context())
+            Assert.Equal(ScanAction.Quarantine, db.FileScanLogEntries.Single(x => x.Id == seed.File.Id).Action);
+
         // add from a scan log on one device, then on all devices out of quarantine
         await Read(client.PostAsync("api/files/whitelist/addWhiteListOnDevice", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device } })));
         var fromLog = (await ConsoleServer.RowsAsync(client, list)).Single(r => (string)r["fingerprint"] == seed.File.Fingerprint);
@@ -198,6 +204,10 @@ public class ListsControllerTests
             fileText = JsonConvert.SerializeObject(new[] { new { Description = "imported", ControlType = 2, Vendor = importedVendor, Model = "M3" } })
         })));
         Assert.Contains(await ConsoleServer.RowsAsync(client, blacklist), r => (string)r["vendor"] == importedVendor);
+        // a user who sees only its own entries can neither edit nor delete the administrator's
+        var user = await _server.SignInAsUserAsync("usb-" + Hex(6), UserRole.User, PageId.ExternalMediaBlackList);
+        Assert.Equal(HttpStatusCode.NotFound, (await user.PutAsync($"api/usbs/blacklist/{blackId}", Json(new { id = blackId, description = "bad", controlType = 2, vendor = (string)black["vendor"], model = "M9" }))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await user.DeleteAsync($"api/usbs/blacklist/{blackId}")).StatusCode);
         await Read(client.DeleteAsync($"api/usbs/blacklist/{blackId}"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/usbs/blacklist/{blackId}")).StatusCode);
 
@@ -237,6 +247,7 @@ public class ListsControllerTests
         await Read(client.PutAsync($"api/usbs/{permissionId}/updateMediaPermission", Json(new { status = MediaStatusType.ReadWrite, adminMessage = "ok", authorizationPeriod = 2 })));
         var permission = (await ConsoleServer.RowsAsync(client, "api/usbs/getPermissions?start=0&length=500")).Single(r => (string)r["id"] == permissionId.ToString());
         Assert.Equal("ok", (string)permission["adminMessage"]);
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("api/usbs/getPermissions?start=0&length=500")).StatusCode);
         Assert.Contains(await ConsoleServer.RowsAsync(client, "api/usbs/getLogs?start=0&length=500"), r => (string)r["driveSerialNumber"] == "D1");
 
         // the USB finder is served without sign-in; this server holds no finder build
@@ -271,6 +282,20 @@ public class ListsControllerTests
         await Read(client.PutAsync($"api/ioc/{id}", Json(new { ioCType = IoCType.Sha256, fingerprint = edited, size = 101, selectedGroups = new[] { seed.Group } })));
         Assert.Equal(edited, (string)(await Read(client.GetAsync($"api/ioc/{id}")))["fingerprint"]);
         Assert.Equal(seed.Group.ToString(), (string)(await Read(client.GetAsync($"api/ioc/getSelectedGroups/{id}"))).Single());
+
+        // a user who manages another group neither changes nor deletes the entry, and adds one on a
+        // device of its own; a partner with no groups lists only its permitted users' entries
+        var own = Seed();
+        var manager = await _server.SignInAsUserAsync("ioc-" + Hex(6), UserRole.User, PageId.IoCList | PageId.Settings, own.Group);
+        Assert.Equal(HttpStatusCode.Forbidden, (await manager.PutAsync($"api/ioc/{id}", Json(new { ioCType = IoCType.Sha256, fingerprint = Hex(64), size = 1, selectedGroups = new[] { own.Group } }))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await manager.DeleteAsync($"api/ioc/{id}")).StatusCode);
+        Assert.Equal(edited, (string)(await Read(client.GetAsync($"api/ioc/{id}")))["fingerprint"]);
+        await Read(manager.PostAsync("api/ioc/create", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["IoCType"] = ((int)IoCType.Sha256).ToString(), ["Fingerprint"] = Hex(64), ["Size"] = "100", ["SelectedDevices"] = own.Device.ToString()
+        })));
+        var partner = await _server.SignInAsUserAsync("ioc-partner-" + Hex(6), UserRole.Partner, PageId.IoCList | PageId.Settings);
+        Assert.DoesNotContain(await ConsoleServer.RowsAsync(partner, list), r => (string)r["id"] == id);
 
         // export (a workbook), download, import (a form post)
         var fileName = (string)(await Read(client.PostAsync("api/ioc/export", Json(new[] { id }))))["fileName"];

@@ -78,6 +78,10 @@ public class LogsAndDashboardControllerTests
         Assert.Contains("Eicar-Test-File", detail.ToString());
 
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"api/Threats/{Guid.NewGuid()}")).StatusCode);
+
+        // The export needs the threats page, as the list does.
+        using var other = await _server.SignInAsUserAsync("no-threats", UserRole.User, PageId.Devices);
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/Threats/exportExcel")).StatusCode);
     }
 
     [Fact]

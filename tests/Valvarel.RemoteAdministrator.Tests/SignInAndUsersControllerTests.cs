@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
@@ -58,6 +59,14 @@ public class SignInAndUsersControllerTests
         Assert.Equal("true", await (await client.PostAsync("api/Authorization/signOut", null)).Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("api/Authorization/claims")).StatusCode);
         Assert.Equal(422, (int)(await ReadAsync(await client.PostAsync("api/Authorization/refreshValidation", body)))["resultCode"]);
+
+        // A refresh token past its expiry gives no new token, whatever last access time the client sends.
+        var expired = (ConsoleClient)await _server.SignInAsync();
+        var refreshId = Guid.Parse(expired.Cookies.GetAllCookies().Single(c => c.Name == "refresh_id").Value);
+        using (var db = _server.Database.Context())
+            await db.UserTokens.Where(x => x.Id == refreshId).ExecuteUpdateAsync(x => x.SetProperty(t => t.CreationTime, DateTime.UtcNow.AddMinutes(-10)).SetProperty(t => t.ExpireTime, DateTime.UtcNow.AddMinutes(-1)));
+        var inWindow = Json(new { lastAccessTime = DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeSeconds() });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await expired.PostAsync("api/Authorization/refreshValidation", inWindow)).StatusCode);
     }
 
     [Fact]
@@ -114,6 +123,18 @@ public class SignInAndUsersControllerTests
         Assert.Equal(200, (int)(await ReadAsync(await client.PostAsync("api/Verification/verify-code", verify)))["code"]);
         Assert.True((await _server.Database.Context().Users.SingleAsync(x => x.Id == id)).IsVerified);
 
+        // With two-factor sign-in, verify-2fa takes the code that the sign-in mailed, not one that send-code mailed.
+        using (var db = _server.Database.Context())
+            await db.Users.Where(x => x.Id == id).ExecuteUpdateAsync(x => x.SetProperty(u => u.Is2FAEnabled, true));
+        using var twoFactor = _server.Client();
+        Assert.True((bool)(await SignInAsync(twoFactor, "mailer", password))["isVerify"]);
+        var signInCode = Regex.Match(_server.LastMailTo("mailer@example.test"), @"<b>(\d{6})</b>").Groups[1].Value;
+        await ReadAsync(await twoFactor.PostAsync("api/Verification/send-code", request));
+        var mailedCode = Regex.Match(_server.LastMailTo("mailer@example.test"), @"<b>(\d{6})</b>").Groups[1].Value;
+        Assert.Equal(410, (int)(await ReadAsync(await twoFactor.PostAsync("api/Verification/verify-2fa", Json(new { id, email = "mailer@example.test", code = mailedCode }))))["code"]);
+        Assert.Equal(200, (int)(await ReadAsync(await twoFactor.PostAsync("api/Verification/verify-2fa", Json(new { id, email = "mailer@example.test", code = signInCode }))))["code"]);
+        Assert.Equal(HttpStatusCode.OK, (await twoFactor.GetAsync("api/Authorization/claims")).StatusCode);
+
         // A link is sent at most every two minutes per user: the sign-in's token is made older.
         using (var db = _server.Database.Context())
         {
@@ -160,6 +181,14 @@ public class SignInAndUsersControllerTests
 
         var sessions = (JArray)(await ReadAsync(await admin.GetAsync($"api/sessions/activeSessions/{adminId}")))["Sessions"];
         Assert.Contains(sessions, s => (string)s["ConnectionId"] == hub.ConnectionId);
+
+        // A client that has not signed in cannot have the administrator's sessions told to end.
+        await using (var anonymous = new HubConnectionBuilder().WithUrl(_server.Url + "/hubs/sessionManagement").Build())
+        {
+            await anonymous.StartAsync();
+            await Assert.ThrowsAsync<HubException>(() => anonymous.InvokeAsync("NotifySessionTermination", adminId.ToString()));
+        }
+        Assert.False(terminated.Task.IsCompleted);
 
         await ReadAsync(await admin.PostAsync("api/sessions/terminateSession", Json(new { userId = adminId, connectionId = hub.ConnectionId })));
         await terminated.Task.WaitAsync(TimeSpan.FromSeconds(10));

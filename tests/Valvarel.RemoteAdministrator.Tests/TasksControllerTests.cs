@@ -110,6 +110,36 @@ public class TasksControllerTests
         Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
     }
 
+    [Fact]
+    public async Task QuarantineActionIsQueuedForTheFileAndARefusedOneLeavesTheFileQuarantined()
+    {
+        var client = await _server.SignInAsync();
+        var agent = SeededAgent(2);
+        var threat = new Threat { Id = Guid.NewGuid(), Name = "Tasks.File", ThreatType = ThreatType.File };
+        var file = new FileScanLogEntry { Id = Guid.NewGuid(), AgentId = agent.Id, ThreatId = threat.Id, DetectedAt = DateTime.UtcNow, Location = "c:\\q.exe", Fingerprint = "ab", Size = 1, Action = ScanAction.Quarantine, UniqueId = Guid.NewGuid() };
+        using (var db = _server.Database.Context())
+        {
+            db.AddRange(threat, file);
+            db.SaveChanges();
+        }
+        var parameters = JsonConvert.SerializeObject(new { file.UniqueId, SuggestedAction = ScanAction.Delete });
+
+        var refused = await client.PostAsync("api/Tasks", Json(new { type = AgentTaskType.Quarantine, quarantineId = file.Id, parameters }));
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, refused.StatusCode);
+        using (var db = _server.Database.Context())
+            Assert.Equal(ScanAction.Quarantine, db.FileScanLogEntries.Single(x => x.Id == file.Id).Action);
+
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Tasks", Json(new { type = AgentTaskType.Quarantine, quarantineId = file.Id, agentId = agent.Id, parameters })));
+        using (var db = _server.Database.Context())
+        {
+            Assert.Equal(ScanAction.Delete, db.FileScanLogEntries.Single(x => x.Id == file.Id).Action);
+            Assert.True(db.AgentSubtasks.Any(x => x.AgentId == agent.Id && x.Type == AgentTaskType.Quarantine));
+            // The public API's lists of this server are read as empty.
+            db.RemoveRange(db.FileScanLogEntries.Single(x => x.Id == file.Id), db.Threats.Single(x => x.Id == threat.Id));
+            db.SaveChanges();
+        }
+    }
+
     [Theory]
     [InlineData(ReportExportType.Csv, ".csv")]
     [InlineData(ReportExportType.Excel, ".xlsx")]
@@ -219,7 +249,7 @@ public class TasksControllerTests
     private static object ScheduledTask(string name, int taskType, bool startImmediately, Guid deviceId, DateTime end) => new
     {
         name,
-        properties = new { taskType, timeType = (int)TimeType.Day, startDate = DateTime.UtcNow, endDate = end, hour = 3, minute = 0, startImmediately },
+        properties = new { taskType, timeType = (int)TimeType.Day, startDate = DateTime.UtcNow, endDate = end, hour = 3, minute = 0, startImmediately, appName = " Scanner " },
         selectedDevices = deviceId.ToString(),
         selectedGroups = ""
     };
@@ -244,6 +274,8 @@ public class TasksControllerTests
         var task = await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/{id}"));
         Assert.Equal("Weekly scan", (string)task["name"]);
         Assert.Equal((int)AgentTaskType.QuickScan, (int)task["properties"][0]["taskType"]);
+        // The strings of a nested object are trimmed as the top-level ones are.
+        Assert.Equal("Scanner", (string)task["properties"][0]["appName"]);
         Assert.Equal(agent.DeviceId.ToString(), (string)(await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/getSelectedDevices/{id}")))[0]);
         Assert.Empty((JArray)await ConsoleServer.ReadAsync(await client.GetAsync($"api/ScheduledTasks/getSelectedGroups/{id}")));
         // An update refused for want of devices keeps the devices the task had.
