@@ -60,8 +60,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             }
 
             // The groups and devices that the entry lists now must be the user's, as the new ones must.
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.DeviceId).ToListAsync(), isDevice: true, checkUserAdminResponse: adminResponse);
-            await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.GroupBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.GroupId).ToListAsync(), checkUserAdminResponse: adminResponse);
+            await CheckUserManagesListedTargetsAsync(user, id, auditLog, adminResponse);
 
             // A user who is neither admin nor permitted and selects nothing gets all of their
             // permitted groups, so the entry is never left unassigned by such a user.

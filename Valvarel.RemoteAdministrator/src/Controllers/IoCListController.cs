@@ -70,6 +70,15 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         }
     }
 
+    /// <summary>
+    /// Refuses (403) a user who does not manage every group and device that the entry lists.
+    /// </summary>
+    private async Task CheckUserManagesListedTargetsAsync(User user, Guid id, AuditLog auditLog, UserHelperResponse adminResponse)
+    {
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.DeviceId).ToListAsync(), isDevice: true, checkUserAdminResponse: adminResponse);
+        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.GroupBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.GroupId).ToListAsync(), checkUserAdminResponse: adminResponse);
+    }
+
     [HttpDelete("{id}")]
     public async Task<IActionResult> Delete(Guid id)
     {
@@ -82,9 +91,7 @@ public partial class IoCListController(ValvarelDbContext context, IMapper mapper
         var user = await this.FindAuthenticatedUserAsync(_context);
 
         UserHelper.CheckUserPermission(_context, user, PageId.IoCList, PageId.Undefined, auditLog);
-        // The groups and devices that the entry lists must be the user's.
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.DeviceId).ToListAsync(), isDevice: true);
-        await UserHelper.CheckUserPermittedGroupAsync(_context, user, auditLog, await _context.GroupBlackAndWhitelist.Where(x => x.IoCListItemId == id).Select(x => x.GroupId).ToListAsync());
+        await CheckUserManagesListedTargetsAsync(user, id, auditLog, await UserHelper.CheckUserAdmin(_context, user.Id));
 
         _context.DeviceBlackAndWhitelist.RemoveRange(
             _context.DeviceBlackAndWhitelist.Where(x => x.IoCListItemId == id));
