@@ -74,10 +74,35 @@ public class ListsControllerTests
         Assert.Empty(await Read(client.GetAsync($"api/files/whitelist/getSelectedDevices/{id}")));
 
         // a user who manages another group may not release the file from quarantine on this device
-        var manager = await _server.SignInAsUserAsync("fw-" + Hex(6), UserRole.User, PageId.FileWhitelist, Seed().Group);
+        var mine = Seed();
+        var manager = await _server.SignInAsUserAsync("fw-" + Hex(6), UserRole.User, PageId.FileWhitelist, mine.Group);
         Assert.Equal(HttpStatusCode.Forbidden, (await manager.PostAsync("api/files/whitelist/addWhiteListOnDevice", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device }, isOutOfQuarantine = true }))).StatusCode);
         using (var db = _server.Database.Context())
             Assert.Equal(ScanAction.Quarantine, db.FileScanLogEntries.Single(x => x.Id == seed.File.Id).Action);
+
+        // the dialog shows the manager its entry of a file that is listed first on a group it does not
+        // manage; a partner's view of an entry with no user is read as well
+        var (duplicate, alone) = (Hex(32), Hex(32));
+        using (var db = _server.Database.Context())
+        {
+            db.FileWhitelist.Add(new FileWhitelistEntry { Id = Guid.Parse("00000000-0000-0000-0000-" + Hex(12)), Fingerprint = duplicate, Size = 30, ListedGroups = [new GroupBlackAndWhiteEntry { GroupId = seed.Group }] });
+            db.FileWhitelist.Add(new FileWhitelistEntry { Id = Guid.Parse("ffffffff-0000-0000-0000-" + Hex(12)), Fingerprint = duplicate, Size = 30, ListedGroups = [new GroupBlackAndWhiteEntry { GroupId = mine.Group }] });
+            db.FileWhitelist.Add(new FileWhitelistEntry { Id = Guid.NewGuid(), Fingerprint = alone, Size = 31, ListedGroups = [new GroupBlackAndWhiteEntry { GroupId = mine.Group }] });
+            db.SaveChanges();
+        }
+        const string dialog = "api/files/whitelist?isDialog=true&isJustAddedItems=false&start=0&length=500";
+        Assert.StartsWith("ffffffff", (string)(await ConsoleServer.RowsAsync(manager, dialog)).Single(r => (string)r["fingerprint"] == duplicate)["id"]);
+        var partnerName = "fw-partner-" + Hex(6);
+        await _server.SignInAsUserAsync(partnerName, UserRole.Partner, PageId.FileWhitelist, mine.Group);
+        var partnerGroup = Guid.NewGuid();
+        using (var db = _server.Database.Context())
+        {
+            var partnerId = db.Users.Single(x => x.Name == partnerName).Id;
+            db.Groups.Add(new Group { Id = partnerGroup, Name = partnerName, UserId = partnerId });
+            db.PermittedUsers.Add(new PermittedUsers { Id = Guid.NewGuid(), UserId = partnerId, PermittedUserId = partnerId });
+            db.SaveChanges();
+        }
+        Assert.Contains(await ConsoleServer.RowsAsync(client, dialog + "&globalPartnerId=" + partnerGroup), r => (string)r["fingerprint"] == alone);
 
         // add from a scan log on one device, then on all devices out of quarantine
         await Read(client.PostAsync("api/files/whitelist/addWhiteListOnDevice", Json(new { id = seed.File.Id, selectedDevices = new[] { seed.Device } })));
@@ -296,6 +321,18 @@ public class ListsControllerTests
         })));
         var partner = await _server.SignInAsUserAsync("ioc-partner-" + Hex(6), UserRole.Partner, PageId.IoCList | PageId.Settings);
         Assert.DoesNotContain(await ConsoleServer.RowsAsync(partner, list), r => (string)r["id"] == id);
+
+        // the dialog shows the manager its entry of an indicator that is listed first on a group it
+        // does not manage
+        var duplicate = Hex(64);
+        using (var db = _server.Database.Context())
+        {
+            db.IoCList.Add(new IoCListItem { Id = Guid.Parse("00000000-0000-0000-0000-" + Hex(12)), IoCType = IoCType.Sha256, Fingerprint = duplicate, Size = 9, ListedGroups = [new GroupBlackAndWhiteEntry { GroupId = seed.Group }] });
+            db.IoCList.Add(new IoCListItem { Id = Guid.Parse("ffffffff-0000-0000-0000-" + Hex(12)), IoCType = IoCType.Sha256, Fingerprint = duplicate, Size = 9, ListedGroups = [new GroupBlackAndWhiteEntry { GroupId = own.Group }] });
+            db.SaveChanges();
+        }
+        var dialog = await ConsoleServer.RowsAsync(manager, "api/ioc/iocList?isDialog=true&isJustAddedItems=false&start=0&length=500");
+        Assert.StartsWith("ffffffff", (string)dialog.Single(r => (string)r["fingerprint"] == duplicate)["id"]);
 
         // export (a workbook), download, import (a form post)
         var fileName = (string)(await Read(client.PostAsync("api/ioc/export", Json(new[] { id }))))["fileName"];

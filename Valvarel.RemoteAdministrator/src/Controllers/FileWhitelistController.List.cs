@@ -62,31 +62,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         whitelistEntries = whitelistEntries
                             .Where(x => !(x.User != null && x.User.Name.Equals(GeneralVariables.DefaultRemoteAdmin)) || x.User == null);
                     }
-
-                    // Entferne Duplikate
-                    List<FileWhitelistEntry> filteredWhitelist = [];
-                    // Enumerating here executes the query. For each pair of Fingerprint and Size,
-                    // only the first entry is kept. Anonymous types compare by value, so two
-                    // entries with the same hash and byte size count as one even if their Ids
-                    // differ.
-                    foreach (var item in whitelistEntries)
-                    {
-                        // This check projects the whole kept list again for each item, so the cost
-                        // grows with the square of the entry count.
-                        if (!filteredWhitelist.Select(x => new { x.Fingerprint, x.Size }).Contains(new { item.Fingerprint, item.Size }))
-                        {
-                            filteredWhitelist.Add(item);
-                        }
-                    }
-
-                    // Gib liste nur aus wenn Liste nicht leer ist
-                    if (filteredWhitelist.Count != 0)
-                    {
-                        // From here on the source is an in-memory list, not an EF query, so every
-                        // later Where and Select runs in process. If deduplication leaves nothing,
-                        // the original database query is kept instead.
-                        whitelistEntries = filteredWhitelist.AsQueryable();
-                    }
                 }
 
                 // Nur Gruppen anzeigen, für die Benutzer Berechtigung hat.
@@ -281,6 +256,21 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             // The recently-added view keeps only entries owned by the calling
                             // user. It is applied after the visibility filters.
                             queryResult = queryResult.Where(x => x.UserId == user.Id);
+                        }
+
+                        // Entferne Duplikate
+                        // Enumerating here executes the query, after the visibility filters
+                        // above, so a duplicate the user may not see never hides one the user may
+                        // see. For each pair of Fingerprint and Size, only the first entry is kept,
+                        // even if their Ids differ.
+                        var filteredWhitelist = queryResult.AsEnumerable().DistinctBy(x => new { x.Fingerprint, x.Size }).ToList();
+
+                        // Gib liste nur aus wenn Liste nicht leer ist
+                        if (filteredWhitelist.Count != 0)
+                        {
+                            // From here on the source is an in-memory list, not an EF query. If
+                            // deduplication leaves nothing, the database query is kept instead.
+                            queryResult = filteredWhitelist.AsQueryable();
                         }
 
                         // In dialog mode the source may be the deduplicated in-memory list, which

@@ -41,27 +41,6 @@ namespace Valvarel.RemoteAdministrator.Controllers
             {
                 if (!user.Name.Equals(GeneralVariables.DefaultRemoteAdmin))
                     iocList = iocList.Where(x => !(x.User != null && x.User.Name.Equals(GeneralVariables.DefaultRemoteAdmin)) || x.User == null);
-                // Build another query to return only one item from each duplicate group
-                var finalQuery = new List<IoCListItem>();
-                // Enumerating here runs the query, so de-duplication happens in memory and the
-                // later filters and paging work over a list rather than the database.
-                foreach (var data in iocList)
-                {
-                    // Two entries count as duplicates when type, fingerprint, size, URL, path and
-                    // process all match. The first one enumerated is kept, so its Id, description
-                    // and owner are the ones shown. Each check rescans the kept list, so the cost
-                    // grows with the square of the entry count.
-                    if (!finalQuery.Select(x => new { x.IoCType, x.Fingerprint, x.Size, x.Url, x.FilePath, x.Process }).Contains(new { data.IoCType, data.Fingerprint, data.Size, data.Url, data.FilePath, data.Process }))
-                    {
-                        finalQuery.Add(data);
-                    }
-                }
-                // When nothing survives, the original query stays in place, and it still yields
-                // nothing, so the result does not change.
-                if (finalQuery.Count != 0)
-                {
-                    iocList = finalQuery.AsQueryable();
-                }
             }
 
             // This is the default projection. The branches below either replace it with a filtered
@@ -197,7 +176,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 }
 
                 // Entries owned by the default remote admin are hidden from everyone else in the
-                // table view. The dialog already removed them before de-duplicating.
+                // table view. The dialog already removed them above.
                 if (!user.Name.Equals(GeneralVariables.DefaultRemoteAdmin) && !isDialog)
                 {
                     mappedIocListQuery = mappedIocListQuery.Where(x => !x.UserName.Equals(GeneralVariables.DefaultRemoteAdmin));
@@ -253,6 +232,19 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isJustAddedItems)
                     {
                         mappedIocListQuery = mappedIocListQuery.Where(x => x.UserId == user.Id);
+                    }
+                    // Build another query to return only one item from each duplicate group.
+                    // Enumerating here runs the query after the visibility filters above, so
+                    // de-duplication happens in memory over the entries the caller may see. Two
+                    // entries count as duplicates when type, fingerprint, size, URL, path and
+                    // process all match. The first one enumerated is kept, so its Id, description
+                    // and owner are the ones shown.
+                    var finalQuery = mappedIocListQuery.AsEnumerable().DistinctBy(x => new { x.IoCType, x.Fingerprint, x.Size, x.Url, x.FilePath, x.Process }).ToList();
+                    // When nothing survives, the original query stays in place, and it still yields
+                    // nothing, so the result does not change.
+                    if (finalQuery.Count != 0)
+                    {
+                        mappedIocListQuery = finalQuery.AsQueryable();
                     }
                     // The dialog source can be an in-memory list, so the synchronous executor is
                     // used here; async EF operations fail on a non-EF queryable.
