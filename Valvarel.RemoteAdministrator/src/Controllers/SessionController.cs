@@ -62,7 +62,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             sessions.Remove(session);
 
             if (sessions.Count == 0)
-                SessionManagementHub.UserSessions.Remove(request.UserId);
+                SessionManagementHub.UserSessions.TryRemove(request.UserId, out _);
 
             return Ok(new ApiResponse<string>("Session terminated successfully."));
         }
@@ -79,7 +79,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 await _hubContext.Clients.Client(session.ConnectionId).SendAsync("terminateSession");
             }
 
-            SessionManagementHub.UserSessions.Remove(request.UserId);
+            SessionManagementHub.UserSessions.TryRemove(request.UserId, out _);
 
             return Ok(new ApiResponse<string>("All sessions terminated successfully."));
         }

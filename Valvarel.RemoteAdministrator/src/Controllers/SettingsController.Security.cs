@@ -337,7 +337,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             .SendAsync("terminateSession");
                     }
 
-                    SessionManagementHub.UserSessions.Remove(userId);
+                    SessionManagementHub.UserSessions.TryRemove(userId, out _);
                 }
                 else
                 {

@@ -170,8 +170,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             }
 
                             // Oturum bilgisini listeden temizle
-                            SessionManagementHub.UserSessions.Remove(
-                                existingUser.Id); // Oturum bilgisini bellekten sil
+                            SessionManagementHub.UserSessions.TryRemove(
+                                existingUser.Id, out _); // Oturum bilgisini bellekten sil
                         }
                         else
                         {
@@ -429,8 +429,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     }
 
                     // Oturum bilgisini listeden temizle
-                    SessionManagementHub.UserSessions.Remove(
-                        existingUser.Id); // Oturum bilgisini bellekten sil
+                    SessionManagementHub.UserSessions.TryRemove(
+                        existingUser.Id, out _); // Oturum bilgisini bellekten sil
                 }
                 else
                 {

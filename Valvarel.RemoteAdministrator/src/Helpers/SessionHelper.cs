@@ -17,7 +17,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 {
                     await hubContext.Clients.Client(session.ConnectionId).SendAsync("terminateSession");
                 }
-                SessionManagementHub.UserSessions.Remove(userId);
+                SessionManagementHub.UserSessions.TryRemove(userId, out _);
             }
             else
             {

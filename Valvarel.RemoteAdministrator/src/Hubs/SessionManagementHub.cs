@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -14,7 +15,7 @@ namespace Valvarel.RemoteAdministrator.Hubs
     public class SessionManagementHub : Hub
     {
         private readonly ValvarelDbContext _context;
-        public static Dictionary<Guid, List<SessionInfo>> UserSessions = new();
+        public static ConcurrentDictionary<Guid, List<SessionInfo>> UserSessions = new();
 
         public SessionManagementHub(ValvarelDbContext context)
         {
@@ -116,11 +117,7 @@ namespace Valvarel.RemoteAdministrator.Hubs
 
         private void AddConnection(Guid userId, string connectionId, Guid refreshToken, string userAgent = null, string ipAddress = null)
         {
-            if (!UserSessions.TryGetValue(userId, out List<SessionInfo>? sessions))
-            {
-                sessions = new List<SessionInfo>();
-                UserSessions[userId] = sessions;
-            }
+            var sessions = UserSessions.GetOrAdd(userId, _ => new List<SessionInfo>());
             var session = new SessionInfo
             {
                 ConnectionId = connectionId,
@@ -130,7 +127,7 @@ namespace Valvarel.RemoteAdministrator.Hubs
                 ConnectionTime = DateTime.UtcNow
             };
 
-            sessions.Add(session);
+            lock (sessions) sessions.Add(session);
         }
 
         private void RemoveConnection(string connectionId)
@@ -142,13 +139,16 @@ namespace Valvarel.RemoteAdministrator.Hubs
             }
             if (UserSessions.TryGetValue(userId, out var sessions))
             {
-                var session = sessions.FirstOrDefault(s => s.ConnectionId == connectionId);
-                if (session != null)
+                lock (sessions)
                 {
-                    sessions.Remove(session);
-                    if (sessions.Count == 0)
+                    var session = sessions.FirstOrDefault(s => s.ConnectionId == connectionId);
+                    if (session != null)
                     {
-                        UserSessions.Remove(userId);
+                        sessions.Remove(session);
+                        if (sessions.Count == 0)
+                        {
+                            UserSessions.TryRemove(userId, out _);
+                        }
                     }
                 }
             }
