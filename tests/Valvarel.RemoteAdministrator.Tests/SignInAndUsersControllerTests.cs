@@ -95,6 +95,21 @@ public class SignInAndUsersControllerTests
         user["fullName"] = "Edited Name";
         await ReadAsync(await admin.PostAsync($"api/Users/{id}", Json(user)));
         Assert.Equal("Edited Name", (string)((JObject)await ReadAsync(await admin.GetAsync($"api/Users/{id}")))["fullName"]);
+
+        // new groups keep the excluded extensions of the console's setting that the user did not make
+        var extension = ".keep" + Guid.NewGuid().ToString("N")[..6];
+        using (var db = _server.Database.Context())
+        {
+            db.Settings.Add(new Setting { Id = Guid.NewGuid(), Key = "ExcludedExtensions", Value = extension });
+            db.SaveChanges();
+        }
+        user["permittedGroupIds"] = new JArray(_server.NewGroup());
+        await ReadAsync(await admin.PostAsync($"api/Users/{id}", Json(user)));
+        using (var db = _server.Database.Context())
+            Assert.Contains(db.Settings.Where(x => x.Key == "ExcludedExtensions").ToList(), x => x.Value.Split('|').Contains(extension));
+        // a user who has groups is given others
+        user["permittedGroupIds"] = new JArray(_server.NewGroup());
+        await ReadAsync(await admin.PostAsync($"api/Users/{id}", Json(user)));
     }
 
     [Fact]

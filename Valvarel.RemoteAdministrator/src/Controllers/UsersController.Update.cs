@@ -344,7 +344,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             // Generate a new list from permittedGroup objects.
             var userGroups = _context.Groups
                 .Where(x => userDto.PermittedGroupIds.Any(g => g == x.Id) && (x.Type == GroupType.Normal)) //sadece machine ve machine policy grpları kabul ediyoruz
-                .Select(x => new PermittedGroup(user.Id, currentUser.Id, x.Id));
+                .Select(x => new PermittedGroup(user.Id, currentUser.Id, x.Id)).ToList();
 
             if (user.PermittedGroups.Any())
             {

@@ -111,7 +111,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             // Rebuilds the stored extension list. An extension is kept only if this user's
             // exclusion entry for it still has a device or a group after filtering. For example,
             // "a|b|c" where b loses all its targets becomes "a|c". An extension with no matching
-            // entry for this user is not appended.
+            // entry for this user is kept as it is.
             foreach (var extensions in existingExcludedExtensions)
             {
                 foreach (var extension in extensions)
@@ -140,28 +140,28 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             groupIdsWithoutPermission = EditUserGroupPermissions(deleteState.ListedGroups.Select(x => x.GroupId).ToList(), permittedGroups);
                             deleteState.ListedGroups = deleteState.ListedGroups.Where(x => !groupIdsWithoutPermission.Any(d => d == x.GroupId)).ToList();
                         }
+                    }
 
-                        // The entry counts as removed only when both collections are empty after
-                        // filtering.
-                        if (!deleteState.ListedDevices.Any() && !deleteState.ListedGroups.Any())
+                    // The entry counts as removed only when both collections are empty after
+                    // filtering.
+                    if (deleteState != null && !deleteState.ListedDevices.Any() && !deleteState.ListedGroups.Any())
+                    {
+                        // The removal is only queued here. It is written together with
+                        // everything else by the single SaveChanges call below.
+                        RemoveExcludePathAndExtensions(context, "ExcludedExtensions", extension);
+                    }
+                    else
+                    {
+
+                        // The first kept value starts the string, so the result never begins
+                        // with a separator.
+                        if (string.IsNullOrEmpty(extensionValue))
                         {
-                            // The removal is only queued here. It is written together with
-                            // everything else by the single SaveChanges call below.
-                            RemoveExcludePathAndExtensions(context, "ExcludedExtensions", extension);
+                            extensionValue = extension;
                         }
                         else
                         {
-
-                            // The first kept value starts the string, so the result never begins
-                            // with a separator.
-                            if (string.IsNullOrEmpty(extensionValue))
-                            {
-                                extensionValue = extension;
-                            }
-                            else
-                            {
-                                extensionValue = extensionValue + '|' + extension;
-                            }
+                            extensionValue = extensionValue + '|' + extension;
                         }
                     }
                 };
@@ -211,22 +211,22 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             groupIdsWithoutPermission = EditUserGroupPermissions(deleteState.ListedGroups.Select(x => x.GroupId).ToList(), permittedGroups);
                             deleteState.ListedGroups = deleteState.ListedGroups.Where(x => !groupIdsWithoutPermission.Any(d => d == x.GroupId)).ToList();
                         }
+                    }
 
-                        if (!deleteState.ListedDevices.Any() && !deleteState.ListedGroups.Any())
+                    if (deleteState != null && !deleteState.ListedDevices.Any() && !deleteState.ListedGroups.Any())
+                    {
+                        RemoveExcludePathAndExtensions(context, "ExcludedPaths", path);
+                    }
+                    else
+                    {
+
+                        if (string.IsNullOrEmpty(pathValue))
                         {
-                            RemoveExcludePathAndExtensions(context, "ExcludedPaths", path);
+                            pathValue = path;
                         }
                         else
                         {
-
-                            if (string.IsNullOrEmpty(pathValue))
-                            {
-                                pathValue = path;
-                            }
-                            else
-                            {
-                                pathValue = pathValue + '|' + path;
-                            }
+                            pathValue = pathValue + '|' + path;
                         }
                     }
                 };
