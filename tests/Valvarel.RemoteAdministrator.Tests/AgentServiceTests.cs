@@ -90,11 +90,12 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
             device = new { platform = new { type = (int)DevicePlatform.Windows, version = "10.0.19045" }, architecture = (int)DeviceArchitecture.Amd64, memory = new { memoryLoad = 10 } }
         }));
         Assert.NotNull(settings);
-        // A later report whose device block has no memory data is taken as well.
+        // A later report whose device block has no memory data is taken as well; a Windows 11 build
+        // is named so.
         Assert.NotNull(await Read(await Send(HttpMethod.Patch, $"/api/Agents/{agentId}/state", new
         {
             state = (int)AgentState.Running,
-            device = new { platform = new { type = (int)DevicePlatform.Windows, version = "10.0.19045" }, architecture = (int)DeviceArchitecture.Amd64 }
+            device = new { platform = new { type = (int)DevicePlatform.Windows, productType = (int)DevicePlatformProductType.Workstation, version = "10.0.22631" }, architecture = (int)DeviceArchitecture.Amd64 }
         })));
 
         using (var db = service.Context())
@@ -102,6 +103,7 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
             var device = await db.Devices.Include(x => x.Agents).SingleAsync(x => x.Agents.Any(a => a.Id == agentId));
             Assert.Equal("SN-PC-TASK", device.Name);
             Assert.Equal(DevicePlatform.Windows, device.PlatformType);
+            Assert.Equal("Windows 11", device.PlatformName);
             await TaskHelper.InsertTaskInternal(db, null, new TaskSubmissionDto { Type = AgentTaskType.QuickScan, Parameters = "{}" }, new[] { agentId });
         }
 

@@ -82,9 +82,9 @@ namespace Valvarel.RemoteAdministrator.Diagnostics
                         else
                         {
                             // For workstations, builds below Windows 11 match on version only, so
-                            // 10.0 gives "10". Later builds need an entry with a build number at
-                            // least as high as the reported one.
-                            s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Undefined || x.ProductType == productType) && (ver.Build < BuildNumberList.Windows11 || x.BuildNumber >= ver.Build));
+                            // 10.0 gives "10". Later builds need an entry from the Windows 11 build
+                            // on, so every Windows 11 build gives "11".
+                            s = KnownWindowsEditions.FirstOrDefault(x => x.MajorVersion == ver.Major && x.MinorVersion == ver.Minor && (x.ProductType == DevicePlatformProductType.Undefined || x.ProductType == productType) && (ver.Build < BuildNumberList.Windows11 || x.BuildNumber >= BuildNumberList.Windows11));
                         }
 
                         if (s != null)
