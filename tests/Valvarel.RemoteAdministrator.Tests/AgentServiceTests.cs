@@ -117,6 +117,15 @@ public class AgentServiceTests : IClassFixture<AgentServiceTests.Service>
         using var check = service.Context();
         Assert.Equal(AgentTaskState.Completed, (await check.AgentSubtasks.SingleAsync(x => x.Id == taskId)).State);
         Assert.Empty((JArray)(await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/tasks")))["subtasks"]);
+
+        // a completed task that enables or disables the system tray is stored as its state
+        foreach (var (type, disabled) in new[] { (AgentTaskType.DisableSystemTray, true), (AgentTaskType.EnableSystemTray, false) })
+        {
+            await TaskHelper.InsertTaskInternal(check, null, new TaskSubmissionDto { Type = type, Parameters = "{}" }, new[] { agentId });
+            var trayTaskId = (Guid)((JArray)(await Read(await Send(HttpMethod.Get, $"/api/Agents/{agentId}/tasks")))["subtasks"]).Single()["id"];
+            await Read(await Send(HttpMethod.Put, $"/api/Agents/{agentId}/tasks/{trayTaskId}/completed"));
+            Assert.Equal(disabled, (await check.Agents.AsNoTracking().SingleAsync(x => x.Id == agentId)).IsSystemTrayDisabled);
+        }
     }
 
     [Fact]

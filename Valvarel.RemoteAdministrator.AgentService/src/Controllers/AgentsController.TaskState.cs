@@ -129,12 +129,12 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                                 }
                             case AgentTaskType.EnableSystemTray:
                                 {
-                                    agent.IsSystemTrayDisabled = true;
+                                    agent.IsSystemTrayDisabled = false;
                                     break;
                                 }
                             case AgentTaskType.DisableSystemTray:
                                 {
-                                    agent.IsSystemTrayDisabled = false;
+                                    agent.IsSystemTrayDisabled = true;
                                     break;
                                 }
                             case AgentTaskType.DeleteFromWhiteList:
