@@ -80,9 +80,9 @@ public class AgentHelper
         }
         else
         {
-            // This query is not filtered by agent. The state changes are made on tracked entities
+            // Only this agent's subtasks are read. The state changes are made on tracked entities
             // and are persisted only when the caller saves the context.
-            var updateTasks = context.AgentSubtasks.Where(x => x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started);
+            var updateTasks = context.AgentSubtasks.Where(x => x.AgentId == agent.Id && x.Type == AgentTaskType.Update && x.State == AgentTaskState.Started);
             foreach (var eachSubtask in updateTasks)
             {
                 if (state != AgentState.Redis)
