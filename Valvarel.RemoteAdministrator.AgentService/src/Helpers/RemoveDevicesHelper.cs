@@ -17,6 +17,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
             {
                 // Blocks the scheduled worker thread until Enqueue signals new work.
                 _manualResetEvent.WaitOne();
+                // Reset before draining, so a Set from an Enqueue during the drain is kept for the
+                // next pass.
+                _manualResetEvent.Reset();
 
                 if (_queueOfDevicesIds is null)
                 {
@@ -34,10 +37,6 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                         await DevicesHelper.RemoveDevice(deviceId);
                     }
                 }
-
-                // If an id is enqueued and Set runs between the drain loop ending and this Reset,
-                // it stays queued until the next Enqueue.
-                _manualResetEvent.Reset();
             }
         }
 
