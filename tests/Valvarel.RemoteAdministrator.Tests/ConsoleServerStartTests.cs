@@ -49,6 +49,12 @@ public class ConsoleServerStartTests
             var stored = JObject.Parse(File.ReadAllText(Path.Combine(folder, "appsettings.json")));
             Assert.NotEqual(connection, (string)stored["ConnectionStrings"]["DefaultConnection"]);
             Assert.Equal((string)settings["Valvarel"]["UpdateUrl"], (string)stored["Valvarel"]["UpdateUrl"]);
+
+            // started again with its connection string in the environment, it reads the database
+            server.Kill(entireProcessTree: true);
+            server.WaitForExit();
+            server = StartProgram(folder, output, connectionString: connection);
+            await WaitUntilReachable(client, server, output, "/api/Users/isRegistrationCompleted");
         }
         finally
         {
@@ -63,16 +69,19 @@ public class ConsoleServerStartTests
 
     /// <summary>
     /// Starts a program of a program folder as `dotnet ASSEMBLY` from outside its folder, its
-    /// output and errors collected in output.
+    /// output and errors collected in output; a connection string given is set as CONNECTION_STRING.
     /// </summary>
-    internal static Process StartProgram(string folder, StringBuilder output, string assembly = "Valvarel.RemoteAdministrator.dll")
+    internal static Process StartProgram(string folder, StringBuilder output, string assembly = "Valvarel.RemoteAdministrator.dll", string connectionString = null)
     {
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, assembly)}\"")
+        var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(folder, assembly)}\"")
         {
             WorkingDirectory = Path.GetTempPath(),
             RedirectStandardOutput = true,
             RedirectStandardError = true
-        });
+        };
+        if (connectionString != null)
+            start.Environment["CONNECTION_STRING"] = connectionString;
+        var process = Process.Start(start);
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();

@@ -565,8 +565,8 @@ public static class ValvarelWebHost
 
         if (!string.IsNullOrEmpty(connectionString))
         {
-            _connectionString = StringEncryptor.Encrypt(connectionString, "ENCRYPTION_KEY_PLACEHOLDER");
-            AppSettingsHelper.UpdateConnectionString(_connectionString);
+            _connectionString = connectionString;
+            AppSettingsHelper.UpdateConnectionString(StringEncryptor.Encrypt(connectionString, "ENCRYPTION_KEY_PLACEHOLDER"));
         }
         else
         {
