@@ -196,13 +196,13 @@ namespace Valvarel.RemoteAdministrator.Models
         public DbSet<ScheduledTaskReport> ScheduledTaskReports { get; set; }
 
         /// <summary>
-        /// Only a non-empty string setting read as string comes back as stored; every other type,
-        /// and a null or empty value, yields default(T), so a stored "5" read as int gives 0.
+        /// A non-empty value comes back as stored, converted to T from its text, so a stored "5"
+        /// read as int gives 5; a null or empty value yields default(T).
         /// </summary>
         private T ConvertSettingValue<T>(string? value)
         {
-            if (!string.IsNullOrEmpty(value) && typeof(T) == typeof(string))
-                return (T)(object)value;
+            if (!string.IsNullOrEmpty(value))
+                return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value)!;
 
             return default!;
         }

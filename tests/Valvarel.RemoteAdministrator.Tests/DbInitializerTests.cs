@@ -61,6 +61,8 @@ public class DbInitializerTests
         Assert.NotEmpty(db.MimeTypes);
         Assert.NotEmpty(db.MediaTypes);
         Assert.Empty(db.ReportCriterias);
+        // a stored number reads back as the number
+        Assert.Equal(5, db.GetSettingValue<int>("MaxFailedLoginAttempts"));
 
         var counts = new[] { db.Policies.Count(), db.Groups.Count(), db.ValvarelServers.Count(), db.MimeTypes.Count(), db.Devices.Count(), db.ScheduledTasks.Count() };
         db.ChangeTracker.Clear();
