@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Valvarel.RemoteAdministrator.Models;
 using Xunit;
@@ -133,5 +134,23 @@ public class LogsAndDashboardControllerTests
         await GetAsync(client, "api/Dashboard/licensesDetails");
         await GetAsync(client, "api/Dashboard/lasttenthreats");
         Assert.False(string.IsNullOrEmpty((await GetAsync(client, "api/Dashboard/getAppVersion")).ToString()));
+
+        // the last month's chart slides its stored series on to today, and stores it so
+        var today = DateTime.UtcNow.Date;
+        var series = new ThreatLogByDay
+        {
+            CreationDateTime = Enumerable.Range(0, 30).Select(x => today.AddDays(x - 32)).ToList(),
+            AffectedDeviceCount = Enumerable.Repeat(1, 30).ToList(), ReportCount = Enumerable.Repeat(1, 30).ToList()
+        };
+        using (var db = _server.Database.Context())
+        {
+            db.Settings.RemoveRange(db.Settings.Where(x => x.Key == "DashboardLastThirtyDays"));
+            db.Settings.Add(new Setting { Id = Guid.NewGuid(), Key = "DashboardLastThirtyDays", Value = JsonConvert.SerializeObject(series) });
+            db.SaveChanges();
+        }
+        var labels = (await GetAsync(client, "api/Dashboard/threatsinlastmonth"))["labels"]["values"].Select(x => (DateTime)x);
+        Assert.Equal(new[] { today.AddDays(-1), today }, labels.Skip(28));
+        using (var db = _server.Database.Context())
+            Assert.Equal(today, JsonConvert.DeserializeObject<ThreatLogByDay>(db.Settings.Single(x => x.Key == "DashboardLastThirtyDays").Value).CreationDateTime.Last());
     }
 }

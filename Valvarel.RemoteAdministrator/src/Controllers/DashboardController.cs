@@ -698,19 +698,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 if (threatLogsDayByDay != null)
                 {
 
-                    // The newest cached day decides whether the window must slide. A slide drops
-                    // the oldest entry of all three lists and appends a zero slot for today, so
-                    // the lists keep equal length. The lists must not be empty, or Max and
-                    // RemoveAt(0) will throw.
+                    // The newest cached day decides whether the window must slide. Each day since
+                    // then drops the oldest entry of all three lists and appends a zero slot for
+                    // that day, so the lists keep equal length and end at today. The lists must
+                    // not be empty, or Max and RemoveAt(0) will throw.
                     var lastUpdatedDay = threatLogsDayByDay.CreationDateTime.Max(x => x.Date).Date;
-                    if (todaysDate > lastUpdatedDay)
+                    while (todaysDate > lastUpdatedDay)
                     {
+                        lastUpdatedDay = lastUpdatedDay.AddDays(1);
                         threatLogsDayByDay.AffectedDeviceCount.RemoveAt(0);
                         threatLogsDayByDay.AffectedDeviceCount.Add(0);
                         threatLogsDayByDay.ReportCount.RemoveAt(0);
                         threatLogsDayByDay.ReportCount.Add(0);
                         threatLogsDayByDay.CreationDateTime.RemoveAt(0);
-                        threatLogsDayByDay.CreationDateTime.Add(todaysDate.Date);
+                        threatLogsDayByDay.CreationDateTime.Add(lastUpdatedDay);
                     }
                     // Without a partner setting, today's slot is recomputed over all devices. For
                     // a partner it is recomputed only when the partner has permitted groups;
@@ -723,6 +724,20 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     {
                         threatLogsDayByDay = await GetDayByDay(todaysDate, threatLogsDayByDay, user: settingsForPartnerUser.User);
                     }
+
+                    // The slid series is stored back where it was read, so a later day slides on
+                    // from today.
+                    if (settingsForPartnerUser == null)
+                    {
+                        _context.Settings.First(x => x.Key == "DashboardLastThirtyDays").Value = JsonConvert.SerializeObject(threatLogsDayByDay);
+                    }
+                    else
+                    {
+                        var settingsForPartner = JsonConvert.DeserializeObject<SettingTypeForPartner>(settingsForPartnerUser.Value);
+                        settingsForPartner.DashboardLastThirtyDays = JsonConvert.SerializeObject(threatLogsDayByDay);
+                        settingsForPartnerUser.Value = JsonConvert.SerializeObject(settingsForPartner);
+                    }
+                    await _context.SaveChangesAsync();
 
                     var items2 = new
                     {
@@ -873,7 +888,7 @@ ORDER BY [t2].[value2]");
             await _context.Settings.AddAsync(new Setting()
             {
                 Key = "DashboardLastThirtyDays",
-                Value = JsonConvert.SerializeObject(new { Time = items.labels.values, AffectedDeviceCount, ReportCount })
+                Value = JsonConvert.SerializeObject(new { CreationDateTime = items.labels.values, AffectedDeviceCount, ReportCount })
             });
             await _context.SaveChangesAsync();
 
