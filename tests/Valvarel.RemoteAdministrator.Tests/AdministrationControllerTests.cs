@@ -125,6 +125,9 @@ public class AdministrationControllerTests
 
         Assert.Equal("FailureSendingMail", await Fails(await client.PostAsync("api/Settings/testMailConnection", ConsoleServer.Json(new
         { mailServer = "127.0.0.1", mailAddress = "console@example.test", mailPassword = "x", port = closed })), HttpStatusCode.BadRequest));
+        // a console address not yet stored as a remote console is tested as well
+        Assert.False((bool)(await ConsoleServer.ReadAsync(await client.PostAsync("api/ValvarelServers/testRemoteAdminConnection",
+            ConsoleServer.Json(new { url = $"http://127.0.0.1:{closed}" }))))["isSuceeded"]);
     }
 
     [Theory]

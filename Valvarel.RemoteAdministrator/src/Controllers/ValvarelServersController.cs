@@ -706,18 +706,18 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (result.IsSuccessStatusCode == false)
                     {
                         httpClientHandler.Dispose();
-                        remoteAdmin.Status = ServerStatus.Offline;
+                        remoteAdmin?.Status = ServerStatus.Offline;
                         _context.SaveChanges();
                         return Ok(new { IsSuceeded = false, Message = result.ReasonPhrase });
                     }
                     httpClientHandler.Dispose();
-                    remoteAdmin.Status = ServerStatus.Online;
+                    remoteAdmin?.Status = ServerStatus.Online;
                     _context.SaveChanges();
                     return Ok(new { IsSuceeded = true, Message = "" });
                 }
                 catch (Exception ex)
                 {
-                    remoteAdmin.Status = ServerStatus.Offline;
+                    remoteAdmin?.Status = ServerStatus.Offline;
                     _context.SaveChanges();
                     httpClientHandler.Dispose();
                     return Ok(new { IsSuceeded = false, Message = ExceptionHandler.GetExceptionMessage(ex, user.Culture.GetLanguageEnum()) });
