@@ -126,6 +126,19 @@ public class PublicApiControllerTests
         foreach (var list in new[] { "threats", "scanlogs", "quarantinedFiles" })
             Assert.Empty((JArray)(await ReadAsync(await api.GetAsync($"api/lansara/v1/{list}?skip=0&limit=10")))["results"]);
         Assert.False((await api.PostAsync($"api/lansara/v1/quarantinedFiles/{Guid.NewGuid()}/Delete", null)).IsSuccessStatusCode);
+
+        // an agent's file detection is no network threat of it
+        var device = new Device { Id = Guid.NewGuid(), Name = "api-pc", LastSeenTime = DateTime.UtcNow };
+        var agent = new Agent { Id = Guid.NewGuid(), DeviceId = device.Id, LastSeenTime = DateTime.UtcNow };
+        var threat = new Threat { Id = Guid.NewGuid(), Name = "Api.File", ThreatType = ThreatType.File };
+        using (var db = _server.Database.Context())
+        {
+            db.AddRange(device, agent, threat, new FileScanLogEntry { Id = Guid.NewGuid(), AgentId = agent.Id, ThreatId = threat.Id, DetectedAt = DateTime.UtcNow, Location = "c:\\a.exe" });
+            db.SaveChanges();
+        }
+        JArray Threats(JToken answer) => (JArray)answer["results"];
+        Assert.Single(Threats(await ReadAsync(await api.GetAsync($"api/lansara/v1/threats/{agent.Id}/agent?threatType=File&skip=0&limit=10"))));
+        Assert.Empty(Threats(await ReadAsync(await api.GetAsync($"api/lansara/v1/threats/{agent.Id}/agent?threatType=NetworkThreat&skip=0&limit=10"))));
     }
 
     [Fact]

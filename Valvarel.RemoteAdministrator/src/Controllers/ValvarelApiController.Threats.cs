@@ -71,7 +71,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 case ThreatType.NetworkThreat:
                     queryable = _context.FileScanLogEntries
                         .Include(x => x.Agent.Device)
-                        .Where(x => x.AgentId == agentId)
+                        .Where(x => x.AgentId == agentId && x.Threat.ThreatType == ThreatType.NetworkThreat)
                         .AsNoTracking()
                         .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);
                     break;
@@ -160,7 +160,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 case ThreatType.NetworkThreat:
                     queryable = _context.FileScanLogEntries
                         .Include(x => x.Agent.Device)
-                        .Where(x => x.Agent.DeviceId == deviceId)
+                        .Where(x => x.Agent.DeviceId == deviceId && x.Threat.ThreatType == ThreatType.NetworkThreat)
                         .AsNoTracking()
                         .ProjectTo<ApiThreats>(_mapper.ConfigurationProvider);
                     break;
