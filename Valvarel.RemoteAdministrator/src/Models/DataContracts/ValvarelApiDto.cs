@@ -354,10 +354,13 @@ public class ValvarelApiDto
     {
         public ApiGroupDtoProfile()
         {
-            CreateMap<Group, ApiGroupDto>();
+            // Stored range bounds go back out as dotted strings, as they arrive.
+            CreateMap<Group, ApiGroupDto>()
+                .ForMember(x => x.IpFrom, prop => prop.MapFrom(o => o.IpFrom == null ? null : o.IpFromIpAddress))
+                .ForMember(x => x.IpTo, prop => prop.MapFrom(o => o.IpTo == null ? null : o.IpToIpAddress));
 
             // Range bounds arrive as dotted strings and are stored in the integer form produced by
-            // IPHelper. The reverse map above has no matching conversion.
+            // IPHelper.
             CreateMap<ApiGroupDto, Group>()
                 .ForMember(x => x.IpFrom, prop => prop.MapFrom(o => IPHelper.GetIntFromIpAddress(o.IpFrom)))
                 .ForMember(x => x.IpTo, prop => prop.MapFrom(o => IPHelper.GetIntFromIpAddress(o.IpTo)))
