@@ -104,7 +104,7 @@ public partial class DevicesController : Controller
                             "--type", "Computer"
                         },
                         RedirectStandardOutput = true,
-                        RedirectStandardError = true,
+                        RedirectStandardError = false,
                         WorkingDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)
                     };
                     foreach (var variable in startInfo.EnvironmentVariables.Keys)
@@ -115,9 +115,11 @@ public partial class DevicesController : Controller
                         }
                     }
                     var process = Process.Start(startInfo);
-                    process.WaitForExit();
 
+                    // The output is read to the end before WaitForExit, so a full output pipe
+                    // cannot block the child; its errors are not redirected and need no reader.
                     TemporaryDeviceInfo res = LansaRaInstaller.GetInfo(process, device.Name, user?.Culture);
+                    process.WaitForExit();
 
                     if (res.IsFailed)
                     {

@@ -401,9 +401,8 @@ namespace Valvarel.RemoteAdministrator.Installer
                                 }
                             }
                             process = Process.Start(processStartInfo);
-                            // This waits for exit before reading redirected output, the opposite
-                            // order from the first call.
-                            process.WaitForExit();
+                            // The output is read to the end before WaitForExit, as in the first
+                            // call, so a full output pipe cannot block the child.
                             while (!process.StandardOutput.EndOfStream)
                             {
                                 var line = process.StandardOutput.ReadLine();
@@ -426,6 +425,7 @@ namespace Valvarel.RemoteAdministrator.Installer
                                     }
                                 }
                             }
+                            process.WaitForExit();
                         }
 
                         // This success message is added even when the mapping failed or the remote
