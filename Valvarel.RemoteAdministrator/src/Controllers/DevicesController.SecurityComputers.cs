@@ -174,7 +174,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     IsNotifyAllowed = a.agent != null && !a.agent.NotificationState,
                     IsExternalDriveManagementAllowed = a.agent != null && a.agent.IsExternalDriveManagementAllowed,
                     LastConnectionUtcTime = a.x.LastSeenTime,
-                    IsOutOfDate = a.agent != null
+                    IsOutOfDate = a.agent != null && a.agent.State == AgentState.UpdateNeeded
                 }).ToArray();
 
                 // Task.FromResult only wraps the synchronous grid result.
