@@ -35,7 +35,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
             {
                 // Key is compared in camelCase, e.g. "updateServers", matching how the setting
                 // name is serialized.
-                if (keyValuePair.Key == nameof(SettingAgentMobileDto.UpdateServers).FirstCharToLower())
+                if (keyValuePair.Key == nameof(SettingAgentMobileDto.UpdateServers).FirstCharToLower() && keyValuePair.Value != null)
                 {
                     var propertyEntryDto = JsonConvert.DeserializeObject<PropertyEntryDto>(keyValuePair.Value.ToString());
                     // The update servers value is rebuilt before sending instead of being
