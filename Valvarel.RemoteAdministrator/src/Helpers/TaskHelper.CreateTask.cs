@@ -53,7 +53,8 @@ public static partial class TaskHelper
                 }
                 else
                 {
-                    await dbContext.FileScanLogEntries.AddAsync(CreateScanFileEntry(agent, taskSubmissionDto.Parameters), default);
+                    logEntry = CreateScanFileEntry(agent, taskSubmissionDto.Parameters);
+                    await dbContext.FileScanLogEntries.AddAsync(logEntry, default);
                 }
                 await dbContext.SaveChangesAsync();
 
@@ -74,9 +75,7 @@ public static partial class TaskHelper
                         // entry assembly is not the API host; administrator mails below are sent
                         // either way.
                         if (Assembly.GetEntryAssembly()?.GetName().Name != "Valvarel.RemoteAdministrator.API") {
-                            // logEntry is read here even when the branch above added a fresh entry
-                            // instead, in which case it is null and the throw lands in the catch
-                            // below, so no mail goes out for new detections.
+                            // logEntry is the reused row or the fresh entry the branch above added.
                             var message = Mailer.GetLiveScanInfectedMessage(request, user, agents.First().Name, logEntry.Name, logEntry);
                             message.Type = MailMessageType.LiveScanInfected;
                             Mailer.AddCompanyLogoLink(message.Links, request, logEntry.Agent?.Device?.CompanyLogoName);
