@@ -66,24 +66,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
             if (partnerPermittedUserIds == null || !partnerPermittedUserIds.Any())
             {
-                if (!checkUserAdminResponse.IsAdmin && !checkUserAdminResponse.IsPermitted)
-                {
-                    if (currentUser.Role == UserRole.Partner)
-                    {
-                        var permittedUsers = _context.PermittedUsers
-                            .Where(x => x.UserId == currentUser.Id)
-                            .Select(x => x.PermittedUserId)
-                            .ToList();
-
-                        mappedQuery = mappedQuery
-                            .Where(x => permittedUsers.Contains(x.CreatedByUserId));
-                    }
-                    else
-                    {
-                        mappedQuery = mappedQuery
-                            .Where(x => x.CreatedByUserId == currentUser.Id);
-                    }
-                }
+                mappedQuery = _mapper
+                    .ProjectTo<CsnPropertyDto>(VisibleCsnProperties(currentUser, checkUserAdminResponse).Include(x => x.CreatedByUser));
 
                 if (!currentUser.Name.Equals(GeneralVariables.DefaultRemoteAdmin))
                 {
@@ -104,9 +88,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
         /// The records the list shows the user outside a partner view: all of them to an administrator or a
         /// user with no permitted groups, else those of the partner's permitted users or the user's own.
         /// </summary>
-        private async Task<IQueryable<CsnProperty>> VisibleCsnPropertiesAsync(User user)
+        private IQueryable<CsnProperty> VisibleCsnProperties(User user, UserHelperResponse checkUserAdminResponse)
         {
-            var checkUserAdminResponse = await UserHelper.CheckUserAdmin(_context, user.Id);
             if (checkUserAdminResponse.IsAdmin || checkUserAdminResponse.IsPermitted)
                 return _context.CsnProperties;
 
@@ -122,7 +105,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, writePermissionId: PageId.Csn, sumOfPageId: PageId.Undefined);
 
-            var data = await (await VisibleCsnPropertiesAsync(currentUser))
+            var data = await VisibleCsnProperties(currentUser, await UserHelper.CheckUserAdmin(_context, currentUser.Id))
                 .Where(x => x.Id == id)
                 .Select(x => new
                 {
@@ -290,7 +273,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var currentUser = await this.FindAuthenticatedUserAsync(_context);
             UserHelper.CheckUserPermission(_context, currentUser, PageId.Csn, sumOfPageId: PageId.Undefined, auditLog);
 
-            var item = await (await VisibleCsnPropertiesAsync(currentUser))
+            var item = await VisibleCsnProperties(currentUser, await UserHelper.CheckUserAdmin(_context, currentUser.Id))
                          .FirstOrDefaultAsync(x => x.Id == id);
 
             if (null == item)
