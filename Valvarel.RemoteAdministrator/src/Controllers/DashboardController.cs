@@ -679,14 +679,16 @@ namespace Valvarel.RemoteAdministrator.Controllers
             var dateLabelArray = Enumerable.Range(0, 30).Select(x => reportInterval.AddDays(x)).ToArray();
 
             var yesterday = string.Empty;
+            SettingTypeForPartner settingsForPartner = null;
+            Setting setting = null;
             if (settingsForPartnerUser != null)
             {
-                var settingsForPartner = JsonConvert.DeserializeObject<SettingTypeForPartner>(settingsForPartnerUser.Value);
+                settingsForPartner = JsonConvert.DeserializeObject<SettingTypeForPartner>(settingsForPartnerUser.Value);
                 yesterday = settingsForPartner.DashboardLastThirtyDays;
             }
             else
             {
-                var setting = _context.Settings.FirstOrDefault(x => x.Key == "DashboardLastThirtyDays");
+                setting = _context.Settings.FirstOrDefault(x => x.Key == "DashboardLastThirtyDays");
                 if (setting != null) yesterday = setting.Value;
             }
 
@@ -729,11 +731,10 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     // from today.
                     if (settingsForPartnerUser == null)
                     {
-                        _context.Settings.First(x => x.Key == "DashboardLastThirtyDays").Value = JsonConvert.SerializeObject(threatLogsDayByDay);
+                        setting.Value = JsonConvert.SerializeObject(threatLogsDayByDay);
                     }
                     else
                     {
-                        var settingsForPartner = JsonConvert.DeserializeObject<SettingTypeForPartner>(settingsForPartnerUser.Value);
                         settingsForPartner.DashboardLastThirtyDays = JsonConvert.SerializeObject(threatLogsDayByDay);
                         settingsForPartnerUser.Value = JsonConvert.SerializeObject(settingsForPartner);
                     }
