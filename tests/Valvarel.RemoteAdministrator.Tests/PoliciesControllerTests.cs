@@ -102,6 +102,19 @@ public class PoliciesControllerTests(ConsoleServer server)
         Assert.Equal(first, (string)conflict["policyId"]);
         Assert.Equal(group.Name, (string)conflict["name"]);
         Assert.Equal(new[] { "ScanArchives" }, conflict["settings"].Values<string>());
+
+        // A no-risk group's devices are those with an agent at no risk.
+        var riskGroup = new Group { Id = Guid.NewGuid(), Name = "risk-" + group.Name, Description = "", Parameters = "", Subnet = "", Type = GroupType.RiskLevel, RiskLevel = RiskLevel.NoRisk };
+        Device RiskDevice(RiskLevel level) => new Device { Id = Guid.NewGuid(), Name = level + "-" + group.Name, GroupId = riskGroup.Id, Agents = new[] { new Agent { Id = Guid.NewGuid(), Type = AgentType.EndpointSecurity, RiskLevel = level } } };
+        using (var db = server.Database.Context())
+        {
+            db.Groups.Add(riskGroup);
+            db.Devices.AddRange(RiskDevice(RiskLevel.NoRisk), RiskDevice(RiskLevel.High));
+            db.SaveChanges();
+        }
+        var riskPolicy = (string)(await ReadAsync(await client.PostAsync("api/Policies", Json(PolicyBody("risk", "true", groups: riskGroup.Id.ToString())))))["id"];
+        var riskRows = (JArray)(await ReadAsync(await client.PostAsync($"api/Policies/get_devices?policyId={riskPolicy}&groupId={riskGroup.Id}", Json(new { }))))["pagedRows"];
+        Assert.Equal(new[] { "NoRisk-" + group.Name }, riskRows.Select(d => (string)d["name"]));
     }
 
     [Fact]

@@ -184,10 +184,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
                         switch (selectedGroup.RiskLevel)
                         {
                             case RiskLevel.NoRisk:
-                                // Unlike the other risk levels, this case is inverted: it keeps
-                                // devices where no agent other than OfficeAgentWin has the
-                                // NotUpdated risk level, and that includes devices with no agents.
-                                devices = devices.Where(x => !x.Agents.Any(a => a.Type != AgentType.Agent && a.RiskLevel == RiskLevel.NoRisk));
+                                // Keeps devices with an agent at this risk level, and devices
+                                // that have no agent other than type Agent, or no agents at all.
+                                devices = devices.Where(x => !x.Agents.Any(a => a.Type != AgentType.Agent) || x.Agents.Any(a => a.RiskLevel == RiskLevel.NoRisk));
                                 break;
                             case RiskLevel.Medium:
                                 devices = devices.Where(x => x.Agents.Any(a => a.Type != AgentType.Agent && a.RiskLevel == RiskLevel.Medium));
