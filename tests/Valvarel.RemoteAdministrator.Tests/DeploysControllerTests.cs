@@ -65,6 +65,34 @@ public class DeploysControllerTests
         }
     }
 
+    // An installer not yet downloaded holds back the install task of every device that needs it.
+    [Fact]
+    public async Task DevicesWhoseInstallerIsNotDownloadedGetNoInstallTask()
+    {
+        var client = await _server.SignInAsync();
+        var group = NewGroup("deploys-check");
+        var installer = new Models.Installer { Id = Guid.NewGuid(), AgentType = AgentType.Kiosk, Language = Language.Turkish, Architecture = DeviceArchitecture.Amd64, ValvarelOperatingSystem = ValvarelOperatingSystemFlag.Windows10, CreationTime = DateTime.UtcNow };
+        Device NewDevice(string name) => new Device { Id = Guid.NewGuid(), Name = name, GroupId = group.Id, PlatformType = DevicePlatform.Windows, PlatformVersion = "10.0.19045", Architecture = DeviceArchitecture.Amd64, Agents = new[] { new Agent { Id = Guid.NewGuid(), Type = AgentType.Agent } } };
+        var devices = new[] { NewDevice("deploys-check-1"), NewDevice("deploys-check-2") };
+        using (var db = _server.Database.Context())
+        {
+            db.Installers.Add(installer);
+            db.Devices.AddRange(devices);
+            db.SaveChanges();
+        }
+
+        var check = await ConsoleServer.ReadAsync(await client.PostAsync($"api/Devices/{group.Id}/checkInstallersAreUpdate", ConsoleServer.Json(new
+        {
+            selectedDevices = devices.Select(x => x.Id), agentType = AgentType.Kiosk, language = Language.Turkish
+        })));
+        Assert.Equal(installer.Id.ToString(), (string)((JArray)check["notAvailableInstallers"]).Single()["id"]);
+        using (var db = _server.Database.Context())
+        {
+            var agents = devices.Select(x => (Guid?)x.Agents.Single().Id).ToList();
+            Assert.False(db.AgentSubtasks.Any(x => agents.Contains(x.AgentId)));
+        }
+    }
+
     [Fact]
     public async Task InstallerPackageIsBuiltFromTheOfflineInstallerAndDownloaded()
     {

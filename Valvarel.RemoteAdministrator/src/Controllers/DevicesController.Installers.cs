@@ -150,8 +150,8 @@ public partial class DevicesController : Controller
                             if (updateCheckList.UpdateableInstallers.FirstOrDefault(x => x.Id == anInstaller.Id) == null)
                             {
                                 updateCheckList.UpdateableInstallers.Add(installer);
-                                deviceHasAvailableUpdate = false;
                             }
+                            deviceHasAvailableUpdate = false;
                         }
                     }
                     else
@@ -159,8 +159,8 @@ public partial class DevicesController : Controller
                         if (updateCheckList.NotAvailableInstallers.FirstOrDefault(x => x.Id == anInstaller.Id) == null)
                         {
                             updateCheckList.NotAvailableInstallers.Add(installer);
-                            deviceHasAvailableUpdate = false;
                         }
+                        deviceHasAvailableUpdate = false;
                     }
                 }
                 if (deviceHasAvailableUpdate)
