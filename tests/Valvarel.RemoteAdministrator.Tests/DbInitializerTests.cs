@@ -56,6 +56,8 @@ public class DbInitializerTests
         Assert.Equal("valvarel", StringEncryptor.Decrypt(database.Password, "ENCRYPTION_KEY_PLACEHOLDER"));
         Assert.Equal(2, db.ValvarelServers.Count(x => x.Type == ValvarelServerType.UpdateServer));
         Assert.Equal(seedDemoData, db.Devices.Any());
+        // the demo devices stay in the groups they were added to
+        Assert.Equal(seedDemoData, db.Devices.Any(x => db.Groups.Any(g => g.Id == x.GroupId && g.Name == "Enfected Devices With Path")));
         Assert.Equal(seedDemoData, db.Threats.Any());
         Assert.Equal(3, db.GroupingAttributes.Count());
         Assert.NotEmpty(db.MimeTypes);

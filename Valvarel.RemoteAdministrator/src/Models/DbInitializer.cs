@@ -862,10 +862,10 @@ namespace Valvarel.RemoteAdministrator.Models
 
                 context.SaveChanges();
 
-                // Moves every device: DESKTOP-SAMPLE1 goes to the infected group and
-                // Desktop-SAMPLE2 to the up-to-date group, while all others go to Computers.
-                // Device names are random here, so those two matches depend on names created
-                // elsewhere.
+                // DESKTOP-SAMPLE1 goes to the infected group and Desktop-SAMPLE2 to the
+                // up-to-date group, while a device with no group goes to Computers; the others
+                // stay in the groups they were added to. Device names are random here, so those
+                // two matches depend on names created elsewhere.
                 var deviceList = context.Devices.ToList();
                 foreach (var device in deviceList)
                 {
@@ -881,7 +881,7 @@ namespace Valvarel.RemoteAdministrator.Models
                         context.Devices.Update(device);
                         context.SaveChanges();
                     }
-                    else
+                    else if (device.GroupId == null)
                     {
                         device.GroupId = groupComputers.Id;
                         context.Devices.Update(device);
