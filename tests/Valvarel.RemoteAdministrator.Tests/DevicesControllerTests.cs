@@ -207,6 +207,11 @@ public class DevicesControllerTests
         // A user who manages another group is not shown the partner's tree.
         using var manager = await _server.SignInAsUserAsync("groups-manager", UserRole.User, PageId.Devices, _server.NewGroup());
         Assert.Equal(HttpStatusCode.Forbidden, (await manager.GetAsync($"api/Groups?globalPartnerId={partnerGroup.Id}")).StatusCode);
+        // A user the partner made, who manages a top-level group, lists it.
+        var topGroup = _server.NewGroup();
+        using var partnersUser = await _server.SignInAsUserAsync("partners-user", UserRole.User, PageId.Devices, topGroup);
+        await db.Users.Where(x => x.Name == "partners-user").ExecuteUpdateAsync(s => s.SetProperty(x => x.CreatedByUserId, partner.Id));
+        Assert.Contains(topGroup.ToString(), (await Send(partnersUser, HttpMethod.Get, "api/Groups")).ToString());
     }
 
     [Fact]

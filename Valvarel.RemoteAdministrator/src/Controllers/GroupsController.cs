@@ -366,8 +366,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                             {
                                 if (user.PermittedGroups.Any(x => x.Group.Id == currentGroup.Id))
                                 {
-                                    var parentGroup = groupArray.FirstOrDefault(x => x.Id == currentGroup.ParentId.Value);
-                                    if (!selectedGroups.Contains(parentGroup))
+                                    var parentGroup = groupArray.FirstOrDefault(x => x.Id == currentGroup.ParentId);
+                                    if (parentGroup is not null && !selectedGroups.Contains(parentGroup))
                                         selectedGroups.Add(parentGroup);
 
                                     if (!selectedGroups.Contains(currentGroup))
