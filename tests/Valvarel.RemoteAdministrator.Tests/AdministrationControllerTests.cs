@@ -66,6 +66,13 @@ public class AdministrationControllerTests
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "45" }, new { key = "LogInformation", value = logInformation } })));
         Assert.Equal("45", (string)(await Read(client, "api/Settings?key=MaxInactivityDays"))["value"]);
         Assert.Equal(45, (int)(await Read(client, "api/Settings"))["maxInactivityDays"]);
+        // The automatic super agent switch is logged as the change it is.
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "AutomaticSuperAgent", value = "false" } })));
+        using (var db = _server.Database.Context())
+        {
+            var logged = db.AuditLogs.Where(x => x.AuditLogDomain == Models.AuditLogDomain.Setting).OrderByDescending(x => x.CreationTime).First();
+            Assert.Equal((Models.AuditLogActionType.Modify, "false"), (logged.AuditLogActionType, logged.Details));
+        }
         var agentId = await _server.Agent.Register("PC-LOG");
         var log = new MultipartFormDataContent { { new StringContent("agent log"), "file", "agent.log" } };
         Assert.Equal("true", await (await _server.Agent.Send(HttpMethod.Post, $"api/Agents/{agentId}/uploadLogFiles", log)).Content.ReadAsStringAsync());

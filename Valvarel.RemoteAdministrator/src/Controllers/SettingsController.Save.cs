@@ -478,6 +478,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     if (isSaved)
                     {
                         auditLog.AuditLogSeverity = AuditLogSeverity.Information;
+                        auditLog.AuditLogActionType = AuditLogActionType.Modify;
+                        auditLog.Details = entry.Value;
                         await _context.CreateAuditLogAsync(auditLog, user);
                     }
                 }
