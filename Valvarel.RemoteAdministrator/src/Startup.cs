@@ -87,7 +87,8 @@ public class Startup
         }));
 
         // Two named fixed-window limiters, "default" and "api". Each limits requests only on
-        // endpoints that opt into its name. A limit of 100 with a 60-second window allows 100
+        // endpoints that opt into its name; the controllers get them through DefaultRateLimitFilter
+        // and the global limiter below. A limit of 100 with a 60-second window allows 100
         // requests per minute. Rejected requests get 429.
         services.AddRateLimiter(options =>
         {
@@ -128,7 +129,10 @@ public class Startup
                 Location = ResponseCacheLocation.None,
                 Duration = 0
             });
+            // The "default" window of the actions that opt into it (see DefaultRateLimitFilter).
+            options.Filters.AddService<Valvarel.RemoteAdministrator.Security.DefaultRateLimitFilter>();
         });
+        services.AddSingleton<Valvarel.RemoteAdministrator.Security.DefaultRateLimitFilter>();
 
         services.AddSignalR();
 

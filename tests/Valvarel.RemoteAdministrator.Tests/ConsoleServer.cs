@@ -73,8 +73,8 @@ public class ConsoleServer : IDisposable
     public string Output { get { lock (_output) return _output.ToString(); } }
 
     /// <summary>
-    /// A server whose public API takes 10000 calls a minute, since all the public API tests of
-    /// the collection share it; <see cref="RateLimitedConsoleServer"/> keeps appsettings' limit.
+    /// A server whose public API and console take 10000 calls a minute each, since all the tests of
+    /// the collection share it; <see cref="RateLimitedConsoleServer"/> keeps appsettings' limits.
     /// </summary>
     public ConsoleServer() : this("10000")
     {
@@ -114,6 +114,7 @@ public class ConsoleServer : IDisposable
             s["Valvarel"]["UserAuthentication"]["Audience"] = Url;
             s["Valvarel"]["UpdateUrl"] = $"http://127.0.0.1:{cloudPort}";
             s["Valvarel"]["ApiRequestLimit"] = apiRequestLimit ?? s["Valvarel"]["ApiRequestLimit"];
+            s["Valvarel"]["RequestLimit"] = apiRequestLimit ?? s["Valvarel"]["RequestLimit"];
         });
         ConsoleServerStartTests.Edit(Folder, "appsettingsRemote.json", s => s["Valvarel"]["Urls"] = new JArray(Url));
         var agentUrl = $"http://127.0.0.1:{TestDatabase.FreePort()}";

@@ -346,5 +346,12 @@ public class PublicApiRateLimitTests
             codes.Add((await api.GetAsync("api/lansara/v1/groups")).StatusCode);
         Assert.All(codes.Take(100), c => Assert.Equal(HttpStatusCode.OK, c));
         Assert.Equal(HttpStatusCode.TooManyRequests, codes.Last());
+
+        // The console's own controllers that opt into the "default" window: RequestLimit 1000 a minute.
+        using var console = await _server.SignInAsync();
+        codes.Clear();
+        for (var i = 0; i < 1001 && !codes.Contains(HttpStatusCode.TooManyRequests); i++)
+            codes.Add((await console.GetAsync("api/Notifications/checkSyslogServerExist")).StatusCode);
+        Assert.Equal(HttpStatusCode.TooManyRequests, codes.Last());
     }
 }
