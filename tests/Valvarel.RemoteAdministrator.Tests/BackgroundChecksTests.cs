@@ -71,4 +71,20 @@ public class BackgroundChecksTests : IDisposable
         Assert.Equal(AgentTaskState.Cancelled, states[old.Id]);
         Assert.Equal(AgentTaskState.Queued, states[recent.Id]);
     }
+
+    // The super agent check's distribution points: devices at an on-premise update server's host,
+    // stored with or without a scheme.
+    [Fact]
+    public async Task DistributionPointsAreTheDevicesAtAnUpdateServersHost()
+    {
+        var device = new Device { Id = Guid.NewGuid(), Name = "dist-point", OldHostAddress = "10.9.8.7" };
+        _db.Devices.Add(device);
+        _db.ValvarelServers.AddRange(new ValvarelServer { Id = Guid.NewGuid(), Name = "plain", Type = ValvarelServerType.UpdateServer, Host = "10.9.8.7:8080" },
+            new ValvarelServer { Id = Guid.NewGuid(), Name = "http", Type = ValvarelServerType.UpdateServer, Host = "http://10.9.8.6:8080" });
+        await _db.SaveChangesAsync();
+
+        TestDatabase.InitWebHost(_database.Connection, new Newtonsoft.Json.Linq.JObject { ["Urls"] = new Newtonsoft.Json.Linq.JArray("http://127.0.0.1:7501") });
+        SuperAgentHelper.Init(_database.Connection);
+        Assert.Equal(device.Id, (await SuperAgentHelper.GetListOfDistribitionPoint()).Single().Id);
+    }
 }

@@ -178,9 +178,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     .AsNoTracking().ToListAsync();
                 foreach (var server in queryServer)
                 {
-                    // new Uri throws on a relative or malformed host value, and that throw is not
-                    // caught here.
-                    string sourceHost = new Uri(server.Host)?.Host;
+                    // A host stored without a scheme is read as an http address.
+                    string sourceHost = new Uri(server.Host.StartsWith("http") ? server.Host : "http://" + server.Host)?.Host;
                     if (!string.IsNullOrEmpty(sourceHost))
                     {
                         serverHosts.Add(sourceHost);
