@@ -5,6 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Valvarel.RemoteAdministrator.Installer;
 using Valvarel.RemoteAdministrator.Models;
+using weltaRel.ExceptionHandler;
+using ExceptionLanguage = weltaRel.ExceptionHandler.Models.Language;
 
 namespace Valvarel.RemoteAdministrator.Helpers
 {
@@ -15,7 +17,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
     public class ScheduleUpdateInstallerHelper
     {
         private static ManualResetEvent _manualResetEvent = new ManualResetEvent(false);
-        private static bool _isInProgress = false;
+        private static volatile bool _isInProgress = false;
+        private static int _isWorkerStarted;
         private static Guid? _isIdInProgress;
         private static ConcurrentQueue<ScheduleUpdateInstaller> _queueOfScheduleUpdateInstallers;
         public static async Task RemoveScheduleUpdateInstallersByQueue()
@@ -41,15 +44,27 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             // Remembered so that Done can ignore completions that belong to an
                             // earlier job.
                             _isIdInProgress = scheduleUpdateInstaller.InstallerDto.Id;
-                            if (scheduleUpdateInstaller.Deployment != null && scheduleUpdateInstaller.DeploymentCheckerStatus != DeploymentCheckerStatus.Undefined)
+                            try
                             {
-                                await InstallerHelper.CreateNewDeployment(scheduleUpdateInstaller);
+                                if (scheduleUpdateInstaller.Deployment != null && scheduleUpdateInstaller.DeploymentCheckerStatus != DeploymentCheckerStatus.Undefined)
+                                {
+                                    await InstallerHelper.CreateNewDeployment(scheduleUpdateInstaller);
+                                }
+                                else
+                                {
+                                    var installer = new LansaRaInstaller();
+                                    await installer.DownloadInstallerAndCreateDeployment(scheduleUpdateInstaller.InstallerDto.Id, Guid.Empty,
+                                        scheduleUpdateInstaller.Culture);
+                                    // A download alone builds no package, so nothing else ends
+                                    // this job.
+                                    Done();
+                                }
                             }
-                            else
+                            catch (Exception e)
                             {
-                                var installer = new LansaRaInstaller();
-                                await installer.DownloadInstallerAndCreateDeployment(scheduleUpdateInstaller.InstallerDto.Id, Guid.Empty,
-                                    scheduleUpdateInstaller.Culture);
+                                // A failed job ends here, so the next one can start.
+                                ExceptionHandler.GetExceptionMessage(e, ExceptionLanguage.Turkish);
+                                Done();
                             }
                         }
                     }
@@ -85,9 +100,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                 _queueOfScheduleUpdateInstallers.Enqueue(scheduleUpdateInstaller);
                 _manualResetEvent.Set();
             }
-            // Enqueue is async void, so the caller never observes the loop or any exception it
-            // throws.
-            if (!_isInProgress)
+            // Only the first call starts the loop; it then waits for later calls' signals. Enqueue
+            // is async void, so the caller never observes the loop.
+            if (Interlocked.Exchange(ref _isWorkerStarted, 1) == 0)
             {
                 await RemoveScheduleUpdateInstallersByQueue();
             }
