@@ -85,11 +85,9 @@ public class SyslogHelper
                     threatSyslogMessage.EventId = "File scanner cleaned a virus";
                     threatSyslogMessage.Cat = "LansaRa Threat Event";
                     threatSyslogMessage.RemoteVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
-                    sendThreatLogs(threatSyslogMessage, valvarelServer, syslogLogSourceIdentifler);
-
-                    // SendSyslogMessage catches its own exceptions, so this flag is set whether or
-                    // not the server actually received the message.
-                    fileThreat.IsSentToSysLog = true;
+                    // The flag is set only when the message was sent; an entry whose send failed
+                    // is picked up again on the next call.
+                    fileThreat.IsSentToSysLog = sendThreatLogs(threatSyslogMessage, valvarelServer, syslogLogSourceIdentifler);
                 }
 
                 // Flags are written to the database only here. An exception earlier in the loop
@@ -128,9 +126,7 @@ public class SyslogHelper
                     threatSyslogMessage.EventId = "URL scanner cleaned a virus";
                     threatSyslogMessage.Cat = "LansaRa Threat Event";
                     threatSyslogMessage.RemoteVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
-                    sendThreatLogs(threatSyslogMessage, valvarelServer, syslogLogSourceIdentifler);
-
-                    urlThreat.IsSentToSysLog = true;
+                    urlThreat.IsSentToSysLog = sendThreatLogs(threatSyslogMessage, valvarelServer, syslogLogSourceIdentifler);
                 }
 
                 await dbContext.SaveChangesAsync();
@@ -146,10 +142,10 @@ public class SyslogHelper
 
 
     /// <summary>
-    /// Formats one detection in the server's configured format and sends it. If LogsFormatType
-    /// matches none of the three branches, nothing is sent.
+    /// Formats one detection in the server's configured format and sends it, and tells whether it
+    /// was sent. If LogsFormatType matches none of the three branches, nothing is sent.
     /// </summary>
-    public static void sendThreatLogs(ThreatSyslogMessage threatSyslogMessage, ValvarelServer valvarelServer, string syslogLogSourceIdentifler)
+    public static bool sendThreatLogs(ThreatSyslogMessage threatSyslogMessage, ValvarelServer valvarelServer, string syslogLogSourceIdentifler)
     {
         if (valvarelServer.LogsFormatType == ExportedLogsFormat.LEEF)
         {
@@ -177,7 +173,7 @@ public class SyslogHelper
             message += $"\tRemoteVersion={threatSyslogMessage.RemoteVersion}";
 
 
-            SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
+            return SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
 
         }
         else if (valvarelServer.LogsFormatType == ExportedLogsFormat.JSON)
@@ -186,7 +182,7 @@ public class SyslogHelper
             // in the text formats.
             var message = JsonConvert.SerializeObject(threatSyslogMessage); //Newtonsoft.Json
 
-            SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
+            return SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
         }
         else if (valvarelServer.LogsFormatType == ExportedLogsFormat.CEF)
         {
@@ -207,9 +203,10 @@ public class SyslogHelper
             message += $"\tActionTaken={threatSyslogMessage.ActionTaken}";
             message += $"\tRemoteVersion={threatSyslogMessage.RemoteVersion}";
 
-            SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
+            return SendSyslogMessage(message, valvarelServer, syslogLogSourceIdentifler);
 
         }
+        return false;
     }
 
 
@@ -266,10 +263,10 @@ public class SyslogHelper
 
 
     /// <summary>
-    /// Builds the transport for each message and sends it. Any error is reported and swallowed, so
-    /// callers cannot tell whether the send succeeded.
+    /// Builds the transport for each message and sends it. Any error is reported and swallowed;
+    /// the result tells whether the send succeeded.
     /// </summary>
-    private static void SendSyslogMessage(string message, ValvarelServer valvarelServer, string syslogLogSourceIdentifler)
+    private static bool SendSyslogMessage(string message, ValvarelServer valvarelServer, string syslogLogSourceIdentifler)
     {
         try
         {
@@ -309,12 +306,14 @@ public class SyslogHelper
                 var syslogMessage = CreateSyslogMessage(syslogOptions, valvarelServer.SeverityType);
 
                 SyslogSender.Send(syslogMessage, SyslogSerializer);
+                return true;
             }
         }
         catch (Exception ex)
         {
             ExceptionHandler.GetExceptionMessage(ex, Language.English);
         }
+        return false;
 
     }
 
