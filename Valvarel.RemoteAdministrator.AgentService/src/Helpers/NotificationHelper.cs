@@ -349,9 +349,9 @@ namespace Valvarel.RemoteAdministrator.AgentService.Helpers
                 foreach (var storage in deviceSnapshot?.StorageDisks)
                 {
                     var newData = new ValvarelMemoryData();
-                    // Every snapshot disk is compared against the first stored disk only. With no
-                    // stored disk, each snapshot disk counts as added with its full size.
-                    var agentDisk = agentDevice.StorageDisks.FirstOrDefault();
+                    // Each snapshot disk is compared against the stored disk of the same name. With
+                    // no such disk, the snapshot disk counts as added with its full size.
+                    var agentDisk = agentDevice.StorageDisks.FirstOrDefault(x => x.Name == storage.Name);
 
                     if (agentDisk == null)
                     {
