@@ -220,14 +220,13 @@ public class AgentHelper
                 result = result + "|" + eachEntry;
         }
 
-        // The duplicate check is a substring test on the joined string, so a device entry
-        // contained in any earlier entry is also skipped. Shared entries are never checked.
+        // A device entry already listed is skipped. Shared entries are never checked.
         foreach (var device in deviceExcludeList.Where(x => x.ExcludeType == "ExcludedPaths").Select(x => x.ExcludeName))
         {
             if (string.IsNullOrEmpty(result))
                 result = device;
             else
-                result = result.Contains(device) ? result : result + "|" + device;
+                result = result.Split('|').Contains(device) ? result : result + "|" + device;
         }
 
         return result;
@@ -252,7 +251,7 @@ public class AgentHelper
             if (string.IsNullOrEmpty(result))
                 result = device;
             else
-                result = result.Contains(device) ? result : result + "|" + device;
+                result = result.Split('|').Contains(device) ? result : result + "|" + device;
         }
 
         return result;
@@ -277,7 +276,7 @@ public class AgentHelper
             if (string.IsNullOrEmpty(result))
                 result = device;
             else
-                result = result.Contains(device) ? result : result + "|" + device;
+                result = result.Split('|').Contains(device) ? result : result + "|" + device;
         }
 
         return result;
@@ -312,9 +311,8 @@ public class AgentHelper
         {
             if (entrylistedDevice.UrlWhitelistEntry != null)
             {
-                if (string.IsNullOrEmpty(entrylistedDevice.UrlWhitelistEntry.Url) || sharedWhitelist.Urls.Any(x => x.Url == entrylistedDevice.UrlWhitelistEntry.Url))
-                    continue;
-                sharedWhitelist.Urls.Add(new ListUrlAddress(entrylistedDevice.UrlWhitelistEntry.Url));
+                if (!string.IsNullOrEmpty(entrylistedDevice.UrlWhitelistEntry.Url) && !sharedWhitelist.Urls.Any(x => x.Url == entrylistedDevice.UrlWhitelistEntry.Url))
+                    sharedWhitelist.Urls.Add(new ListUrlAddress(entrylistedDevice.UrlWhitelistEntry.Url));
             }
 
             if (entrylistedDevice.FileWhitelistEntry != null && !string.IsNullOrEmpty(entrylistedDevice.FileWhitelistEntry.Fingerprint) &&
@@ -396,7 +394,7 @@ public class AgentHelper
             if (string.IsNullOrEmpty(result))
                 result = device;
             else
-                result = result.Contains(device) ? result : result + "|" + device;
+                result = result.Split('|').Contains(device) ? result : result + "|" + device;
         }
 
         return result;
