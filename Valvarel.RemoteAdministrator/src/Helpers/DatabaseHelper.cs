@@ -276,19 +276,23 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                             {
                                                 if (!File.Exists(runtime))
                                                 {
-                                                    // The current runtimes folder is emptied and removed
-                                                    // before the backed-up one is moved in, because
-                                                    // Directory.Move fails when the target exists.
-                                                    var info = new DirectoryInfo(ValvarelWebHost.WorkingDirectory() + @"/runtimes");
-                                                    foreach (var file in info.GetFiles())
-                                                        file.Delete();
+                                                    // The current runtimes subfolder of the same name is
+                                                    // emptied and removed before the backed-up one is
+                                                    // moved in, because Directory.Move fails when the
+                                                    // target exists.
+                                                    var info = new DirectoryInfo(Path.Combine(ValvarelWebHost.WorkingDirectory() + @"/runtimes", Path.GetFileName(runtime)));
+                                                    if (info.Exists)
+                                                    {
+                                                        foreach (var file in info.GetFiles())
+                                                            file.Delete();
 
-                                                    foreach (var subDirectory in info.GetDirectories())
-                                                        subDirectory.Delete(true);
+                                                        foreach (var subDirectory in info.GetDirectories())
+                                                            subDirectory.Delete(true);
 
-                                                    Directory.Delete(ValvarelWebHost.WorkingDirectory() + @"/runtimes");
+                                                        Directory.Delete(info.FullName);
+                                                    }
 
-                                                    Directory.Move(runtime, ValvarelWebHost.WorkingDirectory() + "/runtimes");
+                                                    Directory.Move(runtime, info.FullName);
                                                 }
                                             }
                                         }
