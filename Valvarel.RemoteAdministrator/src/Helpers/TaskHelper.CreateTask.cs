@@ -193,6 +193,7 @@ public static partial class TaskHelper
         catch (Exception ex)
         {
             LogHelper.Error($"Error in CreateTask {ex.Message} {ex.StackTrace}");
+            throw;
         }
     }
 }
