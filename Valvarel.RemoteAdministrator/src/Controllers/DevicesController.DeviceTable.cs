@@ -59,8 +59,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
             foreach (var server in servers)
             {
                 // Only the host part is kept, because it is compared with each row's HostAddress.
-                // A Host string that is not an absolute URI makes the Uri constructor throw.
-                var host = new Uri(server.Host)?.Host;
+                // A host stored without a scheme is read as an http address.
+                var host = new Uri(server.Host.StartsWith("http") ? server.Host : "http://" + server.Host)?.Host;
                 if (!string.IsNullOrEmpty(host))
                 {
                     valvarelServerUrlList.Add(host);
