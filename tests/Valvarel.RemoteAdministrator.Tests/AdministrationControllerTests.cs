@@ -66,8 +66,8 @@ public class AdministrationControllerTests
         await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "45" }, new { key = "LogInformation", value = logInformation } })));
         Assert.Equal("45", (string)(await Read(client, "api/Settings?key=MaxInactivityDays"))["value"]);
         Assert.Equal(45, (int)(await Read(client, "api/Settings"))["maxInactivityDays"]);
-        // The automatic super agent switch is logged as the change it is.
-        await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "AutomaticSuperAgent", value = "false" } })));
+        // Each setting of one save is logged, the automatic super agent switch as the change it is.
+        await ConsoleServer.ReadAsync(await client.PostAsync("api/Settings", ConsoleServer.Json(new[] { new { key = "MaxInactivityDays", value = "46" }, new { key = "AutomaticSuperAgent", value = "false" } })));
         using (var db = _server.Database.Context())
         {
             var logged = db.AuditLogs.Where(x => x.AuditLogDomain == Models.AuditLogDomain.Setting).OrderByDescending(x => x.CreationTime).First();

@@ -47,6 +47,8 @@ namespace Valvarel.RemoteAdministrator.Controllers
                 {
                     continue;
                 }
+                // Each entry's change is its own audit entry.
+                auditLog = new AuditLog { HostAddress = auditLog.HostAddress, AuditLogDomain = auditLog.AuditLogDomain };
                 entry.Value = entry.Value?.Trim();
 
                 var settingsHelper = new SettingsHelper();
