@@ -84,7 +84,10 @@ public class DevicesControllerTests
 
         // The vendor portal's host does not resolve here: the licence-seat release runs its error path.
         await Send(client, HttpMethod.Delete, $"api/Devices/{id}/removeDevice");
-        Assert.Equal((int)AgentState.RemovePlanned, (int)(await Send(client, HttpMethod.Get, $"api/Agents/{agent}"))["state"]);
+        // The queued removal runs at once in the background: the agent is marked, or already gone.
+        var read = await client.GetAsync($"api/Agents/{agent}");
+        if (read.StatusCode != HttpStatusCode.NotFound)
+            Assert.Equal((int)AgentState.RemovePlanned, (int)(await ConsoleServer.ReadAsync(read))["state"]);
     }
 
     [Fact]
