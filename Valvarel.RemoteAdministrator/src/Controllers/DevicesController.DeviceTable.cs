@@ -59,8 +59,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
             foreach (var server in servers)
             {
                 // Only the host part is kept, because it is compared with each row's HostAddress.
-                // A host stored without a scheme is read as an http address.
-                var host = new Uri(server.Host.StartsWith("http") ? server.Host : "http://" + server.Host)?.Host;
+                var host = server.Host.HostOfAddress();
                 if (!string.IsNullOrEmpty(host))
                 {
                     valvarelServerUrlList.Add(host);

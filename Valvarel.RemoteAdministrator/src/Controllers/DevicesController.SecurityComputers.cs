@@ -45,9 +45,9 @@ namespace Valvarel.RemoteAdministrator.Controllers
             
             foreach (var server in valvarelServers)
             {
-                // A host stored without a scheme is read as an http address. Only its host part is
-                // kept, because it is later compared with each device's HostAddress.
-                var host = new Uri(server.Host.StartsWith("http") ? server.Host : "http://" + server.Host)?.Host;
+                // Only the host part is kept, because it is later compared with each device's
+                // HostAddress.
+                var host = server.Host.HostOfAddress();
                 if (!string.IsNullOrEmpty(host))
                 {
                     hosts.Add(host);

@@ -178,8 +178,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     .AsNoTracking().ToListAsync();
                 foreach (var server in queryServer)
                 {
-                    // A host stored without a scheme is read as an http address.
-                    string sourceHost = new Uri(server.Host.StartsWith("http") ? server.Host : "http://" + server.Host)?.Host;
+                    string sourceHost = server.Host.HostOfAddress();
                     if (!string.IsNullOrEmpty(sourceHost))
                     {
                         serverHosts.Add(sourceHost);

@@ -35,6 +35,13 @@ public static class StringExtensions
           _ => input.First().ToString().ToLower() + input[1..]
       };
 
+    /// <summary>
+    /// The host name of an address stored with or without a scheme; one without is read as an http
+    /// address, so "10.0.0.5:8080" gives "10.0.0.5".
+    /// </summary>
+    public static string HostOfAddress(this string address) =>
+        new Uri(address.StartsWith("http") ? address : "http://" + address).Host;
+
     public static string ReverseIp(this IPAddress address)
     {
         string ipAddress = address.ToString();
