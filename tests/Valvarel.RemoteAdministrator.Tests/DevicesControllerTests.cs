@@ -192,6 +192,9 @@ public class DevicesControllerTests
 
         await Send(client, HttpMethod.Post, $"api/Groups/{child}/{parent}/move");
         Assert.Equal(parent, (Guid)(await Send(client, HttpMethod.Get, $"api/Groups/{child}"))["parentId"]);
+        // An edit that would put the parent under its own child is refused.
+        var cycle = ConsoleServer.Json(new { id = parent, name = "parent-g", description = "", type = 0, parentId = child, subnet = "", distinguishedName = "", parameters = "" });
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PutAsync($"api/Groups/{parent}?isSync=false", cycle)).StatusCode);
         Assert.Contains("parent-g", (await Send(client, HttpMethod.Get, "api/Groups")).ToString());
 
         // The deployment page's flat list, the Windows installer's tree (no Linux, Mac or mobile

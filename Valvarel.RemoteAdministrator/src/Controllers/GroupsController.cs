@@ -783,6 +783,14 @@ namespace Valvarel.RemoteAdministrator.Controllers
                     await _context.CreateAuditLogAsync(auditLog, user);
                     return BadRequest("dynamicGroup");
                 }
+
+                var newParentGroup = await _context.Groups.FirstOrDefaultAsync(x => x.Id == value.ParentId);
+                if (newParentGroup is not null && await CheckIfItsParent(newParentGroup, id) is not null)
+                {
+                    auditLog.AuditLogSeverity = AuditLogSeverity.Error;
+                    await _context.CreateAuditLogAsync(auditLog, user);
+                    return UnprocessableEntity();
+                }
             }
 
             var oldValvarelServerId = entry.ValvarelServerId;
