@@ -274,6 +274,17 @@ public class DevicesControllerTests
             Directory.Delete(dir, true);
         }
 
+        // A server that takes SSL is reached on LDAPS's port 636.
+        await _server.Database.Context().ValvarelServers.Where(x => x.Id == server).ExecuteUpdateAsync(s => s.SetProperty(x => x.UseSsl, true));
+        using (var ldaps = new TcpListener(IPAddress.Loopback, 636))
+        {
+            ldaps.Start();
+            var accepted = 0;
+            _ = Task.Run(async () => { while (true) { (await ldaps.AcceptTcpClientAsync()).Dispose(); accepted++; } });
+            Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsync($"api/Groups/{group}?isSync=true", sync)).StatusCode);
+            Assert.NotEqual(0, accepted);
+        }
+
         await Send(client, HttpMethod.Post, "api/Groups/assignGrouptoLDAPUser", new { idList = new[] { group } });
         Assert.Equal(new[] { group }, (await Send(client, HttpMethod.Get, "api/Groups/getAssignedGroups")).Select(x => (Guid)x));
     }

@@ -150,7 +150,7 @@ namespace Valvarel.RemoteAdministrator.AgentService.Controllers
                     try
                     {
                         LdapConnection connection = new LdapConnection { SecureSocketLayer = adServer.UseSsl };
-                        connection.Connect(adServer.Host, adServer.UseSsl ? 3269 : 389);
+                        connection.Connect(adServer.Host, adServer.UseSsl ? 636 : 389);
                         connection.Bind(user.DistinguishedName, deviceRegisterValvarelAccountDto.Password);
                         isSucceeded = true;
                         break;

@@ -835,7 +835,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
                                     {
                                         using (var conn = new LdapConnection() { SecureSocketLayer = valvarelServer.UseSsl })
                                         {
-                                            conn.Connect(valvarelServer.Host, valvarelServer.UseSsl ? 3269 : 389);
+                                            conn.Connect(valvarelServer.Host, valvarelServer.UseSsl ? 636 : 389);
                                             conn.Bind(request.UserName, request.Password);
 
                                             isSucceeded = true;

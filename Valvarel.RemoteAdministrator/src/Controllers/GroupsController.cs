@@ -835,7 +835,7 @@ namespace Valvarel.RemoteAdministrator.Controllers
 
              try
              {
-                 ldapConnection.Connect(server.Host, server.UseSsl ? 3269 : 389);
+                 ldapConnection.Connect(server.Host, server.UseSsl ? 636 : 389);
                  ldapConnection.Bind(LdapConnection.LdapV3, server.UserName,
                      StringEncryptor.Decrypt(server.Password,
                          "ENCRYPTION_KEY_PLACEHOLDER"));

@@ -16,7 +16,7 @@ namespace Valvarel.RemoteAdministrator.Helpers;
 /// <summary>
 /// The console's directory work on a registered LDAP server: checking a connection, importing the
 /// users under a distinguished name as console users, listing them and removing imported users.
-/// Servers are reached as GroupsController reaches them: port 3269 with SSL, else 389, unless the
+/// Servers are reached as GroupsController reaches them: port 636 with SSL, else 389, unless the
 /// server names a port; bound with the stored account, whose password is kept encrypted.
 /// </summary>
 public static class LdapHelper
@@ -29,7 +29,7 @@ public static class LdapHelper
         try
         {
             using var connection = new LdapConnection { SecureSocketLayer = server.UseSsl };
-            connection.Connect(server.Host, server.Port ?? (server.UseSsl ? 3269 : 389));
+            connection.Connect(server.Host, server.Port ?? (server.UseSsl ? 636 : 389));
             connection.Bind(LdapConnection.LdapV3, server.UserName, server.Password);
             return Task.FromResult(new HelperResponse(true, string.Empty));
         }
@@ -162,7 +162,7 @@ public static class LdapHelper
     private static List<LdapEntry> Search(ValvarelServer server, string dn, string filter)
     {
         using var connection = new LdapConnection { SecureSocketLayer = server.UseSsl };
-        connection.Connect(server.Host, server.Port ?? (server.UseSsl ? 3269 : 389));
+        connection.Connect(server.Host, server.Port ?? (server.UseSsl ? 636 : 389));
         connection.Bind(LdapConnection.LdapV3, server.UserName, string.IsNullOrEmpty(server.Password) ? null : StringEncryptor.Decrypt(server.Password, PasswordKey));
 
         var results = connection.Search(dn, LdapConnection.ScopeSub, string.IsNullOrWhiteSpace(filter) ? DefaultUserFilter : filter, null, false);
