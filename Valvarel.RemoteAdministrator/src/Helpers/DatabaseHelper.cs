@@ -272,6 +272,12 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                     {
                                         if (workingDir.Equals("runtimes"))
                                         {
+                                            // The working runtimes folder is copied to "runtimes_" first, so a
+                                            // failed restore can put it back.
+                                            var runtimesPath = Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes");
+                                            if (Directory.Exists(runtimesPath))
+                                                CopyDirectory(runtimesPath, runtimesPath + "_", true);
+
                                             foreach (var runtime in Directory.EnumerateFileSystemEntries(item))
                                             {
                                                 if (!File.Exists(runtime))
@@ -321,6 +327,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             }
                             if (File.Exists(fileFullPath + "_"))
                                 File.Delete(fileFullPath + "_");
+                            if (Directory.Exists(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_")))
+                                Directory.Delete(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_"), true);
                             if (File.Exists(fileFullPath))
                                 File.Delete(fileFullPath);
                             if (Directory.Exists(uniquePath))
@@ -376,11 +384,10 @@ namespace Valvarel.RemoteAdministrator.Helpers
 
                     if (File.Exists(fileFullPath + "_"))
                         File.Move(fileFullPath + "_", fileFullPath, true);
-                    // These paths have no separator before "runtimes", unlike the
-                    // "/runtimes" paths used above.
-                    if (Directory.Exists(ValvarelWebHost.WorkingDirectory() + @"runtimes_"))
+                    // The copy of the working runtimes folder made before the restore replaces it.
+                    if (Directory.Exists(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_")))
                     {
-                        var diAbsolutePath = new DirectoryInfo(ValvarelWebHost.WorkingDirectory() + @"runtimes");
+                        var diAbsolutePath = new DirectoryInfo(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
 
                         foreach (var file in diAbsolutePath.GetFiles())
                             file.Delete();
@@ -388,9 +395,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         foreach (var subDirectory in diAbsolutePath.GetDirectories())
                             subDirectory.Delete(true);
 
-                        Directory.Delete(ValvarelWebHost.WorkingDirectory() + @"runtimes");
+                        Directory.Delete(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
 
-                        Directory.Move(ValvarelWebHost.WorkingDirectory() + @"runtimes_", ValvarelWebHost.WorkingDirectory() + @"runtimes");
+                        Directory.Move(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_"), Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
                     }
                 }
             }
