@@ -217,6 +217,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
             }
             if (string.IsNullOrEmpty(connectionString))
                 return;
+            // The working runtimes folder; "runtimes_" beside it is its copy while a restore runs.
+            var runtimesPath = Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes");
             // The connection is made inside the try, so a server that refuses it marks the task
             // failed instead of escaping this async void method.
             using (ValvarelDbContext db = CreateDbContext(connectionString))
@@ -274,7 +276,6 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                         {
                                             // The working runtimes folder is copied to "runtimes_" first, so a
                                             // failed restore can put it back.
-                                            var runtimesPath = Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes");
                                             if (Directory.Exists(runtimesPath))
                                                 CopyDirectory(runtimesPath, runtimesPath + "_", true);
 
@@ -286,7 +287,7 @@ namespace Valvarel.RemoteAdministrator.Helpers
                                                     // emptied and removed before the backed-up one is
                                                     // moved in, because Directory.Move fails when the
                                                     // target exists.
-                                                    var info = new DirectoryInfo(Path.Combine(ValvarelWebHost.WorkingDirectory() + @"/runtimes", Path.GetFileName(runtime)));
+                                                    var info = new DirectoryInfo(Path.Combine(runtimesPath, Path.GetFileName(runtime)));
                                                     if (info.Exists)
                                                     {
                                                         foreach (var file in info.GetFiles())
@@ -327,8 +328,8 @@ namespace Valvarel.RemoteAdministrator.Helpers
                             }
                             if (File.Exists(fileFullPath + "_"))
                                 File.Delete(fileFullPath + "_");
-                            if (Directory.Exists(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_")))
-                                Directory.Delete(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_"), true);
+                            if (Directory.Exists(runtimesPath + "_"))
+                                Directory.Delete(runtimesPath + "_", true);
                             if (File.Exists(fileFullPath))
                                 File.Delete(fileFullPath);
                             if (Directory.Exists(uniquePath))
@@ -385,9 +386,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                     if (File.Exists(fileFullPath + "_"))
                         File.Move(fileFullPath + "_", fileFullPath, true);
                     // The copy of the working runtimes folder made before the restore replaces it.
-                    if (Directory.Exists(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_")))
+                    if (Directory.Exists(runtimesPath + "_"))
                     {
-                        var diAbsolutePath = new DirectoryInfo(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
+                        var diAbsolutePath = new DirectoryInfo(runtimesPath);
 
                         foreach (var file in diAbsolutePath.GetFiles())
                             file.Delete();
@@ -395,9 +396,9 @@ namespace Valvarel.RemoteAdministrator.Helpers
                         foreach (var subDirectory in diAbsolutePath.GetDirectories())
                             subDirectory.Delete(true);
 
-                        Directory.Delete(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
+                        Directory.Delete(runtimesPath);
 
-                        Directory.Move(Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes_"), Path.Combine(ValvarelWebHost.WorkingDirectory(), "runtimes"));
+                        Directory.Move(runtimesPath + "_", runtimesPath);
                     }
                 }
             }
